@@ -1,0 +1,39 @@
+using System;
+using Avalonia;
+using Avalonia.Media;
+
+namespace SelreRa.Avalonia.Common;
+
+/// <summary>Lookups into the theme's dictionaries, for the handful of values a view needs in code rather than
+/// as a binding (a stroke thickness, a Cartesian column width, a chart palette). Every call has a fallback, so a
+/// missing token renders as its old literal instead of throwing during the first paint.</summary>
+public static class Tok
+{
+    /// <summary>
+    /// Null when there is no running application, no match, or the resource is found but stored as
+    /// null, so every typed wrapper below falls through to its fallback.
+    /// </summary>
+    private static object? Find(string key)
+    {
+        var app = global::Avalonia.Application.Current;
+        return app is not null && app.TryGetResource(key, null, out var v) ? v : null;
+    }
+
+    /// <summary>
+    /// Falls back to 13, a font size, so a missing size token still lays out readable text rather
+    /// than collapsing to zero.
+    /// </summary>
+    public static double Size(string key) => Find(key) is double d ? d : 13;
+
+    public static IBrush? Brush(string key) => Find(key) as IBrush;
+
+    public static Color Color(string key, Color fallback) => Find(key) is Color c ? c : fallback;
+
+    public static double Double(string key, double fallback) => Find(key) is double d ? d : fallback;
+
+    public static Geometry? Icon(string key) => Find(key) as Geometry;
+
+    public static Thickness Thickness(string key) => Find(key) is Thickness t ? t : default;
+
+    public static CornerRadius Radius(string key) => Find(key) is CornerRadius r ? r : default;
+}

@@ -1,0 +1,8 @@
+namespace SelreRa.Core.Decut.Nle;
+
+/// <summary>
+/// ReferencedCopyRemains: referenced, but another copy of the media still exists.
+/// </summary>
+public enum DecutDropStatus { NotReferenced, PossiblyReferenced, Referenced, ReferencedCopyRemains }
+
+public enum DecutMatchLevel { ExactPath, RelativePath, PathSuffix, NameOnly, Missing }

@@ -1,0 +1,3 @@
+namespace SelreRa.Core.Inference;
+
+public enum ClassState { Active, PendingTrain, Disabled, Experimental }

@@ -1,0 +1,7 @@
+namespace SelreRa.Core.Inference;
+
+public enum ExecutionProviderMode
+{
+    Cpu,
+    DirectML
+}

@@ -1,0 +1,51 @@
+namespace SelreRa.Core.Prep;
+
+public enum PrepStillFormat
+{
+    Png,
+    Jpg
+}
+
+/// <summary>
+/// FramesPercent is between 0 and 100, and 100 is sent only on success. FramesWritten is the
+/// per-branch frame counter from ffmpeg.
+/// </summary>
+public record PrepExtractionProgress(
+    int FramesPercent,
+    long FramesWritten);
+
+/// <summary>
+/// When Cancelled is true, Ok is false and Error is null. FramesWritten is the total across all
+/// multi-crop branches.
+/// </summary>
+public record PrepExtractionResult(
+    bool Ok,
+    long FramesWritten,
+    bool Cancelled,
+    string? Error);
+
+/// <summary>Square crop window (origin and edge length) in effective source pixels.</summary>
+public record CropWindow(int X, int Y, int Size);
+
+/// <summary>
+/// A PreCrop of 0,0,-1,-1 means no pre-crop. SourceWidth and SourceHeight are used only for
+/// multi-crop when no pre-crop is set.
+/// </summary>
+public record PrepJobSpec(
+    string VideoPath,
+    string OutputDir,
+    PrepStillFormat ImageFormat,
+    int JpegQuality,
+    double InTimeSec,
+    double OutTimeSec,
+    double OutputFps,
+    int OutputWidth,
+    int OutputHeight,
+    int PreCropX,
+    int PreCropY,
+    int PreCropW,
+    int PreCropH,
+    bool MultiCrop,
+    int MultiCropCount,
+    int SourceWidth,
+    int SourceHeight);

@@ -1,0 +1,5 @@
+namespace SelreRa.Core.QC;
+
+public sealed partial class QcRunner
+{
+}
