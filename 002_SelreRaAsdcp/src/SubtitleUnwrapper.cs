@@ -23,13 +23,13 @@ public static class SubtitleUnwrapper
         var id = new byte[16];
         int rc = RaldenixAsdcpNative.raldenix_asdcp_tt_probe_key(mxfPath, id, out int encrypted);
         if (rc != 0)
-            return (SubtitleUnwrapOutcome.NotWrapped, null);                // unreadable MXF
+            return (SubtitleUnwrapOutcome.NotApplicable, null);                // unreadable MXF
         if (encrypted == 0)
-            return (SubtitleUnwrapOutcome.NotWrapped, null);                // a plain Timed Text MXF gets nothing from here
-        // An encrypted track with no stored key for its 16-byte id reports NotWrapped rather than
+            return (SubtitleUnwrapOutcome.NotApplicable, null);                // a plain Timed Text MXF gets nothing from here
+        // An encrypted track with no stored key for its 16-byte id reports NotApplicable rather than
         // Failed.
         if (!KdmKeyStore.TryGetByBytes(id, out byte[] key) || key is null)
-            return (SubtitleUnwrapOutcome.NotWrapped, null);
+            return (SubtitleUnwrapOutcome.NotApplicable, null);
 
         System.Array.Clear(key);
         try
@@ -41,7 +41,7 @@ public static class SubtitleUnwrapper
             EncryptedSubtitleUnwrap.WritePrivateFile(System.IO.Path.Combine(folder, stem), System.Text.Encoding.UTF8.GetBytes(sub.XmlPayload));
             for (int i = 0; i < sub.ResourceCount; i++)
                 EncryptedSubtitleUnwrap.WritePrivateFile(CombineInside(folder, sub.ResourceId(i)), sub.ResourceData(i));
-            return (SubtitleUnwrapOutcome.Written, null);
+            return (SubtitleUnwrapOutcome.Decrypted, null);
         }
         catch (System.Exception ex)
         {
