@@ -107,4 +107,18 @@ public sealed class AsdcpReaderTests : IDisposable
         Assert.Equal(xml, File.ReadAllText(Path.Combine(outDir, "enc")));
         Assert.Equal(font, File.ReadAllBytes(Path.Combine(outDir, fontId.ToString())));
     }
+
+    [Fact]
+    public void EncryptedTimedText_WithTheWrongKey_FailsWithTheReadersReason()
+    {
+        var keyId = Guid.NewGuid();
+        string path = Path.Combine(_dir, "wrong.mxf");
+        MiniMxf.WriteTimedText(path, "<SubtitleReel/>", Guid.NewGuid(), new byte[8], RandomNumberGenerator.GetBytes(16), keyId);
+        KdmKeyStore.Add(keyId.ToString(), RandomNumberGenerator.GetBytes(16));
+
+        var (outcome, detail) = SubtitleUnwrapper.Unwrap(path, _dir);
+
+        Assert.Equal(SubtitleUnwrapOutcome.Failed, outcome);
+        Assert.Contains("check value", detail);
+    }
 }
