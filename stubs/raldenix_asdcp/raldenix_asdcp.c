@@ -34,7 +34,7 @@ typedef struct { uint32_t id; char sym[64]; } label;
 typedef struct { uint8_t uuid[16]; uint32_t sid; } resdesc;
 
 typedef struct {
-    int kind, smpte, encrypted, has_key_id, has_key;
+    int kind, smpte, encrypted, has_key_id, has_key, track; /* track: element count/type/number of the first element */
     int fd;
     pthread_mutex_t lock;
     elem *el; int nel, cel;
@@ -121,6 +121,14 @@ static int parse_triplet(const uint8_t *v, uint64_t n, uint64_t *ptoff, const ui
     *esv = p;
     *esvlen = l <= (uint64_t)(end - p) ? l : (uint64_t)(end - p);
     return 0;
+}
+
+/* Only the first essence track of the kind is read, e.g. the left eye of a stereoscopic picture file. */
+static int same_track(mxf *m, const uint8_t *k)
+{
+    int t = (k[13] << 16) | (k[14] << 8) | k[15];
+    if (m->track < 0) m->track = t;
+    return m->track == t;
 }
 
 static void parse_set(mxf *m, const uint8_t *k, const uint8_t *v, int64_t n)
@@ -234,7 +242,7 @@ static int scan(mxf *m)
             }
         } else if (k[4] == 0x01 && k[5] == 0x02 && memcmp(k + 8, "\x0d\x01\x03\x01", 4) == 0) {
             elem e = { off, len, len, 0, 0, sid };
-            if (k[12] == m->kind && push(&m->el, &m->nel, &m->cel, e)) return fail(E_INTERNAL, "out of memory");
+            if (k[12] == m->kind && same_track(m, k) && push(&m->el, &m->nel, &m->cel, e)) return fail(E_INTERNAL, "out of memory");
         } else if (k[4] == 0x01 && tail_is(k, "\x0d\x01\x05\x09\x01\x00\x00\x00")) {
             elem e = { off, len, len, 0, 0, sid };
             if (push(&m->gs, &m->ngs, &m->cgs, e)) return fail(E_INTERNAL, "out of memory");
@@ -248,7 +256,7 @@ static int scan(mxf *m)
             m->encrypted = 1;
             if (tail_is(srckey, "\x0d\x01\x05\x09\x01\x00\x00\x00")) {
                 if (push(&m->gs, &m->ngs, &m->cgs, e)) return fail(E_INTERNAL, "out of memory");
-            } else if (memcmp(srckey + 8, "\x0d\x01\x03\x01", 4) == 0 && srckey[12] == m->kind) {
+            } else if (memcmp(srckey + 8, "\x0d\x01\x03\x01", 4) == 0 && srckey[12] == m->kind && same_track(m, srckey)) {
                 if (push(&m->el, &m->nel, &m->cel, e)) return fail(E_INTERNAL, "out of memory");
             }
         }
@@ -321,6 +329,7 @@ static int open_kind(const char *path, int kind, mxf **out)
     if (!m) return fail(E_INTERNAL, "out of memory");
     m->kind = kind;
     m->cache_idx = -1;
+    m->track = -1;
     pthread_mutex_init(&m->lock, NULL);
     if ((m->fd = open(path, O_RDONLY | O_CLOEXEC)) < 0) { int err = errno; mxf_free(m); return fail(E_OPEN, "cannot open '%s': %s", path, strerror(err)); }
     int rc = scan(m);
