@@ -7,6 +7,7 @@ using Xunit;
 
 namespace SelreRa.Tests.Asdcp;
 
+[Collection("KdmKeyStore")]
 public sealed class AsdcpReaderTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("selrera-asdcp-").FullName;
