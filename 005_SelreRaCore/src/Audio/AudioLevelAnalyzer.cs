@@ -1,4 +1,3 @@
-using SelreRa.Core.Loudness;
 
 namespace SelreRa.Core.Audio;
 

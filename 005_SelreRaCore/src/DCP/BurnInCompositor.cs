@@ -1,4 +1,3 @@
-using SelreRa.Core.Subtitles;
 using SkiaSharp;
 
 namespace SelreRa.Core.DCP;

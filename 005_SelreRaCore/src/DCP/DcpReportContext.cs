@@ -1,4 +1,3 @@
-using SelreRa.ReportGen.DCP;
 
 namespace SelreRa.Core.DCP;
 

@@ -1,8 +1,6 @@
 using System.Text;
 using System.Text.Json;
 using SelreRa.Core.Audio;
-using SelreRa.Core.Iab;
-using SelreRa.Core.Kdm;
 using SelreRa.Core.Review;
 
 namespace SelreRa.Core.DCP;

@@ -1,8 +1,5 @@
 using System.Security.Cryptography;
 using System.Text;
-using SelreRa.Core.Mkv;
-using SelreRa.Core.Paths;
-using SelreRa.Core.Xml;
 
 namespace SelreRa.Core.DCP;
 

@@ -1,9 +1,6 @@
 using System.Linq;
 using System.Text;
-using SelreRa.Core.Diagnostic;
-using SelreRa.Core.Findings;
 using SelreRa.Core.Review;
-using SelreRa.Core.Verdict;
 
 namespace SelreRa.Core.DCP;
 

@@ -1,10 +1,4 @@
 using System.Text.Json;
-using SelreRa.Core.Agent.AuthorityManifest;
-using SelreRa.Core.Agent.Persistence;
-using SelreRa.Core.Agent.Public;
-using SelreRa.Core.Agent.Security;
-using SelreRa.Core.Agent.StateStore;
-using SelreRa.Core.Agent.Tokens;
 
 namespace SelreRa.Core.Agent.Dto;
 

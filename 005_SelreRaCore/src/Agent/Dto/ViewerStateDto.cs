@@ -1,4 +1,3 @@
-using SelreRa.Core.Cpl;
 using SelreRa.Core.Playback;
 
 namespace SelreRa.Core.Agent.Dto;
