@@ -1,0 +1,7 @@
+namespace SelreRa.Core.Telemetry;
+
+/// <summary>How a telemetry row's reading is shown.</summary>
+public enum TelemetryKind { Text, Number, Flag, Timecode, Button }
+
+/// <summary>The tone a telemetry row's reading is shown in.</summary>
+public enum TelemetryVariant { Neutral, Good, Warn, Bad, Accent }
