@@ -543,9 +543,9 @@ public sealed class DcpCheckerProcess
     {
         public string Status { get; set; } = "";
         public double Elapsed { get; set; }
-        // Absent unless the check reported a worst measured value (a timing offset,
-        // a margin) via _note_timing. 0 with a check that declared one means none.
-        public double Worst { get; set; }
+        // The worst finding severity the check reported ("none", "info", "warning", "error");
+        // absent from a checker that did not report one.
+        public string? Worst { get; set; }
     }
 
     /// <summary>One check withheld because this package cannot be failed by it.
