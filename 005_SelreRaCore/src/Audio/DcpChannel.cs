@@ -28,7 +28,14 @@ public enum ChannelKind
     /// </summary>
     Unused,
     /// The MXF does not identify it. Not assumed to be programme; not assumed to be safe to skip.
-    Unknown
+    Unknown,
+    Music,
+    Effects,
+    International,
+    Subtitle,
+    LeftSurround,
+    RightSurround,
+    Program = Programme,
 }
 
 /// How trustworthy a channel's label is.
@@ -45,7 +52,10 @@ public enum ChannelProvenance
     /// channel is not known.
     Unrecognised,
     /// Neither a label nor the convention fixes the slot.
-    Unknown
+    Unknown,
+    Mxf = Labelled,
+    Identified = Labelled,
+    Convention = ConventionUnambiguous,
 }
 
 /// One labelled audio channel of a DCP soundtrack, as embedded in its MXF.

@@ -14,28 +14,10 @@ public enum BurnInSource
     FrameNumber,  // frame index, "f N"
     Watermark,    // free text; defaults to "NOT FOR DISTRIBUTION"
     Diagnostic,   // recipe summary
-    Identity      // CPL title + 8-char UUID + reel "Rn/N"
-}
-
-/// <summary>
-/// Where the burn-in plate is placed. <c>AutoBar*</c> anchor to the detected
-/// letterbox bars.
-/// </summary>
-public enum BurnInAnchor
-{
-    BottomLeft,
-    BottomCenter,
-    BottomRight,
-    TopLeft,
-    TopCenter,
-    TopRight,
-    /// <summary>
-    /// The AutoBar anchors rely on the bar heights in BurnInContext (BarTop/BarBottom), which
-    /// ActivePictureProbe measures. A reported bar of 0 means no bar was found or it was thinner
-    /// than 2% of the height.
-    /// </summary>
-    AutoBarTop,
-    AutoBarBottom
+    Identity,     // CPL title + 8-char UUID + reel "Rn/N"
+    Package = Identity,
+    EssenceTimecode = Timecode,
+    Provenance = Diagnostic,
 }
 
 /// <summary>

@@ -11,6 +11,9 @@ public enum CategorySelection
 
     /// <summary>No check in the category would run.</summary>
     None,
+    Included = All,
+    ExplicitlyExcluded = None,
+    Immune,
 }
 
 /// <summary>

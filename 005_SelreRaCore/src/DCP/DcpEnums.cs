@@ -25,16 +25,7 @@ public enum BurnInAnchor
     Auto,
 }
 
-public enum BurnInSource { Timecode, FrameNumber, Identity, Watermark, Diagnostic }
-
-public enum CategorySelection { All, None, Mixed }
-
-/// <summary>
-/// Severity-bearing outcome for a row; CheckRowStatus below is the coarser pass/fail form.
-/// </summary>
-public enum CheckRowOutcome { Pass, Info, Warning, Error, Skipped, Orphan }
-
-public enum CheckRowStatus { Pass, Fail, Skipped, Orphan }
+public enum CheckRowStatus { Pass, Fail, Skipped, Orphan, Orphaned = Orphan }
 
 /// <summary>
 /// Each failure names the missing piece, so the operator knows what to install.
@@ -54,39 +45,9 @@ public enum DcpProgressKind
     HashProgress,
 }
 
-/// <summary>
-/// Deck actions that can be requested or gated during playout.
-/// </summary>
-public enum DeckAction
-{
-    CloseDcp,
-    OpenPackage,
-    ViewerTransport,
-    LoopMode,
-    EngineMode,
-    PlaybackSetting,
-    TestSignal,
-    ChangeComposition,
-    LocateOv,
-    LoadKdm,
-    ReleaseKdm,
-    RunValidation,
-    GenerateProxy,
-    ProxyBatch,
-    ProxyLibraryChange,
-    ExportReview,
-    ProducerMonitorOff,
-    LoadPlaylist,
-    ClearPlaylist,
-    StartShow,
-    EditPlaylist,
-}
-
 public enum DependencyStopStrip { LeaveAlone, RestorePackage, RestoreProblem, Clear }
 
 public enum FilmTitleSource { FullTitle, DcncAbbreviation, None }
-
-public enum FindingTone { None, Info, Warning, Error }
 
 public enum FourKMode { Auto, Full, Half }
 
@@ -99,22 +60,6 @@ public enum IsdcfCorrelation { Unknown, NotApplicable, Verified, Mismatch, Infer
 public enum IsdcfMismatchSeverity { None, Advisory, Error }
 
 public enum IsdcfSegmentKind { Plain, Separator, Verified, Mismatch, Advisory, Unrecognized, Inferred, Descriptive }
-
-public enum KdmSignerLinkKind
-{
-    NotStated,
-    MatchesSigner,
-    MatchesWithReservation,
-    NoMatch,
-    CompositionNotSigned,
-    Interop,
-    Unreadable,
-}
-
-/// <summary>
-/// ExpiringSoon is still valid; callers that need a usable key must accept it beside Valid.
-/// </summary>
-public enum KdmValidity { Unknown, Valid, ExpiringSoon, Expired, NotYetValid }
 
 public enum OvPairingState { OvSelfContained, VfResolved, VfAmbiguous, VfUnresolved, OvIncomplete }
 
@@ -143,8 +88,6 @@ public enum ProxySourceState { Current, Orphaned, Stale, Offline }
 /// Mirrors SpaceVerdict in Common; keep the two in step.
 /// </summary>
 public enum ProxySpaceVerdict { Fits, Tight, Refuse, Unknown }
-
-public enum PythonProbeStatus { Ready, MissingClairmeta, NoPython, Cancelled }
 
 public enum ReportSection { Conformance, Package, Loudness, Assets, Signatures, Kdm, ReviewNotes, Naming }
 

@@ -27,6 +27,8 @@ public enum KdmSignerLinkKind
 
     /// <summary>An Interop composition; a DCI player may refuse the pair either way.</summary>
     Interop,
+    Matches = MatchesSigner,
+    NotSigned = CompositionNotSigned,
 }
 
 /// <summary>

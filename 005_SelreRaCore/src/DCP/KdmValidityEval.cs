@@ -19,6 +19,7 @@ public enum KdmValidity
 
     /// <summary>The playback instant is past the window's end.</summary>
     Expired,
+    Expiring = ExpiringSoon,
 }
 
 /// <summary>

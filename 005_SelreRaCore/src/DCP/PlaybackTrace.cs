@@ -13,14 +13,9 @@ public enum PresentKind
     Waited,
     /// <summary>Decoded now, in the render path: no pipeline running.</summary>
     Inline,
+    Cache = Buffer,
+    Decode = Waited,
 }
-
-/// <summary>One present: when, how long since the last, what was buffered.</summary>
-public readonly record struct PresentSample(
-    long Frame, double AtMs, double GapMs, int Buffer, int Depth, PresentKind Kind);
-
-/// <summary>One frame decoded by a pool worker: how long the read and the JPEG 2000 decode took.</summary>
-public readonly record struct DecodeSample(long Frame, double AtMs, double ReadMs, double DecodeMs);
 
 /// <summary>
 /// What one playthrough did, sample by sample, for diagnosis.

@@ -1,8 +1,5 @@
 namespace SelreRa.Core.DCP;
 
-/// <summary>Whether one DCP is prepared right now.</summary>
-public enum DcpReadiness { Loading, Ready, Failed }
-
 /// <summary>
 /// Active means the proxy is in use now, not merely ready.
 /// </summary>

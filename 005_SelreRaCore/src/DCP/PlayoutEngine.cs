@@ -14,8 +14,6 @@ public enum PlayAction { None, Locked, ContinueFromHold, RollCue, Pause, Resume,
 
 public enum PlayoutMode { Idle, Show, Audition }
 
-public enum PresentKind : byte { Buffered, Waited, Inline }
-
 /// <summary>
 /// The playback deck a show runs against: the items, the engine's state and
 /// the commands the show issues.

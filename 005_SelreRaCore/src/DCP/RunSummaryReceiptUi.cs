@@ -29,19 +29,6 @@ public sealed record SummaryTip(
     public bool HasHint => !string.IsNullOrEmpty(Hint);
 }
 
-/// <summary>Whether a receipt status segment has a popover and what activating it does.</summary>
-public enum StatusSegmentAction
-{
-    /// <summary>No popover — the segment is a non-interactive note.</summary>
-    None,
-
-    /// <summary>Opens a dark detail popover (most receipt facts, SPEC §20.4.6).</summary>
-    Popover,
-
-    /// <summary>The failing receipt line: points to the expanded check's detail — no popover.</summary>
-    PointToCheck,
-}
-
 /// <summary>One receipt status segment with whatever content the surface needs (SPEC §20.4.5–.7).</summary>
 public sealed record StatusSegment(
     string Text,

@@ -47,7 +47,20 @@ public enum DeckAction
     /// </summary>
     LoadPlaylist,
     ClearPlaylist,
-    EditPlaylist
+    EditPlaylist,
+    PlaylistEdit = EditPlaylist,
+    ShowEdit = EditPlaylist,
+    PlaylistLoad = LoadPlaylist,
+    PlaylistControl = PlaylistTransport,
+    CreateProxy = GenerateProxy,
+    SelectProxy = ProxyLibraryChange,
+    Validation = RunValidation,
+    ViewerOpen = OpenPackage,
+    NavigateLibrary = OpenPackage,
+    OvPair = LocateOv,
+    Export = ExportReview,
+    Encode = ExportReview,
+    ChangeSettings = PlaybackSetting,
 }
 
 /// <summary>

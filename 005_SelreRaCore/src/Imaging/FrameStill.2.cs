@@ -42,7 +42,7 @@ public static class FrameStill
 		new BurnIn(BurnInSource.Watermark, BurnInAnchor.AutoBarTop,
 			info.Source + "     " + info.App + "  " + saved.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture),
 			Height: 0.032),
-		new BurnIn(BurnInSource.Timelines, BurnInAnchor.TopRight,
+		new BurnIn(BurnInSource.Timecode, BurnInAnchor.TopRight,
 			info.TimeLine ?? info.Timecode + "   f " + info.Frame.ToString(CultureInfo.InvariantCulture), Height: 0.036)
 	];
 
