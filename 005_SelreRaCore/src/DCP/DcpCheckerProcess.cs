@@ -46,8 +46,8 @@ public sealed class DcpCheckerProcess
             RedirectStandardError  = true,
             UseShellExecute        = false,
             CreateNoWindow         = true,
-            StandardOutputEncoding = Encoding.UTF8,
-            StandardErrorEncoding  = Encoding.UTF8,
+            StandardOutputEncoding = global::System.Text.Encoding.UTF8,
+            StandardErrorEncoding  = global::System.Text.Encoding.UTF8,
         };
         // Unbuffered output makes each progress line arrive as it is printed instead of in blocks
         // at exit.

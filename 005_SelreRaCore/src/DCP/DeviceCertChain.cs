@@ -382,7 +382,7 @@ public sealed class DeviceCertChain
         // The prefix separates this use from any other use of the same fingerprint. If the
         // hardware root or fingerprint changes, the derived key changes and existing wrapped keys
         // no longer decrypt.
-        return Encoding.UTF8.GetBytes("selrera-kdm|" + root);
+        return global::System.Text.Encoding.UTF8.GetBytes("selrera-kdm|" + root);
     }
 
     private static string WrapPrivateKey(RSA key)
@@ -395,13 +395,13 @@ public sealed class DeviceCertChain
         var secret = MachineWrapSecret();
         // 32 bytes gives an AES-256 key.
         var kek = HKDF.DeriveKey(HashAlgorithmName.SHA256, secret, 32, salt,
-                                 Encoding.UTF8.GetBytes(EncInfo));
+                                 global::System.Text.Encoding.UTF8.GetBytes(EncInfo));
         var ct = new byte[der.Length];
         var tag = new byte[AesGcm.TagByteSizes.MaxSize];
         try
         {
             using var gcm = new AesGcm(kek, tag.Length);
-            gcm.Encrypt(nonce, der, ct, tag, Encoding.UTF8.GetBytes(EncInfo));
+            gcm.Encrypt(nonce, der, ct, tag, global::System.Text.Encoding.UTF8.GetBytes(EncInfo));
         }
         finally
         {
@@ -443,14 +443,14 @@ public sealed class DeviceCertChain
             Buffer.BlockCopy(wire, ct.Length, tag, 0, tagLen);
             var secret = MachineWrapSecret();
             var kek = HKDF.DeriveKey(HashAlgorithmName.SHA256, secret, 32, salt,
-                                     Encoding.UTF8.GetBytes(EncInfo));
+                                     global::System.Text.Encoding.UTF8.GetBytes(EncInfo));
             var der = new byte[ct.Length];
             try
             {
                 using var gcm = new AesGcm(kek, tagLen);
                 // The tag is checked before plaintext is accepted; a wrong machine secret, salt or
                 // altered byte throws instead of returning bad key material.
-                gcm.Decrypt(nonce, ct, tag, der, Encoding.UTF8.GetBytes(EncInfo));
+                gcm.Decrypt(nonce, ct, tag, der, global::System.Text.Encoding.UTF8.GetBytes(EncInfo));
             }
             finally
             {

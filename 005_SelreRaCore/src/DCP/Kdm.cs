@@ -168,7 +168,7 @@ public sealed class KdmDocument
         {
             // Fixed 25-byte time fields may be NUL-padded. Padding and surrounding spaces are
             // removed so the text can be parsed as a timestamp.
-            var s = Encoding.ASCII.GetString(b, off, len).TrimEnd('\0');
+            var s = global::System.Text.Encoding.ASCII.GetString(b, off, len).TrimEnd('\0');
             return s.Trim();
         }
 

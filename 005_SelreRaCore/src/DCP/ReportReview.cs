@@ -32,7 +32,7 @@ public sealed record ReportReview(
         get
         {
             // Any finding moved off Pending counts, whatever the outcome.
-            bool any = Review.Findings.Any(f => f.Status != ReviewStatus.Pending)
+            bool any = Review.Findings.Any(f => f.Status != FindingStatus.Unreviewed)
                     || ReviewerVerdicts.InForce(Review) is not null;
             // Notes, where there is no triage outcome at all.
             if (!any && Review.Notes.Any(n => n.Severity >= NoteSeverity.Major
@@ -73,7 +73,7 @@ public sealed record ReportReview(
         // Notes and sign-offs count even when nothing is open. A single run is not history, so
         // Runs needs at least 2 before it alone earns a section.
         bool any = review is not null
-                && (review.Findings.Any(f => f.Status != ReviewStatus.Pending)
+                && (review.Findings.Any(f => f.Status != FindingStatus.Unreviewed)
                  || review.Notes.Count > 0 || review.SignOffs.Count > 0
                  || review.Verdicts.Count > 0
                  || review.Checklist.Any(c => c.Done) || review.Runs.Count >= 2);

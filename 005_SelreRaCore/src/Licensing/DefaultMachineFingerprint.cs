@@ -43,7 +43,7 @@ public sealed class DefaultMachineFingerprint : IMachineFingerprint
                 RuntimeInformation.OSDescription,
                 ReadOrCreateSalt()
             }.Aggregate((a, b) => a + "|" + b);
-        var hash = SHA256.HashData(Encoding.UTF8.GetBytes(source));
+        var hash = SHA256.HashData(global::System.Text.Encoding.UTF8.GetBytes(source));
         // The result is always 64 lowercase hex characters, whichever source was used.
         return Convert.ToHexString(hash).ToLowerInvariant();
     }

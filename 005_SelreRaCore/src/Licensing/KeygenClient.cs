@@ -83,7 +83,7 @@ public sealed class KeygenClient : IKeygenClient
             req.Headers.Authorization = new AuthenticationHeaderValue("License", licenseKey);
         if (body != null)
         {
-            req.Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8);
+            req.Content = new StringContent(JsonSerializer.Serialize(body), global::System.Text.Encoding.UTF8);
             req.Content.Headers.ContentType = new MediaTypeHeaderValue(VndApiJson);
         }
         return req;

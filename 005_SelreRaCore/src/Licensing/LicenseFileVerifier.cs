@@ -66,7 +66,7 @@ public sealed class LicenseFileVerifier : ILicenseFileVerifier
 
             // The signature covers the text of enc with a "license/" prefix, not the decoded
             // payload, so enc must be verified before it is decoded or trusted.
-            var message = Encoding.UTF8.GetBytes("license/" + enc);
+            var message = global::System.Text.Encoding.UTF8.GetBytes("license/" + enc);
             var sigBytes = Convert.FromBase64String(sig);
             var good = sigAlg == "ed25519"
                 ? VerifyEd25519(message, sigBytes)
@@ -145,7 +145,7 @@ public sealed class LicenseFileVerifier : ILicenseFileVerifier
 
     // ---------- helpers ----------
 
-    private static string Utf8(byte[] b) => Encoding.UTF8.GetString(b);
+    private static string Utf8(byte[] b) => global::System.Text.Encoding.UTF8.GetString(b);
 
     private static string? ExtractBody(string file)
     {

@@ -30,7 +30,7 @@ public sealed class ManagedLicenseGate : ILicenseGate
         secret = [];
         if (!candidate.IsEntitled) return false;
         var salt = $"{candidate.Entitlements.Sku}|{candidate.MachineId}|{candidate.State}";
-        secret = SHA256.HashData(Encoding.UTF8.GetBytes(salt));
+        secret = SHA256.HashData(global::System.Text.Encoding.UTF8.GetBytes(salt));
         return true;
     }
 }

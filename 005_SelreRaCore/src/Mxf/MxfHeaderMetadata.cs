@@ -201,7 +201,7 @@ public sealed class MxfHeaderMetadata
     /// </summary>
     public static (int Num, int Den)? Rational(byte[]? v) => v is { Length: 8 } ? ((int)BeU32(v, 0), (int)BeU32(v, 4)) : null;
     /// <summary>Big-endian UTF-16 string with trailing NULs trimmed.</summary>
-    public static string? Utf16(byte[]? v) => v is null ? null : Encoding.BigEndianUnicode.GetString(v).TrimEnd('\0');
+    public static string? Utf16(byte[]? v) => v is null ? null : global::System.Text.Encoding.BigEndianUnicode.GetString(v).TrimEnd('\0');
 
     private static uint BeU32(byte[] b, int o) => (uint)((b[o] << 24) | (b[o + 1] << 16) | (b[o + 2] << 8) | b[o + 3]);
     private static ulong BeU64(byte[] b, int o) => ((ulong)BeU32(b, o) << 32) | BeU32(b, o + 4);

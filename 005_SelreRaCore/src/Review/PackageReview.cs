@@ -83,9 +83,9 @@ public sealed class PackageReview
         DateTime atUtc, bool byAgent = false, string reviewerId = "")
     {
         text = (text ?? "").Trim();
-        var given = d is ReviewerDisposition.Approved or ReviewerDisposition.Needs or ReviewerDisposition.Blocked;
-        // Approved, Needs and Blocked each require text. Any other non-None disposition is
-        // recorded even when its text is empty.
+        var given = d is ReviewerDisposition.PassWithExceptions or ReviewerDisposition.Fail or ReviewerDisposition.NeedsRework;
+        // PassWithExceptions, Fail and NeedsRework each require text. Any other non-None
+        // disposition is recorded even when its text is empty.
         if (given && text.Length == 0) return false;
         // Clearing when nothing is in force records nothing.
         if (d == ReviewerDisposition.None)
@@ -227,7 +227,7 @@ public sealed class PackageReview
         var moved = n.Status != newStatus;
         // A new reason is only required when the state actually changes; otherwise the current one stands unless replaced.
         var newReason = (moved ? statusReason ?? "" : statusReason ?? n.StatusReason).Trim();
-        if (newStatus == NoteStatus.None) newReason = "";
+        if (newStatus == NoteStatus.Open) newReason = "";
         if (newStatus == NoteStatus.WontFix && moved && newReason.Length == 0) return false;
         // Returning early here means a call that changes nothing adds no revision and no history
         // entry, and does not touch EditedUtc.

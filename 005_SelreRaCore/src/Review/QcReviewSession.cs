@@ -132,7 +132,7 @@ public sealed class QcReviewSession
         if (!agent && !CanJudge) return false;
         if (!Review.SetVerdict(d, reason, text,
                 agent ? agentBy.Trim() : ReviewerName.Trim(), atUtc,
-                agentByFlag: agent, reviewerId: agent ? "" : ReviewerId))
+                byAgent: agent, reviewerId: agent ? "" : ReviewerId))
             return false;
         Save();
         return true;

@@ -44,7 +44,7 @@ public static class ReviewAuthorship
     {
         var j = review?.For(finding);
         // A pending finding has no judgement to overturn, so any agent may judge it.
-        if (j == null || j.Status == FindingStatus.Pending) return null;
+        if (j == null || j.Status == FindingStatus.Unreviewed) return null;
         if (!IsAgent(j.ByAgent, j.Reviewer)) return Refusal("judgement", j.Reviewer, j.AtUtc);
         return null;
     }
@@ -55,7 +55,7 @@ public static class ReviewAuthorship
     public static string RefuseJudgement(PackageReview review, QcEvent finding)
     {
         var j = review != null ? QcReview.For(review, finding) : null;
-        if (j == null || j.Status == FindingStatus.Pending) return null;
+        if (j == null || j.Status == FindingStatus.Unreviewed) return null;
         if (!IsAgent(j.ByAgent, j.Reviewer)) return Refusal("judgement", j.Reviewer, j.AtUtc);
         return null;
     }

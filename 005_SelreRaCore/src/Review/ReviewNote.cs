@@ -130,6 +130,14 @@ public sealed class ReviewNote
     [JsonIgnore]
     public bool IsRange => OutFrame is { } o && o > Frame;
 
+    /// <summary>True when the note is pinned to a point in the frame.</summary>
+    [JsonIgnore]
+    public bool HasPin => X is not null && Y is not null;
+
+    /// <summary>True when someone confirmed the fix; the time is then always set.</summary>
+    [JsonIgnore]
+    public bool IsVerified => VerifiedAtUtc is not null;
+
     /// <summary>Timecode of <see cref="Frame"/> in the note's frame rate.</summary>
     [JsonIgnore]
     public string Timecode => ReviewNotes.Tc(Frame, Fps);

@@ -57,11 +57,11 @@ public static class ReviewerVerdicts
     };
 
     /// <summary>
-    /// Unknown text maps to Cleared, which InForce treats as no verdict, never to Pass.
+    /// Unknown text maps to None, which InForce treats as no verdict, never to Pass.
     /// </summary>
     public static ReviewerDisposition ParseDisposition(string s) =>
         Choices.FirstOrDefault(c => string.Equals(Label(c), s, StringComparison.OrdinalIgnoreCase),
-            ReviewerDisposition.Cleared);
+            ReviewerDisposition.None);
 
     /// <summary>
     /// Unknown or empty text becomes Other; None is not in Reasons, so it is never parsed back.
@@ -72,7 +72,7 @@ public static class ReviewerVerdicts
 
     /// <summary>The reviewer's verdict in force — the latest recorded — or null when there is none or it was cleared.</summary>
     public static ReviewerVerdict InForce(PackageReview review) =>
-        review?.Verdicts.LastOrDefault() is { Disposition: not ReviewerDisposition.Cleared } v ? v : null;
+        review?.Verdicts.LastOrDefault() is { Disposition: not ReviewerDisposition.None } v ? v : null;
 
     /// <summary>Open serious notes (Major, Critical) — what keeps a Pass honest.</summary>
     public static (int Major, int Critical) SeriousNotes(PackageReview review)

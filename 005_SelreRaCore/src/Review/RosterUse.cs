@@ -70,7 +70,7 @@ public static class RosterUse
         }
         foreach (var f in r.Findings)
         {
-            if (f.Status != ReviewStatus.Open && Is(p, f.ReviewerId, f.Reviewer, f.ByAgent)) n++;
+            if (f.Status != FindingStatus.Unreviewed && Is(p, f.ReviewerId, f.Reviewer, f.ByAgent)) n++;
             n += f.History.Count(h => Is(p, h.ReviewerId, h.Reviewer, h.ByAgent));
         }
         n += r.Verdicts.Count(v => Is(p, v.ReviewerId, v.Reviewer, v.ByAgent));
@@ -95,7 +95,7 @@ public static class RosterUse
         var n = 0;
         foreach (var x in review.Notes.Where(x => !x.AuthorIsAgent)) { n++; if (!mine(x.AuthorId, x.Author)) return false; }
         foreach (var x in review.Notes.Where(x => x.StatusBy.Length > 0 && !x.StatusByAgent)) { n++; if (!mine(x.StatusById, x.StatusBy)) return false; }
-        foreach (var x in review.Findings.Where(x => x.Status != ReviewStatus.Open && !x.ByAgent)) { n++; if (!mine(x.ReviewerId, x.Reviewer)) return false; }
+        foreach (var x in review.Findings.Where(x => x.Status != FindingStatus.Unreviewed && !x.ByAgent)) { n++; if (!mine(x.ReviewerId, x.Reviewer)) return false; }
         foreach (var x in review.Verdicts.Where(x => !x.ByAgent)) { n++; if (!mine(x.ReviewerId, x.Reviewer)) return false; }
         foreach (var x in review.Checklist.Where(x => x.Done && !x.ByAgent)) { n++; if (!mine(x.ReviewerId, x.Reviewer)) return false; }
         // A review with no human change at all is not "all by one person", so this is false.

@@ -83,7 +83,7 @@ public static class RunHistory
     /// partial, is left out.
     /// </summary>
     public static bool Comparable(SelreRa.Core.DCP.RunVerdict v)
-        => v.Kind is SelreRa.Core.DCP.RunVerdictKind.Pass or SelreRa.Core.DCP.RunVerdictKind.Issues && !v.IsPartial;
+        => v.Kind is SelreRa.Core.DCP.RunVerdictKind.Pass or SelreRa.Core.DCP.RunVerdictKind.Errors && !v.IsPartial;
 
     private static DateTime Utc(SelreRa.Core.DCP.DcpCheckReport run) => run.CompletedAt.ToUniversalTime();
 

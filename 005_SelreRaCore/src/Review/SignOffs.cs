@@ -212,7 +212,7 @@ public static class SignOffs
                 L("checklist", c.Item, c.Reviewer, c.AtUtc.ToString("O", Inv));
             }
             // Only the notes that are no longer open.
-            foreach (var n in review.Notes.Where(n => n.Status != ReviewNoteStatus.Open)
+            foreach (var n in review.Notes.Where(n => n.Status != NoteStatus.Open)
                 .OrderBy(n => n.Id, StringComparer.Ordinal))
             {
                 L("note-status", n.Id, n.Status);
@@ -249,7 +249,7 @@ public static class SignOffs
             string.Join(",", s.PklIds), s.AutomatedVerdict, s.ReviewedVerdict);
 
         // Lower-case hex.
-        return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(sb.ToString()))).ToLowerInvariant();
+        return Convert.ToHexString(SHA256.HashData(global::System.Text.Encoding.UTF8.GetBytes(sb.ToString()))).ToLowerInvariant();
     }
 
     /// <summary>A fingerprint in groups of eight, to be copied aloud or from a screenshot.</summary>

@@ -54,7 +54,7 @@ public sealed record UpdateFeed(string Version, string? Url, string? Notes, stri
                 "sha256=" + Sha256,
                 "size=" + size,
                 "published=" + Published,
-                "notes=" + Convert.ToBase64String(Encoding.UTF8.GetBytes(Notes ?? "")),
+                "notes=" + Convert.ToBase64String(global::System.Text.Encoding.UTF8.GetBytes(Notes ?? "")),
             }) + "\n";
         }
     }

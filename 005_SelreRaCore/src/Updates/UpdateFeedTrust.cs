@@ -54,7 +54,7 @@ public static class UpdateFeedTrust
         verifier.Init(false, new Ed25519PublicKeyParameters(key, 0));
         // The signature covers the UTF-8 bytes of CanonicalText exactly; any change in how that
         // text is built breaks every existing signature.
-        var bytes = Encoding.UTF8.GetBytes(feed.CanonicalText);
+        var bytes = global::System.Text.Encoding.UTF8.GetBytes(feed.CanonicalText);
         verifier.BlockUpdate(bytes, 0, bytes.Length);
         if (!verifier.VerifySignature(sig))
         { why = "its signature does not match: it was changed, or not signed by DorsaDex"; return false; }
@@ -113,7 +113,7 @@ public static class UpdateFeedTrust
         var verifier = new Ed25519Signer();
         // Init(false, …) sets the signer up to verify, not to sign.
         verifier.Init(false, new Ed25519PublicKeyParameters(key, 0));
-        var bytes = Encoding.UTF8.GetBytes(text);
+        var bytes = global::System.Text.Encoding.UTF8.GetBytes(text);
         verifier.BlockUpdate(bytes, 0, bytes.Length);
         if (!verifier.VerifySignature(sig))
         { why = "its signature does not match: it was changed, or not signed by DorsaDex"; return false; }

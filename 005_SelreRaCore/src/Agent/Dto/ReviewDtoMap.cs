@@ -57,7 +57,7 @@ public static class ReviewDtoMap
         var v = ReviewerVerdicts.InForce(rv);
         // True once the operator has recorded anything (a reviewed finding, a
         // note, verdict, sign-off or ticked item), and for any review holding runs.
-        bool started = !(!rv.Findings.Any(f => f.Status != AnnotationStatus.Open)
+        bool started = !(!rv.Findings.Any(f => f.Status != FindingStatus.Unreviewed)
             && rv.Notes.Count == 0 && rv.Verdicts.Count == 0 && rv.SignOffs.Count == 0
             && !rv.Checklist.Any(static c => c.Done))
             || rv.Runs.Count > 0;
