@@ -568,7 +568,7 @@ public sealed class AudioLevelAnalyzer
         var name = ch switch { 1 => "Mono", 2 => "Stereo", 6 => "5.1", 8 => "7.1", _ => $"{ch} ch" };
         // Unlabelled layouts wider than 6 channels are flagged as height-excluded, and their
         // integrated value as not meaningful, since only six index slots carry weight.
-        return new LoudnessLayout(name, Labelled: labelled, HeightExcluded: ch > 6, IntegratedMeaningful: labelled || ch <= 6);
+        return new LoudnessLayout(name, Labelled: labelled, Beyond51: ch > 6, VerdictReliable: labelled || ch <= 6);
     }
 
     /// <summary>32-tap 4x oversampling true-peak meter, per channel.</summary>

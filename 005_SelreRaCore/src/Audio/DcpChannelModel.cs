@@ -57,7 +57,7 @@ public static class DcpChannelModel
 
     /// <summary>Whether the convention fixes the core L R C LFE Ls Rs layout.</summary>
     private static bool HasCoreSoundfield(ChannelConvention c)
-        => c is ChannelConvention.Smpte or ChannelConvention.IsdcfDcp;
+        => c is ChannelConvention.StereoAndFiveOne or ChannelConvention.IsdcfDcp;
 
     /// <summary>Whether the convention also names the ISDCF channels from 7 on.</summary>
     private static bool HasIsdcfExtensions(ChannelConvention c)

@@ -109,7 +109,7 @@ public static class LeqMLimits
         // while 85.5 rounds to 86 and fails.
         var met = rounded <= limit.MaxDb;
         var text = $"{value} -> {rounded:F0} against the {limit.Body} limit of {limit.MaxDb:F0} for {limit.Applies}: " + (met ? "PASS" : "FAIL");
-        return new LeqMVerdict(met ? LeqMVerdictState.Met : LeqMVerdictState.Below, text, limit.Citation, limit);
+        return new LeqMVerdict(met ? LeqMVerdictState.Pass : LeqMVerdictState.Fail, text, limit.Citation, limit);
     }
 
     /// <summary>The reason a verdict says there is no limit, always in the same words.</summary>

@@ -35,7 +35,7 @@ public sealed record LoudnessSeries(
         if (a is null) return null;
         // A cinema standard whose per-second Leq(m) is empty falls through to the short-term
         // series rather than drawing nothing.
-        if (std?.Measure == LoudnessMeasure.Cinema && a.LeqMPerSecond.Length > 0)
+        if (std?.Measure == LoudnessMeasure.LeqM && a.LeqMPerSecond.Length > 0)
         {
             // Leq(m) per second on a 50-100 dB axis, against the standard's ceiling,
             // or 85 dB when it names none; silence floors at 40 dB.

@@ -109,7 +109,7 @@ public static class MediaChannelIdentity {
         var unused = label.GroupSymbols.Contains("ggUnAu");
         var channel = match != null
             ? new DcpChannel(
-                number, match.Value.Code, unused ? ChannelKind.Unused : match.Value.Kind,
+                number, match.Value.Label, unused ? ChannelKind.Unused : match.Value.Kind,
                 ChannelProvenance.Labelled, label.Symbol)
             : new DcpChannel(
                 number, label.Symbol.Length > 0 ? label.Symbol : label.Name, ChannelKind.Unknown,
@@ -213,7 +213,7 @@ public static class MediaChannelIdentity {
         };
         var match = DcpChannelModel.Match(found);
         var channel = match != null
-            ? new DcpChannel(number, match.Value.Code, match.Value.Kind, ChannelProvenance.Labelled, s.LayoutChannels[ci - 1])
+            ? new DcpChannel(number, match.Value.Label, match.Value.Kind, ChannelProvenance.Labelled, s.LayoutChannels[ci - 1])
             : new DcpChannel(number, s.LayoutChannels[ci - 1], ChannelKind.Unknown,
                 ChannelProvenance.Unrecognised, s.LayoutChannels[ci - 1]);
         var mix = s.Channels == 2 && s.LayoutChannels.SequenceEqual(new[] { "FL", "FR" })
@@ -251,7 +251,7 @@ public static class MediaChannelIdentity {
                 // cannot fail.
                 return new ChannelIdentity(
                     si, s.StreamIndex, ci, number,
-                    new DcpChannel(number, match!.Value.Code, match.Value.Kind,
+                    new DcpChannel(number, match!.Value.Label, match.Value.Kind,
                         ChannelProvenance.Labelled, name),
                     parsed.Value.Mix, FormatOfMix(parsed.Value.Mix + " "), s.Language,
                     IdentitySource.TrackName, true, name);
@@ -265,7 +265,7 @@ public static class MediaChannelIdentity {
         // Two channels or six and more follow the SMPTE 433 order; 3 to 5 channels have no
         // convention and stay unknown.
         var convention = s.Channels == 2 || s.Channels >= 6
-            ? ChannelConvention.Smpte433 : ChannelConvention.Unknown;
+            ? ChannelConvention.StereoAndFiveOne : ChannelConvention.None;
         var provenance = DcpChannelModel.Resolve(null, s.Channels, convention)[ci - 1];
         var unambiguous = provenance.Provenance == ChannelProvenance.ConventionUnambiguous;
         return new ChannelIdentity(
@@ -291,7 +291,7 @@ public static class MediaChannelIdentity {
             // separators before it are trimmed off the mix. "MUSIC_L" gives ("MUSIC", "L").
             var at = head.LastIndexOf(words[^take], StringComparison.Ordinal);
             head = at > 0 ? head[..at].TrimEnd(' ', '_', '-') : "";
-            return (head, match.Value.Code);
+            return (head, match.Value.Label);
         }
         return null;
     }

@@ -290,7 +290,7 @@ public sealed class DcpCheckerProcess
                 // PROGRESS|check|<check>|<cat>|<status>|<pct>[|<worst>]
                 var checkName = parts[1];
                 // Any status other than "done" is read as the check having started.
-                var status = parts[3] == "done" ? DcpProgressKind.CheckCompleted : DcpProgressKind.CheckStarted;
+                var status = parts[3] == "done" ? DcpProgressKind.CheckDone : DcpProgressKind.CheckStarted;
                 // Invariant culture keeps a decimal point parsing the same on hosts whose locale
                 // uses a comma.
                 double.TryParse(parts.Length > 4 ? parts[4] : "0", NumberStyles.Any, CultureInfo.InvariantCulture, out var pct);
@@ -446,7 +446,8 @@ public sealed class DcpCheckerProcess
     private static DcpCheckReport ErrorReport(
         string folderPath, int cplIndex, string error) =>
         new(folderPath, cplIndex, 0, 0, new(), new(0, 0, 0),
-            DateTime.UtcNow, DependenciesOk: false, DependencyError: error);
+            DateTime.UtcNow, DependenciesOk: false, DependencyError: error,
+            EnabledCategories: new(), CheckProgress: new(), PerCheck: new(), SkippedChecks: new());
 
     /// <summary>Title texts (ContentTitleText) of every CPL in the package (and its OVs) that
     /// follow the Common DCP Naming Convention, for the checker's naming checks.</summary>

@@ -1273,15 +1273,15 @@ public static class DcpXmlParser
                         var resolved = fullPath is not null && File.Exists(fullPath);
 
                         list.Add(new PklAssetEntry(
-                            PackingListFile: Path.GetFileName(pklRel),
-                            AssetId: id,
+                            PklFile: Path.GetFileName(pklRel),
+                            Id: id,
                             Type: string.IsNullOrEmpty(type) ? null : type,
-                            SizeBytes: size,
+                            Size: size,
                             Hash: string.IsNullOrEmpty(hash) ? null : hash,
                             OriginalFileName: string.IsNullOrEmpty(origName) ? null : origName,
                             AssetMapPath: pathRel,
                             FullPath: fullPath,
-                            ResolvedOnDisk: resolved));
+                            Exists: resolved));
                     }
                 }
                 catch { /* one bad PKL shouldn't nuke the rest */ }
@@ -1326,11 +1326,11 @@ public static class DcpXmlParser
                 .Where(s => s.Length > 0).ToList();
 
             return new SignedDocument(
-                File: file, Type: docType, Id: id, Present: sigBlock is not null,
-                Subject: FindChild(sigEl, "X509SubjectName"),
-                Issuer: FindChild(sigEl, "X509IssuerName"),
-                Serial: FindChild(sigEl, "X509SerialNumber"),
-                Algorithm: method, CertificatesEmbedded: certs, HashMismatch: true);
+                FileName: file, Kind: docType, Id: id, Signed: sigBlock is not null,
+                SignerSubject: FindChild(sigEl, "X509SubjectName"),
+                SignerIssuer: FindChild(sigEl, "X509IssuerName"),
+                SignerSerial: FindChild(sigEl, "X509SerialNumber"),
+                SignatureMethod: method, Certificates: certs, Readable: true);
         }
         catch { return new SignedDocument(file, "", "", false, null, null, null, null, Array.Empty<string>(), false); }
     }

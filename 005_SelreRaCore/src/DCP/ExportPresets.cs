@@ -13,13 +13,13 @@ public static class ExportPresets
     /// <summary>ProRes 4444 at full size with nothing drawn on the picture: the preset for judging colour.</summary>
     public static readonly ExportPreset ColourReference = new(
         Name: "Color reference",
-        Description: "ProRes 4444 at full size with nothing drawn on the picture, converted exactly as the DCP is: for judging color. A large file.",
+        Tip: "ProRes 4444 at full size with nothing drawn on the picture, converted exactly as the DCP is: for judging color. A large file.",
         Recipe: EncodeRecipe.Reference,
         Lowres: 0, Identity: false, Timecode: false, Watermark: false, Provenance: false);
 
     public static readonly ExportPreset Screener = new(
         Name: "Screener",
-        Description: "A small H.264 copy at half size with the identity, timecode and watermark burned in: what you send to a stakeholder.",
+        Tip: "A small H.264 copy at half size with the identity, timecode and watermark burned in: what you send to a stakeholder.",
         Recipe: EncodeRecipe.Review,
         Lowres: 1,
         Identity: true, Timecode: true, Watermark: true, Provenance: false);
@@ -27,7 +27,7 @@ public static class ExportPresets
     /// <summary>A small H.264 copy at half size with nothing drawn on it.</summary>
     public static readonly ExportPreset Clean = new(
         Name: "Clean copy",
-        Description: "A small H.264 copy at half size with nothing drawn on the picture.",
+        Tip: "A small H.264 copy at half size with nothing drawn on the picture.",
         Recipe: EncodeRecipe.Review,
         Lowres: 1,
         Identity: false, Timecode: false, Watermark: false, Provenance: false);

@@ -93,7 +93,7 @@ public static class ExportPreview
         var bgra = new byte[xyz.Width * rows * 4];
         // This assumes rgb already has the band rows; when the compositor was skipped it holds
         // only the picture rows while rows counts the bands too.
-        XyzColorConverter.Rgb48Bt1886ToBgra(rgb, xyz.Width, rows, bgra);
+        XyzColorConverter.Rgb48Bt1886ToBgra(rgb, xyz.Width, rows, bgra, null);
         return bgra;
     }
 }

@@ -108,13 +108,13 @@ public static class IsdcfNameSegments
         // error, shows as a note rather than a mismatch.
         if (f.Correlation == IsdcfCorrelation.Mismatch)
             return f.MismatchSeverity == IsdcfMismatchSeverity.Advisory
-                ? IsdcfSegmentKind.Note
+                ? IsdcfSegmentKind.Advisory
                 : IsdcfSegmentKind.Mismatch;
         if (f.Correlation == IsdcfCorrelation.Unrecognized) return IsdcfSegmentKind.Unrecognized;
         if (f.Correlation == IsdcfCorrelation.Inferred) return IsdcfSegmentKind.Inferred;
         if (f.Correlation == IsdcfCorrelation.NotApplicable) return IsdcfSegmentKind.Descriptive;
         // Only here does an error show: an Unknown or Missing correlation with an error becomes
-        // Error, and without one becomes Plain.
-        return f.HasError ? IsdcfSegmentKind.Error : IsdcfSegmentKind.Plain;
+        // Advisory, and without one becomes Plain.
+        return f.HasError ? IsdcfSegmentKind.Advisory : IsdcfSegmentKind.Plain;
     }
 }

@@ -117,8 +117,8 @@ public static class MxfProbe
             AudioSamplingRate: Pi("AudioSamplingRate"),
             ChannelCount: Pi("ChannelCount"),
             QuantizationBits: Pi("QuantizationBits"),
-            ContainerDurationFrames: Pi("ContainerDuration"),
-            MaxBitRateMbps: Pd("MaxBitRate") > 0 ? Pd("MaxBitRate") : Pd("BitRate"),
+            ContainerDuration: Pi("ContainerDuration"),
+            MaxBitRateMbs: Pd("MaxBitRate") > 0 ? Pd("MaxBitRate") : Pd("BitRate"),
             EncryptedEssence: enc);
     }
 }

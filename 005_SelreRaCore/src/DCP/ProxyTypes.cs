@@ -5,12 +5,16 @@ namespace SelreRa.Core.DCP;
 /// <summary>A small BGRA picture of the frame being encoded, for the run panel.</summary>
 public sealed record ProxyThumb(int Width, int Height, byte[] Bgra)
 {
+    /// <summary>Mean Rec.709 luma of the thumbnail, 0..1.</summary>
+    public double MeanLuma { get; init; }
+
     /// <summary>Scale a packed RGB24 frame down to at most <paramref name="maxWidth"/> wide, keeping its shape.</summary>
     public static ProxyThumb FromRgb24(byte[] rgb, int width, int height, int maxWidth)
     {
         int w = Math.Max(1, Math.Min(width, maxWidth));
         int h = Math.Max(1, (int)Math.Round((double)height * w / Math.Max(1, width)));
         var bgra = new byte[w * h * 4];
+        double luma = 0;
         for (int y = 0; y < h; y++)
         {
             int sy = Math.Min(height - 1, (int)((long)y * height / h));
@@ -20,9 +24,10 @@ public sealed record ProxyThumb(int Width, int Height, byte[] Bgra)
                 int s = (sy * width + sx) * 3, d = (y * w + x) * 4;
                 if (s + 2 >= rgb.Length) continue;
                 bgra[d] = rgb[s + 2]; bgra[d + 1] = rgb[s + 1]; bgra[d + 2] = rgb[s]; bgra[d + 3] = 255;
+                luma += (0.2126 * rgb[s] + 0.7152 * rgb[s + 1] + 0.0722 * rgb[s + 2]) / 255.0;
             }
         }
-        return new ProxyThumb(w, h, bgra);
+        return new ProxyThumb(w, h, bgra) { MeanLuma = luma / (w * h) };
     }
 }
 

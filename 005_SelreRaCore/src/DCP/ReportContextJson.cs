@@ -167,7 +167,7 @@ public static class ReportContextJson
             keysForPackage = r.KeysForPackage,
             atValidation = r.AtValidation.ToString(),
             window = r.ValidityPhrase,
-            keys = r.Kdm.Keys.Select(x => new { id = x.KeyId, value = x.Value }).ToList(),
+            keys = r.Kdm.Keys.Select(x => new { id = x.KeyId, value = x.KeyType }).ToList(),
         }).ToList(),
     };
 
@@ -211,7 +211,7 @@ public static class ReportContextJson
                 verdict = comparison.CurrentVerdict,
                 @new = comparison.New.Select(f => new { number = RunHistory.NumberOf(r.Review, f), check = f.CheckName, asset = f.Asset, severity = f.Severity, message = f.Message }).ToList(),
                 resolved = comparison.Resolved.Select(f => new { number = RunHistory.NumberOf(r.Review, f), check = f.CheckName, asset = f.Asset, severity = f.Severity, message = f.Message }).ToList(),
-                changed = comparison.Changed.Select(p => new { number = RunHistory.NumberOf(r.Review, p.After), check = p.After.CheckName, asset = p.After.Asset, fromMessage = p.Before.Message, toMessage = p.After.Message }).ToList(),
+                changed = comparison.Changed.Select(p => new { number = RunHistory.NumberOf(r.Review, p.To), check = p.To.CheckName, asset = p.To.Asset, fromMessage = p.From.Message, toMessage = p.To.Message }).ToList(),
                 unchanged = comparison.Unchanged,
                 notesAdded = comparison.NotesAdded,
                 notesRemoved = comparison.NotesRemoved,

@@ -79,14 +79,14 @@ public sealed record ReportKdm(
             // Either makes it a row.
             bool forThis = cpl.Length > 0
                         && string.Equals(Norm(k.CplId), cpl, StringComparison.OrdinalIgnoreCase);
-            int package = k.Keys.Count(x => need.Contains(Norm(x.keyId)));
+            int package = k.Keys.Count(x => need.Contains(Norm(x.KeyId)));
 
             if (!forThis && package == 0) continue; // a KDM for some other composition
 
             // Only needed keys are recorded as held, so keys for other compositions never reduce
             // the missing list.
             foreach (var x in k.Keys)
-                if (need.Contains(Norm(x.keyId))) held.Add(Norm(x.keyId));
+                if (need.Contains(Norm(x.KeyId))) held.Add(Norm(x.KeyId));
 
             var v = KdmValidityEval.Evaluate(k.NotValidBefore, k.NotValidAfter, evalTime, out var phrase);
 

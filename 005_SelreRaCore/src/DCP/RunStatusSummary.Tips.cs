@@ -56,7 +56,7 @@ public static partial class RunStatusSummary
         // A zero count gets no click hint.
         return new SummaryTip(tag, read,
             Lines(findings, f => new SummaryTipLine(
-                f.CheckName, Cut(f.Description, MaxLineText), Bullet: true)),
+                f.CheckName, Cut(f.Description, MaxLineText), Code: true)),
             MoreText(findings.Count),
             Hint: hint ?? (count > 0 ? $"Click to show only {show} on RESULTS." : null));
     }
@@ -131,7 +131,7 @@ public static partial class RunStatusSummary
         return new SummaryTip("CHECK RUNS",
             "A check run is one check on one file, reel or composition, so one check can run several times. " +
             what,
-            Lines(failing, k => new SummaryTipLine(k, "reported findings", Bullet: true)),
+            Lines(failing, k => new SummaryTipLine(k, "reported findings", Code: true)),
             MoreText(failing.Count),
             Hint: "Click to show every finding on RESULTS.");
     }

@@ -305,6 +305,7 @@ public static class MediaProbe
             return new MediaProbeResult
             {
                 FilePath                = filePath,
+                Error                   = "",
                 BitDepth                = bitDepth,
                 Width                   = width,
                 Height                  = height,

@@ -41,9 +41,9 @@ public static class FrameStill
 		// At the top, in the black bar where the picture has one.
 		new BurnIn(BurnInSource.Watermark, BurnInAnchor.AutoBarTop,
 			info.Source + "     " + info.App + "  " + saved.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture),
-			Height: 0.032),
+			HeightFrac: 0.032),
 		new BurnIn(BurnInSource.Timecode, BurnInAnchor.TopRight,
-			info.TimeLine ?? info.Timecode + "   f " + info.Frame.ToString(CultureInfo.InvariantCulture), Height: 0.036)
+			info.TimeLine ?? info.Timecode + "   f " + info.Frame.ToString(CultureInfo.InvariantCulture), HeightFrac: 0.036)
 	];
 
 	/// The frame carrying its own record: drawn in, then turned back into BGRA.

@@ -27,7 +27,7 @@ public static class ReservedKeys
         if (g.Mods.HasFlag(KeyMods.Meta) && OsKeys.Contains(g.Key) && !g.Mods.HasFlag(KeyMods.Shift) && !g.Mods.HasFlag(KeyMods.Alt))
             return new("macOS keeps ⌘Q (quit), ⌘H (hide), ⌘M (minimize), ⌘Tab (switch app) and ⌘Space (search) for itself.", g.Caps);
         // Digits, bare or with shift, and the timecode's signs and keys belong to a timecode typed in the Viewer.
-        if (ctx is KeyContext.Review or KeyContext.Any)
+        if (ctx is KeyContext.Viewer or KeyContext.Global)
         {
             // Shifted digits count because they still type a digit key into the timecode field.
             if ((g.Mods == KeyMods.None || g.Mods == KeyMods.Shift) && Digits.Contains(g.Key))

@@ -18,6 +18,10 @@ public sealed class ReviewedVerdict
     public int FalsePositives { get; private init; }
     public int Unreviewed { get; private init; }
 
+    /// <summary>Open Major and Critical notes.</summary>
+    public int MajorNotes { get; private init; }
+    public int CriticalNotes { get; private init; }
+
     /// <summary>Checklist items not yet ticked, when the checklist is required.</summary>
     public int ChecklistOpen { get; private init; }
 
@@ -52,8 +56,11 @@ public sealed class ReviewedVerdict
             : $"{list.Count} {(list.Count == 1 ? "error" : "errors")}: {confirmed} confirmed, {waived} waived, "
               + $"{falsePos} false {(falsePos == 1 ? "positive" : "positives")}, {open} not reviewed.";
 
+        var (major, critical) = ReviewerVerdicts.SeriousNotes(review!);
         return new ReviewedVerdict
         {
+            MajorNotes = major,
+            CriticalNotes = critical,
             Word = word,
             Line = line,
             Confirmed = confirmed,

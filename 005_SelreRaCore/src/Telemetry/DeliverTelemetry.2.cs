@@ -234,7 +234,7 @@ public static class DeliverTelemetry
         rows.Add(new TelemetryRow("State",
             running ? "running" : i.RunVerdict.Length > 0 ? i.RunVerdict : "finished",
             Flag, running ? Neutral : i.RunVerdict == "FAIL" ? Bad : i.RunVerdict == "PASS" ? Good : Warn, "The run's own verdict, as the report says it. A PARTIAL PASS means some checks did not run."));
-        rows.Add(new TelemetryRow("Time", i.Elapsed, Timecode, Neutral, running ? "How long this run has been going." : "How long the run took."));
+        rows.Add(new TelemetryRow("Time", i.Elapsed, TelemetryKind.Timecode, Neutral, running ? "How long this run has been going." : "How long the run took."));
         if (!running)
         {
             // An overflowing sum of counts would wrap around, and the Findings row would then show

@@ -120,10 +120,10 @@ public sealed class SrtSubtitleLoader : ITimedTextLoader
                 if (body.Length == 0) continue;
                 lineBuf.Add(new TimedTextLine(
                     Text: body,
-                    VerticalAlign: VAlign.Bottom,
-                    VerticalPositionPercent: 8.0,
-                    HorizontalAlign: HAlign.Center,
-                    HorizontalPositionPercent: 0.0,
+                    VAlign: VAlign.Bottom,
+                    VPositionPct: 8.0,
+                    HAlign: HAlign.Center,
+                    HPositionPct: 0.0,
                     Direction: TextDirection.Ltr));
             }
 
@@ -131,13 +131,14 @@ public sealed class SrtSubtitleLoader : ITimedTextLoader
             // when blocks are skipped.
             outIndex++;
             events.Add(new TimedTextEvent(
-                Index: outIndex,
-                StartTimecode: start,
-                EndTimecode: stop,
-                RawStartTime: TimeSpan.Zero,
-                RawEndTime: TimeSpan.Zero,
+                SpotNumber: outIndex,
+                TimeIn: start,
+                TimeOut: stop,
+                FadeIn: TimeSpan.Zero,
+                FadeOut: TimeSpan.Zero,
                 Lines: lineBuf.ToImmutableArray(),
-                Style: TimedTextStyle.Default));
+                Style: TimedTextStyle.Default,
+                ImageRef: null));
         }
 
         return BuildTrack(events, warnings, TimedTextSource.Srt, locator);
@@ -160,11 +161,11 @@ public sealed class SrtSubtitleLoader : ITimedTextLoader
         Kind: locator?.Kind ?? TimedTextKind.Subtitle,
         Source: source,
         ReelNumber: locator?.ReelNumber,
-        SegmentName: "",
-        FrameRate: 25.0,
-        TimecodeOffset: TimeSpan.Zero,
-        Fonts: ImmutableDictionary<string, byte[]>.Empty,
-        Assets: ImmutableDictionary<string, byte[]>.Empty,
+        EditRate: "",
+        TimeCodeRateFps: 25.0,
+        StartTime: TimeSpan.Zero,
+        FontFiles: ImmutableDictionary<string, byte[]>.Empty,
+        ImageResources: ImmutableDictionary<string, byte[]>.Empty,
         Events: events.ToImmutableArray(),
         Warnings: warnings.ToImmutableArray());
 

@@ -125,13 +125,14 @@ public sealed class TtmlSubtitleLoader : ITimedTextLoader
             // elements.
             outIndex++;
             events.Add(new TimedTextEvent(
-                Index: outIndex,
-                StartTimecode: wallBegin,
-                EndTimecode: wallEnd,
-                RawStartTime: TimeSpan.Zero,
-                RawEndTime: TimeSpan.Zero,
+                SpotNumber: outIndex,
+                TimeIn: wallBegin,
+                TimeOut: wallEnd,
+                FadeIn: TimeSpan.Zero,
+                FadeOut: TimeSpan.Zero,
                 Lines: lines,
-                Style: TimedTextStyle.Default));
+                Style: TimedTextStyle.Default,
+                ImageRef: null));
         }
 
         // A provided locator is used unchanged, even if its language differs from the document's

@@ -123,22 +123,23 @@ public sealed class WebVttSubtitleLoader : ITimedTextLoader
                 if (body.Length == 0) continue;
                 lineBuf.Add(new TimedTextLine(
                     Text: body,
-                    VerticalAlign: VAlign.Bottom,
-                    VerticalPositionPercent: 8.0,
-                    HorizontalAlign: HAlign.Center,
-                    HorizontalPositionPercent: 0.0,
+                    VAlign: VAlign.Bottom,
+                    VPositionPct: 8.0,
+                    HAlign: HAlign.Center,
+                    HPositionPct: 0.0,
                     Direction: TextDirection.Ltr));
             }
 
             outIndex++;
             events.Add(new TimedTextEvent(
-                Index: outIndex,
-                StartTimecode: start,
-                EndTimecode: stop,
-                RawStartTime: TimeSpan.Zero,
-                RawEndTime: TimeSpan.Zero,
+                SpotNumber: outIndex,
+                TimeIn: start,
+                TimeOut: stop,
+                FadeIn: TimeSpan.Zero,
+                FadeOut: TimeSpan.Zero,
                 Lines: lineBuf.ToImmutableArray(),
-                Style: TimedTextStyle.Default));
+                Style: TimedTextStyle.Default,
+                ImageRef: null));
         }
 
         return SrtSubtitleLoader.BuildTrack(events, warnings, TimedTextSource.Vtt, locator);

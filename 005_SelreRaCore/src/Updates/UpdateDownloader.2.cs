@@ -107,9 +107,9 @@ public sealed class UpdateDownloader
             // move it, and the download does not start.
             var had = UpdateVerifier.Check(final, feed);
             return had.Outcome == UpdateVerifyOutcome.Match
-                ? new UpdateDownloadResult(UpdateDownloadOutcome.AlreadyDownloaded, final, total, total, had.Detail)
+                ? new UpdateDownloadResult(UpdateDownloadOutcome.AlreadyDownloaded, final, total, total, had.Why)
                 : new UpdateDownloadResult(UpdateDownloadOutcome.CannotSave, null, 0, total,
-                    Path.GetFileName(final) + " is already in the folder and is not the published file (" + had.Detail + "). Move it aside and try again");
+                    Path.GetFileName(final) + " is already in the folder and is not the published file (" + had.Why + "). Move it aside and try again");
         }
 
         try { Directory.CreateDirectory(folder); }
@@ -303,10 +303,10 @@ public sealed class UpdateDownloader
         var accepted = UpdateVerifier.Accept(partial, final, feed);
         return accepted.Outcome switch
         {
-            UpdateVerifyOutcome.Match => new UpdateDownloadResult(UpdateDownloadOutcome.Ready, final, total, total, accepted.Detail),
-            UpdateVerifyOutcome.SizeMismatch => new UpdateDownloadResult(UpdateDownloadOutcome.SizeMismatch, null, received, total, accepted.Detail),
-            UpdateVerifyOutcome.HashMismatch => new UpdateDownloadResult(UpdateDownloadOutcome.HashMismatch, null, received, total, accepted.Detail),
-            _ => new UpdateDownloadResult(UpdateDownloadOutcome.CannotSave, null, received, total, accepted.Detail),
+            UpdateVerifyOutcome.Match => new UpdateDownloadResult(UpdateDownloadOutcome.Ready, final, total, total, accepted.Why),
+            UpdateVerifyOutcome.SizeMismatch => new UpdateDownloadResult(UpdateDownloadOutcome.SizeMismatch, null, received, total, accepted.Why),
+            UpdateVerifyOutcome.HashMismatch => new UpdateDownloadResult(UpdateDownloadOutcome.HashMismatch, null, received, total, accepted.Why),
+            _ => new UpdateDownloadResult(UpdateDownloadOutcome.CannotSave, null, received, total, accepted.Why),
         };
     }
 

@@ -267,7 +267,7 @@ public static class AgentDtoMapper
             AudioAnalysis a = analysis;
             // A verdict passed in by the caller wins. Otherwise one is judged from the same
             // analysis.
-            LeqMVerdict v = verdict ?? LeqMLimits.Judge(a);
+            LeqMVerdict v = verdict ?? LeqMLimits.Judge(a, null);
             lm = new LeqMDto(a.HasLeqM ? Finite(a.LeqM) : null, a.HasLeqM10 ? Finite(a.LeqM10Max) : null,
                 v.State.ToString(), LeqMBadge(v.State), UntrustedText.Of(v.Text, 2000)!,
                 v.Limit?.MaxDb, v.Limit?.Body, v.Limit?.Applies, v.Tip);

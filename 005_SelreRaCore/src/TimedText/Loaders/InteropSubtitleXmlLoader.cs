@@ -183,13 +183,13 @@ public sealed class InteropSubtitleXmlLoader : ITimedTextLoader {
 
             events.Add(new TimedTextEvent(
                 SpotNumber: spotNumber,
-                In: tIn,
-                Out: tOut,
-                FadeUp: fadeUp,
-                FadeDown: fadeDown,
+                TimeIn: tIn,
+                TimeOut: tOut,
+                FadeIn: fadeUp,
+                FadeOut: fadeDown,
                 Lines: [.. lines],
                 Style: style,
-                ImageReference: images.Length > 0 ? images[0].Reference : null)
+                ImageRef: images.Length > 0 ? images[0].Reference : null)
                 { FadesAuthored = subEl.Attribute("FadeUpTime") is not null || subEl.Attribute("FadeDownTime") is not null,
                   Images = images });
         }
@@ -201,10 +201,10 @@ public sealed class InteropSubtitleXmlLoader : ITimedTextLoader {
             Source: TimedTextSource.InteropXml,
             ReelNumber: reel,
             EditRate: editRateString,
-            Fps: fps,
-            ReelOffset: reelOffset,
-            Fonts: fontFiles.ToImmutableDictionary(StringComparer.Ordinal),
-            ReferencedImageBytes: imageBytes.ToImmutableDictionary(StringComparer.Ordinal),
+            TimeCodeRateFps: fps,
+            StartTime: reelOffset,
+            FontFiles: fontFiles.ToImmutableDictionary(StringComparer.Ordinal),
+            ImageResources: imageBytes.ToImmutableDictionary(StringComparer.Ordinal),
             Events: [.. events],
             Warnings: [.. warnings]) { Standard = SubtitleStandard.Interop };
     }
@@ -299,7 +299,7 @@ public sealed class InteropSubtitleXmlLoader : ITimedTextLoader {
         var hAlign = ParseHAlign(textEl.Attribute("HAlign")?.Value);
         var hPosition = ParseDouble(textEl.Attribute("HPosition")?.Value, 0.0);
         var direction = TextDirections.Parse(textEl.Attribute("Direction")?.Value);
-        return new TimedTextLine(Text: text, VAlign: vAlign, VPosition: vPosition, HAlign: hAlign, HPosition: hPosition, Direction: direction);
+        return new TimedTextLine(Text: text, VAlign: vAlign, VPositionPct: vPosition, HAlign: hAlign, HPositionPct: hPosition, Direction: direction);
     }
 
     private static double ParseDouble(string? s, double fallback) =>

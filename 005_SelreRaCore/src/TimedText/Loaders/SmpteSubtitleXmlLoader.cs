@@ -196,11 +196,11 @@ public sealed class SmpteSubtitleXmlLoader : ITimedTextLoader
                 SpotNumber: spot,
                 TimeIn: ti,
                 TimeOut: to,
-                FadeUp: fadeUp,
-                FadeDown: fadeDown,
+                FadeIn: fadeUp,
+                FadeOut: fadeDown,
                 Lines: lines.ToImmutableArray(),
                 Style: eventStyle,
-                DefaultForeground: eventImages.Length > 0 ? eventImages[0].Reference : null)
+                ImageRef: eventImages.Length > 0 ? eventImages[0].Reference : null)
             {
                 FadesAuthored = subEl.Attribute("FadeUpTime") is not null || subEl.Attribute("FadeDownTime") is not null,
                 Images = eventImages,
@@ -233,13 +233,13 @@ public sealed class SmpteSubtitleXmlLoader : ITimedTextLoader
             Id: id,
             Language: language,
             Kind: kind,
-            Provenance: TimedTextSource.SmpteXml,
-            Reel: reel,
+            Source: TimedTextSource.SmpteXml,
+            ReelNumber: reel,
             EditRate: editRate,
-            TimeCodeRate: fps,
+            TimeCodeRateFps: fps,
             StartTime: startTime,
-            Fonts: fontFiles.ToImmutableDictionary(StringComparer.Ordinal),
-            Images: images.ToImmutableDictionary(StringComparer.Ordinal),
+            FontFiles: fontFiles.ToImmutableDictionary(StringComparer.Ordinal),
+            ImageResources: images.ToImmutableDictionary(StringComparer.Ordinal),
             Events: events.ToImmutableArray(),
             Warnings: warnings.ToImmutableArray())
         {
