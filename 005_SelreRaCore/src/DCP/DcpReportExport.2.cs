@@ -172,7 +172,7 @@ public static partial class DcpReportExport
         {
             sb.AppendLine(string.Join(",", CsvQuote("Reviewed Verdict"), CsvQuote(csvRev.Verdict.Headline + ". " + csvRev.Verdict.Line)));
             sb.AppendLine(string.Join(",", CsvQuote("Review"), CsvQuote(ReviewSummary(csvRev))));
-            foreach (var r in csvRev.Review.Findings.Where(f => f.Status != ReviewStatus.Unreviewed))
+            foreach (var r in csvRev.Review.Findings.Where(f => f.Status != FindingStatus.Unreviewed))
                 sb.AppendLine(string.Join(",", CsvQuote((csvRev.Orphans.Contains(r) ? "Earlier Review " : "Review ") + r.CheckName + (r.Asset.Length > 0 ? " " + r.Asset : "")),
                     CsvQuote(ReviewByLine(r) + ": " + r.Reason)));
         }
@@ -185,7 +185,7 @@ public static partial class DcpReportExport
                     csvSignOff.Company + (csvSignOff.Email.Length > 0 ? " <" + csvSignOff.Email + ">" : "") + ", " +
                     csvSignOff.WhenText + (csvSignOff.Comment.Length > 0 ? ": " + csvSignOff.Comment : ""))));
             sb.AppendLine(string.Join(",", CsvQuote("Sign-off Fingerprint"),
-                CsvQuote(csvSignOff.Fingerprint + (csvSignRev.SignOffStatus == SignOffStatus.EditedAfterSignOff
+                CsvQuote(csvSignOff.Fingerprint + (csvSignRev.SignOffStatus == SignOffStatus.Changed
                     ? " (edited after sign-off, re-sign required)" : " (matches)"))));
         }
         if (ctx?.Review is { } csvNoteRev && csvNoteRev.Notes is { Count: > 0 })

@@ -148,7 +148,7 @@ public static partial class DcpReportExport
         {
             sb.AppendLine($"<p><b>Signed off:</b> {Esc(SignOffs.Label(sign.Meaning))} by {Esc(sign.Name)}, " +
                           $"{Esc(sign.Role)}, {Esc(sign.Company)}, {Esc(sign.WhenText)}" +
-                          $"{(rr.SignOffStatus == SignOffStatus.EditedAfterSignOff ? " <b>(edited after sign-off, re-sign required)</b>" : "")}.</p>");
+                          $"{(rr.SignOffStatus == SignOffStatus.Changed ? " <b>(edited after sign-off, re-sign required)</b>" : "")}.</p>");
         }
 
         if (ctx.Review is { } rw && rw.Notes is { Count: > 0 })
@@ -170,9 +170,9 @@ public static partial class DcpReportExport
         // The caller must only call this when a sign-off exists; the null-forgiving operator means
         // a missing one throws here.
         var sign = rv.SignOff!;
-        // Any status other than EditedAfterSignOff counts as matching. That status drives the
+        // Any status other than Changed counts as matching. That status drives the
         // failure notice, the fingerprint note and the cover's re-sign marker.
-        var ok = rv.SignOffStatus != SignOffStatus.EditedAfterSignOff;
+        var ok = rv.SignOffStatus != SignOffStatus.Changed;
         var cls = sign.Meaning switch
         {
             SignOffMeaning.ApprovedForDelivery => "pass",
@@ -253,7 +253,7 @@ public static partial class DcpReportExport
             // first.
             foreach (var v in Enumerable.Reverse(rv.Review.Verdicts))
                 sb.AppendLine($"<tr><td><span class='rvtag'>{Esc(ReviewerVerdicts.Label(v.Disposition).ToUpperInvariant())}</span></td>" +
-                              $"<td>{Esc(ReviewerVerdicts.Label(v.Reason) + (v.Text.Length > 0 ? (v.Reason == VerdictReasonKind.None ? "" : ": ") + v.Text : ""))}</td>" +
+                              $"<td>{Esc(ReviewerVerdicts.Label(v.Reason) + (v.Text.Length > 0 ? (v.Reason == VerdictReason.None ? "" : ": ") + v.Text : ""))}</td>" +
                               $"<td class='small'>{Esc(v.Reviewer)}, {v.AtUtc.ToString("yyyy-MM-dd HH:mm", Inv)}</td></tr>");
             sb.AppendLine("</tbody></table>");
         }

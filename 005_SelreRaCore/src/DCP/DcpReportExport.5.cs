@@ -102,7 +102,7 @@ public static partial class DcpReportExport
     /// from the tally and counted once as earlier reviews (never silently dropped).</summary>
     internal static string ReviewSummary(ReportReview rv)
     {
-        var reviewed = rv.Review.Findings.Where(f => f.Status != SelreRa.Core.Review.FindingStatus.NotReviewed).ToList();
+        var reviewed = rv.Review.Findings.Where(f => f.Status != SelreRa.Core.Review.FindingStatus.Unreviewed).ToList();
         // Orphans are counted as part of reviewed and are subtracted here. This assumes every
         // orphan is reviewed (not NotReviewed). Otherwise current undercounts and can go negative.
         int current = reviewed.Count - rv.Orphans.Count;
