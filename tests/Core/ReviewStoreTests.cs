@@ -1,0 +1,52 @@
+using SelreRa.Core.Review;
+using Xunit;
+
+namespace SelreRa.Tests.Core;
+
+public class ReviewStoreTests
+{
+    [Fact]
+    public void Save_ThenLoad_InANewStore_GivesTheSameReview()
+    {
+        var dir = Directory.CreateTempSubdirectory("selrera-review-").FullName;
+        try
+        {
+            var review = new PackageReview { PackageKey = "abc123", Title = "Test Film" };
+            Assert.True(review.AddNote(new ReviewNote { Frame = 24, Text = "Dropout at the cut", Severity = NoteSeverity.Major },
+                new DateTime(2024, 3, 15, 10, 0, 0, DateTimeKind.Utc)));
+            Assert.True(review.SetVerdict(ReviewerDisposition.Fail, VerdictReason.Picture, "Dropout", "Ann",
+                new DateTime(2024, 3, 15, 11, 0, 0, DateTimeKind.Utc)));
+            new ReviewStore(dir).Save(review);
+
+            var loaded = new ReviewStore(dir).Load("abc123");
+
+            Assert.Equal("Test Film", loaded.Title);
+            var note = Assert.Single(loaded.Notes);
+            Assert.Equal("Dropout at the cut", note.Text);
+            Assert.Equal(NoteSeverity.Major, note.Severity);
+            Assert.Equal(1, note.Number);
+            Assert.Equal(ReviewerDisposition.Fail, ReviewerVerdicts.InForce(loaded)!.Disposition);
+        }
+        finally { Directory.Delete(dir, true); }
+    }
+
+    [Fact]
+    public void Load_UnreadableFile_GivesABlankReview_AndSaveKeepsTheOldFile()
+    {
+        var dir = Directory.CreateTempSubdirectory("selrera-review-").FullName;
+        try
+        {
+            File.WriteAllText(Path.Combine(dir, "bad.json"), "{ not json");
+            var store = new ReviewStore(dir);
+
+            var review = store.Load("bad");
+            Assert.Empty(review.Notes);
+            Assert.Equal("bad.json", store.UnreadableFor("bad"));
+
+            store.Save(review);
+            Assert.Single(Directory.GetFiles(dir, "bad.json.unreadable-*"));
+            Assert.Null(store.UnreadableFor("bad"));
+        }
+        finally { Directory.Delete(dir, true); }
+    }
+}
