@@ -12,6 +12,11 @@ public enum LicenseState
     TooManyMachines,
     NotFound,
     Invalid,
+    Active = Valid,
+    GraceWindow = OfflineGrace,
+    OfflineValid = OfflineGrace,
+    Overdeployed = TooManyMachines,
+    SeatLimitReached = TooManyMachines,
 }
 
 /// <summary>How an offline licence file is signed.</summary>

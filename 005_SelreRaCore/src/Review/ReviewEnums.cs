@@ -1,7 +1,7 @@
 namespace SelreRa.Core.Review;
 
 /// <summary>A reviewer's decision on one finding. Unreviewed carries no decision.</summary>
-public enum FindingStatus { Unreviewed, Confirmed, Waived, FalsePositive }
+public enum FindingStatus { Unreviewed, Confirmed, Waived, FalsePositive, NotReviewed = Unreviewed }
 
 public enum NoteStatus { Open, Fixed, WontFix }
 
@@ -17,10 +17,10 @@ public enum VerdictReason { None, Picture, Sound, Subtitles, Sync, WrongVersion,
 
 public enum SignOffMeaning { Reviewed, ApprovedForDelivery, ApprovedWithExceptions, Rejected }
 
-public enum SignOffStatus { NotSigned, Signed, Intact, Changed }
+public enum SignOffStatus { NotSigned, Signed, Intact, Changed, Edited = Changed, OutOfDate = Changed }
 
 /// <summary>
 /// How a package found its review: its own, a fresh one, or one filed under the same ids with
 /// another title, which the operator is asked about.
 /// </summary>
-public enum ReviewLookupKind { Found, New, TitleMismatch }
+public enum ReviewLookupKind { Found, New, TitleMismatch, TitleChoice = TitleMismatch }

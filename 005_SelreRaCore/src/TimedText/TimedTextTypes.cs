@@ -21,7 +21,7 @@ public enum TimedTextSource { SmpteXml, InteropXml, Srt, Vtt, Ttml }
 public enum TimedTextKind { Subtitle, ClosedCaption, OpenCaption }
 
 /// <summary>The DCP subtitle standard a track follows, by its XML namespace.</summary>
-public enum SubtitleStandard { Interop, Xml2007, Xml2010, Xml2014 }
+public enum SubtitleStandard { Interop, Xml2007, Xml2010, Xml2014, Png }
 
 public enum HAlign { Left, Center, Right }
 
@@ -36,8 +36,8 @@ public enum StyleSource { Standard, StyleRemap, XmlAttribute }
 
 public enum ScriptKind { Normal, Super, Sub }
 
-public enum TextDirection { Ltr, Rtl, Ttb, Btt }
+public enum TextDirection { Ltr, Rtl, Ttb, Btt, Horizontal = Ltr, BottomToTopVertical = Btt }
 
-public enum RotateKind { None, Left, Right }
+public enum RotateKind { None, Left, Right, Clockwise = Right }
 
-public enum RubyPosition { Before, After }
+public enum RubyPosition { Before, After, Right = Before }
