@@ -26,7 +26,7 @@ public static class ActivePictureProbe
 
         var edges = BlankingSnap.DetectEdges(counts, 8);
         var half = BlankingEdgeRefiner.ToHalfCrossing(
-            frame, counts, edges.Top, edges.Bottom, edges.Left, edges.Right);
+            frame, counts, edges.topRow, edges.bottomRow, edges.leftCol, edges.rightCol);
         if (half.Top is not { } t || half.Bottom is not { } bm) return null;
         return (t, bm);
     }
