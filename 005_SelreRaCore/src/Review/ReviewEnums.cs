@@ -1,7 +1,7 @@
 namespace SelreRa.Core.Review;
 
 /// <summary>A reviewer's decision on one finding. Unreviewed carries no decision.</summary>
-public enum FindingStatus { Unreviewed, Confirmed, Waived, FalsePositive, NotReviewed = Unreviewed }
+public enum FindingStatus { Unreviewed, Confirmed, Waived, FalsePositive, NotReviewed = Unreviewed, Open = Unreviewed }
 
 public enum NoteStatus { Open, Fixed, WontFix }
 
