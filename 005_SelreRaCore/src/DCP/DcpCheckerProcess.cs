@@ -46,8 +46,8 @@ public sealed class DcpCheckerProcess
             RedirectStandardError  = true,
             UseShellExecute        = false,
             CreateNoWindow         = true,
-            StandardOutputEncoding = Encoding.UTF8,
-            StandardErrorEncoding  = Encoding.UTF8,
+            StandardOutputEncoding = global::System.Text.Encoding.UTF8,
+            StandardErrorEncoding  = global::System.Text.Encoding.UTF8,
         };
         // Unbuffered output makes each progress line arrive as it is printed instead of in blocks
         // at exit.
@@ -290,7 +290,7 @@ public sealed class DcpCheckerProcess
                 // PROGRESS|check|<check>|<cat>|<status>|<pct>[|<worst>]
                 var checkName = parts[1];
                 // Any status other than "done" is read as the check having started.
-                var status = parts[3] == "done" ? DcpProgressKind.CheckCompleted : DcpProgressKind.CheckStarted;
+                var status = parts[3] == "done" ? DcpProgressKind.CheckDone : DcpProgressKind.CheckStarted;
                 // Invariant culture keeps a decimal point parsing the same on hosts whose locale
                 // uses a comma.
                 double.TryParse(parts.Length > 4 ? parts[4] : "0", NumberStyles.Any, CultureInfo.InvariantCulture, out var pct);
@@ -446,7 +446,8 @@ public sealed class DcpCheckerProcess
     private static DcpCheckReport ErrorReport(
         string folderPath, int cplIndex, string error) =>
         new(folderPath, cplIndex, 0, 0, new(), new(0, 0, 0),
-            DateTime.UtcNow, DependenciesOk: false, DependencyError: error);
+            DateTime.UtcNow, DependenciesOk: false, DependencyError: error,
+            EnabledCategories: new(), CheckProgress: new(), PerCheck: new(), SkippedChecks: new());
 
     /// <summary>Title texts (ContentTitleText) of every CPL in the package (and its OVs) that
     /// follow the Common DCP Naming Convention, for the checker's naming checks.</summary>
@@ -543,9 +544,9 @@ public sealed class DcpCheckerProcess
     {
         public string Status { get; set; } = "";
         public double Elapsed { get; set; }
-        // Absent unless the check reported a worst measured value (a timing offset,
-        // a margin) via _note_timing. 0 with a check that declared one means none.
-        public double Worst { get; set; }
+        // The worst finding severity the check reported ("none", "info", "warning", "error");
+        // absent from a checker that did not report one.
+        public string? Worst { get; set; }
     }
 
     /// <summary>One check withheld because this package cannot be failed by it.
