@@ -1,4 +1,4 @@
-using PictureBox = SelreRa.Core.Forensics.PicturePresenceDetector.PictureBox;
+using PictureBox = SelreRa.Core.Decut.PictureBox;
 
 namespace SelreRa.Core.Decut;
 

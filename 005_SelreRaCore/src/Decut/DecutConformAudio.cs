@@ -1,7 +1,6 @@
 using System.Buffers;
 using System.Collections.Concurrent;
 using System.Numerics;
-using SelreRa.Core.Sequencing;
 
 namespace SelreRa.Core.Decut;
 

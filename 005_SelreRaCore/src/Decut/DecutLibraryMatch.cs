@@ -1,8 +1,6 @@
 using System.Collections.Concurrent;
-using SelreRa.Core.Analyzers;
 using SelreRa.Core.Decut;
 using SelreRa.Core.Decut.Nle;
-using SelreRa.Core.Probe;
 
 namespace SelreRa.Core.Decut;
 

@@ -1,7 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using SelreRa.Core.Licensing;
-using SelreRa.Core.Retiming;
 
 namespace SelreRa.Core.Decut;
 

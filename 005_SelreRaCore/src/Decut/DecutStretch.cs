@@ -2,8 +2,6 @@ using SelreRa.Core.DCP;
 
 namespace SelreRa.Core.Decut;
 
-public enum DecutStretchKind { Differ, Shifted, Added, Removed }
-
 public readonly record struct FrameRange(long In, long Out)
 {
     /// <summary>

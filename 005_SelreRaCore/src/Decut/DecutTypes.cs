@@ -1,7 +1,5 @@
 namespace SelreRa.Core.Decut;
 
-public enum AccuracyLevel { Low, Medium, High }
-
 public enum DecutClipCheck { Same, Changed, Missing }
 
 /// <summary>
@@ -43,6 +41,8 @@ public enum DecutStretchKind
     /// Replaced stretch: a span in one file stands where a different span sits in the other.
     /// </summary>
     Replaced,
+    Deleted,
+    Inserted,
 }
 
 public static class DecutTelemetryThresholds

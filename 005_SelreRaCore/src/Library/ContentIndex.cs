@@ -1,4 +1,3 @@
-using SelreRa.Core.Data;
 
 namespace SelreRa.Core.Library;
 

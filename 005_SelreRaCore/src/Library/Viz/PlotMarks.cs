@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using SelreRa.Core.Library.Reconstruction;
 
 namespace SelreRa.Core.Library.Viz;
 
