@@ -147,7 +147,7 @@ namespace SelreRa.Core.Decut
                     // The stored length counts the terminating zero character, so two bytes are
                     // dropped; 62 bytes is the most a 31-character name can take.
                     int nameBytes = Math.Max(0, BitConverter.ToUInt16(directory, at + 64) - 2);
-                    entry.Name = Encoding.Unicode.GetString(directory, at, Math.Min(nameBytes, 62));
+                    entry.Name = global::System.Text.Encoding.Unicode.GetString(directory, at, Math.Min(nameBytes, 62));
                     entry.IsStorage = type != 2;
                     Array.Copy(directory, at + 80, entry.Clsid, 0, 16);
                     entry.Left = (int)BitConverter.ToUInt32(directory, at + 68);

@@ -6,7 +6,7 @@ namespace SelreRa.Core.Decut;
 /// One way a captured source can be cut in: the whole source, or a part of it, read directly or at a speed.
 /// </summary>
 /// <param name="RealId">The capture this variant structures. The id of the thing that actually exists.</param>
-/// <param name="Framing">How the source was chosen to cover the shot. <see cref="ConformFraming.Whole"/> is the default.</param>
+/// <param name="Framing">How the source was chosen to cover the shot. <see cref="ConformFraming.Full"/> is the default.</param>
 /// <param name="Speed">Source frames for each render frame. 1 is a direct read.</param>
 /// <param name="Phase">The source frame offset matching the render's frame 0.</param>
 /// <param name="SourceFps">The rate the source frames advance at for a read at a speed.</param>
@@ -32,7 +32,7 @@ public sealed record ConformVariant(
     /// The name the variant is known by: <see cref="RealId"/> alone for a whole direct read, otherwise
     /// <see cref="RealId"/> followed by the framing, speed, phase and whether it is interpreted.
     /// </summary>
-    public string Id => (Framing != ConformFraming.Whole || Speed != 1.0 || Phase != 0.0 || Interpreted)
+    public string Id => (Framing != ConformFraming.Full || Speed != 1.0 || Phase != 0.0 || Interpreted)
         ? RealId + Sep + Framing + Sep + Speed.ToString("R", CultureInfo.InvariantCulture) + Sep + Phase.ToString("R", CultureInfo.InvariantCulture) + Sep + (Interpreted ? "i" : "s")
         : RealId;
 

@@ -48,7 +48,7 @@ public static class DecutAccuracyEnforcer
 
         foreach (DecutRegion region in regions)
         {
-            if (region.Operation != DecutOperation.Keep)
+            if (region.Operation != DecutOperation.Match)
             {
                 output.Add(region);
                 continue;

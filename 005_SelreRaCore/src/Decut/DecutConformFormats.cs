@@ -108,7 +108,7 @@ public static class DecutConformFormats
     {
         // Hashing the full path means the same file always gets the same uid across exports, while
         // the same file reached by a different path gets a different one.
-        byte[] bytes = SHA256.HashData(Encoding.UTF8.GetBytes(Path.GetFullPath(path)));
+        byte[] bytes = SHA256.HashData(global::System.Text.Encoding.UTF8.GetBytes(Path.GetFullPath(path)));
         bytes[6] = (byte)((bytes[6] & 0x0F) | 0x50); // version 5
         // Sets the RFC 4122 variant bits (10xx) in byte 8; together with the version nibble in
         // byte 6 this makes a name-based GUID shape from the first 16 bytes of the hash.

@@ -165,7 +165,7 @@ public static class DecutConformRun
             for (var i = 0; i < tags.Count; i++)
             {
                 var (fv, ff) = CachePaths(cacheDir, k, lane, tags[i]);
-                WriteWords(fv, hashes.Framed[i].Video);
+                WriteWords(fv, hashes.Framed[i].Coarse);
                 WriteWords(ff, hashes.Framed[i].Fine);
             }
             // The metadata is written after all signature files, and only when a decode happened.
@@ -359,7 +359,7 @@ public static class DecutConformRun
                 var phases = new Progress<string>(m => progress?.Report((m, 99)));
                 (plan, picture) = await DecutPictureConform.SearchAsync(
                     plan, renderPath, rp, Key(renderPath), render.Fine, sourcesFacts, cacheDir,
-                    embedder, ffmpeg, phases, ct, concurrency: Math.Max(1, concurrency)).ConfigureAwait(false);
+                    embedder, ffmpeg, phases, ct, lanes: Math.Max(1, concurrency)).ConfigureAwait(false);
             }
         }
 
@@ -371,11 +371,11 @@ public static class DecutConformRun
             var doubtful = plan.Shots.Count(x => x.Doubtful);
             var byPath = inputs.ToDictionary(x => x.Path, x => x.Audio, StringComparer.Ordinal);
             plan = DecutConformAudio.PlaceDoubtful(plan, render.Audio,
-                id => byPath.GetValueOrDefault(id), stopWindowSec: 2.0);
+                id => byPath.GetValueOrDefault(id), marginBits: 2.0);
             // The counts are patched only when a picture report exists, including the one saying
             // the model is absent.
             if (picture is not null)
-                picture = picture.Value with
+                picture = picture with
                 {
                     Doubtful = plan.Shots.Count(x => x.Doubtful),
                     SoundPlaced = doubtful - plan.Shots.Count(x => x.Doubtful),
@@ -482,9 +482,9 @@ public static class DecutConformRun
             id => variants.GetValueOrDefault(id),
             id => (IReadOnlyList<ConformVariant>?)siblings.GetValueOrDefault(id) ?? [],
             id => fine.GetValueOrDefault(id),
-            moveMargin: 6, dupMargin: 2);
+            reach: 6, moveBits: 2);
         var collapsed = DecutConformVariants.Collapse(tight, id => variants.GetValueOrDefault(id),
-            moveMargin: 12, dupMargin: 4);
+            sameAlignmentFrames: 12, interpretedPenaltyBits: 4);
         return DecutConformVariants.Resolve(
             DecutConformLineage.Annotate(collapsed, id => hashes.GetValueOrDefault(id), null,
                 id => variants.GetValueOrDefault(id)?.RealId ?? id),

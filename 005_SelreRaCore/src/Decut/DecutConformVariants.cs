@@ -298,8 +298,8 @@ public static class DecutConformVariants
     public static (double x, double y, double w, double h) FramingShares(
         ConformFraming framing, int srcW, int srcH, int renW, int renH)
     {
-        // None or invalid sizes give factors of 1, which leave the image unchanged.
-        if (framing == ConformFraming.None || srcW <= 0 || srcH <= 0 || renW <= 0 || renH <= 0)
+        // Full or invalid sizes give factors of 1, which leave the image unchanged.
+        if (framing == ConformFraming.Full || srcW <= 0 || srcH <= 0 || renW <= 0 || renH <= 0)
             return (1, 1, 1, 1);
         double sa = (double)srcW / srcH, ra = (double)renW / renH;
         switch (framing)
@@ -323,7 +323,7 @@ public static class DecutConformVariants
     public static RaldenixImage FrameImage(RaldenixImage img, ConformFraming framing,
         int srcW, int srcH, int renW, int renH)
     {
-        if (img.IsEmpty || framing == ConformFraming.None || srcW <= 0 || srcH <= 0 || renW <= 0 || renH <= 0) return img;
+        if (img.IsEmpty || framing == ConformFraming.Full || srcW <= 0 || srcH <= 0 || renW <= 0 || renH <= 0) return img;
         var (cx, cy, px, py) = FramingShares(framing, srcW, srcH, renW, renH);
         // Sizes are rounded and kept at least 1, so tiny crops never give an empty image.
         int w = Math.Max(1, (int)Math.Round(img.Width * cx)), h = Math.Max(1, (int)Math.Round(img.Height * cy));

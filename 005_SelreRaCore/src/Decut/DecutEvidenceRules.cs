@@ -150,7 +150,7 @@ public static class DecutEvidenceRules
         {
             // Scene-change and gap regions are skipped, so they count toward neither the shared
             // total nor the longest run.
-            if (region.Operation is not (DecutOperation.Copy or DecutOperation.Insert))
+            if (region.Operation is not (DecutOperation.Match or DecutOperation.Insert))
             {
                 continue;
             }
@@ -165,7 +165,7 @@ public static class DecutEvidenceRules
             shared += length;
             // Insert regions add to the shared total, but only a copy region can be the longest
             // shared run.
-            if (region.Operation == DecutOperation.Copy)
+            if (region.Operation == DecutOperation.Match)
             {
                 longestShared = Math.Max(longestShared, length);
             }
@@ -216,7 +216,7 @@ public static class DecutEvidenceRules
         {
             // Only copy regions are used because they pair an A frame with a B frame one to one.
             // An insert has no B position to step through.
-            if (region.Operation != DecutOperation.Copy
+            if (region.Operation != DecutOperation.Match
                 || region.AFrameIn is not { } inA
                 || region.AFrameOut is not { } outA
                 || region.BFrameIn is not { } inB)

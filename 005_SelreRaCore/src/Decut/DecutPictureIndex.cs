@@ -101,7 +101,7 @@ public static class DecutPictureIndex
 		// first, then piped through the reader's FFmpeg start.
 		if (!CameraRaw.R3dReader.IsR3d(path) || !CameraRaw.R3dReader.Handles(path)) return Ffmpeg(ffmpeg, args);
 		await CameraRaw.R3dReader.ProbeAsync(path, ct: ct).ConfigureAwait(false);
-		return CameraRaw.R3dReader.FfmpegStartInfo(args, ffmpeg.ResolveFfmpeg());
+		return CameraRaw.R3dReader.FfmpegStartInfo(args, Common.FfmpegLocator.ResolveFfmpeg(ffmpeg));
 	}
 
 	private static ProcessStartInfo Ffmpeg(string ffmpeg, IEnumerable<string> args)
@@ -343,7 +343,7 @@ public static class DecutPictureIndex
 	/// whose frame size the build could not know. The seam source pass writes here, so a recut reads
 	/// the frames it would otherwise decode again.
 	/// </summary>
-	public static (string Raw, string Final, int W, int H)? SmallFramesTarget(string cacheDir, string key, DecutProbe pr)
+	public static (string TargetDir, string Hashes, int Width, int Height)? SmallFramesTarget(string cacheDir, string key, DecutProbe pr)
 	{
 		var final = Path.Combine(cacheDir, key + ".grey" + SmallWidth.ToString(CultureInfo.InvariantCulture) + ".bin");
 		// A zero width or height is refused, because the frame size written into the header would

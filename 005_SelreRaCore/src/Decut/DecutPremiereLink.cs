@@ -149,7 +149,7 @@ public sealed class DecutPremiereLink : IDisposable
                     // The code is padded to six so both sides are the same length for the
                     // fixed-time compare; a shorter or empty code then fails like any mismatch.
                     if (!CryptographicOperations.FixedTimeEquals(
-                            Encoding.ASCII.GetBytes(code.PadRight(6)), Encoding.ASCII.GetBytes(PairingCode)))
+                            global::System.Text.Encoding.ASCII.GetBytes(code.PadRight(6)), global::System.Text.Encoding.ASCII.GetBytes(PairingCode)))
                     {
                         await SendText(ws, JsonSerializer.Serialize(new { type = "refused", reason = "the pairing code does not match the one Decut shows" })).ConfigureAwait(false);
                         // A wrong code leaves the socket open, so the panel may send another hello
@@ -241,7 +241,7 @@ public sealed class DecutPremiereLink : IDisposable
         await SendLock.WaitAsync().ConfigureAwait(false);
         try
         {
-            await ws.SendAsync(Encoding.UTF8.GetBytes(text), WebSocketMessageType.Text, true, CancellationToken.None)
+            await ws.SendAsync(global::System.Text.Encoding.UTF8.GetBytes(text), WebSocketMessageType.Text, true, CancellationToken.None)
                 .ConfigureAwait(false);
         }
         finally { SendLock.Release(); }
@@ -262,7 +262,7 @@ public sealed class DecutPremiereLink : IDisposable
             if (ms.Length > 8 * 1024 * 1024) return null; // the panel never sends this much
         }
         while (!r.EndOfMessage);
-        return Encoding.UTF8.GetString(ms.ToArray());
+        return global::System.Text.Encoding.UTF8.GetString(ms.ToArray());
     }
 
     private static async Task Close(WebSocket ws)

@@ -41,7 +41,7 @@ public static class DecutRegionBuilder
         for (int i = 0; i < steps.Count; i++)
         {
             var step = steps[i];
-            if (step.Op == EditOp.Match)
+            if (step.Op == EditOp.Equal)
             {
                 raw.Add(new DecutRegion(
                     MakeId(), DecutOperation.Match,

@@ -77,11 +77,11 @@ public static class DecutSynthetic
         // "identical" is the same footage and "different" unrelated; "reverse" counts as the
         // same footage when nearly all of it is covered by match, insert and delete regions.
         var relation0 = (mode == "identical" ? DecutRelation.Same
-            : mode == "different" ? DecutRelation.Unrelated
+            : mode == "different" ? DecutRelation.Different
             : (coverage.OfShorter >= 0.9
                && regions0.All(r => r.Operation is DecutOperation.Match or DecutOperation.Insert or DecutOperation.Delete)
                && mode == "reverse")
-            ? DecutRelation.Same : DecutRelation.Derived);
+            ? DecutRelation.Same : DecutRelation.Related);
         return new DecutAnalysis(report, coverage, DecutEvidenceRules.Guard(flat, seqB),
             new DecutAudioEvidence(AudioState.Unavailable, 0, 0, 0, 0), DecutIdentityEvidence.Unknown,
             new DecutEnforcement(0, 0, 0), new DecutVerdict(relation0, new[] { $"synthetic comparison ({mode}, {segments} segments, seed {seed})" }));

@@ -95,7 +95,7 @@ public static class DecutPlaybackCopy
     /// </summary>
     public static string Key(DecutFileStamp stamp)
         => Convert.ToHexString(SHA256.HashData(
-            Encoding.UTF8.GetBytes($"{stamp.Path}|{stamp.Size}|{stamp.MtimeTicks}|v{RecipeVersion}")))[..24].ToLowerInvariant();
+            global::System.Text.Encoding.UTF8.GetBytes($"{stamp.Path}|{stamp.Size}|{stamp.MtimeTicks}|v{RecipeVersion}")))[..24].ToLowerInvariant();
 
     /// <summary>Fraction in [0,1] from ffmpeg -progress pipe:1; null until duration is known.</summary>
     public static double? ParseProgress(string line, double durationSeconds)

@@ -21,7 +21,7 @@ public sealed class FileDecutHashStore : IDecutHashStore
     {
         // The path is hashed so any path maps to a fixed-length, filesystem-legal name; 32 hex
         // characters keep 128 bits of the digest.
-        var sha = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(mediaPath))).Substring(0, 32).ToLowerInvariant();
+        var sha = Convert.ToHexString(SHA256.HashData(global::System.Text.Encoding.UTF8.GetBytes(mediaPath))).Substring(0, 32).ToLowerInvariant();
         return System.IO.Path.Combine(_root, sha + suffix + ".fpdh");
     }
     private string VideoPath(string p, AccuracyLevel l) => PathFor(p, "." + l.ToString().ToLowerInvariant());
@@ -35,7 +35,7 @@ public sealed class FileDecutHashStore : IDecutHashStore
     private static void Write(string file, Header h, Action<BinaryWriter> payload)
     {
         using var ms = new MemoryStream();
-        using (var w = new BinaryWriter(ms, Encoding.UTF8, true))
+        using (var w = new BinaryWriter(ms, global::System.Text.Encoding.UTF8, true))
         {
             w.Write(Magic);
             var hj = JsonSerializer.SerializeToUtf8Bytes(h);

@@ -173,7 +173,7 @@ public sealed class FfprobeMediaProbe : IMediaProbe
         var (stdout, exit, err) = await LibraryChildProcess.RunAsync(
             FfmpegLocator.ResolveFfprobe(_l.FfprobePath), args, _l.ProbeTimeout, ct).ConfigureAwait(false);
         if (exit != 0) throw new InvalidOperationException($"ffprobe exit {exit}: {err.Trim()}");
-        var json = Encoding.UTF8.GetString(stdout);
+        var json = global::System.Text.Encoding.UTF8.GetString(stdout);
         var probe = DecutFrameExtractor.ParseProbe(json);
         var (profile, prim, trc, acodec, tc) = Extras(json);
         return new SignatureProbe(probe.Duration, probe.Fps, probe.Width, probe.Height, probe.Codec,

@@ -99,8 +99,8 @@ public sealed class TrainingService
             RedirectStandardError = true,
             UseShellExecute = false,
             CreateNoWindow = true,
-            StandardOutputEncoding = Encoding.UTF8,
-            StandardErrorEncoding = Encoding.UTF8,
+            StandardOutputEncoding = global::System.Text.Encoding.UTF8,
+            StandardErrorEncoding = global::System.Text.Encoding.UTF8,
         };
         // Unbuffered output makes each epoch line arrive as it is printed instead of at exit.
         // SpawnEnvironment is applied afterwards, so it can override these two values.
@@ -644,7 +644,7 @@ public sealed class TrainingService
             ];
             // The whole log file is rewritten from the buffer each time, not appended to.
             File.WriteAllLines(Path.Combine(runDir, "training-log.txt"),
-                buffer.Concat(footer), Encoding.UTF8);
+                buffer.Concat(footer), global::System.Text.Encoding.UTF8);
         }
         catch { /* non-fatal; the log is still held in memory */ }
     }

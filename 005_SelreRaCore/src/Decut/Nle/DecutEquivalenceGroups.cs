@@ -26,7 +26,7 @@ public sealed class DecutEquivalenceGroups
 
     /// <summary>
     /// Records what was confirmed about a pair. Both paths become known; only when <paramref name="relation"/> is
-    /// <see cref="DecutRelation.Equivalent"/> are they joined into one group. Any other relation is not identity.
+    /// <see cref="DecutRelation.Same"/> are they joined into one group. Any other relation is not identity.
     /// </summary>
     public void Add(string a, string b, DecutRelation relation)
     {
@@ -34,7 +34,7 @@ public sealed class DecutEquivalenceGroups
         // AreEquivalent and Siblings.
         Find(a);
         Find(b);
-        if (relation == DecutRelation.Equivalent)
+        if (relation == DecutRelation.Same)
         {
             _parent[Find(a)] = Find(b);
         }

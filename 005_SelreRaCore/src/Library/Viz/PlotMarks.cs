@@ -65,7 +65,7 @@ public static class PlotMarks
             double ea = tape.Position[p.FileA].Start + a / 3.6e9;
             double eb = tape.Position[p.FileB].Start + b / 3.6e9;
             double early = swapped ? eb : ea, late = swapped ? ea : eb;
-            list.Add(new PlotMark(p.PairId, redraw ? PlotMarkShape.RedrawInstant : PlotMarkShape.Instant,
+            list.Add(new PlotMark(p.PairId, redraw ? PlotMarkShape.HollowDot : PlotMarkShape.Dot,
                 early, early, late, late, p.Evidence, p.Kind, p.Call));
         }
         return list;

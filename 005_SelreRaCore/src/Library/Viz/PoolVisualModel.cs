@@ -4,7 +4,7 @@ public enum FacetKind { Format, Resolution, Size, Length, Relationship }
 
 public enum PlotOrder { ByFolder, ByName }
 
-public enum PlotMarkShape { Dot, HollowDot, Segment, Cross }
+public enum PlotMarkShape { Dot, HollowDot, Segment, Cross, Line = Segment, Ring = HollowDot }
 
 public enum PlotEvidence { Sampled, Signatures, Aligner, Refuted }
 
