@@ -17,8 +17,8 @@ public static class DecutConform
 {
     /// <summary>Index parameters matched to the defaults below, so the build needs no second flag.</summary>
     public static DecutLibraryIndex.Options IndexOptions(int stride = 4) =>
-        new(IndexStride: stride, MinVotes: 5, MinSpanFrames: 3, MaxDiagonalsPerSource: 50000,
-            MaxPostingsPerBucket: 400, TopK: 64);
+        new(IndexStride: stride, MinVotes: 5, MaxDiagonalsPerFile: 50000,
+            MaxBucket: 400, MaxPostingsPerFilePerBucket: 64);
 
     public static ConformPlan Plan(
         ulong[] render,

@@ -177,13 +177,13 @@ public static class DecutEvidenceRules
         var longer = Math.Max(framesA, framesB);
 
         // For example, 900 shared frames with clips of 1000 and 1200 frames give OfShorter 0.90,
-        // OfClipA 0.90, OfClipB 0.75 and LengthRatio 0.833.
+        // OfA 0.90, OfB 0.75 and LengthRatio 0.833.
         return new DecutCoverage(
             OfShorter: shorter > 0 ? (double)shared / shorter : 0,
-            OfClipA: framesA > 0 ? (double)shared / framesA : 0,
-            OfClipB: framesB > 0 ? (double)shared / framesB : 0,
+            OfA: framesA > 0 ? (double)shared / framesA : 0,
+            OfB: framesB > 0 ? (double)shared / framesB : 0,
             SharedFrames: shared,
-            LongestShared: longestShared,
+            LongestRun: longestShared,
             LengthRatio: longer > 0 ? (double)shorter / longer : 0);
     }
 

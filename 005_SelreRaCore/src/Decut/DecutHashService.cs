@@ -39,7 +39,7 @@ public sealed class DecutHashService
             (p, c, ct) => DecutClipHasher.HashAudioAsync(p, c, ffmpegPath, ct),
             async (p, d, ch, pr, ct) =>
             {
-                ClipPeaks? peaks = await ClipScanner
+                AudioAnalysis? peaks = await ClipScanner
                     .AudioAsync(p, d, ch, ffmpegPath, pr, ct).ConfigureAwait(false);
                 // Normalises whatever the scanner returned, null included, into peaks for the
                 // given duration.

@@ -46,7 +46,7 @@ public sealed class DecutLibrary
             try
             {
                 var h = await _hashes.GetAsync(p, AccuracyLevel.Low,
-                    singleflight: false, null, externalCancellationToken: token).ConfigureAwait(false);
+                    false, null, token).ConfigureAwait(false);
                 results[p] = h.DHash64;
             }
             catch (Exception ex) when (ex is InvalidOperationException or IOException)
@@ -92,7 +92,7 @@ public sealed class DecutLibrary
         int verify = 2, CancellationToken ct = default)
     {
         var q = await _hashes.GetAsync(queryPath, AccuracyLevel.Low,
-            singleflight: false, null, externalCancellationToken: ct).ConfigureAwait(false);
+            includeAudio, null, ct).ConfigureAwait(false);
         var candidates = _index.Query(q.DHash64, shortlist, queryPath);
 
         // Metadata verify relations: the query file's real identity (one probe, up
@@ -110,20 +110,17 @@ public sealed class DecutLibrary
             var c = candidates[i];
             // The candidate's id was produced by the index, so it is expected to resolve to a
             // path; the result is not checked for null.
-            var path = _index.PathOf(c.Id)!;
+            var path = c.Id;
             var ch = await _hashes.GetAsync(path, AccuracyLevel.Low,
-                singleflight: false, null, externalCancellationToken: token).ConfigureAwait(false);
+                includeAudio, null, token).ConfigureAwait(false);
 
             var used = await IdentityOf(path, token).ConfigureAwait(false);
-            var outcome = await DecutFileIdentity.CompareAsync(queryId, Task.FromResult(used), token).ConfigureAwait(false);
+            var outcome = DecutFileIdentity.Compare(await queryId.ConfigureAwait(false), used);
 
-            var r = await DecutPairAnalyzer.CompareAsync(q, queryPath, ch, path, options: opts,
-                boundary: BoundarySource(queryPath, q, path, ch), ffmpegPath: _ffmpeg, cancellationToken: token).ConfigureAwait(false);
+            var r = await DecutPairAnalyzer.AnalyzeAsync(q, ch, opts, outcome,
+                BoundarySource(queryPath, q, path, ch), ct: token).ConfigureAwait(false);
 
-            string? target = r.DominantTarget is { } t ? Path.GetFileNameWithoutExtension(t.TargetPath) : null;
-            matches[i] = new DecutLibraryMatch(path, Path.GetFileName(path), c,
-                r.Relation, r.Outcome, r.Score, r.Edits, r.MatchQuality, target,
-                outcome);
+            matches[i] = new DecutLibraryMatch(path, c, r, null, null);
         });
 
         // Overlay the NLE's knowledge, then sort. The overlay is computed here
@@ -140,7 +137,7 @@ public sealed class DecutLibrary
                 {
                     matches[i] = matches[i] with
                     {
-                        Impact = DecutDropAssessment.Assess(matches[i].Path, _usage, _groups, leadIds: null),
+                        Impact = DecutDropAssessment.Assess(matches[i].Path, _usage, _groups, alsoDropping: null),
                     };
                 }
             }

@@ -106,7 +106,7 @@ public static class DecutPictureIndex
 
 	private static ProcessStartInfo Ffmpeg(string ffmpeg, IEnumerable<string> args)
 	{
-		var psi = new ProcessStartInfo(ffmpeg.ResolveFfmpeg());
+		var psi = new ProcessStartInfo(Common.FfmpegLocator.ResolveFfmpeg(ffmpeg));
 		foreach (var a in args) psi.ArgumentList.Add(a);
 		return psi;
 	}

@@ -5,5 +5,5 @@ public sealed record DecutRegion(
     string Id, DecutOperation Operation,
     double? AIn, double? AOut, double? BIn, double? BOut,
     long? AFrameIn, long? AFrameOut, long? BFrameIn, long? BFrameOut,
-    double Confidence, double HashSimilarity, string MoveSourceId,
+    double Confidence, double HashSimilarity, string MoveSourceId = null,
     double? SsimStart = null, double? SsimEnd = null);

@@ -53,8 +53,8 @@ public static class DecutRegionBuilder
                     AFrameOut: step.AIdx + step.Length,
                     BFrameIn: step.BIdx,
                     BFrameOut: step.BIdx + step.Length,
-                    Sureness: 1,
-                    Distance: 0));
+                    Confidence: 1,
+                    HashSimilarity: 0));
                 continue;
             }
 
@@ -78,8 +78,8 @@ public static class DecutRegionBuilder
                             AFrameOut: step.AIdx + step.Length,
                             BFrameIn: insertStep.BIdx,
                             BFrameOut: insertStep.BIdx + insertStep.Length,
-                            Sureness: 0,
-                            Distance: 64));
+                            Confidence: 0,
+                            HashSimilarity: 64));
                         // The Insert at i + 1 is already covered by the Replace, so skip it.
                         i++;
                         continue;
@@ -95,8 +95,8 @@ public static class DecutRegionBuilder
                     AFrameOut: step.AIdx + step.Length,
                     BFrameIn: null,
                     BFrameOut: null,
-                    Sureness: 0,
-                    Distance: 64));
+                    Confidence: 0,
+                    HashSimilarity: 64));
                 continue;
             }
 
@@ -112,8 +112,8 @@ public static class DecutRegionBuilder
                     AFrameOut: null,
                     BFrameIn: step.BIdx,
                     BFrameOut: step.BIdx + step.Length,
-                    Sureness: 0,
-                    Distance: 64));
+                    Confidence: 0,
+                    HashSimilarity: 64));
                 continue;
             }
         }
@@ -125,7 +125,7 @@ public static class DecutRegionBuilder
             // ranges. An index outside steps throws here.
             var delStep = steps[mm.DeleteStepIdx];
             var insStep = steps[mm.InsertStepIdx];
-            // The Delete region takes id1 and the Move takes id2. The Move's PairedId points back
+            // The Delete region takes id1 and the Move takes id2. The Move's MoveSourceId points back
             // to its Delete.
             string id1 = MakeId();
             string id2 = MakeId();
@@ -147,8 +147,8 @@ public static class DecutRegionBuilder
                 AFrameOut: delEnd,
                 BFrameIn: null,
                 BFrameOut: null,
-                Sureness: sureness,
-                Distance: mm.MeanDistance));
+                Confidence: sureness,
+                HashSimilarity: mm.MeanDistance));
             raw.Add(new DecutRegion(
                 id2, DecutOperation.Move,
                 AIn: FrameToMs(delFrame, fA),
@@ -159,9 +159,9 @@ public static class DecutRegionBuilder
                 AFrameOut: delEnd,
                 BFrameIn: insFrame,
                 BFrameOut: insEnd,
-                Sureness: sureness,
-                Distance: mm.MeanDistance,
-                PairedId: id1));
+                Confidence: sureness,
+                HashSimilarity: mm.MeanDistance,
+                MoveSourceId: id1));
         }
 
         // Sorts by position in B, falling back to A for Delete regions, or 0. A Delete's A time
@@ -224,7 +224,7 @@ public static class DecutRegionBuilder
         double Pct(long v) => totalMs <= 0 ? 0 : JsMath.Round(v / (double)totalMs * 10000) / 100;
 
         return new DecutSummary(
-            RegionCount: regions.Count,
+            TotalRegions: regions.Count,
             MatchFrames: matchMs,
             MatchPct: Pct(matchMs),
             MoveFrames: moveMs,
@@ -235,7 +235,7 @@ public static class DecutRegionBuilder
             DeletePct: Pct(deleteMs),
             ReplaceFrames: replaceMs,
             ReplacePct: Pct(replaceMs),
-            LongestMatchRegionId: longestMatchId,
-            MoveCount: moveCount);
+            LongestMatchId: longestMatchId,
+            TotalMoves: moveCount);
     }
 }

@@ -13,15 +13,15 @@ public static class LabRunCard
         var waitingImages = jobs.Where(j => j.State == "Waiting").Sum(j => j.Expected);
 
         return new QcRunCardState(
-            Busy: false,
-            Verdict: "Ready",
-            CaseName: waiting == 1 ? "1 job waiting" : waiting == 0 ? "Nothing waiting" : $"{waiting} jobs waiting",
-            Progress: 0,
-            TimeText: null,
-            ImageText: waiting == 0
+            Running: false,
+            Eyebrow: "Ready",
+            Headline: waiting == 1 ? "1 job waiting" : waiting == 0 ? "Nothing waiting" : $"{waiting} jobs waiting",
+            Fraction: 0,
+            Remaining: null,
+            Detail: waiting == 0
                 ? "Add a video, class and stretch to the queue"
                 : $"About {waitingImages:N0} images in all",
-            ElapsedText: "Run Queue",
+            Counts: "Run Queue",
             Pips: Pips(jobs));
     }
 
@@ -64,13 +64,13 @@ public static class LabRunCard
         }
 
         return new QcRunCardState(
-            Busy: true,
-            Verdict: "Capturing",
-            CaseName: current == null ? "Between jobs" : $"{current.Video} as {current.ClassName}",
-            Progress: progress,
-            TimeText: eta,
-            ImageText: current == null ? "Starting the next job" : $"{current.Written:N0} of {current.Expected:N0}",
-            ElapsedText: $"job {Math.Min(jobs.Count, jobs.Count(j => j.State is "Done" or "Failed" or "Stopped") + 1)} of {jobs.Count}  ·  {QcRunCard.Clock(elapsed)}",
+            Running: true,
+            Eyebrow: "Capturing",
+            Headline: current == null ? "Between jobs" : $"{current.Video} as {current.ClassName}",
+            Fraction: progress,
+            Remaining: eta,
+            Detail: current == null ? "Starting the next job" : $"{current.Written:N0} of {current.Expected:N0}",
+            Counts: $"job {Math.Min(jobs.Count, jobs.Count(j => j.State is "Done" or "Failed" or "Stopped") + 1)} of {jobs.Count}  ·  {QcRunCard.Clock(elapsed)}",
             Pips: Pips(jobs),
             Segment: segment,
             SegmentProgress: segmentDone);
@@ -98,13 +98,13 @@ public static class LabRunCard
             : stopped > 0 ? "The images already written are kept" : $"{written:N0} images on disk";
 
         return new QcRunCardState(
-            Busy: false,
-            Verdict: verdict,
-            CaseName: caseName,
-            Progress: failed > 0 || stopped > 0 ? Fraction(jobs) : 1,
-            TimeText: null,
-            ImageText: image,
-            ElapsedText: $"{done} done  ·  " + (failed > 0 ? $"{failed} failed  ·  " : "") + "ran " + QcRunCard.Clock(elapsed),
+            Running: false,
+            Eyebrow: verdict,
+            Headline: caseName,
+            Fraction: failed > 0 || stopped > 0 ? Fraction(jobs) : 1,
+            Remaining: null,
+            Detail: image,
+            Counts: $"{done} done  ·  " + (failed > 0 ? $"{failed} failed  ·  " : "") + "ran " + QcRunCard.Clock(elapsed),
             Pips: Pips(jobs));
     }
 
@@ -138,9 +138,9 @@ public static class LabRunCard
                 Key: job.Video + "|" + job.ClassName,
                 Label: job.Video,
                 Phase: phase,
-                Level: level,
-                Severity: severity,
-                Tooltip: $"{job.Video} ({job.ClassName})  ·  {tip}"));
+                Findings: level,
+                Worst: severity,
+                Tip: $"{job.Video} ({job.ClassName})  ·  {tip}"));
         }
 
         return pips;
@@ -151,28 +151,28 @@ public static class LabRunCard
     public static QcRunCardState TrainingReady(string? archLabel, int imgsz, string device, int epochsMax)
     {
         return new QcRunCardState(
-            Busy: false,
-            Verdict: "Ready",
-            CaseName: archLabel == null ? "Choose an architecture" : archLabel,
-            Progress: 0,
-            TimeText: null,
-            ImageText: archLabel == null
+            Running: false,
+            Eyebrow: "Ready",
+            Headline: archLabel == null ? "Choose an architecture" : archLabel,
+            Fraction: 0,
+            Remaining: null,
+            Detail: archLabel == null
                 ? "The model list is loading, or the scripts folder is not set"
                 : $"{imgsz} px on {device}  ·  up to {epochsMax} epochs",
-            ElapsedText: "Start Training",
+            Counts: "Start Training",
             Pips: Array.Empty<QcRunCardPip>());
     }
 
     public static QcRunCardState TrainingStarting(string? archLabel, string phase, TimeSpan elapsed)
     {
         return new QcRunCardState(
-            Busy: true,
-            Verdict: "Starting",
-            CaseName: archLabel,
-            Progress: 0,
-            TimeText: null,
-            ImageText: phase,
-            ElapsedText: QcRunCard.Clock(elapsed),
+            Running: true,
+            Eyebrow: "Starting",
+            Headline: archLabel,
+            Fraction: 0,
+            Remaining: null,
+            Detail: phase,
+            Counts: QcRunCard.Clock(elapsed),
             Pips: Array.Empty<QcRunCardPip>());
     }
 
@@ -210,13 +210,13 @@ public static class LabRunCard
             eta = "up to about " + QcRunCard.Clock(TimeSpan.FromSeconds(p.TotalSeconds * (epochsMax - epochsDone))) + " left";
 
         return new QcRunCardState(
-            Busy: true,
-            Verdict: "Training",
-            CaseName: archLabel,
-            Progress: progress,
-            TimeText: eta,
-            ImageText: loss,
-            ElapsedText: $"{epochsDone} of {epochsMax} epochs  ·  {QcRunCard.Clock(elapsed)}",
+            Running: true,
+            Eyebrow: "Training",
+            Headline: archLabel,
+            Fraction: progress,
+            Remaining: eta,
+            Detail: loss,
+            Counts: $"{epochsDone} of {epochsMax} epochs  ·  {QcRunCard.Clock(elapsed)}",
             Pips: Array.Empty<QcRunCardPip>());
     }
 
@@ -251,13 +251,13 @@ public static class LabRunCard
         };
 
         return new QcRunCardState(
-            Busy: false,
-            Verdict: verdict,
-            CaseName: caseName,
-            Progress: status == PrepRunStatus.Done ? 1 : Math.Clamp((double)epochsDone / Math.Max(1, epochsMax), 0, 1),
-            TimeText: null,
-            ImageText: note,
-            ElapsedText: $"{epochsDone} epochs  ·  ran {QcRunCard.Clock(elapsed)}",
+            Running: false,
+            Eyebrow: verdict,
+            Headline: caseName,
+            Fraction: status == PrepRunStatus.Done ? 1 : Math.Clamp((double)epochsDone / Math.Max(1, epochsMax), 0, 1),
+            Remaining: null,
+            Detail: note,
+            Counts: $"{epochsDone} epochs  ·  ran {QcRunCard.Clock(elapsed)}",
             Pips: Array.Empty<QcRunCardPip>());
     }
 }

@@ -31,21 +31,25 @@ public record CropWindow(int X, int Y, int Size);
 /// A PreCrop of 0,0,-1,-1 means no pre-crop. SourceWidth and SourceHeight are used only for
 /// multi-crop when no pre-crop is set.
 /// </summary>
-public record PrepJobSpec(
-    string VideoPath,
-    string OutputDir,
-    PrepStillFormat ImageFormat,
-    int JpegQuality,
-    double InTimeSec,
-    double OutTimeSec,
-    double OutputFps,
-    int OutputWidth,
-    int OutputHeight,
-    int PreCropX,
-    int PreCropY,
-    int PreCropW,
-    int PreCropH,
-    bool MultiCrop,
-    int MultiCropCount,
-    int SourceWidth,
-    int SourceHeight);
+public record PrepJobSpec
+{
+    public string VideoPath { get; set; }
+    public string ClassName { get; set; }
+    public string OutputDir { get; set; }
+    public PrepStillFormat ImageFormat { get; set; }
+    public int JpegQuality { get; set; }
+    public double InTimeSec { get; set; }
+    public double OutTimeSec { get; set; }
+    public double OutputFps { get; set; }
+    public int OutputWidth { get; set; }
+    public int OutputHeight { get; set; }
+    public int PreCropX { get; set; }
+    public int PreCropY { get; set; }
+    public int PreCropW { get; set; }
+    public int PreCropH { get; set; }
+    public bool MultiCrop { get; set; }
+    public int MultiCropCount { get; set; }
+    public int SourceWidth { get; set; }
+    public int SourceHeight { get; set; }
+    public double SourceFps { get; set; }
+}

@@ -702,7 +702,7 @@ public sealed class TrainingService
         var script = Path.Combine(ScriptsDir, "probe_env.py");
         if (string.IsNullOrWhiteSpace(ScriptsDir) || !File.Exists(script))
             return LabEnvironment.Unavailable(
-                backendMissing: false, "probe_env.py not found at " + script);
+                scriptFound: false, "probe_env.py not found at " + script);
         try
         {
             var psi = NewPythonStartInfo();
