@@ -72,8 +72,8 @@ public static class LabRunCard
             Detail: current == null ? "Starting the next job" : $"{current.Written:N0} of {current.Expected:N0}",
             Counts: $"job {Math.Min(jobs.Count, jobs.Count(j => j.State is "Done" or "Failed" or "Stopped") + 1)} of {jobs.Count}  ·  {QcRunCard.Clock(elapsed)}",
             Pips: Pips(jobs),
-            Segment: segment,
-            SegmentProgress: segmentDone);
+            Span: segment,
+            Current: segmentDone);
     }
 
     public static QcRunCardState CaptureFinished(IReadOnlyList<LabCaptureJobView> jobs, TimeSpan elapsed)
