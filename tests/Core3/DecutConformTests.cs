@@ -1,0 +1,44 @@
+using System.Diagnostics;
+using SelreRa.Core.Decut;
+using Xunit;
+
+namespace SelreRa.Tests.Core3;
+
+public class DecutConformTests
+{
+    private static void Ffmpeg(params string[] args)
+    {
+        var psi = new ProcessStartInfo("ffmpeg") { RedirectStandardError = true, UseShellExecute = false };
+        foreach (var a in new[] { "-v", "error", "-y" }.Concat(args)) psi.ArgumentList.Add(a);
+        using var p = Process.Start(psi)!;
+        var err = p.StandardError.ReadToEnd();
+        p.WaitForExit();
+        Assert.True(p.ExitCode == 0, err);
+    }
+
+    [Fact]
+    public async Task ConformPlacesTheCutAtItsSourceOffset()
+    {
+        var dir = Directory.CreateTempSubdirectory("core3-conform-").FullName;
+        try
+        {
+            var source = Path.Combine(dir, "source.mp4");
+            var render = Path.Combine(dir, "render.mp4");
+            Ffmpeg("-f", "lavfi", "-i", "mandelbrot=size=320x180:rate=25", "-f", "lavfi", "-i", "sine=frequency=440",
+                "-t", "4", "-c:v", "libx264", "-pix_fmt", "yuv420p", "-c:a", "aac", source);
+            Ffmpeg("-i", source, "-ss", "1", "-t", "2", "-c:v", "libx264", "-pix_fmt", "yuv420p", "-c:a", "aac", render);
+
+            var result = await DecutConformRun.RunAsync(render, new[] { source }, null, null,
+                Path.Combine(dir, "cache"), pictureSearch: false);
+
+            Assert.Empty(result.Skipped);
+            var shot = Assert.Single(result.Plan.Shots);
+            Assert.InRange(shot.RenderStart, 0, 2);
+            Assert.InRange(shot.RenderEnd, 47, 49);
+            var best = shot.Options[0];
+            Assert.Equal(source, best.SourceId);
+            Assert.InRange(best.SourceStartFrame - shot.RenderStart, 24, 26);
+        }
+        finally { Directory.Delete(dir, recursive: true); }
+    }
+}
