@@ -41,8 +41,8 @@ public enum DecutStretchKind
     /// Replaced stretch: a span in one file stands where a different span sits in the other.
     /// </summary>
     Replaced,
-    Deleted,
-    Inserted,
+    Deleted = AOnly,
+    Inserted = BOnly,
 }
 
 public static class DecutTelemetryThresholds
