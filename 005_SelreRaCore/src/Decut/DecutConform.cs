@@ -18,7 +18,7 @@ public static class DecutConform
     /// <summary>Index parameters matched to the defaults below, so the build needs no second flag.</summary>
     public static DecutLibraryIndex.Options IndexOptions(int stride = 4) =>
         new(IndexStride: stride, MinVotes: 5, MaxDiagonalsPerFile: 50000,
-            MaxBucket: 400, MaxPostingsPerFilePerBucket: 64);
+            MaxPostingsPerFilePerBucket: 400);
 
     public static ConformPlan Plan(
         ulong[] render,
