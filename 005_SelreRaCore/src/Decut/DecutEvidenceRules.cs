@@ -150,7 +150,7 @@ public static class DecutEvidenceRules
         {
             // Scene-change and gap regions are skipped, so they count toward neither the shared
             // total nor the longest run.
-            if (region.Operation is not (DecutOperation.Copy or DecutOperation.Insert))
+            if (region.Operation is not (DecutOperation.Match or DecutOperation.Insert))
             {
                 continue;
             }
@@ -165,7 +165,7 @@ public static class DecutEvidenceRules
             shared += length;
             // Insert regions add to the shared total, but only a copy region can be the longest
             // shared run.
-            if (region.Operation == DecutOperation.Copy)
+            if (region.Operation == DecutOperation.Match)
             {
                 longestShared = Math.Max(longestShared, length);
             }
@@ -177,13 +177,13 @@ public static class DecutEvidenceRules
         var longer = Math.Max(framesA, framesB);
 
         // For example, 900 shared frames with clips of 1000 and 1200 frames give OfShorter 0.90,
-        // OfClipA 0.90, OfClipB 0.75 and LengthRatio 0.833.
+        // OfA 0.90, OfB 0.75 and LengthRatio 0.833.
         return new DecutCoverage(
             OfShorter: shorter > 0 ? (double)shared / shorter : 0,
-            OfClipA: framesA > 0 ? (double)shared / framesA : 0,
-            OfClipB: framesB > 0 ? (double)shared / framesB : 0,
+            OfA: framesA > 0 ? (double)shared / framesA : 0,
+            OfB: framesB > 0 ? (double)shared / framesB : 0,
             SharedFrames: shared,
-            LongestShared: longestShared,
+            LongestRun: longestShared,
             LengthRatio: longer > 0 ? (double)shorter / longer : 0);
     }
 
@@ -216,7 +216,7 @@ public static class DecutEvidenceRules
         {
             // Only copy regions are used because they pair an A frame with a B frame one to one.
             // An insert has no B position to step through.
-            if (region.Operation != DecutOperation.Copy
+            if (region.Operation != DecutOperation.Match
                 || region.AFrameIn is not { } inA
                 || region.AFrameOut is not { } outA
                 || region.BFrameIn is not { } inB)
