@@ -372,7 +372,7 @@ public record AnalysisOptions
     /// preset other than Off is chosen, so enabling As11CheckEnabled alone turns line-up detection
     /// on even with LineUpPreset left at Off.
     /// </summary>
-    public bool LineUpWanted => As11CheckEnabled || LineUpPreset != LineUpPreset.Off;
+    public bool LineUpWanted => As11CheckEnabled || LineUpPreset != LineUpPreset.None;
 
     // ── Phase D6 v1.5l: audio-language detection ──
     /// <summary>

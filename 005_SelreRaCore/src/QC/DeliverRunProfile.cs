@@ -44,7 +44,7 @@ public static class DeliverRunProfile
 
         // The picture group "asked" for blanking. If it did not finish, its verdict is not a fact we know,
         // and a verdict of NotChecked is no verdict either.
-        bool pictureRan = groups.Any(g => g.Key == "picture" && g.Phase is GroupPhase.Done or GroupPhase.Error);
+        bool pictureRan = groups.Any(g => g.Key == "picture" && g.Phase is GroupPhase.Done or GroupPhase.Failed);
 
         // In a quick pass both lists stay null even when groups were skipped. A picture group
         // still Running or Skipped leaves the blanking verdict null, as does a NotChecked verdict;

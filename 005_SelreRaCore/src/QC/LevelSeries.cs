@@ -181,7 +181,7 @@ public static class LineUpCheck
                 // Longest run of bars in the lead-in.
                 long barsStart = -1, barsEnd = -1;
                 for (long i = lineUpStart, runStart = -1; i <= programmeStart; i++) {
-                    bool bars = i < programmeStart && frames[(int)i] is LineUpFrame.Bars100 or LineUpFrame.BarsBelow100;
+                    bool bars = i < programmeStart && frames[(int)i] is LineUpFrame.Bars100 or LineUpFrame.BarsOther;
                     if (bars && runStart < 0) runStart = i;
                     if (!bars && runStart >= 0) {
                         // On equal length the earlier bars run is kept. barsEnd - barsStart starts

@@ -22,7 +22,7 @@ public sealed record MlTuning(double Confidence, int MinFrames, bool Throttled, 
     {
         ConfidenceThreshold = (float)Confidence,
         MinEventFrames = MinFrames,
-        SamplingMode = Throttled ? SamplingMode.Throttled : SamplingMode.EveryframeIframe,
+        SamplingMode = Throttled ? SamplingMode.Throttled : SamplingMode.EveryFrame,
         ThrottleFps = ThrottleFps,
         CaptureThumbnails = Thumbnails,
         Tiling = Tiled ? new TilingConfig { Rows = TileRows, Cols = TileCols, OverlapFrac = TileOverlap } : null,
