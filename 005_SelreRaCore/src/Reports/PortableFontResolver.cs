@@ -1,4 +1,4 @@
-using PdfSharp.Fonts;
+using PdfSharpCore.Fonts;
 
 namespace SelreRa.Core.Reports;
 
@@ -54,6 +54,8 @@ internal sealed class PortableFontResolver : IFontResolver
             || familyName.Contains("consol", StringComparison.OrdinalIgnoreCase)
             || familyName.Contains("menlo", StringComparison.OrdinalIgnoreCase);
     }
+
+    public string DefaultFontName => SansRegular;
 
     public FontResolverInfo ResolveTypeface(string familyName, bool bold, bool italic)
     {

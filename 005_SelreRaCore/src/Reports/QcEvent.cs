@@ -67,7 +67,7 @@ public sealed record QcEvent
     // Null on every other QC event.
 
     /// <summary>Active-picture box for this segment.</summary>
-    public QC.TileBox? TileBox { get; init; }
+    public Tiling.TileBox? TileBox { get; init; }
 
     /// <summary>Active picture width for this segment.</summary>
     public int? ActivePictureWidth { get; init; }
