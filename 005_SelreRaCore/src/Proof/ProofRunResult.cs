@@ -1,5 +1,3 @@
-using SelreRa.Core.Reporting;
-
 namespace SelreRa.Core.Proof;
 
 /// <summary>

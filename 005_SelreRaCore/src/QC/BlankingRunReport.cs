@@ -4,7 +4,6 @@ using System.Runtime.CompilerServices;
 using System.Text.Json;
 using SelreRa.Core.Diagnostics;
 using SkiaSharp;
-using static SelreRa.Core.QC.VideoQualityChecker.Primitives;
 
 namespace SelreRa.Core.QC;
 

@@ -1,4 +1,3 @@
-using SelreRa.Core.Media;
 using SelreRa.Core.Reports;
 
 namespace SelreRa.Core.QC;

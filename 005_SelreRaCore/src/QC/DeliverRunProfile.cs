@@ -1,4 +1,3 @@
-using SelreRa.Core.Blanking;
 using SelreRa.Core.Reports;
 
 namespace SelreRa.Core.QC;

@@ -1,5 +1,3 @@
-using SelreRa.Core.Blanking;
-
 namespace SelreRa.Core.QC;
 
 /// <summary>One named Deliver run profile: which measure set it carries per pane, and which groups it

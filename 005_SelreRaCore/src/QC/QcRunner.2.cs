@@ -2,17 +2,10 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using SelreRa.Core.Blanking;
-using SelreRa.Core.CodeScan;
 using SelreRa.Core.Decode;
-using SelreRa.Core.Docker;
 using SelreRa.Core.Imaging;
 using SelreRa.Core.Inference;
-using SelreRa.Core.Levels;
 using SelreRa.Core.Reports;
-using SelreRa.Core.Temporal;
-using SelreRa.Core.Temporal.Cadence;
-using SelreRa.Core.Temporal.Seam;
 using Microsoft.ML.OnnxRuntime;
 
 namespace SelreRa.Core.QC

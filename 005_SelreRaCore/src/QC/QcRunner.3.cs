@@ -8,6 +8,7 @@ using System.Text;
 using SelreRa.Core.Common;
 using SelreRa.Core.Imaging;
 using SelreRa.Core.Inference;
+using SelreRa.Core.Tiling;
 
 namespace SelreRa.Core.QC;
 

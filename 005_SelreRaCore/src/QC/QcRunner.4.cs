@@ -1,3 +1,5 @@
+using SelreRa.Core.Tiling;
+
 namespace SelreRa.Core.QC;
 
 public sealed partial class QcRunner
@@ -7,10 +9,10 @@ public sealed partial class QcRunner
         /// <summary>
         /// Timestamp of the frame holding PeakConf within this run.
         /// </summary>
-        public long PeakMs { get; init; }
-        public TileBox? PeakTileBox { get; init; }
-        public float AvgConf { get; init; }
-        public int FrameCount { get; init; }
+        public long PeakMs { get; init; } = PeakMs;
+        public TileBox? PeakTileBox { get; init; } = PeakTileBox;
+        public float AvgConf { get; init; } = AvgConf;
+        public int FrameCount { get; init; } = FrameCount;
 
         /// <summary>
         /// Lets a CompletedRun be taken apart positionally into twelve values; callers bind by

@@ -3,6 +3,7 @@ using SelreRa.Core.Decode;
 using SelreRa.Core.Diagnostics;
 using SelreRa.Core.Imaging;
 using SelreRa.Core.Inference;
+using SelreRa.Core.Tiling;
 using SelreRa.Core.Reports;
 using SelreRa.Core.Timecode;
 

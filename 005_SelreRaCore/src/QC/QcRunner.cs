@@ -5,10 +5,8 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using SelreRa.Core.Decode;
-using SelreRa.Core.Editing;
 using SelreRa.Core.Inference;
 using SelreRa.Core.Imaging;
-using SelreRa.Core.QC.Checks;
 using SelreRa.Core.Reports;
 using SelreRa.Core.Timecode;
 
@@ -679,14 +677,6 @@ namespace SelreRa.Core.QC
         // ============================================================
         // Internal helpers
         // ============================================================
-
-        private readonly record struct CompletedRun(
-            string ClassName,
-            long StartMs, long EndMs,
-            int StartIndex, int EndIndex,
-            string StartTimecode, string EndTimecode,
-            float PeakConf, long PeakMs, Rectangle? PeakTileBox,
-            float AvgConf, int FrameCount);
 
         /// <summary>
         /// Close an open run into a <see cref="CompletedRun"/>, averaging its

@@ -1,4 +1,5 @@
 using System.Text.RegularExpressions;
+using SelreRa.Core.Ocr.Detection;
 using SelreRa.Core.Reports;
 using RapidOcrNet;
 

@@ -1,5 +1,6 @@
 using SelreRa.Core.Decode;
 using SelreRa.Core.Imaging;
+using SelreRa.Core.Ocr.Detection;
 using SelreRa.Core.Reports;
 using SkiaSharp;
 using RapidOcrNet; // PP-OCRv5 models in the app dir

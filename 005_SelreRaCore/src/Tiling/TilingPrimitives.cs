@@ -1,3 +1,5 @@
+using SelreRa.Core.QC;
+
 namespace SelreRa.Core.Tiling;
 
 /// <summary>
@@ -54,13 +56,13 @@ public sealed record TileResult(
 /// <param name="ClassName">Final class after winner selection + tie-break.</param>
 /// <param name="Confidence">Post-sigmoid probability of <paramref name="ClassName"/> on the winning tile.</param>
 /// <param name="AllScores">Per-class probabilities at the winning tile.</param>
-/// <param name="Tiles">All tiles inferenced for this frame in source order.</param>
-/// <param name="WinnerTileIndex">Index of the winning tile (null iff <see cref="Tiles"/> is empty).</param>
+/// <param name="PerTile">All tiles inferenced for this frame in source order.</param>
+/// <param name="WinnerTileIndex">Index of the winning tile (null iff <see cref="PerTile"/> is empty).</param>
 public sealed record TiledFrameResult(
     string ClassName,
     float Confidence,
     float[] AllScores,
-    IReadOnlyList<TileResult> Tiles,
+    IReadOnlyList<TileResult> PerTile,
     int? WinnerTileIndex);
 
 /// <summary>

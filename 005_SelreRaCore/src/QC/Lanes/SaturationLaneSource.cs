@@ -1,5 +1,3 @@
-using SelreRa.Core.Qc;
-
 namespace SelreRa.Core.QC.Lanes;
 
 /// <summary>
