@@ -149,8 +149,8 @@ namespace SelreRa.Core.QC
             // before the summary and domain split are built.
             var ordered = events.OrderBy(e => e.StartMs).ToList();
             var summary = QcReport.BuildSummary(
-                ordered, framesSampled: 0, sw.Elapsed, totalFrames: 0,
-                options.SamplingMode, avgPredictMs: 0.0);
+                ordered, editsDetected: 0, sw.Elapsed, framesSampled: 0,
+                options.SamplingMode, classifyFps: 0.0);
 
             return new QcReport
             {
