@@ -63,10 +63,10 @@ public static class BlankingAutoReference
             // Set but not Valid: the margins are still handed back so the caller can use them,
             // with the message as a warning.
             return new AutoReference(
-                Set: true,
-                Valid: false,
+                Found: true,
+                Reliable: false,
                 Margins: margins,
-                Message: "The picture on this frame fills under half the frame " +
+                Note: "The picture on this frame fills under half the frame " +
                          "(a fade, a title card or very dark content), so the " +
                          "bars read from it may be wrong. Move to a brighter frame.");
         }

@@ -323,9 +323,9 @@ public sealed class BlankingChecker
                                         long posMs, string timecode, bool isSceneCut = false)
     {
         if (!_enabledTop && !_enabledBottom && !_enabledLeft && !_enabledRight)
-            return new BlankingFrameOutcome(InBlankingRegion: false,
-                                            ObservedTolerancePx: 0,
-                                            RunClosedSinceLastFrame: false);
+            return new BlankingFrameOutcome(Violating: false,
+                                            WorstDeviationPx: 0,
+                                            ShotCutSplit: false);
 
         // Runs are closed before this frame is judged, so no run ever spans a cut; the noise
         // gatherer is told too.
@@ -364,9 +364,9 @@ public sealed class BlankingChecker
         if (top is null)
         {
             CloseAllOpenRuns(posMs, frameIndex, timecode);
-            return new BlankingFrameOutcome(InBlankingRegion: false,
-                                            ObservedTolerancePx: 0,
-                                            RunClosedSinceLastFrame: false);
+            return new BlankingFrameOutcome(Violating: false,
+                                            WorstDeviationPx: 0,
+                                            ShotCutSplit: false);
         }
 
         // Noisy edges make this frame unusable as evidence, so open runs close here rather than
@@ -375,8 +375,8 @@ public sealed class BlankingChecker
         {
             _noise.Noise(frameIndex, posMs, timecode, noise);
             CloseAllOpenRuns(posMs, frameIndex, timecode);
-            return new BlankingFrameOutcome(InBlankingRegion: false, ObservedTolerancePx: 0,
-                RunClosedSinceLastFrame: false);
+            return new BlankingFrameOutcome(Violating: false, WorstDeviationPx: 0,
+                ShotCutSplit: false);
         }
 
         return ApplyDetectedEdges(top, bottom, left, right, rowCounts, colCounts, frameIndex, posMs, timecode);
@@ -581,9 +581,9 @@ public sealed class BlankingChecker
                 // so fades do not drag the established matte inward.
                 CloseAllOpenRuns(posMs, frameIndex, timecode);
                 return new BlankingFrameOutcome(
-                    InBlankingRegion: false,
-                    ObservedTolerancePx: 0,
-                    RunClosedSinceLastFrame: false);
+                    Violating: false,
+                    WorstDeviationPx: 0,
+                    ShotCutSplit: false);
             }
         }
 
@@ -681,9 +681,9 @@ public sealed class BlankingChecker
         // The third field reports only a shot-cut split on some edge; runs closed by a return to
         // tolerance leave it false.
         return new BlankingFrameOutcome(
-            InBlankingRegion: _topState.InRun || _bottomState.InRun || _leftState.InRun || _rightState.InRun,
-            ObservedTolerancePx: observedTolerancePx,
-            RunClosedSinceLastFrame: blankingSeen);
+            Violating: _topState.InRun || _bottomState.InRun || _leftState.InRun || _rightState.InRun,
+            WorstDeviationPx: observedTolerancePx,
+            ShotCutSplit: blankingSeen);
     }
 
     /// <summary>

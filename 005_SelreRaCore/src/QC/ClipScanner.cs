@@ -166,7 +166,7 @@ public static class ClipScanner
         string? ffmpegPath = null, IProgress<double>? progress = null, CancellationToken ct = default)
     {
         if (channels <= 0) return null;
-        var feed = new AudioLevelAnalyzer(channels, 48000);
+        var feed = new Audio.AudioLevelAnalyzer(channels, 48000);
         using var proc = Start(AudioArgs(path, channels), ffmpegPath!);
         using var reg = ct.Register(() => { try { if (!proc.HasExited) proc.Kill(true); } catch { } });
         const int framesPerChunk = 4800; // 0.1 s at 48 kHz

@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace SelreRa.Core.QC;
 
 /// <summary>
@@ -23,6 +25,20 @@ public sealed record DeliveryValues(
         s.Panes.Frames.Freeze, s.Panes.Frames.Black, s.Panes.Frames.Edit, s.Panes.OptIn.Hdr, s.Panes.OptIn.Captions,
         s.Signal.AreaPct, s.Signal.HdrRejectPct, s.Program, s.Tuning,
         ManagedGroups.Where(s.GroupsOn.ContainsKey).ToDictionary(k => k, k => s.GroupsOn[k]));
+
+    /// <summary>
+    /// True when every part is present and each value lies in the range its tuning clamps it to,
+    /// so a hand-edited file cannot carry a value the panes would never produce.
+    /// </summary>
+    [JsonIgnore]
+    public bool IsValid =>
+        Pse is not null && Tuning is not null && Groups is not null
+        && Enum.IsDefined(Program)
+        && FreezeMinFrames >= 2 && FreezeMinFrames <= 600
+        && FreezeYdif >= 0.0 && FreezeYdif <= 1.0
+        && SignalAreaPct >= 0.0 && SignalAreaPct <= SignalTuning.AreaMax
+        && SignalHdrRejectPct >= 0.0 && SignalHdrRejectPct <= SignalTuning.HdrRejectMax
+        && Tuning == Tuning.Clamped();
 
     /// <summary>What a file carries of the delivery groups, in a set that stays what this build means
     /// by one.</summary>

@@ -74,12 +74,12 @@ public static class PacketNoiseAnalyzer
 
                 // The " -> end" part is omitted for a single-frame run, where the start and end
                 // are the same.
-                evt.Description = $"Packet corruption: {runLen} decoder-flagged corrupt frame(s) " +
+                evt = evt with { Description = $"Packet corruption: {runLen} decoder-flagged corrupt frame(s) " +
                        $"({startTc}" + (runLen > 1 ? " -> " + endTc : "") + "). " +
                        $"The bitstream is damaged (transport / mux error or packet loss); decoded picture shows blocky garbage / digital hits. " +
-                       $"Re-acquire or re-transfer the source.";
-                evt.ThumbnailBase64 = "";
-                evt.PrecededByEdit = false;
+                       $"Re-acquire or re-transfer the source.",
+                    ThumbnailBase64 = "",
+                    PrecededByEdit = false };
                 events.Add(evt);
             }
             // The next run starts at the frame that broke the gap, whether or not this run was
