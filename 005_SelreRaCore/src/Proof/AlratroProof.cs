@@ -50,11 +50,11 @@ public sealed record ViolationRecipe
 
 /// <summary>Presentation state of a running proof.</summary>
 public sealed record RunProgress(
-    string Phase,
-    int CurrentStep,
-    int TotalSteps,
-    string ActiveItem,
-    string ChattyText);
+    string Stage,
+    int CurrentIndex,
+    int TotalCount,
+    string CurrentFile,
+    string StatusMessage);
 
 /// <summary>One unit of work for ProofRunner.</summary>
 public sealed record ProofJob

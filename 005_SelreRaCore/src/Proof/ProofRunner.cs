@@ -505,7 +505,7 @@ public sealed class ProofRunner
                 Height: session.Height,
                 Fps: session.Fps,
                 BitDepth: probe.BitDepth,
-                VideoCodec: probe.VideoCodec,
+                Codec: probe.VideoCodec,
                 PixelFormat: probe.PixelFormat,
                 ColorRange: probe.ColorRange,
                 ColorTransfer: probe.ColorTransfer,
@@ -1117,7 +1117,7 @@ public sealed class ProofRunner
     {
         // Frame index is rounded from time. Example: 4000 ms at 25 fps gives frame 100.
         int  frame = (int)Math.Round(ms / 1000.0 * fps);
-        return new ExpectedCut(Frame: frame, TimestampMs: ms, Smpte: Smpte(ms, fps));
+        return new ExpectedCut(FrameIndex: frame, PosMs: ms, Timecode: Smpte(ms, fps));
     }
 
     private static string Smpte(long ms, double fps)
