@@ -12,4 +12,7 @@ public interface ISequentialFrameSource : IFrameSource
 
     /// <summary>Presentation time (ms) of the frame the last read returned.</summary>
     long LastFramePositionMs { get; }
+
+    /// <summary>True once a read has run past the last frame.</summary>
+    bool EndOfStream { get; }
 }

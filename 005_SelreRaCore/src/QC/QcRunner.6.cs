@@ -14,6 +14,7 @@ using SelreRa.Core.Inference;
 using SelreRa.Core.Mxf;
 using SelreRa.Core.Reports;
 using SelreRa.Core.TimedText;
+using SelreRa.Core.Tiling;
 using SelreRa.Core.Timecode;
 
 namespace SelreRa.Core.QC;
@@ -30,9 +31,9 @@ public sealed partial class QcRunner
         AnalysisOptions? options = null,
         IProgress<CheckProgress>? progress = null,
         CancellationToken ct = default,
-        AudioLanguageDetector? audioLanguageDetector = null,
+        IAudioLanguageDetector? audioLanguageDetector = null,
         ISpeechTranscriber? speechTranscriber = null,
-        ICaptionExtractor? captionExtractor = null,
+        ICaptionTrackExtractor? captionExtractor = null,
         IAudioWindowReader? audioWindowReader = null,
         IYuvFrameSource? yuvSource = null,
         IReadOnlyList<EditPoint>? preComputedCuts = null,
@@ -240,7 +241,7 @@ public sealed partial class QcRunner
                 var stem = !string.IsNullOrEmpty(info.FilePath) ? Path.GetFileNameWithoutExtension(info.FilePath) : "unknown";
                 var stamp = DateTime.Now.ToString("yyyyMMdd-HHmmss");
                 verboseLogPath = Path.Combine(logDir, stem + "-" + stamp + ".jsonl");
-                verboseWriter = new StreamWriter(verboseLogPath, false, Encoding.UTF8);
+                verboseWriter = new StreamWriter(verboseLogPath, false, global::System.Text.Encoding.UTF8);
                 Console.WriteLine("[QcRunner] Verbose classification log -> " + verboseLogPath);
             }
             catch (Exception ex)
@@ -281,7 +282,7 @@ public sealed partial class QcRunner
         var failedAnalyzers = new List<string>();
         var sampledFrames = 0;
         var failedFrames = 0;
-        Task? inflightTask = null;
+        Task<IReadOnlyList<ClassificationResult>>? inflightTask = null;
         List<PendingFrame>? inflightBatch = null;
 
         // A cut seen in only one field is held one frame so the other field can complete it.
@@ -1964,5 +1965,268 @@ public sealed partial class QcRunner
 
         ReportProgress(progress, AnalysisPhase.Complete, frameIndex, frameIndex, "", stopwatch.Elapsed, options, $"Done -- {merged.Count} events in {stopwatch.Elapsed.TotalSeconds:F1}s", 0f, "", 0d, 0, 0, groupTracker);
         return report;
+
+        FileHashResult HashFile(string hashPath, List<string> wanted)
+        {
+            return FileHasher.Compute(hashPath, wanted, new FractionProgress(v => hashFraction[0] = v), ct);
+        }
+
+        void RecordEdit(int cutFrame, long cutPosMs, double cutMad, double cutChromaMad)
+        {
+            editIndices.Add(cutFrame);
+            framesWithEdits++;
+            editPointRecords.Add(new EditPoint
+            {
+                StartMs = cutPosMs,
+                EndMs = cutPosMs + (long)Math.Ceiling(intervalMs),
+                Timecode = SmpteTimecode.FromSeconds(cutPosMs / 1000.0, fps),
+                FrameNumber = cutFrame,
+                Mad = cutMad,
+                ChromaMad = cutChromaMad
+            });
+        }
+
+        void ClassifyBatch(List<PendingFrame> frames, IReadOnlyList<ClassificationResult>? precomputed)
+        {
+            if (frames.Count == 0) return;
+
+            // The frames with an image to classify, in frame order, and where each sits.
+            List<RaldenixImage>? eligible = null;
+            List<int>? eligibleOrigIdx = null;
+            for (int k = 0; k < frames.Count; k++)
+            {
+                if (frames[k].ClassifyImage is { } img)
+                {
+                    eligible ??= new List<RaldenixImage>(frames.Count);
+                    eligibleOrigIdx ??= new List<int>(frames.Count);
+                    eligible.Add(img);
+                    eligibleOrigIdx.Add(k);
+                }
+            }
+
+            IReadOnlyList<ClassificationResult>? batchResults = precomputed;
+            if (batchResults == null && eligible is { Count: > 0 } && _classifier is not null && options.Tiling is null)
+            {
+                var clSw = Stopwatch.StartNew();
+                try
+                {
+                    batchResults = _classifier.ClassifyBatch(eligible);
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine($"[QcRunner] ClassifyBatch failed for {eligible.Count} frames " +
+                        $"(treating all as 'normal'): {ex.GetType().Name}: {ex.Message}");
+                    batchResults = null;
+                }
+                _msClassifyBatch += clSw.ElapsedMilliseconds;
+                _classifyEligibleCount += eligible.Count;
+            }
+
+            int classifierResultPtr = 0;
+            for (int k = 0; k < frames.Count; k++)
+            {
+                var f = frames[k];
+
+                string cn = "normal";
+                float cf = 0f;
+                TileBox? peakTileBox = null;
+                ClassificationResult? res = null;
+
+                if (f.ClassifyImage is not null && _classifier is not null)
+                {
+                    if (options.Tiling is not null)
+                    {
+                        try
+                        {
+                            var image = f.ClassifyImage.Value;
+                            (res, peakTileBox) = ClassifyFrame(in image, options);
+                        }
+                        catch (Exception qf)
+                        {
+                            Console.WriteLine(
+                                $"[QcRunner] Classify (tiled) failed at {f.PosMs}ms: {qf.Message}");
+                            res = null;
+                        }
+                    }
+                    else if (batchResults is not null
+                        && eligibleOrigIdx is not null
+                        && classifierResultPtr < eligibleOrigIdx.Count
+                        && eligibleOrigIdx[classifierResultPtr] == k)
+                    {
+                        var raw = batchResults[classifierResultPtr];
+                        classifierResultPtr++;
+                        res = raw.Confidence < ResolveConfidenceThreshold(options, raw.ClassName)
+                            ? new ClassificationResult { ClassName = "normal", Confidence = 0f, AllScores = raw.AllScores }
+                            : raw;
+                    }
+
+                    if (res is not null)
+                    {
+                        cn = res.ClassName;
+                        cf = res.Confidence;
+                    }
+                }
+
+                if (verboseWriter is not null && res is not null)
+                {
+                    try { WriteVerboseClassificationLine(verboseWriter, f.PosMs, f.Tc, res); }
+                    catch (Exception qf)
+                    {
+                        Console.WriteLine(
+                            $"[QcRunner] Verbose log write failed at {f.PosMs}ms: {qf.Message}");
+                    }
+                }
+
+                if (activeRun is null && cn != "normal")
+                {
+                    activeRun = new ActiveRun(cn, f.PosMs, f.FrameIndex, f.Tc,
+                        PeakConf: cf, PeakMs: f.PosMs, PeakTileBox: peakTileBox,
+                        ConfSum: cf, FrameCount: 1);
+                }
+                else if (activeRun is not null && cn == "normal")
+                {
+                    completedRuns.Add(CloseRun(activeRun, f.PosMs, f.FrameIndex, f.Tc));
+                    activeRun = null;
+                }
+                else if (activeRun is not null && cn == activeRun.ClassName)
+                {
+                    activeRun = activeRun with
+                    {
+                        PeakConf = Math.Max(activeRun.PeakConf, cf),
+                        PeakMs = cf > activeRun.PeakConf ? f.PosMs : activeRun.PeakMs,
+                        PeakTileBox = cf > activeRun.PeakConf ? peakTileBox : activeRun.PeakTileBox,
+                        ConfSum = activeRun.ConfSum + cf,
+                        FrameCount = activeRun.FrameCount + 1
+                    };
+                }
+                else if (activeRun is not null && cn != activeRun.ClassName)
+                {
+                    completedRuns.Add(CloseRun(activeRun, f.PosMs, f.FrameIndex, f.Tc));
+                    activeRun = new ActiveRun(cn, f.PosMs, f.FrameIndex, f.Tc,
+                        PeakConf: cf, PeakMs: f.PosMs, PeakTileBox: peakTileBox,
+                        ConfSum: cf, FrameCount: 1);
+                }
+
+                ReportProgress(progress, AnalysisPhase.Pass1Classification,
+                    f.FrameIndex + 1, Math.Max(totalFrames, f.FrameIndex + 1),
+                    f.Tc, stopwatch.Elapsed, options,
+                    null, cf, cn, f.LatestMad, f.LatestBlankingMaxDev,
+                    editIndices.Count, groupTracker);
+            }
+        }
+
+        void LaunchInflight()
+        {
+            if (pendingFrames.Count == 0) return;
+            var toFlush = new List<PendingFrame>(pendingFrames);
+            pendingFrames.Clear();
+
+            List<RaldenixImage>? asyncImgs = null;
+            if (_classifier is not null && options.Tiling is null)
+            {
+                for (int k = 0; k < toFlush.Count; k++)
+                    if (toFlush[k].ClassifyImage is { } img)
+                        (asyncImgs ??= new List<RaldenixImage>(toFlush.Count)).Add(img);
+            }
+
+            inflightBatch = toFlush;
+            inflightTask = asyncImgs is not null && asyncImgs.Count > 0
+                ? Task.Run(() => _classifier.ClassifyBatch(asyncImgs))
+                : null;
+        }
+
+        void HarvestInflight()
+        {
+            if (inflightBatch is null) return;
+            IReadOnlyList<ClassificationResult>? res = null;
+            try
+            {
+                res = inflightTask?.GetAwaiter().GetResult();
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine($"[QcRunner] pipelined ClassifyBatch failed " +
+                    $"(treating batch as 'normal'): {ex.GetType().Name}: {ex.Message}");
+                res = null;
+            }
+            ClassifyBatch(inflightBatch, res);
+            inflightBatch = null;
+            inflightTask = null;
+        }
+
+        string Phase(string name, long ms, bool perEligibleFrame)
+        {
+            var totalMs = stopwatch.Elapsed.TotalMilliseconds;
+            int denom = perEligibleFrame ? Math.Max(1, _classifyEligibleCount) : Math.Max(1, frameIndex);
+            double perFrame = ms / (double)denom;
+            double pct = ms / Math.Max(1.0, totalMs) * 100.0;
+            return $"{name}={perFrame:F1}ms ({pct:F0}%)";
+        }
+
+        string Alloc(string name, long bytes)
+        {
+            var totalAllocDelta = GC.GetTotalAllocatedBytes(false) - allocStart;
+            double mbPerFrame = bytes / 1_048_576.0 / Math.Max(1, frameIndex);
+            double pct = totalAllocDelta > 0 ? (bytes / (double)totalAllocDelta) * 100.0 : 0;
+            return $"{name}={mbPerFrame:F2}MB ({pct:F0}%)";
+        }
+
+        bool MeetsMinEventFrames(CompletedRun r)
+        {
+            return r.FrameCount >= options.MinEventFrames;
+        }
+
+        QcEvent BuildRunEvent(CompletedRun r, int i)
+        {
+            return BuildEvent(r, editIndices, fps, thumbnails.GetValueOrDefault(i, ""));
+        }
+
+        QcEvent BuildBarEvent(BarStretch b)
+        {
+            return QcRunner.BuildBarEvent(b, barReplaced.GetValueOrDefault(b, 0), fps);
+        }
+
+        QcEvent BuildNoiseEvent(NoiseStretch n)
+        {
+            return QcRunner.BuildNoiseEvent(n, fps);
+        }
+
+        QcEvent BuildBlankingEvent(BlankingRunReport r)
+        {
+            return QcRunner.BuildBlankingEvent(r, editIndices, fps, info.Width, info.Height,
+                (options.BlankingTop, options.BlankingBottom, options.BlankingLeft, options.BlankingRight));
+        }
+
+        bool KeepOutsideBlackFrames(QcEvent e, ref int suppressedCls)
+        {
+            if (!e.CheckId.StartsWith("classification.", StringComparison.Ordinal))
+                return true;
+            foreach (var blackFrame in blackFrameEvents)
+            {
+                if (blackFrame.StartFrame <= e.StartFrame && blackFrame.EndFrame >= e.EndFrame)
+                {
+                    suppressedCls++;
+                    return false;
+                }
+            }
+            return true;
+        }
+
+        string TimecodeAt(long ms)
+        {
+            return SmpteTimecode.FromSeconds(ms / 1000.0, fps);
+        }
+
+        void ReportDecodeErrorProgress(long done, long total, Stopwatch noiseWatch, ref long lastNoiseReport)
+        {
+            if (noiseWatch.ElapsedMilliseconds - lastNoiseReport < 250 && done != total)
+                return;
+            lastNoiseReport = noiseWatch.ElapsedMilliseconds;
+            var counted = total > 0
+                ? $"{100.0 * done / total:0}% ({done:N0} of {total:N0} frames)"
+                : $"{done:N0} frames";
+            ReportProgress(progress, AnalysisPhase.Assembling, 0, 0, "", stopwatch.Elapsed, options,
+                "Checking every frame for decode errors: " + counted, 0f, "", 0, 0, 0, groupTracker);
+        }
     }
 }
