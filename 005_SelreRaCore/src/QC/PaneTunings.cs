@@ -57,7 +57,7 @@ public sealed record AudioTuning(
     {
         DualMonoEnabled = DualMono,
         DualMonoMinShare = DualMonoSharePct / 100.0,
-        DualMonoSeverity = DualMonoIsError ? QcSeverity.Error : QcSeverity.Warn,
+        DualMonoSeverity = DualMonoIsError ? QcSeverity.Error : QcSeverity.Warning,
         SilentChannelEnabled = SilentChannel,
         PolarityEnabled = Polarity,
         PolarityMinCorrelation = PolarityCorrelationPct / 100.0,
