@@ -1,0 +1,59 @@
+using System.Diagnostics;
+using SelreRa.Core.Common;
+using SelreRa.Core.Decode;
+using SelreRa.Core.Imaging;
+using SelreRa.Core.QC;
+using Xunit;
+
+namespace SelreRa.Tests.Core2;
+
+public sealed class ParallelQcRunnerTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("selrera-qc-").FullName;
+
+    public void Dispose()
+    {
+        try { Directory.Delete(_dir, true); } catch (IOException) { }
+    }
+
+    [Fact]
+    public async Task BlackVideoIsReportedAsOneBlackFramesFinding()
+    {
+        var ffmpeg = FfmpegLocator.ResolveFfmpeg(null);
+        var path = Path.Combine(_dir, "black.mkv");
+        var make = Process.Start(new ProcessStartInfo(ffmpeg,
+            $"-v error -nostdin -f lavfi -i color=c=black:s=160x90:r=10:d=2 -c:v ffv1 -y \"{path}\"")
+        { RedirectStandardError = true, UseShellExecute = false })!;
+        await make.WaitForExitAsync();
+        Assert.Equal(0, make.ExitCode);
+
+        var info = new SessionInfo { FilePath = path, Fps = 10, DurationMs = 2000, Width = 160, Height = 90 };
+        var options = AnalysisOptions.Default with
+        {
+            BlackFrameEnabled = true,
+            BlackFrameMinFrames = 5,
+            ClassificationEnabled = false,
+        };
+
+        var report = await new ParallelQcRunner(null!).RunAsync(
+            () => new DecodedFrames(path, info, ffmpeg), options, workerCount: 1);
+
+        var black = Assert.Single(report.Events, e => e.CheckId == "temporal.black_frames");
+        Assert.Equal(0, black.StartFrame);
+        Assert.True(black.EndFrame >= 19, $"the run ends at frame {black.EndFrame}");
+    }
+
+    /// <summary>Frames of a file as the program's single-frame decoder gives them.</summary>
+    private sealed class DecodedFrames(string path, SessionInfo info, string ffmpeg) : IFrameSource
+    {
+        public SessionInfo Info => info;
+
+        public Task<RaldenixImage?> GetFrameAtAsync(long positionMs, CancellationToken ct = default)
+            => SingleFrameProbe.DecodeFrameAtAsync(path, positionMs, ffmpeg, ct);
+
+        public Task<RaldenixImage?> GetCurrentFrameAsync(CancellationToken ct = default)
+            => Task.FromResult<RaldenixImage?>(null);
+
+        public void Dispose() { }
+    }
+}
