@@ -9,7 +9,9 @@ namespace SelreRa.Core.QC;
 /// each cell's screen luminance (cd/m²) and saturated-red share measured, and the cells fed
 /// to a <see cref="PseFlashDetector"/>. Breaches and cautions become runs of PSE events; every
 /// frame becomes a sample of the PSE level series, and the frames on which a screen change was
-/// counted are kept so chunked runs can recompute extended flashing across seams.
+/// counted are kept so chunked runs can recompute extended flashing across seams. Row and column
+/// luminance profiles are searched for a repeating stripe pattern, judged by a
+/// <see cref="PsePatternDetector"/>.
 /// Frames with a negative index only prime the flash history.
 /// </summary>
 public sealed class PseAnalyzer
@@ -19,10 +21,13 @@ public sealed class PseAnalyzer
     private readonly int _grid;
     private readonly double _peakNits;
     private readonly PseFlashDetector _detector;
+    private readonly PsePatternDetector _patterns = new();
     private readonly BreachRuns _runs;
     private readonly List<LevelSample> _samples = new();
     private readonly List<int> _changeFrames = new();
     private double? _prevMean;
+    private int _prevPeriod, _prevOrient = -1;
+    private double _prevPhase;
 
     private PseAnalyzer(AnalysisOptions o, PseTransfer transfer, double fps)
     {
@@ -92,6 +97,12 @@ public sealed class PseAnalyzer
         var redCount = new int[cells];
         var count = new int[cells];
         int step = Math.Max(1, Math.Min(width, height) / 256);
+        int pw = (width + step - 1) / step, ph = (height + step - 1) / step;
+        // Column profiles per horizontal band (vertical stripes), row profiles per vertical band.
+        var colProf = new double[_grid, pw];
+        var rowProf = new double[_grid, ph];
+        var colCnt = new int[_grid, pw];
+        var rowCnt = new int[_grid, ph];
         int red = 0, total = 0;
         for (int y = 0; y < height; y += step)
         {
@@ -101,7 +112,10 @@ public sealed class PseAnalyzer
                 int cx = Math.Min(_grid - 1, x * _grid / width);
                 int c = cy * _grid + cx;
                 var (v, r, g, b) = pixel(x, y);
-                nitsSum[c] += Bt1702Luminance.ScreenCdM2(v, _transfer);
+                double nits = Bt1702Luminance.ScreenCdM2(v, _transfer);
+                nitsSum[c] += nits;
+                colProf[cy, x / step] += nits; colCnt[cy, x / step]++;
+                rowProf[cx, y / step] += nits; rowCnt[cx, y / step]++;
                 count[c]++;
                 total++;
                 if (r >= _o.PseSaturatedRedMinR && r >= _o.PseSaturatedRedRatio * g && r >= _o.PseSaturatedRedRatio * b)
@@ -137,6 +151,10 @@ public sealed class PseAnalyzer
             RedFraction: (double)red / total, Michelson: michelson, SpatialExtent: result.ChangedArea,
             FrameLumaDelta: delta));
 
+        var pattern = Pattern(colProf, colCnt, rowProf, rowCnt);
+        _runs.Frame("pse_pattern", pattern.Harmful, frameIndex, posMs, pattern.Area,
+            $"a {pattern.Regime} stripe pattern over {pattern.Area * 100:0.#}% of the screen");
+
         string detail = $"{result.Flashes} flash(es) in {_o.PseSlidingWindowMs} ms over {result.ChangedArea * 100:0.#}% of the screen";
         bool flash = _o.PseFlashEnabled && result.Breach;
         _runs.Frame("pse_flash", flash && !result.RedInvolved, frameIndex, posMs, result.Flashes, detail);
@@ -146,5 +164,76 @@ public sealed class PseAnalyzer
         _runs.Frame("pse_flash_rate", caution && result.CautionRate, frameIndex, posMs, result.Flashes, detail);
         _runs.Frame("pse_flash_near_area", caution && result.CautionNearArea, frameIndex, posMs, result.ChangedArea, detail);
         _runs.Frame("pse_flash_near_contrast", caution && result.CautionNearContrast, frameIndex, posMs, result.Flashes, detail);
+    }
+
+    /// <summary>
+    /// The frame's dominant stripe pattern: the stronger of the periodic column profile (vertical
+    /// stripes) and row profile (horizontal stripes); its area is the share of bands across the
+    /// picture that repeat at the same period, its phase shift the movement since the last frame.
+    /// </summary>
+    private PsePatternDetector.PatternResult Pattern(double[,] colProf, int[,] colCnt, double[,] rowProf, int[,] rowCnt)
+    {
+        static double[] Whole(double[,] prof, int[,] cnt)
+        {
+            int bands = prof.GetLength(0), n = prof.GetLength(1);
+            var whole = new double[n];
+            for (int i = 0; i < n; i++)
+            {
+                double s = 0; int c = 0;
+                for (int k = 0; k < bands; k++) { s += prof[k, i]; c += cnt[k, i]; }
+                whole[i] = c > 0 ? s / c : 0;
+            }
+            return whole;
+        }
+        static double[] Band(double[,] prof, int[,] cnt, int k)
+        {
+            int n = prof.GetLength(1);
+            var band = new double[n];
+            for (int i = 0; i < n; i++) band[i] = cnt[k, i] > 0 ? prof[k, i] / cnt[k, i] : 0;
+            return band;
+        }
+
+        var cols = Whole(colProf, colCnt);
+        var rows = Whole(rowProf, rowCnt);
+        var pc = PsePeriodicity.Analyze(cols);
+        var pr = PsePeriodicity.Analyze(rows);
+        bool vertical = pc.IsPeriodic && (!pr.IsPeriodic || pc.PeakStrength >= pr.PeakStrength);
+        var best = vertical ? pc : pr;
+        if (!best.IsPeriodic)
+        {
+            _prevOrient = -1;
+            return _patterns.Ingest(0, 0, -1, 0, 0, 0, 0);
+        }
+
+        var (prof, cnt, profile) = vertical ? (colProf, colCnt, cols) : (rowProf, rowCnt, rows);
+        int periodic = 0, bandCount = prof.GetLength(0);
+        for (int k = 0; k < bandCount; k++)
+        {
+            var b = PsePeriodicity.Analyze(Band(prof, cnt, k));
+            if (b.IsPeriodic && Math.Abs(b.Period - best.Period) <= 1) periodic++;
+        }
+        double area = (double)periodic / bandCount;
+
+        // Phase: the offset within one period where the profile correlates best with a cosine.
+        int period = best.Period;
+        double re = 0, im = 0;
+        for (int i = 0; i < profile.Length; i++)
+        {
+            double a = 2 * Math.PI * i / period;
+            re += profile[i] * Math.Cos(a);
+            im += profile[i] * Math.Sin(a);
+        }
+        double phase = Math.Atan2(im, re) / (2 * Math.PI) * period;
+        int orient = vertical ? 0 : 1;
+        double shift = 0;
+        if (orient == _prevOrient && period == _prevPeriod)
+        {
+            shift = phase - _prevPhase;
+            shift -= Math.Round(shift / period) * period;
+        }
+        _prevOrient = orient;
+        _prevPeriod = period;
+        _prevPhase = phase;
+        return _patterns.Ingest(area, period, orient, best.Cycles, best.LightNits, best.DarkNits, shift);
     }
 }
