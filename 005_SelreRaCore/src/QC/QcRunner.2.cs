@@ -2,17 +2,10 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using SelreRa.Core.Blanking;
-using SelreRa.Core.CodeScan;
 using SelreRa.Core.Decode;
-using SelreRa.Core.Docker;
 using SelreRa.Core.Imaging;
 using SelreRa.Core.Inference;
-using SelreRa.Core.Levels;
 using SelreRa.Core.Reports;
-using SelreRa.Core.Temporal;
-using SelreRa.Core.Temporal.Cadence;
-using SelreRa.Core.Temporal.Seam;
 using Microsoft.ML.OnnxRuntime;
 
 namespace SelreRa.Core.QC
@@ -137,9 +130,9 @@ namespace SelreRa.Core.QC
                     CheckId = "blanking.framing",
                     CheckName = "Blanking Framing",
                     ClassName = "unexpected_blanking",
-                    Severity = "Error",
-                    StartMs = seg.StartFrame * frameMs,
-                    EndMs = (seg.EndFrame + 1) * frameMs,
+                    Severity = QcSeverity.Error,
+                    StartMs = (long)(seg.StartFrame * frameMs),
+                    EndMs = (long)((seg.EndFrame + 1) * frameMs),
                     StartFrame = seg.StartFrame,
                     EndFrame = seg.EndFrame,
                     StartTimecode = TimecodeFormatter.FromMs(seg.StartFrame * frameMs, fps).ToString(),
@@ -176,9 +169,9 @@ namespace SelreRa.Core.QC
                     CheckId = "blanking.off_centre",
                     CheckName = "Blanking Off-center",
                     ClassName = "unexpected_blanking",
-                    Severity = "Error",
-                    StartMs = seg.StartFrame * frameMs,
-                    EndMs = (seg.EndFrame + 1) * frameMs,
+                    Severity = QcSeverity.Error,
+                    StartMs = (long)(seg.StartFrame * frameMs),
+                    EndMs = (long)((seg.EndFrame + 1) * frameMs),
                     StartFrame = seg.StartFrame,
                     EndFrame = seg.EndFrame,
                     StartTimecode = TimecodeFormatter.FromMs(seg.StartFrame * frameMs, fps).ToString(),

@@ -5,10 +5,8 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using SelreRa.Core.Decode;
-using SelreRa.Core.Editing;
 using SelreRa.Core.Inference;
 using SelreRa.Core.Imaging;
-using SelreRa.Core.QC.Checks;
 using SelreRa.Core.Reports;
 using SelreRa.Core.Timecode;
 
@@ -151,8 +149,8 @@ namespace SelreRa.Core.QC
             // before the summary and domain split are built.
             var ordered = events.OrderBy(e => e.StartMs).ToList();
             var summary = QcReport.BuildSummary(
-                ordered, framesSampled: 0, sw.Elapsed, totalFrames: 0,
-                options.SamplingMode, avgPredictMs: 0.0);
+                ordered, editsDetected: 0, sw.Elapsed, framesSampled: 0,
+                options.SamplingMode, classifyFps: 0.0);
 
             return new QcReport
             {
@@ -680,14 +678,6 @@ namespace SelreRa.Core.QC
         // Internal helpers
         // ============================================================
 
-        private readonly record struct CompletedRun(
-            string ClassName,
-            long StartMs, long EndMs,
-            int StartIndex, int EndIndex,
-            string StartTimecode, string EndTimecode,
-            float PeakConf, long PeakMs, Rectangle? PeakTileBox,
-            float AvgConf, int FrameCount);
-
         /// <summary>
         /// Close an open run into a <see cref="CompletedRun"/>, averaging its
         /// confidence over the run's frames.
@@ -841,7 +831,7 @@ namespace SelreRa.Core.QC
                           + $"{(replaced == 1 ? "" : "s")} in the stretch, which saw the grey bar as picture.");
             }
             long endMs = b.EndMs + (long)Math.Ceiling(msPerFrame);
-            // Kind at its default value means a flat non-black bar, reported as Fail; any other
+            // Kind at its default value means a flat non-black bar, reported as Error; any other
             // kind is colour noise, reported as Warning. Both use the blanking_violation class,
             // and MergeCloseRuns never gap-merges that class.
             bool notBlack = b.Kind == default;
@@ -850,7 +840,7 @@ namespace SelreRa.Core.QC
                 CheckId = notBlack ? "blanking.bar_not_black" : "blanking.bar_noise",
                 CheckName = notBlack ? "Blanking Bar Not Black" : "Blanking Bar Noise",
                 ClassName = "blanking_violation",
-                Severity = notBlack ? QcSeverity.Fail : QcSeverity.Warning,
+                Severity = notBlack ? QcSeverity.Error : QcSeverity.Warning,
                 StartMs = b.StartMs,
                 EndMs = endMs,
                 StartFrame = b.StartFrame,
