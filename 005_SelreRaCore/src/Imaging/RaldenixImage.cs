@@ -3,7 +3,7 @@ namespace SelreRa.Core.Imaging;
 /// <summary>
 /// One decoded picture in BGRA32, rows <see cref="Stride"/> bytes apart.
 /// </summary>
-public sealed class RaldenixImage
+public readonly struct RaldenixImage
 {
     public RaldenixImage(int width, int height, int stride, byte[] pixels)
     {
@@ -29,7 +29,7 @@ public sealed class RaldenixImage
     /// <summary>Where the picture came from, for display.</summary>
     public string? Source { get; private init; }
 
-    public bool IsEmpty => Width <= 0 || Height <= 0 || Pixels.Length < (long)Stride * Height;
+    public bool IsEmpty => Pixels is null || Width <= 0 || Height <= 0 || Pixels.Length < (long)Stride * Height;
 
     public Span<byte> RowSpan(int y) => Pixels.AsSpan(y * Stride, Stride);
 
