@@ -6,8 +6,8 @@ ovPath, ovFolders, ...), checks the package with clairmeta and writes progress l
     LOG|<text>
     CHECKS|<name>,<name>,...
     PROGRESS|plan|<checks>|<bytes>
-    PROGRESS|check|<check>|<category>|start or done|<pct>[|<worst>]
-    PROGRESS|hash|<file>|<bytes done>|<bytes total>|<elapsed ms>
+    PROGRESS|check|<check>|<category>|start or done|<seconds the check took>[|<worst>]
+    PROGRESS|hash|<file>|<file bytes done>|<file size>|<bytes done over all files>
 
 and last the report, one JSON line stamped with reportSchema. Checks the program knows but
 clairmeta does not run are reported under skippedChecks with the reason.
@@ -16,7 +16,6 @@ import datetime
 import json
 import os
 import sys
-import time
 import traceback
 
 REPORT_SCHEMA = 2
@@ -99,15 +98,9 @@ def log(text):
     emit("LOG|" + text)
 
 
-def package_bytes(folder):
-    total = 0
-    for root, dirs, files in os.walk(folder):
-        for f in files:
-            try:
-                total += os.path.getsize(os.path.join(root, f))
-            except OSError:
-                pass
-    return total
+def hash_bytes(dcp):
+    return sum(os.path.getsize(a["path"]) for a in dcp.assets.values()
+               if not a["pkl"] and os.path.isfile(a["path"]))
 
 
 def not_applicable(name, dcp, request):
@@ -182,23 +175,18 @@ def run(request):
     profile["bypass"] = [n for n in provided if turned_off(n)]
     planned = [n for n in provided if n not in profile["bypass"]]
     emit("CHECKS|" + ",".join(planned))
-    emit("PROGRESS|plan|{}|{}".format(len(planned), package_bytes(folder)))
-
-    finished = []
-    hash_start = [time.time()]
+    emit("PROGRESS|plan|{}|{}".format(len(planned), hash_bytes(dcp) if "check_assets_pkl_hash" in planned else 0))
 
     def on_check(name, state, execution):
         key, _ = category(name)
         if state == "start":
-            hash_start[0] = time.time()
-            emit("PROGRESS|check|{}|{}|start|{:.1f}".format(name, key, 100.0 * len(finished) / max(1, len(planned))))
+            emit("PROGRESS|check|{}|{}|start|0".format(name, key))
         else:
-            finished.append(name)
-            emit("PROGRESS|check|{}|{}|done|{:.1f}|{}".format(
-                name, key, 100.0 * len(finished) / len(planned), worst(execution.errors)))
+            emit("PROGRESS|check|{}|{}|done|{:.3f}|{}".format(
+                name, key, execution.seconds_elapsed, worst(execution.errors)))
 
     def on_hash(file_name, done, size, cumulative, total):
-        emit("PROGRESS|hash|{}|{}|{}|{}".format(file_name, done, size, int((time.time() - hash_start[0]) * 1000)))
+        emit("PROGRESS|hash|{}|{}|{}|{}".format(file_name, done, size, cumulative))
 
     status, check_report = dcp.check(profile=profile, ov_path=request.get("ovPath"),
                                      hash_callback=on_hash, check_callback=on_check)

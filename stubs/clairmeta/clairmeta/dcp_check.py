@@ -244,7 +244,7 @@ class DCPChecker(object):
 
     def check_cpl_xml(self):
         """Each composition is well-formed, with an Id and a reel list."""
-        self._xml(self.dcp.list_bad_xml, "CompositionPlaylist", "Packing list XML asset")
+        self._xml(self.dcp.list_bad_xml, "CompositionPlaylist", "An XML asset of the packing list")
         if not self.dcp.list_cpl:
             self.error("The packing lists list no composition playlist that exists.", "CPL")
         for cpl in self.dcp.cpls:
