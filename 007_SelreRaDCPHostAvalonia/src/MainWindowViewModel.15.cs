@@ -243,8 +243,6 @@ public partial class MainWindowViewModel : ObservableObject
         if (BusyStripVisible != visible) BusyStripVisible = visible;
     }
 
-    private int _busyTicket;
-
     /// <summary>Re-check the busy strip at the time the damper asks for; a newer
     /// request supersedes any pending check.</summary>
     private void ScheduleBusyCheck()

@@ -108,16 +108,6 @@ public partial class MainWindowViewModel : ObservableObject
     /// <summary>An original-version folder a version file points at.</summary>
     private readonly record struct VfOvSource(string Folder, string Name, string Reels);
 
-    /// <summary>A loose subtitle file offered beside the package.</summary>
-    public sealed class SidecarFile
-    {
-        public required string Path { get; init; }
-        public required TimedTextTrack Track { get; init; }
-        public int? Reel { get; set; }
-        public string Name => IO.Path.GetFileName(Path);
-        public string Reason { get; set; } = "";
-    }
-
     /// <summary>Orders names so that embedded numbers compare by value.</summary>
     private sealed class NaturalOrder : IComparer<string>
     {
