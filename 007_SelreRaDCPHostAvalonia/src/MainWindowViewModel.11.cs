@@ -143,9 +143,9 @@ public partial class MainWindowViewModel
             var checker = new DcpDependencyChecker(deps);
             DcpDependencyResult dep = await checker.CheckAsync(ct);
             EndDepCheckBanner();
-            // Any status other than Ok stops the run here. The info strip is restored or cleared
+            // Any status other than Ready stops the run here. The info strip is restored or cleared
             // first, so it matches what was shown before the run started.
-            if (dep.Status != DcpDependencyStatus.Ok)
+            if (dep.Status != DcpDependencyStatus.Ready)
             {
                 // The whole rule lives in the one place that can be tested without a UI.
                 bool sameSource = string.Equals(
@@ -156,20 +156,20 @@ public partial class MainWindowViewModel
                             hadMetadata: priorMeta != null,
                             hadProblem: !string.IsNullOrEmpty(priorProblem)))
                 {
-                    case DependencyStopStrip.RestorePriorMetadata:
+                    case DependencyStopStrip.RestorePackage:
                         // Only _lastMeta needs restoring; _lastMetaSource was kept, since
                         // carry-over requires a matching source or else priorMeta was cleared.
                         _lastMeta = priorMeta;               // it never left the strip
                         InfoStripLoaded(priorMeta!);
                         RaiseReportState();
                         break;
-                    case DependencyStopStrip.RestorePriorProblem:
+                    case DependencyStopStrip.RestoreProblem:
                         InfoStripProblem(source, priorProblem!);
                         break;
                     case DependencyStopStrip.Clear:
                         InfoStripClear(success: true, fromDisk: false);
                         break;
-                    case DependencyStopStrip.Leave:
+                    case DependencyStopStrip.LeaveAlone:
                         break;   // nothing was shown, nothing to put back
                 }
                 if (DependencyStopRule.IsCancellation(dep.Status))
@@ -260,7 +260,7 @@ public partial class MainWindowViewModel
                 RunMonitorEvent(evt);
                 switch (evt.Kind)
                 {
-                    case DcpProgressKind.Discovered:
+                    case DcpProgressKind.ChecksDiscovered:
                         // The list is replaced, not appended to, so a repeated Discovered event
                         // restarts the count instead of doubling it.
                         discoveredNames = evt.DiscoveredChecks?.ToList() ?? new List<string>();
@@ -269,7 +269,7 @@ public partial class MainWindowViewModel
                         ChattyStatus = $"{discovered} checks discovered";
                         Log($"[discovered] {discovered} checks");
                         break;
-                    case DcpProgressKind.Log:
+                    case DcpProgressKind.LogLine:
                         if (!string.IsNullOrWhiteSpace(evt.Text))
                         {
                             Log(evt.Text);
@@ -306,7 +306,7 @@ public partial class MainWindowViewModel
                             AdvisoryText = evt.CategoryKey != null ? CheckCategoryService.GetSlowWarning(evt.CategoryKey) : null;
                         }
                         break;
-                    case DcpProgressKind.CheckFinished:
+                    case DcpProgressKind.CheckDone:
                         completed++;
                         Log($"[done]  {evt.Text}  {evt.ElapsedS.ToString("F3", System.Globalization.CultureInfo.InvariantCulture)}s");
                         if (!string.IsNullOrEmpty(evt.Text) && _rowByName.TryGetValue(evt.Text, out var brow))
@@ -328,7 +328,7 @@ public partial class MainWindowViewModel
                         if (discovered > 0)
                             RunProgress = completed * 100.0 / discovered;
                         break;
-                    case DcpProgressKind.Progress:
+                    case DcpProgressKind.PhaseProgress:
                         if (checkerReturned)
                             // Still arriving from the worker: the checker is done and
                             // the run is in its host epilogue.

@@ -609,8 +609,8 @@ public partial class MainWindowViewModel : ObservableObject
                 parts.Add(RunProgressModel.FormatDuration(meta.DurationMs / 1000.0) + " long");
 
             ProxyAudioLayout audio = !hasSound || layout == 2 ? ProxyAudioLayout.None
-                : layout == 1 ? ProxyAudioLayout.Stereo
-                : ProxyAudioLayout.Surround51;
+                : layout == 1 ? ProxyAudioLayout.LoRoStereo
+                : ProxyAudioLayout.Multichannel51;
             long bytes = ProxySpaceCheck.EstimateBytes(new ProxySizeInput(
                 meta.DurationMs / 1000.0, meta.Fps, width, height, lowres, recipe, audio,
                 ProxySpaceCheck.ParseChannelCount(meta.AudioFormat)));

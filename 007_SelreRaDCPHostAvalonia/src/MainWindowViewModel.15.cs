@@ -283,11 +283,11 @@ public partial class MainWindowViewModel : ObservableObject
         var now = NowS();
         switch (e.Kind)
         {
-            case DcpProgressKind.DiscoveredChecks:
+            case DcpProgressKind.ChecksDiscovered:
                 // the run's discovered checks, when no plan is set yet
                 if (m.TotalChecks == 0) m.SetPlan(e.DiscoveredChecks?.Count ?? 0, 0);
                 break;
-            case DcpProgressKind.Total:
+            case DcpProgressKind.Plan:
                 // the real check and byte totals
                 m.SetPlan(e.TotalSteps, e.Bytes);
                 break;

@@ -250,7 +250,7 @@ namespace SelreRa.DCP.Host.Avalonia
                 {
                     // A result can be Ok and Cached when the generator found a matching proxy
                     // itself. That is reported as Cached, not Done.
-                    runState = result.Cached ? ProxyItemState.Cached : ProxyItemState.Done;
+                    runState = result.Cached ? ProxyItemState.AlreadyCurrent : ProxyItemState.Created;
                     runPath = result.ProxyPath;
                     AdoptReadyProxy(result);
                     // The missing-sidecar warning only applies to fresh encodes. A cached file
@@ -273,12 +273,12 @@ namespace SelreRa.DCP.Host.Avalonia
                 }
 
                 // An FFmpeg build that can't take the 5.1 layout gets one more try in Lo/Ro stereo.
-                if (layout == ProxyAudioLayout.Surround51 && !cts.IsCancellationRequested
+                if (layout == ProxyAudioLayout.Multichannel51 && !cts.IsCancellationRequested
                     && (result.Error ?? "").StartsWith("FFmpeg exited", StringComparison.Ordinal))
                 {
                     Log("[proxy] encode with 5.1 audio failed (" + (result.Error ?? "?") + "); retrying in Lo/Ro stereo");
                     result = await Task.Run(() => gen.GenerateAsync(_pictureMxfPaths, folder, SelectedCplIndex < 0 ? 0 : SelectedCplIndex, ResolveProxyDir(), ProxyLowresPref(),
-                        progress, sound, ProxyAudioLayout.Stereo, _lastMeta?.Title ?? "", _lastMeta?.CplId ?? "", cts.Token, ProxyRunFrames()), cts.Token);
+                        progress, sound, ProxyAudioLayout.LoRoStereo, _lastMeta?.Title ?? "", _lastMeta?.CplId ?? "", cts.Token, ProxyRunFrames()), cts.Token);
                 }
 
                 // The first Ok result has already returned, so an Ok here only comes from the
@@ -290,7 +290,7 @@ namespace SelreRa.DCP.Host.Avalonia
                     OnPropertyChanged(nameof(LastProxyPath));
                     OnPropertyChanged(nameof(CanPlayProxy));
                     OnPropertyChanged(nameof(CanPreview));
-                    runState = ProxyItemState.Done;
+                    runState = ProxyItemState.Created;
                     runPath = result.ProxyPath;
                     ProxyOutcome("Proxy ready (5.1 unavailable here — used stereo): " + System.IO.Path.GetFileName(result.ProxyPath ?? ""));
                     Log("[proxy] done (stereo fallback): " + result.ProxyPath);
@@ -364,8 +364,8 @@ namespace SelreRa.DCP.Host.Avalonia
             int choice = ProxyAudioLayoutIndex;
             // Having no sound reels overrides the choice. For example, choice 1 with zero reels
             // still gives Silent, and any index other than 1 or 2 means 5.1.
-            if (sound.Count == 0 || choice == 2) return ProxyAudioLayout.Silent;
-            return choice == 1 ? ProxyAudioLayout.Stereo : ProxyAudioLayout.Surround51;
+            if (sound.Count == 0 || choice == 2) return ProxyAudioLayout.None;
+            return choice == 1 ? ProxyAudioLayout.LoRoStereo : ProxyAudioLayout.Multichannel51;
         }
 
         private void ProxyOutcome(string message)

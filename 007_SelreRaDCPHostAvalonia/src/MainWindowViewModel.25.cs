@@ -93,7 +93,7 @@ public partial class MainWindowViewModel : ObservableObject
                 // reported as Canceled instead of Failed.
                 if (encodeResult.Ok) done++; else if (!cts.IsCancellationRequested) errors++;
                 ProxyRunItemFinished(current - 1,
-                    cts.IsCancellationRequested && !encodeResult.Ok ? ProxyItemState.Canceled : !encodeResult.Ok ? ProxyItemState.Failed : encodeResult.Cached ? ProxyItemState.Recycled : ProxyItemState.Linked,
+                    cts.IsCancellationRequested && !encodeResult.Ok ? ProxyItemState.Canceled : !encodeResult.Ok ? ProxyItemState.Failed : encodeResult.Cached ? ProxyItemState.AlreadyCurrent : ProxyItemState.Created,
                     encodeResult.Path, encodeResult.Error);
                 // Re-classify after each encode so the item shows its real state rather than
                 // Working, whether it succeeded or failed.

@@ -209,8 +209,8 @@ namespace SelreRa.DCP.Host.Avalonia
                 // Layout index 2 means no audio; with no sound files selected, audio is off
                 // whatever the index says.
                 if (sound.Count == 0 || idx == 2) audioLayout = ProxyAudioLayout.None;
-                else if (idx == 1) audioLayout = ProxyAudioLayout.Stereo;
-                else audioLayout = ProxyAudioLayout.FiveDotOne;
+                else if (idx == 1) audioLayout = ProxyAudioLayout.LoRoStereo;
+                else audioLayout = ProxyAudioLayout.Multichannel51;
 
                 var progress = new Progress<int>(OnExportProgress);
                 if (preRoll > 0)
@@ -241,7 +241,7 @@ namespace SelreRa.DCP.Host.Avalonia
                     {
                         cleanPath = clean.ProxyPath ?? cleanOutputPath;
                         // The copy sheds its slot when it is complete, not at the whole run's end.
-                        ExportRunItemFinished(0, ProxyItemState.Verified, cleanPath);
+                        ExportRunItemFinished(0, ProxyItemState.Created, cleanPath);
                         Log("[export] clean copy done: " + cleanPath);
                     }
                     else
@@ -252,7 +252,7 @@ namespace SelreRa.DCP.Host.Avalonia
                         recFailed++;
                         if (recLastError == null) recLastError = clean.Error;
                         ExportRunItemFinished(0, cts.IsCancellationRequested
-                            ? ProxyItemState.Cancelled : ProxyItemState.Failed, error: clean.Error);
+                            ? ProxyItemState.Canceled : ProxyItemState.Failed, error: clean.Error);
                         Log("[export] clean copy FAILED: " + clean.Error);
                         if (runCanceled)
                         {
@@ -289,7 +289,7 @@ namespace SelreRa.DCP.Host.Avalonia
                         ExportSlate ? recipient : null);
                     // A failed 5.1 encode is retried in Lo/Ro stereo rather than taking the
                     // export down.
-                    if (!done.Ok && audioLayout == ProxyAudioLayout.FiveDotOne
+                    if (!done.Ok && audioLayout == ProxyAudioLayout.Multichannel51
                         && !cts.IsCancellationRequested
                         && (done.Error ?? "").StartsWith("FFmpeg exited", StringComparison.Ordinal))
                     {
@@ -298,7 +298,7 @@ namespace SelreRa.DCP.Host.Avalonia
                         // The layout is changed for the rest of the run, so later copies and their
                         // manifests are encoded and described as stereo without retrying 5.1
                         // again.
-                        audioLayout = ProxyAudioLayout.Stereo;
+                        audioLayout = ProxyAudioLayout.LoRoStereo;
                         stereoFallback = true;
                         done = await CompressClassicProxyAsync(outPath, compositor,
                             audioLayout, ExportSlate ? recipient : null);
@@ -307,7 +307,7 @@ namespace SelreRa.DCP.Host.Avalonia
                     {
                         Log("[export] FAILED" + (perRecipient ? " for " + recipient : "") + ": " + done.Error);
                         ExportRunItemFinished(itemIndex, cts.IsCancellationRequested
-                            ? ProxyItemState.Cancelled : ProxyItemState.Failed, error: done.Error);
+                            ? ProxyItemState.Canceled : ProxyItemState.Failed, error: done.Error);
                         runCanceled = cts.IsCancellationRequested;
                         recFailed++;
                         if (recLastError == null) recLastError = done.Error;
@@ -316,7 +316,7 @@ namespace SelreRa.DCP.Host.Avalonia
                         break;
                     }
                     string outFile = done.ProxyPath ?? outPath;
-                    ExportRunItemFinished(itemIndex, ProxyItemState.Verified, outFile);
+                    ExportRunItemFinished(itemIndex, ProxyItemState.Created, outFile);
                     Log("[export] done" + (stereoFallback ? " (stereo fallback)" : "") + ": " + outFile);
                     recipientsDone++;
                     lastWrittenPath = outFile;
@@ -388,7 +388,7 @@ namespace SelreRa.DCP.Host.Avalonia
                                         ExportContainerExt,
                                         (new[] { "full", "1/2", "1/4", "1/8", "1/16", "1/32" })[lowres],
                                         audioLayout == ProxyAudioLayout.None ? "none"
-                                            : audioLayout == ProxyAudioLayout.Stereo ? "Lo/Ro stereo" : "5.1 surround",
+                                            : audioLayout == ProxyAudioLayout.LoRoStereo ? "Lo/Ro stereo" : "5.1 surround",
                                         overlays,
                                         recFields.Recipient,
                                         // stamped values, not a second formatting pass: the

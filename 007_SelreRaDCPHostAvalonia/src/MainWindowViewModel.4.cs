@@ -107,8 +107,8 @@ public partial class MainWindowViewModel : ObservableObject
         // This must match the layout rule used in the batch encode, so the forecast describes the
         // same output: no sound or index 2 means silent, index 1 means stereo, anything else means
         // 5.1.
-        ProxyAudioLayout resolved = !hasSound || layout == 2 ? ProxyAudioLayout.Silent
-            : layout == 1 ? ProxyAudioLayout.StereoPair : ProxyAudioLayout.Surround51;
+        ProxyAudioLayout resolved = !hasSound || layout == 2 ? ProxyAudioLayout.None
+            : layout == 1 ? ProxyAudioLayout.LoRoStereo : ProxyAudioLayout.Multichannel51;
         return new ProxySizeInput(durationMs / 1000.0, fps, w, h, ProxyLowresPref(), ProxyRecipe, resolved, ProxySpaceCheck.ParseChannelCount(audio));
     }
 
@@ -224,22 +224,22 @@ public partial class MainWindowViewModel : ObservableObject
             // Items with no sound essence always encode silent, whatever the chosen layout. Index
             // 2 means silent and index 1 means stereo; anything else means 5.1.
             ProxyAudioLayout layoutChoice = sound.Count == 0 || layout == 2
-                ? ProxyAudioLayout.Silent
-                : layout == 1 ? ProxyAudioLayout.StereoPair : ProxyAudioLayout.Surround51;
+                ? ProxyAudioLayout.None
+                : layout == 1 ? ProxyAudioLayout.LoRoStereo : ProxyAudioLayout.Multichannel51;
             var result = await Task.Run(() => gen.GenerateAsync(picture, full, cplIndex, proxyDir,
                 ProxyLowresPref(), progress: null, soundMxfPaths: sound, audioLayout: layoutChoice,
                 cplTitle: cplTitle, cplUuid: cplUuid, ct: ct, totalFrames: ProxyRunFrames()), ct);
 
             // Retry as stereo only once, only for a 5.1 layout, only when FFmpeg itself exited
             // with an error, and never after cancellation.
-            if (!result.Ok && layoutChoice == ProxyAudioLayout.Surround51 && !ct.IsCancellationRequested)
+            if (!result.Ok && layoutChoice == ProxyAudioLayout.Multichannel51 && !ct.IsCancellationRequested)
             {
                 // 5.1 → stereo cascade, once per item.
                 if ((result.Error ?? "").StartsWith("FFmpeg exited", StringComparison.Ordinal))
                 {
                     Log($"[batch] {item.Title}: 5.1 failed, retrying stereo");
                     result = await Task.Run(() => gen.GenerateAsync(picture, full, cplIndex, proxyDir,
-                        ProxyLowresPref(), progress: null, soundMxfPaths: sound, audioLayout: ProxyAudioLayout.StereoPair,
+                        ProxyLowresPref(), progress: null, soundMxfPaths: sound, audioLayout: ProxyAudioLayout.LoRoStereo,
                         cplTitle: cplTitle, cplUuid: cplUuid, ct: ct, totalFrames: ProxyRunFrames()), ct);
                 }
             }

@@ -258,10 +258,10 @@ public partial class MainWindowViewModel : ObservableObject
         var meta = _lastMeta;
         (int w, int h) = ProxySpaceCheck.ParseFrameSize(meta?.PictureFormat);
         int mi = ProxyAudioLayoutIndex;
-        // Index 2 means no sound and index 1 means mono. Any other index takes the first stereo
-        // pair. A package without sound is always None, whatever is selected.
+        // Index 2 means no sound and index 1 means Lo/Ro stereo. Any other index takes 5.1. A
+        // package without sound is always None, whatever is selected.
         ProxyAudioLayout layout = !hasSound || mi == 2 ? ProxyAudioLayout.None
-            : mi == 1 ? ProxyAudioLayout.Mono : ProxyAudioLayout.FirstStereoPair;
+            : mi == 1 ? ProxyAudioLayout.LoRoStereo : ProxyAudioLayout.Multichannel51;
         long need = ProxySpaceCheck.EstimateBytes(new ProxySizeInput(
             seconds: (meta?.DurationMs ?? 0) / 1000.0, fps: meta?.Fps ?? 0, sourceW: w, sourceH: h,
             lowres: lowres, recipe: recipe, layout: layout,

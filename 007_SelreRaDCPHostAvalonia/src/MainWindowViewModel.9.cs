@@ -455,10 +455,10 @@ public partial class MainWindowViewModel : ObservableObject
     // exports immediately.
     private async Task EnsureLoudnessForReportAsync(DcpCheckReport report)
     {
-        // Paths are compared after CanonPath, and a negative SelectedCplIndex counts as
+        // Paths are compared after Norm, and a negative SelectedCplIndex counts as
         // composition 0, so "no selection" matches a report run on the first CPL.
         bool ReportIsCurrent() =>
-            string.Equals(Bridge.CanonPath(SourcePath), Bridge.CanonPath(report.FolderPath), StringComparison.Ordinal)
+            string.Equals(HostAppBridge.Norm(SourcePath), HostAppBridge.Norm(report.FolderPath), StringComparison.Ordinal)
             && Math.Max(0, SelectedCplIndex) == report.CplIndex;
         // This is true only when PerReel exists and every entry is non-null with a Loudness
         // result. An empty PerReel counts as fully measured.
