@@ -98,7 +98,7 @@ public partial class MainWindowViewModel : ObservableObject
             // A cache hit skips Task.Run entirely. Progress then stays at 0 and cancellation
             // cannot interrupt it.
             AudioAnalysis result = cached ?? await Task.Run(
-                () => SelreRa.Avalonia.Common.AudioAnalyzer.Analyze(factory(), sound, progress, cts.Token), cts.Token);
+                () => DcpAudioAnalysis.Analyze(sound, factory, progress, cts.Token), cts.Token);
             if (cached is null)
             {
                 // Cache when finished — so an analysis that is then rejected (the
