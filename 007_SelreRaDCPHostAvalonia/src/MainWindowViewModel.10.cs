@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using SelreRa.Avalonia.Common.Views;
 using SelreRa.Core.DCP;
 using Debug = System.Diagnostics.Debug;
 using AvaloniaDispatcher = global::Avalonia.Threading.Dispatcher;

@@ -589,7 +589,7 @@ namespace SelreRa.DCP.Host.Avalonia
                 ProxySidecar sidecar = ProxySidecar.Load(row.FilePath);
                 // A missing or unreadable sidecar means the proxy is kept. Only a source confirmed
                 // missing now is reclaimed.
-                if (sidecar == null || sidecar.CheckSource(out _) != ProxySourceState.Missing) continue;
+                if (sidecar == null || sidecar.CheckSource(out _) != ProxySourceState.Orphaned) continue;
                 try
                 {
                     string sidecarPath = ProxySidecar.SidecarPathFor(row.FilePath);

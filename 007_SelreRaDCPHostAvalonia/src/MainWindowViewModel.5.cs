@@ -15,7 +15,6 @@ using SelreRa.Avalonia.Common.Shell;
 using SelreRa.Core.Audio;
 using SelreRa.Core.DCP;
 using SelreRa.Core.Imaging;
-using SelreRa.Core.Onboarding;
 using SelreRa.Core.Review;
 using SelreRa.Core.TimedText;
 

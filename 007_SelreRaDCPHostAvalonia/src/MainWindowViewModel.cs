@@ -9,7 +9,6 @@ using Avalonia;
 using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using SelreRa.Agent.Kernel;
 using SelreRa.Asdcp;
 using SelreRa.Avalonia.Common;
 using SelreRa.Core.Audio;

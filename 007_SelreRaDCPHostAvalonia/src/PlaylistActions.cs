@@ -1,7 +1,7 @@
 using Avalonia.Threading;
 using SelreRa.Agent;
 using SelreRa.Core.DCP;
-using SelreRa.Core.Imaging.TestPatterns;
+using static SelreRa.Core.Imaging.TestPatterns;
 
 namespace SelreRa.DCP.Host.Avalonia;
 

@@ -103,7 +103,7 @@ public static class ProxyLibrary
             return new ProxyLibraryRow
             {
                 FilePath = mov, SizeBytes = size, IsActive = active, HasSidecar = false,
-                Binding = openCplUuid != null ? ProxyBinding.Unknown : null,
+                Binding = openCplUuid != null ? ProxyBinding.Unverifiable : null,
                 BindReason = "it has no readable record of the composition it was made from; regenerate it.",
                 Title = Path.GetFileName(mov),
                 Detail = $"({why} · {FmtSize(size)} · provenance unknown)",
@@ -115,9 +115,9 @@ public static class ProxyLibrary
         isCurrent = curNorm.Length > 0
             && string.Equals(NormalizeDir(sc.SourceDcpFolder), curNorm, StringComparison.OrdinalIgnoreCase);
         ProxySourceState src = sc.CheckSource(out string why_);
-        bool stale   = src == ProxySourceState.Changed;
-        bool orphaned = src == ProxySourceState.Missing;
-        bool offline = src == ProxySourceState.Unverifiable;
+        bool stale   = src == ProxySourceState.Stale;
+        bool orphaned = src == ProxySourceState.Orphaned;
+        bool offline = src == ProxySourceState.Offline;
         string offlineReason = offline ? why_ : "";
         // Clearing the reason here keeps StaleReason empty unless the source actually changed;
         // offline proofs carry their reason in OfflineReason instead.

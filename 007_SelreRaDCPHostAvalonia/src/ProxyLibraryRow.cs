@@ -24,20 +24,20 @@ public sealed class ProxyLibraryRow
     public ProxyBinding? Binding { get; init; }
     public string BindReason { get; init; } = "";
 
-    public bool IsBoundToOpen => Binding == ProxyBinding.Open;
+    public bool IsBoundToOpen => Binding == ProxyBinding.Matches;
 
     /// <summary>
     /// A stale proxy never counts as locked, so the stale reason always wins over the binding
     /// reason.
     /// </summary>
-    public bool IsLocked => !IsStale && Binding is { } binding && binding != ProxyBinding.Open;
+    public bool IsLocked => !IsStale && Binding is { } binding && binding != ProxyBinding.Matches;
 
     public string LockText => IsLocked ? BindReason : "";
 
     /// <summary>
     /// Activation needs a proxy that is not stale and is either unbound or bound to Open.
     /// </summary>
-    public bool CanActivate => !IsStale && (Binding is null || Binding == ProxyBinding.Open);
+    public bool CanActivate => !IsStale && (Binding is null || Binding == ProxyBinding.Matches);
 
     /// <summary>
     /// Checks run in the same order as CanActivate, so the tip names the reason that blocks
@@ -51,7 +51,7 @@ public sealed class ProxyLibraryRow
             {
                 return "Blocked: " + StaleReason + " Regenerate the proxy from the package as it is now.";
             }
-            if (Binding is { } binding && binding != ProxyBinding.Open)
+            if (Binding is { } binding && binding != ProxyBinding.Matches)
             {
                 return "Locked to its own composition: " + BindReason;
             }
