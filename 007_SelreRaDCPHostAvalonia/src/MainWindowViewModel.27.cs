@@ -221,6 +221,9 @@ public partial class MainWindowViewModel
         }, ResultsHold);
     }
 
+    /// <summary>The review-copy export, as the window's Export button and the agent start it.</summary>
+    internal Task RunExportAsync() => ExportAsync();
+
     // ---------------------------------------------------------------
     // DCNC
     // ---------------------------------------------------------------

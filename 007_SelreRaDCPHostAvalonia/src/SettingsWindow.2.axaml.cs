@@ -19,7 +19,7 @@ public partial class SettingsWindow : Window
     /// </summary>
     public SettingsWindow(MainWindow main) {
         InitializeComponent();
-        DataContext = main;
+        _main = main; DataContext = main.DataContext;
         main.DataContextChanged += (_, _) => DataContext = ((StyledElement)main).DataContext;
         // Any key recording in progress is stopped before the close is cancelled, so a hidden
         // window never keeps capturing keys.

@@ -1,0 +1,1046 @@
+using System.Diagnostics;
+using System.Globalization;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Media;
+using Avalonia.Media.Imaging;
+using Avalonia.Platform;
+using Avalonia.Platform.Storage;
+using Avalonia.Threading;
+using SelreRa.Agent;
+using SelreRa.Avalonia.Common;
+using SelreRa.Avalonia.Common.Agent;
+using SelreRa.Avalonia.Common.Controls;
+using SelreRa.Avalonia.Common.Shell;
+using SelreRa.Core.Common;
+using SelreRa.Core.DCP;
+using SelreRa.Core.Imaging;
+using SelreRa.Core.Keys;
+using SelreRa.Core.Updates;
+
+namespace SelreRa.DCP.Host.Avalonia;
+
+/// <summary>
+/// The program's window: the package bar, the tabs the view model names, and the preview player.
+/// It owns the agent bridge, the playlist actions and the agent host, and is the player they drive.
+/// </summary>
+public partial class MainWindow : Window, IViewerOps
+{
+    private const string ProductName = "SelreRa DCP";
+
+    private MainWindowViewModel? _vm;
+    private HostAppBridge? _bridge;
+    private PlaylistActions? _playlist;
+    private AgentHost? _agentHost;
+    private UpdateController? _updates;
+    private SettingsWindow? _settings;
+
+    // The preview player: one frame decoded at a time from the composition's picture reels.
+    private DcpStillFrame? _still;
+    private long _frame;
+    private bool _playing;
+    private DispatcherTimer? _playTimer;
+    private RaldenixImage? _shown;
+    private long _shownFrame = -1;
+    private string? _blocked;
+    private string _previewNote = "";
+    private bool _decoding;
+    private long _decodeSerial;
+    private bool _sliderFromCode;
+    private readonly List<(long AtMs, double DecodeMs, bool Late)> _health = new();
+    private readonly Stopwatch _clock = Stopwatch.StartNew();
+    private string? _surroundBefore;
+
+    /// <summary>Appended to the window title, e.g. the evaluation notice.</summary>
+    public string TitleSuffix { get; set; } = "";
+
+    public MainWindow()
+    {
+        InitializeComponent();
+        DataContextChanged += (_, _) => Attach(DataContext as MainWindowViewModel);
+        PreviewSlider.PropertyChanged += (_, e) =>
+        {
+            if (e.Property == RangeBase.ValueProperty && !_sliderFromCode) Seek((long)PreviewSlider.Value);
+        };
+        KeyDown += OnKeyDown;
+        Closed += (_, _) => OnClosedCleanup();
+        ApplySurround();
+    }
+
+    // ---------------------------------------------------------------
+    // VIEW MODEL
+    // ---------------------------------------------------------------
+
+    private void Attach(MainWindowViewModel? vm)
+    {
+        if (ReferenceEquals(vm, _vm)) return;
+        if (_vm is { } old)
+        {
+            old.CompositionChanged -= OnCompositionChanged;
+            old.CompositionForgotten -= OnCompositionForgotten;
+            old.ItemReplaced -= OnItemReplaced;
+            old.PlaylistStructureChanged -= UpdateWindowTitle;
+            old.CheckUpdatesOnStartupApplied -= OnCheckUpdatesOnStartupApplied;
+            old.PropertyChanged -= OnVmPropertyChanged;
+            old.ChooseReviewForTitle = null;
+        }
+        _vm = vm;
+        if (vm == null) return;
+        vm.CompositionChanged += OnCompositionChanged;
+        vm.CompositionForgotten += OnCompositionForgotten;
+        vm.ItemReplaced += OnItemReplaced;
+        vm.PlaylistStructureChanged += UpdateWindowTitle;
+        vm.CheckUpdatesOnStartupApplied += OnCheckUpdatesOnStartupApplied;
+        vm.PropertyChanged += OnVmPropertyChanged;
+        vm.ChooseReviewForTitle = AskReviewForTitleAsync;
+
+        _playlist = new PlaylistActions(vm, () => vm.DeckNow, ShowState, PreflightAsync, vm.Log);
+        _bridge = new HostAppBridge(vm, () => vm.DeckNow, () => PersonModal.IsOpen,
+            OpenPackage, vm.Log, _playlist, this);
+        StartAgentHost(vm);
+        StartUpdates(vm);
+        LoadKeys();
+        UpdateWindowTitle();
+    }
+
+    private void OnVmPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName is nameof(MainWindowViewModel.SourcePath) or nameof(MainWindowViewModel.HasMetadata))
+            UpdateWindowTitle();
+        if (e.PropertyName == nameof(MainWindowViewModel.ActiveTab) && _vm?.IsPreviewTab == true)
+            ShowFrameAt(_frame);
+    }
+
+    private void OnCompositionChanged()
+    {
+        StopPlayback();
+        _still?.Dispose();
+        _still = null;
+        _frame = 0;
+        _shown = null;
+        _shownFrame = -1;
+        _blocked = null;
+        var total = Math.Max(1, _vm?.CompositionFrames ?? 1);
+        _sliderFromCode = true;
+        PreviewSlider.Maximum = Math.Max(0, total - 1);
+        PreviewSlider.Value = 0;
+        _sliderFromCode = false;
+        if (_vm?.IsPreviewTab == true) ShowFrameAt(0);
+        UpdateWindowTitle();
+    }
+
+    private void OnCompositionForgotten()
+    {
+        StopPlayback();
+        _still?.Dispose();
+        _still = null;
+        _shown = null;
+        _shownFrame = -1;
+        PreviewImage.Source = null;
+        PreviewSubtitle.Text = "";
+        UpdateWindowTitle();
+    }
+
+    /// <summary>A placeholder row was replaced once its folder was read: a selection on it follows to the new row.</summary>
+    private void OnItemReplaced(PlaylistItem before, PlaylistItem after)
+    {
+        if (_vm != null && ReferenceEquals(_vm.SelectedPlaylistItem, before)) _vm.SelectedPlaylistItem = after;
+    }
+
+    private void OnCheckUpdatesOnStartupApplied(bool on)
+    {
+        if (_updates != null) _updates.CheckOnStartup = on;
+    }
+
+    public void UpdateWindowTitle()
+    {
+        string title = ProductName;
+        var src = _vm?.SourcePath?.Trim() ?? "";
+        if (src.Length > 0) title += " — " + Path.GetFileName(src.TrimEnd('/', '\\'));
+        if (_vm?.HasUnsavedPlaylist == true) title += " •";
+        Title = title + TitleSuffix;
+    }
+
+    private void OpenPackage(string path)
+    {
+        if (_vm != null) _vm.SourcePath = path;
+    }
+
+    private async Task<bool?> AskReviewForTitleAsync(string existing, string fresh, CancellationToken ct)
+    {
+        var tcs = new TaskCompletionSource<bool?>();
+        var dialog = new Window
+        {
+            Title = "Review for this title",
+            Width = 460,
+            SizeToContent = SizeToContent.Height,
+            WindowStartupLocation = WindowStartupLocation.CenterOwner,
+        };
+        var yes = new Button { Content = "Use that review" };
+        var no = new Button { Content = "Start a new review" };
+        yes.Click += (_, _) => { tcs.TrySetResult(true); dialog.Close(); };
+        no.Click += (_, _) => { tcs.TrySetResult(false); dialog.Close(); };
+        dialog.Closed += (_, _) => tcs.TrySetResult(null);
+        dialog.Content = new StackPanel
+        {
+            Margin = new Thickness(16),
+            Spacing = 12,
+            Children =
+            {
+                new TextBlock
+                {
+                    TextWrapping = TextWrapping.Wrap,
+                    Text = "A review is saved for “" + existing + "”. Use it for “" + fresh + "”?",
+                },
+                new StackPanel { Orientation = global::Avalonia.Layout.Orientation.Horizontal, Spacing = 8, Children = { yes, no } },
+            },
+        };
+        using var reg = ct.Register(() => Dispatcher.UIThread.Post(dialog.Close));
+        await dialog.ShowDialog(this);
+        return await tcs.Task;
+    }
+
+    // ---------------------------------------------------------------
+    // AGENT CONTROL AND UPDATES
+    // ---------------------------------------------------------------
+
+    private void StartAgentHost(MainWindowViewModel vm)
+    {
+        if (_agentHost != null || _bridge == null) return;
+        try
+        {
+            var server = new AgentService(new AgentServerOptions
+            {
+                ResourceAssembly = typeof(MainWindow).Assembly,
+                Bridge = _bridge,
+            });
+            var chip = new AgentStatusChip();
+            AgentChipHost.Content = chip;
+            _agentHost = new AgentHost(server, new AgentApp(this, vm), chip, DcpAgentLicence.Allows);
+        }
+        catch (Exception ex)
+        {
+            vm.Log("[agent] agent control is not available: " + ex.Message);
+        }
+    }
+
+    /// <summary>The agent host's Agent Control menu entries, for the window's own menu.</summary>
+    internal IReadOnlyList<AgentMenuEntry> AgentMenuEntries() =>
+        _agentHost?.MenuEntries() ?? Array.Empty<AgentMenuEntry>();
+
+    internal AgentHost? AgentHostNow => _agentHost;
+
+    private void StartUpdates(MainWindowViewModel vm)
+    {
+        if (_updates != null) return;
+        _updates = new UpdateController(new UpdateHostConfig
+        {
+            ProductName = ProductName,
+            Source = new UpdateSource("dcp", BuildVariant.IsMarkedAgentBuild ? "agent" : "",
+                BuildVariant.UpdateFeedUrl, "https://downloads.example/downloads/SelreRa-DCP.dmg"),
+            RunningVersion = AboutWindow.Version,
+            Owner = () => this,
+            Status = s => vm.Status = s,
+            Log = vm.Log,
+        });
+        _updates.Attach(this);
+    }
+
+    public void CheckForUpdates() => _updates?.CheckForUpdates();
+
+    /// <summary>What AgentHost needs from the program it sits in.</summary>
+    private sealed class AgentApp : IAgentHostApp
+    {
+        private readonly MainWindow _window;
+        private readonly MainWindowViewModel _vm;
+
+        public AgentApp(MainWindow window, MainWindowViewModel vm)
+        {
+            _window = window;
+            _vm = vm;
+        }
+
+        public Window Window => _window;
+        public bool DevBuild => !SelreRa.Avalonia.Common.BuildVariant.IsPackaged;
+        public string FallbackLogPath => SessionLog.Path;
+        public string? Status { get => _vm.Status; set => _vm.Status = value ?? ""; }
+        public void Log(string line) => _vm.Log(line);
+
+        public string WhatItCanDo(AgentTier tier) => tier switch
+        {
+            AgentTier.Read => "read what the window shows: the open package, its results, the viewer's frame and the playlist",
+            AgentTier.Operate or AgentTier.Full => "open packages, run validations, drive the viewer and the playlist, and export reports",
+            _ => "do nothing",
+        };
+    }
+
+    private AppShowState ShowState()
+    {
+        var vm = _vm!;
+        var current = vm.PlayoutIndex >= 0 && vm.PlayoutIndex < vm.Playlist.Count ? vm.Playlist[vm.PlayoutIndex] : null;
+        return new AppShowState(
+            vm.IsPlayingOut ? "playing" : "idle",
+            vm.PlayoutIndex,
+            vm.Playlist.Count,
+            current?.Title ?? "",
+            vm.PlayoutShowActive ? "show" : vm.PlayoutActive ? "item" : "",
+            null,
+            null,
+            vm.TransportLocked,
+            vm.ShowPreparing,
+            vm.PlayoutStatus ?? "",
+            "",
+            vm.PlaylistVersion);
+    }
+
+    /// <summary>The show preflight: each DCP row is read again, and every row that will not play is a problem.</summary>
+    private async Task<(IReadOnlyList<ShowPreflightProblem> Problems, long Version, int Items)> PreflightAsync(bool fresh)
+    {
+        var vm = _vm!;
+        if (fresh)
+        {
+            vm.RepreflightPlaylist();
+            for (int i = 0; i < 100 && vm.Playlist.Any(p => p.IsDcp && p.PreflightNote == null && !p.PreflightOk); i++)
+                await Task.Delay(50);
+        }
+        var problems = new List<ShowPreflightProblem>();
+        for (int i = 0; i < vm.Playlist.Count; i++)
+        {
+            var it = vm.Playlist[i];
+            if (it.IsDcp && !it.PreflightOk)
+                problems.Add(new ShowPreflightProblem(i, it.Title, it.PreflightNote ?? "not checked", true));
+        }
+        return (problems, vm.PlaylistVersion, vm.Playlist.Count);
+    }
+
+    // ---------------------------------------------------------------
+    // THE PREVIEW PLAYER (IViewerOps)
+    // ---------------------------------------------------------------
+
+    private DcpStillFrame? Still()
+    {
+        var vm = _vm;
+        if (vm?.MxfReaderFactory is not { } factory) return null;
+        var paths = vm.PictureMxfPaths;
+        if (paths.Count == 0) return null;
+        if (_still == null || !_still.IsFor(paths))
+        {
+            _still?.Dispose();
+            _still = new DcpStillFrame(factory, paths);
+        }
+        return _still;
+    }
+
+    private long TotalFrames => Math.Max(0, _vm?.CompositionFrames ?? 0);
+    private double Fps => _vm?.CompositionFps is > 0 and var f ? f : 24;
+
+    /// <summary>Decodes the frame off the UI thread and shows it; a newer request supersedes an older one.</summary>
+    private void ShowFrameAt(long frame)
+    {
+        var still = Still();
+        if (still == null)
+        {
+            _blocked = _vm?.HasEssence == true ? "The picture reader is not available." : null;
+            PreviewBlocked.Text = _blocked ?? "";
+            PreviewBlocked.IsVisible = _blocked != null;
+            return;
+        }
+        long total = TotalFrames;
+        if (total > 0) frame = Math.Clamp(frame, 0, total - 1);
+        _frame = frame;
+        UpdateTransport();
+        if (_decoding && _playing) return;
+        long serial = ++_decodeSerial;
+        _decoding = true;
+        long started = _clock.ElapsedMilliseconds;
+        int lowres = _playing ? 1 : 0;
+        Task.Run(() =>
+        {
+            var img = still.Decode(frame, lowres, false, out string? why);
+            return (img, why);
+        }).ContinueWith(t => Dispatcher.UIThread.Post(() =>
+        {
+            _decoding = false;
+            if (serial != _decodeSerial) return;
+            var (img, why) = t.IsFaulted ? (null, t.Exception?.GetBaseException().Message) : t.Result;
+            double ms = _clock.ElapsedMilliseconds - started;
+            _health.Add((_clock.ElapsedMilliseconds, ms, _playing && ms > 1000.0 / Fps));
+            if (_health.Count > 2000) _health.RemoveRange(0, 1000);
+            if (img == null)
+            {
+                _blocked = why ?? "The frame could not be decoded.";
+                PreviewBlocked.Text = _blocked;
+                PreviewBlocked.IsVisible = true;
+                return;
+            }
+            _blocked = null;
+            PreviewBlocked.IsVisible = false;
+            _shown = img;
+            _shownFrame = frame;
+            PreviewImage.Source = ToBitmap(img);
+        }));
+    }
+
+    private static WriteableBitmap ToBitmap(RaldenixImage img)
+    {
+        var bmp = new WriteableBitmap(new PixelSize(img.Width, img.Height), new Vector(96, 96),
+            PixelFormat.Bgra8888, AlphaFormat.Opaque);
+        using var fb = bmp.Lock();
+        for (int y = 0; y < img.Height; y++)
+            System.Runtime.InteropServices.Marshal.Copy(img.Pixels, y * img.Stride, fb.Address + y * fb.RowBytes,
+                Math.Min(img.Width * 4, fb.RowBytes));
+        return bmp;
+    }
+
+    private void UpdateTransport()
+    {
+        _sliderFromCode = true;
+        PreviewSlider.Maximum = Math.Max(0, TotalFrames - 1);
+        PreviewSlider.Value = _frame;
+        _sliderFromCode = false;
+        PreviewTimecode.Text = Timecode(_frame);
+        PlayButton.Content = _playing ? "Pause" : "Play";
+        PreviewNoteText.Text = _previewNote;
+    }
+
+    private string Timecode(long frame)
+    {
+        int fps = Math.Max(1, (int)Math.Round(Fps));
+        long s = frame / fps;
+        return string.Format(CultureInfo.InvariantCulture, "{0:00}:{1:00}:{2:00}:{3:00}",
+            s / 3600, s / 60 % 60, s % 60, frame % fps);
+    }
+
+    private void Seek(long frame)
+    {
+        ShowFrameAt(frame);
+    }
+
+    private void Play()
+    {
+        if (_playing || Still() == null) return;
+        if (TotalFrames > 0 && _frame >= TotalFrames - 1) _frame = 0;
+        _playing = true;
+        long startFrame = _frame;
+        long startMs = _clock.ElapsedMilliseconds;
+        _playTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(1000.0 / Fps) };
+        _playTimer.Tick += (_, _) =>
+        {
+            long due = startFrame + (long)((_clock.ElapsedMilliseconds - startMs) * Fps / 1000.0);
+            if (TotalFrames > 0 && due >= TotalFrames)
+            {
+                StopPlayback();
+                ShowFrameAt(TotalFrames - 1);
+                return;
+            }
+            if (due != _frame) ShowFrameAt(due);
+        };
+        _playTimer.Start();
+        UpdateTransport();
+    }
+
+    private void StopPlayback()
+    {
+        _playTimer?.Stop();
+        _playTimer = null;
+        if (!_playing) return;
+        _playing = false;
+        UpdateTransport();
+        ShowFrameAt(_frame);
+    }
+
+    public AppViewerState ViewerState()
+    {
+        var vm = _vm;
+        string? src = string.IsNullOrWhiteSpace(vm?.SourcePath) ? null : vm!.SourcePath;
+        return new AppViewerState(src ?? "", Math.Max(0, vm?.SelectedCplIndex ?? 0),
+            _still != null ? "direct" : "none", _playing, _frame, TotalFrames, Fps, Timecode(_frame),
+            _playing ? 1 : 0, false, _previewNote, _blocked ?? "");
+    }
+
+    public void ShowViewer()
+    {
+        _vm?.SelectTabCommand.Execute("Preview");
+        ShowFrameAt(_frame);
+    }
+
+    public void ViewerCommand(ViewerCommand command)
+    {
+        switch (command.Action)
+        {
+            case "play":
+            case "shuttle":
+                Play();
+                break;
+            case "pause":
+                StopPlayback();
+                break;
+            case "seek":
+                StopPlayback();
+                Seek(command.Frame ?? 0);
+                break;
+            case "step":
+                StopPlayback();
+                Seek(_frame + (command.Frames ?? 1));
+                break;
+        }
+    }
+
+    public bool TryGrabViewer(out RaldenixImage image, out long frame)
+    {
+        image = _shown!;
+        frame = _shownFrame;
+        return _shown != null;
+    }
+
+    public RaldenixImage? CaptureWindow()
+    {
+        int w = (int)Math.Round(Bounds.Width), h = (int)Math.Round(Bounds.Height);
+        if (w <= 0 || h <= 0 || !IsVisible) return null;
+        using var rtb = new RenderTargetBitmap(new PixelSize(w, h));
+        rtb.Render(this);
+        var pixels = new byte[w * h * 4];
+        unsafe
+        {
+            fixed (byte* p = pixels)
+                rtb.CopyPixels(new PixelRect(0, 0, w, h), (nint)p, pixels.Length, w * 4);
+        }
+        return new RaldenixImage(w, h, pixels);
+    }
+
+    public AppPlaybackHealth ViewerHealth(double windowSeconds)
+    {
+        long from = _clock.ElapsedMilliseconds - (long)(windowSeconds * 1000);
+        var recent = _health.Where(h => h.AtMs >= from).ToList();
+        double target = Fps;
+        double? avg = recent.Count > 0 ? recent.Average(h => h.DecodeMs) : null;
+        double? max = recent.Count > 0 ? recent.Max(h => h.DecodeMs) : null;
+        double? capacity = avg is > 0 ? 1000.0 / avg : null;
+        double? shown = recent.Count > 1 ? (recent.Count - 1) * 1000.0 / Math.Max(1, recent[^1].AtMs - recent[0].AtMs) : null;
+        double? gap = recent.Count > 1 ? recent.Zip(recent.Skip(1), (a, b) => (double)(b.AtMs - a.AtMs)).Max() : null;
+        int late = recent.Count(h => h.Late);
+        var kind = recent.Count < 5 ? PlaybackHealthKind.NotEnoughData
+            : capacity >= target ? PlaybackHealthKind.KeepsUp
+            : capacity >= target * 0.8 ? PlaybackHealthKind.Marginal
+            : PlaybackHealthKind.CantKeepUp;
+        string headline = kind switch
+        {
+            PlaybackHealthKind.KeepsUp => "Decoding keeps up with " + target.ToString("0.##", CultureInfo.InvariantCulture) + " fps.",
+            PlaybackHealthKind.Marginal => "Decoding only just keeps up.",
+            PlaybackHealthKind.CantKeepUp => "Decoding cannot keep up at full resolution.",
+            _ => "Not enough frames were shown to judge playback.",
+        };
+        var causes = kind == PlaybackHealthKind.CantKeepUp
+            ? new[] { "each frame takes " + (avg ?? 0).ToString("0", CultureInfo.InvariantCulture) + " ms to decode" }
+            : Array.Empty<string>();
+        var advice = kind == PlaybackHealthKind.CantKeepUp
+            ? new[] { "Make a proxy (Tools › Proxies) and play that." }
+            : Array.Empty<string>();
+        return new AppPlaybackHealth(_still != null ? "direct" : "none", _playing, windowSeconds, shown, target, late,
+            gap, null, null, 0, avg, max, capacity, kind.ToString(), headline, causes, advice);
+    }
+
+    public async Task<AppPlaybackHealth> ViewerTestAsync(CancellationToken ct)
+    {
+        long back = _frame;
+        _health.Clear();
+        Play();
+        try { await Task.Delay(TimeSpan.FromSeconds(3), ct); }
+        finally
+        {
+            StopPlayback();
+            Seek(back);
+        }
+        return ViewerHealth(3) with { TestPlayback = true };
+    }
+
+    public async Task<FrameSaveOutcome> SaveFrameAsync(FrameSaveRequest request)
+    {
+        if (_shown is not { } img) throw new FrameSaveRefusedException("There is no picture on screen to save.");
+        var info = new FrameStillInfo(_vm?.SourcePath ?? "", Timecode(_shownFrame), _shownFrame, Fps,
+            ProductName + " " + AboutWindow.Version, Path.GetFileName((_vm?.SourcePath ?? "").TrimEnd('/', '\\')));
+        var picture = request.BurnIn ? FrameStill.WithBurnIn(img, info, DateTime.Now) : img;
+        byte[] bytes = FrameStill.Encode(picture, request.Format);
+        Directory.CreateDirectory(request.Folder);
+        string name = SmartNames.DcpReport(_vm?.PackageLeafForNames() ?? "frame", "frame-" + _shownFrame, FrameStill.Extension(request.Format));
+        string path = Path.Combine(request.Folder, name);
+        await File.WriteAllBytesAsync(path, bytes);
+        return new FrameSaveOutcome(path, picture.Width, picture.Height, request.Format, request.Full, request.BurnIn, info);
+    }
+
+    public string? ActivateProxyRow(ProxyLibraryRow row)
+    {
+        if (!row.CanActivate) return row.ActivateTip;
+        _vm?.ActivateProxy(row.FilePath, "library");
+        return null;
+    }
+
+    public void LoadKdmFile(string path) => _vm?.LoadKdm(path);
+
+    private static readonly int[] Buffers = { 0, 8, 16, 24, 48, 96 };
+    public int BufferSetting() => UserPrefs.Get("playback.buffer", 0);
+    public IReadOnlyList<int> BufferChoices() => Buffers;
+    public void SetBuffer(int frames)
+    {
+        UserPrefs.Set("playback.buffer", Buffers.Contains(frames) ? frames : 0);
+        _vm?.Log("[viewer] read-ahead buffer " + (frames == 0 ? "automatic" : frames + " frames"));
+    }
+
+    public async Task<string> SupportZipAsync(string? path)
+    {
+        string target = path ?? Path.Combine(StartFolderForSave(null, false),
+            "SelreRa-DCP-support-" + DateTime.Now.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture) + ".zip");
+        await Task.Run(() =>
+        {
+            if (File.Exists(target)) File.Delete(target);
+            using var zip = System.IO.Compression.ZipFile.Open(target, System.IO.Compression.ZipArchiveMode.Create);
+            if (File.Exists(SessionLog.Path))
+            {
+                using var src = new FileStream(SessionLog.Path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                using var dst = zip.CreateEntry("session.log").Open();
+                src.CopyTo(dst);
+            }
+            using (var w = new StreamWriter(zip.CreateEntry("app-log.txt").Open()))
+                w.Write(_vm?.LogBuffer.Text() ?? "");
+            using (var w = new StreamWriter(zip.CreateEntry("version.txt").Open()))
+                w.Write(AboutWindow.VersionLine);
+        });
+        return target;
+    }
+
+    // ---------------------------------------------------------------
+    // SAVE FOLDERS, SETTINGS
+    // ---------------------------------------------------------------
+
+    /// <summary>The folder a save dialog starts in: beside the package when asked and possible, else the last one used.</summary>
+    public static string StartFolderForSave(string? packageFolder, bool besidePackage)
+    {
+        if (besidePackage && !string.IsNullOrWhiteSpace(packageFolder))
+        {
+            var parent = Path.GetDirectoryName(packageFolder.TrimEnd('/', '\\'));
+            if (parent != null && Directory.Exists(parent)) return parent;
+        }
+        var last = UserPrefs.Get("save.lastFolder", "");
+        if (last.Length > 0 && Directory.Exists(last)) return last;
+        var docs = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+        return docs.Length > 0 && Directory.Exists(docs) ? docs : Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+    }
+
+    public void OpenSettings(string tab)
+    {
+        if (_settings == null)
+        {
+            _settings = new SettingsWindow(this);
+            _settings.PageKeyboard.Content = new KeyMapEditor(new KeyMapEditorHost
+            {
+                NewMap = DcpKeyMap.New,
+                Rows = DcpKeyMap.Shortcuts,
+                Sections = DcpShortcuts.Sections,
+                Save = () =>
+                {
+                    Keys.Save(SuiteKeys.Map, null);
+                    return Keys.PathFor(null);
+                },
+                SavedWhere = () => Keys.PathFor(null),
+                ExportName = () => "SelreRa DCP keys.json",
+                Log = s => _vm?.Log(s),
+            });
+            FillSettings();
+        }
+        _settings.ShowTab(tab);
+        if (!_settings.IsVisible) _settings.Show(this);
+        _settings.Activate();
+    }
+
+    private static readonly KeyMapStore Keys = new(AppDataPaths.Root);
+
+    /// <summary>The shortcuts in force: the program's own, with the person's saved changes over them.</summary>
+    private void LoadKeys()
+    {
+        var map = DcpKeyMap.New();
+        foreach (var (file, why) in Keys.Load(map, null))
+            _vm?.Log("[keys] " + file + ": " + why);
+        SuiteKeys.Map = map;
+    }
+
+    private void FillSettings()
+    {
+        if (_settings == null) return;
+        _settings.ProxyDirText.Text = MainWindowViewModel.ResolveProxyDir();
+        _settings.SettingsDeleteProxies.IsChecked = UserPrefs.Get("proxy.deleteOnQuit", false);
+        _settings.DeckLinkReleaseCheck.IsChecked = UserPrefs.Get("decklink.releaseInBackground", true);
+        _settings.VerboseCheck.IsChecked = UserPrefs.Get("log.verbose", false);
+        _settings.SurroundCheck.IsChecked = UserPrefs.Get("viewer.surround.on", false);
+        _settings.SurroundHexBox.Text = UserPrefs.Get("viewer.surround", "#202020");
+        _settings.BufferFramesBox.ItemsSource = Buffers.Select(b => b == 0 ? "Automatic" : b + " frames").ToList();
+        _settings.BufferFramesBox.SelectedIndex = Math.Max(0, Array.IndexOf(Buffers, BufferSetting()));
+        _settings.FourKBox.SelectedIndex = UserPrefs.Get("playback.fourk", 0);
+        _settings.FsControlsIdleBox.SelectedIndex = UserPrefs.Get("viewer.fsControlsIdle", 1);
+        _settings.ProducerTargetBox.SelectedIndex = UserPrefs.Get("producer.target", 0);
+        _settings.DeckLinkFormatBox.SelectedIndex = UserPrefs.Get("decklink.format", 0);
+        FillOvList();
+    }
+
+    private sealed record OvFolderRow(int Number, string Path, bool Offline, string Tip);
+
+    private void FillOvList(int select = -1)
+    {
+        if (_settings == null) return;
+        var list = MainWindowViewModel.LoadOvLocations();
+        _settings.OvList.ItemTemplate ??= new global::Avalonia.Controls.Templates.FuncDataTemplate<OvFolderRow>((_, _) => SettingsWindow.BuildOverlayFolderRow());
+        _settings.OvList.ItemsSource = list.Select((p, i) =>
+        {
+            bool offline = !Directory.Exists(p);
+            return new OvFolderRow(i + 1, p, offline, offline ? p + " is not connected." : p);
+        }).ToList();
+        if (select >= 0 && select < list.Count) _settings.OvList.SelectedIndex = select;
+    }
+
+    internal Task OpenReviewerSheetAsync(string purpose, Window owner)
+    {
+        var vm = _vm;
+        if (vm == null) return Task.CompletedTask;
+        var name = new TextBox { Text = vm.ReviewerName ?? "", Watermark = "Name" };
+        var role = new TextBox { Text = vm.ReviewerRole ?? "", Watermark = "Role" };
+        var company = new TextBox { Text = vm.ReviewerCompany ?? "", Watermark = "Company" };
+        var email = new TextBox { Text = vm.ReviewerEmail ?? "", Watermark = "Email" };
+        var save = new Button { Content = "Save" };
+        var dialog = new Window
+        {
+            Title = purpose == "reviewer" ? "Reviewer" : purpose,
+            Width = 420,
+            SizeToContent = SizeToContent.Height,
+            WindowStartupLocation = WindowStartupLocation.CenterOwner,
+            Content = new StackPanel { Margin = new Thickness(16), Spacing = 8, Children = { name, role, company, email, save } },
+        };
+        save.Click += (_, _) =>
+        {
+            vm.ApplyReviewer(name.Text ?? "", role.Text ?? "", company.Text ?? "", email.Text ?? "", true);
+            dialog.Close();
+        };
+        return dialog.ShowDialog(owner);
+    }
+
+    internal void OnBufferFramesChanged(object? sender, SelectionChangedEventArgs e)
+    {
+        if (sender is ComboBox { SelectedIndex: >= 0 and var i } && i < Buffers.Length) SetBuffer(Buffers[i]);
+    }
+
+    internal void OnFourKChanged(object? sender, SelectionChangedEventArgs e) => StoreIndex(sender, "playback.fourk", "[viewer] 4K decode");
+    internal void OnFsControlsIdleChanged(object? sender, SelectionChangedEventArgs e) => StoreIndex(sender, "viewer.fsControlsIdle", "[viewer] full-screen controls hide");
+    internal void OnProducerTargetChanged(object? sender, SelectionChangedEventArgs e) => StoreIndex(sender, "producer.target", "[monitor] producer monitor target");
+    internal void OnDeckLinkFormatChanged(object? sender, SelectionChangedEventArgs e) => StoreIndex(sender, "decklink.format", "[monitor] video output format");
+
+    private void StoreIndex(object? sender, string key, string what)
+    {
+        if (sender is not ComboBox { SelectedIndex: >= 0 } box) return;
+        UserPrefs.Set(key, box.SelectedIndex);
+        _vm?.Log(what + ": " + (box.SelectedItem is ComboBoxItem { Content: { } c } ? c : box.SelectedItem));
+    }
+
+    internal void OnSurroundSwatch(object? sender, RoutedEventArgs e)
+    {
+        if (sender is not Button { Tag: string hex }) return;
+        UserPrefs.Set("viewer.surround", hex);
+        if (_settings != null) _settings.SurroundHexBox.Text = hex;
+        ApplySurround();
+    }
+
+    internal void SetSurroundOn(bool on)
+    {
+        UserPrefs.Set("viewer.surround.on", on);
+        ApplySurround();
+    }
+
+    internal void OnSurroundChanged(ColourField field, RoutedEventArgs e)
+    {
+        if (Color.TryParse(field.ColourText, out _)) PreviewSurround.Background = new SolidColorBrush(Color.Parse(field.ColourText));
+    }
+
+    internal void OnSurroundPicked()
+    {
+        if (_settings != null && Color.TryParse(_settings.SurroundHexBox.ColourText, out _))
+            UserPrefs.Set("viewer.surround", _settings.SurroundHexBox.ColourText);
+        _surroundBefore = null;
+        ApplySurround();
+    }
+
+    internal void OnSurroundPickerOpened() => _surroundBefore = UserPrefs.Get("viewer.surround", "#202020");
+
+    internal void OnSurroundPickerCancelled()
+    {
+        if (_surroundBefore != null && _settings != null) _settings.SurroundHexBox.Text = _surroundBefore;
+        _surroundBefore = null;
+        ApplySurround();
+    }
+
+    /// <summary>The colour around the picture: the chosen one while the surround is on, else the theme's.</summary>
+    private void ApplySurround()
+    {
+        string hex = UserPrefs.Get("viewer.surround", "#202020");
+        if (UserPrefs.Get("viewer.surround.on", false) && Color.TryParse(hex, out var c))
+            PreviewSurround.Background = new SolidColorBrush(c);
+        else
+            PreviewSurround.ClearValue(Border.BackgroundProperty);
+    }
+
+    internal void OnTooltipsTogglePointerExited(object? sender, PointerEventArgs e)
+    {
+        if (sender is Control c) ToolTip.SetIsOpen(c, false);
+    }
+
+    internal async void OnProxyDirBrowse(object? sender, RoutedEventArgs e)
+    {
+        var owner = (Window?)_settings ?? this;
+        var folders = await owner.StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions
+        {
+            Title = "Choose the proxy folder",
+            AllowMultiple = false,
+        });
+        if (folders.Count == 0 || folders[0].TryGetLocalPath() is not { } path) return;
+        SetProxyDir(path);
+    }
+
+    internal void OnProxyDirReset(object? sender, RoutedEventArgs e) => SetProxyDir("");
+
+    private void SetProxyDir(string path)
+    {
+        UserPrefs.Set("proxy.dir", path);
+        if (_settings != null) _settings.ProxyDirText.Text = MainWindowViewModel.ResolveProxyDir();
+        _vm?.Log("[app-data] proxy folder " + MainWindowViewModel.ResolveProxyDir());
+        _vm?.RefreshProxyLibrary();
+    }
+
+    internal void OnProxyDirReveal(object? sender, RoutedEventArgs e) => Reveal(MainWindowViewModel.ResolveProxyDir());
+
+    private static void Reveal(string path)
+    {
+        try
+        {
+            Directory.CreateDirectory(path);
+            Process.Start(new ProcessStartInfo(OperatingSystem.IsMacOS() ? "open" : OperatingSystem.IsWindows() ? "explorer" : "xdg-open", path)
+            { UseShellExecute = false });
+        }
+        catch { }
+    }
+
+    internal void SetDeleteProxiesOnQuit(bool on) => UserPrefs.Set("proxy.deleteOnQuit", on);
+    internal void SetDeckLinkReleaseInBackground(bool on) => UserPrefs.Set("decklink.releaseInBackground", on);
+
+    internal void SetVerboseLogging(bool on)
+    {
+        UserPrefs.Set("log.verbose", on);
+        _vm?.Log("[log] verbose logging " + (on ? "on" : "off"));
+    }
+
+    internal async void OnOvAdd()
+    {
+        var owner = (Window?)_settings ?? this;
+        var folders = await owner.StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions
+        {
+            Title = "Add a folder to look for original versions in",
+            AllowMultiple = false,
+        });
+        if (folders.Count == 0 || folders[0].TryGetLocalPath() is not { } path) return;
+        var list = MainWindowViewModel.LoadOvLocations().ToList();
+        if (!list.Contains(path)) list.Add(path);
+        MainWindowViewModel.SaveOvLocations(list);
+        FillOvList(list.IndexOf(path));
+        _vm?.RetryVfResolve();
+    }
+
+    private int SelectedOv => _settings?.OvList.SelectedIndex ?? -1;
+
+    internal void OnOvRemove()
+    {
+        var list = MainWindowViewModel.LoadOvLocations().ToList();
+        int i = SelectedOv;
+        if (i < 0 || i >= list.Count) return;
+        list.RemoveAt(i);
+        MainWindowViewModel.SaveOvLocations(list);
+        FillOvList(Math.Min(i, list.Count - 1));
+    }
+
+    internal void OnOvMove(int delta)
+    {
+        var list = MainWindowViewModel.LoadOvLocations().ToList();
+        int i = SelectedOv, j = i + delta;
+        if (i < 0 || i >= list.Count || j < 0 || j >= list.Count) return;
+        (list[i], list[j]) = (list[j], list[i]);
+        MainWindowViewModel.SaveOvLocations(list);
+        FillOvList(j);
+    }
+
+    internal void OnOvReveal()
+    {
+        var list = MainWindowViewModel.LoadOvLocations();
+        int i = SelectedOv;
+        if (i >= 0 && i < list.Count) Reveal(list[i]);
+    }
+
+    /// <summary>Forgets the folders that are not connected.</summary>
+    internal void OnOvForget()
+    {
+        var list = MainWindowViewModel.LoadOvLocations().Where(Directory.Exists).ToList();
+        MainWindowViewModel.SaveOvLocations(list);
+        FillOvList();
+    }
+
+    private void OnClosedCleanup()
+    {
+        StopPlayback();
+        _still?.Dispose();
+        if (_settings != null)
+        {
+            _settings.AllowClose = true;
+            _settings.Close();
+        }
+        if (UserPrefs.Get("proxy.deleteOnQuit", false))
+        {
+            try
+            {
+                var dir = MainWindowViewModel.ResolveProxyDir();
+                if (Directory.Exists(dir))
+                    foreach (var f in Directory.GetFiles(dir).Where(f => f.EndsWith(".mov", StringComparison.OrdinalIgnoreCase)
+                                 || f.EndsWith(".mp4", StringComparison.OrdinalIgnoreCase)
+                                 || f.EndsWith(".json", StringComparison.OrdinalIgnoreCase)))
+                        File.Delete(f);
+            }
+            catch { }
+        }
+        UserPrefs.Flush();
+    }
+
+    // ---------------------------------------------------------------
+    // THE WINDOW'S OWN BUTTONS
+    // ---------------------------------------------------------------
+
+    private void OnKeyDown(object? sender, KeyEventArgs e)
+    {
+        if (_vm?.IsPreviewTab != true || e.Source is TextBox) return;
+        switch (e.Key)
+        {
+            case Key.Space: if (_playing) StopPlayback(); else Play(); e.Handled = true; break;
+            case Key.Left: StopPlayback(); Seek(_frame - 1); e.Handled = true; break;
+            case Key.Right: StopPlayback(); Seek(_frame + 1); e.Handled = true; break;
+            case Key.Home: StopPlayback(); Seek(0); e.Handled = true; break;
+        }
+    }
+
+    private void OnSettingsClick(object? sender, RoutedEventArgs e) => OpenSettings("validation");
+
+    private async void OnBrowsePackage(object? sender, RoutedEventArgs e)
+    {
+        var folders = await StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions
+        {
+            Title = "Open a DCP folder",
+            AllowMultiple = false,
+        });
+        if (folders.Count > 0 && folders[0].TryGetLocalPath() is { } path) OpenPackage(path);
+    }
+
+    private void OnPreviewStart(object? sender, RoutedEventArgs e) { StopPlayback(); Seek(0); }
+    private void OnPreviewStepBack(object? sender, RoutedEventArgs e) { StopPlayback(); Seek(_frame - 1); }
+    private void OnPreviewStepForward(object? sender, RoutedEventArgs e) { StopPlayback(); Seek(_frame + 1); }
+    private void OnPreviewPlay(object? sender, RoutedEventArgs e) { if (_playing) StopPlayback(); else Play(); }
+
+    private async Task<string?> SavePath(string title, string suggested, params (string Name, string Pattern)[] types)
+    {
+        var start = await StorageProvider.TryGetFolderFromPathAsync(StartFolderForSave(_vm?.SourcePath, false));
+        var file = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
+        {
+            Title = title,
+            SuggestedFileName = suggested,
+            SuggestedStartLocation = start,
+            FileTypeChoices = types.Select(t => new FilePickerFileType(t.Name) { Patterns = new[] { t.Pattern } }).ToList(),
+        });
+        var path = file?.TryGetLocalPath();
+        if (path != null && Path.GetDirectoryName(path) is { } dir) UserPrefs.Set("save.lastFolder", dir);
+        return path;
+    }
+
+    private async Task<string?> OpenPath(string title, params (string Name, string Pattern)[] types)
+    {
+        var files = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
+        {
+            Title = title,
+            AllowMultiple = false,
+            FileTypeFilter = types.Select(t => new FilePickerFileType(t.Name) { Patterns = new[] { t.Pattern } }).ToList(),
+        });
+        return files.Count > 0 ? files[0].TryGetLocalPath() : null;
+    }
+
+    private async void OnExportReport(object? sender, RoutedEventArgs e)
+    {
+        if (_vm is not { } vm) return;
+        var path = await SavePath("Save the report", vm.SuggestedExportName("html"),
+            ("HTML report", "*.html"), ("PDF report", "*.pdf"), ("CSV findings", "*.csv"), ("JSON report", "*.json"), ("Run log", "*.log"));
+        if (path == null) return;
+        switch (Path.GetExtension(path).ToLowerInvariant())
+        {
+            case ".pdf": await vm.ExportPrintAsync(path); break;
+            case ".csv": await vm.ExportCsvAsync(path); break;
+            case ".json": await vm.ExportJsonAsync(path); break;
+            case ".log": case ".txt": await vm.ExportLogAsync(path); break;
+            default: await vm.ExportHtmlAsync(path); break;
+        }
+    }
+
+    private async void OnPlaylistSave(object? sender, RoutedEventArgs e)
+    {
+        var path = await SavePath("Save the playlist", "Show.playlist.json", ("Playlist", "*.json"));
+        if (path != null) _vm?.SavePlaylistToFile(path);
+    }
+
+    private async void OnPlaylistLoad(object? sender, RoutedEventArgs e)
+    {
+        var path = await OpenPath("Load a playlist", ("Playlist", "*.json"));
+        if (path != null) _vm?.LoadPlaylistFromFile(path);
+    }
+
+    private void OnPlaylistPreflight(object? sender, RoutedEventArgs e) => _vm?.RepreflightPlaylist();
+
+    private void OnReclaimProxies(object? sender, RoutedEventArgs e) => _vm?.ReclaimOrphanedProxies();
+
+    private void OnActivateProxy(object? sender, RoutedEventArgs e)
+    {
+        if (sender is Control { DataContext: ProxyLibraryRow row } && ActivateProxyRow(row) is { } why && _vm != null)
+            _vm.Status = why;
+    }
+
+    private async void OnExportCertChain(object? sender, RoutedEventArgs e)
+    {
+        var path = await SavePath("Export the device certificate chain", "SelreRa-DCP-device.pem", ("PEM certificate chain", "*.pem"));
+        if (path != null) _vm?.ExportDeviceCertChain(path);
+    }
+
+    private void OnRegenerateCert(object? sender, RoutedEventArgs e) => _vm?.RegenerateDeviceCert();
+
+    private async void OnLoadKdm(object? sender, RoutedEventArgs e)
+    {
+        var path = await OpenPath("Load a KDM", ("KDM", "*.xml"));
+        if (path != null) LoadKdmFile(path);
+    }
+
+    private void OnReleaseKeys(object? sender, RoutedEventArgs e) => _vm?.ReleaseKdmKeys();
+
+    private async void OnExportChoose(object? sender, RoutedEventArgs e)
+    {
+        if (_vm is not { } vm) return;
+        var ext = vm.ExportContainerExt;
+        var path = await SavePath("Export a review copy", vm.SuggestedReviewCopyName(), (ext.ToUpperInvariant() + " movie", "*." + ext));
+        if (path != null) vm.ExportOutputPath = path;
+    }
+
+    private void OnExportRun(object? sender, RoutedEventArgs e)
+    {
+        if (_vm is not { } vm) return;
+        if (vm.ExportSlate) vm.ExportSlateAccepted = true;
+        _ = vm.RunExportAsync();
+    }
+
+    private void OnExportCancel(object? sender, RoutedEventArgs e) => _vm?.CancelExport();
+}
