@@ -801,7 +801,7 @@ internal sealed class HostAppBridge : IAppBridge, IAppValidationRunner, IAppAudi
     /// The package currently loaded, and its cues, fetched together on the UI thread: the scan runs off
     /// it and reports into the window later, and a pairing made across the two could name a different
     /// package's tracks in the reply.
-    public (string? Folder, IReadOnlyList<AppTimedTextTrack> Tracks) LoadedTimedText() => OnUi(() => (_vm.TimedTextFolder, TimedTextOnUi()));
+    public (string? Package, IReadOnlyList<AppTimedTextTrack> Tracks) LoadedTimedText() => OnUi(() => (_vm.TimedTextFolder, TimedTextOnUi()));
 
     /// <summary>
     /// The track's index in the list is what identifies a sidecar track, so this projection must
@@ -883,7 +883,7 @@ internal sealed class HostAppBridge : IAppBridge, IAppValidationRunner, IAppAudi
     /// The working set is divided by 1 &lt;&lt; 20 to give whole megabytes, with the remainder
     /// truncated.
     /// </summary>
-    public (string Tab, string Version, long MemoryMB) Extra() => OnUi(() => (
+    public (string Player, string Backend, long DroppedFrames) Extra() => OnUi(() => (
         _vm.ActiveTab, AboutWindow.VersionLine, System.Diagnostics.Process.GetCurrentProcess().WorkingSet64 / (1 << 20)));
 
     // IAppSettings --------------------------------------------------------------------------------------

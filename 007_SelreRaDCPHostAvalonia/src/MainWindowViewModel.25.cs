@@ -35,15 +35,15 @@ public partial class MainWindowViewModel : ObservableObject
             var active = _lastProxyPath;
             // Snapshot of _lastProxyPath taken on the UI thread so the worker classifies every
             // item against the same active proxy.
-            var statuses = await Task.Run(() => queries.Select(q => PlaylistItemProxyStatusEvaluator.Classify(q, active)).ToArray());
+            var statuses = await Task.Run(() => PlaylistProxyScan.StatusesFor(proxyDir, queries, active));
             var batchItems = new List<BatchItem>(candidates.Count);
             for (var i = 0; i < candidates.Count; i++)
             {
                 var it = candidates[i];
-                // Only DCP items with a source path whose proxy is Missing or Oversized are
+                // Only DCP items with a source path whose proxy is missing or stale are
                 // queued; any other status counts as already current.
                 var needsEncode = it.IsDcp && !string.IsNullOrWhiteSpace(it.SourcePath)
-                    && (statuses[i] == PlaylistItemProxyStatus.Missing || statuses[i] == PlaylistItemProxyStatus.Oversized);
+                    && (statuses[i] == PlaylistItemProxyStatus.None || statuses[i] == PlaylistItemProxyStatus.Stale);
                 batchItems.Add(new BatchItem(it.IsDcp, needsEncode));
             }
             work = PlaylistProxyBatchPlan.BuildWorkList(batchItems, refreshOutdated: false);
@@ -86,7 +86,7 @@ public partial class MainWindowViewModel : ObservableObject
                 var chosen = candidates[work.ToEncode[runIdx]];
                 var current = runIdx + 1;
                 BatchStatus = $"Creating proxies: {current} of {toDo} — {chosen.Title}";
-                chosen.ProxyStatus = PlaylistItemProxyStatus.Working;
+                chosen.ProxyStatus = PlaylistItemProxyStatus.Generating;
                 ProxyRunItemStarted(current - 1);
                 var encodeResult = await EncodeOneForBatchAsync(chosen, proxyDir, cts.Token);
                 // An item that fails because of a cancel is not counted as an error; it is
@@ -99,7 +99,7 @@ public partial class MainWindowViewModel : ObservableObject
                 // Working, whether it succeeded or failed.
                 var bq = ProxyQueryFor(chosen);
                 var bact = _lastProxyPath;
-                var bState = await Task.Run(() => PlaylistItemProxyStatusEvaluator.Classify(bq, bact));
+                var bState = await Task.Run(() => PlaylistProxyScan.StatusesFor(proxyDir, new[] { bq }, bact)[0]);
                 chosen.ProxyStatus = bState;
                 // Math.Max guards the division; for example item 2 of 3 gives (int)66.67 = 66.
                 BatchProgress = (int)(100.0 * current / Math.Max(1, toDo));

@@ -85,7 +85,7 @@ namespace SelreRa.DCP.Host.Avalonia
             // The first output's overlays stand in for the whole run when deciding whether
             // anything is burned; later copies rebuild their own list per recipient.
             List<BurnIn> burnIn = OverlaysFor(forOutputs[0].recipient);
-            SubtitleOverlay subs = BuildExportSubtitles();
+            SubtitleBurner subs = BuildExportSubtitles();
             bool hasSubs = subs != null && !subs.IsEmpty;
             bool anythingToBurn = burnIn.Count > 0 || hasSubs;
 

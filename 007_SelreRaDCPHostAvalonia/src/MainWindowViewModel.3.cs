@@ -10,6 +10,7 @@ using SelreRa.Core.Audio;
 using SelreRa.Core.Common;
 using SelreRa.Core.DCP;
 using SelreRa.Core.IO;
+using SelreRa.Core.Playback;
 using SelreRa.Avalonia.Common;
 
 namespace SelreRa.DCP.Host.Avalonia;

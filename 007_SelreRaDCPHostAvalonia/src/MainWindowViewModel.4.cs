@@ -88,7 +88,7 @@ public partial class MainWindowViewModel : ObservableObject
         {
             // Rows removed during the scan are skipped; items and statuses share one index because
             // both come from the same snapshot.
-            if (Playlist.Contains(items[i]) && (!IsBatchRunning || items[i].ProxyStatus != PlaylistItemProxyStatus.Encoding))
+            if (Playlist.Contains(items[i]) && (!IsBatchRunning || items[i].ProxyStatus != PlaylistItemProxyStatus.Generating))
             {
                 items[i].ProxyStatus = statuses[i];
             }

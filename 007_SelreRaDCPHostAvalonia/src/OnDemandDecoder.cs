@@ -9,6 +9,7 @@ using SelreRa.Core.DCP;
 using SelreRa.Core.DCP.Decode;
 using SelreRa.Core.Decode;
 using SelreRa.Core.Imaging;
+using SelreRa.Core.Playback;
 using SelreRa.Avalonia.Common.Player;
 
 namespace SelreRa.DCP.Host.Avalonia;
@@ -426,9 +427,9 @@ public sealed class OnDemandDecoder : IDisposable
             if (MxfFileDiagnosis.ToleratedHeader(_paths[i]) is var tolerated && tolerated.HasValue)
             {
                 L("[direct] " + PlaybackBlockExplainer.ReelFailure(i, _paths.Count, _paths[i],
-                    tolerated.Value.detail + " It plays; Validation reports it."));
+                    tolerated.Value.Text + " It plays; Validation reports it."));
                 var notice = PlaybackBlockExplainer.ToleratedHeaderNotice(
-                    i, _paths.Count, _paths[i], tolerated.Value.gap);
+                    i, _paths.Count, _paths[i], tolerated.Value.ShortBy);
                 // The notice is raised on the UI thread; an exception from a handler is swallowed.
                 global::Avalonia.Threading.Dispatcher.UIThread.Post(() => { try { HeaderTolerated?.Invoke(notice); } catch { } });
             }

@@ -312,7 +312,7 @@ sealed class PlaylistActions : IAppPlaylist
         return State();
     });
 
-    public (string Json, long Version, int Items) Serialize() => OnUi(() =>
+    public (string Json, long Version, int ItemCount) Serialize() => OnUi(() =>
         (_vm.SerializePlaylist(), _vm.PlaylistVersion, _vm.Playlist.Count));
 
     /// <summary>

@@ -176,10 +176,10 @@ public sealed class PlaylistItem : ObservableObject
     /// <summary>
     /// Both valid states count; only ValidRandomAccess changes the badge text to "PROXY ACTIVE".
     /// </summary>
-    [JsonIgnore] public bool ProxyInfoVisible => IsDcp && _proxyStatus is PlaylistItemProxyStatus.ValidSequential or PlaylistItemProxyStatus.ValidRandomAccess;
-    [JsonIgnore] public string ProxyBadgeText => _proxyStatus == PlaylistItemProxyStatus.ValidRandomAccess ? "PROXY ACTIVE" : "PROXY";
-    [JsonIgnore] public bool ProxyStaleVisible => IsDcp && _proxyStatus == PlaylistItemProxyStatus.ProxyStale;
-    [JsonIgnore] public bool ProxyGeneratingVisible => IsDcp && _proxyStatus == PlaylistItemProxyStatus.ProxyRegenerating;
+    [JsonIgnore] public bool ProxyInfoVisible => IsDcp && _proxyStatus is PlaylistItemProxyStatus.Ready or PlaylistItemProxyStatus.Active;
+    [JsonIgnore] public string ProxyBadgeText => _proxyStatus == PlaylistItemProxyStatus.Active ? "PROXY ACTIVE" : "PROXY";
+    [JsonIgnore] public bool ProxyStaleVisible => IsDcp && _proxyStatus == PlaylistItemProxyStatus.Stale;
+    [JsonIgnore] public bool ProxyGeneratingVisible => IsDcp && _proxyStatus == PlaylistItemProxyStatus.Generating;
 
     [JsonIgnore] public bool IsDcp => Kind is PlaylistItemKind.Feature or PlaylistItemKind.Trailer or PlaylistItemKind.Short or PlaylistItemKind.Advert;
 
