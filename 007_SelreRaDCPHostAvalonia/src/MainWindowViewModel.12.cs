@@ -192,7 +192,7 @@ public partial class MainWindowViewModel : ObservableObject
         });
     });
 
-    private void ExportRunItemFinished(int index, ProxyItemState state, string? path, string? why)
+    private void ExportRunItemFinished(int index, ProxyItemState state, string? path = null, string? error = null)
     {
         ProxyRunModel? run = _erm;
         if (run is null || index < 0 || index >= run.Count) return;
@@ -209,7 +209,7 @@ public partial class MainWindowViewModel : ObservableObject
             {
             }
         }
-        run.ItemFinished(index, state, bytes, why, PrmNow());
+        run.ItemFinished(index, state, bytes, error, PrmNow());
         // Math.Max keeps the count from going back if items finish out of order.
         _ermDone = Math.Max(_ermDone, index + 1);
         ExportRunPublish();

@@ -79,8 +79,7 @@ namespace SelreRa.DCP.Host.Avalonia
             var meta = _lastMeta;
 
             // Per-recipient overlay tokens: the burn-ins resolve against the copy's own name.
-            List<BurnIn> OverlaysFor(string recipient) => styles.Overlays(OverlayFieldValues.ForExport(
-                meta, System.IO.Path.GetFileName(SourcePath?.TrimEnd('/', '\\')), SelectedCplIndex, recipient));
+            List<BurnIn> OverlaysFor(string recipient) => ExportBurnsWith(styles, recipient);
 
             // The first output's overlays stand in for the whole run when deciding whether
             // anything is burned; later copies rebuild their own list per recipient.

@@ -224,6 +224,48 @@ public partial class MainWindowViewModel
     /// <summary>The review-copy export, as the window's Export button and the agent start it.</summary>
     internal Task RunExportAsync() => ExportAsync();
 
+    private void OnExportProgress(int percent) => ExportProgress = Math.Clamp(percent, 0, 100);
+
+    /// <summary>The letterbox bars of the picture at the export's resolution, or null when nothing could be decoded.</summary>
+    private PictureBars? MeasurePictureBarsFromDpx()
+    {
+        var factory = MxfReaderFactory;
+        var pictures = PictureMxfPaths.ToList();
+        if (factory is null || pictures.Count == 0) return null;
+        return ActivePictureProbe.Detect(factory, pictures, Math.Clamp(ExportResIndex, 0, 5));
+    }
+
+    /// <summary>
+    /// One export encode: the composition's picture (and sound in the given layout) through the
+    /// generator, under the chosen file name, with the compositor's burn-ins and, for a slate, the
+    /// recipient's leader.
+    /// </summary>
+    private async Task<DcpProxyResult> CompressClassicProxyAsync(string outputPath, BurnInCompositor? compositor,
+        ProxyAudioLayout audioLayout, string? slateRecipient)
+    {
+        var gen = NewProxyGenerator();
+        gen.Recipe = ExportRecipe ?? EncodeRecipe.Review;
+        gen.OutputPathOverride = outputPath;
+        if (compositor is { IsEmpty: false })
+        {
+            gen.FrameCompositor = compositor.ComposeFrame;
+            gen.FrameExtraRows = compositor.ExtraRows;
+        }
+        if (slateRecipient != null)
+            gen.PreRoll = ExportPreRollSpec(SlateRenderer(ExportSlateLines(slateRecipient, ReviewTitle)));
+        var meta = _lastMeta;
+        var pictures = PictureMxfPaths.ToList();
+        var sound = audioLayout == ProxyAudioLayout.None ? null : SelectedSoundMxfs();
+        string folder = SourcePath?.Trim() ?? "";
+        int cpl = Math.Max(0, SelectedCplIndex);
+        int lowres = Math.Clamp(ExportResIndex, 0, 5);
+        var progress = new Progress<int>(OnExportProgress);
+        var ct = _exportCts?.Token ?? CancellationToken.None;
+        string dir = Path.GetDirectoryName(Path.GetFullPath(outputPath)) ?? "";
+        return await Task.Run(() => gen.GenerateAsync(pictures, folder, cpl, dir, lowres, progress, sound,
+            audioLayout, meta?.Title ?? "", meta?.CplId ?? "", ct), ct);
+    }
+
     // ---------------------------------------------------------------
     // DCNC
     // ---------------------------------------------------------------

@@ -124,7 +124,7 @@ public partial class MainWindowViewModel : ObservableObject
     }
 
     [RelayCommand]
-    private Task CreateAllProxies() => CreateProxiesForAsync(new List<PlaylistItem>(Playlist));
+    private Task CreateAllProxies() => CreateAllProxiesAsync(new List<PlaylistItem>(Playlist));
 
     [RelayCommand]
     private void CancelBatch()
