@@ -1,0 +1,71 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using SelreRa.DCP.Host.Avalonia;
+using Xunit;
+
+[assembly: AvaloniaTestApplication(typeof(SelreRa.Tests.Host.HostTestApp))]
+
+namespace SelreRa.Tests.Host;
+
+/// <summary>The desktop program's own App, on Avalonia's headless platform.</summary>
+public static class HostTestApp
+{
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+}
+
+public class MainWindowStartTests
+{
+    [AvaloniaFact]
+    public void App_builds_the_main_window_whose_tabs_switch()
+    {
+        Environment.SetEnvironmentVariable("RALDENIX_ENFORCE_LICENSE", null);
+        var lifetime = new ClassicDesktopStyleApplicationLifetime { ShutdownMode = ShutdownMode.OnExplicitShutdown };
+        var app = (App)Application.Current!;
+        app.ApplicationLifetime = lifetime;
+        app.OnFrameworkInitializationCompleted();
+
+        var window = Assert.IsType<MainWindow>(lifetime.MainWindow);
+        var vm = Assert.IsType<MainWindowViewModel>(window.DataContext);
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+
+        foreach (var (tab, page) in new[]
+                 {
+                     ("Metadata", "PageMetadata"), ("Dcnc", "PageDcnc"), ("Checks", "PageChecks"),
+                     ("Preview", "PagePreview"), ("Results", "PageResults"), ("Playlist", "PagePlaylist"),
+                     ("Tools", "PageTools"),
+                 })
+        {
+            vm.SelectTabCommand.Execute(tab);
+            Dispatcher.UIThread.RunJobs();
+            Assert.Equal(tab, vm.ActiveTab);
+            Assert.True(window.FindControl<Control>(page)!.IsVisible, page + " shows for " + tab);
+        }
+
+        vm.SelectTabCommand.Execute("Kdm");
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal("Tools", vm.ActiveTab);
+        Assert.True(window.FindControl<Control>("SectionKdm")!.IsVisible);
+        Assert.False(window.FindControl<Control>("SectionProxies")!.IsVisible);
+    }
+
+    [AvaloniaFact]
+    public void Settings_open_on_the_page_asked_for()
+    {
+        var window = new MainWindow { DataContext = new MainWindowViewModel() };
+        window.Show();
+        window.OpenSettings("proxies");
+        Dispatcher.UIThread.RunJobs();
+
+        var settings = Assert.Single(window.OwnedWindows.OfType<SettingsWindow>());
+        Assert.Equal("proxies", settings.CurrentTab);
+        Assert.True(settings.FindControl<Control>("PageProxies")!.IsVisible);
+        Assert.False(settings.FindControl<Control>("PageValidation")!.IsVisible);
+        Assert.Same(window.DataContext, settings.DataContext);
+    }
+}
