@@ -130,7 +130,7 @@ internal sealed class HostAppBridge : IAppBridge, IAppValidationRunner, IAppAudi
             if (e.PropertyName is nameof(_vm.RunProgress) or nameof(_vm.Status) or nameof(_vm.RunMonitor))
             {
                 RunMonitorSnapshot? m = _vm.RunMonitor;
-                progress(m != null && m.Running ? m.Fraction : _vm.RunProgress / 100.0, _vm.Status);
+                progress(m != null && m.running ? m.fraction : _vm.RunProgress / 100.0, _vm.Status);
             }
         };
         // Stamp the run and sample the serial around the call so identity is decided by the invocation's
@@ -451,7 +451,7 @@ internal sealed class HostAppBridge : IAppBridge, IAppValidationRunner, IAppAudi
         // for certain is not reported as certain.
         bool runExecuted = report != null;
         bool canceled = _vm.RunMonitor is { } monitor
-            && monitor.Outcome == SelreRa.Avalonia.Common.Shell.RunOutcome.Canceled;
+            && monitor.outcome == SelreRa.Avalonia.Common.Shell.RunOutcome.Canceled;
         // Classification compares this run's serial with the last completed serial. A verdict left
         // on the model by a different run is not attributed to this one.
         ValidationOutcomeKind kind = AppRunIdentity.Classify(

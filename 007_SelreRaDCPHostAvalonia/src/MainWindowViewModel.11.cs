@@ -591,7 +591,7 @@ public partial class MainWindowViewModel
         {
             // A run that reached neither report nor failure must still leave
             // the monitor settled, and the log must still close the run it opened.
-            if (RunMonitor is { Running: true })
+            if (RunMonitor is { running: true })
             {
                 RunMonitorFinish(RunOutcome.Failed, "Validation did not start", Status ?? "");
                 SessionLog.Boundary("RUN END  did not start", new[] { Status ?? "" });

@@ -229,7 +229,7 @@ public partial class MainWindowViewModel : ObservableObject
 
     /// <summary>Busy and the run monitor is not running (while it runs, its card
     /// shows the progress).</summary>
-    public bool ShowBusyStrip => IsBusy && !(RunMonitor?.Running ?? false);
+    public bool ShowBusyStrip => IsBusy && !(RunMonitor?.running ?? false);
 
     private void RefreshBusyStrip()
     {

@@ -53,8 +53,8 @@ public partial class MainWindowViewModel : ObservableObject
             {
                 var unknownLength = 0;
                 var needed = ProxySpaceCheck.EstimateBatchBytes(
-                    work.ToEncode.Select(idx => new ProxySizeInput(candidates[idx].ProxyPath, candidates[idx].ProxyBytes, candidates[idx].ProxyOverallBitrateMbps, false)),
-                    ref unknownLength);
+                    work.ToEncode.Select(idx => ProxySizeFor(candidates[idx].DurationMs, candidates[idx].Fps, candidates[idx].Format, candidates[idx].Audio, !string.IsNullOrEmpty(candidates[idx].Audio))),
+                    out unknownLength);
                 var batchSpace = await CheckProxySpaceAsync(needed, $"{Plural(work.ToEncode.Count, "proxy", "proxies")}");
                 // Aborts before any encode starts; the finally still clears IsBatchRunning.
                 if (!batchSpace.MayStart) { BatchStatus = batchSpace.Message; Status = batchSpace.Message; return; }
@@ -76,7 +76,7 @@ public partial class MainWindowViewModel : ObservableObject
         BatchStatus = toDo == 0 ? "Nothing to encode" : $"Creating proxies: 0 of {toDo}…";
         Log($"[batch] create proxies: {toDo} to encode, {skippedCurrent} already current, {skippedNonDcp} non-DCP skipped");
         int done = 0, errors = 0;
-        if (toDo > 0) ProxyRunBegin(work.ToEncode.Select(i => new ProxyRunItem(candidates[i].Title, candidates[i].ProxyPath)).ToList(), ProxyRunRecipeLabel(true), isBatch: true);
+        if (toDo > 0) ProxyRunBegin(work.ToEncode.Select(i => new ProxyRunItem(candidates[i].Title, ExpectedFrames(candidates[i].DurationMs, candidates[i].Fps), candidates[i].Fps)).ToList(), ProxyRunRecipeLabel(true), batch: true);
         if (toDo > 0 && _prm != null) _prm.SkippedCurrent = skippedCurrent;
         try
         {

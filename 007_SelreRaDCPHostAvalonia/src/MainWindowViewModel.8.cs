@@ -18,6 +18,7 @@ using SelreRa.Core.Common;
 using SelreRa.Core.Audio;
 using SelreRa.Core.DCP;
 using SelreRa.Core.TimedText;
+using FontWeight = Avalonia.Media.FontWeight;
 
 namespace SelreRa.DCP.Host.Avalonia;
 

@@ -287,7 +287,7 @@ public partial class MainWindowViewModel : ObservableObject
             // The composition fallback, shown when present so the panel never shows a blank cell while a usable
             // string is sitting unrendered.
             if (string.Equals(meta.TitleSource, "AnnotationText", StringComparison.Ordinal))
-                MetaRows.Add(new MetaRow { Label = "Annotation Text", Value = meta.Title.NullToEmDash(),
+                MetaRows.Add(new MetaRow { Label = "Annotation Text", Value = OrDash(meta.Title),
                     Tip = "The CPL's AnnotationText. Shown because the ContentTitleText is empty; it is not the ContentTitle and is not used for the DCNC decode." });
         }
         else
@@ -298,7 +298,7 @@ public partial class MainWindowViewModel : ObservableObject
                 IsTitle = true,           // the composition's most important name — its own voice
                 Hint = ft.SourceLabel,    // findable without reading the tip: a one-word tell for which source won
                 Tip  = ft.Explanation });
-            MetaRows.Add(new MetaRow { Label = "Title", Value = meta.ContentTitleText.NullToEmDash(),
+            MetaRows.Add(new MetaRow { Label = "Title", Value = OrDash(meta.ContentTitleText),
                 Tip = "The CPL's ContentTitleText: the composition's official title, in practice its DCNC name." });
         }
         // Full Title: FullContentTitleText (SMPTE ST 429-16 composition metadata), the human-readable title.
@@ -312,44 +312,44 @@ public partial class MainWindowViewModel : ObservableObject
             Value = full.Length == 0 ? "—" : (fullEqualsContent ? "same as Title" : full),
             IsDimValue = fullEqualsContent,
             Tip = "The CPL's FullContentTitleText (SMPTE ST 429-16 composition metadata): the full, human-readable title, such as \"Running Man\". Interop packages never carry it, and many SMPTE packages repeat the naming-convention title here. The DCI specification sets no format for titles; the ContentTitleText above is the package's official title, and its naming convention is ISDCF practice." });
-        MetaRows.Add(new MetaRow { Label = "Content Kind",  Value = meta.ContentKind.NullToEmDash() });
-        MetaRows.Add(new MetaRow { Label = "Duration",      Value = meta.DurationDisplay.NullToEmDash(), IsMono = true,
+        MetaRows.Add(new MetaRow { Label = "Content Kind",  Value = OrDash(meta.ContentKind) });
+        MetaRows.Add(new MetaRow { Label = "Duration",      Value = OrDash(meta.DurationDisplay), IsMono = true,
             Tip = "Duration as HH:MM:SS:FF (hours, minutes, seconds, and frames at the composition's frame rate)." });
         // F3 keeps fractional rates visible: 24 shows as "24.000 fps" and 23.976 stays "23.976
         // fps".
         MetaRows.Add(new MetaRow { Label = "Frame Rate",    Value = $"{meta.Fps:F3} fps" });
-        MetaRows.Add(new MetaRow { Label = "Picture Format", Value = meta.PictureFormat.NullToEmDash() });
+        MetaRows.Add(new MetaRow { Label = "Picture Format", Value = OrDash(meta.PictureFormat) });
         // Max Bitrate — the highest bitrate measured in the picture MXF, in Mb/s, read from the picture probe
         // already run for this metadata; without a positive measurement it is "—".
         MetaRows.Add(new MetaRow { Label = "Max Bitrate",
             Value = meta.PictureProbe is { MaxBitRateMbs: > 0 } p ? $"{p.MaxBitRateMbs:F1} Mb/s" : "—",
             Tip = "Highest picture bitrate in the picture MXF (JPEG 2000), measured by asdcp-info. DCI allows up to 250 Mb/s; some servers accept more for high-frame-rate content — check with the exhibitor." });
-        MetaRows.Add(new MetaRow { Label = "Audio Format",  Value = meta.AudioFormat.NullToEmDash() });
+        MetaRows.Add(new MetaRow { Label = "Audio Format",  Value = OrDash(meta.AudioFormat) });
         MetaRows.Add(new MetaRow { Label = "Timed Text",    Value = string.IsNullOrWhiteSpace(meta.TimedTextSummary) ? "None" : meta.TimedTextSummary,
             Tip = "Subtitle / closed-caption / open-caption tracks. 'None' means the DCP has no timed text at all." });
         MetaRows.Add(new MetaRow { Label = "Reels",         Value = meta.ReelCount.ToString() });
-        MetaRows.Add(new MetaRow { Label = "Package Type",    Value = meta.PackageType.NullToEmDash(), IsChip = true,
+        MetaRows.Add(new MetaRow { Label = "Package Type",    Value = OrDash(meta.PackageType), IsChip = true,
             Tip = "SMPTE = the current DCP standard. Interop = the older format, being phased out; many distributors now require SMPTE." });
         MetaRows.Add(meta.Encrypted
             ? new MetaRow { Label = "Encrypted", Value = "YES — KDM required", IsBadge = true,
                 Tip = "The picture and/or sound are encrypted. A KDM targeted to the playback server (or to this Mac, for preview — Tools › KDM) is needed to play it." }
             : new MetaRow { Label = "Encrypted",     Value = "No" });
         MetaRows.Add(new MetaRow { Label = "Authored",
-            Value = meta.IssueDate.NullToEmDash(),
+            Value = OrDash(meta.IssueDate),
             Tip = "CPL IssueDate — the timestamp the authoring tool wrote when this package was finalized. The DCNC creation date in the composition title usually carries the same day; a re-issued CPL may be later." });
         MetaRows.Add(new MetaRow { Label = "Issuer",
-            Value = meta.Issuer.NullToEmDash(),
+            Value = OrDash(meta.Issuer),
             Tip = "CPL Issuer — free text naming the organization that issued this composition (often the mastering facility)." });
         MetaRows.Add(new MetaRow { Label = "Creator",
-            Value = meta.Creator.NullToEmDash(),
+            Value = OrDash(meta.Creator),
             Tip = "CPL Creator — the authoring software that made this composition (e.g. easyDCP Creator+, DCP-o-matic)." });
         MetaRows.Add(new MetaRow { Label = "Package Size",    Value = HumanSize(meta.PackageSizeBytes),
             Tip = "Total bytes of all files inside the DCP folder (recursive). Useful for storage and bandwidth planning." });
         MetaRows.Add(new MetaRow { Label = "File Count",      Value = meta.FileCount.ToString(),
             Tip = "Number of files inside the DCP folder (recursive). Roughly: ASSETMAP, VOLINDEX, PKL and CPL, plus the picture and sound (and any subtitle) files for each reel." });
-        MetaRows.Add(new MetaRow { Label = "CPL UUID",        Value = meta.CplId.NullToEmDash(), IsMono = true,
+        MetaRows.Add(new MetaRow { Label = "CPL UUID",        Value = OrDash(meta.CplId), IsMono = true,
             Tip = "Composition Playlist UUID. Unique identifier for this CPL." });
-        MetaRows.Add(new MetaRow { Label = "Folder",          Value = meta.FolderPath.NullToEmDash(), IsPath = true,
+        MetaRows.Add(new MetaRow { Label = "Folder",          Value = OrDash(meta.FolderPath), IsPath = true,
             Tip = "The package folder on disk. Click to reveal it in Finder." });
         // cplIndex is zero-based, so 0 with three CPLs reads "3 (viewing CPL 1 of 3)".
         MetaRows.Add(new MetaRow { Label = "CPLs in Package", Value = $"{meta.CplCount} (viewing CPL {cplIndex + 1} of {meta.CplCount})",

@@ -251,6 +251,8 @@ public sealed partial class OverlayStyleVm : ObservableObject
     private readonly Action _changed;
     private bool _setting;
 
+    public OverlayStyleVm (Action changed) => _changed = changed;
+
     /// <summary>
     /// Sets anchor and offsets as one change: while _setting is true the anchor handler keeps the
     /// given offsets instead of zeroing them, and the offset handlers stay quiet, so _changed fires
@@ -353,13 +355,13 @@ public sealed partial class PackageTab : ObservableObject
 /// fraction and pips.
 /// </summary>
 public sealed record RunMonitorSnapshot (
-    bool Running,
-    RunOutcome Outcome,
-    string Eyebrow,
-    string Headline,
-    double Fraction,
-    string Remaining,
-    string Detail,
-    string Counts,
-    IReadOnlyList<RunPip> Pips,
-    double? Current);
+    bool running,
+    RunOutcome outcome,
+    string actionedCaption,
+    string sentence,
+    double fraction,
+    string remainingText,
+    string caption,
+    string counts,
+    IReadOnlyList<RunPip> pips,
+    double? currentFraction);

@@ -97,20 +97,20 @@ public sealed class PlaylistItem : ObservableObject
     [JsonIgnore]
     public bool IsPattern => Kind == PlaylistItemKind.Pattern;
 
-    public double Fps { get; init; }
-    public string Format { get; init; } = "";
-    public string Audio { get; init; } = "";
-    public bool Encrypted { get; init; }
+    public double Fps { get; set; }
+    public string Format { get; set; } = "";
+    public string Audio { get; set; } = "";
+    public bool Encrypted { get; set; }
     /// <summary>
     /// -1 when the row refers to no composition in a package.
     /// </summary>
-    public int CplIndex { get; init; } = -1;
+    public int CplIndex { get; set; } = -1;
     [JsonIgnore] public System.Collections.Generic.IReadOnlyList<string>? PicturePaths { get; init; }
     [JsonIgnore] public System.Collections.Generic.IReadOnlyList<string>? SoundPaths { get; init; }
-    public string? CplUuid { get; init; }
+    public string? CplUuid { get; set; }
 
-    public bool PreflightOk { get; init; } = true;
-    public string PreflightNote { get; init; } = "Ready";
+    public bool PreflightOk { get; set; } = true;
+    public string PreflightNote { get; set; } = "Ready";
 
     [JsonIgnore]
     public bool PreflightWarn => !PreflightOk;

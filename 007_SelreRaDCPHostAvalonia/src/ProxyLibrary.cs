@@ -129,7 +129,7 @@ public static class ProxyLibrary
         // With no composition open the binding stays null, which is distinct from Unknown for a
         // proof that has no record.
         if (openCplUuid != null)
-            binding = sc.BindTo(openCplUuid, openReels, ref bindReason);
+            binding = sc.BindTo(openCplUuid, openReels, out bindReason);
 
         return new ProxyLibraryRow
         {
