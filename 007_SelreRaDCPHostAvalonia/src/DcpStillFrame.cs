@@ -71,7 +71,7 @@ internal sealed class DcpStillFrame : IDisposable
           // 2048×1080 gives 8,847,360 bytes.
           video = new byte[pixels.Length];
           XyzColorConverter.ConvertToBgra32(xyz, video,
-              XyzColorConverter.Encoding.Video709);
+              XyzColorConverter.Encoding.Bt1886);
         }
         // The stride is width × 4 because each BGRA32 pixel takes 4 bytes.
         return new RaldenixImage(xyz.Width, xyz.Height, xyz.Width * 4, pixels)

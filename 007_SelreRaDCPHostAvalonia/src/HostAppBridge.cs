@@ -461,7 +461,7 @@ internal sealed class HostAppBridge : IAppBridge, IAppValidationRunner, IAppAudi
         // verdict is reported as a plain failure and never as a pass.
         bool known = kind == ValidationOutcomeKind.DetectorUnavailable
             && mine > 0 && _vm.AgentCompletedRunSerial == mine
-            && verdict.Kind == RunVerdictKind.Failed
+            && verdict.Kind == RunVerdictKind.RunFailed
             && verdict.Reason is { Length: > 0 };
 
         // Whatever is not a verdict drops the report and metadata. Only a detector failure of this
@@ -640,8 +640,8 @@ internal sealed class HostAppBridge : IAppBridge, IAppValidationRunner, IAppAudi
         string state = s.State switch
         {
             ProxyRunState.Running => "running",
-            ProxyRunState.Completed => "done",
-            ProxyRunState.CompletedWithFailures => "done_with_failures",
+            ProxyRunState.Done => "done",
+            ProxyRunState.DoneWithFailures => "done_with_failures",
             ProxyRunState.Failed => "failed",
             _ => "canceled",
         };

@@ -243,11 +243,11 @@ public partial class MainWindowViewModel : ObservableObject
             // nothing about OV.
             if (!res.IsVf)
                 return (null, "");
-            if (res.State == OvPairingState.Single && res.ChosenOvFolders.Count > 0)
+            if (res.State == OvPairingState.VfResolved && res.ChosenOvFolders.Count > 0)
                 return (res.ChosenOvFolders[0], "VF: checked against OV \"" + Path.GetFileName(res.ChosenOvFolders[0]) + "\"");
             // When several OVs match, the first is still used, but the note asks the user to
             // confirm it.
-            if (res.State == OvPairingState.Ambiguous && res.ChosenOvFolders.Count > 0)
+            if (res.State == OvPairingState.VfAmbiguous && res.ChosenOvFolders.Count > 0)
                 return (res.ChosenOvFolders[0],
                     "VF: multiple OVs match; using \"" + Path.GetFileName(res.ChosenOvFolders[0]) + "\" — confirm this is the intended OV");
             // Any other state, or an empty result, skips the OV-linkage checks and tells the user

@@ -167,7 +167,7 @@ public partial class MainWindowViewModel
                         InfoStripProblem(source, priorProblem!);
                         break;
                     case DependencyStopStrip.Clear:
-                        InfoStripClear(success: true, fromDisk: false);
+                        InfoStripClear();
                         break;
                     case DependencyStopStrip.LeaveAlone:
                         break;   // nothing was shown, nothing to put back
@@ -203,7 +203,7 @@ public partial class MainWindowViewModel
             else if (cplPaths.Count == 0)
             {
                 Status = "No composition (CPL) found in this package's asset map.";
-                InfoStripClear(success: true, fromDisk: false);
+                InfoStripClear();
                 return;
             }
 
@@ -519,14 +519,14 @@ public partial class MainWindowViewModel
             if (splitAt > 0 && headline.EndsWith("check runs passed", StringComparison.Ordinal))
                 headline = headline[..splitAt];
             if (_verdict.Kind is RunVerdictKind.Incomplete or RunVerdictKind.NotValidated)
-                headline = _verdict.HeadlineFor(VerdictSurface.Web);
+                headline = _verdict.HeadlineFor(VerdictSurface.App);
             ScrollToFirstProblem();
             {
                 RunOutcome outcome = RunOutcomeStyle.FromVerdict(
                     _verdict.Kind, FindWarn, _verdict.IsPartial);
                 string overview = _verdict.Kind switch
                 {
-                    RunVerdictKind.IssuesFound => FindErr + (FindErr == 1 ? " error" : " errors") + " found",
+                    RunVerdictKind.Errors => FindErr + (FindErr == 1 ? " error" : " errors") + " found",
                     RunVerdictKind.Incomplete => "Validation incomplete — not a pass",
                     RunVerdictKind.NotValidated => "Nothing was validated",
                     _ => (_verdict.IsPartial ? "Partial pass" : "Validation passed")

@@ -66,7 +66,7 @@ public partial class MainWindowViewModel : ObservableObject
         // Replacing by index keeps the row's position. The fresh row shows the reading note until
         // its preflight finishes.
         Playlist[idx] = fresh;
-        PlaylistChanged(structural: true);
+        PlaylistChanged(edit: true);
         // Listeners hear of the swap only after the structural change is signalled.
         ItemReplaced?.Invoke(row, fresh);
         return (fresh, PreflightDcpItemAsync(fresh, row.SourcePath));
@@ -510,7 +510,7 @@ public partial class MainWindowViewModel : ObservableObject
         switch (NoteStatusFilter)
         {
             // "Open" = still new, not yet fixed.
-            case "Open": if (n.Status != NoteStatus.New) return false; break;
+            case "Open": if (n.Status != NoteStatus.Open) return false; break;
             // "Fixed" = fixed, awaiting the reviewer's check.
             case "Fixed": if (n.Status != NoteStatus.Fixed || n.IsVerified) return false; break;
             case "Verified": if (!n.IsVerified) return false; break;

@@ -669,9 +669,9 @@ public partial class MainWindowViewModel
     /// Not cleared for Fail or Needs rework.</summary>
     internal SelreRa.Core.Review.SignOffMeaning? SuggestedMeaning() => SelreRa.Core.Review.ReviewerVerdicts.InForce(_review)?.Disposition switch
     {
-        SelreRa.Core.Review.ReviewerDisposition.Pass => SelreRa.Core.Review.SignOffMeaning.Cleared,
-        SelreRa.Core.Review.ReviewerDisposition.PassWithExceptions => SelreRa.Core.Review.SignOffMeaning.Conditionally,
-        SelreRa.Core.Review.ReviewerDisposition.Fail or SelreRa.Core.Review.ReviewerDisposition.NeedsRework => SelreRa.Core.Review.SignOffMeaning.NotCleared,
+        SelreRa.Core.Review.ReviewerDisposition.Pass => SelreRa.Core.Review.SignOffMeaning.ApprovedForDelivery,
+        SelreRa.Core.Review.ReviewerDisposition.PassWithExceptions => SelreRa.Core.Review.SignOffMeaning.ApprovedWithExceptions,
+        SelreRa.Core.Review.ReviewerDisposition.Fail or SelreRa.Core.Review.ReviewerDisposition.NeedsRework => SelreRa.Core.Review.SignOffMeaning.Rejected,
         _ => null,
     };
 
@@ -682,7 +682,7 @@ public partial class MainWindowViewModel
     /// <summary>The automated verdict the sign-off is composed against - the current verdict
     /// when there is one, else the run's own (<see cref="DcpReportExport.ReportVerdict"/>).</summary>
     private RunVerdict CurrentAutomatedVerdict(DcpCheckReport run) =>
-        _verdict.Kind != RunVerdictKind.None ? _verdict : DcpReportExport.ReportVerdict(run);
+        _verdict.Kind != RunVerdictKind.NotRun ? _verdict : DcpReportExport.ReportVerdict(run);
 
     /// <summary>What the reviewer is offered to sign: the meanings the current review state
     /// supports and, when one is refused, why.</summary>

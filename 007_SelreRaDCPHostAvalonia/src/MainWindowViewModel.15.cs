@@ -145,7 +145,7 @@ public partial class MainWindowViewModel : ObservableObject
         var results = report.Results ?? new List<DcpCheckResult>();
         // When no run verdict has been set, the verdict is derived from the report, so the
         // reviewed verdict always has a base.
-        var rv = ReviewedVerdict.Compute(_verdict.Kind == RunVerdictKind.None ? DcpReportExport.ReportVerdict(report) : _verdict, results, _review);
+        var rv = ReviewedVerdict.Compute(_verdict.Kind == RunVerdictKind.NotRun ? DcpReportExport.ReportVerdict(report) : _verdict, results, _review);
         ReviewedVerdictText = rv.Headline;
         // The reviewed verdict sits beside the engine's; the automated verdict is never altered
         // here.

@@ -108,7 +108,7 @@ namespace SelreRa.DCP.Host.Avalonia
                     // must be raised again.
                     RaiseEssenceDependents();
                 }
-                else if (result.State == OvPairingState.Ambiguous)
+                else if (result.State == OvPairingState.VfAmbiguous)
                 {
                     VfOvChip = "CHOOSE OV";
                     VfBarMessage = "More than one OV here could supply this VF's reels. Use Search for OV to point at the intended master's folder.";

@@ -58,7 +58,7 @@ public partial class MainWindowViewModel : ObservableObject
                 var batchSpace = await CheckProxySpaceAsync(needed, $"{Plural(work.ToEncode.Count, "proxy", "proxies")}");
                 // Aborts before any encode starts; the finally still clears IsBatchRunning.
                 if (!batchSpace.MayStart) { BatchStatus = batchSpace.Message; Status = batchSpace.Message; return; }
-                if (batchSpace.Verdict == ProxySpaceVerdict.Warn) Status = batchSpace.Message;
+                if (batchSpace.Verdict == ProxySpaceVerdict.Tight) Status = batchSpace.Message;
                 if (unknownLength > 0) Log($"[proxy-space] {Plural(unknownLength, "item")} of unknown length not counted in the estimate");
             }
         }

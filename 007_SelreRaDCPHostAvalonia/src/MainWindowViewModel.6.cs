@@ -183,9 +183,9 @@ namespace SelreRa.DCP.Host.Avalonia
             var (index, outcome) = CompositionPicker.Resolve(cpls, _playoutCompUuid, _playoutCompHint, CompositionPicker.ReadCplId);
             switch (outcome)
             {
-                case CompositionPicker.Outcome.Resolved:
+                case CompositionPicker.Outcome.Found:
                     return index;
-                case CompositionPicker.Outcome.ByPosition:
+                case CompositionPicker.Outcome.Legacy:
                     // A request with no usable CPL id falls back to the first composition. The
                     // failure branch also returns 0 so the picker still has a valid selection.
                     Log($"[playout] this item was saved before compositions were kept: playing CPL 1 of {cpls.Count}");
@@ -353,7 +353,7 @@ namespace SelreRa.DCP.Host.Avalonia
                     Status = $"VF → {folderName} (found by asset ID; confirmed)";
                     RaiseEssenceDependents();
                 }
-                else if (ovRes.State == OvPairingState.Ambiguous)
+                else if (ovRes.State == OvPairingState.VfAmbiguous)
                 {
                     VfOvChip = "CHOOSE OV";
                     VfBarMessage = $"Found more than one OV under \"{searched}\" that could supply this VF. Point Search at a more specific folder to disambiguate.";
@@ -413,7 +413,7 @@ namespace SelreRa.DCP.Host.Avalonia
                 foreach (var s in _vfOvSources) sb.Append("\n- " + s.Name + (string.IsNullOrEmpty(s.Reels) ? "" : " (" + s.Reels + ")"));
                 return sb.ToString();
             }
-            if (ovRes.State == OvPairingState.Ambiguous) return "Multiple OVs match — click Search for OV to choose the master.";
+            if (ovRes.State == OvPairingState.VfAmbiguous) return "Multiple OVs match — click Search for OV to choose the master.";
             return "OV not found — click Search for OV to point at a folder to search.";
         }
 

@@ -340,8 +340,8 @@ public partial class MainWindowViewModel
         var inv = CultureInfo.InvariantCulture;
         var verdict = LoudnessStandards.Judge(a, LoudnessStandardId, _lastMeta?.ContentKind);
         LeqMText = verdict.Headline; LeqMTip = verdict.Tip;
-        LeqMPass = verdict.State == LeqMVerdictState.Met;
-        LeqMFail = verdict.State == LeqMVerdictState.NotMet;
+        LeqMPass = verdict.State == LeqMVerdictState.Pass;
+        LeqMFail = verdict.State == LeqMVerdictState.Fail;
         // Any verdict state other than Met or NotMet shows as informational, so exactly one of the
         // three flags is set.
         LeqMInfo = !LeqMPass && !LeqMFail;

@@ -42,7 +42,7 @@ public partial class MainWindowViewModel : ObservableObject
                 f.Description + (string.IsNullOrWhiteSpace(f.Asset) ? "" : " [" + f.Asset + "]"), f.IsNote)).ToList();
             var lines = new List<string>
             {
-                _verdict.HeadlineFor(VerdictSurface.RunLogHeadline),
+                _verdict.HeadlineFor(VerdictSurface.App),
                 "took " + RunLogDigest.Took(_lastRunTook)
                         + " | " + report.PassedChecks + " of " + report.TotalChecks + " check runs passed | " + RunLogDigest.Counts(logged),
             };

@@ -55,7 +55,7 @@ public sealed class DcncFieldRow
                     "Taken from the name only; the app does not check this field against the package yet.",
                 IsdcfCorrelation.Descriptive =>
                     "Descriptive only — not checked against the package. The value is read from the composition title.",
-                IsdcfCorrelation.Absent =>
+                IsdcfCorrelation.Missing =>
                     "This field is missing from the name. The convention asks for every field (NULL when it does not apply); this does not affect the DCP.",
                 IsdcfCorrelation.Unrecognized =>
                     "This part of the name could not be read under the convention. Nothing in the package was compared.",
@@ -75,7 +75,7 @@ public sealed class DcncFieldRow
             IsUnrecognized = f.Correlation == IsdcfCorrelation.Unrecognized,
             IsInferred = f.Correlation == IsdcfCorrelation.Inferred,
             IsDescriptive = f.Correlation == IsdcfCorrelation.Descriptive,
-            IsAbsent = f.Correlation == IsdcfCorrelation.Absent,
+            IsAbsent = f.Correlation == IsdcfCorrelation.Missing,
             GlyphTip = hint,
             Advisory = f.Advisory ?? "",
             HasAdvisory = f.HasAdvisory,
@@ -85,7 +85,7 @@ public sealed class DcncFieldRow
                 new IsdcfNameSegment(
                     f.Value,
                     IsdcfNameSegments.KindOf(f),
-                    !f.IsMissing && f.Correlation != IsdcfCorrelation.Absent ? f.Name : null)
+                    !f.IsMissing && f.Correlation != IsdcfCorrelation.Missing ? f.Name : null)
             },
         };
     }

@@ -201,7 +201,7 @@ public sealed class OnDemandDecoder : IDisposable
         if (!_videoMonitor) return null;
         // The twin is rented at the same size as the main frame, so both come from the one pool.
         var twin = _bgraPool.Rent(xyz.Width * xyz.Height * 4);
-        XyzColorConverter.ConvertToBgra32(xyz, twin, XyzColorConverter.Encoding.Rec709);
+        XyzColorConverter.ConvertToBgra32(xyz, twin, XyzColorConverter.Encoding.Bt1886);
         return twin;
     }
 
