@@ -545,12 +545,12 @@ public partial class MainWindowViewModel
             // presenter, not here.
             IReadOnlyList<StatusSegment> runSeg = RunStatusSummary.Build(report, _verdict,
                 new RunSummaryContext(
-                    LastRunTook: _lastRunTook,
-                    Engine: DepVersion,
-                    Skipped: enabledCategories == null
+                    Duration: _lastRunTook,
+                    EngineVersion: DepVersion,
+                    CategoriesOff: enabledCategories == null
                         ? null
                         : Categories.Where(c => !c.IsOn).Select(c => c.Label).ToList(),
-                    CategoryCount: enabledCategories == null ? 0 : Categories.Count),
+                    CategoriesTotal: enabledCategories == null ? 0 : Categories.Count),
                 isNote: r => GuidanceService.IsNote(r.CheckName, r.Description, r.Severity));
             _segmentsStatus = RunStatusSummary.Join(runSeg);
             Status = _segmentsStatus;

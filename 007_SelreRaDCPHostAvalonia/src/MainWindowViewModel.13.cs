@@ -371,7 +371,7 @@ public partial class MainWindowViewModel : ObservableObject
         {
             var logo = ReportLogo();
             cover = new ReportCover(ReportCoverToName, ReportCoverToCompany, ReviewerName, ReviewerRole, ReviewerCompany, ReviewerEmail, ReportCoverMessage,
-                LogoBytes: logo?.Bytes, LogoMime: logo?.Mime ?? "image/png");
+                Logo: logo?.Bytes, LogoMime: logo?.Mime ?? "image/png");
         }
         return new ReportOptions(omits.ToList(), ReportPreset, cover);
     }

@@ -191,7 +191,7 @@ public partial class MainWindowViewModel
     public bool AddNoteReply(string noteId, string text)
     {
         if (_review is null || !_review.AddReply(noteId, text, ReviewerName, CurrentReviewerId,
-                replay: false, DateTime.UtcNow))
+                byAgent: false, DateTime.UtcNow))
             return false;
         SaveReview();
         RefreshNoteRows();
@@ -203,7 +203,7 @@ public partial class MainWindowViewModel
     public bool VerifyReviewNote(string noteId)
     {
         if (_review is null ||
-            !_review.VerifyNote(noteId, ReviewerName, CurrentReviewerId, replay: false, DateTime.UtcNow))
+            !_review.VerifyNote(noteId, ReviewerName, CurrentReviewerId, byAgent: false, DateTime.UtcNow))
             return false;
         SaveReview();
         RefreshNoteRows();

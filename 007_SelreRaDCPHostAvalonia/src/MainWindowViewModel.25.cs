@@ -46,7 +46,7 @@ public partial class MainWindowViewModel : ObservableObject
                     && (statuses[i] == PlaylistItemProxyStatus.None || statuses[i] == PlaylistItemProxyStatus.Stale);
                 batchItems.Add(new BatchItem(it.IsDcp, needsEncode));
             }
-            work = PlaylistProxyBatchPlan.BuildWorkList(batchItems, refreshOutdated: false);
+            work = PlaylistProxyBatchPlan.BuildWorkList(batchItems, force: false);
             // One gate for the whole batch, over the sum of the estimates; unknown-length items
             // are counted apart.
             if (work.ToEncode.Count > 0)

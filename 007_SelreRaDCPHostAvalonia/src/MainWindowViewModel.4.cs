@@ -228,7 +228,7 @@ public partial class MainWindowViewModel : ObservableObject
                 : layout == 1 ? ProxyAudioLayout.LoRoStereo : ProxyAudioLayout.Multichannel51;
             var result = await Task.Run(() => gen.GenerateAsync(picture, full, cplIndex, proxyDir,
                 ProxyLowresPref(), progress: null, soundMxfPaths: sound, audioLayout: layoutChoice,
-                cplTitle: cplTitle, cplUuid: cplUuid, ct: ct, totalFrames: ProxyRunFrames()), ct);
+                cplTitle: cplTitle, cplUuid: cplUuid, ct: ct, frameProgress: ProxyRunFrames()), ct);
 
             // Retry as stereo only once, only for a 5.1 layout, only when FFmpeg itself exited
             // with an error, and never after cancellation.
@@ -240,7 +240,7 @@ public partial class MainWindowViewModel : ObservableObject
                     Log($"[batch] {item.Title}: 5.1 failed, retrying stereo");
                     result = await Task.Run(() => gen.GenerateAsync(picture, full, cplIndex, proxyDir,
                         ProxyLowresPref(), progress: null, soundMxfPaths: sound, audioLayout: ProxyAudioLayout.LoRoStereo,
-                        cplTitle: cplTitle, cplUuid: cplUuid, ct: ct, totalFrames: ProxyRunFrames()), ct);
+                        cplTitle: cplTitle, cplUuid: cplUuid, ct: ct, frameProgress: ProxyRunFrames()), ct);
                 }
             }
 

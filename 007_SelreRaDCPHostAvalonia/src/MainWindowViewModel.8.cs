@@ -186,11 +186,11 @@ public partial class MainWindowViewModel : ObservableObject
     {
         var signatures = ReportSignatures.For(report, _lastMeta?.CplId);
         return new DcpReportContext(
-            loudness: ReportLoudness.For(report, _audioAnalysis, AudioAnalysisVerdict, AudioAnalysisPackage, AudioAnalysisCplIndex),
-            assets: ReportAssets.For(report),
-            signatures: signatures,
-            kdm: ReportKdm.For(report, _lastMeta, _loadedKdms, signatures),
-            review: ReportReview.For(report, _review, ReviewNotesDirectory))
+            Loudness: ReportLoudness.For(report, _audioAnalysis, AudioAnalysisVerdict, AudioAnalysisPackage, AudioAnalysisCplIndex),
+            Assets: ReportAssets.For(report),
+            Signatures: signatures,
+            Kdm: ReportKdm.For(report, _lastMeta, _loadedKdms, signatures),
+            Review: ReportReview.For(report, _review, ReviewNotesDirectory))
         {
             Options = CurrentReportOptions(),
             TimedText = ReportTimedText.For(report, _ttFolder, ReportTimedText.Of(_ttTracks.Where(t => !_sidecarTracks.Contains(t))))
@@ -264,9 +264,9 @@ public partial class MainWindowViewModel : ObservableObject
         ProxyAudioLayout layout = !hasSound || mi == 2 ? ProxyAudioLayout.None
             : mi == 1 ? ProxyAudioLayout.LoRoStereo : ProxyAudioLayout.Multichannel51;
         long need = ProxySpaceCheck.EstimateBytes(new ProxySizeInput(
-            seconds: (meta?.DurationMs ?? 0) / 1000.0, fps: meta?.Fps ?? 0, sourceW: w, sourceH: h,
-            lowres: lowres, recipe: recipe, layout: layout,
-            channels: ProxySpaceCheck.ParseChannelCount(meta?.AudioFormat)));
+            DurationSeconds: (meta?.DurationMs ?? 0) / 1000.0, Fps: meta?.Fps ?? 0, SourceWidth: w, SourceHeight: h,
+            LowresLevel: lowres, Recipe: recipe, Audio: layout,
+            SourceAudioChannels: ProxySpaceCheck.ParseChannelCount(meta?.AudioFormat)));
         // One check counts every copy of the recipe.
         if (need > 0 && copies > 1) need += (need - 256000000L) * (copies - 1);
         // The full path is resolved first, so a relative output name still finds the volume of its

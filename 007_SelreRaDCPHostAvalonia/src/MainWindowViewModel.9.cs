@@ -218,7 +218,7 @@ public partial class MainWindowViewModel : ObservableObject
                 CountText = p != null ? (catPassed + "/" + catTotal) : "",
                 // A category that only SKIPPED has no run clock to state — every row in it shows "—", so a "0.00s" group
                 // figure would be the one false word on an honest skipped bucket.
-                ElapsedText = (p != null && !allSkipped) ? RanSecs(p.ElapsedS) : "",
+                ElapsedText = (p != null && !allSkipped) ? RanSecs(p.Elapsed) : "",
                 IsSlow = slow.Length > 0, SlowTip = slow.Length > 0 ? slow : null,
                 NotPassed = notPassed,
                 SevError = tc == FindingTone.Error,
