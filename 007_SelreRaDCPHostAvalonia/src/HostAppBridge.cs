@@ -243,7 +243,7 @@ internal sealed class HostAppBridge : IAppBridge, IAppValidationRunner, IAppAudi
                 throw guarded;
             // Detection reads the disk, so it runs on the thread pool to keep the UI thread free.
             // It is bounded at 30 seconds.
-            Task<string?> resolve = Task.Run(() => PackageDetector.Resolve(want));
+            Task<string?> resolve = Task.Run(() => PackageDetector.Resolve(want, PackageKind.Dcp));
             // Task.Delay also ends when the token is cancelled. The check that follows turns a
             // cancellation into cancellation rather than a timeout.
             if (await Task.WhenAny(resolve, Task.Delay(TimeSpan.FromSeconds(30), ct)) != resolve)

@@ -1675,7 +1675,7 @@ public sealed class OnDemandDecoder : IDisposable
     /// </summary>
     private void AudioLoop(IPcmFrameReader r, double startSec, AudioRenderer ren, CancellationToken ct, bool discrete)
         => PcmMonitorMix.Pump(r, startSec, ren, ct, discrete, "[direct]", L,
-                              onFirstChunk: () => _audioActive = true, kind: "REALTIME PCM", fileTag: "(lossless source)");
+                              onFirstChunk: () => _audioActive = true, source: "REALTIME PCM", sourceNote: "(lossless source)");
 
     public void Dispose()
     {
