@@ -131,11 +131,11 @@ public partial class MainWindowViewModel : ObservableObject
             row.Review.Show(row.Source is { } s ? _review?.For(s) : null, now);
 
         // A reviewed verdict appears only when there is some review input. That means a finding
-        // judged away from NotReviewed, a reviewer verdict in force, or an open note at Warning
+        // judged away from NotReviewed, a reviewer verdict in force, or an open note at Major
         // severity or above.
         bool anyReviewed = _review != null && (_review.Findings.Any(f => f.Status != FindingStatus.NotReviewed)
             || ReviewerVerdicts.InForce(_review) != null
-            || _review.Notes.Any(n => n.Severity >= ReviewNoteSeverity.Warning && n.Status == NoteStatus.Open));
+            || _review.Notes.Any(n => n.Severity >= NoteSeverity.Major && n.Status == NoteStatus.Open));
         if (_review == null || report == null || !anyReviewed)
         {
             ClearReviewedVerdict();
