@@ -931,6 +931,32 @@ public partial class MainWindow : Window, IViewerOps
     }
 
     private void OnSettingsClick(object? sender, RoutedEventArgs e) => OpenSettings("validation");
+    private void OnAboutClick(object? sender, RoutedEventArgs e) => AboutWindow.Show(this);
+    private void OnUpdatesClick(object? sender, RoutedEventArgs e) => CheckForUpdates();
+    private void OnLicenseClick(object? sender, RoutedEventArgs e) => LicenseComposition.ShowLicenseWindow(this);
+
+    /// <summary>The Agent Control menu, rebuilt from the agent host's entries each time it opens.</summary>
+    private void OnAgentMenuOpened(object? sender, RoutedEventArgs e)
+    {
+        if (!ReferenceEquals(e.Source, AgentMenu)) return;
+        var items = new List<Control>();
+        foreach (var entry in AgentMenuEntries())
+        {
+            if (entry.IsSeparator) { items.Add(new Separator()); continue; }
+            var item = new MenuItem
+            {
+                Header = entry.Header,
+                IsEnabled = entry.Click != null && (entry.Enabled?.Invoke() ?? true),
+                ToggleType = entry.IsRadio ? MenuItemToggleType.Radio : entry.Checked != null ? MenuItemToggleType.CheckBox : MenuItemToggleType.None,
+                IsChecked = entry.Checked?.Invoke() ?? false,
+            };
+            if (entry.Click is { } click) item.Click += (_, _) => click();
+            items.Add(item);
+        }
+        if (items.Count == 0) items.Add(new MenuItem { Header = "Agent Control is not available", IsEnabled = false });
+        AgentMenu.Items.Clear();
+        foreach (var item in items) AgentMenu.Items.Add(item);
+    }
 
     private async void OnBrowsePackage(object? sender, RoutedEventArgs e)
     {
