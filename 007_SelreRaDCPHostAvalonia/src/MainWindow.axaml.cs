@@ -352,6 +352,7 @@ public partial class MainWindow : Window, IViewerOps
         if (total > 0) frame = Math.Clamp(frame, 0, total - 1);
         _frame = frame;
         UpdateTransport();
+        UpdateSubtitle(frame);
         if (_decoding && _playing) return;
         long serial = ++_decodeSerial;
         _decoding = true;
@@ -382,6 +383,23 @@ public partial class MainWindow : Window, IViewerOps
             _shownFrame = frame;
             PreviewImage.Source = ToBitmap(img);
         }));
+    }
+
+    /// <summary>The timed-text lines on screen at a frame: each track's cues count from its own reel's start.</summary>
+    private void UpdateSubtitle(long frame)
+    {
+        var vm = _vm;
+        if (vm == null || !vm.HasTimedText) { PreviewSubtitle.Text = ""; return; }
+        var lines = new List<string>();
+        foreach (var track in vm.TimedTextTracks)
+        {
+            var t = TimeSpan.FromSeconds((frame - vm.ReelStartFrame(track.ReelNumber)) / Fps);
+            foreach (var ev in track.Events)
+                if (ev.TimeIn <= t && t < ev.TimeOut)
+                    lines.AddRange(ev.Lines.Select(l => l.Text));
+            if (lines.Count > 0) break;
+        }
+        PreviewSubtitle.Text = string.Join("\n", lines);
     }
 
     private static WriteableBitmap ToBitmap(RaldenixImage img)
