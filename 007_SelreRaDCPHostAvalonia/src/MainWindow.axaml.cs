@@ -209,7 +209,8 @@ public partial class MainWindow : Window, IViewerOps
 
     private void StartAgentHost(MainWindowViewModel vm)
     {
-        if (_agentHost != null || _bridge == null) return;
+        AgentMenu.IsVisible = BuildVariant.AgentControl;
+        if (_agentHost != null || _bridge == null || !BuildVariant.AgentControl) return;
         try
         {
             var server = new AgentService(new AgentServerOptions
