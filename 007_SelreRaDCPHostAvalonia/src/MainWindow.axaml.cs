@@ -83,6 +83,7 @@ public partial class MainWindow : Window, IViewerOps
             old.CompositionForgotten -= OnCompositionForgotten;
             old.ItemReplaced -= OnItemReplaced;
             old.PlaylistStructureChanged -= UpdateWindowTitle;
+            old.ReviewNotesChanged -= OnReviewNotesChanged;
             old.CheckUpdatesOnStartupApplied -= OnCheckUpdatesOnStartupApplied;
             old.PropertyChanged -= OnVmPropertyChanged;
             old.ChooseReviewForTitle = null;
@@ -93,6 +94,7 @@ public partial class MainWindow : Window, IViewerOps
         vm.CompositionForgotten += OnCompositionForgotten;
         vm.ItemReplaced += OnItemReplaced;
         vm.PlaylistStructureChanged += UpdateWindowTitle;
+        vm.ReviewNotesChanged += OnReviewNotesChanged;
         vm.CheckUpdatesOnStartupApplied += OnCheckUpdatesOnStartupApplied;
         vm.PropertyChanged += OnVmPropertyChanged;
         vm.ChooseReviewForTitle = AskReviewForTitleAsync;
@@ -148,6 +150,16 @@ public partial class MainWindow : Window, IViewerOps
     private void OnItemReplaced(PlaylistItem before, PlaylistItem after)
     {
         if (_vm != null && ReferenceEquals(_vm.SelectedPlaylistItem, before)) _vm.SelectedPlaylistItem = after;
+    }
+
+    /// <summary>The notes changed: the preview's note line follows at once.</summary>
+    private void OnReviewNotesChanged() => UpdateTransport();
+
+    /// <summary>The note on the frame under the playhead, if any.</summary>
+    private string NoteAtPlayhead()
+    {
+        var note = _vm?.CurrentReview?.Notes.FirstOrDefault(n => n.Frame == _frame);
+        return note == null ? _previewNote : "Note: " + note.Text;
     }
 
     private void OnCheckUpdatesOnStartupApplied(bool on)
@@ -422,7 +434,7 @@ public partial class MainWindow : Window, IViewerOps
         _sliderFromCode = false;
         PreviewTimecode.Text = Timecode(_frame);
         PlayButton.Content = _playing ? "Pause" : "Play";
-        PreviewNoteText.Text = _previewNote;
+        PreviewNoteText.Text = NoteAtPlayhead();
     }
 
     private string Timecode(long frame)
