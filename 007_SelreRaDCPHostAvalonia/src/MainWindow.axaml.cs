@@ -692,8 +692,12 @@ public partial class MainWindow : Window, IViewerOps
     private void LoadKeys()
     {
         var map = DcpKeyMap.New();
-        foreach (var (file, why) in Keys.Load(map, null))
-            _vm?.Log("[keys] " + file + ": " + why);
+        try
+        {
+            foreach (var (file, why) in Keys.Load(map, null))
+                _vm?.Log("[keys] " + file + ": " + why);
+        }
+        catch (Exception ex) { _vm?.Log("[keys] the saved shortcuts could not be read: " + ex.Message); }
         SuiteKeys.Map = map;
     }
 
