@@ -373,8 +373,12 @@ public partial class MainWindow : Window, IViewerOps
         int lowres = _playing ? 1 : 0;
         Task.Run(() =>
         {
-            var img = still.Decode(frame, lowres, false, out string? why);
-            return (img, why);
+            // One reader serves every request, so decodes take turns.
+            lock (still)
+            {
+                var img = still.Decode(frame, lowres, false, out string? why);
+                return (img, why);
+            }
         }).ContinueWith(t => Dispatcher.UIThread.Post(() =>
         {
             _decoding = false;
