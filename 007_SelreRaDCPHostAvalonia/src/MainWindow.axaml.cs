@@ -119,8 +119,7 @@ public partial class MainWindow : Window, IViewerOps
     private void OnCompositionChanged()
     {
         StopPlayback();
-        _still?.Dispose();
-        _still = null;
+        DropStill();
         _frame = 0;
         _shown = null;
         _shownFrame = -1;
@@ -137,8 +136,7 @@ public partial class MainWindow : Window, IViewerOps
     private void OnCompositionForgotten()
     {
         StopPlayback();
-        _still?.Dispose();
-        _still = null;
+        DropStill();
         _shown = null;
         _shownFrame = -1;
         PreviewImage.Source = null;
@@ -341,10 +339,18 @@ public partial class MainWindow : Window, IViewerOps
         if (paths.Count == 0) return null;
         if (_still == null || !_still.IsFor(paths))
         {
-            _still?.Dispose();
+            DropStill();
             _still = new DcpStillFrame(factory, paths);
         }
         return _still;
+    }
+
+    /// <summary>Closes the reader once any decode on it has finished.</summary>
+    private void DropStill()
+    {
+        if (_still is { } still)
+            lock (still) still.Dispose();
+        _still = null;
     }
 
     private long TotalFrames => Math.Max(0, _vm?.CompositionFrames ?? 0);
@@ -931,7 +937,7 @@ public partial class MainWindow : Window, IViewerOps
     private void OnClosedCleanup()
     {
         StopPlayback();
-        _still?.Dispose();
+        DropStill();
         if (_settings != null)
         {
             _settings.AllowClose = true;
