@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using SelreRa.Avalonia.Common;
 using SelreRa.Core.DCP;
@@ -156,28 +157,35 @@ public sealed class LogBuffer
 {
     private readonly SelreRa.Core.Common.BoundedLog _lines = new(5000);
 
-    /// <summary>Raised after every change.</summary>
+    /// <summary>Raised on the UI thread after every change; lines may come from any thread.</summary>
     public event Action? Changed;
 
-    public int Count => _lines.Count;
+    public int Count { get { lock (_lines) return _lines.Count; } }
 
     public void Add(string line, bool toSession)
     {
-        _lines.Add(line);
+        lock (_lines) _lines.Add(line);
         if (toSession)
         {
             try { SessionLog.Write(line); } catch { }
         }
-        Changed?.Invoke();
+        RaiseChanged();
     }
 
     public void Clear()
     {
-        _lines.Clear();
-        Changed?.Invoke();
+        lock (_lines) _lines.Clear();
+        RaiseChanged();
     }
 
-    public string Text() => _lines.Text();
+    public string Text() { lock (_lines) return _lines.Text(); }
+
+    private void RaiseChanged()
+    {
+        if (Changed is not { } changed) return;
+        if (Dispatcher.UIThread.CheckAccess()) changed();
+        else Dispatcher.UIThread.Post(changed);
+    }
 }
 
 /// <summary>The run summary lines written to the session log at the end of a validation.</summary>
