@@ -459,7 +459,7 @@ internal sealed class HostAppBridge : IAppBridge, IAppValidationRunner, IAppAudi
 
         // A failure of this very run that gave its reason is kept as it is; anything else that is not a
         // verdict is reported as a plain failure and never as a pass.
-        bool known = kind == ValidationOutcomeKind.DetectorUnavailable
+        bool known = kind == ValidationOutcomeKind.EngineMissing
             && mine > 0 && _vm.AgentCompletedRunSerial == mine
             && verdict.Kind == RunVerdictKind.RunFailed
             && verdict.Reason is { Length: > 0 };
@@ -467,15 +467,15 @@ internal sealed class HostAppBridge : IAppBridge, IAppValidationRunner, IAppAudi
         // Whatever is not a verdict drops the report and metadata. Only a detector failure of this
         // exact run that gave a reason keeps its verdict, and everything else is reported as
         // Failed, never as a pass.
-        if (kind != ValidationOutcomeKind.Verdict)
+        if (kind != ValidationOutcomeKind.Completed)
         {
             report = null;
             if (!known) verdict = RunVerdict.Failed;
         }
         _note("[agent] validation finished in the app: badge=" + (_vm.GateVerdict ?? "-")
-              + " verdict=" + verdict.Kind + (kind == ValidationOutcomeKind.Verdict ? "" : " (" + kind + ")"));
+              + " verdict=" + verdict.Kind + (kind == ValidationOutcomeKind.Completed ? "" : " (" + kind + ")"));
         return new ValidationOutcome(kind, verdict, report,
-            kind == ValidationOutcomeKind.Verdict ? _vm.AgentMetadata : null,
+            kind == ValidationOutcomeKind.Completed ? _vm.AgentMetadata : null,
             effective.CplIndex, _vm.Status);
     }
 
