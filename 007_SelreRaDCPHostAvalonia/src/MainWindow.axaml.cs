@@ -1114,4 +1114,59 @@ public partial class MainWindow : Window, IViewerOps
     }
 
     private void OnExportCancel(object? sender, RoutedEventArgs e) => _vm?.CancelExport();
+
+    // ---------------------------------------------------------------
+    // REVIEW
+    // ---------------------------------------------------------------
+
+    private void OnAddNote(object? sender, RoutedEventArgs e)
+    {
+        if (_vm is not { } vm || string.IsNullOrWhiteSpace(NoteTextBox.Text)) return;
+        var severity = (SelreRa.Core.Review.NoteSeverity)Math.Max(0, NoteSeverityBox.SelectedIndex);
+        var note = vm.AddReviewNote(_frame, (int)Math.Round(Fps), SelreRa.Core.Review.NoteCategory.Other,
+            severity, NoteTextBox.Text.Trim(), null);
+        if (note != null) NoteTextBox.Text = "";
+    }
+
+    private void OnNoteSelected(object? sender, SelectionChangedEventArgs e)
+    {
+        if (NoteList.SelectedItem is ReviewNoteRow row)
+        {
+            StopPlayback();
+            Seek(row.Frame);
+        }
+    }
+
+    private void OnFindingReview(object? sender, RoutedEventArgs e)
+    {
+        if (_vm is not { } vm || sender is not Button { Tag: string tag, DataContext: DcpFindingRow row }) return;
+        if (!Enum.TryParse<SelreRa.Core.Review.FindingStatus>(tag, out var status)) return;
+        if (!vm.SetFindingReview(row, status, ""))
+            vm.Status = "The judgment was not recorded: run a validation on this package first.";
+    }
+
+    private void OnReviewerClick(object? sender, RoutedEventArgs e) => _ = OpenReviewerSheetAsync("reviewer", this);
+
+    private void OnReviewerVerdict(object? sender, RoutedEventArgs e)
+    {
+        if (_vm is not { } vm || sender is not Button { Tag: string tag }) return;
+        if (!Enum.TryParse<SelreRa.Core.Review.ReviewerDisposition>(tag, out var d)) return;
+        var text = VerdictReasonBox.Text?.Trim() ?? "";
+        var why = vm.SetReviewerVerdict(d, text.Length > 0 ? SelreRa.Core.Review.VerdictReason.Other : SelreRa.Core.Review.VerdictReason.None, text);
+        if (why != null) vm.Status = why;
+    }
+
+    private void OnSignOff(object? sender, RoutedEventArgs e)
+    {
+        if (_vm is not { } vm) return;
+        var why = vm.SignReview(new SelreRa.Core.Review.SignOff
+        {
+            Name = vm.ReviewerName ?? "",
+            Role = vm.ReviewerRole ?? "",
+            Company = vm.ReviewerCompany ?? "",
+            Email = vm.ReviewerEmail ?? "",
+            Meaning = vm.SuggestedMeaning() ?? SelreRa.Core.Review.SignOffMeaning.Reviewed,
+        });
+        if (why != null) vm.Status = why;
+    }
 }
