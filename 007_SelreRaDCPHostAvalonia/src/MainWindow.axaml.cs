@@ -1119,6 +1119,22 @@ public partial class MainWindow : Window, IViewerOps
     // REVIEW
     // ---------------------------------------------------------------
 
+    /// <summary>Loose subtitle files beside the package, loaded as extra tracks.</summary>
+    private async void OnLoadSidecars(object? sender, RoutedEventArgs e)
+    {
+        if (_vm is not { } vm) return;
+        var files = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
+        {
+            Title = "Load subtitle files",
+            AllowMultiple = true,
+            FileTypeFilter = new[] { new FilePickerFileType("Subtitles") { Patterns = new[] { "*.xml", "*.srt" } } },
+        });
+        var paths = files.Select(f => f.TryGetLocalPath()).OfType<string>().ToList();
+        if (paths.Count == 0) return;
+        var track = await vm.LoadSidecarsAsync(paths);
+        if (track != null) UpdateSubtitle(_frame);
+    }
+
     private void OnAddNote(object? sender, RoutedEventArgs e)
     {
         if (_vm is not { } vm || string.IsNullOrWhiteSpace(NoteTextBox.Text)) return;
