@@ -132,11 +132,16 @@ public partial class MainWindowViewModel
         NotePillTip = SevNoteOn ? RunStatusSummary.CountTip(RunStatusSummary.Severity.Note, notes.Count, notes, PillHint) : null;
     }
 
-    /// <summary>The banner above the results names what did not run, warning-tinted when a check could not run.</summary>
+    /// <summary>
+    /// The banner above the results names what did not run: warning-tinted, and calm only when the run
+    /// was clean (no error or warning, and every applicable check ran).
+    /// </summary>
     private void ApplySkippedBanner(IReadOnlyList<DcpSkippedCheck> skipped)
     {
         var tally = SkipClassifier.Tally(skipped, s => s.Reason);
-        SkippedIsWarning = tally.DidNotRun > 0;
+        bool clean = tally.DidNotRun == 0
+            && !Findings.Any(f => SevIs(f.Severity, "error") || SevIs(f.Severity, "warning"));
+        SkippedIsWarning = !clean;
         var parts = new List<string>();
         if (tally.DidNotRun > 0) parts.Add(tally.DidNotRun + " could not run");
         if (tally.Disabled > 0) parts.Add(tally.Disabled + " disabled");
