@@ -130,7 +130,7 @@ internal sealed class HostAppBridge : IAppBridge, IAppValidationRunner, IAppAudi
             if (e.PropertyName is nameof(_vm.RunProgress) or nameof(_vm.Status) or nameof(_vm.RunMonitor))
             {
                 RunMonitorSnapshot? m = _vm.RunMonitor;
-                progress(m != null && m.Running ? m.Fraction : _vm.RunProgress / 100.0, _vm.Status);
+                progress(m != null && m.running ? m.fraction : _vm.RunProgress / 100.0, _vm.Status);
             }
         };
         // Stamp the run and sample the serial around the call so identity is decided by the invocation's
@@ -243,7 +243,7 @@ internal sealed class HostAppBridge : IAppBridge, IAppValidationRunner, IAppAudi
                 throw guarded;
             // Detection reads the disk, so it runs on the thread pool to keep the UI thread free.
             // It is bounded at 30 seconds.
-            Task<string?> resolve = Task.Run(() => PackageDetector.Resolve(want));
+            Task<string?> resolve = Task.Run(() => PackageDetector.Resolve(want, PackageKind.Dcp));
             // Task.Delay also ends when the token is cancelled. The check that follows turns a
             // cancellation into cancellation rather than a timeout.
             if (await Task.WhenAny(resolve, Task.Delay(TimeSpan.FromSeconds(30), ct)) != resolve)
@@ -451,7 +451,7 @@ internal sealed class HostAppBridge : IAppBridge, IAppValidationRunner, IAppAudi
         // for certain is not reported as certain.
         bool runExecuted = report != null;
         bool canceled = _vm.RunMonitor is { } monitor
-            && monitor.Outcome == SelreRa.Avalonia.Common.Shell.RunOutcome.Canceled;
+            && monitor.outcome == SelreRa.Avalonia.Common.Shell.RunOutcome.Canceled;
         // Classification compares this run's serial with the last completed serial. A verdict left
         // on the model by a different run is not attributed to this one.
         ValidationOutcomeKind kind = AppRunIdentity.Classify(
@@ -459,23 +459,23 @@ internal sealed class HostAppBridge : IAppBridge, IAppValidationRunner, IAppAudi
 
         // A failure of this very run that gave its reason is kept as it is; anything else that is not a
         // verdict is reported as a plain failure and never as a pass.
-        bool known = kind == ValidationOutcomeKind.DetectorUnavailable
+        bool known = kind == ValidationOutcomeKind.EngineMissing
             && mine > 0 && _vm.AgentCompletedRunSerial == mine
-            && verdict.Kind == RunVerdictKind.Failed
+            && verdict.Kind == RunVerdictKind.RunFailed
             && verdict.Reason is { Length: > 0 };
 
         // Whatever is not a verdict drops the report and metadata. Only a detector failure of this
         // exact run that gave a reason keeps its verdict, and everything else is reported as
         // Failed, never as a pass.
-        if (kind != ValidationOutcomeKind.Verdict)
+        if (kind != ValidationOutcomeKind.Completed)
         {
             report = null;
             if (!known) verdict = RunVerdict.Failed;
         }
         _note("[agent] validation finished in the app: badge=" + (_vm.GateVerdict ?? "-")
-              + " verdict=" + verdict.Kind + (kind == ValidationOutcomeKind.Verdict ? "" : " (" + kind + ")"));
+              + " verdict=" + verdict.Kind + (kind == ValidationOutcomeKind.Completed ? "" : " (" + kind + ")"));
         return new ValidationOutcome(kind, verdict, report,
-            kind == ValidationOutcomeKind.Verdict ? _vm.AgentMetadata : null,
+            kind == ValidationOutcomeKind.Completed ? _vm.AgentMetadata : null,
             effective.CplIndex, _vm.Status);
     }
 
@@ -640,8 +640,8 @@ internal sealed class HostAppBridge : IAppBridge, IAppValidationRunner, IAppAudi
         string state = s.State switch
         {
             ProxyRunState.Running => "running",
-            ProxyRunState.Completed => "done",
-            ProxyRunState.CompletedWithFailures => "done_with_failures",
+            ProxyRunState.Done => "done",
+            ProxyRunState.DoneWithFailures => "done_with_failures",
             ProxyRunState.Failed => "failed",
             _ => "canceled",
         };
@@ -801,7 +801,7 @@ internal sealed class HostAppBridge : IAppBridge, IAppValidationRunner, IAppAudi
     /// The package currently loaded, and its cues, fetched together on the UI thread: the scan runs off
     /// it and reports into the window later, and a pairing made across the two could name a different
     /// package's tracks in the reply.
-    public (string? Folder, IReadOnlyList<AppTimedTextTrack> Tracks) LoadedTimedText() => OnUi(() => (_vm.TimedTextFolder, TimedTextOnUi()));
+    public (string? Package, IReadOnlyList<AppTimedTextTrack> Tracks) LoadedTimedText() => OnUi(() => (_vm.TimedTextFolder, TimedTextOnUi()));
 
     /// <summary>
     /// The track's index in the list is what identifies a sidecar track, so this projection must
@@ -876,14 +876,14 @@ internal sealed class HostAppBridge : IAppBridge, IAppValidationRunner, IAppAudi
         RaldenixImage? img = await Dispatcher.UIThread.InvokeAsync(() => Ops.CaptureWindow());
         if (img == null)
             throw new AgentRefusal("no_picture", "The window could not be drawn (it is minimized or not shown).");
-        return await Task.Run(() => EncodeJpeg(img.Value, 0, "", maxWidth), ct);
+        return await Task.Run(() => EncodeJpeg(img, 0, "", maxWidth), ct);
     }
 
     /// <summary>
     /// The working set is divided by 1 &lt;&lt; 20 to give whole megabytes, with the remainder
     /// truncated.
     /// </summary>
-    public (string Tab, string Version, long MemoryMB) Extra() => OnUi(() => (
+    public (string Player, string Backend, long DroppedFrames) Extra() => OnUi(() => (
         _vm.ActiveTab, AboutWindow.VersionLine, System.Diagnostics.Process.GetCurrentProcess().WorkingSet64 / (1 << 20)));
 
     // IAppSettings --------------------------------------------------------------------------------------

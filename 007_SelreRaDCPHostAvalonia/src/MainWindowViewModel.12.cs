@@ -192,7 +192,7 @@ public partial class MainWindowViewModel : ObservableObject
         });
     });
 
-    private void ExportRunItemFinished(int index, ProxyItemState state, string? path, string? why)
+    private void ExportRunItemFinished(int index, ProxyItemState state, string? path = null, string? error = null)
     {
         ProxyRunModel? run = _erm;
         if (run is null || index < 0 || index >= run.Count) return;
@@ -209,7 +209,7 @@ public partial class MainWindowViewModel : ObservableObject
             {
             }
         }
-        run.ItemFinished(index, state, bytes, why, PrmNow());
+        run.ItemFinished(index, state, bytes, error, PrmNow());
         // Math.Max keeps the count from going back if items finish out of order.
         _ermDone = Math.Max(_ermDone, index + 1);
         ExportRunPublish();
@@ -609,8 +609,8 @@ public partial class MainWindowViewModel : ObservableObject
                 parts.Add(RunProgressModel.FormatDuration(meta.DurationMs / 1000.0) + " long");
 
             ProxyAudioLayout audio = !hasSound || layout == 2 ? ProxyAudioLayout.None
-                : layout == 1 ? ProxyAudioLayout.Stereo
-                : ProxyAudioLayout.Surround51;
+                : layout == 1 ? ProxyAudioLayout.LoRoStereo
+                : ProxyAudioLayout.Multichannel51;
             long bytes = ProxySpaceCheck.EstimateBytes(new ProxySizeInput(
                 meta.DurationMs / 1000.0, meta.Fps, width, height, lowres, recipe, audio,
                 ProxySpaceCheck.ParseChannelCount(meta.AudioFormat)));

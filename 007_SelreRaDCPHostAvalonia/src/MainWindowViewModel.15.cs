@@ -131,11 +131,11 @@ public partial class MainWindowViewModel : ObservableObject
             row.Review.Show(row.Source is { } s ? _review?.For(s) : null, now);
 
         // A reviewed verdict appears only when there is some review input. That means a finding
-        // judged away from NotReviewed, a reviewer verdict in force, or an open note at Warning
+        // judged away from NotReviewed, a reviewer verdict in force, or an open note at Major
         // severity or above.
         bool anyReviewed = _review != null && (_review.Findings.Any(f => f.Status != FindingStatus.NotReviewed)
             || ReviewerVerdicts.InForce(_review) != null
-            || _review.Notes.Any(n => n.Severity >= ReviewNoteSeverity.Warning && n.Status == NoteStatus.Open));
+            || _review.Notes.Any(n => n.Severity >= NoteSeverity.Major && n.Status == NoteStatus.Open));
         if (_review == null || report == null || !anyReviewed)
         {
             ClearReviewedVerdict();
@@ -145,7 +145,7 @@ public partial class MainWindowViewModel : ObservableObject
         var results = report.Results ?? new List<DcpCheckResult>();
         // When no run verdict has been set, the verdict is derived from the report, so the
         // reviewed verdict always has a base.
-        var rv = ReviewedVerdict.Compute(_verdict.Kind == RunVerdictKind.None ? DcpReportExport.ReportVerdict(report) : _verdict, results, _review);
+        var rv = ReviewedVerdict.Compute(_verdict.Kind == RunVerdictKind.NotRun ? DcpReportExport.ReportVerdict(report) : _verdict, results, _review);
         ReviewedVerdictText = rv.Headline;
         // The reviewed verdict sits beside the engine's; the automated verdict is never altered
         // here.
@@ -229,7 +229,7 @@ public partial class MainWindowViewModel : ObservableObject
 
     /// <summary>Busy and the run monitor is not running (while it runs, its card
     /// shows the progress).</summary>
-    public bool ShowBusyStrip => IsBusy && !(RunMonitor?.Running ?? false);
+    public bool ShowBusyStrip => IsBusy && !(RunMonitor?.running ?? false);
 
     private void RefreshBusyStrip()
     {
@@ -242,8 +242,6 @@ public partial class MainWindowViewModel : ObservableObject
     {
         if (BusyStripVisible != visible) BusyStripVisible = visible;
     }
-
-    private int _busyTicket;
 
     /// <summary>Re-check the busy strip at the time the damper asks for; a newer
     /// request supersedes any pending check.</summary>
@@ -285,11 +283,11 @@ public partial class MainWindowViewModel : ObservableObject
         var now = NowS();
         switch (e.Kind)
         {
-            case DcpProgressKind.DiscoveredChecks:
+            case DcpProgressKind.ChecksDiscovered:
                 // the run's discovered checks, when no plan is set yet
                 if (m.TotalChecks == 0) m.SetPlan(e.DiscoveredChecks?.Count ?? 0, 0);
                 break;
-            case DcpProgressKind.Total:
+            case DcpProgressKind.Plan:
                 // the real check and byte totals
                 m.SetPlan(e.TotalSteps, e.Bytes);
                 break;

@@ -55,7 +55,7 @@ public sealed class DcncFieldRow
                     "Taken from the name only; the app does not check this field against the package yet.",
                 IsdcfCorrelation.Descriptive =>
                     "Descriptive only — not checked against the package. The value is read from the composition title.",
-                IsdcfCorrelation.Absent =>
+                IsdcfCorrelation.Missing =>
                     "This field is missing from the name. The convention asks for every field (NULL when it does not apply); this does not affect the DCP.",
                 IsdcfCorrelation.Unrecognized =>
                     "This part of the name could not be read under the convention. Nothing in the package was compared.",
@@ -75,7 +75,7 @@ public sealed class DcncFieldRow
             IsUnrecognized = f.Correlation == IsdcfCorrelation.Unrecognized,
             IsInferred = f.Correlation == IsdcfCorrelation.Inferred,
             IsDescriptive = f.Correlation == IsdcfCorrelation.Descriptive,
-            IsAbsent = f.Correlation == IsdcfCorrelation.Absent,
+            IsAbsent = f.Correlation == IsdcfCorrelation.Missing,
             GlyphTip = hint,
             Advisory = f.Advisory ?? "",
             HasAdvisory = f.HasAdvisory,
@@ -85,7 +85,7 @@ public sealed class DcncFieldRow
                 new IsdcfNameSegment(
                     f.Value,
                     IsdcfNameSegments.KindOf(f),
-                    !f.IsMissing && f.Correlation != IsdcfCorrelation.Absent ? f.Name : null)
+                    !f.IsMissing && f.Correlation != IsdcfCorrelation.Missing ? f.Name : null)
             },
         };
     }
@@ -251,6 +251,8 @@ public sealed partial class OverlayStyleVm : ObservableObject
     private readonly Action _changed;
     private bool _setting;
 
+    public OverlayStyleVm (Action changed) => _changed = changed;
+
     /// <summary>
     /// Sets anchor and offsets as one change: while _setting is true the anchor handler keeps the
     /// given offsets instead of zeroing them, and the offset handlers stay quiet, so _changed fires
@@ -353,13 +355,13 @@ public sealed partial class PackageTab : ObservableObject
 /// fraction and pips.
 /// </summary>
 public sealed record RunMonitorSnapshot (
-    bool Running,
-    RunOutcome Outcome,
-    string Eyebrow,
-    string Headline,
-    double Fraction,
-    string Remaining,
-    string Detail,
-    string Counts,
-    IReadOnlyList<RunPip> Pips,
-    double? Current);
+    bool running,
+    RunOutcome outcome,
+    string actionedCaption,
+    string sentence,
+    double fraction,
+    string remainingText,
+    string caption,
+    string counts,
+    IReadOnlyList<RunPip> pips,
+    double? currentFraction);
