@@ -41,7 +41,7 @@ public sealed class JudgementEditor : Border
     };
 
     // The three judgement keys of the review context.
-    public static FindingStatus? StatusForKey(KeyEventArgs e) => SuiteKeys.Match(e, KeyContext.Review) switch
+    public static FindingStatus? StatusForKey(KeyEventArgs e) => SuiteKeys.Match(e, KeyContext.Results) switch
     {
         "review.confirm" => FindingStatus.Confirmed,
         "review.waive" => FindingStatus.Waived,

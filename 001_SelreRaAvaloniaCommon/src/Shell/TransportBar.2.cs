@@ -762,8 +762,8 @@ public partial class TransportBar : UserControl
     {
         get => _zw.Follow;
         set => SetZoomMode(value
-            ? _zw.Mode == FollowMode.Hold ? FollowMode.FollowWhenPlaying : _zw.Mode
-            : FollowMode.Hold, false);
+            ? _zw.Mode == FollowMode.Off ? FollowMode.Centre : _zw.Mode
+            : FollowMode.Off, false);
     }
 
     private void CycleLoopMode()

@@ -138,7 +138,7 @@ public partial class TransportBar : UserControl
         // Keys fall through unhandled while the strip is hidden or timecode is being typed, so
         // typed digits are not taken as zoom keys.
         if (!_zoomLane.IsVisible || IsEnteringTimecode) return false;
-        switch (SuiteKeys.Match(e, SelreRa.Core.Keys.KeyContext.Zoom, -1))
+        switch (SuiteKeys.Match(e, SelreRa.Core.Keys.KeyContext.Viewer, -1))
         {
             case "zoom.in": StepZoom(true); return true;
             case "zoom.out": StepZoom(false); return true;

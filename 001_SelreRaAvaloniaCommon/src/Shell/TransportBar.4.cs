@@ -552,7 +552,7 @@ public partial class TransportBar : UserControl
         }
 
         // The transport's own verbs resolve from the shared table.
-        var action = SuiteKeys.Match(e, KeyContext.Play);
+        var action = SuiteKeys.Match(e, KeyContext.Viewer);
         if (action is null) return;
         switch (action)
         {

@@ -222,7 +222,7 @@ public partial class TransportBar : UserControl
             ZoomInBtn.Click += (_, _) => StepZoom(true);
             _zoomPoll.Tick += (_, _) => PollZoomPlayback();
             ZoomFollowBtn.ModeChanged += (FollowMode m) => SetZoomMode(m, true);
-            SetZoomMode(FollowMode.Stabilize, false);
+            SetZoomMode(FollowMode.Page, false);
             ViewCanvas.LayoutUpdated += (_, _) => PositionViewBracket();
         }
 
