@@ -536,7 +536,7 @@ public partial class TransportBar : UserControl
         var entryKey = HandleTimecodeKey(e);
         // Keys that timecode entry uses are handled first, so digits and Enter never reach the
         // shortcut table while entry is active.
-        if (entryKey != TimecodeKey.None)
+        if (entryKey != TimecodeKey.NotMine)
         {
             e.Handled = true;
             if (entryKey is TimecodeKey.Commit && EnsurePlayerLoaded() is { } entryPlayer)

@@ -1,8 +1,10 @@
 using System;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
-using Avalonia.Controls.Shapes;
+using Path = Avalonia.Controls.Shapes.Path;
+using Rectangle = Avalonia.Controls.Shapes.Rectangle;
 using Avalonia.Input;
+using Avalonia.Markup.Xaml;
 using Avalonia.Threading;
 using SelreRa.Avalonia.Common.Player;
 
@@ -32,6 +34,38 @@ public partial class TransportBar : UserControl
     private readonly Button _inValueBtn, _outValueBtn;
     private readonly TextBlock _inValueText, _outValueText;
     private readonly DispatcherTimer _uiTimer;
+
+    // Parts the rest of the class reaches by their view names.
+    private Grid ScrubRow = null!;
+    private StackPanel ZoomLabelRow = null!, WaveformLabelRow = null!;
+    private Button ZoomOutBtn = null!, ZoomInBtn = null!;
+    private TextBlock ZoomSpanText = null!, WaveformLabel = null!, LoudnessLabel = null!, PictureLabel = null!, TcLabel = null!, DurLabel = null!;
+    private FollowModeButton ZoomFollowBtn = null!;
+    private ToggleButton WaveformSplitBtn = null!;
+    private Canvas ViewCanvas = null!;
+    private Border ViewBracket = null!;
+    private LaneBlockHandle LaneBlockHandle = null!;
+
+    private void InitializeComponent()
+    {
+        AvaloniaXamlLoader.Load(this);
+        ScrubRow = F<Grid>(nameof(ScrubRow));
+        ZoomLabelRow = F<StackPanel>(nameof(ZoomLabelRow));
+        WaveformLabelRow = F<StackPanel>(nameof(WaveformLabelRow));
+        ZoomOutBtn = F<Button>(nameof(ZoomOutBtn));
+        ZoomInBtn = F<Button>(nameof(ZoomInBtn));
+        ZoomSpanText = F<TextBlock>(nameof(ZoomSpanText));
+        WaveformLabel = F<TextBlock>(nameof(WaveformLabel));
+        LoudnessLabel = F<TextBlock>(nameof(LoudnessLabel));
+        PictureLabel = F<TextBlock>(nameof(PictureLabel));
+        TcLabel = F<TextBlock>(nameof(TcLabel));
+        DurLabel = F<TextBlock>(nameof(DurLabel));
+        ZoomFollowBtn = F<FollowModeButton>(nameof(ZoomFollowBtn));
+        WaveformSplitBtn = F<ToggleButton>(nameof(WaveformSplitBtn));
+        ViewCanvas = F<Canvas>(nameof(ViewCanvas));
+        ViewBracket = F<Border>(nameof(ViewBracket));
+        LaneBlockHandle = F<LaneBlockHandle>(nameof(LaneBlockHandle));
+    }
 
     private ProxyPlayer? _player;
     /// <summary>The player the volume, mute and loop were last pushed to.</summary>

@@ -415,7 +415,7 @@ public partial class TransportBar : UserControl
         int loop = UserPrefs.Get("player.loop", (int)ProxyPlayer.LoopMode.Off);
         // A stored value outside Off..All, for instance from a corrupted preference, falls back to
         // Off rather than casting to an undefined enum value.
-        if (loop < 0 || loop > (int)ProxyPlayer.LoopMode.All) loop = (int)ProxyPlayer.LoopMode.Off;
+        if (loop < 0 || loop > (int)ProxyPlayer.LoopMode.PingPong) loop = (int)ProxyPlayer.LoopMode.Off;
         _loopMode = (ProxyPlayer.LoopMode)loop;
         // Transport icons: SVG path strings from the token theme.
         _playPauseIcon.Data = Tok.Icon("Raldenix.Icon.Play");
