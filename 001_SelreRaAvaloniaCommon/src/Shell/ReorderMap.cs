@@ -89,7 +89,7 @@ public static class ReorderMapPainter
         {
             foreach (var p in points)
             {
-                bool isMoved = p.Kind != RemapKind.Identity;
+                bool isMoved = p.Kind != SelreRa.Core.Decut.DecutStretchKind.Match;
                 if ((pass == 1) != isMoved)
                 {
                     continue;
