@@ -36,4 +36,16 @@ public static class Tok
     public static Thickness Thickness(string key) => Find(key) is Thickness t ? t : default;
 
     public static CornerRadius Radius(string key) => Find(key) is CornerRadius r ? r : default;
+
+    /// <summary>The prefix of the shared style classes (status, card, chip); the theme's classes carry none.</summary>
+    public const string G = "";
+
+    /// <summary>The font size of a type role.</summary>
+    public static double FS(TypeRole role) => Size("Raldenix.FontSizeSmall");
+
+    /// <summary>Redraws <paramref name="c"/> when the theme changes, so what it reads from the tokens in code follows.</summary>
+    public static void Use(global::Avalonia.Controls.Control c) => c.ActualThemeVariantChanged += (_, _) => c.InvalidateVisual();
 }
+
+/// <summary>The roles text plays, each with its size in the theme.</summary>
+public enum TypeRole { Secondary }

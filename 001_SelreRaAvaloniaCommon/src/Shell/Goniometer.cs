@@ -218,14 +218,14 @@ public sealed class Goniometer : Control
         if (side <= 40) return;
         // R leaves 26 px around the outer ring for the ±M/±S labels, and has a floor of 10.
         double cx = w / 2, cy = side / 2, R = Math.Max(10, side / 2 - 26);
-        double fs = Token.Size("Raldenix.FontSizeCaption");
-        double fb = Token.Size("Raldenix.FontSizeSmall");
+        double fs = Tok.Size("Raldenix.FontSizeCaption");
+        double fb = Tok.Size("Raldenix.FontSizeSmall");
         // Dim brush for the tick labels: they are scales, not content.
         IBrush ink = B("Raldenix.TextDimBrush");
         var ground = new SolidColorBrush(C("Raldenix.Scope.Ground"));
 
         // Small corner radius; the frame is lit when zoomed.
-        var sc = Token.Radius("Raldenix.RadiusSm");
+        var sc = Tok.Radius("Raldenix.RadiusSm");
         double cr = sc.TopLeft;
         var box = new Rect(cx - side / 2, 0, side, side);
         ctx.DrawRectangle(ground, new Pen(B("Raldenix.Overlay.White10Brush"), 1), box, cr, cr);
