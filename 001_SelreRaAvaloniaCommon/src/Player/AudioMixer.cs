@@ -273,4 +273,34 @@ public sealed class AudioMixer
             eff[c] = _mute[c] || (anySolo && !_solo[c]) ? 0f : _gain[c];
         _effective = eff; // volatile publish: audio-thread reads a complete, immutable array
     }
+
+    // ---- the console's solo gesture: a click on a solo, then the rule the solo mode sets ----
+    private int _soloClick = -1;
+    private bool _userSoloIntent;
+
+    /// <summary>Puts the state set so far into what the mix renders.</summary>
+    public void Apply() => Rebuild();
+
+    /// <summary>A pointer went down on channel <paramref name="c"/>'s solo; the change that follows is the user's.</summary>
+    public void NoteSoloClick(int c) => _soloClick = c;
+
+    /// <summary>The solo change now being made comes from the clicked button, not from code.</summary>
+    public void MarkUserSoloIntent() => _userSoloIntent = _soloClick >= 0;
+
+    /// <summary>
+    /// After a user's solo on channel <paramref name="c"/>, the solo mode's rule decides the rest of the console
+    /// (<see cref="SoloRules.PressSolo"/>, from the state before the press). A solo set by code is left alone.
+    /// </summary>
+    public void RequestSoloRule(int c)
+    {
+        bool user = _userSoloIntent && _soloClick == c;
+        _userSoloIntent = false;
+        _soloClick = -1;
+        if (!user || c is < 0 or >= Channels) return;
+        var before = (bool[])_solo.Clone();
+        before[c] = !before[c];
+        var mode = SoloRules.Parse(UserPrefs.Get<string>(SoloRules.PrefKey, SoloRules.DefaultValue));
+        var next = SoloRules.PressSolo(mode, (bool[])_mute.Clone(), before, c);
+        SetState(next.Mute, next.Solo);
+    }
 }

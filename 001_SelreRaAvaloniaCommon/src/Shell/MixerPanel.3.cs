@@ -164,6 +164,15 @@ public partial class MixerPanel : UserControl
         panel.Children.Add(nowhere);
         panel.Children.Add(new TextBlock { Text = "One seat in each bus; choose in another bus to send this channel there too.",
             FontSize = Tok.Size("Raldenix.FontSizeMicro"), Opacity = 0.6, TextWrapping = TextWrapping.Wrap, MaxWidth = 420 });
+        // Each toggle shows whether this source holds that seat now; Nowhere, whether it holds none.
+        void Refresh()
+        {
+            foreach (var (chip, bus, channel) in squares)
+                chip.IsChecked = bus is null
+                    ? !_busLayout.Assignments.Any(a => a.SourceIndex == src)
+                    : _busLayout.Assignments.Any(a => a.SourceIndex == src
+                        && string.Equals(a.BusName, bus, StringComparison.Ordinal) && string.Equals(a.BusChannel, channel, StringComparison.Ordinal));
+        }
         // Refresh runs once the toggles exist and before the flyout shows.
         Refresh();
         flyout.Content = panel;

@@ -195,7 +195,7 @@ public partial class MixerPanel : UserControl
             : n == 8 ? SoundfieldConfig.Seven1Ds : SoundfieldConfig.User(n + "-channel", Enumerable.Range(1, n).Select(k => k.ToString()).ToArray());
         // A one-channel result is made a stem, any wider one a program mix; the Role menu can
         // change it after.
-        var bus = new AudioBus(UniqueName("New bus"), fmt, fmt.Count == 1 ? BusRole.Stem : BusRole.Program, false);
+        var bus = new AudioBus(UniqueName("New bus"), fmt, fmt.Count == 1 ? BusRole.Stem : BusRole.Programme, false);
         var srcs = soleds.Select(SourceOf).ToList();
         // Only the soloed sources' seats on the source bus are dropped; their assignments to other
         // buses stay.
