@@ -87,7 +87,7 @@ public static class TimecodeDragAdjust
                 c.LostFocus += (_, _) => CommitEntry(c);
                 // Select-all is posted rather than done now, so the TextBox's own focus and press
                 // handling runs first and cannot clear the selection.
-                c.GotFocus += (_, _) => Avalonia.Threading.Dispatcher.UIThread.Post(c.SelectAll);
+                c.GotFocus += (_, _) => global::Avalonia.Threading.Dispatcher.UIThread.Post(c.SelectAll);
                 c.Cursor = new Cursor(StandardCursorType.SizeWestEast);
             }
         });
@@ -142,7 +142,7 @@ public static class TimecodeDragAdjust
         if (sender is not TextBox c || c.GetValue(StateProperty) is not { } s) return;
         if (s.Dragging) e.Handled = true;           // swallow so the caret doesn't collapse
         else if (!s.WasFocused)                     // plain click into an unfocused box
-            Avalonia.Threading.Dispatcher.UIThread.Post(c.SelectAll);
+            global::Avalonia.Threading.Dispatcher.UIThread.Post(c.SelectAll);
         End(c);
     }
 

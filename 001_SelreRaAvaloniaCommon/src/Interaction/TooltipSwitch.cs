@@ -41,7 +41,7 @@ public static class TooltipSwitch
             // Turning tooltips off applies to every window. Turning them on applies only to active
             // windows, since inactive ones stay disabled until they are activated.
             if (Application.Current?.ApplicationLifetime is
-                Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime d)
+                global::Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime d)
                 foreach (var w in d.Windows.Where(w => w.IsActive || !value))
                     Apply(w);
             Changed?.Invoke(value);

@@ -372,10 +372,10 @@ public static class MiniMarkdown
             {
                 var uri = new Uri(baseUri + src.TrimStart('/'));
                 using var stream = AssetLoader.Open(uri);
-                var bmp = new Avalonia.Media.Imaging.Bitmap(stream);
+                var bmp = new global::Avalonia.Media.Imaging.Bitmap(stream);
                 // MaxWidth is capped at the bitmap's own width, so Uniform stretch can shrink the
                 // image but never enlarge it.
-                var border = new Border { BorderThickness = new Thickness(1), CornerRadius = Tok.Radius("Raldenix.RadiusSm"), ClipToBounds = true, HorizontalAlignment = HorizontalAlignment.Left, MaxWidth = bmp.Size.Width, Child = new Avalonia.Controls.Image { Source = bmp, Stretch = Avalonia.Media.Stretch.Uniform } };
+                var border = new Border { BorderThickness = new Thickness(1), CornerRadius = Tok.Radius("Raldenix.RadiusSm"), ClipToBounds = true, HorizontalAlignment = HorizontalAlignment.Left, MaxWidth = bmp.Size.Width, Child = new global::Avalonia.Controls.Image { Source = bmp, Stretch = global::Avalonia.Media.Stretch.Uniform } };
                 var borderBrush = Tok.Brush("Raldenix.BorderBrush");
                 if (borderBrush is not null) border.BorderBrush = borderBrush;
                 col.Children.Add(border);
@@ -445,7 +445,7 @@ public static class MiniMarkdown
                 var url = m.Groups["lu"].Value;
                 // Link text goes into its own TextBlock instead of through AddText, so it is never
                 // highlighted or reported as a match.
-                var link = new TextBlock { Text = m.Groups["lt"].Value, Foreground = LinkFg, Cursor = new Avalonia.Input.Cursor(Avalonia.Input.StandardCursorType.Hand), TextDecorations = TextDecorations.Underline };
+                var link = new TextBlock { Text = m.Groups["lt"].Value, Foreground = LinkFg, Cursor = new global::Avalonia.Input.Cursor(global::Avalonia.Input.StandardCursorType.Hand), TextDecorations = TextDecorations.Underline };
                 ToolTip.SetTip(link, url);
                 // Only absolute URLs are launched; anything else just shows as the tooltip. The
                 // press is marked handled either way, so selection or parent handlers do not react

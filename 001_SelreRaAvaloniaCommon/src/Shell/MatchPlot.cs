@@ -493,7 +493,7 @@ public sealed class MatchPlot : Control
         }
     }
 
-    protected override void OnLostFocus(Avalonia.Interactivity.RoutedEventArgs e)
+    protected override void OnLostFocus(global::Avalonia.Interactivity.RoutedEventArgs e)
     {
         base.OnLostFocus(e);
         InvalidateVisual();

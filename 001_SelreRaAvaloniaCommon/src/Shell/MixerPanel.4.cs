@@ -10,8 +10,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using SelreRa.Core.Audio;
-using SelreRa.Core.Configuration;
-using SelreRa.Core.QualityControl;
 
 namespace SelreRa.Avalonia.Common.Shell;
 

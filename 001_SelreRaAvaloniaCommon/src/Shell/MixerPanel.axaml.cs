@@ -5,20 +5,10 @@ using Avalonia.Layout;
 using AMedia = Avalonia.Media;
 using Avalonia.Threading;
 using SelreRa.Avalonia.Common.Player;
-using SelreRa.Agent.Kernel;
-using SelreRa.Agent.Kernel.Services;
-using SelreRa.Agent.Kernel.Math;
-using SelreRa.Agent.Kernel.Diagnostics;
 using SelreRa.Core.Audio;
 using System.Collections.Concurrent;
 using ATextAlignment = Avalonia.Media.TextAlignment;
-using SelreRa.Core.Audio.Events;
-using SelreRa.Core.Audio.Projection;
-using SelreRa.Core.Cadence;
 using SelreRa.Core.Diagnostics;
-using SelreRa.Core.Projection;
-using SelreRa.Core.Runtime;
-using SelreRa.Core.Services;
 
 namespace SelreRa.Avalonia.Common.Shell;
 

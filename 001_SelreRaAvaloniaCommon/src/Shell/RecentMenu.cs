@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
-using SelreRa.Avalonia.Common.Media;
 
 namespace SelreRa.Avalonia.Common.Shell;
 

@@ -4,7 +4,6 @@ using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Media;
-using SelreRa.Core.TrackDiff;
 
 namespace SelreRa.Avalonia.Common.Shell;
 

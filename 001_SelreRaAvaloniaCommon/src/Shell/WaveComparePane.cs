@@ -8,7 +8,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using SelreRa.Core.Common;
-using SelreRa.Core.Models;
 using System;
 using System.Collections.Generic;
 

@@ -18,7 +18,7 @@ public sealed class WipeView : Control
 	private bool _dirty;
 
 	public event Action<WipeParams>? Dragged;
-	public event Action<Avalonia.Point>? ContextRequested2;
+	public event Action<global::Avalonia.Point>? ContextRequested2;
 
 	private WipeParams _p = WipeParams.Default;
 	public WipeParams Params { get => _p; set { _p = value; InvalidateVisual(); } }
@@ -73,7 +73,7 @@ public sealed class WipeView : Control
 		InvalidateVisual();
 	}
 
-	private void Move(Avalonia.Point at)
+	private void Move(global::Avalonia.Point at)
 	{
 		// Pointer position is normalised to 0..1 across the bounds; Max(1, ...) keeps a zero-width
 		// layout from dividing by zero.
@@ -113,7 +113,7 @@ public sealed class WipeView : Control
 				FlowDirection.LeftToRight, Face, Tok.Size("Raldenix.FontSizeBody"),
 				Tok.Brush("Raldenix.TextDimBrush") ?? Brushes.Gray)
 			{ MaxTextWidth = Math.Max(40, W - 32), TextAlignment = TextAlignment.Center };
-			ctx.DrawText(ft, new Avalonia.Point((W - ft.MaxTextWidth) / 2, (H - ft.Height) / 2));
+			ctx.DrawText(ft, new global::Avalonia.Point((W - ft.MaxTextWidth) / 2, (H - ft.Height) / 2));
 			return;
 		}
 
@@ -148,7 +148,7 @@ public sealed class WipeView : Control
 		var white = Tok.Brush("Raldenix.Overlay.White90Brush") ?? Brushes.White;
 		var black = Tok.Brush("Raldenix.Overlay.Black40Brush") ?? Brushes.Black;
 
-		void Line(Avalonia.Point a, Avalonia.Point b)
+		void Line(global::Avalonia.Point a, global::Avalonia.Point b)
 		{
 			ctx.DrawLine(new Pen(black, 3), a, b);
 			ctx.DrawLine(new Pen(white, 1, new DashStyle(new[] { 4d, 3d }, 0)), a, b);
@@ -192,7 +192,7 @@ public sealed class WipeView : Control
 			var xx = right ? x - ft.Width - 8 : x;
 			var y = H - ft.Height - 8;
 			ctx.DrawRectangle(back, null, new Rect(xx - 4, y - 2, ft.Width + 8, ft.Height + 4), 3, 3);
-			ctx.DrawText(ft, new Avalonia.Point(xx, y));
+			ctx.DrawText(ft, new global::Avalonia.Point(xx, y));
 		}
 		Tag(LabelFirst, pad, false);
 		Tag(LabelSecond, W - pad, true);
