@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 namespace SelreRa.Avalonia.Common;
 
 public sealed record AskButton(string Label, string? Tip = null,
-    bool IsDefault = false, bool IsCancel = false);
+    bool IsDefault = false, bool IsCancel = false, bool Destructive = false);
 
 public static class AskSheet
 {
@@ -41,6 +41,7 @@ public static class AskSheet
             var b = buttons[i];
             var btn = SheetChrome.DialogButton(b.Label, b.IsCancel, b.IsDefault);
             if (b.Tip is not null) ToolTip.SetTip(btn, b.Tip);
+            if (b.Destructive) btn.Classes.Add("destructive");
             int idx = i;
             // The index is copied per iteration so each handler closes with its own position.
             btn.Click += (_, _) => win.Close(idx);

@@ -36,7 +36,7 @@ public static class ReviewerRosterActions
             Roster = who.Roster,
             CurrentId = () => who.CurrentId,
             Typed = () => who.Typed(),
-            SaveRoster = who.Save,
+            SaveRoster = () => who.Save(),
             Choose = who.Choose,
             DeleteAsync = (sheet, person) => DeleteAsync(who, person,
                 reviewDir, inMemory, askOver?.Invoke(sheet)
@@ -114,7 +114,7 @@ public static class ReviewerRosterActions
                 $"Cannot delete {person.Name}",
                 why + $"\n\n{person.Name} stays archived: out of the lists, "
                     + "and still named on what they did.",
-                new AskButton("OK", "Leave them archived.", Default: true, Cancel: true));
+                new AskButton("OK", "Leave them archived.", IsDefault: true, IsCancel: true));
             status($"{person.Name} stays archived: "
                 + (use.Unreadable > 0
                     ? "some review files could not be read."
@@ -133,7 +133,7 @@ public static class ReviewerRosterActions
             + $"{(use.FilesChecked == 1 ? "review" : "reviews")} on this Mac refers "
             + $"to {person.Name}. Reviews kept on another Mac, and reports already sent, "
             + "keep the name they were made with.\n\nDelete them from the roster for good?",
-            new AskButton("Keep Archived", "Do not delete.", Default: true, Cancel: true),
+            new AskButton("Keep Archived", "Do not delete.", IsDefault: true, IsCancel: true),
             new AskButton("Delete", $"Delete {person.Name} from the roster for good."));
         if (choice != 1) return false;
 
@@ -268,9 +268,9 @@ public static class ReviewerRosterActions
             "Import this roster?",
             shown + (same > 0 ? $"\n\n{same} already the same." : "")
                   + "\n\nNobody is removed or archived by an import.",
-            new AskButton("Apply", "Make these changes to the roster.", Default: true,
-                Cancel: false),
-            new AskButton("Cancel", "Leave the roster as it is.", Cancel: true));
+            new AskButton("Apply", "Make these changes to the roster.", IsDefault: true,
+                IsCancel: false),
+            new AskButton("Cancel", "Leave the roster as it is.", IsCancel: true));
         if (choice != 0) return;
 
         try

@@ -27,9 +27,9 @@ public static class SheetChrome
     public static Thickness FooterMargin { get; } = new Thickness(32, 8, 32, 24);
 
     /// <summary>Neutral footer button: Cancel left of the confirm.</summary>
-    public static Button DialogButton(string label, bool cancel = false, bool isDefault = false)
+    public static Button DialogButton(string label, bool isCancel = false, bool isDefault = false)
     {
-        var b = new Button { Content = label, IsCancel = cancel, IsDefault = isDefault };
+        var b = new Button { Content = label, IsCancel = isCancel, IsDefault = isDefault };
         b.Classes.Add("sheetbtn");
         return b;
     }

@@ -16,7 +16,7 @@ public enum TextTone { Primary, Dim, Muted }
 public static class SheetText
 {
     /// <summary>A centred text line sized and tinted from tokens.</summary>
-    public static TextBlock Centered(string text, string sizeKey, FontWeight weight, TextTone tone = TextTone.Primary)
+    public static TextBlock Centered(string text, string sizeKey = "Raldenix.FontSizeBody", FontWeight weight = FontWeight.Normal, TextTone tone = TextTone.Primary)
     {
         var t = new TextBlock
         {

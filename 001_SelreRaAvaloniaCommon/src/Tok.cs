@@ -27,9 +27,9 @@ public static class Tok
 
     public static IBrush? Brush(string key) => Find(key) as IBrush;
 
-    public static Color Color(string key, Color fallback) => Find(key) is Color c ? c : fallback;
+    public static Color Color(string key, Color fallback = default) => Find(key) is Color c ? c : fallback;
 
-    public static double Double(string key, double fallback) => Find(key) is double d ? d : fallback;
+    public static double Double(string key, double fallback = 0) => Find(key) is double d ? d : fallback;
 
     public static Geometry? Icon(string key) => Find(key) as Geometry;
 

@@ -16,7 +16,7 @@ public interface IFrameSource
 	FrameStillInfo Info();
 
 	/// <summary>Full resolution by demand: <c>null</c> where the source has none.</summary>
-	System.Threading.Tasks.Task<FullFrame?> FullAsync(System.Threading.CancellationToken ct) =>
+	System.Threading.Tasks.Task<FullFrame?> FullAsync(System.Threading.CancellationToken ct = default) =>
 		System.Threading.Tasks.Task.FromResult<FullFrame?>(null);
 
 	/// <summary>The source's full size, or <c>null</c>.</summary>

@@ -75,10 +75,6 @@ public static class LicenseGate
             finally { busy = false; activate.IsEnabled = true; }
         }
 
-        // The handler captures w, but it is attached only after w is assigned, so Quit never sees
-        // it unset.
-        void OnQuit(object? _, RoutedEventArgs __) => w.Close();
-
         activate.Click += OnActivate;
 
         var content = new StackPanel { Margin = new Thickness(32, 24, 32, 24), Spacing = 2, HorizontalAlignment = HorizontalAlignment.Stretch,
@@ -91,6 +87,10 @@ public static class LicenseGate
             WindowStartupLocation = WindowStartupLocation.CenterScreen,
             Content = content,
         };
+        // The handler captures w, but it is attached only after w is assigned, so Quit never sees
+        // it unset.
+        void OnQuit(object? _, RoutedEventArgs __) => w.Close();
+
         // Non-dismissive anywhere but Quit / a successful activation.
         quit.Click += OnQuit;
         return w;

@@ -179,7 +179,7 @@ public sealed class LicenseRuntime
             // If nothing has been evaluated yet, this runs one blocking check. Call it off the UI
             // thread for the reason given on EvaluateBlocking.
             var snap = _lastSnapshot ?? EvaluateBlocking();
-            return new NativeLicenseGate(Product.EnforceNativeGate, null).TryDeriveCoreSecret(snap, ref secret);
+            return new NativeLicenseGate(Product.EnforceNativeGate, null).TryDeriveCoreSecret(snap, out secret);
         }
         catch
         {

@@ -131,7 +131,7 @@ namespace SelreRa.Avalonia.Common.Player
                         off += n;
                         // Publishing on every push keeps meters in step with playback while the
                         // ring is full.
-                        meter.Publish(ren.FramesPlayed);
+                        meter.Publish((long)ren.FramesPlayed);
                         // A full ring returns zero, so back off briefly instead of spinning.
                         if (n == 0) Thread.Sleep(5);
                     }
@@ -139,7 +139,7 @@ namespace SelreRa.Avalonia.Common.Player
                 // Drain the queued meter reports while the renderer plays out the tail.
                 while (!ct.IsCancellationRequested && meter.Pending > 0)
                 {
-                    meter.Publish(ren.FramesPlayed);
+                    meter.Publish((long)ren.FramesPlayed);
                     Thread.Sleep(10);
                 }
                 // Reached only on the normal path; an exception leaves the tap to the error

@@ -225,7 +225,7 @@ public sealed class KeyMapEditorHost
     public required Func<string> Save { get; init; }
     public required Func<string> SavedWhere { get; init; }
     public required Func<string> ExportName { get; init; }
-    public Func<IReadOnlyList<(string Ref, string Why)>>? RefusedAtLoad { get; init; }
+    public Func<IReadOnlyList<(string CommandId, string Reason)>>? RefusedAtLoad { get; init; }
     public Action<string>? Log { get; init; }
     public Action<bool>? SuspendMenuKeys { get; init; }
     public Func<string, (KeyPreset Preset, bool Replaced)>? SavePreset { get; init; }

@@ -76,7 +76,7 @@ public sealed class KeyMapEditor : UserControl
                 Commit(id, new KeyChord(g));
         };
 
-        static TextBlock Hint(string text) => new() { Text = text, TextWrapping = TextWrapping.Wrap }.With(x => x.Classes.Add("formhint"));
+        static TextBlock Hint(string text) => new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap }.With(x => x.Classes.Add("formhint"));
 
         var grid = new Grid { ColumnDefinitions = new("168,*"), ColumnSpacing = 16, RowSpacing = 16 }.With(x => x.Classes.Add("form"));
         int row = 0;
@@ -469,7 +469,7 @@ public sealed class KeyMapEditor : UserControl
         // The id came from a row built from a non-null Map.Command, and any map swap cancels
         // recording first, so the command is taken to exist here.
         var cmd = Map.Command(id)!;
-        var result = Map.TryBind(id, chord, force: true);
+        var result = Map.TryBind(id, chord, replace: true);
         if (result.Ok) Changed($"“{cmd.Name}” is now {chord.Caps}.");
         else
         {
@@ -495,7 +495,7 @@ public sealed class KeyMapEditor : UserControl
             {
                 // A suggestion is bound as a one-key chord. If it is refused too, the new refusal
                 // replaces this one, with its own suggestions.
-                var r2 = Map.TryBind(cmd.Id, new KeyChord(sug.Gesture), force: true);
+                var r2 = Map.TryBind(cmd.Id, new KeyChord(sug.Gesture), replace: true);
                 if (r2.Ok) Changed($"“{cmd.Name}” is now {sug.Gesture.Caps}.");
                 else ShowRefusal(cmd, new KeyChord(sug.Gesture), r2);
             };
@@ -670,7 +670,7 @@ public sealed class KeyMapEditor : UserControl
                 var refusals = map.ImportUser(File.ReadAllText(path), _host.Presets());
                 SuiteKeys.Map = map;
                 Changed($"Keys imported from {Path.GetFileName(path)}."
-                    + (refusals.Count > 0 ? $" Not used: {string.Join(" ", refusals.Select(x => map.Command(x.CommandId) is { } c ? $"“{c.Name}”: {x.Reason}" : x.Reason))}" : ""));
+                    + (refusals.Count > 0 ? $" Not used: {string.Join(" ", refusals.Select(x => map.Command(x.Command) is { } c ? $"“{c.Name}”: {x.Reason}" : x.Reason))}" : ""));
             }
             catch (Exception ex) when (ex is System.IO.IOException or System.Text.Json.JsonException or UnauthorizedAccessException or NotSupportedException or ArgumentException)
             {

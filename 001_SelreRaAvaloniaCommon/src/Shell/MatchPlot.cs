@@ -104,7 +104,7 @@ public sealed class MatchPlot : Control
 
     private IBrush Res(string key, IBrush fallback)
     {
-        return TryFindResource(key, ActualThemeVariant, out var v) && v is IBrush b ? b : fallback;
+        return this.TryFindResource(key, ActualThemeVariant, out var v) && v is IBrush b ? b : fallback;
     }
 
     /// <summary>

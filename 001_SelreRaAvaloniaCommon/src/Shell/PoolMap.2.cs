@@ -145,7 +145,7 @@ public sealed class PoolMap : Control
     public IReadOnlyList<PoolCell> Cells { get { Lay(); return _cells; } }
 
     private IBrush Res(string key, IBrush fallback) =>
-        TryFindResource(key, ActualThemeVariant, out var o) && o is IBrush b ? b : fallback;
+        this.TryFindResource(key, ActualThemeVariant, out var o) && o is IBrush b ? b : fallback;
 
     private void Lay() => Lay(Bounds.Size);
 

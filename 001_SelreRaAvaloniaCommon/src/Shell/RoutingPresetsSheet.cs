@@ -247,7 +247,7 @@ public static class RoutingPresetsSheet
 
             int answer = await AskSheet.ShowAsync(win, "Delete Preset",
                 "Delete the preset “" + p.Name + "”? Files it was applied to keep their buses. This cannot be undone.",
-                new[] { new AskButton("Cancel", Cancel: true), new AskButton("Delete", Destructive: true) });
+                new[] { new AskButton("Cancel", IsCancel: true), new AskButton("Delete", Destructive: true) });
             // 1 is the index of "Delete" in the button array; closing the sheet any other way
             // leaves the preset.
             if (answer != 1)

@@ -73,7 +73,7 @@ public sealed class ScopesPanel : UserControl
 
     private readonly HueBar _hueBar;
     private readonly TextBlock _hueText;
-    private HueRange _hue = HueQualifier.All;
+    private HueRange _hue = HueRange.All;
     private readonly TextBlock _note;
     private double _cover = double.NaN;
 

@@ -108,7 +108,7 @@ public sealed class TwinRibbons : Control
     }
 
     private IBrush Res(string key, IBrush fallback) =>
-        TryFindResource(key, ActualThemeVariant, out var v) && v is IBrush b ? b : fallback;
+        this.TryFindResource(key, ActualThemeVariant, out var v) && v is IBrush b ? b : fallback;
 
     /// <summary>
     /// Maps a time on the A lane to a pixel. Take duration 100, zoom 4 and scroll 0.5: the span is

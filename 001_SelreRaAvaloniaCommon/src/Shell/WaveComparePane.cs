@@ -226,7 +226,7 @@ public sealed class WaveComparePane : UserControl
         // Fires repeatedly while held, every 350 ms.
         var b = new RepeatButton { Interval = 350 };
         b.Classes.Add("stepbtn");
-        var p = new Path { Data = Geometry.Parse(glyph) };
+        var p = new global::Avalonia.Controls.Shapes.Path { Data = Geometry.Parse(glyph) };
         p.Classes.Add("stepglyph");
         b.Content = p;
         DockPanel.SetDock(b, zoomIn ? Dock.Right : Dock.Left);
