@@ -203,6 +203,9 @@ public sealed partial class FrameSaveButton : UserControl
 
     private static void AutomationProperties_SetName(Control c, string name) => AutomationProperties.SetName(c, name);
 
+    /// <summary>Whether the source has a full-resolution frame to give: it knows its full size.</summary>
+    private bool CanFull => _source?.FullSize is not null;
+
     /// <summary>
     /// Reads as false whenever this view cannot save at full resolution, even if the stored choice
     /// is "full". The stored choice is left as it is, so it applies again in a view that can.
