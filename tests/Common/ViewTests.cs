@@ -1,0 +1,52 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using SelreRa.Avalonia.Common.Shell;
+using SelreRa.Core.Audio;
+using Xunit;
+
+namespace SelreRa.Tests.Common;
+
+public class ViewTests
+{
+    public ViewTests() => CommonTestData.Use();
+
+    private static Window Show(Control content)
+    {
+        var window = new Window { Width = 1280, Height = 720, Content = content };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        return window;
+    }
+
+    [AvaloniaFact]
+    public void TransportBar_loads_its_view_and_lays_out()
+    {
+        var bar = new TransportBar();
+        var window = Show(bar);
+
+        var scrub = bar.FindControl<Slider>("ScrubSlider");
+        Assert.IsType<ScrubSlider>(scrub);
+        Assert.True(bar.Bounds.Width > 0 && bar.Bounds.Height > 0);
+        Assert.True(scrub!.Bounds.Width > 0);
+        Assert.Same(bar.FindControl<TelemetryCluster>("DeckTelemetry"), bar.FindControl<Border>("TelemetryHost")!.Child);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void MixerPanel_loads_its_view_and_lays_out_a_strip_per_channel()
+    {
+        var panel = new MixerPanel();
+        var window = Show(panel);
+
+        panel.SetChannels(MixerChannels.Placeholders(2), startViewing: true, whyNone: null);
+        panel.Tick();
+        Dispatcher.UIThread.RunJobs();
+
+        var strips = panel.FindControl<StackPanel>("MixerStrips")!;
+        Assert.True(panel.Bounds.Width > 0 && strips.Bounds.Height > 0);
+        // The dBFS scale, then a spacer and a strip for each channel, then the gain scale.
+        Assert.Equal(1 + 2 * 2 + 1, strips.Children.Count);
+        window.Close();
+    }
+}
