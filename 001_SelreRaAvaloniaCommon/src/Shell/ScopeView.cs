@@ -47,6 +47,18 @@ public sealed class ScopeView : Control
     // Per-mode view windows; Full when absent.
     private readonly System.Collections.Generic.Dictionary<ScopeMode, ScopeWindow> _wins = new();
     private Point? _dragFrom;
+    /// <summary>The hue under the press of a hue-range drag.</summary>
+    private double? _hueFrom;
+
+    /// <summary>A hue range swept on the vectorscope.</summary>
+    public Action<HueRange>? DragRange { get; set; }
+
+    /// <summary>The hue (degrees, Cb the x axis) of a vectorscope point.</summary>
+    private double HueAt(Point p)
+    {
+        var (x, y) = ToScope(p);
+        return HueRange.Norm(Math.Atan2(y - 0.5, x - 0.5) * 180 / Math.PI);
+    }
     private ScopeWindow _dragWin;
 
     /// <summary>The in-pane empty-state text.</summary>
@@ -235,6 +247,13 @@ public sealed class ScopeView : Control
     private void OnPressed(object? s, PointerPressedEventArgs e)
     {
         Focus();
+        // Unzoomed, a left drag round the vectorscope sweeps the hue range it asks for.
+        if (e.GetCurrentPoint(this).Properties.IsLeftButtonPressed && !IsZoomed && _mode == ScopeMode.Vectorscope && DragRange is not null)
+        {
+            _hueFrom = HueAt(e.GetPosition(this));
+            e.Pointer.Capture(this);
+            return;
+        }
         // Panning starts only with the left button while zoomed. Capturing the pointer keeps moves
         // arriving after it leaves the control.
         if (!e.GetCurrentPoint(this).Properties.IsLeftButtonPressed || !IsZoomed) return;
@@ -246,6 +265,14 @@ public sealed class ScopeView : Control
 
     private void OnMoved(object? s, PointerEventArgs e)
     {
+        if (_hueFrom is { } from)
+        {
+            // The band runs the short way round from the press to the pointer, centred between them.
+            double to = HueAt(e.GetPosition(this));
+            double sweep = ((to - from) % 360 + 540) % 360 - 180;
+            DragRange?.Invoke(new HueRange(HueRange.Norm(from + sweep / 2), Math.Max(4, Math.Abs(sweep))));
+            return;
+        }
         if (_dragFrom is not { } start) return;
         var p = e.GetPosition(this);
         var (W, H) = (Bounds.Width, Bounds.Height);
@@ -271,6 +298,7 @@ public sealed class ScopeView : Control
 
     private void OnReleased(object? s, PointerReleasedEventArgs e)
     {
+        if (_hueFrom is not null) { _hueFrom = null; e.Pointer.Capture(null); return; }
         _dragFrom = null;
         Cursor = IsZoomed ? new Cursor(StandardCursorType.Hand) : null;
     }
