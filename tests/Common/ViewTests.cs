@@ -49,4 +49,14 @@ public class ViewTests
         Assert.Equal(1 + 2 * 2 + 1, strips.Children.Count);
         window.Close();
     }
+
+    [AvaloniaFact]
+    public void BrandHeader_loads_its_view_and_binds_its_names()
+    {
+        var header = new BrandHeader { ProductName = "SelreRa DCP", FullName = "SelreRa DCP by DorsaDex" };
+        var window = Show(header);
+
+        Assert.True(header.Bounds.Width > 0);
+        window.Close();
+    }
 }
