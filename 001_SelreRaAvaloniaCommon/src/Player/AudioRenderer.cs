@@ -37,7 +37,13 @@ public sealed class AudioRenderer : IDisposable
         }
         // Also catches a device-specific create that returned null without throwing, and retries
         // on the default device.
-        if (_h == IntPtr.Zero) _h = RaldenixAudioNative.raldenix_audio_create(channels, sampleRate);
+        // Without the library there is no device, and the renderer reads as not Ok.
+        if (_h == IntPtr.Zero)
+        {
+            try { _h = RaldenixAudioNative.raldenix_audio_create(channels, sampleRate); }
+            catch (EntryPointNotFoundException) { _h = IntPtr.Zero; }
+            catch (DllNotFoundException) { _h = IntPtr.Zero; }
+        }
     }
     public bool Start() => _h != IntPtr.Zero && RaldenixAudioNative.raldenix_audio_start(_h) == 0;
 
@@ -117,7 +123,7 @@ internal static class RaldenixAudioNative
         {
             if (!Directory.Exists(dir)) continue;
             var file = OperatingSystem.IsWindows() ? "raldenix_audio.dll"
-                     : OperatingSystem.IsMacOS() ? "libsiena_audio.dylib" : "libsiena_audio.so";
+                     : OperatingSystem.IsMacOS() ? "libraldenix_audio.dylib" : "libraldenix_audio.so";
             var path = Path.Combine(dir, file);
             if (File.Exists(path) && NativeLibrary.TryLoad(path, out var h)) return h;
         }
