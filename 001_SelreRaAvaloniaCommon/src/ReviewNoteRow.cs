@@ -58,13 +58,13 @@ public sealed class ReviewNoteRow
         Replies = [.. n.Replies.Select(r => new NoteReplyRow(r))];
 
         // How it was followed up. "Won't fix" or "Fixed", the reason the reviewer gave, who verified it.
-        string status = n.Status == NoteStatus.Disputed && n.StatusReason.Length > 0 ? "Won't fix: " + n.StatusReason
-            : n.Status == NoteStatus.Addressed && n.StatusReason.Length > 0 ? "Fixed: " + n.StatusReason
+        string status = n.Status == NoteStatus.WontFix && n.StatusReason.Length > 0 ? "Won't fix: " + n.StatusReason
+            : n.Status == NoteStatus.Fixed && n.StatusReason.Length > 0 ? "Fixed: " + n.StatusReason
             : "";
         // The verification line goes on its own line when a status line likely precedes it;
         // "someone" stands in for a blank verifier.
         string assigned = n.IsVerified
-            ? (n.Status == NoteStatus.Disputed || n.StatusReason.Length > 0 ? "\n" : "")
+            ? (n.Status == NoteStatus.WontFix || n.StatusReason.Length > 0 ? "\n" : "")
               + $"Verified by {(n.VerifiedBy.Length > 0 ? n.VerifiedBy : "someone")}, "
               + $"{n.VerifiedAtUtc!.Value.ToLocalTime():yyyy-MM-dd HH:mm}"
             : "";
@@ -85,7 +85,7 @@ public sealed class ReviewNoteRow
                 + (h.Reason.Length > 0 ? " (" + h.Reason + ")" : "") + (h.VerifiedBy.Length > 0 ? ", verified by " + h.VerifiedBy : "")));
         }
         // Only addressed notes not yet verified can be verified.
-        CanVerify = n.Status is NoteStatus.Addressed && !n.IsVerified;
+        CanVerify = n.Status is NoteStatus.Fixed && !n.IsVerified;
 
         // The picture saved with the note. Decoded lazily, once; a missing file is a
         // note with no picture, not a failure.
@@ -119,10 +119,10 @@ public sealed class ReviewNoteRow
     /// Critical and anything ranked above it count as critical; the other flags match one rank
     /// exactly.
     /// </summary>
-    public bool IsCritical => SeverityRank >= (int)ReviewSeverity.Critical;
-    public bool IsMajor => SeverityRank == (int)ReviewSeverity.Major;
-    public bool IsMinor => SeverityRank == (int)ReviewSeverity.Minor;
-    public bool IsFyi => SeverityRank == (int)ReviewSeverity.Fyi;
+    public bool IsCritical => SeverityRank >= (int)NoteSeverity.Critical;
+    public bool IsMajor => SeverityRank == (int)NoteSeverity.Major;
+    public bool IsMinor => SeverityRank == (int)NoteSeverity.Minor;
+    public bool IsFyi => SeverityRank == (int)NoteSeverity.FYI;
     public string CategoryLabel { get; }
     public string Text { get; }
     public string ByLine { get; }

@@ -111,7 +111,7 @@ public sealed class NoteEditor : Border
             ToolTip.SetTip(seg,
                             sv switch
                             {
-                                NoteSeverity.Informational => "For information: nothing to fix.",
+                                NoteSeverity.FYI           => "For information: nothing to fix.",
                                 NoteSeverity.Minor         => "Minor: worth fixing, does not stop delivery.",
                                 NoteSeverity.Major         => "Major: should be fixed before delivery; an open Major note counts against the review.",
                                 _                          => "Critical: must be fixed; an open Critical note fails the review.",
