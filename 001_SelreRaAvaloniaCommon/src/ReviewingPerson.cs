@@ -122,11 +122,11 @@ public sealed class ReviewingPerson
             bool changed = false;
             switch (step.Kind)
             {
-                case ActiveReviewer.MigrationKind.Move:
+                case ActiveReviewer.MigrationKind.SetId:
                     UserPrefs.Set("review.id", step.PersonId); break;
                 // Tidy updates the existing roster entry; if the roster's check refuses, the
                 // roster's details are kept and the stored id still moves to that person.
-                case ActiveReviewer.MigrationKind.Tidy:
+                case ActiveReviewer.MigrationKind.UpdateRoster:
                     (Reviewer tidied, ReviewerRoster.Check check) = ActiveReviewer.Update(roster, step.PersonId, name, role, company, email);
                     changed = tidied != null;
                     if (tidied is null)
@@ -137,7 +137,7 @@ public sealed class ReviewingPerson
                 // Add is tried up to three ways: as stored; without an email that belongs to
                 // someone else; then with the roster's suggestion and only an email that looks
                 // right.
-                case ActiveReviewer.MigrationKind.Add:
+                case ActiveReviewer.MigrationKind.AddToRoster:
                     (Reviewer added, ReviewerRoster.Check at) = ActiveReviewer.Update(roster, "", name, role, company, email);
                     if (added is null && at.Kind == ReviewerRoster.Problem.EmailBelongsToSomeoneElse)
                     {
