@@ -79,17 +79,17 @@ public sealed class WipeView : Control
 		// layout from dividing by zero.
 		var x = Math.Clamp(at.X / Math.Max(1, Bounds.Width), 0.0, 1.0);
 		var y = Math.Clamp(at.Y / Math.Max(1, Bounds.Height), 0.0, 1.0);
-		// Horizontal x maps to the parameter each mode uses, e.g. Ridge at x=0.5 gives
+		// Horizontal x maps to the parameter each mode uses, e.g. Checkerboard at x=0.5 gives
 		// round(2+15)=17 bands and Difference gives gain round(0.5+7.75,1)=8.3.
 		var next = _p.Mode switch
 		{
-			WipeMode.HorizontalSplit => _p with { X = x },
-			WipeMode.VerticalSplit => _p with { Y = y },
-			WipeMode.DiagonalSplit => _p with { X = x, Y = y },
-			WipeMode.MaskRectangle => _p with { X = x, Y = y },
-			WipeMode.HomographyQuad => _p with { X = x },
-			WipeMode.ChromaKey => _p with { Ratio = x },
-			WipeMode.Ridge => _p with { Bands = Math.Clamp((int)Math.Round(2 + x * 30), 2, 32) },
+			WipeMode.Horizontal => _p with { X = x },
+			WipeMode.Vertical => _p with { Y = y },
+			WipeMode.Diagonal => _p with { X = x, Y = y },
+			WipeMode.Box => _p with { X = x, Y = y },
+			WipeMode.Mix => _p with { X = x },
+			WipeMode.VenetianBlind => _p with { Ratio = x },
+			WipeMode.Checkerboard => _p with { Bands = Math.Clamp((int)Math.Round(2 + x * 30), 2, 32) },
 			WipeMode.Difference => _p with { Gain = Math.Round(0.5 + x * 15.5, 1) },
 			_ => _p,
 		};
@@ -158,18 +158,18 @@ public sealed class WipeView : Control
 		var y = _p.Y * H;
 		switch (_p.Mode)
 		{
-			case WipeMode.HorizontalSplit:
+			case WipeMode.Horizontal:
 				Line(new(x, 0), new(x, H));
 				break;
-			case WipeMode.VerticalSplit:
+			case WipeMode.Vertical:
 				Line(new(0, y), new(W, y));
 				break;
-			case WipeMode.DiagonalSplit:
+			case WipeMode.Diagonal:
 				// The split passes through (x+y, 0) and (x+y-H, H), a 45-degree line whose top
 				// point shifts with both coordinates.
 				Line(new(x + y, 0), new(x + y - H, H));
 				break;
-			case WipeMode.MaskRectangle:
+			case WipeMode.Box:
 				var bw = _p.BoxSize * W; var bh = _p.BoxSize * H;
 				var r = new Rect(x - bw / 2, y - bh / 2, bw, bh);
 				ctx.DrawRectangle(null, new Pen(black, 3), r);
