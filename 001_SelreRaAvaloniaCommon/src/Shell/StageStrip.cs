@@ -89,8 +89,8 @@ public sealed class StageStrip : Control
         bool reduce = PoolMotion.Reduce;
         foreach (var r in _rails)
         {
-            bool trivial = r.State == RailState.NotStarted;
-            Text(ctx, r.Title, 0, y + 2, trivial ? dim : track, Left - 10, !trivial && r.State == RailState.Partial);
+            bool trivial = r.State == RailState.Waiting;
+            Text(ctx, r.Title, 0, y + 2, trivial ? dim : track, Left - 10, !trivial && r.State == RailState.Running);
 
             var bar = new Rect(barX, y + 6, barW, 9);
             ctx.DrawRectangle(bg, new Pen(border, 1), bar, 2, 2);
@@ -106,14 +106,14 @@ public sealed class StageStrip : Control
                 {
                     // Complete always shows full; with no total the fill is empty, and Done above
                     // Total is clamped to a full bar.
-                    double frac = r.State == RailState.Complete ? 1
+                    double frac = r.State == RailState.Done ? 1
                         : r.Total > 0 ? Math.Clamp((double)r.Done / r.Total, 0, 1) : 0;
                     // a cancelled rail keeps a faded fill
-                    var fillTone = r.State == RailState.Cancelled ? 0.3 : 0.6;
+                    var fillTone = r.State == RailState.Stopped ? 0.3 : 0.6;
                     var fill = new Rect(bar.X, bar.Y, bar.Width * frac, bar.Height);
                     using (ctx.PushOpacity(fillTone)) ctx.DrawRectangle(accent, null, fill, 2, 2);
                     // the single in-flight pulse: 35% → 100% → 35%
-                    if (r.State == RailState.Partial)
+                    if (r.State == RailState.Running)
                     {
                         // While stalled the marker is a steady faint tick; otherwise its opacity
                         // swings between 0.35 and 1.0 from the pulse value.
@@ -124,8 +124,8 @@ public sealed class StageStrip : Control
                     // When the total is unknown the done count is shown instead, e.g. Total 0 and
                     // Done 37 reads "37  done".
                     var count = r.Total > 0 ? r.Total : r.Done;
-                    rate = r.State != RailState.Complete
-                        ? (r.State == RailState.Cancelled ? $"{r.Done:N0} of {r.Total:N0}  stopped" : $"{r.Done:N0} of {r.Total:N0}")
+                    rate = r.State != RailState.Done
+                        ? (r.State == RailState.Stopped ? $"{r.Done:N0} of {r.Total:N0}  stopped" : $"{r.Done:N0} of {r.Total:N0}")
                         : count <= 0 ? "done" : $"{count:N0}  done";
                 }
                 if (r.Eta != null)
