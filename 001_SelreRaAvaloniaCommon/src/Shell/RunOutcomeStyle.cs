@@ -47,9 +47,9 @@ public static class RunOutcomeStyle
         // warnings 0 and partial true gives Findings, not Pass.
         return kind switch
         {
-            RunVerdictKind.Failed => RunOutcome.Errors,
-            RunVerdictKind.Unreadable or RunVerdictKind.NotPackage => RunOutcome.Failed,
-            RunVerdictKind.Partial => RunOutcome.Incomplete,
+            RunVerdictKind.Errors => RunOutcome.Errors,
+            RunVerdictKind.RunFailed or RunVerdictKind.NotValidated => RunOutcome.Failed,
+            RunVerdictKind.Incomplete => RunOutcome.Incomplete,
             RunVerdictKind.Pass => warnings > 0 || partial ? RunOutcome.Findings : RunOutcome.Pass,
             _ => RunOutcome.None,
         };
