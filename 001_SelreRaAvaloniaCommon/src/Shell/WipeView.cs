@@ -18,7 +18,7 @@ public sealed class WipeView : Control
 	private bool _dirty;
 
 	public event Action<WipeParams>? Dragged;
-	public event Action<Avalonia.Point>? ContextRequested2;
+	public event Action<global::Avalonia.Point>? ContextRequested2;
 
 	private WipeParams _p = WipeParams.Default;
 	public WipeParams Params { get => _p; set { _p = value; InvalidateVisual(); } }
@@ -73,23 +73,23 @@ public sealed class WipeView : Control
 		InvalidateVisual();
 	}
 
-	private void Move(Avalonia.Point at)
+	private void Move(global::Avalonia.Point at)
 	{
 		// Pointer position is normalised to 0..1 across the bounds; Max(1, ...) keeps a zero-width
 		// layout from dividing by zero.
 		var x = Math.Clamp(at.X / Math.Max(1, Bounds.Width), 0.0, 1.0);
 		var y = Math.Clamp(at.Y / Math.Max(1, Bounds.Height), 0.0, 1.0);
-		// Horizontal x maps to the parameter each mode uses, e.g. Ridge at x=0.5 gives
+		// Horizontal x maps to the parameter each mode uses, e.g. Checkerboard at x=0.5 gives
 		// round(2+15)=17 bands and Difference gives gain round(0.5+7.75,1)=8.3.
 		var next = _p.Mode switch
 		{
-			WipeMode.HorizontalSplit => _p with { X = x },
-			WipeMode.VerticalSplit => _p with { Y = y },
-			WipeMode.DiagonalSplit => _p with { X = x, Y = y },
-			WipeMode.MaskRectangle => _p with { X = x, Y = y },
-			WipeMode.HomographyQuad => _p with { X = x },
-			WipeMode.ChromaKey => _p with { Ratio = x },
-			WipeMode.Ridge => _p with { Bands = Math.Clamp((int)Math.Round(2 + x * 30), 2, 32) },
+			WipeMode.Horizontal => _p with { X = x },
+			WipeMode.Vertical => _p with { Y = y },
+			WipeMode.Diagonal => _p with { X = x, Y = y },
+			WipeMode.Box => _p with { X = x, Y = y },
+			WipeMode.Mix => _p with { X = x },
+			WipeMode.VenetianBlind => _p with { Ratio = x },
+			WipeMode.Checkerboard => _p with { Bands = Math.Clamp((int)Math.Round(2 + x * 30), 2, 32) },
 			WipeMode.Difference => _p with { Gain = Math.Round(0.5 + x * 15.5, 1) },
 			_ => _p,
 		};
@@ -113,7 +113,7 @@ public sealed class WipeView : Control
 				FlowDirection.LeftToRight, Face, Tok.Size("Raldenix.FontSizeBody"),
 				Tok.Brush("Raldenix.TextDimBrush") ?? Brushes.Gray)
 			{ MaxTextWidth = Math.Max(40, W - 32), TextAlignment = TextAlignment.Center };
-			ctx.DrawText(ft, new Avalonia.Point((W - ft.MaxTextWidth) / 2, (H - ft.Height) / 2));
+			ctx.DrawText(ft, new global::Avalonia.Point((W - ft.MaxTextWidth) / 2, (H - ft.Height) / 2));
 			return;
 		}
 
@@ -148,7 +148,7 @@ public sealed class WipeView : Control
 		var white = Tok.Brush("Raldenix.Overlay.White90Brush") ?? Brushes.White;
 		var black = Tok.Brush("Raldenix.Overlay.Black40Brush") ?? Brushes.Black;
 
-		void Line(Avalonia.Point a, Avalonia.Point b)
+		void Line(global::Avalonia.Point a, global::Avalonia.Point b)
 		{
 			ctx.DrawLine(new Pen(black, 3), a, b);
 			ctx.DrawLine(new Pen(white, 1, new DashStyle(new[] { 4d, 3d }, 0)), a, b);
@@ -158,18 +158,18 @@ public sealed class WipeView : Control
 		var y = _p.Y * H;
 		switch (_p.Mode)
 		{
-			case WipeMode.HorizontalSplit:
+			case WipeMode.Horizontal:
 				Line(new(x, 0), new(x, H));
 				break;
-			case WipeMode.VerticalSplit:
+			case WipeMode.Vertical:
 				Line(new(0, y), new(W, y));
 				break;
-			case WipeMode.DiagonalSplit:
+			case WipeMode.Diagonal:
 				// The split passes through (x+y, 0) and (x+y-H, H), a 45-degree line whose top
 				// point shifts with both coordinates.
 				Line(new(x + y, 0), new(x + y - H, H));
 				break;
-			case WipeMode.MaskRectangle:
+			case WipeMode.Box:
 				var bw = _p.BoxSize * W; var bh = _p.BoxSize * H;
 				var r = new Rect(x - bw / 2, y - bh / 2, bw, bh);
 				ctx.DrawRectangle(null, new Pen(black, 3), r);
@@ -192,7 +192,7 @@ public sealed class WipeView : Control
 			var xx = right ? x - ft.Width - 8 : x;
 			var y = H - ft.Height - 8;
 			ctx.DrawRectangle(back, null, new Rect(xx - 4, y - 2, ft.Width + 8, ft.Height + 4), 3, 3);
-			ctx.DrawText(ft, new Avalonia.Point(xx, y));
+			ctx.DrawText(ft, new global::Avalonia.Point(xx, y));
 		}
 		Tag(LabelFirst, pad, false);
 		Tag(LabelSecond, W - pad, true);
