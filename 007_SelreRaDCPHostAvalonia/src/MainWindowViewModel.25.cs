@@ -35,30 +35,30 @@ public partial class MainWindowViewModel : ObservableObject
             var active = _lastProxyPath;
             // Snapshot of _lastProxyPath taken on the UI thread so the worker classifies every
             // item against the same active proxy.
-            var statuses = await Task.Run(() => queries.Select(q => PlaylistItemProxyStatusEvaluator.Classify(q, active)).ToArray());
+            var statuses = await Task.Run(() => PlaylistProxyScan.StatusesFor(proxyDir, queries, active));
             var batchItems = new List<BatchItem>(candidates.Count);
             for (var i = 0; i < candidates.Count; i++)
             {
                 var it = candidates[i];
-                // Only DCP items with a source path whose proxy is Missing or Oversized are
+                // Only DCP items with a source path whose proxy is missing or stale are
                 // queued; any other status counts as already current.
                 var needsEncode = it.IsDcp && !string.IsNullOrWhiteSpace(it.SourcePath)
-                    && (statuses[i] == PlaylistItemProxyStatus.Missing || statuses[i] == PlaylistItemProxyStatus.Oversized);
+                    && (statuses[i] == PlaylistItemProxyStatus.None || statuses[i] == PlaylistItemProxyStatus.Stale);
                 batchItems.Add(new BatchItem(it.IsDcp, needsEncode));
             }
-            work = PlaylistProxyBatchPlan.BuildWorkList(batchItems, refreshOutdated: false);
+            work = PlaylistProxyBatchPlan.BuildWorkList(batchItems, force: false);
             // One gate for the whole batch, over the sum of the estimates; unknown-length items
             // are counted apart.
             if (work.ToEncode.Count > 0)
             {
                 var unknownLength = 0;
                 var needed = ProxySpaceCheck.EstimateBatchBytes(
-                    work.ToEncode.Select(idx => new ProxySizeInput(candidates[idx].ProxyPath, candidates[idx].ProxyBytes, candidates[idx].ProxyOverallBitrateMbps, false)),
-                    ref unknownLength);
+                    work.ToEncode.Select(idx => ProxySizeFor(candidates[idx].DurationMs, candidates[idx].Fps, candidates[idx].Format, candidates[idx].Audio, !string.IsNullOrEmpty(candidates[idx].Audio))),
+                    out unknownLength);
                 var batchSpace = await CheckProxySpaceAsync(needed, $"{Plural(work.ToEncode.Count, "proxy", "proxies")}");
                 // Aborts before any encode starts; the finally still clears IsBatchRunning.
                 if (!batchSpace.MayStart) { BatchStatus = batchSpace.Message; Status = batchSpace.Message; return; }
-                if (batchSpace.Verdict == ProxySpaceVerdict.Warn) Status = batchSpace.Message;
+                if (batchSpace.Verdict == ProxySpaceVerdict.Tight) Status = batchSpace.Message;
                 if (unknownLength > 0) Log($"[proxy-space] {Plural(unknownLength, "item")} of unknown length not counted in the estimate");
             }
         }
@@ -76,7 +76,7 @@ public partial class MainWindowViewModel : ObservableObject
         BatchStatus = toDo == 0 ? "Nothing to encode" : $"Creating proxies: 0 of {toDo}…";
         Log($"[batch] create proxies: {toDo} to encode, {skippedCurrent} already current, {skippedNonDcp} non-DCP skipped");
         int done = 0, errors = 0;
-        if (toDo > 0) ProxyRunBegin(work.ToEncode.Select(i => new ProxyRunItem(candidates[i].Title, candidates[i].ProxyPath)).ToList(), ProxyRunRecipeLabel(true), isBatch: true);
+        if (toDo > 0) ProxyRunBegin(work.ToEncode.Select(i => new ProxyRunItem(candidates[i].Title, ExpectedFrames(candidates[i].DurationMs, candidates[i].Fps), candidates[i].Fps)).ToList(), ProxyRunRecipeLabel(true), batch: true);
         if (toDo > 0 && _prm != null) _prm.SkippedCurrent = skippedCurrent;
         try
         {
@@ -86,20 +86,20 @@ public partial class MainWindowViewModel : ObservableObject
                 var chosen = candidates[work.ToEncode[runIdx]];
                 var current = runIdx + 1;
                 BatchStatus = $"Creating proxies: {current} of {toDo} — {chosen.Title}";
-                chosen.ProxyStatus = PlaylistItemProxyStatus.Working;
+                chosen.ProxyStatus = PlaylistItemProxyStatus.Generating;
                 ProxyRunItemStarted(current - 1);
                 var encodeResult = await EncodeOneForBatchAsync(chosen, proxyDir, cts.Token);
                 // An item that fails because of a cancel is not counted as an error; it is
                 // reported as Canceled instead of Failed.
                 if (encodeResult.Ok) done++; else if (!cts.IsCancellationRequested) errors++;
                 ProxyRunItemFinished(current - 1,
-                    cts.IsCancellationRequested && !encodeResult.Ok ? ProxyItemState.Canceled : !encodeResult.Ok ? ProxyItemState.Failed : encodeResult.Cached ? ProxyItemState.Recycled : ProxyItemState.Linked,
+                    cts.IsCancellationRequested && !encodeResult.Ok ? ProxyItemState.Canceled : !encodeResult.Ok ? ProxyItemState.Failed : encodeResult.Cached ? ProxyItemState.AlreadyCurrent : ProxyItemState.Created,
                     encodeResult.Path, encodeResult.Error);
                 // Re-classify after each encode so the item shows its real state rather than
                 // Working, whether it succeeded or failed.
                 var bq = ProxyQueryFor(chosen);
                 var bact = _lastProxyPath;
-                var bState = await Task.Run(() => PlaylistItemProxyStatusEvaluator.Classify(bq, bact));
+                var bState = await Task.Run(() => PlaylistProxyScan.StatusesFor(proxyDir, new[] { bq }, bact)[0]);
                 chosen.ProxyStatus = bState;
                 // Math.Max guards the division; for example item 2 of 3 gives (int)66.67 = 66.
                 BatchProgress = (int)(100.0 * current / Math.Max(1, toDo));

@@ -79,13 +79,12 @@ namespace SelreRa.DCP.Host.Avalonia
             var meta = _lastMeta;
 
             // Per-recipient overlay tokens: the burn-ins resolve against the copy's own name.
-            List<BurnIn> OverlaysFor(string recipient) => styles.Overlays(OverlayFieldValues.ForExport(
-                meta, System.IO.Path.GetFileName(SourcePath?.TrimEnd('/', '\\')), SelectedCplIndex, recipient));
+            List<BurnIn> OverlaysFor(string recipient) => ExportBurnsWith(styles, recipient);
 
             // The first output's overlays stand in for the whole run when deciding whether
             // anything is burned; later copies rebuild their own list per recipient.
             List<BurnIn> burnIn = OverlaysFor(forOutputs[0].recipient);
-            SubtitleOverlay subs = BuildExportSubtitles();
+            SubtitleBurner subs = BuildExportSubtitles();
             bool hasSubs = subs != null && !subs.IsEmpty;
             bool anythingToBurn = burnIn.Count > 0 || hasSubs;
 
@@ -209,8 +208,8 @@ namespace SelreRa.DCP.Host.Avalonia
                 // Layout index 2 means no audio; with no sound files selected, audio is off
                 // whatever the index says.
                 if (sound.Count == 0 || idx == 2) audioLayout = ProxyAudioLayout.None;
-                else if (idx == 1) audioLayout = ProxyAudioLayout.Stereo;
-                else audioLayout = ProxyAudioLayout.FiveDotOne;
+                else if (idx == 1) audioLayout = ProxyAudioLayout.LoRoStereo;
+                else audioLayout = ProxyAudioLayout.Multichannel51;
 
                 var progress = new Progress<int>(OnExportProgress);
                 if (preRoll > 0)
@@ -241,7 +240,7 @@ namespace SelreRa.DCP.Host.Avalonia
                     {
                         cleanPath = clean.ProxyPath ?? cleanOutputPath;
                         // The copy sheds its slot when it is complete, not at the whole run's end.
-                        ExportRunItemFinished(0, ProxyItemState.Verified, cleanPath);
+                        ExportRunItemFinished(0, ProxyItemState.Created, cleanPath);
                         Log("[export] clean copy done: " + cleanPath);
                     }
                     else
@@ -252,7 +251,7 @@ namespace SelreRa.DCP.Host.Avalonia
                         recFailed++;
                         if (recLastError == null) recLastError = clean.Error;
                         ExportRunItemFinished(0, cts.IsCancellationRequested
-                            ? ProxyItemState.Cancelled : ProxyItemState.Failed, error: clean.Error);
+                            ? ProxyItemState.Canceled : ProxyItemState.Failed, error: clean.Error);
                         Log("[export] clean copy FAILED: " + clean.Error);
                         if (runCanceled)
                         {
@@ -289,7 +288,7 @@ namespace SelreRa.DCP.Host.Avalonia
                         ExportSlate ? recipient : null);
                     // A failed 5.1 encode is retried in Lo/Ro stereo rather than taking the
                     // export down.
-                    if (!done.Ok && audioLayout == ProxyAudioLayout.FiveDotOne
+                    if (!done.Ok && audioLayout == ProxyAudioLayout.Multichannel51
                         && !cts.IsCancellationRequested
                         && (done.Error ?? "").StartsWith("FFmpeg exited", StringComparison.Ordinal))
                     {
@@ -298,7 +297,7 @@ namespace SelreRa.DCP.Host.Avalonia
                         // The layout is changed for the rest of the run, so later copies and their
                         // manifests are encoded and described as stereo without retrying 5.1
                         // again.
-                        audioLayout = ProxyAudioLayout.Stereo;
+                        audioLayout = ProxyAudioLayout.LoRoStereo;
                         stereoFallback = true;
                         done = await CompressClassicProxyAsync(outPath, compositor,
                             audioLayout, ExportSlate ? recipient : null);
@@ -307,7 +306,7 @@ namespace SelreRa.DCP.Host.Avalonia
                     {
                         Log("[export] FAILED" + (perRecipient ? " for " + recipient : "") + ": " + done.Error);
                         ExportRunItemFinished(itemIndex, cts.IsCancellationRequested
-                            ? ProxyItemState.Cancelled : ProxyItemState.Failed, error: done.Error);
+                            ? ProxyItemState.Canceled : ProxyItemState.Failed, error: done.Error);
                         runCanceled = cts.IsCancellationRequested;
                         recFailed++;
                         if (recLastError == null) recLastError = done.Error;
@@ -316,7 +315,7 @@ namespace SelreRa.DCP.Host.Avalonia
                         break;
                     }
                     string outFile = done.ProxyPath ?? outPath;
-                    ExportRunItemFinished(itemIndex, ProxyItemState.Verified, outFile);
+                    ExportRunItemFinished(itemIndex, ProxyItemState.Created, outFile);
                     Log("[export] done" + (stereoFallback ? " (stereo fallback)" : "") + ": " + outFile);
                     recipientsDone++;
                     lastWrittenPath = outFile;
@@ -388,7 +387,7 @@ namespace SelreRa.DCP.Host.Avalonia
                                         ExportContainerExt,
                                         (new[] { "full", "1/2", "1/4", "1/8", "1/16", "1/32" })[lowres],
                                         audioLayout == ProxyAudioLayout.None ? "none"
-                                            : audioLayout == ProxyAudioLayout.Stereo ? "Lo/Ro stereo" : "5.1 surround",
+                                            : audioLayout == ProxyAudioLayout.LoRoStereo ? "Lo/Ro stereo" : "5.1 surround",
                                         overlays,
                                         recFields.Recipient,
                                         // stamped values, not a second formatting pass: the

@@ -9,6 +9,7 @@ using SelreRa.Core.DCP;
 using SelreRa.Core.DCP.Decode;
 using SelreRa.Core.Decode;
 using SelreRa.Core.Imaging;
+using SelreRa.Core.Playback;
 using SelreRa.Avalonia.Common.Player;
 
 namespace SelreRa.DCP.Host.Avalonia;
@@ -200,7 +201,7 @@ public sealed class OnDemandDecoder : IDisposable
         if (!_videoMonitor) return null;
         // The twin is rented at the same size as the main frame, so both come from the one pool.
         var twin = _bgraPool.Rent(xyz.Width * xyz.Height * 4);
-        XyzColorConverter.ConvertToBgra32(xyz, twin, XyzColorConverter.Encoding.Rec709);
+        XyzColorConverter.ConvertToBgra32(xyz, twin, XyzColorConverter.Encoding.Bt1886);
         return twin;
     }
 
@@ -426,9 +427,9 @@ public sealed class OnDemandDecoder : IDisposable
             if (MxfFileDiagnosis.ToleratedHeader(_paths[i]) is var tolerated && tolerated.HasValue)
             {
                 L("[direct] " + PlaybackBlockExplainer.ReelFailure(i, _paths.Count, _paths[i],
-                    tolerated.Value.detail + " It plays; Validation reports it."));
+                    tolerated.Value.Text + " It plays; Validation reports it."));
                 var notice = PlaybackBlockExplainer.ToleratedHeaderNotice(
-                    i, _paths.Count, _paths[i], tolerated.Value.gap);
+                    i, _paths.Count, _paths[i], tolerated.Value.ShortBy);
                 // The notice is raised on the UI thread; an exception from a handler is swallowed.
                 global::Avalonia.Threading.Dispatcher.UIThread.Post(() => { try { HeaderTolerated?.Invoke(notice); } catch { } });
             }
@@ -1674,7 +1675,7 @@ public sealed class OnDemandDecoder : IDisposable
     /// </summary>
     private void AudioLoop(IPcmFrameReader r, double startSec, AudioRenderer ren, CancellationToken ct, bool discrete)
         => PcmMonitorMix.Pump(r, startSec, ren, ct, discrete, "[direct]", L,
-                              markActive: () => _audioActive = true, kind: "REALTIME PCM", fileTag: "(lossless source)");
+                              onFirstChunk: () => _audioActive = true, source: "REALTIME PCM", sourceNote: "(lossless source)");
 
     public void Dispose()
     {

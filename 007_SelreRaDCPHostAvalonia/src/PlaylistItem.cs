@@ -97,20 +97,20 @@ public sealed class PlaylistItem : ObservableObject
     [JsonIgnore]
     public bool IsPattern => Kind == PlaylistItemKind.Pattern;
 
-    public double Fps { get; init; }
-    public string Format { get; init; } = "";
-    public string Audio { get; init; } = "";
-    public bool Encrypted { get; init; }
+    public double Fps { get; set; }
+    public string Format { get; set; } = "";
+    public string Audio { get; set; } = "";
+    public bool Encrypted { get; set; }
     /// <summary>
     /// -1 when the row refers to no composition in a package.
     /// </summary>
-    public int CplIndex { get; init; } = -1;
+    public int CplIndex { get; set; } = -1;
     [JsonIgnore] public System.Collections.Generic.IReadOnlyList<string>? PicturePaths { get; init; }
     [JsonIgnore] public System.Collections.Generic.IReadOnlyList<string>? SoundPaths { get; init; }
-    public string? CplUuid { get; init; }
+    public string? CplUuid { get; set; }
 
-    public bool PreflightOk { get; init; } = true;
-    public string PreflightNote { get; init; } = "Ready";
+    public bool PreflightOk { get; set; } = true;
+    public string PreflightNote { get; set; } = "Ready";
 
     [JsonIgnore]
     public bool PreflightWarn => !PreflightOk;
@@ -176,10 +176,10 @@ public sealed class PlaylistItem : ObservableObject
     /// <summary>
     /// Both valid states count; only ValidRandomAccess changes the badge text to "PROXY ACTIVE".
     /// </summary>
-    [JsonIgnore] public bool ProxyInfoVisible => IsDcp && _proxyStatus is PlaylistItemProxyStatus.ValidSequential or PlaylistItemProxyStatus.ValidRandomAccess;
-    [JsonIgnore] public string ProxyBadgeText => _proxyStatus == PlaylistItemProxyStatus.ValidRandomAccess ? "PROXY ACTIVE" : "PROXY";
-    [JsonIgnore] public bool ProxyStaleVisible => IsDcp && _proxyStatus == PlaylistItemProxyStatus.ProxyStale;
-    [JsonIgnore] public bool ProxyGeneratingVisible => IsDcp && _proxyStatus == PlaylistItemProxyStatus.ProxyRegenerating;
+    [JsonIgnore] public bool ProxyInfoVisible => IsDcp && _proxyStatus is PlaylistItemProxyStatus.Ready or PlaylistItemProxyStatus.Active;
+    [JsonIgnore] public string ProxyBadgeText => _proxyStatus == PlaylistItemProxyStatus.Active ? "PROXY ACTIVE" : "PROXY";
+    [JsonIgnore] public bool ProxyStaleVisible => IsDcp && _proxyStatus == PlaylistItemProxyStatus.Stale;
+    [JsonIgnore] public bool ProxyGeneratingVisible => IsDcp && _proxyStatus == PlaylistItemProxyStatus.Generating;
 
     [JsonIgnore] public bool IsDcp => Kind is PlaylistItemKind.Feature or PlaylistItemKind.Trailer or PlaylistItemKind.Short or PlaylistItemKind.Advert;
 

@@ -11,9 +11,7 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using SelreRa.Core.DCP;
 using SelreRa.Core.Diagnostics;
-using SelreRa.Core.MDR;
 using SelreRa.Core.Review;
-using SelreRa.Core.Review.Checks;
 using Avalonia.Layout;
 using SelreRa.Core.Keys;
 using System.Collections.Immutable;
@@ -41,7 +39,7 @@ public sealed class JudgementEditor : Border
     };
 
     // The three judgement keys of the review context.
-    public static FindingStatus? StatusForKey(KeyEventArgs e) => SuiteKeys.Match(e, KeyContext.Review) switch
+    public static FindingStatus? StatusForKey(KeyEventArgs e) => SuiteKeys.Match(e, KeyContext.Results) switch
     {
         "review.confirm" => FindingStatus.Confirmed,
         "review.waive" => FindingStatus.Waived,
@@ -227,7 +225,7 @@ public sealed class KeyMapEditorHost
     public required Func<string> Save { get; init; }
     public required Func<string> SavedWhere { get; init; }
     public required Func<string> ExportName { get; init; }
-    public Func<IReadOnlyList<(string Ref, string Why)>>? RefusedAtLoad { get; init; }
+    public Func<IReadOnlyList<(string CommandId, string Reason)>>? RefusedAtLoad { get; init; }
     public Action<string>? Log { get; init; }
     public Action<bool>? SuspendMenuKeys { get; init; }
     public Func<string, (KeyPreset Preset, bool Replaced)>? SavePreset { get; init; }

@@ -104,7 +104,7 @@ public sealed class MatchPlot : Control
 
     private IBrush Res(string key, IBrush fallback)
     {
-        return TryFindResource(key, ActualThemeVariant, out var v) && v is IBrush b ? b : fallback;
+        return this.TryFindResource(key, ActualThemeVariant, out var v) && v is IBrush b ? b : fallback;
     }
 
     /// <summary>
@@ -493,7 +493,7 @@ public sealed class MatchPlot : Control
         }
     }
 
-    protected override void OnLostFocus(Avalonia.Interactivity.RoutedEventArgs e)
+    protected override void OnLostFocus(global::Avalonia.Interactivity.RoutedEventArgs e)
     {
         base.OnLostFocus(e);
         InvalidateVisual();

@@ -10,8 +10,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using SelreRa.Core.Audio;
-using SelreRa.Core.Configuration;
-using SelreRa.Core.QualityControl;
 
 namespace SelreRa.Avalonia.Common.Shell;
 
@@ -195,7 +193,7 @@ public partial class MixerPanel : UserControl
             : n == 8 ? SoundfieldConfig.Seven1Ds : SoundfieldConfig.User(n + "-channel", Enumerable.Range(1, n).Select(k => k.ToString()).ToArray());
         // A one-channel result is made a stem, any wider one a program mix; the Role menu can
         // change it after.
-        var bus = new AudioBus(UniqueName("New bus"), fmt, fmt.Count == 1 ? BusRole.Stem : BusRole.Program, false);
+        var bus = new AudioBus(UniqueName("New bus"), fmt, fmt.Count == 1 ? BusRole.Stem : BusRole.Programme, false);
         var srcs = soleds.Select(SourceOf).ToList();
         // Only the soloed sources' seats on the source bus are dropped; their assignments to other
         // buses stay.

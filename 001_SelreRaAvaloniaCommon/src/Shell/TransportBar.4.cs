@@ -536,7 +536,7 @@ public partial class TransportBar : UserControl
         var entryKey = HandleTimecodeKey(e);
         // Keys that timecode entry uses are handled first, so digits and Enter never reach the
         // shortcut table while entry is active.
-        if (entryKey != TimecodeKey.None)
+        if (entryKey != TimecodeKey.NotMine)
         {
             e.Handled = true;
             if (entryKey is TimecodeKey.Commit && EnsurePlayerLoaded() is { } entryPlayer)
@@ -552,7 +552,7 @@ public partial class TransportBar : UserControl
         }
 
         // The transport's own verbs resolve from the shared table.
-        var action = SuiteKeys.Match(e, KeyContext.Play);
+        var action = SuiteKeys.Match(e, KeyContext.Viewer);
         if (action is null) return;
         switch (action)
         {
