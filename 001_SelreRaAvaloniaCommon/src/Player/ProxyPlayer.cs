@@ -1126,7 +1126,7 @@ public sealed class ProxyPlayer
         {
             while (_paused && !_stepOnce && !ct.IsCancellationRequested) Thread.Sleep(20);
             if (ct.IsCancellationRequested) break;
-            RaldenixImage? img;
+            RaldenixImage img;
             if (q != null)
             {
                 // A timeout of −1 waits without limit. The call returns false only after the

@@ -160,7 +160,7 @@ public sealed class MixerBanks : UserControl
                 b.Shown = n;
                 // At most 16 strips are built; zero channels shows the empty message instead of
                 // strips.
-                b.Panel.SetChannels(n > 0 ? DcpChannelModel.Resolve(null, Math.Min(n, 16), ChannelConvention.Reel) : null, false, "No audio channels.");
+                b.Panel.SetChannels(n > 0 ? DcpChannelModel.Resolve(null, Math.Min(n, 16), ChannelConvention.IsdcfDcp) : null, false, "No audio channels.");
             }
             b.Panel.Tick();
         }

@@ -93,7 +93,7 @@ public partial class MixerPanel
     {
         // Names no longer present in the layout are dropped first. The monitor bus is added only
         // when nothing is left, so a choice that survives a layout change is kept.
-        _listen.RemoveWhere(n => _busLayout?.TapByName(n) is null);
+        _listen.RemoveWhere(n => _busLayout?.Buses.FirstOrDefault(b => b.Name == n) is null);
         if (_listen.Count == 0 && _busLayout?.Buses.FirstOrDefault(b => b.Monitor) is { } monitored)
             _listen.Add(monitored.Name);
     }

@@ -121,7 +121,7 @@ public sealed class UpdateController
         }
         // An update is on disk waiting to be opened: checking again would delete it
         // and begin a download, against what Check for Updates… promises.
-        if (_state == UpdateState.Verified
+        if (_state == UpdateState.Ready
             && _filePath is { } reopen && File.Exists(reopen) && _feed is not null)
         {
             // Clearing _startup makes a newly built sheet use the manual title.
@@ -133,7 +133,7 @@ public sealed class UpdateController
         _startup = false;
         // This moves out of Idle before the sheet shows, so the first render already reads as
         // checking.
-        Move(UpdateEvent.StartChecking);
+        Move(UpdateEvent.Check);
         Sheet().Show(_cfg.Owner());
         Render();
         await RunCheckAsync(false);
@@ -166,8 +166,8 @@ public sealed class UpdateController
             _feed = result.Feed;
             // Both events are needed, because the flow reaches the newer-version state only
             // through the checking state.
-            Move(UpdateEvent.StartChecking);
-            Move(UpdateEvent.NewerVersionFound);
+            Move(UpdateEvent.Check);
+            Move(UpdateEvent.FeedNewer);
             // An earlier verified copy of this version is reused rather than offered for download
             // again.
             if (UpdateDownloader.IsAlreadyDownloaded(_cfg.DownloadFolder, _feed!))
@@ -195,9 +195,9 @@ public sealed class UpdateController
         switch (result.Outcome)
         {
             case UpdateFeedOutcome.Ok:
-                if (verdict == UpdateVerdict.NewerVersionAvailable)
+                if (verdict == UpdateVerdict.UpdateAvailable)
                 {
-                    Move(UpdateEvent.NewerVersionFound);
+                    Move(UpdateEvent.FeedNewer);
                     if (UpdateDownloader.IsAlreadyDownloaded(_cfg.DownloadFolder, _feed!))
                     {
                         _already = true;
@@ -205,19 +205,19 @@ public sealed class UpdateController
                         Move(UpdateEvent.AlreadyDownloaded);
                     }
                 }
-                else if (verdict == UpdateVerdict.UpToDate) Move(UpdateEvent.UpToDate);
+                else if (verdict == UpdateVerdict.UpToDate) Move(UpdateEvent.FeedSame);
                 else
                 {
                     _detail = $"The version on the server could not be compared with {_cfg.RunningVersion}.";
-                    Move(UpdateEvent.CouldNotCheck);
+                    Move(UpdateEvent.FeedOffline);
                 }
                 break;
             // The feed failed its checks. It gets its own notice, apart from a plain failure to
             // reach the server.
-            case UpdateFeedOutcome.RefusedInsecure: Move(UpdateEvent.Refused); break;
+            case UpdateFeedOutcome.NotTrusted: Move(UpdateEvent.FeedNotTrusted); break;
             // "Not offered" is a notice of its own, not a message we could not test.
-            case UpdateFeedOutcome.NoPublishedRelease: Move(UpdateEvent.NoRelease); break;
-            default: Move(UpdateEvent.CouldNotCheck); break;
+            case UpdateFeedOutcome.NotPublished: Move(UpdateEvent.FeedNotPublished); break;
+            default: Move(UpdateEvent.FeedOffline); break;
         }
         Render();
     }
@@ -233,7 +233,7 @@ public sealed class UpdateController
         {
             // The host's refusal is shown as it stands.
             _detail = refusal;
-            Move(UpdateEvent.NotAllowedNow);
+            Move(UpdateEvent.DownloadRefused);
             _cfg.Log($"[update] download refused: {refusal}");
             Render();
             return;
@@ -242,7 +242,7 @@ public sealed class UpdateController
         // fetched and the browser route remains.
         if (_source.InAppDownloadUrl(_feed) is null)
         {
-            Move(UpdateEvent.DownloadRefused);
+            Move(UpdateEvent.LinkRefused);
             _cfg.Log($"[update] download link refused: {_feed.Url ?? "none"}");
             Render();
             return;
@@ -274,29 +274,28 @@ public sealed class UpdateController
         _cfg.Log($"[update] download {result.Outcome}: {result.Detail}{(result.Path is null ? "" : $" ({result.Path})")}");
         switch (result.Outcome)
         {
-            case UpdateDownloadOutcome.Verified:
+            case UpdateDownloadOutcome.Ready:
                 _already = false;
-                Move(UpdateEvent.VerifiedSucceeded);
+                Move(UpdateEvent.Verified);
                 break;
             case UpdateDownloadOutcome.AlreadyDownloaded:
                 _already = true;
                 Move(UpdateEvent.AlreadyDownloaded);
                 break;
-            // A cancelled download goes to the same state as a failed verification.
-            case UpdateDownloadOutcome.Cancelled: Move(UpdateEvent.VerifiedFailed); break;
-            case UpdateDownloadOutcome.TooSmall: Move(UpdateEvent.NoSpaceAvailable); break;
-            case UpdateDownloadOutcome.SizeMismatch: _mismatchWhat = "size"; Move(UpdateEvent.DownloadMismatch); break;
-            case UpdateDownloadOutcome.FingerprintMismatch: _mismatchWhat = "fingerprint"; Move(UpdateEvent.DownloadMismatch); break;
-            case UpdateDownloadOutcome.IoFailed: Move(UpdateEvent.IoFailed); break;
+            case UpdateDownloadOutcome.Cancelled: Move(UpdateEvent.Cancel); break;
+            case UpdateDownloadOutcome.NoRoom: Move(UpdateEvent.NoRoom); break;
+            case UpdateDownloadOutcome.SizeMismatch: _mismatchWhat = "size"; Move(UpdateEvent.Mismatch); break;
+            case UpdateDownloadOutcome.HashMismatch: _mismatchWhat = "fingerprint"; Move(UpdateEvent.Mismatch); break;
+            case UpdateDownloadOutcome.CannotSave: Move(UpdateEvent.CannotSave); break;
             // A refused transport is reported as a transport failure, unlike a refusal by the
             // host.
-            case UpdateDownloadOutcome.Refused: Move(UpdateEvent.TransportFailed); break;
-            case UpdateDownloadOutcome.RefusedByHost: Move(UpdateEvent.DownloadRefused); break;
+            case UpdateDownloadOutcome.ConnectionLost: Move(UpdateEvent.ConnectionLost); break;
+            case UpdateDownloadOutcome.Refused: Move(UpdateEvent.LinkRefused); break;
         }
         Render();
 
         // Downloaded and checked while the sheet is shut: say so on the status line.
-        if (_state == UpdateState.Verified && _sheet is not null && !_sheet.IsOpen)
+        if (_state == UpdateState.Ready && _sheet is not null && !_sheet.IsOpen)
             _cfg.Status?.Invoke($"{_cfg.ProductName} {_feed.Version} is downloaded and checked: Check for Updates… to open it.");
     }
 
@@ -307,12 +306,12 @@ public sealed class UpdateController
         switch (a)
         {
             case UpdateAction.Later:
-            case UpdateAction.Cancel:
+            case UpdateAction.Close:
                 _sheet?.Close();
                 // Cancel aborted the check; keeping the state would grey next time's sheet.
-                if (!_state.IsBusy() && _state != UpdateState.Verified) _state = UpdateState.Idle;
+                if (!_state.IsBusy() && _state != UpdateState.Ready) _state = UpdateState.Idle;
                 break;
-            case UpdateAction.Skip:
+            case UpdateAction.SkipVersion:
                 // Only startup announcements consult the skipped version. A manual check still
                 // offers it.
                 if (_feed is { } skipped) { UserPrefs.Set(SkippedKey, skipped.Version); _cfg.Log($"[update] skipping {skipped.Version}"); }
@@ -322,13 +321,13 @@ public sealed class UpdateController
             case UpdateAction.Download:
                 StartDownload();
                 break;
-            case UpdateAction.StopDownload:
+            case UpdateAction.Cancel:
                 _download?.Cancel();
                 break;
-            case UpdateAction.Retry:
+            case UpdateAction.TryAgain:
                 // Check failures retry the check. Any other state retries the download, which
                 // StartDownload ignores unless a download is on offer.
-                if (_state is UpdateState.CouldNotCheckForUpdates or UpdateState.NewerVersionCheckFailed or UpdateState.UpdateNotOffered)
+                if (_state is UpdateState.Offline or UpdateState.FeedNotTrusted or UpdateState.FeedNotPublished)
                 {
                     Move(UpdateEvent.TryAgain);
                     Render();
@@ -338,7 +337,7 @@ public sealed class UpdateController
                 }
                 else StartDownload();
                 break;
-            case UpdateAction.OpenDownloaded:
+            case UpdateAction.OpenDiskImage:
                 // The file is checked again because it may have been moved or deleted since it was
                 // verified.
                 if (_state.CanOpenDiskImage() && _filePath is { } file && File.Exists(file))
@@ -347,7 +346,7 @@ public sealed class UpdateController
                     Open(file);
                 }
                 break;
-            case UpdateAction.RevealDownloaded:
+            case UpdateAction.ShowInFinder:
                 if (_state.CanOpenDiskImage() && _filePath is { } shown && File.Exists(shown))
                     Open("-R", shown);
                 break;
@@ -394,9 +393,9 @@ public sealed class UpdateController
             RunningVersion = _cfg.RunningVersion,
             Feed = _feed,
             Startup = _startup,
-            WhyNotNow = _state == UpdateState.NotAllowedNow
+            WhyNotNow = _state == UpdateState.DownloadRefused
                 ? _detail
-                : _state == UpdateState.Verified ? _cfg.WhyNotNow() : null,
+                : _state == UpdateState.Ready ? _cfg.WhyNotNow() : null,
             Received = _received,
             FreeBytes = _free,
             FilePath = _filePath,

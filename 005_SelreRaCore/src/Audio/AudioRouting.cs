@@ -39,6 +39,9 @@ public sealed record AudioBus(
     /// Only the Accessibility role counts; language or content fields do not affect it.
     /// </summary>
     public bool IsAccessibility => Role == BusRole.Accessibility;
+
+    public bool ConfirmedMono { get; init; }
+    public bool ConfirmedStereo { get; init; }
 }
 
 /// <summary>

@@ -251,7 +251,7 @@ public static class DcpChannelModel
         string currentSource,
         int count,
         string source,
-        ChannelConvention convention)
+        ChannelConvention convention = ChannelConvention.IsdcfDcp)
     {
         // An empty source never matches, so rows are only kept for an identified source. They are
         // also kept when the new count is unknown.

@@ -96,7 +96,7 @@ public sealed record WaveformSeries(
     /// to 0 dBFS is spread evenly; in linear amplitude, the level is converted from
     /// decibels. −120 (the arrays' "no signal") is nothing under either ruler.
     /// </summary>
-    public static double Height(float db, bool linear, double floorDb = -60.0)
+    public static double Height(float db, bool linear = true, double floorDb = -60.0)
     {
         // Anything within 1 dB of the −120 "no signal" value draws at zero height, so silence
         // never shows as a sliver.

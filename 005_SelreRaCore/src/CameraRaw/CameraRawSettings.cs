@@ -88,6 +88,20 @@ public sealed record CameraRawSettings
         return a;
     }
 
+    /// <summary>The clip's own values returned to the look's; the level, the look and the output stay.</summary>
+    public CameraRawSettings WithoutClipValues() => this with
+    {
+        Iso = null, Kelvin = null, Tint = null, Exposure = null, Lut = null, Hdrx = null, ExtendedHighlights = null,
+    };
+
+    /// <summary>What the decoder does at a level and what it gives, in words.</summary>
+    public string Describe(string decodeLevel, int width, int height)
+    {
+        var s = LevelWords(decodeLevel) + " " + width + "×" + height;
+        if (Space is not null || Gamma is not null) s += ", " + string.Join(" ", new[] { SpaceWords(Space), GammaWords(Gamma) }.Where(w => w.Length > 0));
+        return s;
+    }
+
     /// <summary>One string per distinct set of settings, for caching what a clip reports under them.</summary>
     public string Key => string.Join(" ", ToolArgs());
 }

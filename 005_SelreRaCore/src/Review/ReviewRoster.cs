@@ -24,6 +24,7 @@ public sealed class ReviewerRoster
         Duplicate,
         InitialsTaken,
         BadEmail,
+        EmailBelongsToSomeoneElse,
     }
 
     /// <summary>
@@ -272,6 +273,13 @@ public sealed class ReviewerRoster
                 twin.Archived
                     ? twin.Display + " is on the roster but archived. Restore them instead of adding them again."
                     : twin.Display + " is already on the roster. Choose them from the list instead of adding them again.");
+        }
+        string email = (r.Email ?? "").Trim();
+        Reviewer? owner = email.Length == 0 ? null : Reviewers.FirstOrDefault(x => x.Id != (r.Id ?? "")
+            && string.Equals(x.Email, email, StringComparison.OrdinalIgnoreCase));
+        if (owner is not null)
+        {
+            return new Check(Problem.EmailBelongsToSomeoneElse, "That email address is already " + owner.Display + "'s.");
         }
         string ini = (r.Initials ?? "").Trim().ToUpperInvariant();
         if (ini.Length == 0)

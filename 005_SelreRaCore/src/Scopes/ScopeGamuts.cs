@@ -2,8 +2,8 @@ namespace SelreRa.Core.Scopes;
 
 /// <summary>A chromaticity target on the CIE 1931 xy plane (the plane
 /// graded images live in). Primaries + white are the whole gamut.</summary>
-public sealed record ScopeGamut(string Name, (double X, double Y) Red, (double X, double Y) Green,
-                                (double X, double Y) Blue, (double X, double Y) White);
+public sealed record ScopeGamut(string Name, (double x, double y) Red, (double x, double y) Green,
+                                (double x, double y) Blue, (double x, double y) White);
 
 /// <summary>
 /// The gamut targets that matter for finishing, in true CIE 1931
@@ -31,7 +31,7 @@ public static class ScopeGamuts
     public static readonly IReadOnlyList<ScopeGamut> All = new[] { Rec709, P3D65, DciP3, Rec2020 };
 
     /// <summary>Locus wavelengths (nm) → CIE 1931 xy, for drawing the horseshoe.</summary>
-    public static readonly (int Nm, double X, double Y)[] Locus =
+    public static readonly (int nm, double x, double y)[] Locus =
     {
         (380,.1741,.0050),(390,.1738,.0049),(400,.1733,.0048),(410,.1726,.0048),(420,.1714,.0051),
         (430,.1689,.0069),(440,.1644,.0109),(450,.1566,.0177),(460,.1440,.0297),(470,.1241,.0578),

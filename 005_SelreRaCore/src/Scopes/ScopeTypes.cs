@@ -23,7 +23,7 @@ public enum ScopeChannels
 }
 
 /// <summary>How counts map to trace brightness.</summary>
-public enum ScopeCurve { Log, Linear, Sqrt }
+public enum ScopeCurve { Linear, Sqrt, Log, Reinhard = Sqrt, Filmic = Log }
 
 /// <summary>The scope shown. The first six follow the order of the mode buttons.</summary>
 public enum ScopeMode
@@ -64,6 +64,7 @@ public sealed record ScopeInterpretation(string Matrix, (double Kr, double Kg, d
 public readonly record struct ScopeWindow(double X0, double X1, double Y0, double Y1)
 {
     public static ScopeWindow Full => new(0, 1, 0, 1);
+    public bool IsFull => this == Full;
 
     public double DX => X1 - X0;
     public double DY => Y1 - Y0;

@@ -10,6 +10,10 @@ namespace SelreRa.Core.TimedText;
 public record TimedTextStyle(string? FontId, string FontFamilyHint, double SizePt, FontWeight Weight, bool Italic,
     Color FillColor, EffectKind Effect, Color EffectColor, double EffectSizePt)
 {
+    public Color FillColor { get; set; } = FillColor;
+    public EffectKind Effect { get; set; } = Effect;
+    public Color EffectColor { get; set; } = EffectColor;
+
     /// <summary>
     /// The record's positional parameters carry font and colour; the span-level attributes below
     /// are init-only so they can be changed with `with`.

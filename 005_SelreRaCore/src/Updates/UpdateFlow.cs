@@ -98,19 +98,19 @@ public static class UpdateFlow
     }
 
     /// <summary>A disk image can only be opened from a verified bit-for-bit copy of the file the feed names.</summary>
-    public static bool CanOpenDiskImage(UpdateState s) => s == UpdateState.Ready;
+    public static bool CanOpenDiskImage(this UpdateState s) => s == UpdateState.Ready;
 
     /// <summary>
     /// While busy, Check returns null from Next.
     /// </summary>
-    public static bool IsBusy(UpdateState s) =>
+    public static bool IsBusy(this UpdateState s) =>
         s is UpdateState.Checking or UpdateState.Downloading or UpdateState.Verifying;
 
     /// <summary>
     /// Every state listed here must accept StartDownload or TryAgain in Next; the tests compare the
     /// two.
     /// </summary>
-    public static bool OffersDownload(UpdateState s) =>
+    public static bool OffersDownload(this UpdateState s) =>
         s is UpdateState.UpdateAvailable or UpdateState.DownloadRefused
             or UpdateState.Cancelled or UpdateState.FailedConnection or UpdateState.FailedMismatch
             or UpdateState.FailedNoRoom or UpdateState.FailedCannotSave;
