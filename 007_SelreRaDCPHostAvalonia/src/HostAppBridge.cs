@@ -876,7 +876,7 @@ internal sealed class HostAppBridge : IAppBridge, IAppValidationRunner, IAppAudi
         RaldenixImage? img = await Dispatcher.UIThread.InvokeAsync(() => Ops.CaptureWindow());
         if (img == null)
             throw new AgentRefusal("no_picture", "The window could not be drawn (it is minimized or not shown).");
-        return await Task.Run(() => EncodeJpeg(img, 0, "", maxWidth), ct);
+        return await Task.Run(() => EncodeJpeg(img.Value, 0, "", maxWidth), ct);
     }
 
     /// <summary>

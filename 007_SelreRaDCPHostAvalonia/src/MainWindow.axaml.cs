@@ -404,7 +404,7 @@ public partial class MainWindow : Window, IViewerOps
             PreviewBlocked.IsVisible = false;
             _shown = img;
             _shownFrame = frame;
-            PreviewImage.Source = ToBitmap(img);
+            PreviewImage.Source = ToBitmap(img.Value);
         }));
     }
 
@@ -532,7 +532,7 @@ public partial class MainWindow : Window, IViewerOps
 
     public bool TryGrabViewer(out RaldenixImage image, out long frame)
     {
-        image = _shown!;
+        image = _shown ?? default;
         frame = _shownFrame;
         return _shown != null;
     }

@@ -15,9 +15,9 @@ public partial class MainWindowViewModel : ObservableObject
 {
     partial void OnSoloBehaviourIndexChanged(int value)
     {
-        // Only index 1 selects only-this-channel. Every other index, including out-of-range ones,
+        // Only index 0 selects only-this-channel. Every other index, including out-of-range ones,
         // falls back to add.
-        var mode = value == 1 ? SoloMode.OnlyThisChannel : SoloMode.Add;
+        var mode = value == 0 ? SoloMode.OnlyThisChannel : SoloMode.Add;
         UserPrefs.Set("mixer.solo", SoloRules.Format(mode));
         Log($"[mixer] solo behavior: {(mode == SoloMode.OnlyThisChannel ? "only this channel (S mutes the others)" : "add (console style)")}");
     }

@@ -30,7 +30,7 @@ public partial class MainWindowViewModel : ObservableObject
                 ? "(none)"
                 : string.Join(" | ", labels.Select(x => string.IsNullOrWhiteSpace(x) ? "(empty)" : x));
             Log("[mca] shim reports " + reader.ChannelCount + " channels, raw labels: " + rawLabels);
-            var resolved = DcpChannelModel.Resolve(labels, reader.ChannelCount, ChannelConvention.Auto);
+            var resolved = DcpChannelModel.Resolve(labels, reader.ChannelCount, ChannelConvention.IsdcfDcp);
             Log("[mca] resolved -> " + DcpChannelModel.Describe(resolved));
             Dispatcher.UIThread.Post(() =>
             {

@@ -139,7 +139,7 @@ public partial class MainWindowViewModel
             // A reel number is only trusted from XML and sidecar sources, and only when it lies
             // between 1 and ReelCount. A number outside that range, including one given while no
             // package is open (ReelCount 0), falls through to the placement below.
-            if (f.Track.Source is TimedTextSource.Xml or TimedTextSource.Sidecar &&
+            if (f.Track.Source is TimedTextSource.SmpteXml or TimedTextSource.InteropXml &&
                 f.Track.ReelNumber is { } own && own >= 1 && own <= ReelCount)
             {
                 f.Reel = own;

@@ -460,9 +460,9 @@ public partial class MainWindowViewModel : ObservableObject
         bool ReportIsCurrent() =>
             string.Equals(HostAppBridge.Norm(SourcePath), HostAppBridge.Norm(report.FolderPath), StringComparison.Ordinal)
             && Math.Max(0, SelectedCplIndex) == report.CplIndex;
-        // This is true only when PerReel exists and every entry is non-null with a Loudness
-        // result. An empty PerReel counts as fully measured.
-        bool Owned() => _lastReport?.PerReel != null && _lastReport.PerReel.All(r => r?.Loudness != null);
+        // This is true only when the measurement the report would attach is for the report's
+        // package and composition.
+        bool Owned() => ReportLoudness.For(report, _audioAnalysis, AudioAnalysisVerdict, AudioAnalysisPackage, AudioAnalysisCplIndex) != null;
         // Nothing to do when every reel already has a loudness result, when the package has no
         // sound, or when the report is for a different folder or composition than the one shown.
         if (Owned() || !(HasSound && ReportIsCurrent())) return;

@@ -53,7 +53,7 @@ public sealed class DcncFieldRow
                     "The name contradicts the package. Investigate before sign-off.",
                 IsdcfCorrelation.Inferred =>
                     "Taken from the name only; the app does not check this field against the package yet.",
-                IsdcfCorrelation.Descriptive =>
+                IsdcfCorrelation.NotApplicable =>
                     "Descriptive only — not checked against the package. The value is read from the composition title.",
                 IsdcfCorrelation.Missing =>
                     "This field is missing from the name. The convention asks for every field (NULL when it does not apply); this does not affect the DCP.",
@@ -74,7 +74,7 @@ public sealed class DcncFieldRow
             IsAdvisoryMismatch = f.Correlation == IsdcfCorrelation.Mismatch && f.MismatchSeverity == IsdcfMismatchSeverity.Advisory,
             IsUnrecognized = f.Correlation == IsdcfCorrelation.Unrecognized,
             IsInferred = f.Correlation == IsdcfCorrelation.Inferred,
-            IsDescriptive = f.Correlation == IsdcfCorrelation.Descriptive,
+            IsDescriptive = f.Correlation == IsdcfCorrelation.NotApplicable,
             IsAbsent = f.Correlation == IsdcfCorrelation.Missing,
             GlyphTip = hint,
             Advisory = f.Advisory ?? "",

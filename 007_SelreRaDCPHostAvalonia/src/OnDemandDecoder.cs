@@ -644,7 +644,7 @@ public sealed class OnDemandDecoder : IDisposable
         try
         {
             var rep = PlaybackHealth.Assess(Trace.Summarize(secs * 1000.0, budget, PrefetchWorkers), Conditions());
-            if (rep.Kind == PlaybackHealthKind.NotPlaying) return;
+            if (rep.Kind == PlaybackHealthKind.NotEnoughData) return;
             if (rep.Kind != _lastHealth || VerboseTrace)
             {
                 _lastHealth = rep.Kind;
@@ -1443,7 +1443,7 @@ public sealed class OnDemandDecoder : IDisposable
     {
         var ct = cts.Token;
         _perfLastMs = 0; // perf instrumentation (transference D-240): reset the 5 s realized-rate window at play start
-        Trace.BeginRun(); _firstOfRun = true; _stallsQuiet = 0; _lastStallMs = 0; _cantWindows = 0; _warnedThisRun = false; _lastHealth = PlaybackHealthKind.NotPlaying; // per-run stall/health echo state (D-283, D-386)
+        Trace.BeginRun(); _firstOfRun = true; _stallsQuiet = 0; _lastStallMs = 0; _cantWindows = 0; _warnedThisRun = false; _lastHealth = PlaybackHealthKind.NotEnoughData; // per-run stall/health echo state (D-283, D-386)
         AudioRenderer? ren = null; CancellationTokenSource? pfCts = null; _audioActive = false;
         System.Runtime.GCLatencyMode? gcMode = null;   // no blocking gen-2 pause inside an uninterrupted 1x forward pass. D-375.
         var budget = DecodeBudget.HoldForPlayback();   // yields to GPU-grid marks and scan while the video runs (D-342)

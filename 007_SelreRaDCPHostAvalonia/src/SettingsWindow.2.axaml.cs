@@ -39,7 +39,7 @@ public partial class SettingsWindow : Window
 
         // Surround edits are forwarded to _main; with no _main the null-conditional makes these
         // handlers do nothing.
-        SurroundHexBox.BindValue((_, _) => _main?.OnSurroundChanged(SurroundHexBox, new RoutedEventArgs()));
+        SurroundHexBox.ColourChanged += (_, _) => _main?.OnSurroundChanged(SurroundHexBox, new RoutedEventArgs());
         SurroundHexBox.Picked += (_, _) => _main?.OnSurroundPicked();
         SurroundHexBox.PickerOpened += (_, _) => _main?.OnSurroundPickerOpened();
         SurroundHexBox.PickerCancelled += (_, _) => _main?.OnSurroundPickerCancelled();

@@ -15,4 +15,8 @@ public sealed record BurnInContext(
     IReadOnlyList<long>? ReelStarts = null,  // start frame of each reel; index i = reel i+1's
                                   // start frame. null/empty falls back to Reel.
     int BandTop = 0, int BandBottom = 0  // absolute frame rows of the content band
-);
+)
+{
+    /// <summary>Where a burn-in of this style sits, in words, for the export manifest.</summary>
+    public string OverlayRect(OverlayStyle style, BurnInSource source) => style.PositionName;
+}

@@ -40,6 +40,20 @@ public static class ExportSidecars
         return (csv, edl);
     }
 
+    /// <summary>Size and SHA-256 of each file written with the copy, in the order given.</summary>
+    public static IReadOnlyList<ManifestFile> Files(IReadOnlyList<(string what, string path)> written, CancellationToken ct)
+    {
+        var files = new List<ManifestFile>(written.Count);
+        foreach (var (what, path) in written)
+        {
+            ct.ThrowIfCancellationRequested();
+            using var stream = File.OpenRead(path);
+            files.Add(new ManifestFile(what, Path.GetFileName(path), stream.Length,
+                Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(stream))));
+        }
+        return files;
+    }
+
     /// <summary>One watermarked copy per recipient instead of a
     /// single copy shared by everyone. Output name = the chosen copy name + recipient,
     /// sanitized for a filename ("Dupe_v3.mxf" → "Dupe_v3_Smith.mxf").</summary>

@@ -8,4 +8,4 @@ public sealed record ManifestFile(string Role, string Name, long Bytes, string S
 /// <summary>
 /// One overlay's worth of QC marks for a reel.
 /// </summary>
-public sealed record ManifestOverlay(string Overlay, string Position, int SizePx, int OpacityPct, string Text);
+public sealed record ManifestOverlay(string Overlay, string Position, int SizePx, int OpacityPct, string Text = "");
