@@ -37,9 +37,9 @@ public sealed class AgentServerOptions
     public IAppBridge Bridge { get; init; } = new DetachedAppBridge(null);
 
     /// <summary>
-    /// The operator's authorization tier. Starts at <see cref="AgentTier.None"/>.
+    /// The operator's authorization tier. Starts at <see cref="AgentTier.Off"/>.
     /// </summary>
-    public AgentTierState Tier { get; init; } = new(AgentTier.None);
+    public AgentTierState Tier { get; init; } = new(AgentTier.Off);
 
     /// <summary>
     /// Persistent, append-only journal of everything the agent did. Defaults to
@@ -51,11 +51,11 @@ public sealed class AgentServerOptions
     /// Where the agent may READ its input package folders.
     /// </summary>
     public ReadRootPolicy ReadRoots { get; init; } = new(
-        extraRoots: null,
-        clientRoots: null,
-        toolName: "SelreRa DCP",
-        inputNoun: "package folder",
-        missingFolderMessagePrefix: "DCP folder not found: ");
+        roots: null,
+        excluded: null,
+        app: "SelreRa DCP",
+        folderWord: "package folder",
+        notFoundText: "DCP folder not found: ");
 
     /// <summary>
     /// Where the agent may WRITE the output of the runs it starts.

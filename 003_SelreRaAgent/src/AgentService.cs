@@ -630,15 +630,15 @@ public sealed class AgentService : AgentDispatcher
         try
         {
             decision = await Task
-                .Run(() => _o.Output.WriteAllText(name, json, replace: false), c.Ct)
+                .Run(() => _o.Output.WriteAllText(name, json, allowOverwrite: false), c.Ct)
                 .ConfigureAwait(false);
             // When renaming is allowed, the loop retries only while the last refusal was "exists",
             // trying " (2)" up to " (99)". Any other refusal ends the loop with that refusal.
-            for (var n = 2; rename && !decision.Allowed && decision.Refusal == OutputRefusal.Exists && n <= MaxExportCopies; n++)
+            for (var n = 2; rename && !decision.Allowed && decision.Refusal == OutputRefusal.AlreadyExists && n <= MaxExportCopies; n++)
             {
                 var next = NumberedPlaylistName(name, n);
                 decision = await Task
-                    .Run(() => _o.Output.WriteAllText(next, json, replace: false), c.Ct)
+                    .Run(() => _o.Output.WriteAllText(next, json, allowOverwrite: false), c.Ct)
                     .ConfigureAwait(false);
                 // renamed ends true only when a numbered copy was the one written. It is
                 // reassigned on each try, so earlier failed tries leave it false.
@@ -658,7 +658,7 @@ public sealed class AgentService : AgentDispatcher
         {
             // The "all taken" message is used only for an exists refusal while renaming. With
             // ifExists refuse, the output's own reason is shown.
-            var why = decision.Refusal == OutputRefusal.Exists && rename
+            var why = decision.Refusal == OutputRefusal.AlreadyExists && rename
                 ? $"That name and its numbered copies up to ({MaxExportCopies}) are all taken; give another name."
                 : decision.Reason ?? "The destination was refused.";
             throw new AgentRefusal("output", why, decision.Path);
@@ -859,15 +859,15 @@ public sealed class AgentService : AgentDispatcher
             requested += ".pem";
         }
         var decision = await Task
-            .Run(() => _o.Output.WriteAllText(requested, pem, replace: false), c.Ct)
+            .Run(() => _o.Output.WriteAllText(requested, pem, allowOverwrite: false), c.Ct)
             .ConfigureAwait(false);
         var name = requested;
         // Same numbered-copy loop as playlist save, but renaming is always on.
-        for (var n = 2; !decision.Allowed && decision.Refusal == OutputRefusal.Exists && n <= MaxExportCopies; n++)
+        for (var n = 2; !decision.Allowed && decision.Refusal == OutputRefusal.AlreadyExists && n <= MaxExportCopies; n++)
         {
             name = NumberedName(requested, n);
             decision = await Task
-                .Run(() => _o.Output.WriteAllText(name, pem, replace: false), c.Ct)
+                .Run(() => _o.Output.WriteAllText(name, pem, allowOverwrite: false), c.Ct)
                 .ConfigureAwait(false);
         }
         if (!decision.Allowed || decision.Path is null)
@@ -1624,7 +1624,7 @@ public sealed class AgentService : AgentDispatcher
             + ".zip";
         // This only checks the destination. The app writes the zip itself, so the directory is
         // created first.
-        var decision = _o.Output.Check(requested, replace: false);
+        var decision = _o.Output.Check(requested, allowOverwrite: false);
         if (!decision.Allowed || decision.Path is null)
         {
             throw new AgentRefusal("output", decision.Reason ?? "The zip could not be written there.");
@@ -1664,12 +1664,12 @@ public sealed class AgentService : AgentDispatcher
             throw new AgentRefusal(
                 "format", "The recipe on Tools › Export makes a " + ext + " file; give a " + ext + " name or none.");
         }
-        var decision = _o.Output.Check(name, replace: false);
+        var decision = _o.Output.Check(name, allowOverwrite: false);
         // The numbered-copy search only checks names. The app writes the chosen path later.
-        for (var n = 2; !decision.Allowed && decision.Refusal == OutputRefusal.Exists
+        for (var n = 2; !decision.Allowed && decision.Refusal == OutputRefusal.AlreadyExists
                         && n <= MaxExportCopies; n++)
         {
-            decision = _o.Output.Check(NumberedName(name, n), replace: false);
+            decision = _o.Output.Check(NumberedName(name, n), allowOverwrite: false);
         }
         if (!decision.Allowed || decision.Path is null)
         {

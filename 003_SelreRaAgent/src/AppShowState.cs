@@ -1,4 +1,3 @@
-using SelreRa.Agent.Kernel;
 
 namespace SelreRa.Agent;
 

@@ -1,12 +1,6 @@
-using SelreRa.Agent.Kernel;
-using SelreRa.Core.Bridge;
-using SelreRa.Core.Calibration;
 using SelreRa.Core.DCP;
-using SelreRa.Core.Media;
-using SelreRa.Core.Package;
 using SelreRa.Core.Playback;
 using SelreRa.Core.Review;
-using SelreRa.Core.Security;
 
 namespace SelreRa.Agent;
 

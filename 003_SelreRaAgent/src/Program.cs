@@ -1,7 +1,5 @@
 using System.Collections.Concurrent;
-using SelreRa.Agent.Kernel;
 using SelreRa.Core.DCP;
-using SelreRa.Core.Device;
 
 namespace SelreRa.Agent;
 

@@ -23,7 +23,7 @@ public static class AgentClientName
     /// "Claude Code" with "2.1.12" gives "Claude Code 2.1.12". A missing version leaves only the
     /// trimmed name, and both missing give null through AgentText.Clean.
     /// </summary>
-    public static string? Clean(string? name, string? version) =>
+    public static string? Clean(string? name, string? version = null) =>
         AgentText.Clean((name + " " + version).Trim(), Max);
 
     /// <summary>The chip text for a request's identification: friendly or honest about its absence.</summary>

@@ -8,4 +8,4 @@ public enum AgentTier { Off, Read, Operate, Full } // order is the enforcement o
 /// <summary>
 /// Starts at one, leaving zero free as a not-set value.
 /// </summary>
-public enum ToolTier { Read = 1, Operate = 2, Destructive = 3, OnAir = 4 }
+public enum ToolTier { Read = 1, Compose = 2, Destructive = 3, OnAir = 4 }

@@ -23,7 +23,7 @@ public static class AgentTierPolicy
     public static bool Allows(AgentTier tier, ToolTier needs) => needs switch
     {
         ToolTier.Read => (int)tier >= 1,
-        ToolTier.Operate => (int)tier >= 2,
+        ToolTier.Compose => (int)tier >= 2,
         ToolTier.Destructive or ToolTier.OnAir => (int)tier >= 3,
         _ => false,
     };

@@ -188,7 +188,7 @@ public sealed class AppJobRegistry
 
         new AgentToolDef("job_cancel",
             "Stop a running agent job where it is (" + jobsAre + "); nothing it had not finished is kept.",
-            ToolTier.Operate, null, JobArg,
+            ToolTier.Compose, null, JobArg,
             c =>
             {
                 var j = Get(c.Str("jobId"));

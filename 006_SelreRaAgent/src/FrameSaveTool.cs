@@ -48,7 +48,7 @@ public static class FrameSaveTool
         new(Name,
             "Save the frame a viewer of " + app + " shows as an image file (the person sees the save in the status line), as the camera on the viewer does: shown (the picture as presented) or full (decoded again at its own size and 16 bits), png, jpeg, tiff (16-bit) or dpx (10-bit), with burn-in if asked. The file is named from the source, timecode and frame and is written under " +
             outputName + " (folder is relative to it); a taken name is numbered, nothing is replaced. Seek first to save another frame. Returns the path, size, format and the frame saved.",
-            ToolTier.Operate, lockObj, Schema(viewers),
+            ToolTier.Compose, lockObj, Schema(viewers),
             c => Handle(c, viewers, output, save));
 
     private static async Task<object?> Handle(AgentCall c, IReadOnlyList<string> viewers,
@@ -106,10 +106,10 @@ public static class FrameSaveTool
     {
         var f = string.IsNullOrWhiteSpace(folder) ? DefaultFolder : folder.Trim();
         // The probe file name only lets the policy check the folder; nothing is written to it.
-        var d = output.Check(Path.Combine(f, "frame.png"), overwriting: false);
-        // Unchanged with overwriting off means the probe path already exists, which is still an
+        var d = output.Check(Path.Combine(f, "frame.png"), allowOverwrite: false);
+        // AlreadyExists with overwriting off means the probe path already exists, which is still an
         // allowed folder.
-        if (!d.Allowed && d.Refusal != OutputRefusal.Unchanged) // "not a new file" means the dir exists
+        if (!d.Allowed && d.Refusal != OutputRefusal.AlreadyExists) // "not a new file" means the dir exists
             throw new AgentRefusal("output", d.Reason ?? "That folder was refused.", d.Path);
         // The directory comes from the policy's resolved path, not the raw argument.
         return Path.GetDirectoryName(d.Path)!;
