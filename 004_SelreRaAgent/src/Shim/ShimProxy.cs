@@ -29,8 +29,8 @@ public sealed class ShimProxy
     // Named texts so a code is never decoded out of prose.
     public const string NotRunningText =
         "SelreRa DCP is not running, or Agent Control is off, so "
-        + "nothing was done. Ask the person at the Mac to open Final "
-        + "Pass DCP and turn on View > Agent Control (Read, or Operate "
+        + "nothing was done. Ask the person at the Mac to open SelreRa "
+        + "DCP and turn on View > Agent Control (Read, or Operate "
         + "to validate), then ask again.";
     public const string EndedText =
         "The connection to SelreRa DCP ended before it answered "
