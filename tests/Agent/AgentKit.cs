@@ -80,7 +80,7 @@ internal sealed class LineWire
 
     public async Task<JsonElement> ReadAsync()
     {
-        var line = await _reader.ReadLineAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(60));
+        var line = await _reader.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(60));
         Assert.NotNull(line);
         using var doc = JsonDocument.Parse(line!);
         return doc.RootElement.Clone();

@@ -52,7 +52,7 @@ public class ShimTests
                 await raw.ConnectAsync(new UnixDomainSocketEndPoint(listener.SocketPath));
                 using var net = new NetworkStream(raw);
                 await net.WriteAsync(Encoding.ASCII.GetBytes(AgentWire.Preamble(new string('0', 64))));
-                var reply = await new StreamReader(net).ReadLineAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(10));
+                var reply = await new StreamReader(net).ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(10));
                 Assert.Equal("ERR bad token", reply);
             }
 
