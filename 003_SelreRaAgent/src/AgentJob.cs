@@ -122,20 +122,20 @@ public sealed class AgentJob
     {
         switch (e.Kind)
         {
-            case DcpProgressKind.Discovery:
+            case DcpProgressKind.ChecksDiscovered:
                 // A missing list counts as 0 groups, which keeps progress at 0 until groups finish
                 // and a later discovery arrives.
                 _discovered = e.DiscoveredChecks?.Count ?? 0;
                 break;
-            case DcpProgressKind.ResultGroupFinished:
+            case DcpProgressKind.CheckDone:
                 // Incremented atomically because group completions may be reported from several
                 // threads.
                 Interlocked.Increment(ref _completed);
                 break;
-            case DcpProgressKind.ResultGroupStarting:
+            case DcpProgressKind.CheckStarted:
                 _lastStep = "Running " + e.Text;
                 break;
-            case DcpProgressKind.Lifecycle:
+            case DcpProgressKind.LogLine:
                 _lastStep = e.Text;
                 break;
         }

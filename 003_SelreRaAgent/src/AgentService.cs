@@ -1194,7 +1194,7 @@ public sealed class AgentService : AgentDispatcher
         var (signoff, state) = SignOffs.StatusOf(rv, r);
         return ReviewDtoMap.Of(jobId, rv, reviewed, signoff is null ? null : new SignOffStateDto(
             signoff.Meaning.ToString(),
-            state == SignOffStatus.Edited ? "edited_after_sign_off" : "signed",
+            state == SignOffStatus.Changed ? "edited_after_sign_off" : "signed",
             UntrustedText.Of(signoff.Name, 200),
             UntrustedText.Of(signoff.Role, 200),
             Iso(signoff.SignedUtc)));
@@ -1392,7 +1392,7 @@ public sealed class AgentService : AgentDispatcher
         }
         var severity = (c.Str("severity") ?? "") switch
         {
-            "fyi" => NoteSeverity.Fyi,
+            "fyi" => NoteSeverity.FYI,
             "minor" => NoteSeverity.Minor,
             "major" => NoteSeverity.Major,
             "critical" => NoteSeverity.Critical,

@@ -54,9 +54,9 @@ public static class AppRunIdentity
         var identified = runSerial > 0 && completedSerial == runSerial && hasReport;
         // A report that could not validate, or whose verdict is unknown, is treated like someone
         // else's run rather than as a finished validation.
-        if (identified && verdict is not (RunVerdictKind.CouldNotValidate or RunVerdictKind.Unknown))
+        if (identified && verdict is not (RunVerdictKind.NotValidated or RunVerdictKind.NotRun))
         {
-            return ValidationOutcomeKind.Validated;
+            return ValidationOutcomeKind.Completed;
         }
 
         // Cancellation is checked only after identification fails. An identified run with a usable
