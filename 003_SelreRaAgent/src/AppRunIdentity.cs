@@ -54,7 +54,7 @@ public static class AppRunIdentity
         var identified = runSerial > 0 && completedSerial == runSerial && hasReport;
         // A report that could not validate, or whose verdict is unknown, is treated like someone
         // else's run rather than as a finished validation.
-        if (identified && verdict is not (RunVerdictKind.NotValidated or RunVerdictKind.NotRun))
+        if (identified && verdict is not (RunVerdictKind.RunFailed or RunVerdictKind.NotRun))
         {
             return ValidationOutcomeKind.Completed;
         }
