@@ -8,6 +8,8 @@ using SelreRa.DCP.Host.Avalonia;
 using Xunit;
 
 [assembly: AvaloniaTestApplication(typeof(SelreRa.Tests.Host.HostTestApp))]
+// Tests read the console and share process-wide state (key store, app data folder): one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace SelreRa.Tests.Host;
 
@@ -23,12 +25,8 @@ public class MainWindowStartTests
     [AvaloniaFact]
     public void App_builds_the_main_window_whose_tabs_switch()
     {
-        Environment.SetEnvironmentVariable("RALDENIX_ENFORCE_LICENSE", null);
         var lifetime = new ClassicDesktopStyleApplicationLifetime { ShutdownMode = ShutdownMode.OnExplicitShutdown };
-        var app = (App)Application.Current!;
-        app.ApplicationLifetime = lifetime;
-        app.OnFrameworkInitializationCompleted();
-
+        new App { ApplicationLifetime = lifetime }.OnFrameworkInitializationCompleted();
         var window = Assert.IsType<MainWindow>(lifetime.MainWindow);
         var vm = Assert.IsType<MainWindowViewModel>(window.DataContext);
         window.Show();

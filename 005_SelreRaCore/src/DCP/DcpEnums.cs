@@ -138,6 +138,7 @@ public enum ValidationOutcomeKind
     EngineMissing,
     Cancelled,
     Failed,
+    RequestSuperseded,
 }
 
 public enum VerdictSurface { App, Report }
