@@ -112,6 +112,8 @@ public partial class MainWindow : Window, IViewerOps
     {
         if (e.PropertyName is nameof(MainWindowViewModel.SourcePath) or nameof(MainWindowViewModel.HasMetadata))
             UpdateWindowTitle();
+        if (e.PropertyName == nameof(MainWindowViewModel.KdmStatus))
+            DropStill();
         if (e.PropertyName == nameof(MainWindowViewModel.ActiveTab) && _vm?.IsPreviewTab == true)
             ShowFrameAt(_frame);
     }
