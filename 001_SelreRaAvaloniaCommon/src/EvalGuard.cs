@@ -32,7 +32,8 @@ public static class EvalGuard
     const int WarnWithinDays = 7;
 
     // One anonymous HEAD request; only the Date header is read.
-    const string TimeUrl = "https://www.apple.com/";
+    static readonly string TimeUrl = Environment.GetEnvironmentVariable("SELRERA_DEV_TIME_URL") is { Length: > 0 } devTime
+        ? devTime : "https://www.apple.com/";
 
     /// <summary>No expiry in the packaged Info.plist means a production build (NotEval).</summary>
     public static EvalStatus Check()

@@ -20,6 +20,9 @@ public static class LicenseOverrides
     /// <summary>Override for the embedded Ed25519 verifying key (<see cref="SelreRa.Core.Licensing.LicensingConfig.OfflineVerifyEd25519KeyHex"/>). Ignored in a packaged build.</summary>
     public const string VerifyKey = "RALDENIX_KEYGEN_ED25519_KEY";
 
+    /// <summary>Override for the Keygen API base (<see cref="SelreRa.Core.Licensing.LicensingConfig.KeygenApiBase"/>). Ignored in a packaged build.</summary>
+    public const string ApiBase = "RALDENIX_KEYGEN_API";
+
     /// <summary>Override for the Keygen product id (<see cref="SelreRa.Core.Licensing.LicensingConfig.KeygenProductId"/>). Ignored in a packaged build.</summary>
     public const string Product = "RALDENIX_KEYGEN_PRODUCT";
 

@@ -116,6 +116,7 @@ public sealed class LicenseRuntime
     {
         ProductName = Product.Name,
         KeygenAccountId = Ov("RALDENIX_KEYGEN_ACCOUNT") ?? "KEYGEN_ACCOUNT_ID_PLACEHOLDER",
+        KeygenApiBase = Ov("RALDENIX_KEYGEN_API") ?? "https://api.keygen.sh",
         // One Keygen product per app.
         KeygenProductId = Ov("RALDENIX_KEYGEN_PRODUCT") ?? Product.KeygenProductId,
         OfflineVerifyEd25519KeyHex = Ov("RALDENIX_KEYGEN_ED25519_KEY") ?? "a320b9f54e12eadc15349478774dba768e69fab35645933f2ace757f2fff60ef",
