@@ -14,6 +14,7 @@ using SelreRa.Agent;
 using SelreRa.Avalonia.Common;
 using SelreRa.Avalonia.Common.Agent;
 using SelreRa.Avalonia.Common.Controls;
+using SelreRa.Avalonia.Common.Manual;
 using SelreRa.Avalonia.Common.Shell;
 using SelreRa.Core.Common;
 using SelreRa.Core.DCP;
@@ -37,6 +38,7 @@ public partial class MainWindow : Window, IViewerOps
     private AgentHost? _agentHost;
     private UpdateController? _updates;
     private SettingsWindow? _settings;
+    private ManualDock? _manual;
 
     // The preview player: one frame decoded at a time from the composition's picture reels.
     private DcpStillFrame? _still;
@@ -68,6 +70,7 @@ public partial class MainWindow : Window, IViewerOps
         KeyDown += OnKeyDown;
         Closed += (_, _) => OnClosedCleanup();
         ApplySurround();
+        _manual = new ManualDock(this, ManualSplit, ManualPane, 900);
     }
 
     // ---------------------------------------------------------------
@@ -979,6 +982,7 @@ public partial class MainWindow : Window, IViewerOps
     private void OnAboutClick(object? sender, RoutedEventArgs e) => AboutWindow.Show(this);
     private void OnUpdatesClick(object? sender, RoutedEventArgs e) => CheckForUpdates();
     private void OnLicenseClick(object? sender, RoutedEventArgs e) => LicenseComposition.ShowLicenseWindow(this);
+    private void OnManualClick(object? sender, RoutedEventArgs e) => _manual?.Toggle();
 
     /// <summary>The Agent Control menu, rebuilt from the agent host's entries each time it opens.</summary>
     private void OnAgentMenuOpened(object? sender, RoutedEventArgs e)
