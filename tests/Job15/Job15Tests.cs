@@ -47,11 +47,20 @@ public class Job15Tests
         bool wanted = !UserPrefs.Get("log.verbose", false);
         settings.VerboseCheck.IsChecked = wanted;
         settings.VerboseCheck.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.Equal(wanted, UserPrefs.Get("log.verbose", !wanted));
         UserPrefs.Flush();
 
-        var common = new FreshStart().LoadFromAssemblyPath(typeof(UserPrefs).Assembly.Location);
-        var get = common.GetType(typeof(UserPrefs).FullName!)!.GetMethod("Get")!.MakeGenericMethod(typeof(bool));
-        Assert.Equal(wanted, (bool)get.Invoke(null, new object[] { "log.verbose", !wanted })!);
+        // The new copy finds its folder as a new start would; the folder is the one this start uses.
+        var xdg = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.GetDirectoryName(Path.GetDirectoryName(AppDataPaths.Root)));
+        try
+        {
+            var common = new FreshStart().LoadFromAssemblyPath(typeof(UserPrefs).Assembly.Location);
+            Assert.Equal(AppDataPaths.Root, common.GetType(typeof(AppDataPaths).FullName!)!.GetProperty("Root")!.GetValue(null));
+            var get = common.GetType(typeof(UserPrefs).FullName!)!.GetMethod("Get")!.MakeGenericMethod(typeof(bool));
+            Assert.Equal(wanted, (bool)get.Invoke(null, new object[] { "log.verbose", !wanted })!);
+        }
+        finally { Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", xdg); }
         settings.AllowClose = true;
         window.Close();
     }
