@@ -685,8 +685,8 @@ public partial class MainWindow : Window, IViewerOps
                 Sections = DcpShortcuts.Sections,
                 Save = () =>
                 {
-                    Keys.Save(SuiteKeys.Map, null);
-                    return Keys.PathFor(null);
+                    try { Keys.Save(SuiteKeys.Map, null); return null!; }
+                    catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return ex.Message; }
                 },
                 SavedWhere = () => Keys.PathFor(null),
                 ExportName = () => "SelreRa DCP keys.json",
