@@ -881,6 +881,7 @@ public partial class MainWindow : Window, IViewerOps
     internal void SetVerboseLogging(bool on)
     {
         UserPrefs.Set("log.verbose", on);
+        SessionLog.Verbose = on;
         _vm?.Log("[log] verbose logging " + (on ? "on" : "off"));
     }
 

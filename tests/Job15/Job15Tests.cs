@@ -48,6 +48,7 @@ public class Job15Tests
         settings.VerboseCheck.IsChecked = wanted;
         settings.VerboseCheck.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         Assert.Equal(wanted, UserPrefs.Get("log.verbose", !wanted));
+        Assert.Equal(wanted, SessionLog.Verbose);
         UserPrefs.Flush();
 
         // The new copy finds its folder as a new start would; the folder is the one this start uses.
