@@ -1,0 +1,96 @@
+using System.Text.Json;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Headless.XUnit;
+using SelreRa.DCP.Host.Avalonia;
+using SelreRa.Tests.Checker;
+using Xunit;
+
+namespace SelreRa.Tests.Job10;
+
+/// <summary>Open a DCP, validate it from the main window's Run command, and save its report.</summary>
+public sealed class ValidateAndExportTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("selrera-job10-").FullName;
+    private readonly string? _pythonPath = Environment.GetEnvironmentVariable("PYTHONPATH");
+    private readonly string? _enforce = Environment.GetEnvironmentVariable("RALDENIX_ENFORCE_LICENSE");
+
+    public ValidateAndExportTests()
+    {
+        // From source, the clairmeta stand-in is found through PYTHONPATH.
+        var root = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "SelreRa.sln"))) root = Path.GetDirectoryName(root.TrimEnd('/'))!;
+        Environment.SetEnvironmentVariable("PYTHONPATH", Path.Combine(root, "stubs", "clairmeta"));
+        Environment.SetEnvironmentVariable("RALDENIX_ENFORCE_LICENSE", null);
+    }
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("PYTHONPATH", _pythonPath);
+        Environment.SetEnvironmentVariable("RALDENIX_ENFORCE_LICENSE", _enforce);
+        try { Directory.Delete(_dir, true); } catch (IOException) { }
+    }
+
+    /// <summary>The view model of the main window App builds, as the program starts it.</summary>
+    private static MainWindowViewModel ProgramViewModel()
+    {
+        var lifetime = new ClassicDesktopStyleApplicationLifetime { ShutdownMode = ShutdownMode.OnExplicitShutdown };
+        new App { ApplicationLifetime = lifetime }.OnFrameworkInitializationCompleted();
+        return Assert.IsType<MainWindowViewModel>(Assert.IsType<MainWindow>(lifetime.MainWindow).DataContext);
+    }
+
+    private static async Task RunOn(MainWindowViewModel vm, string dcp)
+    {
+        vm.SourcePath = dcp;
+        Assert.True(vm.RunCommand.CanExecute(null));
+        await vm.RunCommand.ExecuteAsync(null);
+        Assert.True(vm.CanExport, vm.Status);
+    }
+
+    private static CheckItemRow Row(MainWindowViewModel vm, string check) =>
+        vm.CheckGroups.SelectMany(g => g.Checks).Single(r => r.Name == check);
+
+    [AvaloniaFact]
+    public async Task Run_finds_the_altered_pkl_hash_and_the_json_and_csv_reports_hold_it()
+    {
+        var good = await MiniDcp.WriteAsync(Path.Combine(_dir, "good"));
+        var bad = MiniDcp.CopyWithAlteredHash(good, Path.Combine(_dir, "bad"));
+        var vm = ProgramViewModel();
+
+        await RunOn(vm, good);
+        Assert.True(Row(vm, "check_assets_pkl_hash").IsPass);
+        Assert.DoesNotContain(vm.Findings, f => f.CheckName == "check_assets_pkl_hash");
+
+        await RunOn(vm, bad);
+        Assert.True(Row(vm, "check_assets_pkl_hash").IsFail);
+        var finding = Assert.Single(vm.Findings, f => f.CheckName == "check_assets_pkl_hash");
+        Assert.Equal(("error", "pic.mxf"), (finding.Severity, finding.Asset));
+
+        string json = Path.Combine(_dir, "report.json"), csv = Path.Combine(_dir, "report.csv");
+        await vm.ExportJsonAsync(json);
+        await vm.ExportCsvAsync(csv);
+        using var doc = JsonDocument.Parse(File.ReadAllText(json));
+        Assert.Contains(doc.RootElement.GetProperty("result").GetProperty("Results").EnumerateArray(),
+            r => r.GetProperty("CheckName").GetString() == "check_assets_pkl_hash"
+                 && r.GetProperty("Asset").GetString() == "pic.mxf");
+        Assert.Contains(File.ReadAllLines(csv), l => l.Contains("check_assets_pkl_hash") && l.Contains("pic.mxf"));
+    }
+
+    [AvaloniaFact]
+    public async Task With_the_licence_enforced_and_no_licence_the_report_exports_refuse_and_the_log_still_saves()
+    {
+        var bad = MiniDcp.CopyWithAlteredHash(await MiniDcp.WriteAsync(Path.Combine(_dir, "good")), Path.Combine(_dir, "bad"));
+        var vm = ProgramViewModel();
+        await RunOn(vm, bad);
+
+        Environment.SetEnvironmentVariable("RALDENIX_ENFORCE_LICENSE", "1");
+        string json = Path.Combine(_dir, "report.json"), csv = Path.Combine(_dir, "report.csv"), log = Path.Combine(_dir, "run.log");
+        await vm.ExportJsonAsync(json);
+        Assert.Equal("JSON export failed: License invalid — cannot produce report.", vm.ExportStatusMessage);
+        await vm.ExportCsvAsync(csv);
+        Assert.Equal("CSV export failed: License invalid — cannot produce report.", vm.ExportStatusMessage);
+        Assert.False(File.Exists(json) || File.Exists(csv));
+        await vm.ExportLogAsync(log);
+        Assert.Contains("check_assets_pkl_hash", File.ReadAllText(log));
+    }
+}
