@@ -77,6 +77,21 @@ public sealed class ValidateAndExportTests : IDisposable
     }
 
     [AvaloniaFact]
+    public async Task Cancel_stops_a_run_with_no_report()
+    {
+        var vm = ProgramViewModel();
+        vm.SourcePath = await MiniDcp.WriteAsync(Path.Combine(_dir, "good"));
+        var run = vm.RunCommand.ExecuteAsync(null);
+        Assert.True(vm.CancelCommand.CanExecute(null));
+        vm.CancelCommand.Execute(null);
+        await run;
+
+        Assert.Equal("Canceled.", vm.Status);
+        Assert.False(vm.CanExport);
+        Assert.Empty(vm.Findings);
+    }
+
+    [AvaloniaFact]
     public async Task With_the_licence_enforced_and_no_licence_the_report_exports_refuse_and_the_log_still_saves()
     {
         var bad = MiniDcp.CopyWithAlteredHash(await MiniDcp.WriteAsync(Path.Combine(_dir, "good")), Path.Combine(_dir, "bad"));
