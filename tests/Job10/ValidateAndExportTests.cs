@@ -39,9 +39,19 @@ public sealed class ValidateAndExportTests : IDisposable
         return Assert.IsType<MainWindowViewModel>(Assert.IsType<MainWindow>(lifetime.MainWindow).DataContext);
     }
 
-    private static async Task RunOn(MainWindowViewModel vm, string dcp)
+    /// <summary>Sets the folder as the DCP box does and waits, as a person would, until the package has opened.</summary>
+    private static async Task Open(MainWindowViewModel vm, string dcp)
     {
         vm.SourcePath = dcp;
+        for (int i = 0; i < 500 && !vm.MetaRows.Any(r => r.Label == "Folder" && r.Value == dcp); i++)
+            await Task.Delay(20);
+        Assert.Contains(vm.MetaRows, r => r.Label == "Folder" && r.Value == dcp);
+        Assert.Contains(vm.DcncRows, r => r.DisplayName == "Content type" && r.Value == "FTR-1");
+    }
+
+    private static async Task RunOn(MainWindowViewModel vm, string dcp)
+    {
+        await Open(vm, dcp);
         Assert.True(vm.RunCommand.CanExecute(null));
         await vm.RunCommand.ExecuteAsync(null);
         Assert.True(vm.CanExport, vm.Status);
@@ -80,7 +90,7 @@ public sealed class ValidateAndExportTests : IDisposable
     public async Task Cancel_stops_a_run_with_no_report()
     {
         var vm = ProgramViewModel();
-        vm.SourcePath = await MiniDcp.WriteAsync(Path.Combine(_dir, "good"));
+        await Open(vm, await MiniDcp.WriteAsync(Path.Combine(_dir, "good")));
         var run = vm.RunCommand.ExecuteAsync(null);
         Assert.True(vm.CancelCommand.CanExecute(null));
         vm.CancelCommand.Execute(null);
