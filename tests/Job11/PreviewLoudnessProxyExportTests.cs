@@ -1,0 +1,139 @@
+using System.Diagnostics;
+using Avalonia.Headless.XUnit;
+using SelreRa.Asdcp;
+using SelreRa.Core.DCP;
+using SelreRa.Avalonia.Common;
+using SelreRa.DCP.Host.Avalonia;
+using SelreRa.Tests.Checker;
+using Xunit;
+
+namespace SelreRa.Tests.Job11;
+
+/// <summary>A made DCP opened in the view model as the program opens it: preview frame, loudness, proxy, review copy.</summary>
+public sealed class PreviewLoudnessProxyExportTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("selrera-job11-").FullName;
+
+    public void Dispose()
+    {
+        try { Directory.Delete(_dir, true); } catch (IOException) { }
+    }
+
+    private async Task<MainWindowViewModel> OpenAsync(string picture = "-f lavfi -i color=gray:s=64x64:r=24")
+    {
+        var dcp = await MiniDcp.WriteAsync(Path.Combine(_dir, "dcp"), picture);
+        var vm = new MainWindowViewModel
+        {
+            MxfReaderFactory = NativeJp2kReader.Open,
+            PcmReaderFactory = NativePcmReader.Open,
+        };
+        vm.SourcePath = dcp;
+        await Until(() => vm.HasEssence && vm.PictureMxfPaths.Count > 0, "the package's essence loads");
+        return vm;
+    }
+
+    private static async Task Until(Func<bool> done, string what, int seconds = 60)
+    {
+        var sw = Stopwatch.StartNew();
+        while (!done())
+        {
+            Assert.True(sw.Elapsed.TotalSeconds < seconds, "timed out waiting until " + what);
+            await Task.Delay(50);
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task A_frame_of_known_colour_comes_back_as_that_colour_after_xyz_to_rgb()
+    {
+        // sRGB (200, 60, 40) as DCI X'Y'Z' 12-bit code values, 64x64, in the high bits of xyz12le.
+        var raw = Path.Combine(_dir, "frame.xyz");
+        var px = new byte[] { 0x10, 0x93, 0x50, 0x79, 0x70, 0x45 };
+        File.WriteAllBytes(raw, Enumerable.Range(0, 64 * 64).SelectMany(_ => px).ToArray());
+        var vm = await OpenAsync($"-f rawvideo -pix_fmt xyz12le -s 64x64 -r 24 -stream_loop -1 -i \"{raw}\"");
+
+        using var still = new DcpStillFrame(vm.MxfReaderFactory!, vm.PictureMxfPaths);
+        var img = still.Decode(12, 0, false, out var why);
+
+        Assert.True(img.HasValue, why);
+        var p = img.Value.Pixels;
+        int at = 32 * img.Value.Stride + 32 * 4;
+        Assert.InRange(p[at + 2], 197, 203);
+        Assert.InRange(p[at + 1], 57, 63);
+        Assert.InRange(p[at + 0], 37, 43);
+    }
+
+    [AvaloniaFact]
+    public async Task The_loudness_of_a_made_1kHz_tone_is_measured_at_its_known_level()
+    {
+        var vm = await OpenAsync();
+
+        await vm.AnalyzeAudioCommand.ExecuteAsync(null);
+
+        var a = vm.AudioAnalysis;
+        Assert.True(a != null, vm.AudioAnalysisStatus);
+        // lavfi's sine has amplitude 1/8: a peak of -18.06 dBFS, and -21.07 LUFS for one front channel.
+        Assert.InRange(a!.ChannelPeakDbfs[0], -18.6, -17.5);
+        Assert.InRange(a.IntegratedLufs, -22.0, -20.1);
+    }
+
+    [AvaloniaFact]
+    public async Task A_generated_proxy_is_listed_in_the_proxy_library()
+    {
+        string before = UserPrefs.Get<string>("proxy.dir", "");
+        string proxies = Path.Combine(_dir, "proxies");
+        UserPrefs.Set("proxy.dir", proxies);
+        try
+        {
+            var vm = await OpenAsync();
+
+            await vm.GenerateProxyCommand.ExecuteAsync(null);
+
+            Assert.True(vm.LastProxyPath != null, vm.ProxyStatus);
+            Assert.StartsWith(proxies, vm.LastProxyPath);
+            vm.RefreshProxyLibrary();
+            Assert.Contains(vm.ProxyRowsCurrent, r => r.FilePath == vm.LastProxyPath);
+        }
+        finally
+        {
+            UserPrefs.Set("proxy.dir", before);
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task A_review_copy_carries_the_burned_in_timecode_on_its_first_frame()
+    {
+        var vm = await OpenAsync();
+        string output = Path.Combine(_dir, "review." + vm.ExportContainerExt);
+        vm.ExportOutputPath = output;
+        vm.ExportShowTimecode = true;
+        vm.ExportShowIdentity = vm.ExportShowWatermark = vm.ExportShowProvenance = vm.ExportSlate = false;
+        vm.ExportWriteClean = true;
+
+        await vm.RunExportAsync();
+
+        Assert.True(File.Exists(output), vm.ExportStatus);
+        Assert.Contains("codec_type=video", await Run("ffprobe", $"-v error -show_streams \"{output}\""));
+        var burned = await FirstFrame(output);
+        var clean = await FirstFrame(ExportSidecars.CleanCopyPath(output));
+        Assert.Equal(clean.Length, burned.Length);
+        int changed = Enumerable.Range(0, burned.Length).Count(i => Math.Abs(burned[i] - clean[i]) > 40);
+        Assert.InRange(changed, 1, burned.Length / 2);
+    }
+
+    private static async Task<byte[]> FirstFrame(string movie)
+    {
+        string png = movie + ".gray";
+        await Run("ffmpeg", $"-v error -y -i \"{movie}\" -frames:v 1 -f rawvideo -pix_fmt gray \"{png}\"");
+        return File.ReadAllBytes(png);
+    }
+
+    private static async Task<string> Run(string exe, string args)
+    {
+        using var p = Process.Start(new ProcessStartInfo(exe, args) { RedirectStandardOutput = true, RedirectStandardError = true })!;
+        var output = p.StandardOutput.ReadToEndAsync();
+        var err = await p.StandardError.ReadToEndAsync();
+        await p.WaitForExitAsync();
+        Assert.True(p.ExitCode == 0, exe + " failed: " + err);
+        return await output;
+    }
+}
