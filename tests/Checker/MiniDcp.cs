@@ -9,11 +9,12 @@ internal static class MiniDcp
 {
     public const string Title = "Test_FTR-1_F_EN-XX_51_2K_20260101_SMPTE_OV";
 
-    public static async Task<string> WriteAsync(string dir, string picture = "-f lavfi -i color=gray:s=64x64:r=24")
+    public static async Task<string> WriteAsync(string dir, string picture = "-f lavfi -i color=gray:s=64x64:r=24",
+        string sound = "-f lavfi -i sine=frequency=1000:sample_rate=48000 -t 1 -c:a pcm_s24le -f mxf_opatom")
     {
         Directory.CreateDirectory(dir);
-        await Ffmpeg($"{picture} -t 1 -c:v libopenjpeg -f mxf \"{Path.Combine(dir, "pic.mxf")}\"");
-        await Ffmpeg($"-f lavfi -i sine=frequency=1000:sample_rate=48000 -t 1 -c:a pcm_s24le -f mxf_opatom \"{Path.Combine(dir, "snd.mxf")}\"");
+        await Ffmpeg($"{picture} -t 1 -c:v libopenjpeg -format j2k -f mxf \"{Path.Combine(dir, "pic.mxf")}\"");
+        await Ffmpeg($"{sound} \"{Path.Combine(dir, "snd.mxf")}\"");
 
         string pic = Id(), snd = Id(), cpl = Id(), pkl = Id();
         string Track(string kind, string id) =>

@@ -13,21 +13,37 @@ namespace SelreRa.Tests.Job11;
 public sealed class PreviewLoudnessProxyExportTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("selrera-job11-").FullName;
+    private readonly string _proxyDir = UserPrefs.Get<string>("proxy.dir", "");
+    private readonly int _proxyAudio = UserPrefs.Get<int>("proxy.audioLayout", 0);
 
     public void Dispose()
     {
+        UserPrefs.Set("proxy.dir", _proxyDir);
+        UserPrefs.Set("proxy.audioLayout", _proxyAudio);
         try { Directory.Delete(_dir, true); } catch (IOException) { }
     }
 
-    private async Task<MainWindowViewModel> OpenAsync(string picture = "-f lavfi -i color=gray:s=64x64:r=24")
+    private async Task<MainWindowViewModel> OpenAsync()
     {
-        var dcp = await MiniDcp.WriteAsync(Path.Combine(_dir, "dcp"), picture);
+        // sRGB (200, 60, 40) as DCI X'Y'Z' 12-bit code values, 64x64, in the high bits of xyz12le.
+        var raw = Path.Combine(_dir, "frame.xyz");
+        var px = new byte[] { 0x10, 0x93, 0x50, 0x79, 0x70, 0x45 };
+        File.WriteAllBytes(raw, Enumerable.Range(0, 64 * 64).SelectMany(_ => px).ToArray());
+        string picture = $"-f rawvideo -pix_fmt xyz12le -s 64x64 -r 24 -stream_loop -1 -i \"{raw}\"";
+        // Six channels, the 1 kHz tone on L: a picture stream goes first, as ffmpeg's MXF wants.
+        var dcp = await MiniDcp.WriteAsync(Path.Combine(_dir, "dcp"), picture,
+            "-f lavfi -i color=black:s=64x64:r=24 -f lavfi -i sine=frequency=1000:sample_rate=48000 " +
+            "-filter_complex \"[1:a]pan=5.1|c0=c0[a]\" -map 0:v -map \"[a]\" -t 1 -c:v libopenjpeg -format j2k -c:a pcm_s24le -f mxf");
         var vm = new MainWindowViewModel
         {
             MxfReaderFactory = NativeJp2kReader.Open,
             PcmReaderFactory = NativePcmReader.Open,
         };
         vm.SourcePath = dcp;
+        // VideoToolbox and AudioToolbox are not on this machine: the recipe this ffmpeg can encode, no sound.
+        vm.ProxyRecipe = vm.ExportRecipe = EncodeRecipe.Critical;
+        vm.ProxyAudioLayoutIndex = 2;
+        UserPrefs.Set("proxy.dir", Path.Combine(_dir, "proxies"));
         await Until(() => vm.HasEssence && vm.PictureMxfPaths.Count > 0, "the package's essence loads");
         return vm;
     }
@@ -45,11 +61,7 @@ public sealed class PreviewLoudnessProxyExportTests : IDisposable
     [AvaloniaFact]
     public async Task A_frame_of_known_colour_comes_back_as_that_colour_after_xyz_to_rgb()
     {
-        // sRGB (200, 60, 40) as DCI X'Y'Z' 12-bit code values, 64x64, in the high bits of xyz12le.
-        var raw = Path.Combine(_dir, "frame.xyz");
-        var px = new byte[] { 0x10, 0x93, 0x50, 0x79, 0x70, 0x45 };
-        File.WriteAllBytes(raw, Enumerable.Range(0, 64 * 64).SelectMany(_ => px).ToArray());
-        var vm = await OpenAsync($"-f rawvideo -pix_fmt xyz12le -s 64x64 -r 24 -stream_loop -1 -i \"{raw}\"");
+        var vm = await OpenAsync();
 
         using var still = new DcpStillFrame(vm.MxfReaderFactory!, vm.PictureMxfPaths);
         var img = still.Decode(12, 0, false, out var why);
@@ -79,24 +91,14 @@ public sealed class PreviewLoudnessProxyExportTests : IDisposable
     [AvaloniaFact]
     public async Task A_generated_proxy_is_listed_in_the_proxy_library()
     {
-        string before = UserPrefs.Get<string>("proxy.dir", "");
-        string proxies = Path.Combine(_dir, "proxies");
-        UserPrefs.Set("proxy.dir", proxies);
-        try
-        {
-            var vm = await OpenAsync();
+        var vm = await OpenAsync();
 
-            await vm.GenerateProxyCommand.ExecuteAsync(null);
+        await vm.GenerateProxyCommand.ExecuteAsync(null);
 
-            Assert.True(vm.LastProxyPath != null, vm.ProxyStatus);
-            Assert.StartsWith(proxies, vm.LastProxyPath);
-            vm.RefreshProxyLibrary();
-            Assert.Contains(vm.ProxyRowsCurrent, r => r.FilePath == vm.LastProxyPath);
-        }
-        finally
-        {
-            UserPrefs.Set("proxy.dir", before);
-        }
+        Assert.True(vm.LastProxyPath != null, vm.ProxyStatus);
+        Assert.StartsWith(Path.Combine(_dir, "proxies"), vm.LastProxyPath);
+        vm.RefreshProxyLibrary();
+        Assert.Contains(vm.ProxyRowsCurrent, r => r.FilePath == vm.LastProxyPath);
     }
 
     [AvaloniaFact]
@@ -114,7 +116,7 @@ public sealed class PreviewLoudnessProxyExportTests : IDisposable
         Assert.True(File.Exists(output), vm.ExportStatus);
         Assert.Contains("codec_type=video", await Run("ffprobe", $"-v error -show_streams \"{output}\""));
         var burned = await FirstFrame(output);
-        var clean = await FirstFrame(ExportSidecars.CleanCopyPath(output));
+        var clean = await FirstFrame(Path.Combine(_dir, "review_clean." + vm.ExportContainerExt));
         Assert.Equal(clean.Length, burned.Length);
         int changed = Enumerable.Range(0, burned.Length).Count(i => Math.Abs(burned[i] - clean[i]) > 40);
         Assert.InRange(changed, 1, burned.Length / 2);
