@@ -15,8 +15,10 @@ using SelreRa.Avalonia.Common;
 using SelreRa.Avalonia.Common.Agent;
 using SelreRa.Avalonia.Common.Controls;
 using SelreRa.Avalonia.Common.Shell;
+using SelreRa.Avalonia.Common.Video;
 using SelreRa.Core.Common;
 using SelreRa.Core.DCP;
+using SelreRa.Core.Decode;
 using SelreRa.Core.Imaging;
 using SelreRa.Core.Keys;
 using SelreRa.Core.Updates;
@@ -42,7 +44,7 @@ public partial class MainWindow : Window, IViewerOps
     private DcpStillFrame? _still;
     private long _frame;
     private bool _playing;
-    private DispatcherTimer? _playTimer;
+    private OnDemandDecoder? _player;
     private RaldenixImage? _shown;
     private long _shownFrame = -1;
     private string? _blocked;
@@ -61,10 +63,17 @@ public partial class MainWindow : Window, IViewerOps
     {
         InitializeComponent();
         DataContextChanged += (_, _) => Attach(DataContext as MainWindowViewModel);
-        PreviewSlider.PropertyChanged += (_, e) =>
+        Bar<Slider>("ScrubSlider").PropertyChanged += (_, e) =>
         {
-            if (e.Property == RangeBase.ValueProperty && !_sliderFromCode) Seek((long)PreviewSlider.Value);
+            if (e.Property == RangeBase.ValueProperty && !_sliderFromCode) Seek((long)Bar<Slider>("ScrubSlider").Value);
         };
+        Bar<Button>("ToStartBtn").Click += OnPreviewStart;
+        Bar<Button>("StepBackBtn").Click += OnPreviewStepBack;
+        Bar<Button>("PlayPauseBtn").Click += OnPreviewPlay;
+        Bar<Button>("StepFwdBtn").Click += OnPreviewStepForward;
+        Bar<Button>("ToEndBtn").Click += (_, _) => Seek(TotalFrames - 1);
+        Transport.TimecodeDragged += f => Seek(f);
+        PreviewImage.SizeChanged += (_, _) => UpdateSubtitle(_frame);
         KeyDown += OnKeyDown;
         Closed += (_, _) => OnClosedCleanup();
         ApplySurround();
@@ -112,8 +121,12 @@ public partial class MainWindow : Window, IViewerOps
     {
         if (e.PropertyName is nameof(MainWindowViewModel.SourcePath) or nameof(MainWindowViewModel.HasMetadata))
             UpdateWindowTitle();
-        if (e.PropertyName == nameof(MainWindowViewModel.ActiveTab) && _vm?.IsPreviewTab == true)
+        if (e.PropertyName is nameof(MainWindowViewModel.ActiveTab) or nameof(MainWindowViewModel.HasEssence) && _vm?.IsPreviewTab == true)
+        {
+            Transport.MarkFps = (int)Math.Round(Fps);
+            Transport.ShowLength(TotalFrames, -1, -1, Timecode);
             ShowFrameAt(_frame);
+        }
     }
 
     private void OnCompositionChanged()
@@ -124,11 +137,7 @@ public partial class MainWindow : Window, IViewerOps
         _shown = null;
         _shownFrame = -1;
         _blocked = null;
-        var total = Math.Max(1, _vm?.CompositionFrames ?? 1);
-        _sliderFromCode = true;
-        PreviewSlider.Maximum = Math.Max(0, total - 1);
-        PreviewSlider.Value = 0;
-        _sliderFromCode = false;
+        UpdateTransport();
         if (_vm?.IsPreviewTab == true) ShowFrameAt(0);
         UpdateWindowTitle();
     }
@@ -140,7 +149,7 @@ public partial class MainWindow : Window, IViewerOps
         _shown = null;
         _shownFrame = -1;
         PreviewImage.Source = null;
-        PreviewSubtitle.Text = "";
+        PreviewSubtitle.Clear();
         UpdateWindowTitle();
     }
 
@@ -351,6 +360,8 @@ public partial class MainWindow : Window, IViewerOps
         if (_still is { } still)
             lock (still) still.Dispose();
         _still = null;
+        _player?.Dispose();
+        _player = null;
     }
 
     private long TotalFrames => Math.Max(0, _vm?.CompositionFrames ?? 0);
@@ -405,6 +416,7 @@ public partial class MainWindow : Window, IViewerOps
             _shown = img;
             _shownFrame = frame;
             PreviewImage.Source = ToBitmap(img.Value);
+            UpdateSubtitle(frame);
         }));
     }
 
@@ -412,18 +424,27 @@ public partial class MainWindow : Window, IViewerOps
     private void UpdateSubtitle(long frame)
     {
         var vm = _vm;
-        if (vm == null || !vm.HasTimedText) { PreviewSubtitle.Text = ""; return; }
-        var lines = new List<string>();
+        if (vm == null || !vm.HasTimedText) { PreviewSubtitle.Clear(); return; }
+        var lines = new List<SubtitleLine>();
         foreach (var track in vm.TimedTextTracks)
         {
-            var t = TimeSpan.FromSeconds((frame - vm.ReelStartFrame(track.ReelNumber)) / Fps);
-            foreach (var ev in track.Events)
-                if (ev.TimeIn <= t && t < ev.TimeOut)
-                    lines.AddRange(ev.Lines.Select(l => l.Text));
+            SubtitleOverlay.AddLinesAt(track, TimeSpan.FromSeconds((frame - vm.ReelStartFrame(track.ReelNumber)) / Fps), Fps, lines);
             if (lines.Count > 0) break;
         }
-        PreviewSubtitle.Text = string.Join("\n", lines);
+        PreviewSubtitle.PictureWidth = vm.PictureSize?.w ?? 2048;
+        PreviewSubtitle.Show(lines, PictureRect());
     }
+
+    /// <summary>Where the picture sits in the preview: the image scaled to fit and centred.</summary>
+    private Rect PictureRect()
+    {
+        var b = PreviewImage.Bounds;
+        if (PreviewImage.Source?.Size is not { Width: > 0, Height: > 0 } size) return new Rect(b.Size);
+        double k = Math.Min(b.Width / size.Width, b.Height / size.Height);
+        return new Rect(b.X + (b.Width - size.Width * k) / 2, b.Y + (b.Height - size.Height * k) / 2, size.Width * k, size.Height * k);
+    }
+
+    private T Bar<T>(string name) where T : Control => Transport.FindControl<T>(name)!;
 
     private static WriteableBitmap ToBitmap(RaldenixImage img)
     {
@@ -439,11 +460,11 @@ public partial class MainWindow : Window, IViewerOps
     private void UpdateTransport()
     {
         _sliderFromCode = true;
-        PreviewSlider.Maximum = Math.Max(0, TotalFrames - 1);
-        PreviewSlider.Value = _frame;
+        Bar<Slider>("ScrubSlider").Maximum = Math.Max(0, TotalFrames - 1);
+        Bar<Slider>("ScrubSlider").Value = _frame;
         _sliderFromCode = false;
-        PreviewTimecode.Text = Timecode(_frame);
-        PlayButton.Content = _playing ? "Pause" : "Play";
+        Bar<TextBlock>("TcLabel").Text = Timecode(_frame);
+        Bar<PathIcon>("PlayPauseIcon").Data = Tok.Icon(_playing ? "Raldenix.Icon.Pause" : "Raldenix.Icon.Play");
         PreviewNoteText.Text = NoteAtPlayhead();
     }
 
@@ -457,37 +478,55 @@ public partial class MainWindow : Window, IViewerOps
 
     private void Seek(long frame)
     {
+        StopPlayback();
         ShowFrameAt(frame);
     }
 
     private void Play()
     {
         if (_playing || Still() == null) return;
-        if (TotalFrames > 0 && _frame >= TotalFrames - 1) _frame = 0;
+        _player ??= new OnDemandDecoder(_vm!.MxfReaderFactory, _vm.PictureMxfPaths, new PreviewSink(this), 0, _vm.Log);
         _playing = true;
-        long startFrame = _frame;
-        long startMs = _clock.ElapsedMilliseconds;
-        _playTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(1000.0 / Fps) };
-        _playTimer.Tick += (_, _) =>
-        {
-            long due = startFrame + (long)((_clock.ElapsedMilliseconds - startMs) * Fps / 1000.0);
-            if (TotalFrames > 0 && due >= TotalFrames)
-            {
-                StopPlayback();
-                ShowFrameAt(TotalFrames - 1);
-                return;
-            }
-            if (due != _frame) ShowFrameAt(due);
-        };
-        _playTimer.Start();
+        _player.Play(_frame);
         UpdateTransport();
+    }
+
+    /// <summary>A frame the player presented: shown while playback runs; the last frame ends it.</summary>
+    private void ShowPlayed(RaldenixImage img, long frame)
+    {
+        if (!_playing) return;
+        _frame = frame;
+        _shown = img;
+        _shownFrame = frame;
+        PreviewImage.Source = ToBitmap(img);
+        UpdateTransport();
+        UpdateSubtitle(frame);
+        if (frame >= TotalFrames - 1) StopPlayback();
+    }
+
+    /// <summary>The player's frames, copied off its pooled buffer and handed to the window's thread.</summary>
+    private sealed class PreviewSink : IVideoOutput
+    {
+        private readonly MainWindow _window;
+
+        public PreviewSink(MainWindow window) => _window = window;
+
+        public void BeginSession(int width, int height, double frameRate) { }
+
+        public void EndSession() { }
+
+        public void PresentFrame(RaldenixImage frame, TimeSpan presentationTime)
+        {
+            var copy = new RaldenixImage(frame.Width, frame.Height, frame.Stride, frame.Pixels.ToArray());
+            long at = (long)Math.Round(presentationTime.TotalSeconds * _window._player!.Fps);
+            Dispatcher.UIThread.Post(() => _window.ShowPlayed(copy, at));
+        }
     }
 
     private void StopPlayback()
     {
-        _playTimer?.Stop();
-        _playTimer = null;
         if (!_playing) return;
+        _player?.Pause();
         _playing = false;
         UpdateTransport();
         ShowFrameAt(_frame);
