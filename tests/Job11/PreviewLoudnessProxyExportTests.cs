@@ -1,8 +1,11 @@
 using System.Diagnostics;
+using Avalonia.Controls;
+using Avalonia.Interactivity;
 using Avalonia.Headless.XUnit;
 using SelreRa.Asdcp;
 using SelreRa.Core.DCP;
 using SelreRa.Avalonia.Common;
+using SelreRa.Avalonia.Common.Shell;
 using SelreRa.DCP.Host.Avalonia;
 using SelreRa.Tests.Checker;
 using Xunit;
@@ -72,6 +75,25 @@ public sealed class PreviewLoudnessProxyExportTests : IDisposable
         Assert.InRange(p[at + 2], 197, 203);
         Assert.InRange(p[at + 1], 57, 63);
         Assert.InRange(p[at + 0], 37, 43);
+    }
+
+    [AvaloniaFact]
+    public async Task The_transport_bar_steps_and_plays_the_preview_picture()
+    {
+        var vm = await OpenAsync();
+        var window = new MainWindow { DataContext = vm };
+        window.Show();
+        var bar = window.FindControl<TransportBar>("Transport")!;
+        var image = window.FindControl<Image>("PreviewImage")!;
+        string Tc() => bar.FindControl<TextBlock>("TcLabel")!.Text ?? "";
+        void Press(string button) => bar.FindControl<Button>(button)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+        Press("StepFwdBtn");
+        await Until(() => Tc() == "00:00:00:01" && image.Source != null, "a step shows frame 1");
+        var stepped = image.Source;
+        Press("PlayPauseBtn");
+        await Until(() => Tc() == "00:00:00:23" && !ReferenceEquals(image.Source, stepped), "playback reaches the last frame");
+        window.Close();
     }
 
     [AvaloniaFact]
