@@ -495,6 +495,10 @@ public partial class MainWindow : Window, IViewerOps
     private void ShowPlayed(RaldenixImage img, long frame)
     {
         if (!_playing) return;
+        long now = _clock.ElapsedMilliseconds;
+        double ms = _health.Count > 0 ? now - _health[^1].AtMs : 1000.0 / Fps;
+        _health.Add((now, ms, ms > 1000.0 / Fps * 1.5));
+        if (_health.Count > 2000) _health.RemoveRange(0, 1000);
         _frame = frame;
         _shown = img;
         _shownFrame = frame;
