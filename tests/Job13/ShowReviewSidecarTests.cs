@@ -1,0 +1,136 @@
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using SelreRa.Core.Review;
+using SelreRa.DCP.Host.Avalonia;
+using SelreRa.Tests.Checker;
+using SelreRa.Tests.Common;
+using Xunit;
+
+namespace SelreRa.Tests.Job13;
+
+public sealed class ShowReviewSidecarTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("selrera-job13-").FullName;
+    private readonly string? _pythonPath = Environment.GetEnvironmentVariable("PYTHONPATH");
+
+    public ShowReviewSidecarTests()
+    {
+        CommonTestData.Use();
+        var root = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "SelreRa.sln"))) root = Path.GetDirectoryName(root.TrimEnd('/'))!;
+        Environment.SetEnvironmentVariable("PYTHONPATH", Path.Combine(root, "stubs", "clairmeta"));
+    }
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("PYTHONPATH", _pythonPath);
+        try { Directory.Delete(_dir, true); } catch (IOException) { }
+    }
+
+    /// <summary>The view model of the main window the program's App builds.</summary>
+    private static MainWindowViewModel ProgramViewModel()
+    {
+        var lifetime = new ClassicDesktopStyleApplicationLifetime { ShutdownMode = ShutdownMode.OnExplicitShutdown };
+        new App { ApplicationLifetime = lifetime }.OnFrameworkInitializationCompleted();
+        var window = Assert.IsType<MainWindow>(lifetime.MainWindow);
+        window.Show();
+        return Assert.IsType<MainWindowViewModel>(window.DataContext);
+    }
+
+    private static async Task Until(Func<bool> done, string what, int seconds = 60)
+    {
+        var end = DateTime.UtcNow.AddSeconds(seconds);
+        while (!done())
+        {
+            if (DateTime.UtcNow > end) throw new TimeoutException(what);
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(50);
+        }
+    }
+
+    private static async Task OpenAsync(MainWindowViewModel vm, string dcp)
+    {
+        vm.SourcePath = dcp;
+        await Until(() => vm.OpenCplId.Length > 0, "the package opens");
+    }
+
+    [AvaloniaFact]
+    public async Task A_playlist_of_a_dcp_black_and_a_pattern_saves_and_loads_in_order()
+    {
+        var dcp = await MiniDcp.WriteAsync(Path.Combine(_dir, "dcp"));
+        var vm = ProgramViewModel();
+        await OpenAsync(vm, dcp);
+
+        vm.SelectTabCommand.Execute("Playlist");
+        vm.AddCurrentDcpToPlaylistCommand.Execute(null);
+        vm.AddBlackToPlaylistCommand.Execute(null);
+        vm.AddPatternToPlaylistCommand.Execute(null);
+        var made = vm.Playlist.Select(i => (i.Kind, i.Title, i.SourcePath, i.Pattern, i.DurationMs)).ToList();
+        var file = Path.Combine(_dir, "show.json");
+        Assert.True(vm.SavePlaylistToFile(file), vm.Status);
+        vm.ClearPlaylistCommand.Execute(null);
+        Assert.Empty(vm.Playlist);
+
+        Assert.True(vm.LoadPlaylistFromFile(file), vm.Status);
+        Assert.Equal(made, vm.Playlist.Select(i => (i.Kind, i.Title, i.SourcePath, i.Pattern, i.DurationMs)));
+        Assert.Equal(new[] { PlaylistItemKind.Feature, PlaylistItemKind.Black, PlaylistItemKind.Pattern }, vm.Playlist.Select(i => i.Kind));
+        await Until(() => vm.Playlist[0].PreflightNote == "Ready (unencrypted)", "the loaded DCP item preflights");
+
+        File.WriteAllText(file, "not a playlist");
+        Assert.False(vm.LoadPlaylistFromFile(file));
+        Assert.StartsWith("Couldn't open the playlist: ", vm.Status);
+        Assert.Equal(3, vm.Playlist.Count);
+    }
+
+    [AvaloniaFact]
+    public async Task A_note_a_verdict_and_a_sign_off_come_back_when_the_package_is_opened_again()
+    {
+        var dcp = await MiniDcp.WriteAsync(Path.Combine(_dir, "dcp"));
+        var vm = ProgramViewModel();
+        await OpenAsync(vm, dcp);
+        await Until(() => vm.CanSignOff && !vm.IsBusy, "the validation runs", 120);
+
+        Assert.NotNull(vm.AddReviewNote(12, 24, NoteCategory.Picture, NoteSeverity.Major, "soft focus at the start", null));
+        Assert.Null(vm.SetReviewerVerdict(ReviewerDisposition.Fail, VerdictReason.Picture, "soft focus"));
+        Assert.Null(vm.SignReview(new SignOff { Name = "Ada Reviewer", Role = "QC", Company = "Lab", Meaning = SignOffMeaning.Rejected }));
+
+        var again = ProgramViewModel();
+        await OpenAsync(again, dcp);
+        await Until(() => again.ReviewNoteRows.Count > 0, "the review comes back");
+        var note = Assert.Single(again.CurrentReview!.Notes);
+        Assert.Equal(("soft focus at the start", NoteSeverity.Major, 12L), (note.Text, note.Severity, note.Frame));
+        Assert.Equal(ReviewerDisposition.Fail, ReviewerVerdicts.InForce(again.CurrentReview)!.Disposition);
+        var sign = Assert.Single(again.CurrentReview.SignOffs);
+        Assert.Equal(("Ada Reviewer", SignOffMeaning.Rejected), (sign.Name, sign.Meaning));
+        Assert.True(Directory.Exists(Path.Combine(MainWindowViewModel.ResolveReviewDir())));
+    }
+
+    [AvaloniaFact]
+    public async Task A_sidecar_subtitle_file_lands_on_the_track_list_with_its_cues()
+    {
+        var vm = ProgramViewModel();
+        var xml = Path.Combine(_dir, "subs_en.xml");
+        File.WriteAllText(xml,
+            "<?xml version=\"1.0\" encoding=\"UTF-8\"?>" +
+            "<SubtitleReel xmlns=\"http://www.smpte-ra.org/schemas/428-7/2010/DCST\">" +
+            $"<Id>urn:uuid:{Guid.NewGuid()}</Id><ContentTitleText>Test</ContentTitleText><Language>en</Language>" +
+            "<EditRate>24 1</EditRate><TimeCodeRate>24</TimeCodeRate><StartTime>00:00:00:00</StartTime>" +
+            "<SubtitleList><Font ID=\"f\" Size=\"42\">" +
+            "<Subtitle SpotNumber=\"1\" TimeIn=\"00:00:01:00\" TimeOut=\"00:00:02:12\" FadeUpTime=\"00:00:00:00\" FadeDownTime=\"00:00:00:00\">" +
+            "<Text Valign=\"bottom\" Vposition=\"10\">Hello there</Text></Subtitle>" +
+            "<Subtitle SpotNumber=\"2\" TimeIn=\"00:00:03:00\" TimeOut=\"00:00:04:00\" FadeUpTime=\"00:00:00:00\" FadeDownTime=\"00:00:00:00\">" +
+            "<Text Valign=\"bottom\" Vposition=\"10\">Second line</Text></Subtitle>" +
+            "</Font></SubtitleList></SubtitleReel>");
+
+        var track = await vm.LoadSidecarsAsync(new[] { xml });
+
+        Assert.NotNull(track);
+        var index = vm.TimedTextTracks.ToList().IndexOf(track!);
+        Assert.True(vm.IsSidecarTrack(index));
+        Assert.Equal(new[] { TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(3) }, vm.TimedTextTracks[index].Events.Select(e => e.TimeIn));
+        Assert.True(vm.RemoveSidecarTrack(index));
+        Assert.DoesNotContain(track, vm.TimedTextTracks);
+    }
+}
