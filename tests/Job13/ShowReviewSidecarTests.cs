@@ -90,7 +90,9 @@ public sealed class ShowReviewSidecarTests : IDisposable
         var dcp = await MiniDcp.WriteAsync(Path.Combine(_dir, "dcp"));
         var vm = ProgramViewModel();
         await OpenAsync(vm, dcp);
-        await Until(() => vm.CanSignOff && !vm.IsBusy, "the validation runs", 120);
+        await Until(() => vm.RunCommand.CanExecute(null), "Run can be pressed");
+        vm.RunCommand.Execute(null);
+        await Until(() => vm.CanSignOff && !vm.IsBusy, "the validation runs: " + vm.Status, 120);
 
         Assert.NotNull(vm.AddReviewNote(12, 24, NoteCategory.Picture, NoteSeverity.Major, "soft focus at the start", null));
         Assert.Null(vm.SetReviewerVerdict(ReviewerDisposition.Fail, VerdictReason.Picture, "soft focus"));
