@@ -30,13 +30,16 @@ public sealed class ShowReviewSidecarTests : IDisposable
     }
 
     /// <summary>The view model of the main window the program's App builds.</summary>
-    private static MainWindowViewModel ProgramViewModel()
+    private static MainWindowViewModel ProgramViewModel() => ProgramWindow().DataContext as MainWindowViewModel ?? throw new InvalidOperationException();
+
+    private static MainWindow ProgramWindow()
     {
         var lifetime = new ClassicDesktopStyleApplicationLifetime { ShutdownMode = ShutdownMode.OnExplicitShutdown };
         new App { ApplicationLifetime = lifetime }.OnFrameworkInitializationCompleted();
         var window = Assert.IsType<MainWindow>(lifetime.MainWindow);
         window.Show();
-        return Assert.IsType<MainWindowViewModel>(window.DataContext);
+        Assert.IsType<MainWindowViewModel>(window.DataContext);
+        return window;
     }
 
     private static async Task Until(Func<bool> done, string what, int seconds = 60)
@@ -82,6 +85,34 @@ public sealed class ShowReviewSidecarTests : IDisposable
         Assert.False(vm.LoadPlaylistFromFile(file));
         Assert.StartsWith("Couldn't open the playlist: ", vm.Status);
         Assert.Equal(3, vm.Playlist.Count);
+    }
+
+    [AvaloniaFact]
+    public async Task The_show_steps_through_the_dcp_the_black_and_the_pattern_in_order()
+    {
+        var dcp = await MiniDcp.WriteAsync(Path.Combine(_dir, "dcp"));
+        var window = ProgramWindow();
+        var vm = (MainWindowViewModel)window.DataContext!;
+        await OpenAsync(vm, dcp);
+        vm.AddCurrentDcpToPlaylistCommand.Execute(null);
+        vm.AddBlackToPlaylistCommand.Execute(null);
+        vm.AddPatternToPlaylistCommand.Execute(null);
+        vm.Playlist[1].DurationMs = 300;
+        vm.Playlist[2].DurationMs = 300;
+        var onAir = new List<int>();
+        vm.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(MainWindowViewModel.PlayoutIndex) && vm.PlayoutIndex >= 0) onAir.Add(vm.PlayoutIndex);
+        };
+
+        Assert.True(window.StartShow());
+        Assert.True(vm.IsPlayingOut);
+        Assert.False(vm.CanEditPlaylist);
+        await Until(() => !vm.IsPlayingOut, "the show ends", 60);
+
+        Assert.Equal(new[] { 0, 1, 2 }, onAir);
+        Assert.Equal("End of show.", vm.PlayoutStatus);
+        Assert.DoesNotContain("skipped", vm.LogBuffer.Text(), StringComparison.OrdinalIgnoreCase);
     }
 
     [AvaloniaFact]

@@ -1,0 +1,155 @@
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using SelreRa.Core.DCP;
+
+namespace SelreRa.DCP.Host.Avalonia;
+
+/// <summary>
+/// The show: the playlist's items played one by one on this window's preview by the playout state machine,
+/// which a timer drives while a show runs. A DCP item is opened through <see cref="MainWindowViewModel.OpenForPlayout"/>
+/// and rolls once its composition is open; black and pattern items hold the screen for their length.
+/// </summary>
+public partial class MainWindow
+{
+    private PlayoutStateMachine? _show;
+    private ShowDeck? _showDeck;
+    private DispatcherTimer? _showTimer;
+
+    private PlayoutStateMachine Show => _show ??= new PlayoutStateMachine(_showDeck = new ShowDeck(this));
+
+    /// <summary>Starts the show from the first item: the deck policy may refuse it, and the show preflight
+    /// logs each item that will not play as it stands.</summary>
+    internal bool StartShow()
+    {
+        if (_vm is not { } vm) return false;
+        if (ShowDeckPolicy.Refusal(DeckAction.StartShow, vm.DeckNow) is { } refusal)
+        {
+            vm.Status = refusal;
+            return false;
+        }
+        foreach (var p in ShowPreflight.Check(PreflightItems(vm), new ShowProbe(vm)))
+            vm.Log($"[preflight] item {p.Index + 1} ({p.Title}): {p.Problem}");
+        if (!Show.StartShow()) return false;
+        _showTimer ??= new DispatcherTimer(TimeSpan.FromMilliseconds(40), DispatcherPriority.Normal, (_, _) => { Show.Tick(); _showDeck?.Changed(); });
+        _showTimer.Start();
+        return true;
+    }
+
+    internal void StopShow() => _show?.Stop();
+
+    internal void NextShowItem() => _show?.Next(-1);
+
+    private void OnStartShow(object? sender, RoutedEventArgs e) => StartShow();
+    private void OnStopShow(object? sender, RoutedEventArgs e) => StopShow();
+    private void OnNextShowItem(object? sender, RoutedEventArgs e) => NextShowItem();
+
+    private static List<ShowPreflightItem> PreflightItems(MainWindowViewModel vm) =>
+        vm.Playlist.Select((it, i) => new ShowPreflightItem(i, it.Title, it.IsDcp, it.SourcePath ?? "", it.CplUuid ?? "", it.CplIndex, false)).ToList();
+
+    /// <summary>What the show preflight asks of the disk and the key store.</summary>
+    private sealed class ShowProbe(MainWindowViewModel vm) : IShowPreflightProbe
+    {
+        public bool FolderExists(string path) => Directory.Exists(path);
+
+        public IReadOnlyList<CompositionFacts> Compositions(string packagePath)
+        {
+            var full = Path.GetFullPath(packagePath);
+            var cpls = DcpXmlParser.ParseAssetMap(full).CplPaths;
+            return cpls.Select(cpl =>
+            {
+                try
+                {
+                    var meta = DcpXmlParser.ParseCpl(cpl, full, cpls.Count);
+                    return new CompositionFacts(meta.CplId ?? "", meta.Encrypted, meta.KeyIds ?? new List<string>());
+                }
+                catch (Exception ex) { return new CompositionFacts(CompositionPicker.ReadCplId(cpl) ?? "", false, Array.Empty<string>(), "could not be read: " + ex.Message); }
+            }).ToList();
+        }
+
+        public bool HasKey(string keyId) => KdmKeyStore.Contains(keyId);
+
+        public bool ProxyUsable(int index) => false;
+    }
+
+    /// <summary>The deck the show runs against: the playlist, this window's preview as the engine.</summary>
+    private sealed class ShowDeck(MainWindow w) : IPlayoutDeck
+    {
+        private MainWindowViewModel Vm => w._vm!;
+        private PlaylistItem Item(int index) => Vm.Playlist[index];
+
+        public long NowMs => w._clock.ElapsedMilliseconds;
+        public int ItemCount => Vm.Playlist.Count;
+        public bool IsDcp(int index) => Item(index).IsDcp;
+        public double DurationMs(int index) => Item(index).DurationMs;
+        public string Title(int index) => Item(index).Title;
+        public bool LoopShow => Vm.LoopShow;
+        public bool HoldAfterItem => Vm.HoldAfterItem;
+        public bool IsLeftOut(int index) => false;
+
+        public void BeginLoad(int index)
+        {
+            w.StopPlayback();
+            var it = Item(index);
+            Vm.OpenForPlayout(it.SourcePath ?? "", it.CplUuid ?? "", it.CplIndex);
+        }
+
+        public DcpReadyState CheckReady(int index)
+        {
+            var it = Item(index);
+            if (Vm.PlayoutLoadError(it.SourcePath ?? "", it.CplUuid ?? "") is { } why) return DcpReadyState.Failed(why);
+            if (!Directory.Exists(it.SourcePath)) return DcpReadyState.Failed("its package folder is missing");
+            return Vm.IsCompositionOpen(it.SourcePath ?? "", it.CplUuid ?? "") && !Vm.IsOpening && Vm.PictureMxfPaths.Count > 0
+                ? DcpReadyState.Ready
+                : DcpReadyState.Loading;
+        }
+
+        public void RollFromTop()
+        {
+            w.PreviewBlocked.IsVisible = false;
+            w._frame = 0;
+            w.Play();
+        }
+
+        public void PauseEngine() => w.StopPlayback();
+        public void ResumeEngine() => w.Play();
+        public void HaltEngine() => w.StopPlayback();
+        public bool EngineIsPlaying => w._playing;
+        public bool EngineAtEnd => w.TotalFrames > 0 && w._frame >= w.TotalFrames - 1;
+
+        public void ShowTimed(int index)
+        {
+            w.StopPlayback();
+            var it = Item(index);
+            w.PreviewImage.Source = null;
+            w.PreviewSubtitle.Text = "";
+            w.PreviewBlocked.Text = it.IsPattern ? it.Title : "";
+            w.PreviewBlocked.IsVisible = it.IsPattern;
+        }
+
+        public void ShowBlack()
+        {
+            w.PreviewImage.Source = null;
+            w.PreviewSubtitle.Text = "";
+            w.PreviewBlocked.IsVisible = false;
+        }
+
+        public void Cue(int index) => BeginLoad(index);
+
+        public void Changed()
+        {
+            var show = w._show;
+            if (show is null) return;
+            Vm.IsPlayingOut = show.OwnsDeck || show.IsHeld;
+            Vm.PlayoutActive = show.Mode != PlayoutMode.Idle;
+            Vm.PlayoutShowActive = show.ShowActive;
+            Vm.PlayoutStandby = show.IsStandby;
+            Vm.PlayoutHeld = show.IsHeld;
+            Vm.PlayoutIndex = show.Mode == PlayoutMode.Idle ? -1 : show.Current;
+            Vm.PlayoutStatus = show.StatusLine();
+            for (int i = 0; i < Vm.Playlist.Count; i++) Vm.Playlist[i].IsOnAir = i == Vm.PlayoutIndex;
+            if (!Vm.IsPlayingOut) w._showTimer?.Stop();
+        }
+
+        public void Log(string line) => Vm.Log(line);
+    }
+}
