@@ -317,13 +317,7 @@ public partial class MainWindow : Window, IViewerOps
             for (int i = 0; i < 100 && vm.Playlist.Any(p => p.IsDcp && p.PreflightNote == null && !p.PreflightOk); i++)
                 await Task.Delay(50);
         }
-        var problems = new List<ShowPreflightProblem>();
-        for (int i = 0; i < vm.Playlist.Count; i++)
-        {
-            var it = vm.Playlist[i];
-            if (it.IsDcp && !it.PreflightOk)
-                problems.Add(new ShowPreflightProblem(i, it.Title, it.PreflightNote ?? "not checked", true));
-        }
+        var problems = ShowPreflight.Check(PreflightItems(vm), new ShowProbe(vm));
         return (problems, vm.PlaylistVersion, vm.Playlist.Count);
     }
 
