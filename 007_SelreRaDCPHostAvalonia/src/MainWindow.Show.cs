@@ -29,7 +29,13 @@ public partial class MainWindow
         }
         foreach (var p in ShowPreflight.Check(PreflightItems(vm), new ShowProbe(vm)))
             vm.Log($"[preflight] item {p.Index + 1} ({p.Title}): {p.Problem}");
-        if (!Show.StartShow()) return false;
+        // The show owns the deck before its first item opens, so that opening is the show's, not the operator's.
+        vm.IsPlayingOut = true;
+        if (!Show.StartShow())
+        {
+            vm.IsPlayingOut = false;
+            return false;
+        }
         _showTimer ??= new DispatcherTimer(TimeSpan.FromMilliseconds(40), DispatcherPriority.Normal, (_, _) => { Show.Tick(); _showDeck?.Changed(); });
         _showTimer.Start();
         return true;

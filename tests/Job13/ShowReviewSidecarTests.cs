@@ -88,7 +88,7 @@ public sealed class ShowReviewSidecarTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task The_show_steps_through_the_dcp_the_black_and_the_pattern_in_order()
+    public async Task The_show_steps_through_dcp_black_pattern_and_dcp_again_in_order()
     {
         var dcp = await MiniDcp.WriteAsync(Path.Combine(_dir, "dcp"));
         var window = ProgramWindow();
@@ -97,6 +97,7 @@ public sealed class ShowReviewSidecarTests : IDisposable
         vm.AddCurrentDcpToPlaylistCommand.Execute(null);
         vm.AddBlackToPlaylistCommand.Execute(null);
         vm.AddPatternToPlaylistCommand.Execute(null);
+        vm.AddCurrentDcpToPlaylistCommand.Execute(null);
         vm.Playlist[1].DurationMs = 300;
         vm.Playlist[2].DurationMs = 300;
         var onAir = new List<int>();
@@ -110,7 +111,7 @@ public sealed class ShowReviewSidecarTests : IDisposable
         Assert.False(vm.CanEditPlaylist);
         await Until(() => !vm.IsPlayingOut, "the show ends", 60);
 
-        Assert.Equal(new[] { 0, 1, 2 }, onAir);
+        Assert.Equal(new[] { 0, 1, 2, 3 }, onAir);
         Assert.Equal("End of show.", vm.PlayoutStatus);
         Assert.DoesNotContain("skipped", vm.LogBuffer.Text(), StringComparison.OrdinalIgnoreCase);
     }
