@@ -117,15 +117,17 @@ public sealed class ShowReviewSidecarTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task A_note_a_verdict_and_a_sign_off_come_back_when_the_package_is_opened_again()
+    public async Task A_note_a_judgment_a_verdict_and_a_sign_off_come_back_when_the_package_is_opened_again()
     {
-        var dcp = await MiniDcp.WriteAsync(Path.Combine(_dir, "dcp"));
+        var dcp = MiniDcp.CopyWithAlteredHash(await MiniDcp.WriteAsync(Path.Combine(_dir, "good")), Path.Combine(_dir, "dcp"));
         var vm = ProgramViewModel();
         await OpenAsync(vm, dcp);
         await Until(() => vm.RunCommand.CanExecute(null), "Run can be pressed");
         vm.RunCommand.Execute(null);
         await Until(() => vm.CanSignOff && !vm.IsBusy, "the validation runs: " + vm.Status, 120);
 
+        var hash = Assert.Single(vm.Findings, f => f.CheckName == "check_assets_pkl_hash");
+        Assert.True(vm.SetFindingReview(hash, FindingStatus.Confirmed, "the PKL hash is wrong"));
         Assert.NotNull(vm.AddReviewNote(12, 24, NoteCategory.Picture, NoteSeverity.Major, "soft focus at the start", null));
         Assert.Null(vm.SetReviewerVerdict(ReviewerDisposition.Fail, VerdictReason.Picture, "soft focus"));
         Assert.Null(vm.SignReview(new SignOff { Name = "Ada Reviewer", Role = "QC", Company = "Lab", Meaning = SignOffMeaning.Rejected }));
@@ -135,16 +137,19 @@ public sealed class ShowReviewSidecarTests : IDisposable
         await Until(() => again.ReviewNoteRows.Count > 0, "the review comes back");
         var note = Assert.Single(again.CurrentReview!.Notes);
         Assert.Equal(("soft focus at the start", NoteSeverity.Major, 12L), (note.Text, note.Severity, note.Frame));
+        var judged = Assert.Single(again.CurrentReview.Findings);
+        Assert.Equal(("check_assets_pkl_hash", FindingStatus.Confirmed), (judged.CheckName, judged.Status));
         Assert.Equal(ReviewerDisposition.Fail, ReviewerVerdicts.InForce(again.CurrentReview)!.Disposition);
         var sign = Assert.Single(again.CurrentReview.SignOffs);
         Assert.Equal(("Ada Reviewer", SignOffMeaning.Rejected), (sign.Name, sign.Meaning));
-        Assert.True(Directory.Exists(Path.Combine(MainWindowViewModel.ResolveReviewDir())));
+        Assert.NotEmpty(Directory.GetFiles(MainWindowViewModel.ResolveReviewDir(), "*.json"));
     }
 
     [AvaloniaFact]
     public async Task A_sidecar_subtitle_file_lands_on_the_track_list_with_its_cues()
     {
         var vm = ProgramViewModel();
+        await OpenAsync(vm, await MiniDcp.WriteAsync(Path.Combine(_dir, "dcp")));
         var xml = Path.Combine(_dir, "subs_en.xml");
         File.WriteAllText(xml,
             "<?xml version=\"1.0\" encoding=\"UTF-8\"?>" +
@@ -164,6 +169,9 @@ public sealed class ShowReviewSidecarTests : IDisposable
         var index = vm.TimedTextTracks.ToList().IndexOf(track!);
         Assert.True(vm.IsSidecarTrack(index));
         Assert.Equal(new[] { TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(3) }, vm.TimedTextTracks[index].Events.Select(e => e.TimeIn));
+        Assert.Null(vm.TimedTextTracks[index].ReelNumber);
+        Assert.True(vm.SetSidecarReel(index, 0, 1));
+        Assert.Equal(1, vm.TimedTextTracks[index].ReelNumber);
         Assert.True(vm.RemoveSidecarTrack(index));
         Assert.DoesNotContain(track, vm.TimedTextTracks);
     }
