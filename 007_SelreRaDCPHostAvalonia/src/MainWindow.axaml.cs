@@ -1138,6 +1138,14 @@ public partial class MainWindow : Window, IViewerOps
         if (note != null) NoteTextBox.Text = "";
     }
 
+    private void OnNoteStatus(object? sender, RoutedEventArgs e)
+    {
+        if (_vm is not { } vm || NoteList.SelectedItem is not ReviewNoteRow row || sender is not Button { Tag: string tag }) return;
+        if (!Enum.TryParse<SelreRa.Core.Review.NoteStatus>(tag, out var status)) return;
+        var n = row.Note;
+        vm.EditReviewNote(n.Id, n.Category, n.Severity, n.Text, status);
+    }
+
     private void OnNoteSelected(object? sender, SelectionChangedEventArgs e)
     {
         if (NoteList.SelectedItem is ReviewNoteRow row)
