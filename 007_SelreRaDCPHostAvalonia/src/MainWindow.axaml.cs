@@ -331,13 +331,7 @@ public partial class MainWindow : Window, IViewerOps
             for (int i = 0; i < 100 && vm.Playlist.Any(p => p.IsDcp && p.PreflightNote == null && !p.PreflightOk); i++)
                 await Task.Delay(50);
         }
-        var problems = new List<ShowPreflightProblem>();
-        for (int i = 0; i < vm.Playlist.Count; i++)
-        {
-            var it = vm.Playlist[i];
-            if (it.IsDcp && !it.PreflightOk)
-                problems.Add(new ShowPreflightProblem(i, it.Title, it.PreflightNote ?? "not checked", true));
-        }
+        var problems = ShowPreflight.Check(PreflightItems(vm), new ShowProbe(vm));
         return (problems, vm.PlaylistVersion, vm.Playlist.Count);
     }
 
@@ -1192,6 +1186,14 @@ public partial class MainWindow : Window, IViewerOps
         var note = vm.AddReviewNote(_frame, (int)Math.Round(Fps), SelreRa.Core.Review.NoteCategory.Other,
             severity, NoteTextBox.Text.Trim(), null);
         if (note != null) NoteTextBox.Text = "";
+    }
+
+    private void OnNoteStatus(object? sender, RoutedEventArgs e)
+    {
+        if (_vm is not { } vm || NoteList.SelectedItem is not ReviewNoteRow row || sender is not Button { Tag: string tag }) return;
+        if (!Enum.TryParse<SelreRa.Core.Review.NoteStatus>(tag, out var status)) return;
+        var n = row.Note;
+        vm.EditReviewNote(n.Id, n.Category, n.Severity, n.Text, status);
     }
 
     private void OnNoteSelected(object? sender, SelectionChangedEventArgs e)
