@@ -127,7 +127,7 @@ public partial class MainWindow
             w.StopPlayback();
             var it = Item(index);
             w.PreviewImage.Source = null;
-            w.PreviewSubtitle.Text = "";
+            w.PreviewSubtitle.Clear();
             w.PreviewBlocked.Text = it.IsPattern ? it.Title : "";
             w.PreviewBlocked.IsVisible = it.IsPattern;
         }
@@ -135,7 +135,7 @@ public partial class MainWindow
         public void ShowBlack()
         {
             w.PreviewImage.Source = null;
-            w.PreviewSubtitle.Text = "";
+            w.PreviewSubtitle.Clear();
             w.PreviewBlocked.IsVisible = false;
         }
 

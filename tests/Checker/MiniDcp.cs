@@ -13,7 +13,7 @@ internal static class MiniDcp
         string sound = "-f lavfi -i sine=frequency=1000:sample_rate=48000 -t 1 -c:a pcm_s24le -f mxf_opatom")
     {
         Directory.CreateDirectory(dir);
-        await Ffmpeg($"{picture} -t 1 -c:v libopenjpeg -format j2k -f mxf \"{Path.Combine(dir, "pic.mxf")}\"");
+        await Ffmpeg($"{picture} -t 1 -c:v libopenjpeg -pix_fmt xyz12le -format j2k -f mxf \"{Path.Combine(dir, "pic.mxf")}\"");
         await Ffmpeg($"{sound} \"{Path.Combine(dir, "snd.mxf")}\"");
 
         string pic = Id(), snd = Id(), cpl = Id(), pkl = Id();

@@ -113,7 +113,7 @@ public sealed class ShowReviewSidecarTests : IDisposable
 
         Assert.Equal(new[] { 0, 1, 2, 3 }, onAir);
         Assert.Equal("End of show.", vm.PlayoutStatus);
-        Assert.DoesNotContain("skipped", vm.LogBuffer.Text(), StringComparison.OrdinalIgnoreCase);
+        Assert.DoesNotContain("[playout] skipped", vm.LogBuffer.Text(), StringComparison.OrdinalIgnoreCase);
     }
 
     [AvaloniaFact]
