@@ -1,0 +1,93 @@
+extern alias shim;
+using System.Text.Json;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using SelreRa.Agent;
+using SelreRa.DCP.Host.Avalonia;
+using SelreRa.Tests.Agent;
+using ShimProxy = shim::SelreRa.Agent.Shim.ShimProxy;
+using Xunit;
+
+namespace SelreRa.Tests.Job14;
+
+public class AgentControlTests
+{
+    /// <summary>
+    /// The program's Agent Control menu turns the socket on and off; the shim's tool call is answered
+    /// by the window's own bridge while it is on, and refused by the shim once it is off.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task The_menu_turns_agent_control_on_and_the_shim_reads_the_window_then_off_and_it_refuses()
+    {
+        var root = AgentKit.TempDir();
+        var dir = Path.Combine(root, "mcp");
+        var dcp = AgentKit.WriteDcp(root);
+        var before = Environment.GetEnvironmentVariable(AgentWire.DirEnvVar);
+        Environment.SetEnvironmentVariable(AgentWire.DirEnvVar, dir);
+        MainWindow? window = null;
+        try
+        {
+            var lifetime = new ClassicDesktopStyleApplicationLifetime { ShutdownMode = ShutdownMode.OnExplicitShutdown };
+            new App { ApplicationLifetime = lifetime }.OnFrameworkInitializationCompleted();
+            window = Assert.IsType<MainWindow>(lifetime.MainWindow);
+            window.Show();
+            ((MainWindowViewModel)window.DataContext!).SourcePath = dcp;
+            Dispatcher.UIThread.RunJobs();
+
+            await ChooseAsync(window, "Read");
+            await Until(() => File.Exists(Path.Combine(dir, AgentWire.TokenFileName)));
+            var status = await CallAsync(dir, "app_status");
+            Assert.False(status.GetProperty("isError").GetBoolean(), status.GetRawText());
+            var body = status.GetProperty("structuredContent");
+            Assert.Equal("Read", body.GetProperty("tier").GetString());
+            Assert.Equal(dcp, body.GetProperty("openPackage").GetProperty("text").GetString());
+
+            await ChooseAsync(window, "Off");
+            await Until(() => !File.Exists(Path.Combine(dir, AgentWire.SocketFileName)));
+            var off = await CallAsync(dir, "app_status");
+            Assert.True(off.GetProperty("isError").GetBoolean());
+            Assert.Equal("agent_off", off.GetProperty("structuredContent").GetProperty("code").GetString());
+        }
+        finally
+        {
+            window?.Close();
+            Environment.SetEnvironmentVariable(AgentWire.DirEnvVar, before);
+            Directory.Delete(root, true);
+        }
+    }
+
+    /// <summary>Opens the window's Agent Control menu and clicks the entry named <paramref name="header"/>.</summary>
+    private static async Task ChooseAsync(Window window, string header)
+    {
+        var menu = window.FindControl<MenuItem>("AgentMenu")!;
+        menu.IsSubMenuOpen = true;
+        Dispatcher.UIThread.RunJobs();
+        var item = menu.Items.OfType<MenuItem>().Single(i => (string?)i.Header == header);
+        menu.IsSubMenuOpen = false;
+        item.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        await Task.Yield();
+    }
+
+    private static async Task Until(Func<bool> done)
+    {
+        for (int i = 0; i < 200 && !done(); i++) await Task.Delay(25);
+        Assert.True(done());
+    }
+
+    /// <summary>One MCP client session through the shim: initialize, then one tools/call; its result.</summary>
+    private static async Task<JsonElement> CallAsync(string dir, string tool)
+    {
+        var wire = new LineWire();
+        var run = new ShimProxy(wire.ServerInput, wire.ServerOutput, dir).RunAsync();
+        await wire.SendAsync(AgentKit.Request(1, "initialize", AgentKit.Init));
+        await wire.ReadReplyAsync(1);
+        await wire.SendAsync(AgentKit.Call(2, tool, new { }));
+        var result = (await wire.ReadReplyAsync(2)).GetProperty("result");
+        wire.CloseInput();
+        await run.WaitAsync(TimeSpan.FromSeconds(30));
+        return result;
+    }
+}
