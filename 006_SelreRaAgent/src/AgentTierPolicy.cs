@@ -34,5 +34,5 @@ public static class AgentTierPolicy
     public static string RefusalText(AgentTier tier, ToolTier needs, string app = "SelreRa DCP") =>
         tier == AgentTier.Off
             ? $"Agent Control is off. Only the person at the Mac can turn it on, in {app}."
-            : $"This needs the {needs} tier; Agent Control is at {tier}. Only the person at the Mac can raise it, in {app}.";
+            : $"This needs the {(needs == ToolTier.Compose ? nameof(AgentTier.Operate) : needs.ToString())} tier; Agent Control is at {tier}. Only the person at the Mac can raise it, in {app}.";
 }

@@ -17,7 +17,8 @@ public class AgentControlTests
 {
     /// <summary>
     /// The program's Agent Control menu turns the socket on and off; the shim's tool call is answered
-    /// by the window's own bridge while it is on, and refused by the shim once it is off.
+    /// by the window's own bridge while it is on, a tool above the chosen tier is refused naming the tier
+    /// the menu offers, and the shim refuses once it is off.
     /// </summary>
     [AvaloniaFact]
     public async Task The_menu_turns_agent_control_on_and_the_shim_reads_the_window_then_off_and_it_refuses()
@@ -44,6 +45,9 @@ public class AgentControlTests
             var body = status.GetProperty("structuredContent");
             Assert.Equal("Read", body.GetProperty("tier").GetString());
             Assert.Equal(dcp, body.GetProperty("openPackage").GetProperty("text").GetString());
+            var validate = (await CallAsync(dir, "validation_run", new { path = dcp })).GetProperty("structuredContent");
+            Assert.Equal("tier", validate.GetProperty("code").GetString());
+            Assert.StartsWith("This needs the Operate tier; Agent Control is at Read.", validate.GetProperty("reason").GetString());
 
             await ChooseAsync(window, "Off");
             await Until(() => !File.Exists(Path.Combine(dir, AgentWire.SocketFileName)));
@@ -78,13 +82,13 @@ public class AgentControlTests
     }
 
     /// <summary>One MCP client session through the shim: initialize, then one tools/call; its result.</summary>
-    private static async Task<JsonElement> CallAsync(string dir, string tool)
+    private static async Task<JsonElement> CallAsync(string dir, string tool, object? args = null)
     {
         var wire = new LineWire();
         var run = new ShimProxy(wire.ServerInput, wire.ServerOutput, dir).RunAsync();
         await wire.SendAsync(AgentKit.Request(1, "initialize", AgentKit.Init));
         await wire.ReadReplyAsync(1);
-        await wire.SendAsync(AgentKit.Call(2, tool, new { }));
+        await wire.SendAsync(AgentKit.Call(2, tool, args ?? new { }));
         var result = (await wire.ReadReplyAsync(2)).GetProperty("result");
         wire.CloseInput();
         await run.WaitAsync(TimeSpan.FromSeconds(30));
