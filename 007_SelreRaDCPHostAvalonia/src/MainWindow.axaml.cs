@@ -15,6 +15,7 @@ using SelreRa.Avalonia.Common;
 using SelreRa.Avalonia.Common.Agent;
 using SelreRa.Avalonia.Common.Controls;
 using SelreRa.Avalonia.Common.Manual;
+using SelreRa.Avalonia.Common.Player;
 using SelreRa.Avalonia.Common.Shell;
 using SelreRa.Avalonia.Common.Video;
 using SelreRa.Core.Common;
@@ -47,6 +48,8 @@ public partial class MainWindow : Window, IViewerOps
     private long _frame;
     private bool _playing;
     private OnDemandDecoder? _player;
+    private ProxyPlayer? _proxy;
+    private long _proxyFrom;
     private RaldenixImage? _shown;
     private long _shownFrame = -1;
     private string? _blocked;
@@ -132,6 +135,19 @@ public partial class MainWindow : Window, IViewerOps
             Transport.ShowLength(TotalFrames, -1, -1, Timecode);
             ShowFrameAt(_frame);
         }
+        if (e.PropertyName == nameof(MainWindowViewModel.LastProxyPath))
+            UseProxy(_vm?.LastProxyPath);
+    }
+
+    /// <summary>The active proxy plays the preview; stills still come from the composition.</summary>
+    private void UseProxy(string? path)
+    {
+        StopPlayback();
+        _proxy?.Stop();
+        _proxy = null;
+        if (path == null || _vm == null) return;
+        _proxy = new ProxyPlayer(_vm.ProxyFFmpegPath, new PreviewSink(this, true), _vm.Log);
+        _proxy.Open(path);
     }
 
     private void OnCompositionChanged()
@@ -490,6 +506,7 @@ public partial class MainWindow : Window, IViewerOps
     private void Play()
     {
         if (_playing || Still() == null) return;
+        if (_proxy != null) { _playing = true; _proxyFrom = _frame; _proxy.SeekToFrame(_frame, false); UpdateTransport(); return; }
         _player ??= new OnDemandDecoder(_vm!.MxfReaderFactory, _vm.PictureMxfPaths, new PreviewSink(this), 0, _vm.Log);
         _playing = true;
         _player.Play(_frame);
@@ -517,8 +534,9 @@ public partial class MainWindow : Window, IViewerOps
     private sealed class PreviewSink : IVideoOutput
     {
         private readonly MainWindow _window;
+        private readonly bool _forProxy;
 
-        public PreviewSink(MainWindow window) => _window = window;
+        public PreviewSink(MainWindow window, bool proxy = false) => (_window, _forProxy) = (window, proxy);
 
         public void BeginSession(int width, int height, double frameRate) { }
 
@@ -527,7 +545,8 @@ public partial class MainWindow : Window, IViewerOps
         public void PresentFrame(RaldenixImage frame, TimeSpan presentationTime)
         {
             var copy = new RaldenixImage(frame.Width, frame.Height, frame.Stride, frame.Pixels.ToArray());
-            long at = (long)Math.Round(presentationTime.TotalSeconds * _window._player!.Fps);
+            long at = _forProxy ? _window._proxyFrom + (long)Math.Round(presentationTime.TotalSeconds * _window._proxy!.Fps)
+                : (long)Math.Round(presentationTime.TotalSeconds * _window._player!.Fps);
             Dispatcher.UIThread.Post(() => _window.ShowPlayed(copy, at));
         }
     }
@@ -536,6 +555,7 @@ public partial class MainWindow : Window, IViewerOps
     {
         if (!_playing) return;
         _player?.Pause();
+        _proxy?.Stop();
         _playing = false;
         UpdateTransport();
         ShowFrameAt(_frame);
@@ -987,6 +1007,7 @@ public partial class MainWindow : Window, IViewerOps
     {
         StopPlayback();
         DropStill();
+        _proxy?.Stop();
         if (_settings != null)
         {
             _settings.AllowClose = true;

@@ -1,0 +1,63 @@
+using System.Diagnostics;
+using System.Runtime.InteropServices;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.Media.Imaging;
+using SelreRa.Asdcp;
+using SelreRa.Avalonia.Common.Shell;
+using SelreRa.DCP.Host.Avalonia;
+using SelreRa.Tests.Checker;
+using Xunit;
+
+namespace SelreRa.Tests.Follow;
+
+public sealed class ProxyPreviewTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("selrera-follow-").FullName;
+
+    public void Dispose()
+    {
+        try { Directory.Delete(_dir, true); } catch (IOException) { }
+    }
+
+    private static async Task Until(Func<bool> done, string what, int seconds = 60)
+    {
+        var sw = Stopwatch.StartNew();
+        while (!done())
+        {
+            Assert.True(sw.Elapsed.TotalSeconds < seconds, "timed out waiting until " + what);
+            await Task.Delay(10);
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task An_activated_proxy_plays_in_the_preview()
+    {
+        // A grey composition and a green proxy: green on screen can only come from the proxy.
+        var dcp = await MiniDcp.WriteAsync(Path.Combine(_dir, "dcp"));
+        var proxy = Path.Combine(_dir, "proxy.mp4");
+        using (var ff = Process.Start("ffmpeg", $"-v error -y -f lavfi -i color=0x00ff00:s=64x64:r=24 -t 1 -c:v mpeg4 -q:v 2 \"{proxy}\""))
+            await ff.WaitForExitAsync();
+        var vm = new MainWindowViewModel { MxfReaderFactory = NativeJp2kReader.Open, PcmReaderFactory = NativePcmReader.Open };
+        vm.SourcePath = dcp;
+        await Until(() => vm.HasEssence && vm.PictureMxfPaths.Count > 0, "the package's essence loads");
+        var window = new MainWindow { DataContext = vm };
+        window.Show();
+        var image = window.FindControl<Image>("PreviewImage")!;
+        bool Green()
+        {
+            if (image.Source is not WriteableBitmap bmp) return false;
+            using var fb = bmp.Lock();
+            var px = new byte[4];
+            Marshal.Copy(fb.Address + fb.Size.Height / 2 * fb.RowBytes + fb.Size.Width / 2 * 4, px, 0, 4);
+            return px[1] > 180 && px[0] < 80 && px[2] < 80;
+        }
+
+        vm.ActivateProxy(proxy);
+        window.FindControl<TransportBar>("Transport")!.FindControl<Button>("PlayPauseBtn")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+        await Until(Green, "the proxy's frames show in the preview", 20);
+        window.Close();
+    }
+}
