@@ -39,7 +39,17 @@ public sealed class ProxyPreviewTests : IDisposable
         var proxy = Path.Combine(_dir, "proxy.mp4");
         using (var ff = Process.Start("ffmpeg", $"-v error -y -f lavfi -i color=0x00ff00:s=64x64:r=24 -t 1 -c:v mpeg4 -q:v 2 \"{proxy}\""))
             await ff.WaitForExitAsync();
-        var vm = new MainWindowViewModel { MxfReaderFactory = NativeJp2kReader.Open, PcmReaderFactory = NativePcmReader.Open };
+        // As beside the app: the ffmpeg stand-in, and ffprobe next to it.
+        var root = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "SelreRa.sln"))) root = Path.GetDirectoryName(root.TrimEnd('/'))!;
+        File.CreateSymbolicLink(Path.Combine(_dir, "ffmpeg"), Path.Combine(root, "stubs", "ffmpeg", "ffmpeg"));
+        File.CreateSymbolicLink(Path.Combine(_dir, "ffprobe"), "/usr/bin/ffprobe");
+        var vm = new MainWindowViewModel
+        {
+            MxfReaderFactory = NativeJp2kReader.Open,
+            PcmReaderFactory = NativePcmReader.Open,
+            ProxyFFmpegPath = Path.Combine(_dir, "ffmpeg"),
+        };
         vm.SourcePath = dcp;
         await Until(() => vm.HasEssence && vm.PictureMxfPaths.Count > 0, "the package's essence loads");
         var window = new MainWindow { DataContext = vm };
