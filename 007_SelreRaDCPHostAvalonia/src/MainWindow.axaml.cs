@@ -1036,12 +1036,12 @@ public partial class MainWindow : Window, IViewerOps
     private void OnKeyDown(object? sender, KeyEventArgs e)
     {
         if (_vm?.IsPreviewTab != true || e.Source is TextBox) return;
-        switch (e.Key)
+        switch (SuiteKeys.Match(e, KeyContext.Viewer))
         {
-            case Key.Space: if (_playing) StopPlayback(); else Play(); e.Handled = true; break;
-            case Key.Left: StopPlayback(); Seek(_frame - 1); e.Handled = true; break;
-            case Key.Right: StopPlayback(); Seek(_frame + 1); e.Handled = true; break;
-            case Key.Home: StopPlayback(); Seek(0); e.Handled = true; break;
+            case "play.toggle": if (_playing) StopPlayback(); else Play(); e.Handled = true; break;
+            case "play.stepBack": StopPlayback(); Seek(_frame - 1); e.Handled = true; break;
+            case "play.stepForward": StopPlayback(); Seek(_frame + 1); e.Handled = true; break;
+            case "play.start": StopPlayback(); Seek(0); e.Handled = true; break;
         }
     }
 

@@ -2,17 +2,23 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media.Imaging;
 using SelreRa.Asdcp;
+using SelreRa.Avalonia.Common;
 using SelreRa.Avalonia.Common.Shell;
+using SelreRa.Core.DCP;
+using SelreRa.Core.Keys;
 using SelreRa.DCP.Host.Avalonia;
 using SelreRa.Tests.Checker;
+using SelreRa.Tests.Common;
 using Xunit;
 
 namespace SelreRa.Tests.Follow;
 
-public sealed class ProxyPreviewTests : IDisposable
+/// <summary>The parts the window sets out and now joins: the proxy player, the saved key map, the update chip.</summary>
+public sealed class FollowTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("selrera-follow-").FullName;
 
@@ -69,5 +75,31 @@ public sealed class ProxyPreviewTests : IDisposable
 
         await Until(Green, "the proxy's frames show in the preview", 20);
         window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task A_shortcut_saved_from_the_keyboard_page_works_in_the_preview()
+    {
+        CommonTestData.Use();
+        var keys = new KeyMapStore(AppDataPaths.Root);
+        var map = DcpKeyMap.New();
+        Assert.True(map.TryBind("play.stepForward", KeyChord.Single("D"), replace: true).Ok);
+        keys.Save(map, null);
+        try
+        {
+            var vm = new MainWindowViewModel { MxfReaderFactory = NativeJp2kReader.Open, PcmReaderFactory = NativePcmReader.Open };
+            vm.SourcePath = await MiniDcp.WriteAsync(Path.Combine(_dir, "dcp"));
+            await Until(() => vm.HasEssence && vm.PictureMxfPaths.Count > 0, "the package's essence loads");
+            var window = new MainWindow { DataContext = vm };
+            window.Show();
+            vm.SelectTabCommand.Execute("Preview");
+            var tc = window.FindControl<TransportBar>("Transport")!.FindControl<TextBlock>("TcLabel")!;
+
+            window.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.D, Source = window });
+
+            await Until(() => tc.Text == "00:00:00:01", "the rebound key steps one frame", 10);
+            window.Close();
+        }
+        finally { File.Delete(keys.PathFor(null)); }
     }
 }
