@@ -545,7 +545,7 @@ public partial class MainWindow : Window, IViewerOps
         public void PresentFrame(RaldenixImage frame, TimeSpan presentationTime)
         {
             var copy = new RaldenixImage(frame.Width, frame.Height, frame.Stride, frame.Pixels.ToArray());
-            long at = _forProxy ? _window._proxyFrom + (long)Math.Round(presentationTime.TotalSeconds * _window._proxy!.Fps)
+            long at = _forProxy ? _window._proxyFrom + (long)Math.Round(presentationTime.TotalSeconds * (_window._proxy?.Fps ?? _window.Fps))
                 : (long)Math.Round(presentationTime.TotalSeconds * _window._player!.Fps);
             Dispatcher.UIThread.Post(() => _window.ShowPlayed(copy, at));
         }
