@@ -14,7 +14,6 @@ using SelreRa.Core.Inference;
 using SelreRa.Core.Mxf;
 using SelreRa.Core.Reports;
 using SelreRa.Core.TimedText;
-using SelreRa.Core.Tiling;
 using SelreRa.Core.Timecode;
 
 namespace SelreRa.Core.QC;
@@ -40,6 +39,7 @@ public sealed partial class QcRunner
         IFrameSource? pseWarmupSource = null)
     {
         options ??= AnalysisOptions.Default;
+        var state = new RunContext { jnh = this, options = options, progress = progress, ct = ct };
 
         if (options.Tiling is not null)
         {
@@ -90,7 +90,7 @@ public sealed partial class QcRunner
         // File integrity hashing runs on its own task beside the frame loop and is awaited afterwards.
         Task<FileHashResult>? hashTask = null;
         IReadOnlyList<ChecksumEntry> checksums = Array.Empty<ChecksumEntry>();
-        var hashFraction = new double[1];
+        var hashFraction = state.hashFraction;
         // Hashing runs only for a real file path, on its own task, so it overlaps the frame loop.
         if (options.ContainerProbeEnabled && options.FileIntegrityEnabled && options.RunWholeFileProbes
             && !string.IsNullOrEmpty(info.FilePath) && File.Exists(info.FilePath))
@@ -98,7 +98,7 @@ public sealed partial class QcRunner
             checksums = ChecksumSidecar.Find(info.FilePath);
             var wanted = FileIntegrityCheck.Wanted(checksums).ToList();
             var hashPath = info.FilePath;
-            hashTask = Task.Run(() => HashFile(hashPath, wanted), ct);
+            hashTask = Task.Run(() => new FileHashJob { hashPath = hashPath, wanted = wanted, state = state }.ComputeHash(), ct);
             Console.WriteLine($"[QcRunner] File integrity: hashing started ({checksums.Count} manifest entr{(checksums.Count == 1 ? "y" : "ies")} beside the file; SHA-256{(wanted.Count > 0 ? " and " + string.Join(", ", wanted) : "")})");
         }
 
@@ -219,9 +219,7 @@ public sealed partial class QcRunner
 
         long msDecode = 0L, msYuvFetch = 0L, msCut = 0L, msBlanking = 0L, msSignal = 0L;
         long msPse = 0L, msTemporal = 0L, msBlackFrame = 0L, msInterlace = 0L, msClassifyFlush = 0L;
-        long _msClassifyBatch = 0L;
         var classifyBatches = 0;
-        var _classifyEligibleCount = 0;
         long msQr = 0L, msUrlOcr = 0L;
         long allocDecode = 0L, allocCut = 0L, allocBlanking = 0L, allocTemporal = 0L, allocBlackFrame = 0L;
         var phaseWatch = new Stopwatch();
@@ -256,7 +254,6 @@ public sealed partial class QcRunner
             Console.WriteLine("[QcRunner] Verbose classification log disabled (set verboseClassificationLog=true in qc-settings.json to enable).");
         }
 
-        ActiveRun? activeRun = null;
         var completedRuns = new List<CompletedRun>();
         var editIndices = new HashSet<int>();
         var editPointRecords = new List<EditPoint>();
@@ -275,15 +272,24 @@ public sealed partial class QcRunner
 
         float[]? prevY = null, curY = null, prevCb = null, curCb = null, prevCr = null, curCr = null;
         var frameIndex = 0;
-        var framesWithEdits = usingCachedCuts ? editPointRecords.Count : 0;
+        state.framesWithEdits = usingCachedCuts ? editPointRecords.Count : 0;
         string? lastFailureMessage = null;
         long streakStartMs = 0L;
         var failureStreak = 0;
         var failedAnalyzers = new List<string>();
         var sampledFrames = 0;
         var failedFrames = 0;
-        Task<IReadOnlyList<ClassificationResult>>? inflightTask = null;
-        List<PendingFrame>? inflightBatch = null;
+        state.info = info;
+        state.fps = fps;
+        state.intervalMs = intervalMs;
+        state.totalFrames = totalFrames;
+        state.stopwatch = stopwatch;
+        state.groupTracker = groupTracker;
+        state.verboseWriter = verboseWriter;
+        state.completedRuns = completedRuns;
+        state.pendingFrames = pendingFrames;
+        state.editIndices = editIndices;
+        state.editPointRecords = editPointRecords;
 
         // A cut seen in only one field is held one frame so the other field can complete it.
         var pendingFieldCut = false;
@@ -525,7 +531,7 @@ public sealed partial class QcRunner
                             if (frameIndex == pendingFieldFrame + 1 && (pendingFieldTop ? bottomCut : topCut))
                             {
                                 isCut = true;
-                                RecordEdit(frameIndex, positionMs, lumaMad, chromaMad);
+                                state.RecordEditPoint(frameIndex, positionMs, lumaMad, chromaMad);
                                 pendingFieldCut = false;
                                 // Clearing emit stops the same frame from being recorded a second
                                 // time, or held again, in the block below.
@@ -536,7 +542,7 @@ public sealed partial class QcRunner
                             {
                                 // The held cut was not completed, so it is recorded at its own
                                 // frame, time and MAD values, not at the current frame.
-                                RecordEdit(pendingFieldFrame, pendingFieldMs, pendingFieldLumaMad, pendingFieldChromaMad);
+                                state.RecordEditPoint(pendingFieldFrame, pendingFieldMs, pendingFieldLumaMad, pendingFieldChromaMad);
                                 pendingFieldCut = false;
                                 action = "flushed";
                             }
@@ -560,7 +566,7 @@ public sealed partial class QcRunner
                             else
                             {
                                 isCut = true;
-                                RecordEdit(frameIndex, positionMs, lumaMad, chromaMad);
+                                state.RecordEditPoint(frameIndex, positionMs, lumaMad, chromaMad);
                                 action = action == "none" ? "clean" : action + "+clean";
                             }
                         }
@@ -883,23 +889,23 @@ public sealed partial class QcRunner
             // first.
             if (eligibleCount >= 8 || pendingFrames.Count >= 16)
             {
-                var batchEligibleBefore = _classifyEligibleCount;
+                var batchEligibleBefore = state._classifyEligibleCount;
                 phaseWatch.Restart();
                 if (options.ClassifyPipelineEnabled)
                 {
                     // Pipelined mode first collects the batch already running, then starts the
                     // next one.
-                    HarvestInflight();
-                    LaunchInflight();
+                    state.WaitForInflightBatch();
+                    state.FlushPendingIfStarted();
                 }
                 else
                 {
-                    ClassifyBatch(pendingFrames, null);
+                    state.ProcessPendingFrameBatch(pendingFrames, null);
                     pendingFrames.Clear();
                 }
                 msClassifyFlush += phaseWatch.ElapsedMilliseconds;
                 // A flush counts as a batch only if it raised the count of classified frames.
-                if (_classifyEligibleCount > batchEligibleBefore)
+                if (state._classifyEligibleCount > batchEligibleBefore)
                 {
                     classifyBatches++;
                 }
@@ -916,7 +922,7 @@ public sealed partial class QcRunner
         // as it stands.
         if (pendingFieldCut)
         {
-            RecordEdit(pendingFieldFrame, pendingFieldMs, pendingFieldLumaMad, pendingFieldChromaMad);
+            state.RecordEditPoint(pendingFieldFrame, pendingFieldMs, pendingFieldLumaMad, pendingFieldChromaMad);
         }
 
         // The flash guard runs after the held field cut is flushed, so that cut can be
@@ -930,38 +936,38 @@ public sealed partial class QcRunner
                 editPointRecords.RemoveAll(ep => flashFrames.Contains(ep.FrameNumber));
                 // The count of frames with edits is recomputed from the cleaned list, so the
                 // summary matches the edits that are reported.
-                framesWithEdits = editPointRecords.Count;
+                state.framesWithEdits = editPointRecords.Count;
                 var flashList = string.Join(",", flashFrames.OrderBy(x => x));
                 Console.WriteLine("[QcRunner] Flash guard: reclassified " + flashFrames.Count + " repetitive-flash cut(s) as a strobe/flash ContentEvent (scene-cut split avoided; EDITS list cleaned). Frames: " + flashList + ".");
             }
         }
 
-        var eligibleBefore = _classifyEligibleCount;
+        var eligibleBefore = state._classifyEligibleCount;
         phaseWatch.Restart();
         if (options.ClassifyPipelineEnabled)
         {
             // After the loop: collect the batch in flight, launch what remains, then collect again
             // so nothing is left running.
-            HarvestInflight();
-            LaunchInflight();
-            HarvestInflight();
+            state.WaitForInflightBatch();
+            state.FlushPendingIfStarted();
+            state.WaitForInflightBatch();
         }
         else
         {
-            ClassifyBatch(pendingFrames, null);
+            state.ProcessPendingFrameBatch(pendingFrames, null);
             pendingFrames.Clear();
         }
         msClassifyFlush += phaseWatch.ElapsedMilliseconds;
-        if (_classifyEligibleCount > eligibleBefore)
+        if (state._classifyEligibleCount > eligibleBefore)
         {
             classifyBatches++;
         }
 
         // A run still open at the end is closed at the out-point.
-        if (activeRun != null)
+        if (state.activeRun != null)
         {
             var endTc = SmpteTimecode.FromSeconds(outMs / 1000d, fps);
-            completedRuns.Add(CloseRun(activeRun, outMs, frameIndex, endTc));
+            completedRuns.Add(CloseRun(state.activeRun, outMs, frameIndex, endTc));
         }
 
         IReadOnlyList<BlankingRunReport> blankingRuns = Array.Empty<BlankingRunReport>();
@@ -996,6 +1002,7 @@ public sealed partial class QcRunner
             Console.WriteLine($"[QcRunner] PSE levels: {pseLevels!.Samples.Count} sample(s) drained");
         }
 
+        state.frameIndex = frameIndex;
         if (frameIndex > 0)
         {
             var totalMs = stopwatch.Elapsed.TotalMilliseconds;
@@ -1011,20 +1018,20 @@ public sealed partial class QcRunner
             accountedMs -= msYuvFetch;
             var unaccountedMs = Math.Max(0L, (long)totalMs - accountedMs);
             Console.WriteLine("[QcRunner] phase breakdown (ms/frame, % of wall): "
-                + Phase("decode", msDecode, false) + " | "
-                + Phase("yuv-fetch", msYuvFetch, false) + " | "
-                + Phase("cut", msCut, false) + " | "
-                + Phase("blanking", msBlanking, false) + " | "
-                + Phase("signal(incl yuv)", msSignal, false) + " | "
-                + Phase("pse", msPse, false) + " | "
-                + Phase("temporal", msTemporal, false) + " | "
-                + Phase("blackframe", msBlackFrame, false) + " | "
-                + Phase("interlace", msInterlace, false) + " | "
-                + Phase("qr-detect", msQr, false) + " | "
-                + Phase("url-ocr", msUrlOcr, false) + " | "
-                + Phase("classify-flush", msClassifyFlush, false) + " | "
-                + Phase("classify-batch-only", _msClassifyBatch, true)
-                + $" [batched-frames={_classifyEligibleCount}, batches={classifyBatches}] | "
+                + state.FormatLapMetric("decode", msDecode, totalMs, false) + " | "
+                + state.FormatLapMetric("yuv-fetch", msYuvFetch, totalMs, false) + " | "
+                + state.FormatLapMetric("cut", msCut, totalMs, false) + " | "
+                + state.FormatLapMetric("blanking", msBlanking, totalMs, false) + " | "
+                + state.FormatLapMetric("signal(incl yuv)", msSignal, totalMs, false) + " | "
+                + state.FormatLapMetric("pse", msPse, totalMs, false) + " | "
+                + state.FormatLapMetric("temporal", msTemporal, totalMs, false) + " | "
+                + state.FormatLapMetric("blackframe", msBlackFrame, totalMs, false) + " | "
+                + state.FormatLapMetric("interlace", msInterlace, totalMs, false) + " | "
+                + state.FormatLapMetric("qr-detect", msQr, totalMs, false) + " | "
+                + state.FormatLapMetric("url-ocr", msUrlOcr, totalMs, false) + " | "
+                + state.FormatLapMetric("classify-flush", msClassifyFlush, totalMs, false) + " | "
+                + state.FormatLapMetric("classify-batch-only", state._msClassifyBatch, totalMs, true)
+                + $" [batched-frames={state._classifyEligibleCount}, batches={classifyBatches}] | "
                 + $"unaccounted={(double)unaccountedMs / frameIndex:F1}ms "
                 + $"({unaccountedMs / Math.Max(1d, totalMs) * 100d:F0}%)");
 
@@ -1034,12 +1041,12 @@ public sealed partial class QcRunner
                 var totalAllocDelta = GC.GetTotalAllocatedBytes(false) - allocStart;
                 var otherAlloc = Math.Max(0L, totalAllocDelta - accountedAlloc);
                 Console.WriteLine("[QcRunner] alloc breakdown (MB/frame, % of process total): "
-                    + Alloc("decode", allocDecode) + " | "
-                    + Alloc("cut", allocCut) + " | "
-                    + Alloc("blanking", allocBlanking) + " | "
-                    + Alloc("temporal", allocTemporal) + " | "
-                    + Alloc("blackframe", allocBlackFrame) + " | "
-                    + Alloc("other", otherAlloc));
+                    + state.FormatLapAlloc("decode", allocDecode, totalAllocDelta) + " | "
+                    + state.FormatLapAlloc("cut", allocCut, totalAllocDelta) + " | "
+                    + state.FormatLapAlloc("blanking", allocBlanking, totalAllocDelta) + " | "
+                    + state.FormatLapAlloc("temporal", allocTemporal, totalAllocDelta) + " | "
+                    + state.FormatLapAlloc("blackframe", allocBlackFrame, totalAllocDelta) + " | "
+                    + state.FormatLapAlloc("other", otherAlloc, totalAllocDelta));
             }
             catch (Exception ex)
             {
@@ -1061,7 +1068,7 @@ public sealed partial class QcRunner
                 Console.WriteLine("[Perf.GC] capture failed: " + ex.GetType().Name + ": " + ex.Message);
             }
 
-            if (_classifier != null && _classifyEligibleCount > 0)
+            if (_classifier != null && state._classifyEligibleCount > 0)
             {
                 var timing = _classifier.GetAndResetTimingBreakdown();
                 if (timing.BatchCalls > 0 && timing.FramesProcessed > 0)
@@ -1106,10 +1113,11 @@ public sealed partial class QcRunner
         }
 
         // Runs shorter than MinEventFrames are dropped before thumbnails are taken.
-        var runs = completedRuns.Where(MeetsMinEventFrames).ToList();
+        var runs = completedRuns.Where(state.IsEligibleRun).ToList();
         Console.WriteLine($"[QcRunner] After MinEventFrames ({options.MinEventFrames}) filter: {runs.Count} runs");
 
         var thumbnails = new Dictionary<int, string>();
+        state.thumbnails = thumbnails;
         if (options.CaptureThumbnails && runs.Count > 0)
         {
             ReportProgress(progress, AnalysisPhase.Assembling, 0, runs.Count, "", stopwatch.Elapsed, options, $"Capturing {runs.Count} thumbnails...", 0f, "", 0d, 0, 0, groupTracker);
@@ -1138,10 +1146,11 @@ public sealed partial class QcRunner
         }
 
         // Events are kept sorted by start time after each addition.
-        var events = runs.Select(BuildRunEvent).OrderBy(ev => ev.StartMs).ToList();
+        var events = runs.Select(state.BuildRunEvent).OrderBy(ev => ev.StartMs).ToList();
 
         // Edge readings that fall inside a bars-not-black stretch are reported by that finding instead.
         var barReplaced = new Dictionary<BarStretch, int>();
+        state.barReplaced = barReplaced;
         var notBlackBars = barStretches.Where(b => b.Kind == BarStretchKind.NotBlack).ToList();
         if (notBlackBars.Count > 0 && blankingRuns.Count > 0)
         {
@@ -1172,14 +1181,14 @@ public sealed partial class QcRunner
 
         if (barStretches.Count > 0)
         {
-            var barEvents = barStretches.Select(BuildBarEvent).ToList();
+            var barEvents = barStretches.Select(state.BuildBarEventFor).ToList();
             events = events.Concat(barEvents).OrderBy(ev => ev.StartMs).ToList();
             Console.WriteLine($"[QcRunner] Blanking bars: {barEvents.Count} finding(s) added ({string.Join(", ", barStretches.Select(b => b.Kind.ToString() + " " + string.Join("+", b.Edges) + " frames " + b.StartFrame + "-" + b.EndFrame))})");
         }
 
         if (noiseStretches.Count > 0)
         {
-            var noiseEvents = noiseStretches.Select(BuildNoiseEvent).ToList();
+            var noiseEvents = noiseStretches.Select(state.BuildNoiseEventFor).ToList();
             events = events.Concat(noiseEvents).OrderBy(ev => ev.StartMs).ToList();
             Console.WriteLine($"[QcRunner] Blanking not measurable: {noiseEvents.Count} finding(s) added ({string.Join(", ", noiseStretches.Select(n => string.Join("+", n.Edges) + " " + n.Frames + " of " + n.ShotFrames + " frames " + n.StartFrame + "-" + n.EndFrame))})");
         }
@@ -1188,7 +1197,7 @@ public sealed partial class QcRunner
         {
             var coalesced = BlankingChecker.CoalesceRuns(blankingRuns);
             var aggregated = BlankingChecker.AggregateFringeRuns(coalesced);
-            var blankingEvents = aggregated.Select(BuildBlankingEvent).ToList();
+            var blankingEvents = aggregated.Select(state.BuildBlankingEventFor).ToList();
             events = events.Concat(blankingEvents).OrderBy(ev => ev.StartMs).ToList();
             Console.WriteLine($"[QcRunner] Blanking: {blankingRuns.Count} raw -> {coalesced.Count} coalesced -> {aggregated.Count} after fringe " + $"aggregation -> {blankingEvents.Count} event(s) added");
         }
@@ -1278,11 +1287,12 @@ public sealed partial class QcRunner
         // events already in the list.
         if (blackFrameEvents.Count > 0)
         {
-            var suppressedCls = 0;
-            events = events.Where(ev => KeepOutsideBlackFrames(ev, ref suppressedCls)).ToList();
-            if (suppressedCls > 0)
+            state.blackFrameEvents = blackFrameEvents;
+            var suppression = new BlackFrameSuppression { state = state };
+            events = events.Where(suppression.KeepEvent).ToList();
+            if (suppression.suppressedCls > 0)
             {
-                Console.WriteLine($"[QcRunner] Black-vs-Classification overlap suppression: " + $"dropped {suppressedCls} classification event(s) fully contained " + $"within a black-frames range");
+                Console.WriteLine($"[QcRunner] Black-vs-Classification overlap suppression: " + $"dropped {suppression.suppressedCls} classification event(s) fully contained " + $"within a black-frames range");
             }
         }
 
@@ -1396,7 +1406,7 @@ public sealed partial class QcRunner
 
             if (options.ContainerProbeEnabled && options.ContainerCheckFrameTiming && info != null && !string.IsNullOrEmpty(info.FilePath))
             {
-                var timingEvents = FrameTimingAnalyzer.AnalyzePtsSeries(source.ReadVideoFramePtsMs(info.FilePath), fps, options.DropFrameGapFactor, TimecodeAt);
+                var timingEvents = FrameTimingAnalyzer.AnalyzePtsSeries(source.ReadVideoFramePtsMs(info.FilePath), fps, options.DropFrameGapFactor, state.ToTimecode);
                 if (timingEvents.Count > 0)
                 {
                     events = events.Concat(timingEvents).OrderBy(ev => ev.StartMs).ToList();
@@ -1466,11 +1476,11 @@ public sealed partial class QcRunner
             if (options.ContainerCheckPacketNoise && info != null && !string.IsNullOrEmpty(info.FilePath))
             {
                 var noiseWatch = Stopwatch.StartNew();
-                var lastNoiseReport = -1L;
+                var noiseProgress = new NoiseProgressReporter { noiseWatch = noiseWatch, lastNoiseReport = -1L, state = state };
                 ReportProgress(progress, AnalysisPhase.Assembling, 0, 0, "", stopwatch.Elapsed, options, "Checking every frame for decode errors...", 0f, "", 0d, 0, 0, groupTracker);
-                var corruptFrames = source.ReadCorruptFramePtsMs(info.FilePath, (done, total) => ReportDecodeErrorProgress(done, total, noiseWatch, ref lastNoiseReport));
+                var corruptFrames = source.ReadCorruptFramePtsMs(info.FilePath, noiseProgress.ReportNoiseProgress);
                 Console.WriteLine($"[QcRunner] Decode-error pass: {corruptFrames.Count} corrupt frame(s) in {noiseWatch.ElapsedMilliseconds}ms");
-                var noiseEvents = PacketNoiseAnalyzer.AnalyzeCorruptSeries(corruptFrames, fps, options.PacketNoiseMinFrames, TimecodeAt);
+                var noiseEvents = PacketNoiseAnalyzer.AnalyzeCorruptSeries(corruptFrames, fps, options.PacketNoiseMinFrames, state.ToTimecodeAlt);
                 if (noiseEvents.Count > 0)
                 {
                     events = events.Concat(noiseEvents).OrderBy(ev => ev.StartMs).ToList();
@@ -1926,7 +1936,7 @@ public sealed partial class QcRunner
         }
 
         stopwatch.Stop();
-        var summary = QcReport.BuildSummary(merged, framesWithEdits, stopwatch.Elapsed, frameIndex, options.SamplingMode, classifyFps);
+        var summary = QcReport.BuildSummary(merged, state.framesWithEdits, stopwatch.Elapsed, frameIndex, options.SamplingMode, classifyFps);
         if (failedFrames > 0)
         {
             // The decode-failure note goes first in the list of failed checks.
@@ -1965,268 +1975,5 @@ public sealed partial class QcRunner
 
         ReportProgress(progress, AnalysisPhase.Complete, frameIndex, frameIndex, "", stopwatch.Elapsed, options, $"Done -- {merged.Count} events in {stopwatch.Elapsed.TotalSeconds:F1}s", 0f, "", 0d, 0, 0, groupTracker);
         return report;
-
-        FileHashResult HashFile(string hashPath, List<string> wanted)
-        {
-            return FileHasher.Compute(hashPath, wanted, new FractionProgress(v => hashFraction[0] = v), ct);
-        }
-
-        void RecordEdit(int cutFrame, long cutPosMs, double cutMad, double cutChromaMad)
-        {
-            editIndices.Add(cutFrame);
-            framesWithEdits++;
-            editPointRecords.Add(new EditPoint
-            {
-                StartMs = cutPosMs,
-                EndMs = cutPosMs + (long)Math.Ceiling(intervalMs),
-                Timecode = SmpteTimecode.FromSeconds(cutPosMs / 1000.0, fps),
-                FrameNumber = cutFrame,
-                Mad = cutMad,
-                ChromaMad = cutChromaMad
-            });
-        }
-
-        void ClassifyBatch(List<PendingFrame> frames, IReadOnlyList<ClassificationResult>? precomputed)
-        {
-            if (frames.Count == 0) return;
-
-            // The frames with an image to classify, in frame order, and where each sits.
-            List<RaldenixImage>? eligible = null;
-            List<int>? eligibleOrigIdx = null;
-            for (int k = 0; k < frames.Count; k++)
-            {
-                if (frames[k].ClassifyImage is { } img)
-                {
-                    eligible ??= new List<RaldenixImage>(frames.Count);
-                    eligibleOrigIdx ??= new List<int>(frames.Count);
-                    eligible.Add(img);
-                    eligibleOrigIdx.Add(k);
-                }
-            }
-
-            IReadOnlyList<ClassificationResult>? batchResults = precomputed;
-            if (batchResults == null && eligible is { Count: > 0 } && _classifier is not null && options.Tiling is null)
-            {
-                var clSw = Stopwatch.StartNew();
-                try
-                {
-                    batchResults = _classifier.ClassifyBatch(eligible);
-                }
-                catch (Exception ex)
-                {
-                    Console.WriteLine($"[QcRunner] ClassifyBatch failed for {eligible.Count} frames " +
-                        $"(treating all as 'normal'): {ex.GetType().Name}: {ex.Message}");
-                    batchResults = null;
-                }
-                _msClassifyBatch += clSw.ElapsedMilliseconds;
-                _classifyEligibleCount += eligible.Count;
-            }
-
-            int classifierResultPtr = 0;
-            for (int k = 0; k < frames.Count; k++)
-            {
-                var f = frames[k];
-
-                string cn = "normal";
-                float cf = 0f;
-                TileBox? peakTileBox = null;
-                ClassificationResult? res = null;
-
-                if (f.ClassifyImage is not null && _classifier is not null)
-                {
-                    if (options.Tiling is not null)
-                    {
-                        try
-                        {
-                            var image = f.ClassifyImage.Value;
-                            (res, peakTileBox) = ClassifyFrame(in image, options);
-                        }
-                        catch (Exception qf)
-                        {
-                            Console.WriteLine(
-                                $"[QcRunner] Classify (tiled) failed at {f.PosMs}ms: {qf.Message}");
-                            res = null;
-                        }
-                    }
-                    else if (batchResults is not null
-                        && eligibleOrigIdx is not null
-                        && classifierResultPtr < eligibleOrigIdx.Count
-                        && eligibleOrigIdx[classifierResultPtr] == k)
-                    {
-                        var raw = batchResults[classifierResultPtr];
-                        classifierResultPtr++;
-                        res = raw.Confidence < ResolveConfidenceThreshold(options, raw.ClassName)
-                            ? new ClassificationResult { ClassName = "normal", Confidence = 0f, AllScores = raw.AllScores }
-                            : raw;
-                    }
-
-                    if (res is not null)
-                    {
-                        cn = res.ClassName;
-                        cf = res.Confidence;
-                    }
-                }
-
-                if (verboseWriter is not null && res is not null)
-                {
-                    try { WriteVerboseClassificationLine(verboseWriter, f.PosMs, f.Tc, res); }
-                    catch (Exception qf)
-                    {
-                        Console.WriteLine(
-                            $"[QcRunner] Verbose log write failed at {f.PosMs}ms: {qf.Message}");
-                    }
-                }
-
-                if (activeRun is null && cn != "normal")
-                {
-                    activeRun = new ActiveRun(cn, f.PosMs, f.FrameIndex, f.Tc,
-                        PeakConf: cf, PeakMs: f.PosMs, PeakTileBox: peakTileBox,
-                        ConfSum: cf, FrameCount: 1);
-                }
-                else if (activeRun is not null && cn == "normal")
-                {
-                    completedRuns.Add(CloseRun(activeRun, f.PosMs, f.FrameIndex, f.Tc));
-                    activeRun = null;
-                }
-                else if (activeRun is not null && cn == activeRun.ClassName)
-                {
-                    activeRun = activeRun with
-                    {
-                        PeakConf = Math.Max(activeRun.PeakConf, cf),
-                        PeakMs = cf > activeRun.PeakConf ? f.PosMs : activeRun.PeakMs,
-                        PeakTileBox = cf > activeRun.PeakConf ? peakTileBox : activeRun.PeakTileBox,
-                        ConfSum = activeRun.ConfSum + cf,
-                        FrameCount = activeRun.FrameCount + 1
-                    };
-                }
-                else if (activeRun is not null && cn != activeRun.ClassName)
-                {
-                    completedRuns.Add(CloseRun(activeRun, f.PosMs, f.FrameIndex, f.Tc));
-                    activeRun = new ActiveRun(cn, f.PosMs, f.FrameIndex, f.Tc,
-                        PeakConf: cf, PeakMs: f.PosMs, PeakTileBox: peakTileBox,
-                        ConfSum: cf, FrameCount: 1);
-                }
-
-                ReportProgress(progress, AnalysisPhase.Pass1Classification,
-                    f.FrameIndex + 1, Math.Max(totalFrames, f.FrameIndex + 1),
-                    f.Tc, stopwatch.Elapsed, options,
-                    null, cf, cn, f.LatestMad, f.LatestBlankingMaxDev,
-                    editIndices.Count, groupTracker);
-            }
-        }
-
-        void LaunchInflight()
-        {
-            if (pendingFrames.Count == 0) return;
-            var toFlush = new List<PendingFrame>(pendingFrames);
-            pendingFrames.Clear();
-
-            List<RaldenixImage>? asyncImgs = null;
-            if (_classifier is not null && options.Tiling is null)
-            {
-                for (int k = 0; k < toFlush.Count; k++)
-                    if (toFlush[k].ClassifyImage is { } img)
-                        (asyncImgs ??= new List<RaldenixImage>(toFlush.Count)).Add(img);
-            }
-
-            inflightBatch = toFlush;
-            inflightTask = asyncImgs is not null && asyncImgs.Count > 0
-                ? Task.Run(() => _classifier.ClassifyBatch(asyncImgs))
-                : null;
-        }
-
-        void HarvestInflight()
-        {
-            if (inflightBatch is null) return;
-            IReadOnlyList<ClassificationResult>? res = null;
-            try
-            {
-                res = inflightTask?.GetAwaiter().GetResult();
-            }
-            catch (Exception ex)
-            {
-                Console.WriteLine($"[QcRunner] pipelined ClassifyBatch failed " +
-                    $"(treating batch as 'normal'): {ex.GetType().Name}: {ex.Message}");
-                res = null;
-            }
-            ClassifyBatch(inflightBatch, res);
-            inflightBatch = null;
-            inflightTask = null;
-        }
-
-        string Phase(string name, long ms, bool perEligibleFrame)
-        {
-            var totalMs = stopwatch.Elapsed.TotalMilliseconds;
-            int denom = perEligibleFrame ? Math.Max(1, _classifyEligibleCount) : Math.Max(1, frameIndex);
-            double perFrame = ms / (double)denom;
-            double pct = ms / Math.Max(1.0, totalMs) * 100.0;
-            return $"{name}={perFrame:F1}ms ({pct:F0}%)";
-        }
-
-        string Alloc(string name, long bytes)
-        {
-            var totalAllocDelta = GC.GetTotalAllocatedBytes(false) - allocStart;
-            double mbPerFrame = bytes / 1_048_576.0 / Math.Max(1, frameIndex);
-            double pct = totalAllocDelta > 0 ? (bytes / (double)totalAllocDelta) * 100.0 : 0;
-            return $"{name}={mbPerFrame:F2}MB ({pct:F0}%)";
-        }
-
-        bool MeetsMinEventFrames(CompletedRun r)
-        {
-            return r.FrameCount >= options.MinEventFrames;
-        }
-
-        QcEvent BuildRunEvent(CompletedRun r, int i)
-        {
-            return BuildEvent(r, editIndices, fps, thumbnails.GetValueOrDefault(i, ""));
-        }
-
-        QcEvent BuildBarEvent(BarStretch b)
-        {
-            return QcRunner.BuildBarEvent(b, barReplaced.GetValueOrDefault(b, 0), fps);
-        }
-
-        QcEvent BuildNoiseEvent(NoiseStretch n)
-        {
-            return QcRunner.BuildNoiseEvent(n, fps);
-        }
-
-        QcEvent BuildBlankingEvent(BlankingRunReport r)
-        {
-            return QcRunner.BuildBlankingEvent(r, editIndices, fps, info.Width, info.Height,
-                (options.BlankingTop, options.BlankingBottom, options.BlankingLeft, options.BlankingRight));
-        }
-
-        bool KeepOutsideBlackFrames(QcEvent e, ref int suppressedCls)
-        {
-            if (!e.CheckId.StartsWith("classification.", StringComparison.Ordinal))
-                return true;
-            foreach (var blackFrame in blackFrameEvents)
-            {
-                if (blackFrame.StartFrame <= e.StartFrame && blackFrame.EndFrame >= e.EndFrame)
-                {
-                    suppressedCls++;
-                    return false;
-                }
-            }
-            return true;
-        }
-
-        string TimecodeAt(long ms)
-        {
-            return SmpteTimecode.FromSeconds(ms / 1000.0, fps);
-        }
-
-        void ReportDecodeErrorProgress(long done, long total, Stopwatch noiseWatch, ref long lastNoiseReport)
-        {
-            if (noiseWatch.ElapsedMilliseconds - lastNoiseReport < 250 && done != total)
-                return;
-            lastNoiseReport = noiseWatch.ElapsedMilliseconds;
-            var counted = total > 0
-                ? $"{100.0 * done / total:0}% ({done:N0} of {total:N0} frames)"
-                : $"{done:N0} frames";
-            ReportProgress(progress, AnalysisPhase.Assembling, 0, 0, "", stopwatch.Elapsed, options,
-                "Checking every frame for decode errors: " + counted, 0f, "", 0, 0, 0, groupTracker);
-        }
     }
 }

@@ -44,17 +44,17 @@ public sealed partial class QcRunner
         internal GroupProgressTracker groupTracker;
         internal StreamWriter? verboseWriter;
         internal ActiveRun? activeRun;
-        internal List<CompletedRun> completedRuns = new();
-        internal List<PendingFrame> pendingFrames = new();
+        internal List<CompletedRun> completedRuns;
+        internal List<PendingFrame> pendingFrames;
         internal List<PendingFrame>? inflightBatch;
         internal Task<IReadOnlyList<ClassificationResult>>? inflightTask;
-        internal HashSet<int> editIndices = new();
-        internal List<EditPoint> editPointRecords = new();
+        internal HashSet<int> editIndices;
+        internal List<EditPoint> editPointRecords;
         internal int framesWithEdits;
         internal long _msClassifyBatch;
         internal int _classifyEligibleCount;
-        internal Dictionary<int, string> thumbnails = new();
-        internal Dictionary<BarStretch, int> barReplaced = new();
+        internal Dictionary<int, string> thumbnails;
+        internal Dictionary<BarStretch, int> barReplaced;
         internal IReadOnlyList<QcEvent> blackFrameEvents = Array.Empty<QcEvent>();
         internal double[] hashFraction = new double[1];
     }
