@@ -272,8 +272,6 @@ public partial class MainWindow : Window, IViewerOps
     internal IReadOnlyList<AgentMenuEntry> AgentMenuEntries() =>
         _agentHost?.MenuEntries() ?? Array.Empty<AgentMenuEntry>();
 
-    internal AgentHost? AgentHostNow => _agentHost;
-
     private void StartUpdates(MainWindowViewModel vm)
     {
         if (_updates != null) return;

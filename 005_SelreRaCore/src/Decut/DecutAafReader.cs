@@ -51,7 +51,6 @@ public static class DecutAafReader
     const byte ClassSourceClip = 0x11;
     const byte ClassTimecode = 0x14;
     const byte ClassCompositionMob = 0x35;
-    const byte ClassMasterMob = 0x36;
     const byte ClassSourceMob = 0x37;
 
     sealed class Obj

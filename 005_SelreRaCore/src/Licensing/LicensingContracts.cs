@@ -20,7 +20,7 @@ public enum LicenseState
 }
 
 /// <summary>How an offline licence file is signed.</summary>
-public enum SigningScheme { Ed25519, Rsa2048Pkcs1 }
+public enum SigningScheme { Ed25519 }
 
 /// <summary>The last word on a snapshot, and the secret the core validator runs under.</summary>
 public interface ILicenseGate

@@ -17,7 +17,7 @@ public enum VerdictReason { None, Picture, Sound, Subtitles, Sync, WrongVersion,
 
 public enum SignOffMeaning { Reviewed, ApprovedForDelivery, ApprovedWithExceptions, Rejected }
 
-public enum SignOffStatus { NotSigned, Signed, Intact, Changed, Edited = Changed, OutOfDate = Changed }
+public enum SignOffStatus { NotSigned, Signed, Intact, Changed, OutOfDate = Changed }
 
 /// <summary>
 /// How a package found its review: its own, a fresh one, or one filed under the same ids with
