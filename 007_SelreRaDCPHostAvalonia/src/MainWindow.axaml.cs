@@ -481,13 +481,7 @@ public partial class MainWindow : Window, IViewerOps
         PreviewNoteText.Text = NoteAtPlayhead();
     }
 
-    private string Timecode(long frame)
-    {
-        int fps = Math.Max(1, (int)Math.Round(Fps));
-        long s = frame / fps;
-        return string.Format(CultureInfo.InvariantCulture, "{0:00}:{1:00}:{2:00}:{3:00}",
-            s / 3600, s / 60 % 60, s % 60, frame % fps);
-    }
+    private string Timecode(long frame) => SelreRa.Core.Review.ReviewNotes.Tc(frame, (int)Math.Round(Fps));
 
     private void Seek(long frame)
     {
@@ -926,8 +920,7 @@ public partial class MainWindow : Window, IViewerOps
         try
         {
             Directory.CreateDirectory(path);
-            Process.Start(new ProcessStartInfo(OperatingSystem.IsMacOS() ? "open" : OperatingSystem.IsWindows() ? "explorer" : "xdg-open", path)
-            { UseShellExecute = false });
+            RevealInStorage.Reveal(path, true);
         }
         catch { }
     }
