@@ -57,7 +57,7 @@ public static partial class DcpReportExport
 
     private static string CheckHtml(string id) => $"<span class='mono'>{BreakableHtml(id)}</span>";
 
-    private static string CsvQuote(string? s) => "\"" + (s ?? "").Replace("\"", "\"\"") + "\"";
+    private static string CsvQuote(string? s) => RecipientsSheet.Csv(s);
 
     private static string Plural(int n, string one, string? many = null) =>
         n.ToString(Inv) + " " + (n == 1 ? one : many ?? one + "s");
