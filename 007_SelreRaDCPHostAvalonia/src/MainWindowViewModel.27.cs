@@ -81,16 +81,7 @@ public partial class MainWindowViewModel
         Categories.Count(c => c.IsOn) + " of " + Categories.Count + " categories on";
 
     /// <summary>A theme brush by key; a plain grey when the theme does not hold it.</summary>
-    private static IBrush ResBrush(string key)
-    {
-        if (global::Avalonia.Application.Current is { } app
-            && app.TryGetResource(key, app.ActualThemeVariant, out object? value))
-        {
-            if (value is IBrush brush) return brush;
-            if (value is Color color) return new SolidColorBrush(color);
-        }
-        return Brushes.Gray;
-    }
+    private static IBrush ResBrush(string key) => SelreRa.Avalonia.Common.Tok.Brush(key) ?? Brushes.Gray;
 
     /// <summary>The gate flags and headline for one verdict; exactly one headline stands.</summary>
     private void ApplyVerdict(RunVerdict verdict)
