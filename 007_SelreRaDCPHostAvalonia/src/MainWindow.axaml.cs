@@ -57,7 +57,6 @@ public partial class MainWindow : Window, IViewerOps
     private bool _decoding;
     private long _decodeSerial;
     private bool _sliderFromCode;
-    private readonly List<(long AtMs, double DecodeMs, bool Late)> _health = new();
     private readonly Stopwatch _clock = Stopwatch.StartNew();
     private string? _surroundBefore;
 
@@ -399,7 +398,6 @@ public partial class MainWindow : Window, IViewerOps
         if (_decoding && _playing) return;
         long serial = ++_decodeSerial;
         _decoding = true;
-        long started = _clock.ElapsedMilliseconds;
         int lowres = _playing ? 1 : 0;
         Task.Run(() =>
         {
@@ -414,9 +412,6 @@ public partial class MainWindow : Window, IViewerOps
             _decoding = false;
             if (serial != _decodeSerial) return;
             var (img, why) = t.IsFaulted ? (null, t.Exception?.GetBaseException().Message) : t.Result;
-            double ms = _clock.ElapsedMilliseconds - started;
-            _health.Add((_clock.ElapsedMilliseconds, ms, _playing && ms > 1000.0 / Fps));
-            if (_health.Count > 2000) _health.RemoveRange(0, 1000);
             if (img == null)
             {
                 _blocked = why ?? "The frame could not be decoded.";
@@ -503,10 +498,6 @@ public partial class MainWindow : Window, IViewerOps
     private void ShowPlayed(RaldenixImage img, long frame)
     {
         if (!_playing) return;
-        long now = _clock.ElapsedMilliseconds;
-        double ms = _health.Count > 0 ? now - _health[^1].AtMs : 1000.0 / Fps;
-        _health.Add((now, ms, ms > 1000.0 / Fps * 1.5));
-        if (_health.Count > 2000) _health.RemoveRange(0, 1000);
         _frame = frame;
         _shown = img;
         _shownFrame = frame;
@@ -608,40 +599,15 @@ public partial class MainWindow : Window, IViewerOps
 
     public AppPlaybackHealth ViewerHealth(double windowSeconds)
     {
-        long from = _clock.ElapsedMilliseconds - (long)(windowSeconds * 1000);
-        var recent = _health.Where(h => h.AtMs >= from).ToList();
-        double target = Fps;
-        double? avg = recent.Count > 0 ? recent.Average(h => h.DecodeMs) : null;
-        double? max = recent.Count > 0 ? recent.Max(h => h.DecodeMs) : null;
-        double? capacity = avg is > 0 ? 1000.0 / avg : null;
-        double? shown = recent.Count > 1 ? (recent.Count - 1) * 1000.0 / Math.Max(1, recent[^1].AtMs - recent[0].AtMs) : null;
-        double? gap = recent.Count > 1 ? recent.Zip(recent.Skip(1), (a, b) => (double)(b.AtMs - a.AtMs)).Max() : null;
-        int late = recent.Count(h => h.Late);
-        var kind = recent.Count < 5 ? PlaybackHealthKind.NotEnoughData
-            : capacity >= target ? PlaybackHealthKind.KeepsUp
-            : capacity >= target * 0.8 ? PlaybackHealthKind.Marginal
-            : PlaybackHealthKind.CantKeepUp;
-        string headline = kind switch
-        {
-            PlaybackHealthKind.KeepsUp => "Decoding keeps up with " + target.ToString("0.##", CultureInfo.InvariantCulture) + " fps.",
-            PlaybackHealthKind.Marginal => "Decoding only just keeps up.",
-            PlaybackHealthKind.CantKeepUp => "Decoding cannot keep up at full resolution.",
-            _ => "Not enough frames were shown to judge playback.",
-        };
-        var causes = kind == PlaybackHealthKind.CantKeepUp
-            ? new[] { "each frame takes " + (avg ?? 0).ToString("0", CultureInfo.InvariantCulture) + " ms to decode" }
-            : Array.Empty<string>();
-        var advice = kind == PlaybackHealthKind.CantKeepUp
-            ? new[] { "Make a proxy (Tools › Proxies) and play that." }
-            : Array.Empty<string>();
-        return new AppPlaybackHealth(_still != null ? "direct" : "none", _playing, windowSeconds, shown, target, late,
-            gap, null, null, 0, avg, max, capacity, kind.ToString(), headline, causes, advice);
+        var s = _player?.Trace.Summarize(windowSeconds * 1000, 1000.0 / Fps, _player.PrefetchWorkers) ?? default;
+        var rep = PlaybackHealth.Assess(s, _player?.Conditions() ?? new PlaybackConditions(Fps));
+        return new AppPlaybackHealth(_still != null ? "direct" : "none", _playing, windowSeconds, s.ShownFps, Fps, s.Late,
+            s.MaxGapMs, s.BufferMin, s.Depth, s.Dry, s.ReadAvgMs, s.ReadMaxMs, s.CapacityFps, rep.Kind.ToString(), rep.Headline, rep.Causes, rep.Advice);
     }
 
     public async Task<AppPlaybackHealth> ViewerTestAsync(CancellationToken ct)
     {
         long back = _frame;
-        _health.Clear();
         Play();
         try { await Task.Delay(TimeSpan.FromSeconds(3), ct); }
         finally
