@@ -52,7 +52,7 @@ internal static class MiniMxf
         f.Write(Klv(FooterPartition, Partition(0)));
     }
 
-    private static byte[] Triplet(byte[] sourceKey, byte[] plain, byte[] aesKey)
+    internal static byte[] Triplet(byte[] sourceKey, byte[] plain, byte[] aesKey)
     {
         using var aes = Aes.Create();
         aes.Key = aesKey;

@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-
 namespace SelreRa.Tests.Job12;
 
 /// <summary>Rewrites a plain MXF track file as an encrypted one (SMPTE 429-6 triplets, AES-128-CBC) under a content key.</summary>
@@ -8,7 +6,6 @@ internal static class MxfEncryptor
     private static readonly byte[] PrimerPack = Convert.FromHexString("060e2b34020501010d01020101050100");
     private static readonly byte[] CryptographicContext = Convert.FromHexString("060e2b34025301010d01040102020000");
     private static readonly byte[] CryptographicKeyId = Convert.FromHexString("060e2b34010101090209030102000000");
-    private static readonly byte[] EncryptedTriplet = Convert.FromHexString("060e2b34020401070d010301027e0100");
     private const ushort KeyIdTag = 0xfe04;
 
     public static void Encrypt(string plainPath, string encryptedPath, byte[] aesKey, Guid keyId)
@@ -45,28 +42,10 @@ internal static class MxfEncryptor
                 }
             }
             else if (key[4] == 0x01 && key[5] == 0x02 && key.AsSpan(8, 4).SequenceEqual(new byte[] { 0x0d, 0x01, 0x03, 0x01 }))
-                dst.Write(Triplet(key, value, aesKey));
+                dst.Write(Asdcp.MiniMxf.Triplet(key, value, aesKey));
             else
                 dst.Write(Klv(key, value));
         }
-    }
-
-    private static byte[] Triplet(byte[] sourceKey, byte[] plain, byte[] aesKey)
-    {
-        using var aes = Aes.Create();
-        aes.Key = aesKey;
-        var iv = RandomNumberGenerator.GetBytes(16);
-        var check = System.Text.Encoding.ASCII.GetBytes("CHUKCHUKCHUKCHUK");
-        var esv = iv.Concat(aes.EncryptCbc(check.Concat(plain).ToArray(), iv, PaddingMode.PKCS7)).ToArray();
-        return Klv(EncryptedTriplet,
-            Ber(16).Concat(Guid.NewGuid().ToByteArray())
-            .Concat(Ber(8)).Concat(Be(0, 8))
-            .Concat(Ber(16)).Concat(sourceKey)
-            .Concat(Ber(8)).Concat(Be((ulong)plain.Length, 8))
-            .Concat(Ber(esv.Length)).Concat(esv)
-            .Concat(Ber(16)).Concat(new byte[16])
-            .Concat(Ber(8)).Concat(Be(1, 8))
-            .Concat(Ber(20)).Concat(new byte[20]).ToArray());
     }
 
     private static byte[] Klv(byte[] key, byte[] value) => key.Concat(Ber(value.Length)).Concat(value).ToArray();
