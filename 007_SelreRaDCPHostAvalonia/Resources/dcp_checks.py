@@ -191,9 +191,10 @@ def run(request):
     status, check_report = dcp.check(profile=profile, ov_path=request.get("ovPath"),
                                      hash_callback=on_hash, check_callback=on_check)
 
-    ran = set()
+    ran, withheld = set(), {}
     for execution in check_report.checks:
         if execution.bypass:
+            withheld[execution.name] = getattr(execution, "reason", None)
             continue
         ran.add(execution.name)
         key, label = category(execution.name)
@@ -219,13 +220,13 @@ def run(request):
     for name in catalogue() + [n for n in provided if n not in catalogue()]:
         if name in ran:
             continue
-        reason = turned_off(name) or not_applicable(name, dcp, request) \
+        reason = turned_off(name) or not_applicable(name, dcp, request) or withheld.get(name) \
             or "Could not run: the installed clairmeta {} has no such check.".format(clairmeta.__version__)
         key, label = category(name)
         report["skippedChecks"].append({
             "checkName": name, "category": label, "categoryKey": key,
             "reason": reason, "ranFor": None, "appliesTo": ""})
-    report["bypassedCount"] = len(profile["bypass"])
+    report["bypassedCount"] = sum(1 for s in report["skippedChecks"] if s["reason"].startswith("Turned off"))
     report["completedAt"] = datetime.datetime.now().isoformat(timespec="seconds")
     log("{} of {} checks passed".format(report["passedChecks"], report["totalChecks"]))
     return report

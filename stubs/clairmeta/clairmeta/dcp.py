@@ -64,6 +64,7 @@ class DCP(object):
                     "name": rel,
                     "pkl": (text(asset, "PackingList", "") or "").lower() == "true",
                     "length": text(chunk, "Length"),
+                    "chunk": chunk,
                 }
         self.list_pkl = [XmlDoc(a["path"], self.path) for a in self.assets.values()
                          if a["pkl"] and os.path.isfile(a["path"])]
@@ -101,6 +102,9 @@ class DCP(object):
                     "id": uuid_of(text(node, "Id")),
                     "edit_rate": " ".join((text(node, "EditRate", "") or "").split()),
                     "duration": int(duration) if duration else intrinsic - entry,
+                    "entry": entry,
+                    "intrinsic": intrinsic,
+                    "node": node,
                 })
             reels.append({"number": number, "id": uuid_of(text(reel, "Id")), "assets": assets})
         return {"doc": doc, "id": doc.id, "title": text(doc.root, "ContentTitleText", ""), "reels": reels}

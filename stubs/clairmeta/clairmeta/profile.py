@@ -7,6 +7,15 @@ def get_default_profile():
         "criticality": {
             "default": "ERROR",
             "check_dcp_foreign_files": "WARNING",
+            # The package plays as it stands: folder tidiness, unsigned documents, empty or differing
+            # descriptive text, the title's naming, an odd channel count.
+            "check_dcp_empty_dir": "WARNING",
+            "check_dcp_hidden_files": "WARNING",
+            "check_dcp_signed": "WARNING",
+            "check_*_empty_text_fields": "WARNING",
+            "check_cpl_contenttitle_*": "WARNING",
+            "check_dcnc_*": "WARNING",
+            "check_sound_cpl_channels_odd": "WARNING",
         },
         "bypass": [],
     }
