@@ -57,4 +57,20 @@ public class DcpXmlParserTests
         }
         finally { Directory.Delete(dir, true); }
     }
+
+    [Fact]
+    public async Task ParseCpl_ReadsPictureAndSoundFromTheMxfHeaders()
+    {
+        var dir = await Checker.MiniDcp.WriteAsync(Directory.CreateTempSubdirectory("selrera-mxf-").FullName);
+        try
+        {
+            var meta = DcpXmlParser.ParseCpl(Path.Combine(dir, "cpl.xml"), dir, 1);
+
+            Assert.Equal((64, 64), (meta.PictureProbe.StoredWidth, meta.PictureProbe.StoredHeight));
+            Assert.Equal((48000, 1, 24), (meta.AudioProbe.AudioSamplingRate, meta.AudioProbe.ChannelCount, meta.AudioProbe.QuantizationBits));
+            Assert.Contains("64 x 64", meta.PictureFormat);
+            Assert.Contains("48 kHz, 24-bit", meta.AudioFormat);
+        }
+        finally { Directory.Delete(dir, true); }
+    }
 }
