@@ -30,7 +30,7 @@ internal static class MiniDcp
         var files = new[] { (pic, "pic.mxf"), (snd, "snd.mxf"), (cpl, "cpl.xml") };
         File.WriteAllText(Path.Combine(dir, "pkl.xml"),
             "<?xml version=\"1.0\" encoding=\"UTF-8\"?>" +
-            $"<PackingList xmlns=\"http://www.smpte-ra.org/schemas/429-8/2007/PKL\"><Id>urn:uuid:{pkl}</Id><AssetList>" +
+            $"<PackingList xmlns=\"http://www.smpte-ra.org/schemas/429-8/2007/PKL\"><Id>urn:uuid:{pkl}</Id><IssueDate>2026-01-01T00:00:00+00:00</IssueDate><AssetList>" +
             string.Concat(files.Select(f =>
             {
                 var path = Path.Combine(dir, f.Item2);

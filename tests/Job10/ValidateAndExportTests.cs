@@ -87,6 +87,18 @@ public sealed class ValidateAndExportTests : IDisposable
     }
 
     [AvaloniaFact]
+    public async Task Run_on_a_clean_package_runs_every_applicable_check_and_errs_only_on_what_ffmpeg_made()
+    {
+        var vm = ProgramViewModel();
+        await RunOn(vm, await MiniDcp.WriteAsync(Path.Combine(_dir, "good")));
+
+        Assert.False(vm.GateIncomplete, vm.GateHeadline);
+        Assert.Equal("ERRORS", vm.GateVerdict);
+        Assert.Equal(new[] { "check_assets_cpl_metadata", "check_picture_cpl_resolution" },
+            vm.Findings.Where(f => f.Severity == "error").Select(f => f.CheckName).Order());
+    }
+
+    [AvaloniaFact]
     public async Task Cancel_stops_a_run_with_no_report()
     {
         var vm = ProgramViewModel();

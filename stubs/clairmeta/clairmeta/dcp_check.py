@@ -307,7 +307,7 @@ class DCPChecker(object):
             except ValueError:
                 date = None
             if date is None:
-                self.error("{} IssueDate '{}' is not a date and time.".format(doc.name, value), doc.name)
+                self.error("{} IssueDate {} is not a date and time.".format(doc.name, value or "(none)"), doc.name)
             elif (date if date.tzinfo else date.replace(tzinfo=datetime.timezone.utc)) > now:
                 self.error("{} IssueDate {} is in the future.".format(doc.name, value), doc.name)
 
