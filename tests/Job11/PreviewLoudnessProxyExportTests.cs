@@ -37,15 +37,18 @@ public sealed class PreviewLoudnessProxyExportTests : IDisposable
         var dcp = await MiniDcp.WriteAsync(Path.Combine(_dir, "dcp"), picture,
             "-f lavfi -i color=black:s=64x64:r=24 -f lavfi -i sine=frequency=1000:sample_rate=48000 " +
             "-filter_complex \"[1:a]pan=5.1|c0=c0[a]\" -map 0:v -map \"[a]\" -t 1 -c:v libopenjpeg -format j2k -c:a pcm_s24le -f mxf");
+        // As the program starts it: the ffmpeg stand-in, the default recipe, 5.1 sound.
+        var root = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "SelreRa.sln"))) root = Path.GetDirectoryName(root.TrimEnd('/'))!;
         var vm = new MainWindowViewModel
         {
             MxfReaderFactory = NativeJp2kReader.Open,
             PcmReaderFactory = NativePcmReader.Open,
+            ProxyFFmpegPath = Path.Combine(root, "stubs", "ffmpeg", "ffmpeg"),
         };
         vm.SourcePath = dcp;
-        // VideoToolbox and AudioToolbox are not on this machine: the recipe this ffmpeg can encode, no sound.
-        vm.ProxyRecipe = vm.ExportRecipe = EncodeRecipe.Critical;
-        vm.ProxyAudioLayoutIndex = 2;
+        vm.ProxyRecipe = EncodeRecipe.Review;
+        vm.ProxyAudioLayoutIndex = 0;
         UserPrefs.Set("proxy.dir", Path.Combine(_dir, "proxies"));
         await Until(() => vm.HasEssence && vm.PictureMxfPaths.Count > 0, "the package's essence loads");
         return vm;
