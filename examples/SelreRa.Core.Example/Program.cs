@@ -1,0 +1,123 @@
+using System.Text.Json;
+using SelreRa.Avalonia.Common.Licensing;
+using SelreRa.Core.Common;
+using SelreRa.Core.Decode;
+using SelreRa.Core.Decut;
+using SelreRa.Core.Imaging;
+using SelreRa.Core.Library;
+using SelreRa.Core.Licensing;
+using SelreRa.Core.Prep;
+using SelreRa.Core.QC;
+using SelreRa.Core.Reports;
+
+// Reports are sealed with the licence's core secret, as the desktop program has it.
+var licence = new LicenseRuntime(new LicenseProduct("SelreRa DCP", "<keygen-product-id>", true, true, true));
+LicenseSecret.Provider = () => licence.TryGetCoreSecret(out var secret) ? secret : null;
+
+switch (args)
+{
+    case ["qc", var clip, var report] when report.EndsWith(".html") || report.EndsWith(".json"):
+        await Qc(clip, report);
+        return 0;
+    case ["conform", var render, .. var sources] when sources.Length > 0:
+        await Conform(render, sources);
+        return 0;
+    case ["library", var folder]:
+        Library(Path.GetFullPath(folder).TrimEnd('/'));
+        return 0;
+    case ["prep", var clip, var outDir]:
+        return await Prep(clip, outDir);
+    default:
+        Console.Error.WriteLine("""
+            usage: SelreRa.Core.Example qc CLIP REPORT.html|REPORT.json
+                   SelreRa.Core.Example conform RENDER SOURCE...
+                   SelreRa.Core.Example library FOLDER
+                   SelreRa.Core.Example prep CLIP OUTDIR
+            """);
+        return 2;
+}
+
+static async Task Qc(string clip, string reportPath)
+{
+    var ffmpeg = FfmpegLocator.ResolveFfmpeg();
+    var probe = await DecutFrameExtractor.ProbeAsync(clip);
+    var info = new SessionInfo
+    {
+        FilePath = clip, Fps = probe.Fps, DurationMs = (long)(probe.Duration * 1000), Width = probe.Width, Height = probe.Height,
+    };
+    var options = AnalysisOptions.Default with { BlackFrameEnabled = true, ClassificationEnabled = false };
+    var report = await new ParallelQcRunner(null!).RunAsync(() => new ClipFrames(info, ffmpeg), options, workerCount: 1);
+    File.WriteAllText(reportPath, reportPath.EndsWith(".json") ? ReportExporter.ToJson(report) : ReportExporter.ToHtml(report));
+    foreach (var e in report.Events)
+        Console.WriteLine($"{e.CheckId}: frames {e.StartFrame}-{e.EndFrame}");
+    Console.WriteLine($"{report.Events.Count} finding(s); report written to {reportPath}");
+}
+
+static async Task Conform(string render, string[] sources)
+{
+    var result = await DecutConformRun.RunAsync(render, sources, null, null, AppDataFolders.DecutConformCache);
+    foreach (var shot in result.Plan.Shots)
+        Console.WriteLine(shot.Options is [var best, ..]
+            ? $"render {shot.RenderStart}-{shot.RenderEnd}: {best.SourceId} from frame {best.SourceStartFrame} (offset {best.SourceStartFrame - shot.RenderStart})"
+            : $"render {shot.RenderStart}-{shot.RenderEnd}: no source");
+    foreach (var (path, reason) in result.Skipped)
+        Console.WriteLine($"skipped {path}: {reason}");
+}
+
+static void Library(string folder)
+{
+    var saved = folder + ".walk.json";
+    var walk = LibraryWalker.Walk(folder, "", new WalkOptions(), CancellationToken.None);
+    BlockHashes Hash(FoundFile f)
+    {
+        using var s = File.OpenRead(Path.Combine(folder, f.RelPath));
+        return BlockHasher.Compute(s);
+    }
+    if (File.Exists(saved))
+    {
+        var known = JsonSerializer.Deserialize<List<KnownFile>>(File.ReadAllText(saved))!;
+        var result = Reconciler.Reconcile(known, walk.Files,
+            new ReconcileOptions(1_000_000, FileIdsStable: false, WalkCompleted: walk.Completed, VolumeOnline: true), Hash);
+        foreach (var a in result.Actions)
+            if (a.Kind is ReconcileKind.New) Console.WriteLine($"new {a.Found!.RelPath}");
+            else if (a.Kind is ReconcileKind.Moved) Console.WriteLine($"moved {a.Known!.RelPath} -> {a.Found!.RelPath}");
+            else if (a.Kind is ReconcileKind.Missing) Console.WriteLine($"gone {a.Known!.RelPath}");
+    }
+    long id = 0;
+    File.WriteAllText(saved, JsonSerializer.Serialize(walk.Files.Select(f =>
+        new KnownFile(++id, f.RelPath, f.SizeBytes, f.MtimeNs, f.FsFileId, Hash(f).Sampled, true))));
+    Console.WriteLine($"{walk.Files.Count} file(s) walked; the walk is saved in {saved}");
+}
+
+static async Task<int> Prep(string clip, string outDir)
+{
+    var probe = await DecutFrameExtractor.ProbeAsync(clip);
+    var settings = new PrepExtractionSettings { OutputFps = 1, OutputWidth = 224, OutputHeight = 224, ImageFormat = PrepStillFormat.Png };
+    var spec = PrepJobBuilder.Build(clip, "example", outDir, settings, probe.Width, probe.Height,
+        durationMs: probe.Duration * 1000, inPointMs: -1, outPointMs: -1, cropActive: false, sourceFps: probe.Fps);
+    var jobId = Guid.NewGuid().ToString();
+    var result = await new ExtractionEngine { SourceCodec = probe.Codec }.RunAsync(spec, jobId);
+    if (!result.Ok)
+    {
+        Console.Error.WriteLine(result.Error);
+        return 1;
+    }
+    foreach (var still in Directory.GetFiles(outDir, $"*_r{ExtractionEngine.JobTag(jobId)}_*").Order())
+        Console.WriteLine(still);
+    Console.WriteLine(PrepJobVerifier.Verify(spec, jobId).Summary);
+    return 0;
+}
+
+/// <summary>The clip's frames, each decoded by ffmpeg at its position.</summary>
+sealed class ClipFrames(SessionInfo info, string ffmpeg) : IFrameSource
+{
+    public SessionInfo Info => info;
+
+    public Task<RaldenixImage?> GetFrameAtAsync(long positionMs, CancellationToken ct = default)
+        => SingleFrameProbe.DecodeFrameAtAsync(info.FilePath, positionMs, ffmpeg, ct);
+
+    public Task<RaldenixImage?> GetCurrentFrameAsync(CancellationToken ct = default)
+        => Task.FromResult<RaldenixImage?>(null);
+
+    public void Dispose() { }
+}
