@@ -32,9 +32,7 @@ public static class EvalGuard
     const int WarnWithinDays = 7;
 
     // One anonymous HEAD request; only the Date header is read.
-    static readonly string? DevTimeUrl = Environment.GetEnvironmentVariable("SELRERA_DEV_TIME_URL") is { Length: > 0 } devTime
-        ? devTime : null;
-    static string TimeUrl => DevTimeUrl ?? "https://www.apple.com/";
+    const string TimeUrl = "https://www.apple.com/";
 
     /// <summary>No expiry in the packaged Info.plist means a production build (NotEval).</summary>
     public static EvalStatus Check()
@@ -50,9 +48,8 @@ public static class EvalGuard
         if (trust is { } t)
         {
             if (t > now) now = t;
-            // A trusted date caps a ratchet that ran more than a day ahead of it; a date from the
-            // development address only ever moves now forward.
-            if (ratchet > t.AddDays(1) && DevTimeUrl is null) ratchet = t;
+            // A trusted date caps a ratchet that ran more than a day ahead of it.
+            if (ratchet > t.AddDays(1)) ratchet = t;
         }
         if (ratchet > now) now = ratchet;
         // Up to a day of clock lag behind the ratchet is tolerated.

@@ -39,13 +39,13 @@ public static class AppDataFolders
     /// path may not sit beside the new roots.
     /// </summary>
     public static string PreviousDecutHidden =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "SelreRa");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "SelreRa");
 
     /// <summary>Application Support on this platform.</summary>
     public static string ApplicationSupport =>
         OperatingSystem.IsMacOS()
             ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Library", "Application Support")
-            : Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+            : Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create);
 
     /// <summary>The data folder for one app under an Application Support root.</summary>
     public static string Root(string applicationSupport, string app) => Path.Combine(applicationSupport, Company, app);

@@ -23,7 +23,7 @@ public sealed class DefaultMachineFingerprint : IMachineFingerprint
     public DefaultMachineFingerprint(string? saltPath = null)
     {
         _saltPath = saltPath ?? Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
             "Raldenix", "device.salt");
     }
 

@@ -234,7 +234,7 @@ public sealed partial class QcRunner
         {
             try
             {
-                var logDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Raldenix", "verbose-classifications");
+                var logDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "Raldenix", "verbose-classifications");
                 Directory.CreateDirectory(logDir);
                 var stem = !string.IsNullOrEmpty(info.FilePath) ? Path.GetFileNameWithoutExtension(info.FilePath) : "unknown";
                 var stamp = DateTime.Now.ToString("yyyyMMdd-HHmmss");
