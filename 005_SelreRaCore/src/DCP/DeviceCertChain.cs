@@ -378,7 +378,7 @@ public sealed class DeviceCertChain
     static byte[] MachineWrapSecret()
     {
         var root = SelreRa.Core.Licensing.DefaultMachineFingerprint.TryHardwareRoot()
-                   ?? new SelreRa.Core.Licensing.DefaultMachineFingerprint(null).Compute();
+                   ?? new SelreRa.Core.Licensing.DefaultMachineFingerprint(Path.Combine(SelreRa.Core.Common.AppDataFolders.DcpRoot, "device.salt")).Compute();
         // The prefix separates this use from any other use of the same fingerprint. If the
         // hardware root or fingerprint changes, the derived key changes and existing wrapped keys
         // no longer decrypt.
