@@ -8,8 +8,6 @@ internal static class CommonTestData
         if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("XDG_CONFIG_HOME")))
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME",
                 Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "selrera-tests-config")).FullName);
-        if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("SELRERA_DEV_TIME_URL")))
-            Environment.SetEnvironmentVariable("SELRERA_DEV_TIME_URL", "http://127.0.0.1:9/");
     }
 
     public static void Use() { }
