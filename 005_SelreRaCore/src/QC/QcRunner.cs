@@ -831,7 +831,7 @@ namespace SelreRa.Core.QC
                           + $"{(replaced == 1 ? "" : "s")} in the stretch, which saw the grey bar as picture.");
             }
             long endMs = b.EndMs + (long)Math.Ceiling(msPerFrame);
-            // Kind at its default value means a flat non-black bar, reported as Error; any other
+            // Kind at its default value means a flat non-black bar, reported as Fail; any other
             // kind is colour noise, reported as Warning. Both use the blanking_violation class,
             // and MergeCloseRuns never gap-merges that class.
             bool notBlack = b.Kind == default;
@@ -840,7 +840,7 @@ namespace SelreRa.Core.QC
                 CheckId = notBlack ? "blanking.bar_not_black" : "blanking.bar_noise",
                 CheckName = notBlack ? "Blanking Bar Not Black" : "Blanking Bar Noise",
                 ClassName = "blanking_violation",
-                Severity = notBlack ? QcSeverity.Error : QcSeverity.Warning,
+                Severity = notBlack ? QcSeverity.Fail : QcSeverity.Warning,
                 StartMs = b.StartMs,
                 EndMs = endMs,
                 StartFrame = b.StartFrame,

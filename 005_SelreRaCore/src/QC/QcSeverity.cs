@@ -9,5 +9,6 @@ public enum QcSeverity
     Info,
     Warning,
     Error,
+    Fail,
     Critical,
 }

@@ -140,14 +140,14 @@ namespace SelreRa.Core.Reports
             || s == FindingDisposition.Skipped;
 
         /// <summary>
-        /// Whether a single finding currently drives a <see cref="QcVerdict.Fail"/> — an <b>Error</b> or
+        /// Whether a single finding currently drives a <see cref="QcVerdict.Fail"/> — a <b>Fail</b> or
         /// <b>Critical</b> finding that is <b>not</b> <see cref="IsResolved">resolved</see>. No human
         /// acknowledgement gates this; the ✓-accept checkbox is for the report, not the verdict badge.
         /// </summary>
         public bool IsBlocking(QcEvent e)
             => e != null
             && !IsResolved(StateOf(e))
-            && (e.Severity == QcSeverity.Error || e.Severity == QcSeverity.Critical);
+            && (e.Severity == QcSeverity.Fail || e.Severity == QcSeverity.Critical);
 
         /// <summary>
         /// The clip's QC verdict, with <see cref="FindingDisposition"/> driving the score badge:

@@ -37,7 +37,7 @@ public sealed record QcReport
     public IReadOnlyList<QcEvent> Events =>
         RunRecords.SelectMany(r => r.Events).OrderBy(e => e.StartMs).ToList();
 
-    /// <summary>Counts the events by severity.</summary>
+    /// <summary>Counts the events by severity; Fail counts as an error.</summary>
     public static QcSummary BuildSummary(
         IReadOnlyList<QcEvent> events, int editsDetected, TimeSpan analysisDuration,
         int framesSampled, SamplingMode samplingMode, double classifyFps)
@@ -46,7 +46,7 @@ public sealed record QcReport
         foreach (var e in events)
         {
             if (e.Severity == QcSeverity.Critical) critical++;
-            else if (e.Severity == QcSeverity.Error) error++;
+            else if (e.Severity == QcSeverity.Error || e.Severity == QcSeverity.Fail) error++;
             else if (e.Severity == QcSeverity.Warning) warning++;
             else if (e.Severity == QcSeverity.Info) info++;
         }
