@@ -7,11 +7,11 @@ public enum PrepStillFormat
 }
 
 /// <summary>
-/// Percent is between 0 and 100, and 100 is sent only on success. FramesWritten is the
+/// FramesPercent is between 0 and 100, and 100 is sent only on success. FramesWritten is the
 /// per-branch frame counter from ffmpeg.
 /// </summary>
 public record PrepExtractionProgress(
-    int Percent,
+    int FramesPercent,
     long FramesWritten);
 
 /// <summary>
