@@ -264,7 +264,7 @@ public partial class MixerPanel : UserControl
     private static BoxShadows Glow(Color c, double blur, byte alpha) =>
         new(new BoxShadow { Blur = blur, Color = Color.FromArgb(alpha, c.R, c.G, c.B) });
 
-    /// <summary>The host's palette follows the strip under the pointer.</summary>
+    /// <summary>Notes the strip under the pointer for a host's palette; this program has no such palette, so nothing reads it.</summary>
     private static class MainWindow
     {
         public static int PaletteStrip { get; private set; } = -1;
