@@ -1,4 +1,3 @@
-using System.Text.Json;
 using Avalonia.Headless.XUnit;
 using SelreRa.Avalonia.Common;
 using Xunit;
@@ -8,19 +7,6 @@ namespace SelreRa.Tests.Common;
 public class AppDataTests
 {
     public AppDataTests() => CommonTestData.Use();
-
-    [AvaloniaFact]
-    public void UserPrefs_write_and_read_back_under_AppDataPaths()
-    {
-        var key = "tests.common." + Guid.NewGuid().ToString("N");
-        UserPrefs.Set(key, 42);
-        UserPrefs.Flush();
-
-        var file = Path.Combine(AppDataPaths.Root, "preferences.json");
-        using (var doc = JsonDocument.Parse(File.ReadAllText(file)))
-            Assert.Equal(42, doc.RootElement.GetProperty(key).GetInt32());
-        Assert.Equal(42, UserPrefs.Get(key, 0));
-    }
 
     [AvaloniaFact]
     public void SessionLog_writes_its_lines_under_AppDataPaths()

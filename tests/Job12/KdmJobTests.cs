@@ -4,6 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
+using SelreRa.Avalonia.Common.Licensing;
 using SelreRa.Core.DCP;
 using SelreRa.DCP.Host.Avalonia;
 using SelreRa.Tests.Checker;
@@ -96,6 +97,16 @@ public sealed class KdmJobTests : IDisposable
         Assert.Equal(0, KdmKeyStore.Count);
         Assert.Empty(again.KdmKeyRows);
         Assert.Empty(ProgramKdmSection().KdmKeyRows);
+    }
+
+    [AvaloniaFact]
+    public void The_device_certificate_keeps_its_key_after_a_start_that_moves_the_legacy_licence_files()
+    {
+        var before = ProgramKdmSection().DeviceCertThumbprint;
+        File.Delete(Path.Combine(MainWindowViewModel.ResolveAppSupportDir(), "device.salt"));
+        _ = new LicenseRuntime(new LicenseProduct("SelreRa DCP", "<keygen-product-id>", true, true, true)).OfflineLicensePath;
+
+        Assert.Equal(before, ProgramKdmSection().DeviceCertThumbprint);
     }
 
     [AvaloniaFact]
