@@ -768,6 +768,9 @@ public partial class MainWindow : Window, IViewerOps
     {
         var vm = _vm;
         if (vm == null) return Task.CompletedTask;
+        vm.RefreshReviewerFromRoster();
+        var people = SelreRa.Avalonia.Common.ReviewerSheet.Choices(vm.Roster).Where(c => c.Person != null).ToList();
+        var roster = new ComboBox { ItemsSource = people.Select(c => c.Label).ToList(), PlaceholderText = "Choose from the roster", IsVisible = people.Count > 0 };
         var name = new TextBox { Text = vm.ReviewerName ?? "", Watermark = "Name" };
         var role = new TextBox { Text = vm.ReviewerRole ?? "", Watermark = "Role" };
         var company = new TextBox { Text = vm.ReviewerCompany ?? "", Watermark = "Company" };
@@ -779,7 +782,13 @@ public partial class MainWindow : Window, IViewerOps
             Width = 420,
             SizeToContent = SizeToContent.Height,
             WindowStartupLocation = WindowStartupLocation.CenterOwner,
-            Content = new StackPanel { Margin = new Thickness(16), Spacing = 8, Children = { name, role, company, email, save } },
+            Content = new StackPanel { Margin = new Thickness(16), Spacing = 8, Children = { roster, name, role, company, email, save } },
+        };
+        roster.SelectionChanged += (_, _) =>
+        {
+            if (roster.SelectedIndex < 0) return;
+            vm.ChooseReviewer(people[roster.SelectedIndex].Person);
+            dialog.Close();
         };
         save.Click += (_, _) =>
         {
@@ -1161,17 +1170,22 @@ public partial class MainWindow : Window, IViewerOps
     {
         if (_vm is not { } vm || string.IsNullOrWhiteSpace(NoteTextBox.Text)) return;
         var severity = (SelreRa.Core.Review.NoteSeverity)Math.Max(0, NoteSeverityBox.SelectedIndex);
-        var note = vm.AddReviewNote(_frame, (int)Math.Round(Fps), SelreRa.Core.Review.NoteCategory.Other,
+        var category = NoteCategoryBox.SelectedItem is SelreRa.Core.Review.NoteCategory c ? c : SelreRa.Core.Review.NoteCategory.Other;
+        var note = vm.AddReviewNote(_frame, (int)Math.Round(Fps), category,
             severity, NoteTextBox.Text.Trim(), null);
         if (note != null) NoteTextBox.Text = "";
     }
 
-    private void OnNoteStatus(object? sender, RoutedEventArgs e)
+    private async void OnNoteStatus(object? sender, RoutedEventArgs e)
     {
         if (_vm is not { } vm || NoteList.SelectedItem is not ReviewNoteRow row || sender is not Button { Tag: string tag }) return;
         if (!Enum.TryParse<SelreRa.Core.Review.NoteStatus>(tag, out var status)) return;
         var n = row.Note;
-        vm.EditReviewNote(n.Id, n.Category, n.Severity, n.Text, status);
+        string? reason = null;
+        if (status == SelreRa.Core.Review.NoteStatus.WontFix
+            && (reason = await AskTextAsync("Won't Fix", "Why won't note " + n.NumberLabel + " be fixed?", "Reason")) == null) return;
+        if (!vm.EditReviewNote(n.Id, n.Category, n.Severity, n.Text, status, null, reason) && reason != null)
+            vm.Status = "Say why: a reason is needed for " + SelreRa.Core.Review.ReviewNotes.Label(status) + ".";
     }
 
     private void OnNoteSelected(object? sender, SelectionChangedEventArgs e)
@@ -1183,12 +1197,17 @@ public partial class MainWindow : Window, IViewerOps
         }
     }
 
-    private void OnFindingReview(object? sender, RoutedEventArgs e)
+    private async void OnFindingReview(object? sender, RoutedEventArgs e)
     {
         if (_vm is not { } vm || sender is not Button { Tag: string tag, DataContext: DcpFindingRow row }) return;
         if (!Enum.TryParse<SelreRa.Core.Review.FindingStatus>(tag, out var status)) return;
-        if (!vm.SetFindingReview(row, status, ""))
-            vm.Status = "The judgment was not recorded: run a validation on this package first.";
+        var reason = "";
+        if (status != SelreRa.Core.Review.FindingStatus.Unreviewed
+            && (reason = await AskTextAsync(SelreRa.Core.Review.PackageReview.Label(status), row.CheckName + ": " + row.Description, "Reason")) == null) return;
+        if (!vm.SetFindingReview(row, status, reason))
+            vm.Status = reason.Length == 0 && status != SelreRa.Core.Review.FindingStatus.Unreviewed
+                ? "The judgment was not saved: it needs a reason."
+                : "The judgment was not recorded: run a validation on this package first.";
     }
 
     private void OnReviewerClick(object? sender, RoutedEventArgs e) => _ = OpenReviewerSheetAsync("reviewer", this);
@@ -1202,16 +1221,17 @@ public partial class MainWindow : Window, IViewerOps
         if (why != null) vm.Status = why;
     }
 
-    private void OnSignOff(object? sender, RoutedEventArgs e)
+    private async void OnSignOff(object? sender, RoutedEventArgs e)
     {
-        if (_vm is not { } vm) return;
+        if (_vm is not { } vm || await AskSignOffAsync(vm) is not { } form) return;
         var why = vm.SignReview(new SelreRa.Core.Review.SignOff
         {
             Name = vm.ReviewerName ?? "",
             Role = vm.ReviewerRole ?? "",
             Company = vm.ReviewerCompany ?? "",
             Email = vm.ReviewerEmail ?? "",
-            Meaning = vm.SuggestedMeaning() ?? SelreRa.Core.Review.SignOffMeaning.Reviewed,
+            Meaning = form.Meaning,
+            Comment = form.Comment,
         });
         if (why != null) vm.Status = why;
     }

@@ -1,7 +1,9 @@
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using SelreRa.Core.Review;
 using SelreRa.DCP.Host.Avalonia;
 using SelreRa.Tests.Checker;
@@ -143,6 +145,63 @@ public sealed class ShowReviewSidecarTests : IDisposable
         var sign = Assert.Single(again.CurrentReview.SignOffs);
         Assert.Equal(("Ada Reviewer", SignOffMeaning.Rejected), (sign.Name, sign.Meaning));
         Assert.NotEmpty(Directory.GetFiles(MainWindowViewModel.ResolveReviewDir(), "*.json"));
+    }
+
+    /// <summary>Presses a window button whose sheet asks for one line, answers it and presses the sheet's own button.</summary>
+    private static async Task AnswerSheet(Window window, Button button, string text)
+    {
+        button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await Until(() => window.OwnedWindows.Count > 0, "the sheet opens");
+        var sheet = window.OwnedWindows[0];
+        sheet.GetVisualDescendants().OfType<TextBox>().First().Text = text;
+        sheet.GetVisualDescendants().OfType<Button>().First(b => b.IsDefault).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await Until(() => window.OwnedWindows.Count == 0, "the sheet closes");
+    }
+
+    [AvaloniaFact]
+    public async Task A_finding_judged_from_the_window_asks_for_its_reason_and_is_refused_without_one()
+    {
+        var dcp = MiniDcp.CopyWithAlteredHash(await MiniDcp.WriteAsync(Path.Combine(_dir, "good")), Path.Combine(_dir, "dcp"));
+        var window = ProgramWindow();
+        var vm = (MainWindowViewModel)window.DataContext!;
+        await OpenAsync(vm, dcp);
+        await Until(() => vm.RunCommand.CanExecute(null), "Run can be pressed");
+        vm.RunCommand.Execute(null);
+        await Until(() => vm.CanSignOff && !vm.IsBusy, "the validation runs: " + vm.Status, 120);
+        vm.SelectTabCommand.Execute("Results");
+        Button Confirm() => window.GetVisualDescendants().OfType<Button>()
+            .First(b => b.Tag as string == "Confirmed" && b.DataContext is DcpFindingRow { CheckName: "check_assets_pkl_hash" });
+        await Until(() => window.GetVisualDescendants().OfType<Button>().Any(b => b.Tag as string == "Confirmed"), "the finding shows");
+
+        await AnswerSheet(window, Confirm(), "");
+        Assert.Equal("The judgment was not saved: it needs a reason.", vm.Status);
+        Assert.Empty(vm.CurrentReview!.Findings);
+
+        await AnswerSheet(window, Confirm(), "the PKL hash is wrong");
+        var judged = Assert.Single(vm.CurrentReview.Findings);
+        Assert.Equal((FindingStatus.Confirmed, "the PKL hash is wrong"), (judged.Status, judged.Reason));
+    }
+
+    [AvaloniaFact]
+    public async Task Wont_fix_from_the_window_asks_for_its_reason_and_is_refused_without_one()
+    {
+        var window = ProgramWindow();
+        var vm = (MainWindowViewModel)window.DataContext!;
+        await OpenAsync(vm, await MiniDcp.WriteAsync(Path.Combine(_dir, "dcp")));
+        await Until(() => vm.CanTakeNotes, "the review loads");
+        var note = vm.AddReviewNote(0, 24, NoteCategory.Sound, NoteSeverity.Minor, "hum in the left channel", null)!;
+        vm.SelectTabCommand.Execute("Preview");
+        Dispatcher.UIThread.RunJobs();
+        var wontFix = window.GetVisualDescendants().OfType<Button>().First(b => b.Tag as string == "WontFix");
+
+        window.FindControl<ListBox>("NoteList")!.SelectedIndex = 0;
+        await AnswerSheet(window, wontFix, "");
+        Assert.Equal("Say why: a reason is needed for Won't fix.", vm.Status);
+        Assert.Equal(NoteStatus.Open, note.Status);
+
+        window.FindControl<ListBox>("NoteList")!.SelectedIndex = 0;
+        await AnswerSheet(window, wontFix, "it is in the source recording");
+        Assert.Equal((NoteStatus.WontFix, "it is in the source recording"), (note.Status, note.StatusReason));
     }
 
     [AvaloniaFact]
