@@ -36,9 +36,50 @@ public partial class MainWindow
             vm.IsPlayingOut = false;
             return false;
         }
+        StartShowTimer();
+        return true;
+    }
+
+    private void StartShowTimer()
+    {
         _showTimer ??= new DispatcherTimer(TimeSpan.FromMilliseconds(40), DispatcherPriority.Normal, (_, _) => { Show.Tick(); _showDeck?.Changed(); });
         _showTimer.Start();
-        return true;
+    }
+
+    /// <summary>A show control: the show owns the deck before anything it starts opens, and the timer drives what it started.</summary>
+    private void ShowControl(Action<PlayoutStateMachine> act)
+    {
+        if (_vm is not { } vm) return;
+        var show = Show;
+        vm.IsPlayingOut = true;
+        act(show);
+        _showDeck!.Changed();
+        if (vm.IsPlayingOut) StartShowTimer();
+    }
+
+    /// <summary>A black or pattern item, or a hold, owns the screen: no composition frame is painted over it.</summary>
+    private bool ShowHoldsScreen => _show is { IsTimed: true } or { IsHeld: true };
+
+    private int SelectedShowItem => _vm?.SelectedPlaylistItem is { } it ? _vm.Playlist.IndexOf(it) : -1;
+
+    /// <summary>The play control does what the show decides now: start, pause, resume or continue from a hold.</summary>
+    private void OnShowPlay(object? sender, RoutedEventArgs e) =>
+        ShowControl(show => show.Execute(show.DecidePlay(SelectedShowItem, _vm!.TransportLocked)));
+
+    private void OnPreviousShowItem(object? sender, RoutedEventArgs e) => ShowControl(show => show.Prev(-1));
+    private void OnStandby(object? sender, RoutedEventArgs e) => ShowControl(show => show.ToggleStandby());
+
+    private void OnAudition(object? sender, RoutedEventArgs e) => ShowControl(show =>
+    {
+        if (show.Audition(SelectedShowItem) is { } refusal) _vm!.Status = refusal;
+    });
+
+    /// <summary>The log under the playlist, while it is asked for.</summary>
+    private void ShowLogLines()
+    {
+        if (_vm is not { ShowLog: true } vm) return;
+        ShowLogText.Text = vm.LogBuffer.Text();
+        ShowLogText.CaretIndex = ShowLogText.Text.Length;
     }
 
     internal void StopShow() => _show?.Stop();
@@ -126,6 +167,7 @@ public partial class MainWindow
         {
             w.StopPlayback();
             var it = Item(index);
+            w._decodeSerial++;
             w.PreviewImage.Source = null;
             w.PreviewSubtitle.Clear();
             w.PreviewBlocked.Text = it.IsPattern ? it.Title : "";
@@ -134,6 +176,7 @@ public partial class MainWindow
 
         public void ShowBlack()
         {
+            w._decodeSerial++;
             w.PreviewImage.Source = null;
             w.PreviewSubtitle.Clear();
             w.PreviewBlocked.IsVisible = false;
@@ -153,9 +196,31 @@ public partial class MainWindow
             Vm.PlayoutIndex = show.Mode == PlayoutMode.Idle ? -1 : show.Current;
             Vm.PlayoutStatus = show.StatusLine();
             for (int i = 0; i < Vm.Playlist.Count; i++) Vm.Playlist[i].IsOnAir = i == Vm.PlayoutIndex;
+            Progress(show);
+            w.ShowPlayButton.Content = show.DecidePlay(w.SelectedShowItem, Vm.TransportLocked).Action switch
+            {
+                PlayAction.Pause => "Pause",
+                PlayAction.Resume => "Resume",
+                PlayAction.ContinueFromHold => "Continue",
+                _ => "Play",
+            };
             if (!Vm.IsPlayingOut) w._showTimer?.Stop();
         }
 
         public void Log(string line) => Vm.Log(line);
+
+        /// <summary>How far the item on air has played, and the show through its items' lengths.</summary>
+        private void Progress(PlayoutStateMachine show)
+        {
+            int at = show.Current;
+            if (at < 0 || at >= ItemCount) { Vm.PlayoutItemProgress = Vm.PlayoutShowProgress = 0; return; }
+            double Length(int i) => PlayoutStateMachine.EffectiveDurationMs(IsDcp(i), DurationMs(i));
+            Vm.PlayoutItemProgress = IsDcp(at)
+                ? (w.TotalFrames > 1 && show.HasRolled ? (double)w._frame / (w.TotalFrames - 1) : 0)
+                : (Length(at) > 0 ? show.TimedElapsedMs() / Length(at) : 0);
+            double total = Enumerable.Range(0, ItemCount).Sum(Length);
+            Vm.PlayoutShowProgress = show.ShowActive && total > 0
+                ? (Enumerable.Range(0, at).Sum(Length) + Vm.PlayoutItemProgress * Length(at)) / total : 0;
+        }
     }
 }

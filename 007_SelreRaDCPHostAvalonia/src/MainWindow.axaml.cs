@@ -77,6 +77,7 @@ public partial class MainWindow : Window, IViewerOps
         Bar<Button>("StepFwdBtn").Click += OnPreviewStepForward;
         Bar<Button>("ToEndBtn").Click += (_, _) => Seek(TotalFrames - 1);
         Transport.TimecodeDragged += f => Seek(f);
+        WireTransport();
         PreviewImage.SizeChanged += (_, _) => UpdateSubtitle(_frame);
         KeyDown += OnKeyDown;
         Closed += (_, _) => OnClosedCleanup();
@@ -100,6 +101,7 @@ public partial class MainWindow : Window, IViewerOps
             old.ReviewNotesChanged -= OnReviewNotesChanged;
             old.CheckUpdatesOnStartupApplied -= OnCheckUpdatesOnStartupApplied;
             old.PropertyChanged -= OnVmPropertyChanged;
+            old.LogBuffer.Changed -= ShowLogLines;
             old.ChooseReviewForTitle = null;
         }
         _vm = vm;
@@ -111,6 +113,7 @@ public partial class MainWindow : Window, IViewerOps
         vm.ReviewNotesChanged += OnReviewNotesChanged;
         vm.CheckUpdatesOnStartupApplied += OnCheckUpdatesOnStartupApplied;
         vm.PropertyChanged += OnVmPropertyChanged;
+        vm.LogBuffer.Changed += ShowLogLines;
         vm.ChooseReviewForTitle = AskReviewForTitleAsync;
 
         _playlist = new PlaylistActions(vm, () => vm.DeckNow, ShowState, PreflightAsync, vm.Log);
@@ -127,15 +130,19 @@ public partial class MainWindow : Window, IViewerOps
         if (e.PropertyName is nameof(MainWindowViewModel.SourcePath) or nameof(MainWindowViewModel.HasMetadata))
             UpdateWindowTitle();
         if (e.PropertyName == nameof(MainWindowViewModel.KdmStatus))
-            DropStill();
+            OnKeysChanged();
         if (e.PropertyName is nameof(MainWindowViewModel.ActiveTab) or nameof(MainWindowViewModel.HasEssence) && _vm?.IsPreviewTab == true)
         {
             Transport.MarkFps = (int)Math.Round(Fps);
-            Transport.ShowLength(TotalFrames, -1, -1, Timecode);
+            Transport.ShowLength(TotalFrames, _markIn, _markOut, Timecode);
             ShowFrameAt(_frame);
         }
         if (e.PropertyName == nameof(MainWindowViewModel.LastProxyPath))
             UseProxy(_vm?.LastProxyPath);
+        if (e.PropertyName == nameof(MainWindowViewModel.ShowLog))
+            ShowLogLines();
+        if (e.PropertyName == nameof(MainWindowViewModel.TimedTextTracks))
+            Dispatcher.UIThread.Post(FillSidecars);
     }
 
     /// <summary>The active proxy plays the preview; stills still come from the composition.</summary>
@@ -146,6 +153,7 @@ public partial class MainWindow : Window, IViewerOps
         _proxy = null;
         if (path == null || _vm == null) return;
         _proxy = new ProxyPlayer(_vm.ProxyFFmpegPath, new PreviewSink(this, true), _vm.Log);
+        _proxy.StoppedAt += OnProxyStoppedAt;
         _proxy.Open(path);
     }
 
@@ -157,6 +165,7 @@ public partial class MainWindow : Window, IViewerOps
         _shown = null;
         _shownFrame = -1;
         _blocked = null;
+        SetMarks(-1, -1);
         UpdateTransport();
         if (_vm?.IsPreviewTab == true) ShowFrameAt(0);
         UpdateWindowTitle();
@@ -382,6 +391,7 @@ public partial class MainWindow : Window, IViewerOps
     /// <summary>Decodes the frame off the UI thread and shows it; a newer request supersedes an older one.</summary>
     private void ShowFrameAt(long frame)
     {
+        if (ShowHoldsScreen) return;
         var still = Still();
         if (still == null)
         {
@@ -390,6 +400,7 @@ public partial class MainWindow : Window, IViewerOps
             PreviewBlocked.IsVisible = _blocked != null;
             return;
         }
+        if (KeysBlock(_vm!)) return;
         long total = TotalFrames;
         if (total > 0) frame = Math.Clamp(frame, 0, total - 1);
         _frame = frame;
@@ -414,9 +425,8 @@ public partial class MainWindow : Window, IViewerOps
             var (img, why) = t.IsFaulted ? (null, t.Exception?.GetBaseException().Message) : t.Result;
             if (img == null)
             {
-                _blocked = why ?? "The frame could not be decoded.";
-                PreviewBlocked.Text = _blocked;
-                PreviewBlocked.IsVisible = true;
+                if (why != null) _vm?.ReportDirectOpenFailure(why);
+                ShowBlocked(_vm?.PlaybackBlockedReason ?? "The frame could not be decoded.");
                 return;
             }
             _blocked = null;
@@ -472,6 +482,7 @@ public partial class MainWindow : Window, IViewerOps
         Bar<Slider>("ScrubSlider").Value = _frame;
         _sliderFromCode = false;
         Bar<TextBlock>("TcLabel").Text = Timecode(_frame);
+        ShowLength();
         Bar<PathIcon>("PlayPauseIcon").Data = Tok.Icon(_playing ? "Raldenix.Icon.Pause" : "Raldenix.Icon.Play");
         PreviewNoteText.Text = NoteAtPlayhead();
     }
@@ -486,11 +497,21 @@ public partial class MainWindow : Window, IViewerOps
 
     private void Play()
     {
-        if (_playing || Still() == null) return;
-        if (_proxy != null) { _playing = true; _proxyFrom = _frame; _proxy.SeekToFrame(_frame, false); UpdateTransport(); return; }
-        _player ??= new OnDemandDecoder(_vm!.MxfReaderFactory, _vm.PictureMxfPaths, new PreviewSink(this), 0, _vm.Log);
+        if (_playing || Still() == null || KeysBlock(_vm!)) return;
+        if (_proxy != null)
+        {
+            _playing = true;
+            _proxyFrom = PlayFrom;
+            Decoder().Trace.BeginRun();
+            _proxy.SeekToFrame(_proxyFrom, false);
+            _proxy.StopAt(PlayEnd);
+            UpdateTransport();
+            return;
+        }
+        Decoder();
         _playing = true;
-        _player.Play(_frame);
+        ApplyRange();
+        PlayDirect(PlayFrom);
         UpdateTransport();
     }
 
@@ -504,7 +525,8 @@ public partial class MainWindow : Window, IViewerOps
         PreviewImage.Source = ToBitmap(img);
         UpdateTransport();
         UpdateSubtitle(frame);
-        if (frame >= TotalFrames - 1) StopPlayback();
+        if (_proxy != null) TraceProxyFrame(frame);
+        if (Loop == 0 && frame >= PlayEnd) StopPlayback();
     }
 
     /// <summary>The player's frames, copied off its pooled buffer and handed to the window's thread.</summary>
@@ -609,13 +631,13 @@ public partial class MainWindow : Window, IViewerOps
     {
         long back = _frame;
         Play();
-        try { await Task.Delay(TimeSpan.FromSeconds(3), ct); }
+        try { await Task.Delay(TimeSpan.FromSeconds(TestSeconds), ct); }
         finally
         {
             StopPlayback();
             Seek(back);
         }
-        return ViewerHealth(3) with { TestPlayback = true };
+        return ViewerHealth(TestSeconds) with { TestPlayback = true };
     }
 
     public async Task<FrameSaveOutcome> SaveFrameAsync(FrameSaveRequest request)
