@@ -100,6 +100,7 @@ public partial class MainWindow : Window, IViewerOps
             old.ReviewNotesChanged -= OnReviewNotesChanged;
             old.CheckUpdatesOnStartupApplied -= OnCheckUpdatesOnStartupApplied;
             old.PropertyChanged -= OnVmPropertyChanged;
+            old.ExportPresetApplied -= OnExportPresetApplied;
             old.ChooseReviewForTitle = null;
         }
         _vm = vm;
@@ -111,6 +112,7 @@ public partial class MainWindow : Window, IViewerOps
         vm.ReviewNotesChanged += OnReviewNotesChanged;
         vm.CheckUpdatesOnStartupApplied += OnCheckUpdatesOnStartupApplied;
         vm.PropertyChanged += OnVmPropertyChanged;
+        vm.ExportPresetApplied += OnExportPresetApplied;
         vm.ChooseReviewForTitle = AskReviewForTitleAsync;
 
         _playlist = new PlaylistActions(vm, () => vm.DeckNow, ShowState, PreflightAsync, vm.Log);
@@ -136,6 +138,7 @@ public partial class MainWindow : Window, IViewerOps
         }
         if (e.PropertyName == nameof(MainWindowViewModel.LastProxyPath))
             UseProxy(_vm?.LastProxyPath);
+        OnToolsPropertyChanged(e.PropertyName);
     }
 
     /// <summary>The active proxy plays the preview; stills still come from the composition.</summary>
@@ -654,6 +657,7 @@ public partial class MainWindow : Window, IViewerOps
     {
         string target = path ?? Path.Combine(StartFolderForSave(null, false),
             "SelreRa-DCP-support-" + DateTime.Now.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture) + ".zip");
+        var csv = _vm?.SupportReportCsv();
         await Task.Run(() =>
         {
             if (File.Exists(target)) File.Delete(target);
@@ -668,8 +672,151 @@ public partial class MainWindow : Window, IViewerOps
                 w.Write(_vm?.LogBuffer.Text() ?? "");
             using (var w = new StreamWriter(zip.CreateEntry("version.txt").Open()))
                 w.Write(AboutWindow.VersionLine);
+            if (csv != null)
+                using (var w = new StreamWriter(zip.CreateEntry("report.csv").Open()))
+                    w.Write(csv);
         });
         return target;
+    }
+
+    // ---------------------------------------------------------------
+    // PACKAGE, VF, SHORTCUTS, REPORTS AND TOOLS
+    // ---------------------------------------------------------------
+
+    /// <summary>The OV a VF names, searched for in a folder the person points at.</summary>
+    private async void OnLocateOv(object? sender, RoutedEventArgs e)
+    {
+        var folders = await StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions
+        {
+            Title = "Search a folder for this VF's OV",
+            AllowMultiple = false,
+        });
+        if (folders.Count > 0 && folders[0].TryGetLocalPath() is { } path) _vm?.ApplyChosenOv(path);
+    }
+
+    private void OnOvFolders(object? sender, RoutedEventArgs e) => OpenSettings("general");
+
+    private async void OnCopySummary(object? sender, RoutedEventArgs e)
+    {
+        if (_vm?.ReportSummaryText() is not { } text || Clipboard is not { } clipboard) return;
+        await clipboard.SetTextAsync(text);
+        _vm.Status = "The report's summary is on the clipboard.";
+    }
+
+    private async void OnReportProblem(object? sender, RoutedEventArgs e)
+    {
+        var path = await SupportZipAsync(null);
+        if (_vm != null) _vm.Status = "Saved for a support request: " + path;
+    }
+
+    private static readonly Dictionary<string, string> TabKeys = new()
+    {
+        ["view.viewer"] = "Preview", ["view.metadata"] = "Metadata", ["view.dcnc"] = "Dcnc", ["view.validation"] = "Checks",
+        ["view.results"] = "Results", ["view.tools"] = "Tools", ["view.playlist"] = "Playlist",
+    };
+
+    /// <summary>A tab, menu or list shortcut from the key map in force.</summary>
+    private void RunShortcut(MainWindowViewModel vm, string? id, KeyEventArgs e)
+    {
+        static void Run(System.Windows.Input.ICommand c, object? p = null) { if (c.CanExecute(p)) c.Execute(p); }
+        if (id == null) return;
+        e.Handled = true;
+        if (TabKeys.TryGetValue(id, out var tab)) { vm.SelectTabCommand.Execute(tab); return; }
+        switch (id)
+        {
+            case "val.run": Run(vm.RunCommand); break;
+            case "val.cancel": Run(vm.CancelCommand); break;
+            case "file.export": if (vm.CanExport) OnExportReport(this, e); break;
+            case "file.savelog": _ = SaveLogAsync(vm); break;
+            case "help.shortcuts": OpenSettings("keyboard"); break;
+            case "res.showall": Run(vm.ShowAllFindingsCommand); break;
+            case "pl.up": Run(vm.MovePlaylistItemUpCommand, vm.SelectedPlaylistItem); break;
+            case "pl.down": Run(vm.MovePlaylistItemDownCommand, vm.SelectedPlaylistItem); break;
+            case "pl.clear": vm.SelectedPlaylistItem = null; break;
+            default: e.Handled = false; break;
+        }
+    }
+
+    private async Task SaveLogAsync(MainWindowViewModel vm)
+    {
+        if (await SavePath("Save the log", vm.SuggestedExportName("log"), ("Run log", "*.log")) is { } path)
+            await vm.ExportLogAsync(path);
+    }
+
+    private void OnToolsPropertyChanged(string? name)
+    {
+        if (_vm is not { } vm) return;
+        if (name is nameof(MainWindowViewModel.ActiveTab) or nameof(MainWindowViewModel.ToolsSection)
+            or nameof(MainWindowViewModel.ProxyAudioLayoutIndex))
+            vm.RefreshProxyEncodeLine();
+        if (name is nameof(MainWindowViewModel.ActiveTab) or nameof(MainWindowViewModel.ToolsSection)
+            or nameof(MainWindowViewModel.ExportSummary) && vm.IsToolsTab && vm.IsToolsExport)
+            UpdateExportOverlap();
+    }
+
+    private void OnExportPresetChosen(object? sender, SelectionChangedEventArgs e)
+    {
+        if (_vm is { } vm && sender is ComboBox { SelectedIndex: >= 0 and var i } && i != vm.ExportPresetIndex)
+            vm.ApplyExportPreset(i);
+    }
+
+    private void OnExportPresetApplied(object? sender, EventArgs e) => UpdateExportOverlap();
+
+    private static BurnInContext ExportContext(MainWindowViewModel vm) =>
+        vm.MakeExportContext(null, vm.ExportRecipe ?? EncodeRecipe.Review);
+
+    /// <summary>The overlap warning the export would give, for every recipient.</summary>
+    private void UpdateExportOverlap()
+    {
+        string note = "";
+        if (_vm is { PictureSize: { } size } vm)
+        {
+            var styles = vm.ExportStyles();
+            note = ExportOverlayLayout.Note(ExportRecipients.Parse(vm.ExportRecipient), r => vm.ExportBurnsWith(styles, r),
+                ExportContext(vm), (int)vm.ExportPreviewFrame(_frame), size.w, size.h);
+        }
+        ExportOverlapText.Text = note;
+        FixOverlapsButton.IsVisible = note.Length > 0;
+    }
+
+    /// <summary>Moves or shrinks overlays until the widest recipient's layout is clean.</summary>
+    private void OnFixOverlaps(object? sender, RoutedEventArgs e)
+    {
+        if (_vm is not { PictureSize: { } size } vm) return;
+        var styles = vm.ExportStyles();
+        var who = ExportOverlayLayout.WidestRecipient(ExportRecipients.Parse(vm.ExportRecipient), r => vm.ExportBurnsWith(styles, r));
+        var fix = ExportOverlayLayout.Resolve(styles, who, (s, r) => vm.ExportBurnsWith(s, r), ExportContext(vm),
+            (int)vm.ExportPreviewFrame(_frame), size.w, size.h);
+        if (fix == null)
+        {
+            vm.Status = "No place or size clears the overlap: turn an overlay off or shorten the watermark.";
+            return;
+        }
+        vm.ApplyOverlayStyles(fix.Styles);
+        vm.RaiseExportPresetApplied();
+        vm.Status = "Overlays: " + string.Join("; ", fix.Changes);
+    }
+
+    internal void OnReportTemplateSave()
+    {
+        if (_vm is not { } vm || _settings == null) return;
+        var name = _settings.TemplateNameBox.Text ?? "";
+        _settings.TemplateStatus.Text = vm.SaveReportTemplate(name, vm.ReportCustomOmit, vm.ReportCoverOn,
+            vm.ReportCoverToName, vm.ReportCoverToCompany, vm.ReportCoverMessage) ?? "Saved the template “" + name.Trim() + "”.";
+        FillTemplates();
+    }
+
+    internal void OnReportTemplateRemove()
+    {
+        if (_vm is not { } vm || _settings?.TemplateBox.SelectedItem is not string name) return;
+        if (vm.RemoveReportTemplate(name)) _settings.TemplateStatus.Text = "Removed the template “" + name + "”.";
+        FillTemplates();
+    }
+
+    private void FillTemplates()
+    {
+        if (_vm is { } vm && _settings != null)
+            _settings.TemplateBox.ItemsSource = vm.ReportTemplatesSet.Templates.Select(t => t.Name).ToList();
     }
 
     // ---------------------------------------------------------------
@@ -747,6 +894,7 @@ public partial class MainWindow : Window, IViewerOps
         _settings.ProducerTargetBox.SelectedIndex = UserPrefs.Get("producer.target", 0);
         _settings.DeckLinkFormatBox.SelectedIndex = UserPrefs.Get("decklink.format", 0);
         FillOvList();
+        FillTemplates();
     }
 
     private sealed record OvFolderRow(int Number, string Path, bool Offline, string Tip);
@@ -822,7 +970,9 @@ public partial class MainWindow : Window, IViewerOps
 
     internal void OnSurroundChanged(ColourField field, RoutedEventArgs e)
     {
-        if (Color.TryParse(field.ColourText, out _)) PreviewSurround.Background = new SolidColorBrush(Color.Parse(field.ColourText));
+        if (!Color.TryParse(field.ColourText, out var colour)) return;
+        UserPrefs.Set("viewer.surround", field.ColourText);
+        PreviewSurround.Background = new SolidColorBrush(colour);
     }
 
     internal void OnSurroundPicked()
@@ -877,6 +1027,7 @@ public partial class MainWindow : Window, IViewerOps
         if (_settings != null) _settings.ProxyDirText.Text = MainWindowViewModel.ResolveProxyDir();
         _vm?.Log("[app-data] proxy folder " + MainWindowViewModel.ResolveProxyDir());
         _vm?.RefreshProxyLibrary();
+        _ = _vm?.RefreshProxyBadgesAsync();
     }
 
     internal void OnProxyDirReveal(object? sender, RoutedEventArgs e) => Reveal(MainWindowViewModel.ResolveProxyDir());
@@ -986,14 +1137,17 @@ public partial class MainWindow : Window, IViewerOps
 
     private void OnKeyDown(object? sender, KeyEventArgs e)
     {
-        if (_vm?.IsPreviewTab != true || e.Source is TextBox) return;
-        switch (SuiteKeys.Match(e, KeyContext.Viewer))
+        if (_vm is not { } vm || e.Source is TextBox) return;
+        var id = SuiteKeys.Match(e, vm.IsPreviewTab ? KeyContext.Viewer : vm.IsResultsTab ? KeyContext.Results
+            : vm.IsPlaylistTab ? KeyContext.Playlist : KeyContext.Global);
+        switch (id)
         {
             case "play.toggle": if (_playing) StopPlayback(); else Play(); e.Handled = true; break;
             case "play.stepBack": StopPlayback(); Seek(_frame - 1); e.Handled = true; break;
             case "play.stepForward": StopPlayback(); Seek(_frame + 1); e.Handled = true; break;
             case "play.start": StopPlayback(); Seek(0); e.Handled = true; break;
         }
+        if (!e.Handled) RunShortcut(vm, id, e);
     }
 
     private void OnSettingsClick(object? sender, RoutedEventArgs e) => OpenSettings("validation");

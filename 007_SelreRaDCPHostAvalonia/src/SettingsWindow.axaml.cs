@@ -91,6 +91,8 @@ public partial class SettingsWindow : Window
     void OnOvDown(object s, RoutedEventArgs e) => _main?.OnOvMove(1);
     void OnOvReveal(object s, RoutedEventArgs e) => _main?.OnOvReveal();
     void OnOvForget(object s, RoutedEventArgs e) => _main?.OnOvForget();
+    void OnTemplateSave(object s, RoutedEventArgs e) => _main?.OnReportTemplateSave();
+    void OnTemplateRemove(object s, RoutedEventArgs e) => _main?.OnReportTemplateRemove();
 
     // Pick the company's own report logo. Capped at 1 MB: a larger file sets a status naming the limit.
     async void OnLogoChoose(object s, RoutedEventArgs e)
