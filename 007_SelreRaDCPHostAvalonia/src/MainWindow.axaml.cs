@@ -774,6 +774,8 @@ public partial class MainWindow : Window, IViewerOps
         if (name is nameof(MainWindowViewModel.ActiveTab) or nameof(MainWindowViewModel.ToolsSection)
             or nameof(MainWindowViewModel.ExportSummary) && vm.IsToolsTab && vm.IsToolsExport)
             UpdateExportOverlap();
+        if (name is nameof(MainWindowViewModel.KdmStatus))
+            KdmCplLine.Text = string.Join("\n", vm.LoadedKdms.Select(k => "CPL " + k.CplId + ": " + k.ContentTitle));
     }
 
     private void OnExportPresetChosen(object? sender, SelectionChangedEventArgs e)
