@@ -31,21 +31,23 @@ public class ReviewStoreTests
     }
 
     [Fact]
-    public void Load_UnreadableFile_GivesABlankReview_AndSaveKeepsTheOldFile()
+    public void Lookup_UnreadableFile_FindsABlankReviewUnderItsKey_AndSaveKeepsTheOldFile()
     {
         var dir = Directory.CreateTempSubdirectory("selrera-review-").FullName;
         try
         {
-            File.WriteAllText(Path.Combine(dir, "bad.json"), "{ not json");
+            var key = ReviewPackageKey.Of(dir, "cpl-1").Key;
+            File.WriteAllText(Path.Combine(dir, key + ".json"), "{ not json");
             var store = new ReviewStore(dir);
 
-            var review = store.Load("bad");
-            Assert.Empty(review.Notes);
-            Assert.Equal("bad.json", store.UnreadableFor("bad"));
+            var look = store.Lookup(dir, "cpl-1", "Test Film");
+            Assert.Equal(ReviewLookupKind.Found, look.Kind);
+            Assert.Empty(look.Review.Notes);
+            Assert.Equal(key + ".json", store.UnreadableFor(look.Review.PackageKey));
 
-            store.Save(review);
-            Assert.Single(Directory.GetFiles(dir, "bad.json.unreadable-*"));
-            Assert.Null(store.UnreadableFor("bad"));
+            store.Save(look.Review);
+            Assert.Single(Directory.GetFiles(dir, key + ".json.unreadable-*"));
+            Assert.Null(store.UnreadableFor(key));
         }
         finally { Directory.Delete(dir, true); }
     }

@@ -66,7 +66,8 @@ public sealed class ReviewStore
     /// <summary>
     /// The review for a package, found by its composition and packing lists. A review filed under
     /// the same ids with another title is offered as <see cref="ReviewLookup.Existing"/> beside a
-    /// blank separate one, unless a separate review was already started for this title.
+    /// blank separate one, unless a separate review was already started for this title. A review
+    /// that would not read is found blank, so its read problem is reported under its own key.
     /// </summary>
     public ReviewLookup Lookup(string folder, string? cplId, string? title)
     {
@@ -77,7 +78,7 @@ public sealed class ReviewStore
         if (!Exists(key))
             return new ReviewLookup(ReviewLookupKind.New, Fill(Load(key), cpl, pkls, title), null);
         var existing = Fill(Load(key), cpl, pkls, null);
-        if (norm.Length == 0 || existing.KnowsTitle(norm))
+        if (norm.Length == 0 || existing.KnowsTitle(norm) || UnreadableFor(key) is not null)
             return new ReviewLookup(ReviewLookupKind.Found, existing, null);
         var separate = new PackageReview { PackageKey = ReviewPackageKey.Variant(key, norm), CplId = cpl, PklIds = pkls, Title = title ?? "" };
         return new ReviewLookup(ReviewLookupKind.TitleMismatch, separate, existing);
