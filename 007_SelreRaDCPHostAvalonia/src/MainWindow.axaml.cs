@@ -940,34 +940,8 @@ public partial class MainWindow : Window, IViewerOps
     {
         var vm = _vm;
         if (vm == null) return Task.CompletedTask;
-        vm.RefreshReviewerFromRoster();
-        var people = SelreRa.Avalonia.Common.ReviewerSheet.Choices(vm.Roster).Where(c => c.Person != null).ToList();
-        var roster = new ComboBox { ItemsSource = people.Select(c => c.Label).ToList(), PlaceholderText = "Choose from the roster", IsVisible = people.Count > 0 };
-        var name = new TextBox { Text = vm.ReviewerName ?? "", Watermark = "Name" };
-        var role = new TextBox { Text = vm.ReviewerRole ?? "", Watermark = "Role" };
-        var company = new TextBox { Text = vm.ReviewerCompany ?? "", Watermark = "Company" };
-        var email = new TextBox { Text = vm.ReviewerEmail ?? "", Watermark = "Email" };
-        var save = new Button { Content = "Save" };
-        var dialog = new Window
-        {
-            Title = purpose == "reviewer" ? "Reviewer" : purpose,
-            Width = 420,
-            SizeToContent = SizeToContent.Height,
-            WindowStartupLocation = WindowStartupLocation.CenterOwner,
-            Content = new StackPanel { Margin = new Thickness(16), Spacing = 8, Children = { roster, name, role, company, email, save } },
-        };
-        roster.SelectionChanged += (_, _) =>
-        {
-            if (roster.SelectedIndex < 0) return;
-            vm.ChooseReviewer(people[roster.SelectedIndex].Person);
-            dialog.Close();
-        };
-        save.Click += (_, _) =>
-        {
-            vm.ApplyReviewer(name.Text ?? "", role.Text ?? "", company.Text ?? "", email.Text ?? "", true);
-            dialog.Close();
-        };
-        return dialog.ShowDialog(owner);
+        return ReviewerRosterActions.OpenAsync(owner, ReviewerRosterActions.HostFor(vm.Person,
+            MainWindowViewModel.ResolveReviewDir(), vm.InMemoryRecordsOf, s => vm.Status = s, () => vm.Status), purpose);
     }
 
     internal void OnBufferFramesChanged(object? sender, SelectionChangedEventArgs e)
