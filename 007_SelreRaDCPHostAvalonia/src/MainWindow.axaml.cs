@@ -167,6 +167,7 @@ public partial class MainWindow : Window, IViewerOps
         _frame = 0;
         _shown = null;
         _shownFrame = -1;
+        PreviewImage.Source = null;
         _blocked = null;
         SetMarks(-1, -1);
         UpdateTransport();
@@ -384,6 +385,7 @@ public partial class MainWindow : Window, IViewerOps
         if (_still is { } still)
             lock (still) still.Dispose();
         _still = null;
+        _decodeSerial++;
         _player?.Dispose();
         _player = null;
     }
