@@ -1384,6 +1384,7 @@ public partial class MainWindow : Window, IViewerOps
             Role = vm.ReviewerRole ?? "",
             Company = vm.ReviewerCompany ?? "",
             Email = vm.ReviewerEmail ?? "",
+            ReviewerId = vm.CurrentReviewerId,
             Meaning = form.Meaning,
             Comment = form.Comment,
         });
