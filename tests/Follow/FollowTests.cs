@@ -46,9 +46,7 @@ public sealed class FollowTests : IDisposable
         using (var ff = Process.Start("ffmpeg", $"-v error -y -f lavfi -i color=0x00ff00:s=64x64:r=24 -t 1 -c:v mpeg4 -q:v 2 \"{proxy}\""))
             await ff.WaitForExitAsync();
         // As beside the app: the ffmpeg stand-in, and ffprobe next to it.
-        var root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "SelreRa.sln"))) root = Path.GetDirectoryName(root.TrimEnd('/'))!;
-        File.CreateSymbolicLink(Path.Combine(_dir, "ffmpeg"), Path.Combine(root, "stubs", "ffmpeg", "ffmpeg"));
+        File.CreateSymbolicLink(Path.Combine(_dir, "ffmpeg"), Path.Combine(CommonTestData.Repo, "stubs", "ffmpeg", "ffmpeg"));
         File.CreateSymbolicLink(Path.Combine(_dir, "ffprobe"), "/usr/bin/ffprobe");
         var vm = new MainWindowViewModel
         {

@@ -21,19 +21,14 @@ namespace SelreRa.Tests.Host;
 public sealed class ReportCoverAndTabKeyTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("selrera-cover-keys-").FullName;
-    private readonly string? _pythonPath = Environment.GetEnvironmentVariable("PYTHONPATH");
 
     public ReportCoverAndTabKeyTests()
     {
         CommonTestData.Use();
-        var root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "SelreRa.sln"))) root = Path.GetDirectoryName(root.TrimEnd('/'))!;
-        Environment.SetEnvironmentVariable("PYTHONPATH", Path.Combine(root, "stubs", "clairmeta"));
     }
 
     public void Dispose()
     {
-        Environment.SetEnvironmentVariable("PYTHONPATH", _pythonPath);
         try { Directory.Delete(_dir, true); } catch (IOException) { }
     }
 

@@ -4,6 +4,7 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
 using SelreRa.DCP.Host.Avalonia;
 using SelreRa.Tests.Checker;
+using SelreRa.Tests.Common;
 using Xunit;
 
 namespace SelreRa.Tests.Job10;
@@ -12,21 +13,16 @@ namespace SelreRa.Tests.Job10;
 public sealed class ValidateAndExportTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("selrera-job10-").FullName;
-    private readonly string? _pythonPath = Environment.GetEnvironmentVariable("PYTHONPATH");
     private readonly string? _enforce = Environment.GetEnvironmentVariable("RALDENIX_ENFORCE_LICENSE");
 
     public ValidateAndExportTests()
     {
-        // From source, the clairmeta stand-in is found through PYTHONPATH.
-        var root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "SelreRa.sln"))) root = Path.GetDirectoryName(root.TrimEnd('/'))!;
-        Environment.SetEnvironmentVariable("PYTHONPATH", Path.Combine(root, "stubs", "clairmeta"));
+        CommonTestData.Use();
         Environment.SetEnvironmentVariable("RALDENIX_ENFORCE_LICENSE", null);
     }
 
     public void Dispose()
     {
-        Environment.SetEnvironmentVariable("PYTHONPATH", _pythonPath);
         Environment.SetEnvironmentVariable("RALDENIX_ENFORCE_LICENSE", _enforce);
         try { Directory.Delete(_dir, true); } catch (IOException) { }
     }

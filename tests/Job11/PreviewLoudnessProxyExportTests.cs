@@ -8,6 +8,7 @@ using SelreRa.Avalonia.Common;
 using SelreRa.Avalonia.Common.Shell;
 using SelreRa.DCP.Host.Avalonia;
 using SelreRa.Tests.Checker;
+using SelreRa.Tests.Common;
 using Xunit;
 
 namespace SelreRa.Tests.Job11;
@@ -38,13 +39,11 @@ public sealed class PreviewLoudnessProxyExportTests : IDisposable
             "-f lavfi -i color=black:s=64x64:r=24 -f lavfi -i sine=frequency=1000:sample_rate=48000 " +
             "-filter_complex \"[1:a]pan=5.1|c0=c0[a]\" -map 0:v -map \"[a]\" -t 1 -c:v libopenjpeg -format j2k -c:a pcm_s24le -f mxf");
         // As the program starts it: the ffmpeg stand-in, the default recipe, 5.1 sound.
-        var root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "SelreRa.sln"))) root = Path.GetDirectoryName(root.TrimEnd('/'))!;
         var vm = new MainWindowViewModel
         {
             MxfReaderFactory = NativeJp2kReader.Open,
             PcmReaderFactory = NativePcmReader.Open,
-            ProxyFFmpegPath = Path.Combine(root, "stubs", "ffmpeg", "ffmpeg"),
+            ProxyFFmpegPath = Path.Combine(CommonTestData.Repo, "stubs", "ffmpeg", "ffmpeg"),
         };
         vm.SourcePath = dcp;
         vm.ProxyRecipe = EncodeRecipe.Review;

@@ -141,47 +141,39 @@ public sealed class KdmJobTests : IDisposable
     [AvaloniaFact]
     public async Task An_open_encrypted_package_matches_the_KDMs_keys_and_its_sound_is_measured_once_loaded()
     {
-        var root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "SelreRa.sln"))) root = Path.GetDirectoryName(root.TrimEnd('/'))!;
-        var pythonPath = Environment.GetEnvironmentVariable("PYTHONPATH");
-        Environment.SetEnvironmentVariable("PYTHONPATH", Path.Combine(root, "stubs", "clairmeta"));
-        try
+        var vm = ProgramKdmSection();
+        var dcp = await MiniDcp.WriteAsync(Path.Combine(_dir, "dcp"));
+        var picture = NewKey("MDIK", Now.AddDays(-1), Now.AddDays(30));
+        var sound = NewKey("MDAK", Now.AddDays(-1), Now.AddDays(30));
+        var other = NewKey("MDSK", Now.AddDays(-1), Now.AddDays(30));
+        var cpl = Path.Combine(dcp, "cpl.xml");
+        foreach (var (file, key, track) in new[] { ("pic.mxf", picture, "MainPicture"), ("snd.mxf", sound, "MainSound") })
         {
-            var vm = ProgramKdmSection();
-            var dcp = await MiniDcp.WriteAsync(Path.Combine(_dir, "dcp"));
-            var picture = NewKey("MDIK", Now.AddDays(-1), Now.AddDays(30));
-            var sound = NewKey("MDAK", Now.AddDays(-1), Now.AddDays(30));
-            var other = NewKey("MDSK", Now.AddDays(-1), Now.AddDays(30));
-            var cpl = Path.Combine(dcp, "cpl.xml");
-            foreach (var (file, key, track) in new[] { ("pic.mxf", picture, "MainPicture"), ("snd.mxf", sound, "MainSound") })
-            {
-                var mxf = Path.Combine(dcp, file);
-                MxfEncryptor.Encrypt(mxf, mxf + ".enc", key.Aes, key.Id);
-                File.Move(mxf + ".enc", mxf, true);
-                File.WriteAllText(cpl, File.ReadAllText(cpl).Replace($"</{track}>", $"<KeyId>urn:uuid:{key.Id}</KeyId></{track}>"));
-            }
-            var cplId = Guid.Parse(System.Text.RegularExpressions.Regex.Match(File.ReadAllText(cpl), "<Id>urn:uuid:([^<]+)</Id>").Groups[1].Value);
-
-            vm.SourcePath = dcp;
-            await vm.RunCommand.ExecuteAsync(null);
-            for (int i = 0; i < 100 && !vm.HasEssence; i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(50); }
-            vm.SelectTabCommand.Execute("Kdm");
-            Assert.StartsWith("Encrypted package needs 2 keys; 0 held.", vm.KdmPackageStatus);
-            await vm.AnalyzeAudioCommand.ExecuteAsync(null);
-            Assert.Null(vm.AudioAnalysis);
-            Assert.EndsWith("the essence is encrypted and no key is set", vm.AudioAnalysisStatus);
-
-            vm.LoadKdm(KdmMaker.Write(Path.Combine(_dir, "kdm.xml"), DevicePublicKey(vm), vm.DeviceCertSubject,
-                cplId, Now.AddDays(-1), Now.AddDays(30), picture, sound, other));
-
-            Assert.Equal(new[] { true, true, false }, vm.KdmKeyRows.Select(r => r.MatchesOpenPackage));
-            Assert.Equal("Encrypted package: all 2 content keys held — essence decodes on playback.", vm.KdmPackageStatus);
-            Assert.Empty(vm.MissingKeyRows);
-            await vm.AnalyzeAudioCommand.ExecuteAsync(null);
-            Assert.NotNull(vm.AudioAnalysis);
-            Assert.InRange(vm.AudioAnalysis!.TruePeakDbtp, -19.0, -17.0);
+            var mxf = Path.Combine(dcp, file);
+            MxfEncryptor.Encrypt(mxf, mxf + ".enc", key.Aes, key.Id);
+            File.Move(mxf + ".enc", mxf, true);
+            File.WriteAllText(cpl, File.ReadAllText(cpl).Replace($"</{track}>", $"<KeyId>urn:uuid:{key.Id}</KeyId></{track}>"));
         }
-        finally { Environment.SetEnvironmentVariable("PYTHONPATH", pythonPath); }
+        var cplId = Guid.Parse(System.Text.RegularExpressions.Regex.Match(File.ReadAllText(cpl), "<Id>urn:uuid:([^<]+)</Id>").Groups[1].Value);
+
+        vm.SourcePath = dcp;
+        await vm.RunCommand.ExecuteAsync(null);
+        for (int i = 0; i < 100 && !vm.HasEssence; i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(50); }
+        vm.SelectTabCommand.Execute("Kdm");
+        Assert.StartsWith("Encrypted package needs 2 keys; 0 held.", vm.KdmPackageStatus);
+        await vm.AnalyzeAudioCommand.ExecuteAsync(null);
+        Assert.Null(vm.AudioAnalysis);
+        Assert.EndsWith("the essence is encrypted and no key is set", vm.AudioAnalysisStatus);
+
+        vm.LoadKdm(KdmMaker.Write(Path.Combine(_dir, "kdm.xml"), DevicePublicKey(vm), vm.DeviceCertSubject,
+            cplId, Now.AddDays(-1), Now.AddDays(30), picture, sound, other));
+
+        Assert.Equal(new[] { true, true, false }, vm.KdmKeyRows.Select(r => r.MatchesOpenPackage));
+        Assert.Equal("Encrypted package: all 2 content keys held — essence decodes on playback.", vm.KdmPackageStatus);
+        Assert.Empty(vm.MissingKeyRows);
+        await vm.AnalyzeAudioCommand.ExecuteAsync(null);
+        Assert.NotNull(vm.AudioAnalysis);
+        Assert.InRange(vm.AudioAnalysis!.TruePeakDbtp, -19.0, -17.0);
     }
 
     [AvaloniaFact]

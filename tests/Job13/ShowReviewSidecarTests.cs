@@ -15,19 +15,14 @@ namespace SelreRa.Tests.Job13;
 public sealed class ShowReviewSidecarTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("selrera-job13-").FullName;
-    private readonly string? _pythonPath = Environment.GetEnvironmentVariable("PYTHONPATH");
 
     public ShowReviewSidecarTests()
     {
         CommonTestData.Use();
-        var root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "SelreRa.sln"))) root = Path.GetDirectoryName(root.TrimEnd('/'))!;
-        Environment.SetEnvironmentVariable("PYTHONPATH", Path.Combine(root, "stubs", "clairmeta"));
     }
 
     public void Dispose()
     {
-        Environment.SetEnvironmentVariable("PYTHONPATH", _pythonPath);
         try { Directory.Delete(_dir, true); } catch (IOException) { }
     }
 
