@@ -142,32 +142,9 @@ class CheckReport(object):
 
 
 class DCPChecker(object):
-    ORDER = [words[0] + word for words in (line.split() for line in """
-        check_dcp_ empty_dir foreign_files hidden_files multiple_am_or_vol signed
-        check_link_ov_ asset
-        check_vol_ name xml
-        check_am_ empty_text_fields name volume_count xml
-        check_assets_am_ offset path size uuid volindex_one
-        check_pkl_ empty_text_fields issuedate xml
-        check_assets_pkl_ hash referenced_by_assetamp size
-        check_cpl_ contenttitle_annotationtext_match contenttitle_pklannotationtext_match empty_text_fields
-        check_cpl_ id_rfc4122 issuedate reel_coherence reel_duration reel_duration_picture_aux
-        check_cpl_ reel_duration_picture_sound reel_duration_picture_subtitles reels_cut
-        check_cpl_ reels_timed_text_coherence referenced_by_pkl xml
-        check_assets_cpl_ cut filename_uuid hash labels labels_schema metadata missing_from_multi_cpl uuid
-        check_dcnc_ compliance field_aspect_ratio field_claim_aspectratio field_claim_audio
-        check_dcnc_ field_claim_caption field_claim_dimension field_claim_dolbyvision field_claim_eclaircolor
-        check_dcnc_ field_claim_framerate field_claim_immersive_sound field_claim_packagetype
-        check_dcnc_ field_claim_resolution field_claim_standard field_claim_subtitle field_date field_dimension
-        check_dcnc_ field_package_type field_redband
-        check_picture_cpl_ archival_framerate avg_bitrate editrate_framerate encoding framerate
-        check_picture_cpl_ hfr_framerate max_bitrate resolution
-        check_sound_cpl_ blockalign channel_assignments channels channels_odd format quantization sampling
-        """.strip().splitlines()) for word in words[1:]]
-
     @classmethod
     def list_checks(cls):
-        return list(cls.ORDER)
+        return [name for name in vars(cls) if name.startswith("check_")]
 
     def __init__(self, dcp, profile, ov_path=None, hash_callback=None, check_callback=None):
         self.dcp = dcp
@@ -180,7 +157,7 @@ class DCPChecker(object):
 
     def check(self):
         checks = []
-        for name in self.ORDER:
+        for name in self.list_checks():
             execution = CheckExecution(name, (getattr(self, name).__doc__ or "").strip())
             checks.append(execution)
             if name in self.profile.get("bypass", []):
