@@ -739,26 +739,32 @@ public partial class MainWindow : Window, IViewerOps
         ["view.results"] = "Results", ["view.tools"] = "Tools", ["view.playlist"] = "Playlist",
     };
 
-    /// <summary>A tab, menu or list shortcut from the key map in force.</summary>
-    private void RunShortcut(MainWindowViewModel vm, string? id, KeyEventArgs e)
+    /// <summary>
+    /// A command of the program's list (DcpShortcuts), from its key in the key map in force or from its menu item.
+    /// False when this window has nothing to run for it.
+    /// </summary>
+    internal bool RunCommand(MainWindowViewModel vm, string id)
     {
         static void Run(System.Windows.Input.ICommand c, object? p = null) { if (c.CanExecute(p)) c.Execute(p); }
-        if (id == null) return;
-        e.Handled = true;
-        if (TabKeys.TryGetValue(id, out var tab)) { vm.SelectTabCommand.Execute(tab); return; }
+        if (TabKeys.TryGetValue(id, out var tab)) { vm.SelectTabCommand.Execute(tab); return true; }
         switch (id)
         {
+            case "play.toggle": if (_playing) StopPlayback(); else Play(); break;
+            case "play.stepBack": StopPlayback(); Seek(_frame - 1); break;
+            case "play.stepForward": StopPlayback(); Seek(_frame + 1); break;
+            case "play.start": StopPlayback(); Seek(0); break;
             case "val.run": Run(vm.RunCommand); break;
             case "val.cancel": Run(vm.CancelCommand); break;
-            case "file.export": if (vm.CanExport) OnExportReport(this, e); break;
+            case "file.export": if (vm.CanExport) OnExportReport(this, new RoutedEventArgs()); break;
             case "file.savelog": _ = SaveLogAsync(vm); break;
             case "help.shortcuts": OpenSettings("keyboard"); break;
             case "res.showall": Run(vm.ShowAllFindingsCommand); break;
             case "pl.up": Run(vm.MovePlaylistItemUpCommand, vm.SelectedPlaylistItem); break;
             case "pl.down": Run(vm.MovePlaylistItemDownCommand, vm.SelectedPlaylistItem); break;
             case "pl.clear": vm.SelectedPlaylistItem = null; break;
-            default: e.Handled = false; break;
+            default: return false;
         }
+        return true;
     }
 
     private async Task SaveLogAsync(MainWindowViewModel vm)
@@ -1149,14 +1155,7 @@ public partial class MainWindow : Window, IViewerOps
         if (_vm is not { } vm || e.Source is TextBox) return;
         var id = SuiteKeys.Match(e, vm.IsPreviewTab ? KeyContext.Viewer : vm.IsResultsTab ? KeyContext.Results
             : vm.IsPlaylistTab ? KeyContext.Playlist : KeyContext.Global);
-        switch (id)
-        {
-            case "play.toggle": if (_playing) StopPlayback(); else Play(); e.Handled = true; break;
-            case "play.stepBack": StopPlayback(); Seek(_frame - 1); e.Handled = true; break;
-            case "play.stepForward": StopPlayback(); Seek(_frame + 1); e.Handled = true; break;
-            case "play.start": StopPlayback(); Seek(0); e.Handled = true; break;
-        }
-        if (!e.Handled) RunShortcut(vm, id, e);
+        if (id != null) e.Handled = RunCommand(vm, id);
     }
 
     private void OnSettingsClick(object? sender, RoutedEventArgs e) => OpenSettings("validation");
