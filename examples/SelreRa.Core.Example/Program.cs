@@ -14,27 +14,36 @@ using SelreRa.Core.Reports;
 var licence = new LicenseRuntime(new LicenseProduct("SelreRa DCP", "<keygen-product-id>", true, true, true));
 LicenseSecret.Provider = () => licence.TryGetCoreSecret(out var secret) ? secret : null;
 
-switch (args)
+try
 {
-    case ["qc", var clip, var report] when report.EndsWith(".html") || report.EndsWith(".json"):
-        await Qc(clip, report);
-        return 0;
-    case ["conform", var render, .. var sources] when sources.Length > 0:
-        await Conform(render, sources);
-        return 0;
-    case ["library", var folder]:
-        Library(Path.GetFullPath(folder).TrimEnd('/'));
-        return 0;
-    case ["prep", var clip, var outDir]:
-        return await Prep(clip, outDir);
-    default:
-        Console.Error.WriteLine("""
-            usage: SelreRa.Core.Example qc CLIP REPORT.html|REPORT.json
-                   SelreRa.Core.Example conform RENDER SOURCE...
-                   SelreRa.Core.Example library FOLDER
-                   SelreRa.Core.Example prep CLIP OUTDIR
-            """);
-        return 2;
+    switch (args)
+    {
+        case ["qc", var clip, var report] when report.EndsWith(".html") || report.EndsWith(".json"):
+            await Qc(clip, report);
+            return 0;
+        case ["conform", var render, .. var sources] when sources.Length > 0:
+            await Conform(render, sources);
+            return 0;
+        case ["library", var folder]:
+            Library(Path.GetFullPath(folder).TrimEnd('/'));
+            return 0;
+        case ["prep", var clip, var outDir]:
+            return await Prep(clip, outDir);
+        default:
+            Console.Error.WriteLine("""
+                usage: SelreRa.Core.Example qc CLIP REPORT.html|REPORT.json
+                       SelreRa.Core.Example conform RENDER SOURCE...
+                       SelreRa.Core.Example library FOLDER
+                       SelreRa.Core.Example prep CLIP OUTDIR
+                """);
+            return 2;
+    }
+}
+// A clip that ffprobe can't read, or a report that can't be written, is Core's message, not a stack trace.
+catch (Exception e) when (e is InvalidOperationException or IOException or UnauthorizedAccessException or LicenseRequiredException)
+{
+    Console.Error.WriteLine(e.Message);
+    return 1;
 }
 
 static async Task Qc(string clip, string reportPath)
@@ -47,10 +56,11 @@ static async Task Qc(string clip, string reportPath)
     };
     var options = AnalysisOptions.Default with { BlackFrameEnabled = true, ClassificationEnabled = false };
     var report = await new ParallelQcRunner(null!).RunAsync(() => new ClipFrames(info, ffmpeg), options, workerCount: 1);
-    File.WriteAllText(reportPath, reportPath.EndsWith(".json") ? ReportExporter.ToJson(report) : ReportExporter.ToHtml(report));
     foreach (var e in report.Events)
         Console.WriteLine($"{e.CheckId}: frames {e.StartFrame}-{e.EndFrame}");
-    Console.WriteLine($"{report.Events.Count} finding(s); report written to {reportPath}");
+    Console.WriteLine($"{report.Events.Count} finding(s)");
+    File.WriteAllText(reportPath, reportPath.EndsWith(".json") ? ReportExporter.ToJson(report) : ReportExporter.ToHtml(report));
+    Console.WriteLine($"report written to {reportPath}");
 }
 
 static async Task Conform(string render, string[] sources)
