@@ -70,6 +70,8 @@ static async Task Conform(string render, string[] sources)
         Console.WriteLine(shot.Options is [var best, ..]
             ? $"render {shot.RenderStart}-{shot.RenderEnd}: {best.SourceId} from frame {best.SourceStartFrame} (offset {best.SourceStartFrame - shot.RenderStart})"
             : $"render {shot.RenderStart}-{shot.RenderEnd}: no source");
+    foreach (var gap in result.Plan.Gaps)
+        Console.WriteLine($"render {gap.RenderStart}-{gap.RenderEnd}: gap, no source matches its {gap.Frames} frame(s)");
     foreach (var (path, reason) in result.Skipped)
         Console.WriteLine($"skipped {path}: {reason}");
 }
