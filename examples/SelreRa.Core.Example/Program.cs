@@ -25,8 +25,7 @@ try
             await Conform(render, sources);
             return 0;
         case ["library", var folder]:
-            Library(Path.GetFullPath(folder).TrimEnd('/'));
-            return 0;
+            return Library(Path.GetFullPath(folder).TrimEnd('/'));
         case ["prep", var clip, var outDir]:
             return await Prep(clip, outDir);
         default:
@@ -76,7 +75,7 @@ static async Task Conform(string render, string[] sources)
         Console.WriteLine($"skipped {path}: {reason}");
 }
 
-static void Library(string folder)
+static int Library(string folder)
 {
     var saved = folder + ".walk.json";
     var walk = LibraryWalker.Walk(folder, "", new WalkOptions(), CancellationToken.None);
@@ -95,10 +94,18 @@ static void Library(string folder)
             else if (a.Kind is ReconcileKind.Moved) Console.WriteLine($"moved {a.Known!.RelPath} -> {a.Found!.RelPath}");
             else if (a.Kind is ReconcileKind.Missing) Console.WriteLine($"gone {a.Known!.RelPath}");
     }
+    foreach (var error in walk.ErrorPaths ?? [])
+        Console.Error.WriteLine($"{folder}/{error}");
+    if (!walk.Completed)
+    {
+        Console.WriteLine($"{walk.Files.Count} file(s) walked; the walk did not complete, so it is not saved");
+        return 1;
+    }
     long id = 0;
     File.WriteAllText(saved, JsonSerializer.Serialize(walk.Files.Select(f =>
         new KnownFile(++id, f.RelPath, f.SizeBytes, f.MtimeNs, f.FsFileId, Hash(f).Sampled, true))));
     Console.WriteLine($"{walk.Files.Count} file(s) walked; the walk is saved in {saved}");
+    return 0;
 }
 
 static async Task<int> Prep(string clip, string outDir)
