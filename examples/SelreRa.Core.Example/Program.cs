@@ -14,27 +14,35 @@ using SelreRa.Core.Reports;
 var licence = new LicenseRuntime(new LicenseProduct("SelreRa DCP", "<keygen-product-id>", true, true, true));
 LicenseSecret.Provider = () => licence.TryGetCoreSecret(out var secret) ? secret : null;
 
-switch (args)
+try
 {
-    case ["qc", var clip, var report] when report.EndsWith(".html") || report.EndsWith(".json"):
-        await Qc(clip, report);
-        return 0;
-    case ["conform", var render, .. var sources] when sources.Length > 0:
-        await Conform(render, sources);
-        return 0;
-    case ["library", var folder]:
-        Library(Path.GetFullPath(folder).TrimEnd('/'));
-        return 0;
-    case ["prep", var clip, var outDir]:
-        return await Prep(clip, outDir);
-    default:
-        Console.Error.WriteLine("""
-            usage: SelreRa.Core.Example qc CLIP REPORT.html|REPORT.json
-                   SelreRa.Core.Example conform RENDER SOURCE...
-                   SelreRa.Core.Example library FOLDER
-                   SelreRa.Core.Example prep CLIP OUTDIR
-            """);
-        return 2;
+    switch (args)
+    {
+        case ["qc", var clip, var report] when report.EndsWith(".html") || report.EndsWith(".json"):
+            await Qc(clip, report);
+            return 0;
+        case ["conform", var render, .. var sources] when sources.Length > 0:
+            await Conform(render, sources);
+            return 0;
+        case ["library", var folder]:
+            return Library(Path.GetFullPath(folder).TrimEnd('/'));
+        case ["prep", var clip, var outDir]:
+            return await Prep(clip, outDir);
+        default:
+            Console.Error.WriteLine("""
+                usage: SelreRa.Core.Example qc CLIP REPORT.html|REPORT.json
+                       SelreRa.Core.Example conform RENDER SOURCE...
+                       SelreRa.Core.Example library FOLDER
+                       SelreRa.Core.Example prep CLIP OUTDIR
+                """);
+            return 2;
+    }
+}
+// A clip that ffprobe can't read, or a report that can't be written, is Core's message, not a stack trace.
+catch (Exception e) when (e is InvalidOperationException or IOException or UnauthorizedAccessException or LicenseRequiredException)
+{
+    Console.Error.WriteLine(e.Message);
+    return 1;
 }
 
 static async Task Qc(string clip, string reportPath)
@@ -47,10 +55,11 @@ static async Task Qc(string clip, string reportPath)
     };
     var options = AnalysisOptions.Default with { BlackFrameEnabled = true, ClassificationEnabled = false };
     var report = await new ParallelQcRunner(null!).RunAsync(() => new ClipFrames(info, ffmpeg), options, workerCount: 1);
-    File.WriteAllText(reportPath, reportPath.EndsWith(".json") ? ReportExporter.ToJson(report) : ReportExporter.ToHtml(report));
     foreach (var e in report.Events)
         Console.WriteLine($"{e.CheckId}: frames {e.StartFrame}-{e.EndFrame}");
-    Console.WriteLine($"{report.Events.Count} finding(s); report written to {reportPath}");
+    Console.WriteLine($"{report.Events.Count} finding(s)");
+    File.WriteAllText(reportPath, reportPath.EndsWith(".json") ? ReportExporter.ToJson(report) : ReportExporter.ToHtml(report));
+    Console.WriteLine($"report written to {reportPath}");
 }
 
 static async Task Conform(string render, string[] sources)
@@ -60,11 +69,13 @@ static async Task Conform(string render, string[] sources)
         Console.WriteLine(shot.Options is [var best, ..]
             ? $"render {shot.RenderStart}-{shot.RenderEnd}: {best.SourceId} from frame {best.SourceStartFrame} (offset {best.SourceStartFrame - shot.RenderStart})"
             : $"render {shot.RenderStart}-{shot.RenderEnd}: no source");
+    foreach (var gap in result.Plan.Gaps)
+        Console.WriteLine($"render {gap.RenderStart}-{gap.RenderEnd}: gap, no source matches its {gap.Frames} frame(s)");
     foreach (var (path, reason) in result.Skipped)
         Console.WriteLine($"skipped {path}: {reason}");
 }
 
-static void Library(string folder)
+static int Library(string folder)
 {
     var saved = folder + ".walk.json";
     var walk = LibraryWalker.Walk(folder, "", new WalkOptions(), CancellationToken.None);
@@ -83,10 +94,18 @@ static void Library(string folder)
             else if (a.Kind is ReconcileKind.Moved) Console.WriteLine($"moved {a.Known!.RelPath} -> {a.Found!.RelPath}");
             else if (a.Kind is ReconcileKind.Missing) Console.WriteLine($"gone {a.Known!.RelPath}");
     }
+    foreach (var error in walk.ErrorPaths ?? [])
+        Console.Error.WriteLine($"{folder}/{error}");
+    if (!walk.Completed)
+    {
+        Console.WriteLine($"{walk.Files.Count} file(s) walked; the walk did not complete, so it is not saved");
+        return 1;
+    }
     long id = 0;
     File.WriteAllText(saved, JsonSerializer.Serialize(walk.Files.Select(f =>
         new KnownFile(++id, f.RelPath, f.SizeBytes, f.MtimeNs, f.FsFileId, Hash(f).Sampled, true))));
     Console.WriteLine($"{walk.Files.Count} file(s) walked; the walk is saved in {saved}");
+    return 0;
 }
 
 static async Task<int> Prep(string clip, string outDir)
