@@ -28,19 +28,20 @@ public enum RunOutcome
 /// <summary>What one check (one dot of the run monitor, one segment of a progress row) stands at.</summary>
 public enum RunPipState
 {
-    Off,
-    Waiting,
     Pending,
     Running,
     Skipped,
-    Done,
     Clean,
     Info,
     Findings,
-    Problems,
-    Warning,
-    Error,
     Errors,
+    // The host's and the QC panel's names for the same states, so the monitor draws every dot they give it.
+    Waiting = Pending,
+    Off = Skipped,
+    Done = Clean,
+    Warning = Findings,
+    Problems = Findings,
+    Error = Errors,
 }
 
 /// <summary>The glyph beside an outcome: none, a check, a caution or a cross.</summary>
