@@ -78,6 +78,7 @@ public partial class MainWindow : Window, IViewerOps
         Bar<Button>("ToEndBtn").Click += (_, _) => Seek(TotalFrames - 1);
         Transport.TimecodeDragged += f => Seek(f);
         WireTransport();
+        WireEditors();
         PreviewImage.SizeChanged += (_, _) => UpdateSubtitle(_frame);
         KeyDown += OnKeyDown;
         Closed += (_, _) => OnClosedCleanup();
