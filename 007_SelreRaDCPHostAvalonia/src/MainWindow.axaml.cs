@@ -754,6 +754,9 @@ public partial class MainWindow : Window, IViewerOps
             case "play.stepBack": StopPlayback(); Seek(_frame - 1); break;
             case "play.stepForward": StopPlayback(); Seek(_frame + 1); break;
             case "play.start": StopPlayback(); Seek(0); break;
+            case "review.confirm": JudgeFocused(SelreRa.Core.Review.FindingStatus.Confirmed); break;
+            case "review.waive": JudgeFocused(SelreRa.Core.Review.FindingStatus.Waived); break;
+            case "review.falsePositive": JudgeFocused(SelreRa.Core.Review.FindingStatus.FalsePositive); break;
             case "val.run": Run(vm.RunCommand); break;
             case "val.cancel": Run(vm.CancelCommand); break;
             case "file.export": if (vm.CanExport) OnExportReport(this, new RoutedEventArgs()); break;
@@ -1351,29 +1354,7 @@ public partial class MainWindow : Window, IViewerOps
         }
     }
 
-    private async void OnFindingReview(object? sender, RoutedEventArgs e)
-    {
-        if (_vm is not { } vm || sender is not Button { Tag: string tag, DataContext: DcpFindingRow row }) return;
-        if (!Enum.TryParse<SelreRa.Core.Review.FindingStatus>(tag, out var status)) return;
-        var reason = "";
-        if (status != SelreRa.Core.Review.FindingStatus.Unreviewed
-            && (reason = await AskTextAsync(SelreRa.Core.Review.PackageReview.Label(status), row.CheckName + ": " + row.Description, "Reason")) == null) return;
-        if (!vm.SetFindingReview(row, status, reason))
-            vm.Status = reason.Length == 0 && status != SelreRa.Core.Review.FindingStatus.Unreviewed
-                ? "The judgment was not saved: it needs a reason."
-                : "The judgment was not recorded: run a validation on this package first.";
-    }
-
     private void OnReviewerClick(object? sender, RoutedEventArgs e) => _ = OpenReviewerSheetAsync("reviewer", this);
-
-    private void OnReviewerVerdict(object? sender, RoutedEventArgs e)
-    {
-        if (_vm is not { } vm || sender is not Button { Tag: string tag }) return;
-        if (!Enum.TryParse<SelreRa.Core.Review.ReviewerDisposition>(tag, out var d)) return;
-        var text = VerdictReasonBox.Text?.Trim() ?? "";
-        var why = vm.SetReviewerVerdict(d, text.Length > 0 ? SelreRa.Core.Review.VerdictReason.Other : SelreRa.Core.Review.VerdictReason.None, text);
-        if (why != null) vm.Status = why;
-    }
 
     private async void OnSignOff(object? sender, RoutedEventArgs e)
     {

@@ -1,9 +1,14 @@
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Controls.Primitives;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using SelreRa.Avalonia.Common.Shell;
 using SelreRa.Core.Review;
 using SelreRa.DCP.Host.Avalonia;
 using SelreRa.Tests.Checker;
@@ -154,7 +159,7 @@ public sealed class ShowReviewSidecarTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task A_finding_judged_from_the_window_asks_for_its_reason_and_is_refused_without_one()
+    public async Task C_on_a_finding_opens_the_judgment_editor_with_confirm_chosen_and_it_saves_only_with_a_reason()
     {
         var dcp = MiniDcp.CopyWithAlteredHash(await MiniDcp.WriteAsync(Path.Combine(_dir, "good")), Path.Combine(_dir, "dcp"));
         var window = ProgramWindow();
@@ -163,17 +168,22 @@ public sealed class ShowReviewSidecarTests : IDisposable
         await Until(() => vm.RunCommand.CanExecute(null), "Run can be pressed");
         vm.RunCommand.Execute(null);
         await Until(() => vm.CanSignOff && !vm.IsBusy, "the validation runs: " + vm.Status, 120);
+        vm.ApplyReviewer("Ada Reviewer", "", "", "", false);
         vm.SelectTabCommand.Execute("Results");
-        Button Confirm() => window.GetVisualDescendants().OfType<Button>()
-            .First(b => b.Tag as string == "Confirmed" && b.DataContext is DcpFindingRow { CheckName: "check_assets_pkl_hash" });
-        await Until(() => window.GetVisualDescendants().OfType<Button>().Any(b => b.Tag as string == "Confirmed"), "the finding shows");
+        Border? Finding() => window.GetVisualDescendants().OfType<Border>()
+            .FirstOrDefault(b => b.Classes.Contains("finding") && b.DataContext is DcpFindingRow { CheckName: "check_assets_pkl_hash" });
+        await Until(() => Finding() != null, "the finding shows");
+        Finding()!.Focus();
 
-        await AnswerSheet(window, Confirm(), "");
-        Assert.Equal("The judgment was not saved: it needs a reason.", vm.Status);
-        Assert.Empty(vm.CurrentReview!.Findings);
+        window.KeyPress(Key.C, RawInputModifiers.None, PhysicalKey.C, "c");
+        var editor = Assert.IsType<JudgementEditor>(window.FindControl<Popup>("EditorPopup")!.Child);
+        Button Part(string content) => editor.GetLogicalDescendants().OfType<Button>().Single(b => Equals(b.Content, content));
+        Assert.True(((ToggleButton)Part("Confirm")).IsChecked);
+        Assert.False(Part("Save judgment").IsEnabled);
 
-        await AnswerSheet(window, Confirm(), "the PKL hash is wrong");
-        var judged = Assert.Single(vm.CurrentReview.Findings);
+        editor.GetLogicalDescendants().OfType<TextBox>().Single().Text = "the PKL hash is wrong";
+        Part("Save judgment").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var judged = Assert.Single(vm.CurrentReview!.Findings);
         Assert.Equal((FindingStatus.Confirmed, "the PKL hash is wrong"), (judged.Status, judged.Reason));
     }
 
