@@ -5,6 +5,7 @@ using Avalonia.Interactivity;
 using Avalonia.Threading;
 using SelreRa.Avalonia.Common;
 using SelreRa.Avalonia.Common.Shell;
+using SelreRa.Avalonia.Common.Video;
 using SelreRa.Core.Review;
 
 namespace SelreRa.DCP.Host.Avalonia;
@@ -18,15 +19,39 @@ public partial class MainWindow
 {
     private MainWindowViewModel? _editorsVm;
 
+    /// <summary>The frame a note is being made at (-1 while none is) and the pin clicked on the picture for it.</summary>
+    private long _noteFrame = -1;
+    private (double X, double Y)? _notePin;
+
     private void WireEditors()
     {
         DataContextChanged += (_, _) =>
         {
-            if (_editorsVm is { } old) old.PropertyChanged -= OnEditorsVmChanged;
+            if (_editorsVm is { } old)
+            {
+                old.PropertyChanged -= OnEditorsVmChanged;
+                old.ReviewNotesChanged -= ShowPins;
+            }
             _editorsVm = DataContext as MainWindowViewModel;
             if (_editorsVm is not { } vm) return;
             vm.PropertyChanged += OnEditorsVmChanged;
+            vm.ReviewNotesChanged += ShowPins;
             ShowRunMonitor();
+        };
+        PreviewPins.GuideLight = Tok.Brush("Raldenix.Overlay.White90Brush");
+        PreviewPins.GuideDark = Tok.Brush("Raldenix.Overlay.Black40Brush");
+        PreviewImage.PropertyChanged += (_, e) =>
+        {
+            if (e.Property == Image.SourceProperty || e.Property == BoundsProperty) ShowPins();
+        };
+        NoteList.SelectionChanged += (_, _) => ShowPins();
+        PreviewSurround.AddHandler(PointerPressedEvent, OnPicturePressed, handledEventsToo: true);
+        EditorPopup.Closed += (_, _) =>
+        {
+            if (EditorPopup.IsOpen) return;
+            _noteFrame = -1;
+            _notePin = null;
+            ShowPins();
         };
     }
 
@@ -104,5 +129,51 @@ public partial class MainWindow
         };
         editor.Cancelled += CloseEditor;
         OpenEditor(anchor, editor, true);
+    }
+
+    // ---- a note at the frame on screen, and its pin ----
+
+    private void OnAddNote(object? sender, RoutedEventArgs e) => OpenNoteEditor();
+
+    /// <summary>Playback pauses and the note editor opens at the frame on screen; while it is open a click on the
+    /// picture pins the note there.</summary>
+    private void OpenNoteEditor()
+    {
+        if (_vm is not { CanTakeNotes: true } vm) return;
+        StopPlayback();
+        long frame = _frame;
+        var editor = new NoteEditor("at " + Timecode(frame) + " · click the picture to pin it", vm.ReviewerName);
+        editor.Committed += (text, category, severity) =>
+        {
+            if (vm.AddReviewNote(frame, (int)Math.Round(Fps), category, severity, text, null, pin: _notePin) != null)
+                CloseEditor();
+        };
+        editor.Cancelled += CloseEditor;
+        OpenEditor(NoteButton, editor, false);
+        _noteFrame = frame;
+        _notePin = null;
+    }
+
+    private void OnPicturePressed(object? sender, PointerPressedEventArgs e)
+    {
+        if (_noteFrame < 0 || _noteFrame != _frame || PreviewImage.Source == null) return;
+        if (ReviewPinOverlay.FractionOf(e.GetPosition(PreviewPins), PictureRect()) is not { } pin) return;
+        _notePin = pin;
+        ShowPins();
+        e.Handled = true;
+    }
+
+    /// <summary>The pins of the notes at the frame on screen, the selected note's emphasized, and the pin of the
+    /// note being made.</summary>
+    private void ShowPins()
+    {
+        var selected = (NoteList.SelectedItem as ReviewNoteRow)?.Id;
+        var pins = new List<PinMark>();
+        foreach (var n in _vm?.CurrentReview?.Notes ?? [])
+            if (n.HasPin && (n.Frame == _frame || n.OutFrame is { } end && _frame > n.Frame && _frame <= end))
+                pins.Add(new PinMark(n.X!.Value, n.Y!.Value, n.NumberLabel, n.Id == selected));
+        if (_notePin is { } p && _noteFrame == _frame) pins.Add(new PinMark(p.X, p.Y, "new", true));
+        if (pins.Count == 0) PreviewPins.Clear();
+        else PreviewPins.Show(pins, PictureRect());
     }
 }

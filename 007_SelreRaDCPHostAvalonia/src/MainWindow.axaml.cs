@@ -754,6 +754,7 @@ public partial class MainWindow : Window, IViewerOps
             case "play.stepBack": StopPlayback(); Seek(_frame - 1); break;
             case "play.stepForward": StopPlayback(); Seek(_frame + 1); break;
             case "play.start": StopPlayback(); Seek(0); break;
+            case "play.note": OpenNoteEditor(); break;
             case "review.confirm": JudgeFocused(SelreRa.Core.Review.FindingStatus.Confirmed); break;
             case "review.waive": JudgeFocused(SelreRa.Core.Review.FindingStatus.Waived); break;
             case "review.falsePositive": JudgeFocused(SelreRa.Core.Review.FindingStatus.FalsePositive); break;
@@ -1321,16 +1322,6 @@ public partial class MainWindow : Window, IViewerOps
         if (paths.Count == 0) return;
         var track = await vm.LoadSidecarsAsync(paths);
         if (track != null) UpdateSubtitle(_frame);
-    }
-
-    private void OnAddNote(object? sender, RoutedEventArgs e)
-    {
-        if (_vm is not { } vm || string.IsNullOrWhiteSpace(NoteTextBox.Text)) return;
-        var severity = (SelreRa.Core.Review.NoteSeverity)Math.Max(0, NoteSeverityBox.SelectedIndex);
-        var category = NoteCategoryBox.SelectedItem is SelreRa.Core.Review.NoteCategory c ? c : SelreRa.Core.Review.NoteCategory.Other;
-        var note = vm.AddReviewNote(_frame, (int)Math.Round(Fps), category,
-            severity, NoteTextBox.Text.Trim(), null);
-        if (note != null) NoteTextBox.Text = "";
     }
 
     private async void OnNoteStatus(object? sender, RoutedEventArgs e)
