@@ -78,6 +78,7 @@ public partial class MainWindow : Window, IViewerOps
         Bar<Button>("ToEndBtn").Click += (_, _) => Seek(TotalFrames - 1);
         Transport.TimecodeDragged += f => Seek(f);
         WireTransport();
+        WireEditors();
         PreviewImage.SizeChanged += (_, _) => UpdateSubtitle(_frame);
         KeyDown += OnKeyDown;
         Closed += (_, _) => OnClosedCleanup();
@@ -753,6 +754,10 @@ public partial class MainWindow : Window, IViewerOps
             case "play.stepBack": StopPlayback(); Seek(_frame - 1); break;
             case "play.stepForward": StopPlayback(); Seek(_frame + 1); break;
             case "play.start": StopPlayback(); Seek(0); break;
+            case "play.note": OpenNoteEditor(); break;
+            case "review.confirm": JudgeFocused(SelreRa.Core.Review.FindingStatus.Confirmed); break;
+            case "review.waive": JudgeFocused(SelreRa.Core.Review.FindingStatus.Waived); break;
+            case "review.falsePositive": JudgeFocused(SelreRa.Core.Review.FindingStatus.FalsePositive); break;
             case "val.run": Run(vm.RunCommand); break;
             case "val.cancel": Run(vm.CancelCommand); break;
             case "file.export": if (vm.CanExport) OnExportReport(this, new RoutedEventArgs()); break;
@@ -1319,16 +1324,6 @@ public partial class MainWindow : Window, IViewerOps
         if (track != null) UpdateSubtitle(_frame);
     }
 
-    private void OnAddNote(object? sender, RoutedEventArgs e)
-    {
-        if (_vm is not { } vm || string.IsNullOrWhiteSpace(NoteTextBox.Text)) return;
-        var severity = (SelreRa.Core.Review.NoteSeverity)Math.Max(0, NoteSeverityBox.SelectedIndex);
-        var category = NoteCategoryBox.SelectedItem is SelreRa.Core.Review.NoteCategory c ? c : SelreRa.Core.Review.NoteCategory.Other;
-        var note = vm.AddReviewNote(_frame, (int)Math.Round(Fps), category,
-            severity, NoteTextBox.Text.Trim(), null);
-        if (note != null) NoteTextBox.Text = "";
-    }
-
     private async void OnNoteStatus(object? sender, RoutedEventArgs e)
     {
         if (_vm is not { } vm || NoteList.SelectedItem is not ReviewNoteRow row || sender is not Button { Tag: string tag }) return;
@@ -1350,29 +1345,7 @@ public partial class MainWindow : Window, IViewerOps
         }
     }
 
-    private async void OnFindingReview(object? sender, RoutedEventArgs e)
-    {
-        if (_vm is not { } vm || sender is not Button { Tag: string tag, DataContext: DcpFindingRow row }) return;
-        if (!Enum.TryParse<SelreRa.Core.Review.FindingStatus>(tag, out var status)) return;
-        var reason = "";
-        if (status != SelreRa.Core.Review.FindingStatus.Unreviewed
-            && (reason = await AskTextAsync(SelreRa.Core.Review.PackageReview.Label(status), row.CheckName + ": " + row.Description, "Reason")) == null) return;
-        if (!vm.SetFindingReview(row, status, reason))
-            vm.Status = reason.Length == 0 && status != SelreRa.Core.Review.FindingStatus.Unreviewed
-                ? "The judgment was not saved: it needs a reason."
-                : "The judgment was not recorded: run a validation on this package first.";
-    }
-
     private void OnReviewerClick(object? sender, RoutedEventArgs e) => _ = OpenReviewerSheetAsync("reviewer", this);
-
-    private void OnReviewerVerdict(object? sender, RoutedEventArgs e)
-    {
-        if (_vm is not { } vm || sender is not Button { Tag: string tag }) return;
-        if (!Enum.TryParse<SelreRa.Core.Review.ReviewerDisposition>(tag, out var d)) return;
-        var text = VerdictReasonBox.Text?.Trim() ?? "";
-        var why = vm.SetReviewerVerdict(d, text.Length > 0 ? SelreRa.Core.Review.VerdictReason.Other : SelreRa.Core.Review.VerdictReason.None, text);
-        if (why != null) vm.Status = why;
-    }
 
     private async void OnSignOff(object? sender, RoutedEventArgs e)
     {
