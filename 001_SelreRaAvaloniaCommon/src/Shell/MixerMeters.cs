@@ -72,6 +72,85 @@ public sealed class MixerMeters : UserControl
     private DockPanel? _root;
     private readonly TextBlock _title;
     private ToggleButton? _pairFront, _pairSurround;
+
+    /// <summary>The pane: a header, the standard picker, the goniometer with its corner glyph and zoom chip, the
+    /// 5.1 pair row, the scrub note and the readout table. It ticks only while attached and shown.</summary>
+    public MixerMeters()
+    {
+        Tok.Use(this);
+        double gap = Tok.Double("Raldenix.Space.Related", 8);
+
+        // Card mode shows the title; elsewhere the host's chip row names the pane.
+        _title = new TextBlock { Text = "METERS", VerticalAlignment = VerticalAlignment.Center, IsVisible = false };
+        _title.Classes.Add("eyebrow");
+
+        _resetBtn = new Button { Content = "Reset" };
+        _resetBtn.Classes.Add("subnav");
+        ToolTip.SetTip(_resetBtn, "Start the live measurement again, and put the phase scope back to its whole scale.");
+        _resetBtn.Click += Reset;
+
+        _header = new DockPanel { Margin = new Thickness(0, 0, 0, gap) };
+        DockPanel.SetDock(_resetBtn, Dock.Right);
+        _header.Children.Add(_resetBtn);
+        _header.Children.Add(_title);
+
+        // The standard picker: Custom (no target), then each standard the readings can be judged against.
+        _stdLabel = new TextBlock { Text = "Standard", VerticalAlignment = VerticalAlignment.Center };
+        _standard = new ComboBox { MinWidth = 160 };
+        var items = new System.Collections.Generic.List<ComboBoxItem> { Item("Custom", "No standard: the readings are shown without a target.") };
+        foreach (var s in LoudnessStandards.All) items.Add(Item(s.Name, s.Applies + " " + s.Citation));
+        _standard.ItemsSource = items;
+        // The pref is shared with the host's picker; an id no standard has is Custom.
+        string saved = UserPrefs.Get(StandardPrefKey, "");
+        int at = 0;
+        for (int i = 0; i < LoudnessStandards.All.Count; i++)
+            if (string.Equals(LoudnessStandards.All[i].Id, saved, System.StringComparison.OrdinalIgnoreCase)) at = i + 1;
+        _standard.SelectedIndex = at;
+        ApplyStandard();
+        _standard.SelectionChanged += Standard;
+        var standardRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, Children = { _stdLabel, _standard } };
+
+        // The goniometer, its zoom step glyph in the top right corner and its zoom chip in the top left; the chip
+        // resets the view.
+        _gonio = new Goniometer();
+        _gonio.ViewChanged += SyncChip;
+        var glyph = new Button { Content = "⤢", HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top };
+        glyph.Classes.Add("mini");
+        ToolTip.SetTip(glyph, "Step the phase scope's zoom: 2x, 4x, fit to the signal, and back to the whole scope.");
+        glyph.Click += (_, _) => ToggleZoom();
+        _zoomChip = new ScopeZoomChip { HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(4) };
+        _zoomChip.Tapped += (_, _) => _gonio.ResetView();
+        var scope = new Panel { Children = { _gonio, glyph, _zoomChip } };
+
+        // 5.1 only: which pair the phase scope correlates.
+        _pairFront = PairButton("L / R", "Correlate the front pair: left and right.", 0, 1);
+        _pairSurround = PairButton("Ls / Rs", "Correlate the surround pair: left surround and right surround.", 4, 5);
+        _pairRow = new StackPanel
+        {
+            Orientation = Orientation.Horizontal, Spacing = 4, IsVisible = false,
+            Children = { new TextBlock { Text = "Phase pair", VerticalAlignment = VerticalAlignment.Center }, _pairFront, _pairSurround },
+        };
+
+        _scrubNote = new TextBlock { Text = "Scrubbing: these readings follow the drag, not playback.", TextWrapping = TextWrapping.Wrap, IsVisible = false };
+        _scrubNote.Classes.Add("hint");
+
+        // The table's one action row is Analyze.
+        _table = new TelemetryTable();
+        _table.ActionInvoked += Analyze;
+
+        _stack = new StackPanel { Spacing = gap, Children = { standardRow, scope, _pairRow, _scrubNote, _table } };
+        _root = new DockPanel();
+        DockPanel.SetDock(_header, Dock.Top);
+        _root.Children.Add(_header);
+        _root.Children.Add(new ScrollViewer { Content = _stack, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled });
+        Content = _root;
+
+        _timer = new DispatcherTimer { Interval = System.TimeSpan.FromMilliseconds(100) };
+        _timer.Tick += Timer_Tick;
+        AttachedToVisualTree += Attached;
+        DetachedFromVisualTree += Detached;
+        PropertyChanged += Pane_PropChanged;
+    }
     /// <summary>Analyzing state (percent) — progress of the reference job.</summary>
     public void SetAnalyze(bool canAnalyze, bool analyzing, int percent,
                            bool waiting = false)
