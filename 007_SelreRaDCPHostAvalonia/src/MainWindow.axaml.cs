@@ -78,6 +78,7 @@ public partial class MainWindow : Window, IViewerOps
         Bar<Button>("ToEndBtn").Click += (_, _) => Seek(TotalFrames - 1);
         Transport.TimecodeDragged += f => Seek(f);
         WireTransport();
+        WireAudio();
         PreviewImage.SizeChanged += (_, _) => UpdateSubtitle(_frame);
         KeyDown += OnKeyDown;
         Closed += (_, _) => OnClosedCleanup();
@@ -503,6 +504,7 @@ public partial class MainWindow : Window, IViewerOps
     private void Play()
     {
         if (_playing || Still() == null || KeysBlock(_vm!)) return;
+        FeedAudio();
         if (_proxy != null)
         {
             _playing = true;
@@ -753,6 +755,7 @@ public partial class MainWindow : Window, IViewerOps
             case "play.stepBack": StopPlayback(); Seek(_frame - 1); break;
             case "play.stepForward": StopPlayback(); Seek(_frame + 1); break;
             case "play.start": StopPlayback(); Seek(0); break;
+            case "play.mute": ToggleMute(); break;
             case "val.run": Run(vm.RunCommand); break;
             case "val.cancel": Run(vm.CancelCommand); break;
             case "file.export": if (vm.CanExport) OnExportReport(this, new RoutedEventArgs()); break;

@@ -17,6 +17,12 @@ namespace SelreRa.DCP.Host.Avalonia;
 
 public partial class MainWindowViewModel : ObservableObject
 {
+    /// <summary>The bus layout built from the channels read last, for the mixer.</summary>
+    [ObservableProperty] private BusLayout? _mixerBusLayout;
+
+    /// <summary>The key the mixer keeps the routing of those channels under: the first sound file's.</summary>
+    public string? MixerRoutingKey { get; private set; }
+
     // Reads the channel labels of a sound file and posts the resolved set to the UI,
     // but only while that sound file is still the one that is open.
     private IPcmFrameReader ProbeChannels(IPcmFrameReader reader, string soundKey)
@@ -32,6 +38,8 @@ public partial class MainWindowViewModel : ObservableObject
             Log("[mca] shim reports " + reader.ChannelCount + " channels, raw labels: " + rawLabels);
             var resolved = DcpChannelModel.Resolve(labels, reader.ChannelCount, ChannelConvention.IsdcfDcp);
             Log("[mca] resolved -> " + DcpChannelModel.Describe(resolved));
+            var layout = AudioBusModel.AutoLayout(resolved);
+            var routingKey = RoutingStore.KeyOf(soundKey.Split('\n')[0]);
             Dispatcher.UIThread.Post(() =>
             {
                 // This runs later on the UI thread, so another sound file may have been opened
@@ -44,6 +52,8 @@ public partial class MainWindowViewModel : ObservableObject
                     return;
                 }
                 ResolvedChannels = resolved;
+                MixerRoutingKey = routingKey;
+                MixerBusLayout = layout;
                 // Records which sound file the shown channel set came from, so it can later be
                 // matched against the file that is open.
                 _channelsSource = soundKey;
@@ -55,7 +65,6 @@ public partial class MainWindowViewModel : ObservableObject
                         string.Join(" or ", channel.Candidates ?? new[] { "?" }) +
                         " — no label and the published conventions disagree");
             }
-            var layout = AudioBusModel.AutoLayout(resolved);
             Log("[bus] auto-layout -> " + AudioBusModel.Describe(layout));
             foreach (var finding in AudioBusModel.Validate(layout, resolved))
             {
