@@ -79,6 +79,7 @@ public partial class MainWindow : Window, IViewerOps
         Transport.TimecodeDragged += f => Seek(f);
         WireTransport();
         WireEditors();
+        WireAudio();
         PreviewImage.SizeChanged += (_, _) => UpdateSubtitle(_frame);
         KeyDown += OnKeyDown;
         Closed += (_, _) => OnClosedCleanup();
@@ -504,6 +505,7 @@ public partial class MainWindow : Window, IViewerOps
     private void Play()
     {
         if (_playing || Still() == null || KeysBlock(_vm!)) return;
+        FeedAudio();
         if (_proxy != null)
         {
             _playing = true;
@@ -758,6 +760,7 @@ public partial class MainWindow : Window, IViewerOps
             case "review.confirm": JudgeFocused(SelreRa.Core.Review.FindingStatus.Confirmed); break;
             case "review.waive": JudgeFocused(SelreRa.Core.Review.FindingStatus.Waived); break;
             case "review.falsePositive": JudgeFocused(SelreRa.Core.Review.FindingStatus.FalsePositive); break;
+            case "play.mute": ToggleMute(); break;
             case "val.run": Run(vm.RunCommand); break;
             case "val.cancel": Run(vm.CancelCommand); break;
             case "file.export": if (vm.CanExport) OnExportReport(this, new RoutedEventArgs()); break;
