@@ -30,6 +30,35 @@ public sealed class StartCard : UserControl
 
     readonly Button _open;
 
+    public StartCard()
+    {
+        _logo = new Image { Width = 64, Height = 64, IsVisible = false, HorizontalAlignment = HorizontalAlignment.Left };
+        _title = Text("", "Raldenix.FontSizeTitle", "Raldenix.TextPrimaryBrush");
+        _title.FontWeight = FontWeight.SemiBold;
+        _hint = Text("", "Raldenix.FontSizeBody", "Raldenix.TextDimBrush");
+        _hint.TextWrapping = TextWrapping.Wrap;
+        _readout = Text("", "Raldenix.FontSizeSmall", "Raldenix.TextMutedBrush");
+        _readout.IsVisible = false;
+        // The recent list leads: its heading and rows sit above the primary button, and hide
+        // together until SetRecent adds a row.
+        _recentHead = Text("Recent", "Raldenix.FontSizeCaption", "Raldenix.TextMutedBrush");
+        _recentHead.FontWeight = FontWeight.SemiBold;
+        _recentHead.Margin = new Thickness(0, 12, 0, 0);
+        _recentHead.IsVisible = false;
+        _recent = new StackPanel { Spacing = 2, IsVisible = false };
+        _open = new Button { Content = "Open…", HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 12, 0, 0) };
+        _open.Classes.Add("accent");
+        _open.Click += OnOpenClick;
+        AutomationProperties.SetName(_recent, "Recent packages");
+
+        Content = new StackPanel
+        {
+            Spacing = 6, MaxWidth = 520, Margin = new Thickness(24),
+            HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center,
+            Children = { _logo, _title, _hint, _readout, _recentHead, _recent, _open },
+        };
+    }
+
     public string Title { get => _title.Text ?? ""; set => _title.Text = value; }
     public string Hint { get => _hint.Text ?? ""; set => _hint.Text = value; }
 
