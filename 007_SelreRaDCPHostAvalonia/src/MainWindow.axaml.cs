@@ -83,6 +83,7 @@ public partial class MainWindow : Window, IViewerOps
         Closed += (_, _) => OnClosedCleanup();
         ApplySurround();
         _manual = new ManualDock(this, ManualSplit, ManualPane, 900);
+        WireMenus();
     }
 
     // ---------------------------------------------------------------
@@ -146,6 +147,7 @@ public partial class MainWindow : Window, IViewerOps
         if (e.PropertyName == nameof(MainWindowViewModel.TimedTextTracks))
             Dispatcher.UIThread.Post(FillSidecars);
         OnToolsPropertyChanged(e.PropertyName);
+        OnMenusPropertyChanged(e.PropertyName);
     }
 
     /// <summary>The active proxy plays the preview; stills still come from the composition.</summary>
@@ -758,6 +760,21 @@ public partial class MainWindow : Window, IViewerOps
             case "file.export": if (vm.CanExport) OnExportReport(this, new RoutedEventArgs()); break;
             case "file.savelog": _ = SaveLogAsync(vm); break;
             case "help.shortcuts": OpenSettings("keyboard"); break;
+            case "app.settings": OpenSettings("validation"); break;
+            case "file.open": OnBrowsePackage(this, new RoutedEventArgs()); break;
+            case "file.close": Run(vm.CloseDcpCommand); break;
+            case "edit.undo" or "edit.redo" or "edit.cut" or "edit.copy" or "edit.paste" or "edit.selectall": return EditText(id);
+            case "view.winfull": ToggleWindowFullScreen(); break;
+            case "win.minimize": WindowInFront().WindowState = WindowState.Minimized; break;
+            case "win.closeother": return CloseWindowInFront();
+            case "help.manual": _manual?.Toggle(); break;
+            case "help.topic": return OpenTopic();
+            case "help.manualsearch": _manual?.Search(); break;
+            case "help.manualclose": CloseManual(); break;
+            case "val.find": Find(vm); break;
+            case "path.recent": return ShowRecentPaths();
+            case "path.open": return OpenTypedPath();
+            case "path.revert": return RevertPath();
             case "res.showall": Run(vm.ShowAllFindingsCommand); break;
             case "pl.up": Run(vm.MovePlaylistItemUpCommand, vm.SelectedPlaylistItem); break;
             case "pl.down": Run(vm.MovePlaylistItemDownCommand, vm.SelectedPlaylistItem); break;
@@ -1152,7 +1169,7 @@ public partial class MainWindow : Window, IViewerOps
 
     private void OnKeyDown(object? sender, KeyEventArgs e)
     {
-        if (_vm is not { } vm || e.Source is TextBox) return;
+        if (_vm is not { } vm || RunFixedKey(vm, e) || e.Source is TextBox) return;
         var id = SuiteKeys.Match(e, vm.IsPreviewTab ? KeyContext.Viewer : vm.IsResultsTab ? KeyContext.Results
             : vm.IsPlaylistTab ? KeyContext.Playlist : KeyContext.Global);
         if (id != null) e.Handled = RunCommand(vm, id);
