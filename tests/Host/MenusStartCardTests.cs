@@ -1,0 +1,82 @@
+using Avalonia.Automation;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using SelreRa.Avalonia.Common.Shell;
+using SelreRa.DCP.Host.Avalonia;
+using SelreRa.Tests.Checker;
+using SelreRa.Tests.Common;
+using Xunit;
+
+namespace SelreRa.Tests.Host;
+
+/// <summary>The path box, the File menu and the start card, in the window the program's App builds.</summary>
+public sealed class MenusStartCardTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("selrera-menus-").FullName;
+
+    public MenusStartCardTests() => CommonTestData.Use();
+
+    public void Dispose()
+    {
+        try { Directory.Delete(_dir, true); } catch (IOException) { }
+    }
+
+    private static async Task Until(Func<bool> done, string what)
+    {
+        var end = DateTime.UtcNow.AddSeconds(30);
+        while (!done())
+        {
+            if (DateTime.UtcNow > end) throw new TimeoutException(what);
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(10);
+        }
+    }
+
+    private static void Key(TextBox box, Key key)
+    {
+        box.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = key, Source = box });
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    [AvaloniaFact]
+    public async Task A_package_typed_opens_on_return_closes_from_the_file_menu_and_opens_again_from_the_start_card()
+    {
+        var lifetime = new ClassicDesktopStyleApplicationLifetime { ShutdownMode = ShutdownMode.OnExplicitShutdown };
+        new App { ApplicationLifetime = lifetime }.OnFrameworkInitializationCompleted();
+        var window = Assert.IsType<MainWindow>(lifetime.MainWindow);
+        var vm = (MainWindowViewModel)window.DataContext!;
+        window.Show();
+        var box = window.FindControl<TextBox>("SourceBox")!;
+        var card = window.FindControl<StartCard>("StartCard")!;
+        string dcp = await MiniDcp.WriteAsync(Path.Combine(_dir, MiniDcp.Title));
+        Assert.True(card.IsVisible);
+
+        box.Text = dcp;
+        Assert.Equal("", vm.SourcePath);
+        Key(box, global::Avalonia.Input.Key.Enter);
+        await Until(() => vm.HasMetadata, "the package typed opens");
+        Assert.False(card.IsVisible);
+        box.Text = Path.Combine(_dir, "elsewhere");
+        Key(box, global::Avalonia.Input.Key.Escape);
+        Assert.Equal(dcp, box.Text);
+
+        var close = window.FindControl<MenuItem>("FileMenu")!.Items.OfType<MenuItem>().Single(i => Equals(i.Header, "Close DCP"));
+        Assert.Equal(new KeyGesture(global::Avalonia.Input.Key.W, KeyModifiers.Meta), close.InputGesture);
+        close.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal("", vm.SourcePath);
+        Assert.True(card.IsVisible);
+
+        var row = card.GetLogicalDescendants().OfType<Button>().First(b => AutomationProperties.GetName(b) == "Open " + MiniDcp.Title);
+        Assert.Contains(row.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text?.Contains("1 Jan 2026") == true);
+        row.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await Until(() => vm.HasMetadata, "the recent package opens again");
+        Assert.Equal(dcp, vm.SourcePath);
+        window.Close();
+    }
+}
