@@ -136,6 +136,7 @@ public partial class MainWindow
         public void BeginLoad(int index)
         {
             w.StopPlayback();
+            w._frame = 0;
             var it = Item(index);
             Vm.OpenForPlayout(it.SourcePath ?? "", it.CplUuid ?? "", it.CplIndex);
         }
