@@ -287,8 +287,9 @@ public sealed partial class FrameSaveButton : UserControl
             var chosen = UserPrefs.Get(FolderKey, "");
             if (!string.IsNullOrEmpty(chosen)) return chosen;
             // For example, "Pictures/SelreRa/Frames" under the user's pictures folder, with the
-            // app name as set.
-            return System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyPictures), AppName, "Frames");
+            // app name as set; the pictures folder is named even where it does not exist yet (the save makes it).
+            return System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyPictures,
+                System.Environment.SpecialFolderOption.DoNotVerify), AppName, "Frames");
         }
     }
 

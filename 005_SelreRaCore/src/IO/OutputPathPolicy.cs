@@ -66,7 +66,7 @@ public sealed class OutputPathPolicy
     /// ~/Documents/SelreRa DCP/Agent Exports.
     /// </summary>
     public static string DefaultSandboxRoot => System.IO.Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
+        Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.DoNotVerify),
         "SelreRa DCP", "Agent Exports");
 
     /// <summary>
