@@ -27,12 +27,7 @@ public partial class MainWindow
         Transport.DurationModeChanged += ShowLength;
         Transport.MarkAdjusted += (isIn, frame) => SetMarks(isIn ? frame : _markIn, isIn ? _markOut : frame);
         Bar<Button>("ClearMarksBtn").Click += (_, _) => SetMarks(-1, -1);
-        Bar<Button>("LoopBtn").Click += (_, _) =>
-        {
-            _loop = _loop == 0 ? 1 : 0;
-            Transport.ShowLoop(_loop);
-            ApplyRange();
-        };
+        Bar<Button>("LoopBtn").Click += (_, _) => CycleLoop();
         Transport.ShowLoop(_loop);
         Transport.TargetFps = () => Fps;
         Transport.IsPlaying = () => _playing;
@@ -40,16 +35,26 @@ public partial class MainWindow
         Bar<TextBlock>("FpsLabel").MinWidth = 96;
         _statsTimer.Tick += (_, _) => ShowStats();
         _statsTimer.Start();
+        WireStrips();
     }
 
-    /// <summary>The marks and the loop bound plain preview playback; a show plays each item whole.</summary>
-    private bool Ranged => _vm?.IsPlayingOut != true;
-    private int Loop => Ranged ? _loop : 0;
-    private long PlayEnd => Ranged && _markOut >= 0 ? _markOut : TotalFrames - 1;
-    private long PlayStart => Ranged ? Math.Max(0, _markIn) : 0;
+    /// <summary>The loop: off, loop, ping-pong.</summary>
+    private void CycleLoop()
+    {
+        _loop = (_loop + 1) % 3;
+        Transport.ShowLoop(_loop);
+        ApplyRange();
+        if (_vm != null) _vm.Status = "Loop: " + (_loop == 0 ? "off." : _loop == 1 ? "loop." : "ping-pong.");
+    }
 
-    /// <summary>Where play begins: the playhead, or the in mark (the start) when the playhead is outside what plays.</summary>
-    private long PlayFrom => _frame < PlayStart || _frame >= PlayEnd ? PlayStart : _frame;
+    /// <summary>The marks and the loop bound plain preview playback; a show plays each item whole, and a range played once plays only that.</summary>
+    private bool Ranged => _vm?.IsPlayingOut != true;
+    private int Loop => Ranged && _once == null ? _loop : 0;
+    private long PlayEnd => _once?.To ?? (Ranged && _markOut >= 0 ? _markOut : TotalFrames - 1);
+    private long PlayStart => _once?.From ?? (Ranged ? Math.Max(0, _markIn) : 0);
+
+    /// <summary>Where play begins: the playhead, or the in mark (the start) when the playhead is outside what plays; a range played once from its start.</summary>
+    private long PlayFrom => _once?.From ?? (_frame < PlayStart || _frame >= PlayEnd ? PlayStart : _frame);
 
     private void OnMarkRequested(bool isIn, TransportBar.MarkGesture gesture)
     {
@@ -73,6 +78,8 @@ public partial class MainWindow
         _markIn = markIn;
         _markOut = markOut;
         Transport.ShowMarkValues(_markIn, _markOut, Timecode);
+        Transport.SetSnapPoints(new[] { _markIn, _markOut });
+        PositionMarks();
         ShowLength();
         ApplyRange();
     }
@@ -84,16 +91,45 @@ public partial class MainWindow
     {
         _player?.SetLoop(Loop);
         _player?.SetLoopRange(Ranged ? _markIn : -1, Ranged ? _markOut : -1);
-        if (_playing) _proxy?.StopAt(PlayEnd);
+        if (_playing && !_shuttle) _proxy?.StopAt(PlayEnd);
     }
 
+    /// <summary>The proxy stopped at the end of what plays: the window stops it there, loops it, or plays it back in ping-pong.</summary>
     private void OnProxyStoppedAt(long frame)
     {
         if (!_playing || _proxy == null) return;
         if (Loop == 0) { StopPlayback(); return; }
+        _engineAt = _clock.ElapsedMilliseconds;
+        if (Loop == 2)
+        {
+            _reverse = true;
+            _proxyFrom = frame;
+            _proxyRevShown = 0;
+            _proxy.ShuttleReverse(frame);
+            return;
+        }
+        ProxyFromStart();
+    }
+
+    private void ProxyFromStart()
+    {
+        _reverse = false;
         _proxyFrom = PlayStart;
-        _proxy.SeekToFrame(_proxyFrom, false);
+        _proxy!.SeekToFrame(_proxyFrom, false);
         _proxy.StopAt(PlayEnd);
+    }
+
+    /// <summary>A frame the engine showed while it runs: its time for the deck's telemetry; the end of what plays stops a play
+    /// run; the proxy's ping-pong turns at the start.</summary>
+    private void RunAt(long frame)
+    {
+        _cadence.Mark(Environment.TickCount64);
+        if (_proxy != null)
+        {
+            TraceProxyFrame(frame);
+            if (_reverse && !_shuttle && frame <= PlayStart) ProxyFromStart();
+        }
+        if (!_shuttle && !_reverse && Loop == 0 && frame >= PlayEnd) StopPlayback();
     }
 
     /// <summary>The direct player, made on first use; its frame trace is the one the viewer health reads, proxy frames included.</summary>
@@ -104,8 +140,10 @@ public partial class MainWindow
     private async void PlayDirect(long from)
     {
         var player = _player!;
+        _engineAt = long.MaxValue;
         for (int i = 0; i < 80 && player.IsPlaying; i++) await Task.Delay(25);
         if (_playing && ReferenceEquals(player, _player)) player.Play(from);
+        _engineAt = _clock.ElapsedMilliseconds;
     }
 
     /// <summary>A frame the proxy showed, in the same trace as the direct player's.</summary>
@@ -119,6 +157,7 @@ public partial class MainWindow
     /// <summary>The fps readout: the pictures really shown, by the viewer health, against the composition's rate.</summary>
     private void ShowStats()
     {
+        CheckEngineStopped();
         double shown = _playing ? ViewerHealth(2).ShownFps ?? 0 : 0;
         Bar<TextBlock>("FpsLabel").Text = (shown > 0 ? shown.ToString("0.0", CultureInfo.InvariantCulture) + " / " : "")
             + Fps.ToString("0.##", CultureInfo.InvariantCulture) + " fps";

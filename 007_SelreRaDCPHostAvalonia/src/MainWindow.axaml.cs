@@ -146,6 +146,7 @@ public partial class MainWindow : Window, IViewerOps
         if (e.PropertyName == nameof(MainWindowViewModel.TimedTextTracks))
             Dispatcher.UIThread.Post(FillSidecars);
         OnToolsPropertyChanged(e.PropertyName);
+        OnStripSourceChanged(e.PropertyName);
     }
 
     /// <summary>The active proxy plays the preview; stills still come from the composition.</summary>
@@ -506,6 +507,7 @@ public partial class MainWindow : Window, IViewerOps
         if (_proxy != null)
         {
             _playing = true;
+            _engineAt = _clock.ElapsedMilliseconds;
             _proxyFrom = PlayFrom;
             Decoder().Trace.BeginRun();
             _proxy.SeekToFrame(_proxyFrom, false);
@@ -530,8 +532,7 @@ public partial class MainWindow : Window, IViewerOps
         PreviewImage.Source = ToBitmap(img);
         UpdateTransport();
         UpdateSubtitle(frame);
-        if (_proxy != null) TraceProxyFrame(frame);
-        if (Loop == 0 && frame >= PlayEnd) StopPlayback();
+        RunAt(frame);
     }
 
     /// <summary>The player's frames, copied off its pooled buffer and handed to the window's thread.</summary>
@@ -549,7 +550,7 @@ public partial class MainWindow : Window, IViewerOps
         public void PresentFrame(RaldenixImage frame, TimeSpan presentationTime)
         {
             var copy = new RaldenixImage(frame.Width, frame.Height, frame.Stride, frame.Pixels.ToArray());
-            long at = _forProxy ? _window._proxyFrom + (long)Math.Round(presentationTime.TotalSeconds * (_window._proxy?.Fps ?? _window.Fps))
+            long at = _forProxy ? _window.ProxyFrame(presentationTime)
                 : (long)Math.Round(presentationTime.TotalSeconds * _window._player!.Fps);
             Dispatcher.UIThread.Post(() => _window.ShowPlayed(copy, at));
         }
@@ -561,6 +562,7 @@ public partial class MainWindow : Window, IViewerOps
         _player?.Pause();
         _proxy?.Stop();
         _playing = false;
+        EndRun();
         UpdateTransport();
         ShowFrameAt(_frame);
     }
@@ -570,8 +572,8 @@ public partial class MainWindow : Window, IViewerOps
         var vm = _vm;
         string? src = string.IsNullOrWhiteSpace(vm?.SourcePath) ? null : vm!.SourcePath;
         return new AppViewerState(src ?? "", Math.Max(0, vm?.SelectedCplIndex ?? 0),
-            _still != null ? "direct" : "none", _playing, _frame, TotalFrames, Fps, Timecode(_frame),
-            _playing ? 1 : 0, false, _previewNote, _blocked ?? "");
+            Engine, _playing, _frame, TotalFrames, Fps, Timecode(_frame),
+            _playing ? 1 : 0, false, _previewNote, _blocked!);
     }
 
     public void ShowViewer()
@@ -628,8 +630,9 @@ public partial class MainWindow : Window, IViewerOps
     {
         var s = _player?.Trace.Summarize(windowSeconds * 1000, 1000.0 / Fps, _player.PrefetchWorkers) ?? default;
         var rep = PlaybackHealth.Assess(s, _player?.Conditions() ?? new PlaybackConditions(Fps));
-        return new AppPlaybackHealth(_still != null ? "direct" : "none", _playing, windowSeconds, s.ShownFps, Fps, s.Late,
-            s.MaxGapMs, s.BufferMin, s.Depth, s.Dry, s.ReadAvgMs, s.ReadMaxMs, s.CapacityFps, rep.Kind.ToString(), rep.Headline, rep.Causes, rep.Advice);
+        return new AppPlaybackHealth(Engine, _playing, windowSeconds, s.ShownFps, Fps, s.Late,
+            s.MaxGapMs, s.BufferMin, s.Depth, s.Dry, s.ReadAvgMs, s.ReadMaxMs, s.CapacityFps, rep.Kind.ToString(), rep.Headline, rep.Causes,
+            _proxy != null ? rep.Advice.Where(a => !a.Contains("PROXY", StringComparison.Ordinal)).ToList() : rep.Advice);
     }
 
     public async Task<AppPlaybackHealth> ViewerTestAsync(CancellationToken ct)
@@ -645,19 +648,9 @@ public partial class MainWindow : Window, IViewerOps
         return ViewerHealth(TestSeconds) with { TestPlayback = true };
     }
 
-    public async Task<FrameSaveOutcome> SaveFrameAsync(FrameSaveRequest request)
-    {
-        if (_shown is not { } img) throw new FrameSaveRefusedException("There is no picture on screen to save.");
-        var info = new FrameStillInfo(_vm?.SourcePath ?? "", Timecode(_shownFrame), _shownFrame, Fps,
-            ProductName + " " + AboutWindow.Version, Path.GetFileName((_vm?.SourcePath ?? "").TrimEnd('/', '\\')));
-        var picture = request.BurnIn ? FrameStill.WithBurnIn(img, info, DateTime.Now) : img;
-        byte[] bytes = FrameStill.Encode(picture, request.Format);
-        Directory.CreateDirectory(request.Folder);
-        string name = SmartNames.DcpReport(_vm?.PackageLeafForNames() ?? "frame", "frame-" + _shownFrame, FrameStill.Extension(request.Format));
-        string path = Path.Combine(request.Folder, name);
-        await File.WriteAllBytesAsync(path, bytes);
-        return new FrameSaveOutcome(path, picture.Width, picture.Height, request.Format, request.Full, request.BurnIn, info);
-    }
+    /// <summary>The agent's frame_save, through the viewer's own Save Frame button.</summary>
+    public Task<FrameSaveOutcome> SaveFrameAsync(FrameSaveRequest request) =>
+        _frameSave!.SaveWithAsync(request.Full, request.Format, request.BurnIn, request.Folder);
 
     public string? ActivateProxyRow(ProxyLibraryRow row)
     {
@@ -762,7 +755,7 @@ public partial class MainWindow : Window, IViewerOps
             case "pl.up": Run(vm.MovePlaylistItemUpCommand, vm.SelectedPlaylistItem); break;
             case "pl.down": Run(vm.MovePlaylistItemDownCommand, vm.SelectedPlaylistItem); break;
             case "pl.clear": vm.SelectedPlaylistItem = null; break;
-            default: return false;
+            default: return RunTransportCommand(vm, id);
         }
         return true;
     }
@@ -1153,6 +1146,7 @@ public partial class MainWindow : Window, IViewerOps
     private void OnKeyDown(object? sender, KeyEventArgs e)
     {
         if (_vm is not { } vm || e.Source is TextBox) return;
+        if (TransportKey(vm, e, vm.IsPreviewTab)) { e.Handled = true; return; }
         var id = SuiteKeys.Match(e, vm.IsPreviewTab ? KeyContext.Viewer : vm.IsResultsTab ? KeyContext.Results
             : vm.IsPlaylistTab ? KeyContext.Playlist : KeyContext.Global);
         if (id != null) e.Handled = RunCommand(vm, id);

@@ -1,0 +1,90 @@
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
+using SelreRa.Agent;
+using SelreRa.Avalonia.Common.Shell;
+using SelreRa.Core.Imaging;
+using SelreRa.DCP.Host.Avalonia;
+using SelreRa.Tests.Checker;
+using SelreRa.Tests.Common;
+using Xunit;
+
+namespace SelreRa.Tests.Host;
+
+/// <summary>The preview's keys, marks, strips and Save Frame, pressed in the window the program's App builds.</summary>
+public sealed class PreviewTransportTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("selrera-transport-").FullName;
+
+    public PreviewTransportTests() => CommonTestData.Use();
+
+    public void Dispose()
+    {
+        try { Directory.Delete(_dir, true); } catch (IOException) { }
+    }
+
+    private static async Task Until(Func<bool> done, string what)
+    {
+        var end = DateTime.UtcNow.AddSeconds(30);
+        while (!done())
+        {
+            if (DateTime.UtcNow > end) throw new TimeoutException(what);
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(10);
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task Keys_go_to_cues_edits_jumps_and_typed_timecodes_marks_show_strips_toggle_and_the_frame_saves()
+    {
+        var lifetime = new ClassicDesktopStyleApplicationLifetime { ShutdownMode = ShutdownMode.OnExplicitShutdown };
+        new App { ApplicationLifetime = lifetime }.OnFrameworkInitializationCompleted();
+        var window = Assert.IsType<MainWindow>(lifetime.MainWindow);
+        window.Show();
+        var vm = (MainWindowViewModel)window.DataContext!;
+        vm.SourcePath = await MiniDcp.WriteAsync(Path.Combine(_dir, "dcp"));
+        await Until(() => vm.HasEssence && vm.PictureMxfPaths.Count > 0, "the package opens");
+        vm.SelectTabCommand.Execute("Preview");
+        var srt = Path.Combine(_dir, "dcp.srt");
+        File.WriteAllText(srt, "1\n00:00:00,500 --> 00:00:00,900\nHello\n");
+        Assert.NotNull(await vm.LoadSidecarsAsync(new[] { srt }));
+        var bar = window.FindControl<TransportBar>("Transport")!;
+        IViewerOps viewer = window;
+        long Frame() => viewer.ViewerState().Frame;
+        await Until(() => viewer.TryGrabViewer(out _, out _), "the first frame is on screen");
+        void Press(Key key, KeyModifiers mods = KeyModifiers.None)
+        {
+            window.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = key, KeyModifiers = mods, Source = window });
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        Press(Key.Down, KeyModifiers.Shift);
+        Assert.Equal(12, Frame());
+        Press(Key.I);
+        Press(Key.End);
+        Assert.Equal(23, Frame());
+        Press(Key.Up);
+        Assert.Equal(12, Frame());
+        Assert.True(bar.FindControl<Border>("MarkInTick")!.IsVisible);
+        Press(Key.Left, KeyModifiers.Shift);
+        Assert.Equal(0, Frame());
+        Press(Key.D1);
+        Press(Key.D0);
+        Press(Key.Enter);
+        Assert.Equal(10, Frame());
+
+        Press(Key.Y, KeyModifiers.Meta | KeyModifiers.Shift);
+        Assert.True(bar.ZoomStripVisible);
+        Press(Key.L, KeyModifiers.Meta | KeyModifiers.Shift);
+        Assert.False(bar.LoudnessStripVisible);
+
+        Assert.Null(viewer.ViewerState().Blocked);
+        await Until(() => viewer.TryGrabViewer(out _, out long shown) && shown == 10, "the frame is on screen");
+        var saved = await viewer.SaveFrameAsync(new FrameSaveRequest("viewer", true, FrameStillFormat.Tiff, false, _dir));
+        Assert.True(File.Exists(saved.Path));
+        Assert.Equal((64, 64, 10L), (saved.Width, saved.Height, saved.Info.Frame));
+        window.Close();
+    }
+}
