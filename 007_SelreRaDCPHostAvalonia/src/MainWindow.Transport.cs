@@ -1,5 +1,7 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Platform;
 using Avalonia.Threading;
 using SelreRa.Avalonia.Common;
 using SelreRa.Avalonia.Common.Controls;
@@ -17,7 +19,8 @@ namespace SelreRa.DCP.Host.Avalonia;
 
 /// <summary>
 /// The rest of the preview's transport as the window runs it for the host-driven bar: the shuttle, jump, edit, cue
-/// and note keys, typed timecodes, the strips under the scrub bar and the marks on it, and Save Frame.
+/// and note keys, typed timecodes, the strips under the scrub bar and the marks on it, Save Frame, Full-Screen Video
+/// and the producer monitor.
 /// </summary>
 public partial class MainWindow
 {
@@ -32,6 +35,8 @@ public partial class MainWindow
     private IReadOnlyList<CueSpan> _cues = Array.Empty<CueSpan>();
     private CancellationTokenSource? _scanCts;
     private IReadOnlyList<string>? _scannedFor;
+    private ProducerMonitorWindow? _fullScreen, _monitor;
+    private IReadOnlyList<SubtitleLine> _lines = Array.Empty<SubtitleLine>();
 
     private void WireStrips()
     {
@@ -60,7 +65,19 @@ public partial class MainWindow
         // Return, while a timecode is typed), an arrow move the focus.
         AddHandler(KeyDownEvent, (_, e) => { if (_vm?.IsPreviewTab == true) OnKeyDown(this, e); },
             global::Avalonia.Interactivity.RoutingStrategies.Tunnel);
-        Closed += (_, _) => _scanCts?.Cancel();
+        PreviewSurround.DoubleTapped += (_, _) => ToggleFullScreen();
+        PreviewImage.PropertyChanged += (_, e) =>
+        {
+            if (e.Property != Image.SourceProperty) return;
+            foreach (var m in Monitors()) m.Canvas.Source = PreviewImage.Source;
+            if (PreviewImage.Source == null) MirrorSubtitles(Array.Empty<SubtitleLine>());
+        };
+        Opened += (_, _) =>
+        {
+            if (Screens is { } screens) screens.Changed += (_, _) => UpdateProducerAvailable();
+            UpdateProducerAvailable();
+        };
+        Closed += (_, _) => { _scanCts?.Cancel(); _fullScreen?.Close(); _monitor?.Close(); };
         DataContextChanged += (_, _) =>
         {
             if (_vm is not { } vm) return;
@@ -74,7 +91,7 @@ public partial class MainWindow
     // THE COMMANDS
     // ---------------------------------------------------------------
 
-    /// <summary>The commands of the program's list that run the preview's transport, its strips and Save Frame.</summary>
+    /// <summary>The commands of the program's list that run the preview's transport, its strips, Save Frame and Full-Screen Video.</summary>
     private bool RunTransportCommand(MainWindowViewModel vm, string id)
     {
         if (KeyCommands.JumpSeconds(id) is { } seconds)
@@ -96,6 +113,8 @@ public partial class MainWindow
                 foreach (var line in Decoder().StutterReport()) vm.Log(line);
                 vm.Status = "Marked a stutter: the last 10 seconds of playback timing are in the log.";
                 return true;
+            case "play.fullscreen": case "play.dblclick": case "view.fsvideo": ToggleFullScreen(); return true;
+            case "play.esc": return LeaveMonitor(vm);
             case "play.typetc": if (TotalFrames > 0) Transport.BeginTimecodeEntry(); return true;
             case "file.saveframe": _ = _frameSave?.SaveAsync(); return true;
             case "view.loudness": Transport.LoudnessStripVisible = !Transport.LoudnessStripVisible; return true;
@@ -164,7 +183,7 @@ public partial class MainWindow
         vm.Status = status;
     }
 
-    /// <summary>Keys read before the command list: a typed timecode and the zoom strip's keys.</summary>
+    /// <summary>Keys read before the command list: a typed timecode, the zoom strip's keys, and Esc for the full screen or the monitor.</summary>
     private bool TransportKey(MainWindowViewModel vm, KeyEventArgs e, bool viewer)
     {
         if (viewer && TotalFrames > 0)
@@ -185,7 +204,7 @@ public partial class MainWindow
             }
             if (Transport.HandleZoomKey(e)) return true;
         }
-        return false;
+        return viewer && e.Key == Key.Escape && e.KeyModifiers == KeyModifiers.None && LeaveMonitor(vm);
     }
 
     /// <summary>K held with J or L steps a frame (play.kstep); its release ends that.</summary>
@@ -327,6 +346,9 @@ public partial class MainWindow
             case nameof(MainWindowViewModel.LoudnessStandardIndex):
                 FeedAudioStrips();
                 break;
+            case nameof(MainWindowViewModel.ProducerMonitorOn):
+                ApplyProducerMonitor();
+                break;
         }
     }
 
@@ -431,6 +453,126 @@ public partial class MainWindow
                 return xyz == null ? null
                     : new FullFrame(XyzColorConverter.ConvertToRgb48(xyz, XyzColorConverter.Encoding.Srgb), xyz.Width, xyz.Height, "16-bit from the DCP");
             }, ct);
+        }
+    }
+
+    // ---------------------------------------------------------------
+    // FULL-SCREEN VIDEO AND THE PRODUCER MONITOR
+    // ---------------------------------------------------------------
+
+    private IEnumerable<ProducerMonitorWindow> Monitors() => new[] { _fullScreen, _monitor }.OfType<ProducerMonitorWindow>();
+
+    /// <summary>Full-Screen Video: the picture over the window's display, with the transport as its control strip.</summary>
+    private void ToggleFullScreen()
+    {
+        if (_fullScreen != null)
+        {
+            if (_fullScreen.IsVisible) _fullScreen.Close();
+            return;
+        }
+        if (Screens is not { } screens || (screens.ScreenFromWindow(this) ?? screens.Primary) is not { } screen
+            || Transport.Parent is not Panel host) return;
+        var fs = _fullScreen = new ProducerMonitorWindow(screen, "Full-Screen Video") { ExitOnDoubleClick = true, HideIdleCursor = true };
+        int at = host.Children.IndexOf(Transport);
+        host.Children.Remove(Transport);
+        // The bar changes window only once the layout it leaves has run: a control still queued in one window's
+        // layout may not be arranged by another's.
+        Dispatcher.UIThread.Post(() =>
+        {
+            fs.SetControlStrip(Transport, UserPrefs.Get("viewer.fsControlsIdle", 1) switch { 0 => 1, 1 => 2, 2 => 5, _ => 0 });
+            Mirror(fs);
+            fs.Show(this);
+        }, DispatcherPriority.Background);
+        fs.Closed += (_, _) =>
+        {
+            fs.ReleaseControlStrip();
+            _fullScreen = null;
+            Dispatcher.UIThread.Post(() => host.Children.Insert(at, Transport), DispatcherPriority.Background);
+            Activate();
+        };
+    }
+
+    /// <summary>Esc: leaves Full-Screen Video, or else closes the producer monitor where the show lets it.</summary>
+    private bool LeaveMonitor(MainWindowViewModel vm)
+    {
+        if (_fullScreen != null) _fullScreen.Close();
+        else if (_monitor == null) return false;
+        else if (!Locked(vm, DeckAction.ProducerMonitorOff)) vm.ProducerMonitorOn = false;
+        return true;
+    }
+
+    /// <summary>A monitor shows what the viewer shows, and its keys work as the viewer's.</summary>
+    private void Mirror(ProducerMonitorWindow m)
+    {
+        m.Canvas.Source = PreviewImage.Source;
+        m.Canvas.SizeChanged += (_, _) => MirrorSubtitles(_lines);
+        m.ForwardKeyDown += (_, e) =>
+        {
+            if (_vm is not { } vm || e.Source is TextBox) return;
+            if (TransportKey(vm, e, true)) e.Handled = true;
+            else if (SuiteKeys.Match(e, KeyContext.Viewer) is { } id) e.Handled = RunCommand(vm, id);
+        };
+        m.ForwardKeyUp += (_, e) => OnTransportKeyUp(e);
+        Dispatcher.UIThread.Post(() => MirrorSubtitles(_lines), DispatcherPriority.Loaded);
+    }
+
+    private void MirrorSubtitles(IReadOnlyList<SubtitleLine> lines)
+    {
+        _lines = lines;
+        foreach (var m in Monitors())
+        {
+            m.Subtitles.PictureWidth = PreviewSubtitle.PictureWidth;
+            m.Subtitles.Show(lines, FitRect(m.Canvas));
+        }
+    }
+
+    /// <summary>Where a picture sits in an image control: scaled to fit and centred.</summary>
+    private static Rect FitRect(Image image)
+    {
+        var b = image.Bounds;
+        if (image.Source?.Size is not { Width: > 0, Height: > 0 } size) return new Rect(b.Size);
+        double k = Math.Min(b.Width / size.Width, b.Height / size.Height);
+        return new Rect(b.X + (b.Width - size.Width * k) / 2, b.Y + (b.Height - size.Height * k) / 2, size.Width * k, size.Height * k);
+    }
+
+    /// <summary>The display the producer monitor goes to: one other than the window's.</summary>
+    private Screen? SecondScreen()
+    {
+        if (Screens is not { } screens) return null;
+        var mine = screens.ScreenFromWindow(this);
+        return screens.All.FirstOrDefault(s => mine == null ? !s.IsPrimary : !ProducerMonitorWindow.SameDisplay(s, mine));
+    }
+
+    /// <summary>The producer monitor is there to switch on when the chosen target is a second display and the machine has one.</summary>
+    private void UpdateProducerAvailable()
+    {
+        if (_vm is not { } vm) return;
+        vm.ProducerMonitorAvailable = UserPrefs.Get("producer.target", 0) == 0 && SecondScreen() != null;
+        ApplyProducerMonitor();
+    }
+
+    /// <summary>The producer monitor follows its switch; on air, the show keeps it on.</summary>
+    private void ApplyProducerMonitor()
+    {
+        if (_vm is not { } vm) return;
+        if (vm.ProducerMonitorOn && vm.ProducerMonitorAvailable)
+        {
+            if (_monitor != null || SecondScreen() is not { } screen) return;
+            var m = _monitor = new ProducerMonitorWindow(screen, "Producer Monitor") { HideIdleCursor = true, FollowDisplay = true };
+            m.Closed += (_, _) =>
+            {
+                _monitor = null;
+                if (vm.ProducerMonitorOn && Locked(vm, DeckAction.ProducerMonitorOff)) Dispatcher.UIThread.Post(ApplyProducerMonitor);
+                else vm.ProducerMonitorOn = false;
+            };
+            Mirror(m);
+            m.Show();
+            vm.Log("[monitor] producer monitor on " + (screen.DisplayName ?? "the second display"));
+        }
+        else if (_monitor != null)
+        {
+            if (vm.ProducerMonitorOn || !Locked(vm, DeckAction.ProducerMonitorOff)) _monitor.Close();
+            else Dispatcher.UIThread.Post(() => vm.ProducerMonitorOn = true);
         }
     }
 }

@@ -448,7 +448,7 @@ public partial class MainWindow : Window, IViewerOps
     private void UpdateSubtitle(long frame)
     {
         var vm = _vm;
-        if (vm == null || !vm.HasTimedText) { PreviewSubtitle.Clear(); return; }
+        if (vm == null || !vm.HasTimedText) { PreviewSubtitle.Clear(); MirrorSubtitles(Array.Empty<SubtitleLine>()); return; }
         var lines = new List<SubtitleLine>();
         foreach (var track in vm.TimedTextTracks)
         {
@@ -457,16 +457,11 @@ public partial class MainWindow : Window, IViewerOps
         }
         PreviewSubtitle.PictureWidth = vm.PictureSize?.w ?? 2048;
         PreviewSubtitle.Show(lines, PictureRect());
+        MirrorSubtitles(lines);
     }
 
     /// <summary>Where the picture sits in the preview: the image scaled to fit and centred.</summary>
-    private Rect PictureRect()
-    {
-        var b = PreviewImage.Bounds;
-        if (PreviewImage.Source?.Size is not { Width: > 0, Height: > 0 } size) return new Rect(b.Size);
-        double k = Math.Min(b.Width / size.Width, b.Height / size.Height);
-        return new Rect(b.X + (b.Width - size.Width * k) / 2, b.Y + (b.Height - size.Height * k) / 2, size.Width * k, size.Height * k);
-    }
+    private Rect PictureRect() => FitRect(PreviewImage);
 
     private T Bar<T>(string name) where T : Control => Transport.FindControl<T>(name)!;
 
@@ -952,7 +947,11 @@ public partial class MainWindow : Window, IViewerOps
 
     internal void OnFourKChanged(object? sender, SelectionChangedEventArgs e) => StoreIndex(sender, "playback.fourk", "[viewer] 4K decode");
     internal void OnFsControlsIdleChanged(object? sender, SelectionChangedEventArgs e) => StoreIndex(sender, "viewer.fsControlsIdle", "[viewer] full-screen controls hide");
-    internal void OnProducerTargetChanged(object? sender, SelectionChangedEventArgs e) => StoreIndex(sender, "producer.target", "[monitor] producer monitor target");
+    internal void OnProducerTargetChanged(object? sender, SelectionChangedEventArgs e)
+    {
+        StoreIndex(sender, "producer.target", "[monitor] producer monitor target");
+        UpdateProducerAvailable();
+    }
     internal void OnDeckLinkFormatChanged(object? sender, SelectionChangedEventArgs e) => StoreIndex(sender, "decklink.format", "[monitor] video output format");
 
     private void StoreIndex(object? sender, string key, string what)
