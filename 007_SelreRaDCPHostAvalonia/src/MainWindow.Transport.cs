@@ -300,7 +300,7 @@ public partial class MainWindow
     private void CheckEngineStopped()
     {
         if (!_playing || _clock.ElapsedMilliseconds - _engineAt < 1000) return;
-        if (_proxy != null ? !_proxy.IsPlaying : _player?.IsPlaying != true) StopPlayback();
+        if (_proxy != null ? !_proxy.IsPlaying && !_proxy.IsReverse : _player?.IsPlaying != true) StopPlayback();
     }
 
     // ---------------------------------------------------------------
