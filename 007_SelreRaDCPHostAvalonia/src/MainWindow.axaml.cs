@@ -150,6 +150,7 @@ public partial class MainWindow : Window, IViewerOps
             Dispatcher.UIThread.Post(FillSidecars);
         OnToolsPropertyChanged(e.PropertyName);
         OnMenusPropertyChanged(e.PropertyName);
+        OnStripSourceChanged(e.PropertyName);
     }
 
     /// <summary>The active proxy plays the preview; stills still come from the composition.</summary>
@@ -451,7 +452,7 @@ public partial class MainWindow : Window, IViewerOps
     private void UpdateSubtitle(long frame)
     {
         var vm = _vm;
-        if (vm == null || !vm.HasTimedText) { PreviewSubtitle.Clear(); return; }
+        if (vm == null || !vm.HasTimedText) { PreviewSubtitle.Clear(); MirrorSubtitles(Array.Empty<SubtitleLine>()); return; }
         var lines = new List<SubtitleLine>();
         foreach (var track in vm.TimedTextTracks)
         {
@@ -460,16 +461,11 @@ public partial class MainWindow : Window, IViewerOps
         }
         PreviewSubtitle.PictureWidth = vm.PictureSize?.w ?? 2048;
         PreviewSubtitle.Show(lines, PictureRect());
+        MirrorSubtitles(lines);
     }
 
     /// <summary>Where the picture sits in the preview: the image scaled to fit and centred.</summary>
-    private Rect PictureRect()
-    {
-        var b = PreviewImage.Bounds;
-        if (PreviewImage.Source?.Size is not { Width: > 0, Height: > 0 } size) return new Rect(b.Size);
-        double k = Math.Min(b.Width / size.Width, b.Height / size.Height);
-        return new Rect(b.X + (b.Width - size.Width * k) / 2, b.Y + (b.Height - size.Height * k) / 2, size.Width * k, size.Height * k);
-    }
+    private Rect PictureRect() => FitRect(PreviewImage);
 
     private T Bar<T>(string name) where T : Control => Transport.FindControl<T>(name)!;
 
@@ -511,6 +507,7 @@ public partial class MainWindow : Window, IViewerOps
         if (_proxy != null)
         {
             _playing = true;
+            _engineAt = _clock.ElapsedMilliseconds;
             _proxyFrom = PlayFrom;
             Decoder().Trace.BeginRun();
             _proxy.SeekToFrame(_proxyFrom, false);
@@ -535,8 +532,7 @@ public partial class MainWindow : Window, IViewerOps
         PreviewImage.Source = ToBitmap(img);
         UpdateTransport();
         UpdateSubtitle(frame);
-        if (_proxy != null) TraceProxyFrame(frame);
-        if (Loop == 0 && frame >= PlayEnd) StopPlayback();
+        RunAt(frame);
     }
 
     /// <summary>The player's frames, copied off its pooled buffer and handed to the window's thread.</summary>
@@ -554,7 +550,7 @@ public partial class MainWindow : Window, IViewerOps
         public void PresentFrame(RaldenixImage frame, TimeSpan presentationTime)
         {
             var copy = new RaldenixImage(frame.Width, frame.Height, frame.Stride, frame.Pixels.ToArray());
-            long at = _forProxy ? _window._proxyFrom + (long)Math.Round(presentationTime.TotalSeconds * (_window._proxy?.Fps ?? _window.Fps))
+            long at = _forProxy ? _window.ProxyFrame(presentationTime)
                 : (long)Math.Round(presentationTime.TotalSeconds * _window._player!.Fps);
             Dispatcher.UIThread.Post(() => _window.ShowPlayed(copy, at));
         }
@@ -566,6 +562,7 @@ public partial class MainWindow : Window, IViewerOps
         _player?.Pause();
         _proxy?.Stop();
         _playing = false;
+        EndRun();
         UpdateTransport();
         ShowFrameAt(_frame);
     }
@@ -575,8 +572,8 @@ public partial class MainWindow : Window, IViewerOps
         var vm = _vm;
         string? src = string.IsNullOrWhiteSpace(vm?.SourcePath) ? null : vm!.SourcePath;
         return new AppViewerState(src ?? "", Math.Max(0, vm?.SelectedCplIndex ?? 0),
-            _still != null ? "direct" : "none", _playing, _frame, TotalFrames, Fps, Timecode(_frame),
-            _playing ? 1 : 0, false, _previewNote, _blocked ?? "");
+            Engine, _playing, _frame, TotalFrames, Fps, Timecode(_frame),
+            _playing ? 1 : 0, false, _previewNote, _blocked!);
     }
 
     public void ShowViewer()
@@ -633,8 +630,9 @@ public partial class MainWindow : Window, IViewerOps
     {
         var s = _player?.Trace.Summarize(windowSeconds * 1000, 1000.0 / Fps, _player.PrefetchWorkers) ?? default;
         var rep = PlaybackHealth.Assess(s, _player?.Conditions() ?? new PlaybackConditions(Fps));
-        return new AppPlaybackHealth(_still != null ? "direct" : "none", _playing, windowSeconds, s.ShownFps, Fps, s.Late,
-            s.MaxGapMs, s.BufferMin, s.Depth, s.Dry, s.ReadAvgMs, s.ReadMaxMs, s.CapacityFps, rep.Kind.ToString(), rep.Headline, rep.Causes, rep.Advice);
+        return new AppPlaybackHealth(Engine, _playing, windowSeconds, s.ShownFps, Fps, s.Late,
+            s.MaxGapMs, s.BufferMin, s.Depth, s.Dry, s.ReadAvgMs, s.ReadMaxMs, s.CapacityFps, rep.Kind.ToString(), rep.Headline, rep.Causes,
+            _proxy != null ? rep.Advice.Where(a => !a.Contains("PROXY", StringComparison.Ordinal)).ToList() : rep.Advice);
     }
 
     public async Task<AppPlaybackHealth> ViewerTestAsync(CancellationToken ct)
@@ -650,19 +648,9 @@ public partial class MainWindow : Window, IViewerOps
         return ViewerHealth(TestSeconds) with { TestPlayback = true };
     }
 
-    public async Task<FrameSaveOutcome> SaveFrameAsync(FrameSaveRequest request)
-    {
-        if (_shown is not { } img) throw new FrameSaveRefusedException("There is no picture on screen to save.");
-        var info = new FrameStillInfo(_vm?.SourcePath ?? "", Timecode(_shownFrame), _shownFrame, Fps,
-            ProductName + " " + AboutWindow.Version, Path.GetFileName((_vm?.SourcePath ?? "").TrimEnd('/', '\\')));
-        var picture = request.BurnIn ? FrameStill.WithBurnIn(img, info, DateTime.Now) : img;
-        byte[] bytes = FrameStill.Encode(picture, request.Format);
-        Directory.CreateDirectory(request.Folder);
-        string name = SmartNames.DcpReport(_vm?.PackageLeafForNames() ?? "frame", "frame-" + _shownFrame, FrameStill.Extension(request.Format));
-        string path = Path.Combine(request.Folder, name);
-        await File.WriteAllBytesAsync(path, bytes);
-        return new FrameSaveOutcome(path, picture.Width, picture.Height, request.Format, request.Full, request.BurnIn, info);
-    }
+    /// <summary>The agent's frame_save, through the viewer's own Save Frame button.</summary>
+    public Task<FrameSaveOutcome> SaveFrameAsync(FrameSaveRequest request) =>
+        _frameSave!.SaveWithAsync(request.Full, request.Format, request.BurnIn, request.Folder);
 
     public string? ActivateProxyRow(ProxyLibraryRow row)
     {
@@ -787,7 +775,7 @@ public partial class MainWindow : Window, IViewerOps
             case "pl.up": Run(vm.MovePlaylistItemUpCommand, vm.SelectedPlaylistItem); break;
             case "pl.down": Run(vm.MovePlaylistItemDownCommand, vm.SelectedPlaylistItem); break;
             case "pl.clear": vm.SelectedPlaylistItem = null; break;
-            default: return false;
+            default: return RunTransportCommand(vm, id);
         }
         return true;
     }
@@ -984,7 +972,11 @@ public partial class MainWindow : Window, IViewerOps
 
     internal void OnFourKChanged(object? sender, SelectionChangedEventArgs e) => StoreIndex(sender, "playback.fourk", "[viewer] 4K decode");
     internal void OnFsControlsIdleChanged(object? sender, SelectionChangedEventArgs e) => StoreIndex(sender, "viewer.fsControlsIdle", "[viewer] full-screen controls hide");
-    internal void OnProducerTargetChanged(object? sender, SelectionChangedEventArgs e) => StoreIndex(sender, "producer.target", "[monitor] producer monitor target");
+    internal void OnProducerTargetChanged(object? sender, SelectionChangedEventArgs e)
+    {
+        StoreIndex(sender, "producer.target", "[monitor] producer monitor target");
+        UpdateProducerAvailable();
+    }
     internal void OnDeckLinkFormatChanged(object? sender, SelectionChangedEventArgs e) => StoreIndex(sender, "decklink.format", "[monitor] video output format");
 
     private void StoreIndex(object? sender, string key, string what)
@@ -1178,6 +1170,7 @@ public partial class MainWindow : Window, IViewerOps
     private void OnKeyDown(object? sender, KeyEventArgs e)
     {
         if (_vm is not { } vm || RunFixedKey(vm, e) || e.Source is TextBox) return;
+        if (TransportKey(vm, e, vm.IsPreviewTab)) { e.Handled = true; return; }
         var id = SuiteKeys.Match(e, vm.IsPreviewTab ? KeyContext.Viewer : vm.IsResultsTab ? KeyContext.Results
             : vm.IsPlaylistTab ? KeyContext.Playlist : KeyContext.Global);
         if (id != null) e.Handled = RunCommand(vm, id);
