@@ -41,6 +41,15 @@ public partial class MainWindow
             if (_vm?.AnalyzeAudioCommand is { } analyze && analyze.CanExecute(null)) analyze.Execute(null);
         };
         Bar<Button>("MuteBtn").Click += (_, _) => ToggleMute();
+        Bar<Slider>("VolumeSlider").ValueChanged += (_, _) => ApplyVolume();
+    }
+
+    /// <summary>The transport bar's volume, which the bar leaves to its host, on the player and the proxy.</summary>
+    private void ApplyVolume()
+    {
+        var pct = (int)Math.Round(Bar<Slider>("VolumeSlider").Value);
+        _player?.SetVolume(pct);
+        _proxy?.SetVolume(pct);
     }
 
     private void AttachAudio(MainWindowViewModel? vm)
@@ -116,6 +125,7 @@ public partial class MainWindow
         player.AudioFactory ??= vm.OpenRealtimePcmReader;
         player.SetMute(_muted);
         _proxy?.SetMute(_muted);
+        ApplyVolume();
         AudioDrawer.Panel.SetChannels(vm.ResolvedChannels, true, vm.MixerWhyNone);
     }
 

@@ -140,7 +140,7 @@ public partial class MainWindow
 
     private bool CloseWindowInFront()
     {
-        if ((OwnedWindows.LastOrDefault(w => w.IsActive) ?? OwnedWindows.LastOrDefault(w => w.IsVisible)) is not { } window) return false;
+        if ((OwnedWindows.LastOrDefault(w => w.IsActive) ?? OwnedWindows.LastOrDefault(w => w.IsVisible) ?? _monitor) is not Window window) return false;
         window.Close();
         return true;
     }

@@ -66,6 +66,9 @@ public partial class MainWindow
         AddHandler(KeyDownEvent, (_, e) => { if (_vm?.IsPreviewTab == true) OnKeyDown(this, e); },
             global::Avalonia.Interactivity.RoutingStrategies.Tunnel);
         PreviewSurround.DoubleTapped += (_, _) => ToggleFullScreen();
+        // A click on the picture ends typing in a text field, so the viewer's keys work.
+        PreviewSurround.Focusable = true;
+        PreviewSurround.AddHandler(PointerPressedEvent, (_, _) => PreviewSurround.Focus(), handledEventsToo: true);
         PreviewImage.PropertyChanged += (_, e) =>
         {
             if (e.Property != Image.SourceProperty) return;
@@ -509,7 +512,8 @@ public partial class MainWindow
         m.ForwardKeyDown += (_, e) =>
         {
             if (_vm is not { } vm || e.Source is TextBox) return;
-            if (TransportKey(vm, e, true)) e.Handled = true;
+            if (FixedIds(e).Contains("win.closeother")) { m.Close(); e.Handled = true; }
+            else if (TransportKey(vm, e, true)) e.Handled = true;
             else if (SuiteKeys.Match(e, KeyContext.Viewer) is { } id) e.Handled = RunCommand(vm, id);
         };
         m.ForwardKeyUp += (_, e) => OnTransportKeyUp(e);
