@@ -742,6 +742,7 @@ public partial class MainWindow : Window, IViewerOps
         if (TabKeys.TryGetValue(id, out var tab)) { vm.SelectTabCommand.Execute(tab); return true; }
         switch (id)
         {
+            case "play.toggle" or "play.stepBack" or "play.stepForward" or "play.start" when Locked(vm, DeckAction.ViewerTransport): break;
             case "play.toggle": if (_playing) StopPlayback(); else Play(); break;
             case "play.stepBack": StopPlayback(); Seek(_frame - 1); break;
             case "play.stepForward": StopPlayback(); Seek(_frame + 1); break;
