@@ -220,8 +220,11 @@ public partial class MainWindow
     // SHUTTLE AND ONE-RANGE RUNS
     // ---------------------------------------------------------------
 
-    /// <summary>J, L and their slow forms on the engine that plays: again in the same direction goes faster; with K held, a step.</summary>
-    private void Shuttle(bool reverse, bool slow)
+    /// <summary>
+    /// J, L and their slow forms on the engine that plays: again in the same direction goes faster; with K held, a step.
+    /// The agent's shuttle gives its <paramref name="speed"/>.
+    /// </summary>
+    private void Shuttle(bool reverse, bool slow, int? speed = null)
     {
         if (_kHeld)
         {
@@ -239,7 +242,8 @@ public partial class MainWindow
         {
             _proxyFrom = _frame;
             _proxyRevShown = 0;
-            if (slow) { if (reverse) proxy.SlowReverse(_frame); else proxy.SlowForward(_frame); }
+            if (speed is { } x) proxy.ResumeShuttle(reverse, false, x, _frame);
+            else if (slow) { if (reverse) proxy.SlowReverse(_frame); else proxy.SlowForward(_frame); }
             else if (reverse) proxy.ShuttleReverse(_frame);
             else proxy.ShuttleForward(_frame);
         }
@@ -249,7 +253,8 @@ public partial class MainWindow
             ApplyRange();
             Engage(wasPlaying, d =>
             {
-                if (slow) { if (reverse) d.SlowReverse(); else d.SlowForward(); }
+                if (speed is { } x) d.ShuttleAt(x, reverse);
+                else if (slow) { if (reverse) d.SlowReverse(); else d.SlowForward(); }
                 else if (reverse) d.ShuttleReverse();
                 else d.ShuttleForward();
             });

@@ -573,7 +573,7 @@ public partial class MainWindow : Window, IViewerOps
         string? src = string.IsNullOrWhiteSpace(vm?.SourcePath) ? null : vm!.SourcePath;
         return new AppViewerState(src ?? "", Math.Max(0, vm?.SelectedCplIndex ?? 0),
             Engine, _playing, _frame, TotalFrames, Fps, Timecode(_frame),
-            _playing ? 1 : 0, false, _previewNote, _blocked!);
+            !_playing ? 0 : !_shuttle ? 1 : _proxy?.ShuttleSpeed ?? _player?.Speed ?? 1, _playing && _reverse, _previewNote, _blocked!);
     }
 
     public void ShowViewer()
@@ -587,8 +587,10 @@ public partial class MainWindow : Window, IViewerOps
         switch (command.Action)
         {
             case "play":
-            case "shuttle":
                 Play();
+                break;
+            case "shuttle":
+                Shuttle(command.Reverse, false, command.Speed ?? 1);
                 break;
             case "pause":
                 StopPlayback();
