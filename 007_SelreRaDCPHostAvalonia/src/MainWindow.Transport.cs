@@ -66,9 +66,10 @@ public partial class MainWindow
         AddHandler(KeyDownEvent, (_, e) => { if (_vm?.IsPreviewTab == true) OnKeyDown(this, e); },
             global::Avalonia.Interactivity.RoutingStrategies.Tunnel);
         PreviewSurround.DoubleTapped += (_, _) => ToggleFullScreen();
-        // A click on the picture ends typing in a text field, so the viewer's keys work.
+        // A click on the picture ends typing in a text field, so the viewer's keys work; a button on it (the start card's)
+        // keeps its click.
         PreviewSurround.Focusable = true;
-        PreviewSurround.AddHandler(PointerPressedEvent, (_, _) => PreviewSurround.Focus(), handledEventsToo: true);
+        PreviewSurround.PointerPressed += (_, _) => PreviewSurround.Focus();
         PreviewImage.PropertyChanged += (_, e) =>
         {
             if (e.Property != Image.SourceProperty) return;
