@@ -127,6 +127,14 @@ public partial class MainWindow
         return false;
     }
 
+    /// <summary>A menu item's key (with ⌘ or ⌃) in a text field runs as its item does, and is not typed into the field.</summary>
+    private void RunMenuKey(MainWindowViewModel vm, KeyEventArgs e)
+    {
+        if ((e.KeyModifiers & (KeyModifiers.Meta | KeyModifiers.Control)) != 0
+            && SuiteKeys.Match(e, KeyContext.Global, -1) is { } id && _menuItems.Any(m => m.Id == id))
+            e.Handled = RunCommand(vm, id);
+    }
+
     /// <summary>In a window this one owns, its minimize and close keys act on that window.</summary>
     private static void OnOwnedWindowKey(Window window, KeyEventArgs e)
     {

@@ -1169,7 +1169,8 @@ public partial class MainWindow : Window, IViewerOps
 
     private void OnKeyDown(object? sender, KeyEventArgs e)
     {
-        if (_vm is not { } vm || RunFixedKey(vm, e) || e.Source is TextBox) return;
+        if (_vm is not { } vm || RunFixedKey(vm, e)) return;
+        if (e.Source is TextBox) { RunMenuKey(vm, e); return; }
         if (TransportKey(vm, e, vm.IsPreviewTab)) { e.Handled = true; return; }
         var id = SuiteKeys.Match(e, vm.IsPreviewTab ? KeyContext.Viewer : vm.IsResultsTab ? KeyContext.Results
             : vm.IsPlaylistTab ? KeyContext.Playlist : KeyContext.Global);
