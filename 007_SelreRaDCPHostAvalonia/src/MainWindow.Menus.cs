@@ -27,6 +27,7 @@ public partial class MainWindow
     private ListBox? _recentList;
     private Visual? _topicAt;
     private TextBox? _lastText;
+    private (int Start, int End) _lastSelection;
 
     static MainWindow() => InputElement.KeyDownEvent.AddClassHandler<Window>(OnOwnedWindowKey);
 
@@ -59,6 +60,11 @@ public partial class MainWindow
 
         AddHandler(ContextRequestedEvent, OnContextTopic);
         AddHandler(GotFocusEvent, (_, e) => { if (e.Source is TextBox box) _lastText = box; }, handledEventsToo: true);
+        // A menu opened takes the focus, and a text field drops its selection then: Cut and Copy keep it.
+        ((Menu)FileMenu.Parent!).AddHandler(PointerPressedEvent, (_, _) =>
+        {
+            if (_lastText is { IsFocused: true } box) _lastSelection = (box.SelectionStart, box.SelectionEnd);
+        }, RoutingStrategies.Tunnel);
         SourceBox.AddHandler(KeyDownEvent, OnPathKey, RoutingStrategies.Tunnel);
         foreach (var (control, topic) in new (Control, string)[]
                  {
@@ -156,7 +162,9 @@ public partial class MainWindow
     /// <summary>Undo, Redo, Cut, Copy, Paste and Select All on the text field in use.</summary>
     private bool EditText(string id)
     {
-        if ((FocusManager?.GetFocusedElement() as TextBox ?? _lastText) is not { IsEffectivelyVisible: true } box) return false;
+        var focused = FocusManager?.GetFocusedElement() as TextBox;
+        if ((focused ?? _lastText) is not { IsEffectivelyVisible: true } box) return false;
+        if (focused == null) (box.SelectionStart, box.SelectionEnd) = _lastSelection;
         switch (id)
         {
             case "edit.undo": box.Undo(); break;
