@@ -100,6 +100,8 @@ public sealed class StartCard : UserControl
         // Heading and list hide together when no row was added, so an empty recent list leaves no
         // orphaned heading.
         _recentHead.IsVisible = _recent.IsVisible = _recent.Children.Count > 0;
+        // Rows set while the card is hidden are measured again when it shows (the Open button sat on the last row).
+        (Content as Layoutable)?.InvalidateMeasure();
     }
 
     void OnOpenClick(object? sender, RoutedEventArgs e) => OpenRequested?.Invoke();
