@@ -1,6 +1,8 @@
+using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -37,9 +39,17 @@ public sealed class MenusStartCardTests : IDisposable
         }
     }
 
-    private static void Key(TextBox box, Key key)
+    private static void Key(TextBox box, Key key, KeyModifiers mods = KeyModifiers.None)
     {
-        box.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = key, Source = box });
+        box.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = key, KeyModifiers = mods, Source = box });
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    private static void Click(Window window, Control control)
+    {
+        var at = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(at, MouseButton.Left);
+        window.MouseUp(at, MouseButton.Left);
         Dispatcher.UIThread.RunJobs();
     }
 
@@ -65,6 +75,18 @@ public sealed class MenusStartCardTests : IDisposable
         Key(box, global::Avalonia.Input.Key.Escape);
         Assert.Equal(dcp, box.Text);
 
+        // A menu item's key runs while typing too, and Cut from the Edit menu cuts what was selected before the menu opened.
+        Key(box, global::Avalonia.Input.Key.D5, KeyModifiers.Meta);
+        Assert.Equal("Results", vm.ActiveTab);
+        box.Focus();
+        (box.SelectionStart, box.SelectionEnd) = (0, 5);
+        var edit = window.FindControl<MenuItem>("EditMenu")!;
+        Click(window, edit);
+        edit.Items.OfType<MenuItem>().Single(i => Equals(i.Header, "Cut")).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        Assert.Equal(dcp[5..], box.Text);
+        ((Menu)edit.Parent!).Close();
+        vm.SelectTabCommand.Execute("Preview");
+
         var close = window.FindControl<MenuItem>("FileMenu")!.Items.OfType<MenuItem>().Single(i => Equals(i.Header, "Close DCP"));
         Assert.Equal(new KeyGesture(global::Avalonia.Input.Key.W, KeyModifiers.Meta), close.InputGesture);
         close.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
@@ -74,7 +96,8 @@ public sealed class MenusStartCardTests : IDisposable
 
         var row = card.GetLogicalDescendants().OfType<Button>().First(b => AutomationProperties.GetName(b) == "Open " + MiniDcp.Title);
         Assert.Contains(row.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text?.Contains("1 Jan 2026") == true);
-        row.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await Until(() => row.Bounds.Width > 0, "the start card shows its rows");
+        Click(window, row);
         await Until(() => vm.HasMetadata, "the recent package opens again");
         Assert.Equal(dcp, vm.SourcePath);
         window.Close();
