@@ -27,15 +27,9 @@ public sealed class FollowTests : IDisposable
         try { Directory.Delete(_dir, true); } catch (IOException) { }
     }
 
-    private static async Task Until(Func<bool> done, string what, int seconds = 60)
-    {
-        var sw = Stopwatch.StartNew();
-        while (!done())
-        {
-            Assert.True(sw.Elapsed.TotalSeconds < seconds, "timed out waiting until " + what);
-            await Task.Delay(10);
-        }
-    }
+    /// <summary>The shared wait with a minute, 10 ms looks and no UI jobs run; a failed assertion after.</summary>
+    private static Task Until(Func<bool> done, string what, int seconds = 60) =>
+        ProgramUi.Until(done, what, seconds, 10, runJobs: false, asAssertion: true);
 
     [AvaloniaFact]
     public async Task An_activated_proxy_plays_in_the_preview()

@@ -1,5 +1,4 @@
 using Avalonia.Controls;
-using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Controls.Primitives;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
@@ -10,6 +9,7 @@ using SelreRa.Avalonia.Common.Shell;
 using SelreRa.DCP.Host.Avalonia;
 using SelreRa.Tests.Checker;
 using SelreRa.Tests.Common;
+using static SelreRa.Tests.Common.ProgramUi;
 using Xunit;
 
 namespace SelreRa.Tests.Host;
@@ -27,25 +27,10 @@ public sealed class AudioPlaneTests : IDisposable
         try { Directory.Delete(_dir, true); } catch (IOException) { }
     }
 
-    private static async Task Until(Func<bool> done, string what, int seconds = 30)
-    {
-        var end = DateTime.UtcNow.AddSeconds(seconds);
-        while (!done())
-        {
-            if (DateTime.UtcNow > end) throw new TimeoutException(what);
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(10);
-        }
-    }
-
     [AvaloniaFact]
     public async Task The_plane_gives_the_reason_without_a_package_then_a_strip_a_channel_whose_meters_and_loudness_follow_playback()
     {
-        var lifetime = new ClassicDesktopStyleApplicationLifetime { ShutdownMode = ShutdownMode.OnExplicitShutdown };
-        new App { ApplicationLifetime = lifetime }.OnFrameworkInitializationCompleted();
-        var window = Assert.IsType<MainWindow>(lifetime.MainWindow);
-        window.Show();
-        var vm = (MainWindowViewModel)window.DataContext!;
+        var (window, vm) = ProgramUi.Start();
         vm.SelectTabCommand.Execute("Preview");
         var drawer = window.FindControl<MixerDrawer>("AudioDrawer")!;
         var toggle = Assert.IsType<ToggleButton>(window.FindControl<TransportBar>("Transport")!.AudioSlot);

@@ -1,10 +1,10 @@
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using SelreRa.DCP.Host.Avalonia;
+using SelreRa.Tests.Common;
 using Xunit;
 
 [assembly: AvaloniaTestApplication(typeof(SelreRa.Tests.Host.HostTestApp))]
@@ -25,11 +25,7 @@ public class MainWindowStartTests
     [AvaloniaFact]
     public void App_builds_the_main_window_whose_tabs_switch()
     {
-        var lifetime = new ClassicDesktopStyleApplicationLifetime { ShutdownMode = ShutdownMode.OnExplicitShutdown };
-        new App { ApplicationLifetime = lifetime }.OnFrameworkInitializationCompleted();
-        var window = Assert.IsType<MainWindow>(lifetime.MainWindow);
-        var vm = Assert.IsType<MainWindowViewModel>(window.DataContext);
-        window.Show();
+        var (window, vm) = ProgramUi.Start();
         Dispatcher.UIThread.RunJobs();
 
         foreach (var (tab, page) in new[]

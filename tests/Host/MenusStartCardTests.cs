@@ -1,7 +1,6 @@
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
-using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
@@ -12,6 +11,7 @@ using SelreRa.Avalonia.Common.Shell;
 using SelreRa.DCP.Host.Avalonia;
 using SelreRa.Tests.Checker;
 using SelreRa.Tests.Common;
+using static SelreRa.Tests.Common.ProgramUi;
 using Xunit;
 
 namespace SelreRa.Tests.Host;
@@ -26,17 +26,6 @@ public sealed class MenusStartCardTests : IDisposable
     public void Dispose()
     {
         try { Directory.Delete(_dir, true); } catch (IOException) { }
-    }
-
-    private static async Task Until(Func<bool> done, string what)
-    {
-        var end = DateTime.UtcNow.AddSeconds(30);
-        while (!done())
-        {
-            if (DateTime.UtcNow > end) throw new TimeoutException(what);
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(10);
-        }
     }
 
     private static void Key(TextBox box, Key key, KeyModifiers mods = KeyModifiers.None)
@@ -56,11 +45,7 @@ public sealed class MenusStartCardTests : IDisposable
     [AvaloniaFact]
     public async Task A_package_typed_opens_on_return_closes_from_the_file_menu_and_opens_again_from_the_start_card()
     {
-        var lifetime = new ClassicDesktopStyleApplicationLifetime { ShutdownMode = ShutdownMode.OnExplicitShutdown };
-        new App { ApplicationLifetime = lifetime }.OnFrameworkInitializationCompleted();
-        var window = Assert.IsType<MainWindow>(lifetime.MainWindow);
-        var vm = (MainWindowViewModel)window.DataContext!;
-        window.Show();
+        var (window, vm) = ProgramUi.Start();
         var box = window.FindControl<TextBox>("SourceBox")!;
         var card = window.FindControl<StartCard>("StartCard")!;
         string dcp = await MiniDcp.WriteAsync(Path.Combine(_dir, MiniDcp.Title));

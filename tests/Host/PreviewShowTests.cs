@@ -1,7 +1,5 @@
 using Avalonia.Controls;
-using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
-using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using SelreRa.Agent;
@@ -9,6 +7,7 @@ using SelreRa.Avalonia.Common.Shell;
 using SelreRa.DCP.Host.Avalonia;
 using SelreRa.Tests.Checker;
 using SelreRa.Tests.Common;
+using static SelreRa.Tests.Common.ProgramUi;
 using Xunit;
 
 namespace SelreRa.Tests.Host;
@@ -27,32 +26,10 @@ public sealed class PreviewShowTests : IDisposable
 
     private async Task<(MainWindow, MainWindowViewModel)> OpenAsync()
     {
-        var lifetime = new ClassicDesktopStyleApplicationLifetime { ShutdownMode = ShutdownMode.OnExplicitShutdown };
-        new App { ApplicationLifetime = lifetime }.OnFrameworkInitializationCompleted();
-        var window = Assert.IsType<MainWindow>(lifetime.MainWindow);
-        window.Show();
-        var vm = (MainWindowViewModel)window.DataContext!;
+        var (window, vm) = ProgramUi.Start();
         vm.SourcePath = await MiniDcp.WriteAsync(Path.Combine(_dir, "dcp"));
         await Until(() => vm.HasEssence && vm.PictureMxfPaths.Count > 0, "the package opens");
         return (window, vm);
-    }
-
-    private static async Task Until(Func<bool> done, string what, int seconds = 30)
-    {
-        var end = DateTime.UtcNow.AddSeconds(seconds);
-        while (!done())
-        {
-            if (DateTime.UtcNow > end) throw new TimeoutException(what);
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(10);
-        }
-    }
-
-    private static void Press(Button button)
-    {
-        Assert.True(button.IsEffectivelyEnabled, button.Content + " can be pressed");
-        button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        Dispatcher.UIThread.RunJobs();
     }
 
     [AvaloniaFact]

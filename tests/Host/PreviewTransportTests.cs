@@ -1,5 +1,4 @@
 using Avalonia.Controls;
-using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Threading;
@@ -9,6 +8,7 @@ using SelreRa.Core.Imaging;
 using SelreRa.DCP.Host.Avalonia;
 using SelreRa.Tests.Checker;
 using SelreRa.Tests.Common;
+using static SelreRa.Tests.Common.ProgramUi;
 using Xunit;
 
 namespace SelreRa.Tests.Host;
@@ -25,25 +25,10 @@ public sealed class PreviewTransportTests : IDisposable
         try { Directory.Delete(_dir, true); } catch (IOException) { }
     }
 
-    private static async Task Until(Func<bool> done, string what)
-    {
-        var end = DateTime.UtcNow.AddSeconds(30);
-        while (!done())
-        {
-            if (DateTime.UtcNow > end) throw new TimeoutException(what);
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(10);
-        }
-    }
-
     [AvaloniaFact]
     public async Task Keys_go_to_cues_edits_jumps_and_typed_timecodes_marks_show_strips_toggle_and_the_frame_saves()
     {
-        var lifetime = new ClassicDesktopStyleApplicationLifetime { ShutdownMode = ShutdownMode.OnExplicitShutdown };
-        new App { ApplicationLifetime = lifetime }.OnFrameworkInitializationCompleted();
-        var window = Assert.IsType<MainWindow>(lifetime.MainWindow);
-        window.Show();
-        var vm = (MainWindowViewModel)window.DataContext!;
+        var (window, vm) = ProgramUi.Start();
         vm.SourcePath = await MiniDcp.WriteAsync(Path.Combine(_dir, "dcp"));
         await Until(() => vm.HasEssence && vm.PictureMxfPaths.Count > 0, "the package opens");
         vm.SelectTabCommand.Execute("Preview");

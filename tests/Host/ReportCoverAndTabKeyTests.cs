@@ -1,6 +1,5 @@
 using Avalonia.Automation;
 using Avalonia.Controls;
-using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -34,13 +33,10 @@ public sealed class ReportCoverAndTabKeyTests : IDisposable
 
     private static (MainWindow Window, MainWindowViewModel Vm, SettingsWindow Settings) Open(string page)
     {
-        var lifetime = new ClassicDesktopStyleApplicationLifetime { ShutdownMode = ShutdownMode.OnExplicitShutdown };
-        new App { ApplicationLifetime = lifetime }.OnFrameworkInitializationCompleted();
-        var window = Assert.IsType<MainWindow>(lifetime.MainWindow);
-        window.Show();
+        var (window, vm) = ProgramUi.Start();
         window.OpenSettings(page);
         Dispatcher.UIThread.RunJobs();
-        return (window, (MainWindowViewModel)window.DataContext!, Assert.Single(window.OwnedWindows.OfType<SettingsWindow>()));
+        return (window, vm, Assert.Single(window.OwnedWindows.OfType<SettingsWindow>()));
     }
 
     [AvaloniaFact]

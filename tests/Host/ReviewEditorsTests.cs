@@ -1,6 +1,5 @@
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Controls.Primitives;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
@@ -13,6 +12,7 @@ using SelreRa.Avalonia.Common.Shell;
 using SelreRa.DCP.Host.Avalonia;
 using SelreRa.Tests.Checker;
 using SelreRa.Tests.Common;
+using static SelreRa.Tests.Common.ProgramUi;
 using Xunit;
 
 namespace SelreRa.Tests.Host;
@@ -29,25 +29,10 @@ public sealed class ReviewEditorsTests : IDisposable
         try { Directory.Delete(_dir, true); } catch (IOException) { }
     }
 
-    private static async Task Until(Func<bool> done, string what, int seconds = 30)
-    {
-        var end = DateTime.UtcNow.AddSeconds(seconds);
-        while (!done())
-        {
-            if (DateTime.UtcNow > end) throw new TimeoutException(what);
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(10);
-        }
-    }
-
     [AvaloniaFact]
     public async Task Shift_M_makes_a_note_at_the_frame_on_screen_pinned_where_the_picture_is_clicked_and_Clear_Pin_takes_the_pin_away()
     {
-        var lifetime = new ClassicDesktopStyleApplicationLifetime { ShutdownMode = ShutdownMode.OnExplicitShutdown };
-        new App { ApplicationLifetime = lifetime }.OnFrameworkInitializationCompleted();
-        var window = Assert.IsType<MainWindow>(lifetime.MainWindow);
-        window.Show();
-        var vm = (MainWindowViewModel)window.DataContext!;
+        var (window, vm) = ProgramUi.Start();
         vm.SourcePath = await MiniDcp.WriteAsync(Path.Combine(_dir, "dcp"));
         await Until(() => vm.HasEssence && vm.CanTakeNotes, "the package opens");
         vm.ApplyReviewer("Ada Reviewer", "", "", "", false);

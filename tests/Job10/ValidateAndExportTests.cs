@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Avalonia.Controls;
-using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
 using SelreRa.DCP.Host.Avalonia;
 using SelreRa.Tests.Checker;
@@ -28,12 +27,7 @@ public sealed class ValidateAndExportTests : IDisposable
     }
 
     /// <summary>The view model of the main window App builds, as the program starts it.</summary>
-    private static MainWindowViewModel ProgramViewModel()
-    {
-        var lifetime = new ClassicDesktopStyleApplicationLifetime { ShutdownMode = ShutdownMode.OnExplicitShutdown };
-        new App { ApplicationLifetime = lifetime }.OnFrameworkInitializationCompleted();
-        return Assert.IsType<MainWindowViewModel>(Assert.IsType<MainWindow>(lifetime.MainWindow).DataContext);
-    }
+    private static MainWindowViewModel ProgramViewModel() => ProgramUi.Start(show: false).Vm;
 
     /// <summary>Sets the folder as the DCP box does and waits, as a person would, until the package has opened.</summary>
     private static async Task Open(MainWindowViewModel vm, string dcp)

@@ -53,15 +53,9 @@ public sealed class PreviewLoudnessProxyExportTests : IDisposable
         return vm;
     }
 
-    private static async Task Until(Func<bool> done, string what, int seconds = 60)
-    {
-        var sw = Stopwatch.StartNew();
-        while (!done())
-        {
-            Assert.True(sw.Elapsed.TotalSeconds < seconds, "timed out waiting until " + what);
-            await Task.Delay(50);
-        }
-    }
+    /// <summary>The shared wait with a minute, 50 ms looks and no UI jobs run; a failed assertion after.</summary>
+    private static Task Until(Func<bool> done, string what, int seconds = 60) =>
+        ProgramUi.Until(done, what, seconds, 50, runJobs: false, asAssertion: true);
 
     [AvaloniaFact]
     public async Task A_frame_of_known_colour_comes_back_as_that_colour_after_xyz_to_rgb()

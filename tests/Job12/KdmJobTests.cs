@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Security.Cryptography;
 using Avalonia.Controls;
-using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using SelreRa.Avalonia.Common.Licensing;
@@ -45,10 +44,7 @@ public sealed class KdmJobTests : IDisposable
     /// <summary>The program's main window view model, showing Tools ▸ KDM.</summary>
     private static MainWindowViewModel ProgramKdmSection()
     {
-        var lifetime = new ClassicDesktopStyleApplicationLifetime { ShutdownMode = ShutdownMode.OnExplicitShutdown };
-        new App { ApplicationLifetime = lifetime }.OnFrameworkInitializationCompleted();
-        var window = Assert.IsType<MainWindow>(lifetime.MainWindow);
-        var vm = Assert.IsType<MainWindowViewModel>(window.DataContext);
+        var vm = ProgramUi.Start(show: false).Vm;
         vm.SelectTabCommand.Execute("Kdm");
         Dispatcher.UIThread.RunJobs();
         Assert.True(vm.DeviceCertReady, vm.DeviceCertError);

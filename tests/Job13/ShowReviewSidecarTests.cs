@@ -1,5 +1,4 @@
 using Avalonia.Controls;
-using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Controls.Primitives;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
@@ -32,28 +31,12 @@ public sealed class ShowReviewSidecarTests : IDisposable
     }
 
     /// <summary>The view model of the main window the program's App builds.</summary>
-    private static MainWindowViewModel ProgramViewModel() => ProgramWindow().DataContext as MainWindowViewModel ?? throw new InvalidOperationException();
+    private static MainWindowViewModel ProgramViewModel() => ProgramUi.Start().Vm;
 
-    private static MainWindow ProgramWindow()
-    {
-        var lifetime = new ClassicDesktopStyleApplicationLifetime { ShutdownMode = ShutdownMode.OnExplicitShutdown };
-        new App { ApplicationLifetime = lifetime }.OnFrameworkInitializationCompleted();
-        var window = Assert.IsType<MainWindow>(lifetime.MainWindow);
-        window.Show();
-        Assert.IsType<MainWindowViewModel>(window.DataContext);
-        return window;
-    }
+    private static MainWindow ProgramWindow() => ProgramUi.Start().Window;
 
-    private static async Task Until(Func<bool> done, string what, int seconds = 60)
-    {
-        var end = DateTime.UtcNow.AddSeconds(seconds);
-        while (!done())
-        {
-            if (DateTime.UtcNow > end) throw new TimeoutException(what);
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(50);
-        }
-    }
+    /// <summary>The shared wait with this class's minute and 50 ms looks.</summary>
+    private static Task Until(Func<bool> done, string what, int seconds = 60) => ProgramUi.Until(done, what, seconds, pollMs: 50);
 
     private static async Task OpenAsync(MainWindowViewModel vm, string dcp)
     {

@@ -1,13 +1,13 @@
 extern alias shim;
 using System.Text.Json;
 using Avalonia.Controls;
-using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using SelreRa.Agent;
 using SelreRa.DCP.Host.Avalonia;
 using SelreRa.Tests.Agent;
+using SelreRa.Tests.Common;
 using ShimProxy = shim::SelreRa.Agent.Shim.ShimProxy;
 using Xunit;
 
@@ -31,11 +31,8 @@ public class AgentControlTests
         MainWindow? window = null;
         try
         {
-            var lifetime = new ClassicDesktopStyleApplicationLifetime { ShutdownMode = ShutdownMode.OnExplicitShutdown };
-            new App { ApplicationLifetime = lifetime }.OnFrameworkInitializationCompleted();
-            window = Assert.IsType<MainWindow>(lifetime.MainWindow);
-            window.Show();
-            ((MainWindowViewModel)window.DataContext!).SourcePath = dcp;
+            (window, var vm) = ProgramUi.Start();
+            vm.SourcePath = dcp;
             Dispatcher.UIThread.RunJobs();
 
             await ChooseAsync(window, "Read");
@@ -75,11 +72,9 @@ public class AgentControlTests
         await Task.Yield();
     }
 
-    private static async Task Until(Func<bool> done)
-    {
-        for (int i = 0; i < 200 && !done(); i++) await Task.Delay(25);
-        Assert.True(done());
-    }
+    /// <summary>Five seconds' looks, 25 ms apart, without running the UI thread's jobs; a failed assertion after.</summary>
+    private static Task Until(Func<bool> done) =>
+        ProgramUi.Until(done, "Agent Control's files change", 5, 25, runJobs: false, asAssertion: true);
 
     /// <summary>One MCP client session through the shim: initialize, then one tools/call; its result.</summary>
     private static async Task<JsonElement> CallAsync(string dir, string tool, object? args = null)
