@@ -47,3 +47,20 @@ internal static class ProgramUi
         Dispatcher.UIThread.RunJobs();
     }
 }
+
+/// <summary>A test class with a temporary folder of its own, removed after each test, and the tests' own application data.</summary>
+public abstract class TempFolderTest : IDisposable
+{
+    protected readonly string _dir;
+
+    protected TempFolderTest(string prefix)
+    {
+        CommonTestData.Use();
+        _dir = Directory.CreateTempSubdirectory(prefix).FullName;
+    }
+
+    public void Dispose()
+    {
+        try { Directory.Delete(_dir, true); } catch (IOException) { }
+    }
+}

@@ -16,17 +16,8 @@ namespace SelreRa.Tests.Host;
 
 /// <summary>The Audio Settings plane of the window the program's App builds, on a two-channel package played through
 /// the audio output stand-in.</summary>
-public sealed class AudioPlaneTests : IDisposable
+public sealed class AudioPlaneTests() : TempFolderTest("selrera-audio-")
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("selrera-audio-").FullName;
-
-    public AudioPlaneTests() => CommonTestData.Use();
-
-    public void Dispose()
-    {
-        try { Directory.Delete(_dir, true); } catch (IOException) { }
-    }
-
     [AvaloniaFact]
     public async Task The_plane_gives_the_reason_without_a_package_then_a_strip_a_channel_whose_meters_and_loudness_follow_playback()
     {

@@ -17,17 +17,8 @@ using Xunit;
 namespace SelreRa.Tests.Host;
 
 /// <summary>The path box, the File menu and the start card, in the window the program's App builds.</summary>
-public sealed class MenusStartCardTests : IDisposable
+public sealed class MenusStartCardTests() : TempFolderTest("selrera-menus-")
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("selrera-menus-").FullName;
-
-    public MenusStartCardTests() => CommonTestData.Use();
-
-    public void Dispose()
-    {
-        try { Directory.Delete(_dir, true); } catch (IOException) { }
-    }
-
     private static void Key(TextBox box, Key key, KeyModifiers mods = KeyModifiers.None)
     {
         box.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = key, KeyModifiers = mods, Source = box });

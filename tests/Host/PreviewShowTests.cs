@@ -13,17 +13,8 @@ using Xunit;
 namespace SelreRa.Tests.Host;
 
 /// <summary>The preview's marks and loop, and the show's controls, pressed in the window the program's App builds.</summary>
-public sealed class PreviewShowTests : IDisposable
+public sealed class PreviewShowTests() : TempFolderTest("selrera-host-")
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("selrera-host-").FullName;
-
-    public PreviewShowTests() => CommonTestData.Use();
-
-    public void Dispose()
-    {
-        try { Directory.Delete(_dir, true); } catch (IOException) { }
-    }
-
     private async Task<(MainWindow, MainWindowViewModel)> OpenAsync()
     {
         var (window, vm) = ProgramUi.Start();

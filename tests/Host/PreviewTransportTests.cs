@@ -14,17 +14,8 @@ using Xunit;
 namespace SelreRa.Tests.Host;
 
 /// <summary>The preview's keys, marks, strips and Save Frame, pressed in the window the program's App builds.</summary>
-public sealed class PreviewTransportTests : IDisposable
+public sealed class PreviewTransportTests() : TempFolderTest("selrera-transport-")
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("selrera-transport-").FullName;
-
-    public PreviewTransportTests() => CommonTestData.Use();
-
-    public void Dispose()
-    {
-        try { Directory.Delete(_dir, true); } catch (IOException) { }
-    }
-
     [AvaloniaFact]
     public async Task Keys_go_to_cues_edits_jumps_and_typed_timecodes_marks_show_strips_toggle_and_the_frame_saves()
     {

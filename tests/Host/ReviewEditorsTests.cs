@@ -18,17 +18,8 @@ using Xunit;
 namespace SelreRa.Tests.Host;
 
 /// <summary>The note editor as the window opens it, and the pin a click on the picture gives the note.</summary>
-public sealed class ReviewEditorsTests : IDisposable
+public sealed class ReviewEditorsTests() : TempFolderTest("selrera-host-")
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("selrera-host-").FullName;
-
-    public ReviewEditorsTests() => CommonTestData.Use();
-
-    public void Dispose()
-    {
-        try { Directory.Delete(_dir, true); } catch (IOException) { }
-    }
-
     [AvaloniaFact]
     public async Task Shift_M_makes_a_note_at_the_frame_on_screen_pinned_where_the_picture_is_clicked_and_Clear_Pin_takes_the_pin_away()
     {
