@@ -84,13 +84,15 @@ static int Library(string folder)
         using var s = File.OpenRead(Path.Combine(folder, f.RelPath));
         return BlockHasher.Compute(s);
     }
+    ReconcileResult? result = null;
     if (File.Exists(saved))
     {
         var known = JsonSerializer.Deserialize<List<KnownFile>>(File.ReadAllText(saved))!;
-        var result = Reconciler.Reconcile(known, walk.Files,
+        result = Reconciler.Reconcile(known, walk.Files,
             new ReconcileOptions(1_000_000, FileIdsStable: false, WalkCompleted: walk.Completed, VolumeOnline: true), Hash);
         foreach (var a in result.Actions)
             if (a.Kind is ReconcileKind.New) Console.WriteLine($"new {a.Found!.RelPath}");
+            else if (a.Kind is ReconcileKind.ReplacedInPlace) Console.WriteLine($"changed {a.Found!.RelPath}");
             else if (a.Kind is ReconcileKind.Moved) Console.WriteLine($"moved {a.Known!.RelPath} -> {a.Found!.RelPath}");
             else if (a.Kind is ReconcileKind.Missing) Console.WriteLine($"gone {a.Known!.RelPath}");
     }
@@ -99,6 +101,12 @@ static int Library(string folder)
     if (!walk.Completed)
     {
         Console.WriteLine($"{walk.Files.Count} file(s) walked; the walk did not complete, so it is not saved");
+        return 1;
+    }
+    // Core marks nothing missing when most known files are gone at once: the last walk stays the one to reconcile against.
+    if (result is { Suspicious: true })
+    {
+        Console.WriteLine($"{result.FoundCount} of {result.PresentBefore} known file(s) found; the walk is suspicious, so it is not saved");
         return 1;
     }
     long id = 0;

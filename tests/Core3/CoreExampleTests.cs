@@ -56,4 +56,33 @@ public class CoreExampleTests
         }
         finally { Directory.Delete(dir, recursive: true); }
     }
+
+    [Fact]
+    public void LibraryPrintsAFileChangedInPlaceAndKeepsTheSavedWalkWhenMostKnownFilesAreGone()
+    {
+        var dir = Directory.CreateTempSubdirectory("core3-library-").FullName;
+        try
+        {
+            var library = Path.Combine(dir, "library");
+            Directory.CreateDirectory(library);
+            for (var i = 0; i < 24; i++) File.WriteAllText(Path.Combine(library, $"f{i:00}.txt"), $"file {i}");
+            Assert.Equal(0, Example(dir, "library", library).Code);
+
+            File.WriteAllText(Path.Combine(library, "f00.txt"), "file 0, written again");
+            File.Delete(Path.Combine(library, "f23.txt"));
+            var small = Example(dir, "library", library);
+            Assert.Equal(0, small.Code);
+            Assert.Contains("changed f00.txt", small.Out);
+            Assert.Contains("gone f23.txt", small.Out);
+
+            var saved = File.ReadAllText(library + ".walk.json");
+            for (var i = 11; i < 23; i++) File.Delete(Path.Combine(library, $"f{i:00}.txt"));
+            var mass = Example(dir, "library", library);
+            Assert.Equal(1, mass.Code);
+            Assert.Contains("11 of 23 known file(s) found; the walk is suspicious", mass.Out);
+            Assert.DoesNotContain("gone", mass.Out);
+            Assert.Equal(saved, File.ReadAllText(library + ".walk.json"));
+        }
+        finally { Directory.Delete(dir, recursive: true); }
+    }
 }
