@@ -98,6 +98,24 @@ public sealed class OnnxClassifier : IDisposable
         }
     }
 
+    /// <summary>
+    /// Load a model file into an ONNX Runtime session on the given execution provider (DirectML
+    /// is Windows'). The contract and the class registry are read from the model's custom
+    /// metadata; their warnings go to <paramref name="log"/>.
+    /// </summary>
+    public OnnxClassifier(string modelPath, ExecutionProviderMode mode = ExecutionProviderMode.Cpu, Action<string>? log = null)
+    {
+        using var options = new SessionOptions { GraphOptimizationLevel = GraphOptimizationLevel.ORT_ENABLE_ALL };
+        if (mode == ExecutionProviderMode.DirectML)
+        {
+            options.AppendExecutionProvider_DML();
+        }
+        _session = new InferenceSession(modelPath, options);
+        var meta = _session.ModelMetadata.CustomMetadataMap;
+        Contract = ModelContract.ResolveFromMetadata(meta, log);
+        Registry = ClassRegistryReader.FromOnnxMetadata(meta, log);
+    }
+
     /// <summary>The contract the model was loaded with, including preprocessing.</summary>
     public ModelContract Contract { get; }
 
