@@ -4,6 +4,7 @@ using SelreRa.Core.Common;
 using SelreRa.Core.Decode;
 using SelreRa.Core.Decut;
 using SelreRa.Core.Imaging;
+using SelreRa.Core.Inference;
 using SelreRa.Core.Library;
 using SelreRa.Core.Licensing;
 using SelreRa.Core.Prep;
@@ -18,8 +19,8 @@ try
 {
     switch (args)
     {
-        case ["qc", var clip, var report] when report.EndsWith(".html") || report.EndsWith(".json"):
-            await Qc(clip, report);
+        case ["qc", var clip, var report, .. var note] when note.Length <= 1 && (report.EndsWith(".html") || report.EndsWith(".json")):
+            await Qc(clip, report, note.FirstOrDefault());
             return 0;
         case ["conform", var render, .. var sources] when sources.Length > 0:
             await Conform(render, sources);
@@ -30,7 +31,7 @@ try
             return await Prep(clip, outDir);
         default:
             Console.Error.WriteLine("""
-                usage: SelreRa.Core.Example qc CLIP REPORT.html|REPORT.json
+                usage: SelreRa.Core.Example qc CLIP REPORT.html|REPORT.json [MODEL_NOTE]
                        SelreRa.Core.Example conform RENDER SOURCE...
                        SelreRa.Core.Example library FOLDER
                        SelreRa.Core.Example prep CLIP OUTDIR
@@ -45,16 +46,22 @@ catch (Exception e) when (e is InvalidOperationException or IOException or Unaut
     return 1;
 }
 
-static async Task Qc(string clip, string reportPath)
+static async Task Qc(string clip, string reportPath, string? notePath)
 {
+    // A released model as Core finds one: its note, and the note's file checked against its checksum before it loads.
+    var model = notePath is null ? null
+        : ReleasedModels.ReadNote(notePath) ?? throw new InvalidOperationException($"{notePath}: not a model note (no file or checksum)");
+    if (model is not null && ReleasedModels.Check(model.ModelPath, model.Sha256) is { } problem)
+        throw new InvalidOperationException($"{model.ModelPath}: {problem}");
+    using var classifier = model is null ? null : new OnnxClassifier(model.ModelPath, ExecutionProviderMode.Cpu, Console.WriteLine);
     var ffmpeg = FfmpegLocator.ResolveFfmpeg();
     var probe = await DecutFrameExtractor.ProbeAsync(clip);
     var info = new SessionInfo
     {
         FilePath = clip, Fps = probe.Fps, DurationMs = (long)(probe.Duration * 1000), Width = probe.Width, Height = probe.Height,
     };
-    var options = AnalysisOptions.Default with { BlackFrameEnabled = true, ClassificationEnabled = false };
-    var report = await new ParallelQcRunner(null!).RunAsync(() => new ClipFrames(info, ffmpeg), options, workerCount: 1);
+    var options = AnalysisOptions.Default with { BlackFrameEnabled = true, ClassificationEnabled = classifier is not null };
+    var report = await new ParallelQcRunner(classifier!).RunAsync(() => new ClipFrames(info, ffmpeg), options, workerCount: 1);
     foreach (var e in report.Events)
         Console.WriteLine($"{e.CheckId}: frames {e.StartFrame}-{e.EndFrame}");
     Console.WriteLine($"{report.Events.Count} finding(s)");
