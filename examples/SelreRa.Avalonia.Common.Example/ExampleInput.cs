@@ -3,9 +3,9 @@ using System.Diagnostics;
 namespace SelreRa.Avalonia.Common.Example;
 
 /// <summary>The example's input: two clips with sound, and a folder tree holding them for a library walk, in a temporary
-/// work folder that the window removes when it closes. Clip A is
-/// one second of black and silence, then three seconds of a test pattern with a tone in each channel; clip B, the
-/// render of a re-edit of A (its frames 48-95, then 24-47), conforms to A.</summary>
+/// work folder that the window removes when it closes. Clip A is one second of black and silence, then a second and a half
+/// of a test pattern and as much of a zoom into the Mandelbrot set, with a tone in each channel; clip B, the render of a
+/// re-edit of A (its frames 48-95, then 24-47), conforms to A.</summary>
 public sealed record ExampleInput(string ClipA, string ClipB, string Tree, string WorkDir)
 {
     /// <summary>The clips given (two paths), else clips made with ffmpeg in a new temporary folder. A clip that does not
@@ -25,9 +25,9 @@ public sealed record ExampleInput(string ClipA, string ClipB, string Tree, strin
             a = Path.Combine(work, "a.mp4");
             b = Path.Combine(work, "b.mp4");
             await Ffmpeg("-f", "lavfi", "-i", "color=black:size=320x180:rate=24:duration=1", "-f", "lavfi",
-                "-i", "testsrc2=size=320x180:rate=24:duration=3", "-f", "lavfi",
+                "-i", "testsrc2=size=320x180:rate=24:duration=1.5", "-f", "lavfi", "-i", "mandelbrot=size=320x180:rate=24", "-f", "lavfi",
                 "-i", "aevalsrc=if(gte(t\\,1)\\,0.3*sin(2*PI*440*t)\\,0)|if(gte(t\\,1)\\,0.2*sin(2*PI*660*t)\\,0):s=48000:d=4",
-                "-filter_complex", "[0:v][1:v]concat=n=2:v=1:a=0[v]", "-map", "[v]", "-map", "2:a",
+                "-filter_complex", "[2:v]trim=duration=1.5[m];[0:v][1:v][m]concat=n=3:v=1:a=0[v]", "-map", "[v]", "-map", "3:a",
                 "-c:v", "libx264", "-pix_fmt", "yuv420p", "-c:a", "aac", a);
             await Ffmpeg("-i", a, "-filter_complex",
                 "[0:v]trim=start_frame=48:end_frame=96,setpts=PTS-STARTPTS[v1];[0:v]trim=start_frame=24:end_frame=48,setpts=PTS-STARTPTS[v2];" +

@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Styling;
 using Avalonia.Themes.Fluent;
 
@@ -21,6 +22,9 @@ public sealed class App : Application
     {
         RequestedThemeVariant = ThemeVariant.Dark;
         Styles.Add(new FluentTheme());
+        var theme = new Uri("avares://SelreRa.Avalonia.Common.Example/Theme/");
+        Resources.MergedDictionaries.Add(new ResourceInclude(theme) { Source = new Uri(theme, "Resources.axaml") });
+        Styles.Add(new StyleInclude(theme) { Source = new Uri(theme, "Styles.axaml") });
     }
 
     public override void OnFrameworkInitializationCompleted()
