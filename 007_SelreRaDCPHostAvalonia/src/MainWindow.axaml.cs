@@ -336,19 +336,24 @@ public partial class MainWindow : Window, IViewerOps
     private AppShowState ShowState()
     {
         var vm = _vm!;
+        var show = _show;
         var current = vm.PlayoutIndex >= 0 && vm.PlayoutIndex < vm.Playlist.Count ? vm.Playlist[vm.PlayoutIndex] : null;
+        // The item's time is read off the progress the monitor shows: the frame on screen, or the timed item's clock.
+        double? length = current is null ? null : PlayoutStateMachine.EffectiveDurationMs(current.IsDcp, current.DurationMs);
+        double? elapsed = length * vm.PlayoutItemProgress;
         return new AppShowState(
-            vm.IsPlayingOut ? "playing" : "idle",
+            show is null ? "idle" : show.IsLoading ? "loading" : show.IsHeld ? "held" : show.IsStandby ? "standby"
+                : show.IsPaused ? "paused" : show.Mode switch { PlayoutMode.Audition => "audition", PlayoutMode.Show => "on_air", _ => "idle" },
             vm.PlayoutIndex,
             vm.Playlist.Count,
             current?.Title ?? "",
             vm.PlayoutShowActive ? "show" : vm.PlayoutActive ? "item" : "",
-            null,
-            null,
+            elapsed,
+            length - elapsed,
             vm.TransportLocked,
             vm.ShowPreparing,
             vm.PlayoutStatus ?? "",
-            "",
+            show?.Notice ?? "",
             vm.PlaylistVersion);
     }
 

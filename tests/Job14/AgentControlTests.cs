@@ -3,6 +3,7 @@ using System.Text.Json;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using SelreRa.Agent;
 using SelreRa.DCP.Host.Avalonia;
@@ -51,6 +52,60 @@ public class AgentControlTests
             var off = await CallAsync(dir, "app_status");
             Assert.True(off.GetProperty("isError").GetBoolean());
             Assert.Equal("agent_off", off.GetProperty("structuredContent").GetProperty("code").GetString());
+        }
+        finally
+        {
+            window?.Close();
+            Environment.SetEnvironmentVariable(AgentWire.DirEnvVar, before);
+            Directory.Delete(root, true);
+        }
+    }
+
+    /// <summary>
+    /// show_status names the monitor's state as the show goes (idle, standby, on air with the item's time, paused,
+    /// audition) and carries the monitor's notice, as the window's show controls are pressed.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task Show_status_names_the_show_state_with_the_item_time_and_the_monitor_notice()
+    {
+        var root = AgentKit.TempDir();
+        var dir = Path.Combine(root, "mcp");
+        var before = Environment.GetEnvironmentVariable(AgentWire.DirEnvVar);
+        Environment.SetEnvironmentVariable(AgentWire.DirEnvVar, dir);
+        MainWindow? window = null;
+        try
+        {
+            (window, var vm) = ProgramUi.Start();
+            vm.SourcePath = await SelreRa.Tests.Checker.MiniDcp.WriteAsync(Path.Combine(root, "dcp"));
+            await ProgramUi.Until(() => vm.HasEssence && vm.PictureMxfPaths.Count > 0, "the package opens");
+            vm.AddCurrentDcpToPlaylistCommand.Execute(null);
+            vm.AddBlackToPlaylistCommand.Execute(null);
+            vm.SelectTabCommand.Execute("Playlist");
+            await ChooseAsync(window, "Read");
+            await Until(() => File.Exists(Path.Combine(dir, AgentWire.TokenFileName)));
+            var w = window;
+            void Press(string content) => ProgramUi.Press(w.GetLogicalDescendants().OfType<Button>().First(b => Equals(b.Content, content)));
+            async Task<JsonElement> Status() => (await CallAsync(dir, "show_status")).GetProperty("structuredContent");
+            async Task<string?> State() => (await Status()).GetProperty("state").GetString();
+
+            Assert.Equal("idle", await State());
+            Press("Standby");
+            Assert.Equal("standby", await State());
+            Press("Start Show");
+            await ProgramUi.Until(() => vm.PlayoutItemProgress > 0, "an item plays");
+            var onAir = await Status();
+            Assert.Equal("on_air", onAir.GetProperty("state").GetString());
+            var length = vm.Playlist[onAir.GetProperty("item").GetInt32()].DurationMs / 1000;
+            Assert.Equal(length, onAir.GetProperty("elapsedSeconds").GetDouble() + onAir.GetProperty("remainingSeconds").GetDouble(), 0.11);
+            Press("Pause");
+            Assert.Equal("paused", await State());
+            Press("Stop Show");
+
+            vm.SelectedPlaylistItem = vm.Playlist[1];
+            Press("Audition");
+            Assert.Equal("audition", await State());
+            await ProgramUi.Until(() => vm.PlayoutStatus == "Auditioned: Black", "the audition ends");
+            Assert.Equal("Auditioned: Black", (await Status()).GetProperty("notice").GetProperty("text").GetString());
         }
         finally
         {
