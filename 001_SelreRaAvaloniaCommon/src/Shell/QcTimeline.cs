@@ -225,6 +225,87 @@ public sealed class QcTimeline : UserControl
     private readonly Grid _grid;
     private readonly TextBlock _status;
 
+    /// <summary>The timeline: a bar (the clip buttons, zoom out, zoom in, fit and the status text) over the rows, each
+    /// a label and its lane: the ruler, the markers, then the overview's black, waveform, loudness, brightness and
+    /// picture. A right-click on the rows switches one on or off; the choice is kept.</summary>
+    public QcTimeline()
+    {
+        Tok.Use(this);
+        LoadPrefs();
+        _sources = new StackPanel { Orientation = Orientation.Horizontal };
+        _status = new TextBlock
+        {
+            FontSize = Tok.Size("Raldenix.FontSizeSmall"),
+            Foreground = Tok.Brush("Raldenix.TextDimBrush"),
+            VerticalAlignment = VerticalAlignment.Center,
+            Margin = new Thickness(8, 0, 0, 0),
+        };
+        var bar = new StackPanel
+        {
+            Orientation = Orientation.Horizontal, Spacing = 4,
+            Margin = new Thickness(0, 0, 0, Tok.Double("Raldenix.Space.Related", 8)),
+            Children =
+            {
+                _sources,
+                SubnavButton("−", "Zoom out about the middle of the view.", ZoomOut),
+                SubnavButton("+", "Zoom in about the middle of the view.", ZoomIn),
+                SubnavButton("Fit", "Show the whole clip.", ZoomFit),
+                _status,
+            },
+        };
+
+        // Every lane scrubs; a click on a block of a region lane seeks to where it was clicked.
+        _ruler = new RulerLane();
+        _marks = new RegionLane { Scrubs = true };
+        _black = new RegionLane { Scrubs = true, EmptyHint = "No black found" };
+        _wave = new WaveformLane { Split = UserPrefs.Get("qctimeline.waveSplit", false), EmptyHint = "No sound" };
+        _loud = new CurveLane { EmptyHint = "No sound" };
+        _luma = new CurveLane { HoverText = LumaTip };
+        _thumbs = new ThumbLane();
+        _marks.BlockClicked += (_, t) => SeekRequested?.Invoke(t);
+        _black.BlockClicked += (_, t) => SeekRequested?.Invoke(t);
+        MarksLabel = "Markers";
+        _rows = new List<Row>
+        {
+            new("ruler", "", "The clip's clock.", _ruler, true),
+            new("marks", "Markers", "The markers on the clip.", _marks, true),
+            new("black", "Black", "Where the picture is black.", _black, true),
+            new("wave", "Waveform", "The sound's peak and RMS levels.", _wave, true),
+            new("loud", "Loudness", "The loudness over time, read against the chosen standard.", _loud, true),
+            new("luma", "Brightness", "The picture's average brightness, 0 to 100 %.", _luma, true),
+            new("pic", "Picture", "A frame every few seconds; a click seeks.", _thumbs, true),
+        };
+        foreach (Row r in _rows)
+        {
+            r.Lane.TrackTokenKey = "Raldenix.BgTertiaryBrush";
+            r.Lane.TrackRadius = 4;
+            Wire(r);
+        }
+
+        _grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*") };
+        var menu = new ContextMenu();
+        menu.Opening += (_, _) => menu.ItemsSource = _rows.Where(r => r.Key != "ruler").Select(r =>
+        {
+            var item = new MenuItem
+            {
+                Header = r.Key == "marks" ? MarksLabel : r.Label,
+                ToggleType = MenuItemToggleType.CheckBox,
+                IsChecked = !_off.Contains(r.Key),
+            };
+            item.Click += (_, _) => { if (!_off.Remove(r.Key)) _off.Add(r.Key); SavePrefs(); Rebuild(); };
+            return item;
+        }).ToList();
+        _grid.ContextMenu = menu;
+
+        var root = new DockPanel();
+        DockPanel.SetDock(bar, Dock.Top);
+        root.Children.Add(bar);
+        root.Children.Add(new ScrollViewer { Content = _grid, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled });
+        Content = root;
+        BuildSources();
+        Rebuild();
+    }
+
     // ---- the shared view state ---------------------------------------
     private double _duration;
     private double _zoom = 1;
