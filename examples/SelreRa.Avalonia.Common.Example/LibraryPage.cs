@@ -34,15 +34,6 @@ public sealed class LibraryPage : UserControl
     {
         _status = status;
         _monitor = new ScanMonitor(() => _clock.Elapsed.TotalSeconds);
-        // The theme keys these controls draw with, as the desktop program's Theme/Resources.axaml has them.
-        foreach (var (key, color) in new[]
-                 {
-                     ("AccentBrush", 0xFF3D8BFD), ("BgPrimaryBrush", 0xFF161618), ("BgSecondaryBrush", 0xFF1E1E21),
-                     ("BorderBrush", 0xFF3A3A3F), ("Diff.MatchBrush", 0xFF30A46C), ("Diff.MovedBrush", 0xFFF5A524),
-                     ("TextDimBrush", 0xFF8B8D98), ("TextMutedBrush", 0xFF6F717A), ("TextPrimaryBrush", 0xFFEDEEF0),
-                     ("WarnBrush", 0xFFF5A524),
-                 })
-            Resources["Raldenix." + key] = new SolidColorBrush(color);
 
         _plot.MarkClicked += id => { _reorder.Selected = (int)id; status(id < 0 ? "Match plot: selection cleared" : "Match plot: " + _plot.TipFor!(id)); };
         _plot.MarkDoubleClicked += id => status("Match plot, opened: " + _plot.TipFor!(id));

@@ -38,9 +38,6 @@ public sealed class QcPage : UserControl
     private EdgeMargins _reference, _fromFrame;
     private (EdgeMargins Margins, string Text) _beforeEdit;
 
-    // Before any control of the page is made, so what they look up when built is there.
-    static QcPage() => AddTokens();
-
     public QcPage(ExampleInput input, Action<string> status)
     {
         _status = status;
@@ -201,31 +198,6 @@ public sealed class QcPage : UserControl
         for (int y = 0; y < f.Height; y++)
             Marshal.Copy(f.Pixels, y * f.Stride, locked.Address + y * locked.RowBytes, f.Width * 4);
         return bmp;
-    }
-
-    /// <summary>The example's App has the Fluent theme alone: the few Raldenix tokens these controls draw with are added
-    /// where the application lacks them (the black spans and the aid's lines would draw transparent without them).</summary>
-    private static void AddTokens()
-    {
-        if (Application.Current is not { } app) return;
-        string[] roles = ["Expected", "Pass", "Warn", "Fail"];
-        var tokens = new Dictionary<string, string>
-        {
-            ["Raldenix.InfoBrush"] = "#3D8BFD", ["Raldenix.WarnBrush"] = "#F5A524", ["Raldenix.ErrorBrush"] = "#E5484D",
-            ["Raldenix.AccentBrush"] = "#3D8BFD", ["Raldenix.TextPrimaryBrush"] = "#EDEEF0", ["Raldenix.TextDimBrush"] = "#8B8D98",
-            ["Raldenix.TextMutedBrush"] = "#6F717A", ["Raldenix.BgPrimaryBrush"] = "#161618", ["Raldenix.BgTertiaryBrush"] = "#26262A",
-            ["Raldenix.Aid.Halo"] = "#99000000",
-        };
-        foreach (var (preset, colours) in new[]
-                 {
-                     ("Standard", "#3D8BFD #30A46C #F5A524 #E5484D"), ("High", "#00B7FF #00FF66 #FFD60A #FF2D2D"),
-                     ("Safe", "#56B4E9 #009E73 #E69F00 #E5484D"), ("Mono", "#FFFFFF #FFFFFF #FFFFFF #FFFFFF"),
-                 })
-            foreach (var (role, colour) in roles.Zip(colours.Split(' ')))
-                tokens[$"Raldenix.Aid.{preset}.{role}"] = colour;
-        foreach (var (key, colour) in tokens)
-            if (!app.TryGetResource(key, null, out _))
-                app.Resources[key] = key.EndsWith("Brush") ? new SolidColorBrush(Color.Parse(colour)) : Color.Parse(colour);
     }
 
     /// <summary>The clip's frames, each decoded by ffmpeg at its position (as the Core example's QC has them).</summary>
