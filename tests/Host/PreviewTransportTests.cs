@@ -1,7 +1,11 @@
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Layout;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using SelreRa.Agent;
 using SelreRa.Avalonia.Common.Shell;
 using SelreRa.Core.Imaging;
@@ -61,6 +65,41 @@ public sealed class PreviewTransportTests() : TempFolderTest("selrera-transport-
         var saved = await viewer.SaveFrameAsync(new FrameSaveRequest("viewer", true, FrameStillFormat.Tiff, false, _dir));
         Assert.True(File.Exists(saved.Path));
         Assert.Equal((64, 64, 10L), (saved.Width, saved.Height, saved.Info.Frame));
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task A_press_on_the_waveform_under_the_lane_line_seeks_and_a_drag_on_the_line_resizes_the_lane_above()
+    {
+        var (window, vm) = ProgramUi.Start();
+        vm.SourcePath = await MiniDcp.WriteAsync(Path.Combine(_dir, "dcp"));
+        await Until(() => vm.HasEssence && vm.PictureMxfPaths.Count > 0, "the package opens");
+        vm.SelectTabCommand.Execute("Preview");
+        IViewerOps viewer = window;
+        await Until(() => viewer.TryGrabViewer(out _, out _), "the first frame is on screen");
+        var bar = window.FindControl<TransportBar>("Transport")!;
+        var wave = bar.FindControl<WaveformLane>("WaveformLane")!;
+        var loud = bar.FindControl<CurveLane>("LoudnessLane")!;
+        var line = bar.GetVisualDescendants().OfType<LaneDivider>().First(d => d.IsVisible);
+        Point At(double frame, double y) => wave.TranslatePoint(new Point(frame / 23 * wave.Bounds.Width, y), window)!.Value;
+
+        // Inside the line's box, below its grip: the waveform takes the press.
+        Assert.True(new Rect(line.Bounds.Size).Contains(window.TranslatePoint(At(12, 10), line)!.Value));
+        window.MouseDown(At(12, 10), MouseButton.Left);
+        window.MouseUp(At(12, 10), MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(12, viewer.ViewerState().Frame);
+
+        // On the line: a drag gives the loudness strip height (the bar fits it back to the room it has) and seeks nowhere.
+        double before = loud.Height, most = before;
+        loud.PropertyChanged += (_, e) => { if (e.Property == Layoutable.HeightProperty) most = Math.Max(most, loud.Height); };
+        var grip = line.TranslatePoint(new Point(line.Bounds.Width / 2, 1), window)!.Value;
+        window.MouseDown(grip, MouseButton.Left);
+        window.MouseMove(grip + new Point(0, 10));
+        window.MouseUp(grip + new Point(0, 10), MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(most > before);
+        Assert.Equal(12, viewer.ViewerState().Frame);
         window.Close();
     }
 }

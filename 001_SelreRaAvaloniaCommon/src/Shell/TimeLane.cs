@@ -4,6 +4,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Media;
+using Avalonia.Rendering;
 
 namespace SelreRa.Avalonia.Common.Shell;
 
@@ -235,10 +236,11 @@ public sealed class RulerLane : TimeLane
 
 /// <summary>
 /// The grip on the line under a lane: dragging it sets the lane's height (never under its least), a double-click asks
-/// for the standard heights back.
+/// for the standard heights back. Only the grip along its top takes the pointer; below it a press reaches the lane.
 /// </summary>
-public sealed class LaneDivider : Border
+public sealed class LaneDivider : Border, ICustomHitTest
 {
+    private const double Grip = 5;
     private Action<double>? _apply;
     private double _height, _min;
     private double? _startY;
@@ -258,6 +260,8 @@ public sealed class LaneDivider : Border
     {
         _height = height; _apply = apply; _min = min;
     }
+
+    public bool HitTest(Point point) => new Rect(0, 0, Bounds.Width, Math.Min(Grip, Bounds.Height)).Contains(point);
 
     protected override void OnPointerPressed(PointerPressedEventArgs e)
     {
