@@ -34,6 +34,59 @@ namespace SelreRa.Avalonia.Common.Shell
         private Button? _picker;
         private Grid? _rowGrid;
 
+        /// <summary>The overlay: the picture, and under it a status row with the wipe modes, a gap, the swap,
+        /// then the difference gain and the guides. It composes only while attached and shown.</summary>
+        public WipePanel()
+        {
+            Tok.Use(this);
+            _p = WipeParams.Default;
+            // In the order of the menu's long names: the picker and the menu read them by position.
+            _modes = new (string, WipeMode, string)[]
+            {
+                ("None", WipeMode.None, "No wipe: the first picture alone."),
+                ("Horizontal", WipeMode.Horizontal, "A on the left, B on the right; drag across to move the rule."),
+                ("Vertical", WipeMode.Vertical, "A above, B below; drag up and down to move the rule."),
+                ("Diagonal", WipeMode.Diagonal, "A and B either side of a diagonal; drag to move it."),
+                ("Mix", WipeMode.Mix, "A blended into B; drag across to set how much of B."),
+                ("Difference", WipeMode.Difference, "What differs between A and B, boosted; drag across to set the gain."),
+                ("Box", WipeMode.Box, "B in a box over A; drag to move the box."),
+                ("Blinds", WipeMode.VenetianBlind, "A and B in bands; drag across to set how much of each band is B."),
+                ("Checker", WipeMode.Checkerboard, "A and B in a checker board; drag across to set how many squares."),
+            };
+            _modeButtons = _modes.Select(m => Segment(m.Name, m.Tip, () => SetMode(m.Mode))).ToArray();
+            _swap = Segment("Swap", "Put B first and A second.", () => Update(_p with { Swap = !_p.Swap }));
+            _guides = Segment("Guides", "Show the rule or the box where the wipe splits.", () => _view.Guides = _guides.IsChecked == true);
+            _guides.IsChecked = true;
+            // The difference gain, over the range a drag on the picture gives it.
+            _gain = new Slider { Minimum = 0.5, Maximum = 16, Value = _p.Gain, Width = 120, VerticalAlignment = VerticalAlignment.Center };
+            ToolTip.SetTip(_gain, "How much the difference is boosted.");
+            _gain.ValueChanged += (_, e) => { if (e.NewValue != _p.Gain) Update(_p with { Gain = e.NewValue }); };
+            var gainLabel = new TextBlock { Text = "Gain", VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 6, 0) };
+
+            // A drag or a double tap on the picture reports the wipe it wants; a right-click opens the wipe menu there.
+            _view = new WipeView { Params = _p };
+            _view.Dragged += Update;
+            _view.ContextRequested2 += _ => ShowMenu();
+
+            // UseViewerRowLayout reads this row by position: the modes and the gap give way to the picker, the swap
+            // sits beside it, and the rest go to the transport row.
+            var status = new WrapPanel { Margin = new Thickness(Tok.Double("Raldenix.Space.Related", 8), 4) };
+            foreach (Control c in new Control[] { Track(_modeButtons), new Border { Width = 18 }, Track(new[] { _swap }),
+                                                  gainLabel, _gain, Track(new[] { _guides }) })
+                status.Children.Add(c);
+            var root = new DockPanel();
+            DockPanel.SetDock(status, Dock.Bottom);
+            root.Children.Add(status);
+            root.Children.Add(_view);
+            Content = root;
+            Sync();
+
+            _timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(100) };
+            _timer.Tick += (_, _) => Tick();
+            AttachedToVisualTree += (_, _) => _timer.Start();
+            DetachedFromVisualTree += (_, _) => _timer.Stop();
+        }
+
         public Func<int, RaldenixImage?>? ImageProvider { get; set; }
         public Func<int, string>? LabelProvider { get; set; }
         public string[] SourceNames { get; set; } = { "", "" };
