@@ -37,7 +37,6 @@ public sealed class ComparePage : UserControl
     public ComparePage(ExampleInput input, Action<string> status)
     {
         (_input, _status) = (input, status);
-        Tokens();
         _scopes.ImageProvider = i => _frames[i];
         _wipe.ImageProvider = i => _frames[i];
         _wipe.LabelProvider = i => _hashes.Length == 0 ? "" : (i == 0 ? "A " : "B ") + Tc(i, _at[i]);
@@ -68,27 +67,6 @@ public sealed class ComparePage : UserControl
 
     /// <summary>Done when the page has computed its input and fed its controls.</summary>
     public Task Ready { get; }
-
-    /// <summary>The theme's tokens these controls draw with (the scopes' traces, the ribbons' and lanes' colours), where
-    /// the application has none: a host's theme gives them, and the controls read them from the application.</summary>
-    private static void Tokens()
-    {
-        var app = Application.Current!;
-        foreach (var (key, colour) in new[]
-        {
-            ("Raldenix.Scope.Luma", "#D8D8D8"), ("Raldenix.Scope.Red", "#FF5A5A"), ("Raldenix.Scope.Green", "#3FCF6E"),
-            ("Raldenix.Scope.Blue", "#4C8DFF"), ("Raldenix.Scope.Ground", "#101012"), ("Raldenix.Scope.ClipA", "#FF3B30"),
-            ("Raldenix.Scope.ClipB", "#FFCC00"), ("Raldenix.TextPrimaryBrush", "#EDEEF0"), ("Raldenix.TextDimBrush", "#8B8D98"),
-            ("Raldenix.WarnBrush", "#F5A524"), ("Raldenix.AccentBrush", "#3D8BFD"), ("Raldenix.InfoBrush", "#3D8BFD"),
-            ("Raldenix.BgTertiaryBrush", "#26262A"), ("Raldenix.OnSeverityTextBrush", "#FFFFFF"),
-            ("Raldenix.Overlay.White10Brush", "#1AFFFFFF"), ("Raldenix.Overlay.White16Brush", "#29FFFFFF"),
-            ("Raldenix.Overlay.White90Brush", "#E6FFFFFF"), ("Raldenix.Overlay.Black40Brush", "#66000000"),
-            ("Raldenix.Diff.MovedBrush", "#F5A524"), ("Raldenix.Diff.RibbonMatchBrush", "#4030A46C"),
-            ("Raldenix.Diff.RibbonMovedBrush", "#40F5A524"),
-        })
-            if (!app.TryGetResource(key, null, out _))
-                app.Resources[key] = key.EndsWith("Brush") ? new SolidColorBrush(Color.Parse(colour)) : Color.Parse(colour);
-    }
 
     private static TextBlock Label(string text) => new() { Text = text, Width = 40, VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Center };
 
