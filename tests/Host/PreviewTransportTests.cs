@@ -3,7 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
-using Avalonia.Layout;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using SelreRa.Agent;
@@ -90,15 +89,15 @@ public sealed class PreviewTransportTests() : TempFolderTest("selrera-transport-
         Dispatcher.UIThread.RunJobs();
         Assert.Equal(12, viewer.ViewerState().Frame);
 
-        // On the line: a drag gives the loudness strip height (the bar fits it back to the room it has) and seeks nowhere.
-        double before = loud.Height, most = before;
-        loud.PropertyChanged += (_, e) => { if (e.Property == Layoutable.HeightProperty) most = Math.Max(most, loud.Height); };
+        // On the line: a drag gives the loudness strip height, which it keeps, and seeks nowhere.
+        double before = loud.Height;
         var grip = line.TranslatePoint(new Point(line.Bounds.Width / 2, 1), window)!.Value;
         window.MouseDown(grip, MouseButton.Left);
         window.MouseMove(grip + new Point(0, 10));
         window.MouseUp(grip + new Point(0, 10), MouseButton.Left);
+        window.UpdateLayout();
         Dispatcher.UIThread.RunJobs();
-        Assert.True(most > before);
+        Assert.True(loud.Height > before, $"{loud.Height} > {before}");
         Assert.Equal(12, viewer.ViewerState().Frame);
         window.Close();
     }
