@@ -118,6 +118,13 @@ public partial class MixerPanel : UserControl
     /// </summary>
     public void SetChannels(IReadOnlyList<DcpChannel>? channels, bool startViewing, string? whyNone)
     {
+        // The strips may come from a background thread (the source feed reads them off it); the call is re-posted
+        // to the UI thread, as SetBusLayout does.
+        if (!global::Avalonia.Threading.Dispatcher.UIThread.CheckAccess())
+        {
+            global::Avalonia.Threading.Dispatcher.UIThread.Post(() => SetChannels(channels, startViewing, whyNone));
+            return;
+        }
         _channels = channels;
         _whyNone = whyNone;
         _viewing = startViewing;
