@@ -148,7 +148,10 @@ public sealed class SourceAudioFeed
     private void Feed(string path, SourcePcm pcm)
     {
         var identification = _source.Identify(path);
-        var (strips, map) = MixerChannels.FromIdentity(identification, pcm.Streams);
+        // The strips follow the file's streams and their channel counts; pcm.Streams holds each stream's bit depth
+        // and rate, not these.
+        var (strips, map) = MixerChannels.FromIdentity(identification,
+            _source.Facts(path).Select(f => (f.StreamIndex, f.Channels)).ToList());
         _panel.SetChannels(strips, startViewing: true, null);
         _panel.SetBusLayout(AudioBusModel.AutoLayoutFromIdentity(identification), map);
         // The list stays index-aligned with the strips; unidentified strips get null, so no
