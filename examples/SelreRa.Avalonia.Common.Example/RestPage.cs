@@ -61,10 +61,6 @@ public sealed class RestPage : UserControl
         _wav = Path.Combine(input.WorkDir, "a-sound.wav");
         _feed = new SourceAudioFeed(SoundMixer, new FileAudio(_ffmpeg)) { Log = m => Dispatcher.UIThread.Post(() => status(m)) };
         SoundMixer.Log = status;
-        // The theme's brushes that the bar's segments name; the example has no Raldenix theme of its own.
-        Resources["Raldenix.Scope.ClipABrush"] = new SolidColorBrush(Color.Parse("#FF3B30"));
-        Resources["Raldenix.Scope.ClipBBrush"] = new SolidColorBrush(Color.Parse("#FFCC00"));
-        Resources["Raldenix.OnFillBrush"] = Brushes.Black;
         _luma.GridBrush = new SolidColorBrush(Colors.White, 0.2);
 
         _chip.ShowClicked += (_, _) => status("Update chip: the host opens its update sheet here.");
@@ -245,16 +241,18 @@ public sealed class RestPage : UserControl
     }
 
     /// <summary>The update chip shows what Core's check makes of the feed file named by SELRERA_DEV_UPDATE_FEED
-    /// (signed with the release key, or the one in SELRERA_DEV_UPDATE_KEY); with none the example asks no server.</summary>
+    /// (signed with the release key, or the one in SELRERA_DEV_UPDATE_KEY); with none the example asks no server. As in
+    /// UpdateController, a packaged build ignores both.</summary>
     private async Task CheckForUpdateAsync()
     {
-        var feed = Environment.GetEnvironmentVariable(UpdateFeedClient.DevFeedVar);
+        var dev = !BuildVariant.IsPackaged;
+        var feed = dev ? Environment.GetEnvironmentVariable(UpdateFeedClient.DevFeedVar) : null;
         if (feed is not { Length: > 0 } || !File.Exists(feed))
         {
             _chip.SetState(UpdateChipState.Hidden, null);
             return;
         }
-        var key = Environment.GetEnvironmentVariable("SELRERA_DEV_UPDATE_KEY") is { Length: 64 } k ? k : UpdateFeedTrust.FeedPublicKeyHex;
+        var key = (dev ? Environment.GetEnvironmentVariable(UpdateController.DevKeyVar) : null) is { Length: 64 } k ? k : UpdateFeedTrust.FeedPublicKeyHex;
         using var http = new HttpClient();
         var result = await new UpdateFeedClient(http, key, feed)
             .FetchAsync(UpdateSource.For("common-example", "example", "https://downloads.example/downloads/", "selrera-common-example"));
