@@ -12,15 +12,13 @@ public sealed record ExampleInput(string ClipA, string ClipB, string Tree, strin
     /// exist, or ffmpeg failing, is an IOException or InvalidOperationException with its message.</summary>
     public static async Task<ExampleInput> FromArgsAsync(string[] args)
     {
+        if (args is not ([] or [_, _])) throw new InvalidOperationException("usage: SelreRa.Avalonia.Common.Example [CLIP_A CLIP_B]");
+        foreach (var clip in args)
+            if (!File.Exists(clip)) throw new FileNotFoundException($"No such clip: {Path.GetFullPath(clip)}");
         var work = Directory.CreateTempSubdirectory("selrera-common-example-").FullName;
         string a, b;
-        if (args is [var givenA, var givenB])
-        {
-            (a, b) = (Path.GetFullPath(givenA), Path.GetFullPath(givenB));
-            foreach (var clip in new[] { a, b })
-                if (!File.Exists(clip)) throw new FileNotFoundException($"No such clip: {clip}");
-        }
-        else if (args.Length == 0)
+        if (args is [var givenA, var givenB]) (a, b) = (Path.GetFullPath(givenA), Path.GetFullPath(givenB));
+        else
         {
             a = Path.Combine(work, "a.mp4");
             b = Path.Combine(work, "b.mp4");
@@ -35,7 +33,6 @@ public sealed record ExampleInput(string ClipA, string ClipB, string Tree, strin
                 "[v1][a1][v2][a2]concat=n=2:v=1:a=1[v][a]", "-map", "[v]", "-map", "[a]",
                 "-c:v", "libx264", "-pix_fmt", "yuv420p", "-c:a", "aac", b);
         }
-        else throw new InvalidOperationException("usage: SelreRa.Avalonia.Common.Example [CLIP_A CLIP_B]");
 
         var tree = Directory.CreateDirectory(Path.Combine(work, "tree")).FullName;
         File.Copy(a, Path.Combine(Directory.CreateDirectory(Path.Combine(tree, "camera")).FullName, Path.GetFileName(a)));
