@@ -39,7 +39,7 @@ public sealed class App : Application
 public sealed class ExampleWindow : Window
 {
     private readonly TextBlock _status = new() { Margin = new Thickness(8, 4), TextWrapping = global::Avalonia.Media.TextWrapping.Wrap };
-    public readonly TabControl Tabs = new();
+    private readonly TabControl _tabs = new();
 
     public ExampleWindow(string[] args)
     {
@@ -47,16 +47,11 @@ public sealed class ExampleWindow : Window
         Width = 1400;
         Height = 900;
         DockPanel.SetDock(_status, Dock.Bottom);
-        Content = new DockPanel { Children = { _status, Tabs } };
-        Ready = LoadAsync(args);
+        Content = new DockPanel { Children = { _status, _tabs } };
+        _ = LoadAsync(args);
     }
 
-    /// <summary>Done when the input is made and every page has started.</summary>
-    public Task Ready { get; }
-
-    public string StatusText => _status.Text ?? "";
-
-    public void Status(string text) => _status.Text = text;
+    private void Status(string text) => _status.Text = text;
 
     private async Task LoadAsync(string[] args)
     {
@@ -70,10 +65,10 @@ public sealed class ExampleWindow : Window
         }
         Closed += (_, _) => { try { Directory.Delete(input.WorkDir, true); } catch (IOException) { } };
         Status($"Input: {input.ClipA} and {input.ClipB}");
-        Tabs.Items.Add(new TabItem { Header = "QC", Content = new QcPage(input, Status) });
-        Tabs.Items.Add(new TabItem { Header = "Compare", Content = new ComparePage(input, Status) });
-        Tabs.Items.Add(new TabItem { Header = "Library and Decut", Content = new LibraryPage(input, Status) });
-        Tabs.Items.Add(new TabItem { Header = "The rest", Content = new RestPage(input, Status) });
-        Tabs.SelectedIndex = 0;
+        _tabs.Items.Add(new TabItem { Header = "QC", Content = new QcPage(input, Status) });
+        _tabs.Items.Add(new TabItem { Header = "Compare", Content = new ComparePage(input, Status) });
+        _tabs.Items.Add(new TabItem { Header = "Library and Decut", Content = new LibraryPage(input, Status) });
+        _tabs.Items.Add(new TabItem { Header = "The rest", Content = new RestPage(input, Status) });
+        _tabs.SelectedIndex = 0;
     }
 }

@@ -24,8 +24,8 @@ namespace SelreRa.Avalonia.Common.Example;
 public sealed class QcPage : UserControl
 {
     public readonly QcTimeline Timeline = new() { ShowOverview = true };
-    public readonly BlankingOverlayControl Overlay = new();
-    public readonly BlankingReferenceEditor Editor = new();
+    private readonly BlankingOverlayControl _overlay = new();
+    private readonly BlankingReferenceEditor _editor = new();
     public readonly BlankingAidBar AidBar = new();
     private readonly BlankingLoupe _loupe = new();
     private readonly Image _picture = new();
@@ -41,8 +41,8 @@ public sealed class QcPage : UserControl
     public QcPage(ExampleInput input, Action<string> status)
     {
         _status = status;
-        Editor.Loupe = _loupe;
-        var picture = new Panel { Children = { _picture, Overlay, Editor, _loupe } };
+        _editor.Loupe = _loupe;
+        var picture = new Panel { Children = { _picture, _overlay, _editor, _loupe } };
         var left = new DockPanel { Margin = new Thickness(0, 8, 8, 0) };
         DockPanel.SetDock(AidBar, Dock.Top);
         left.Children.Add(AidBar);
@@ -59,29 +59,29 @@ public sealed class QcPage : UserControl
         Content = root;
 
         Timeline.SeekRequested += t => { Timeline.Playhead = t; status("Timeline: seek to " + LaneText.Clock(t)); };
-        Editor.EditRequested += () =>
+        _editor.EditRequested += () =>
         {
-            Editor.IsEditing = true;
+            _editor.IsEditing = true;
             _beforeEdit = (_reference, AidBar.ArText);
-            Editor.Focus();
+            _editor.Focus();
             status("Editing the reference: drag an edge or a corner; Tab picks an edge, the arrows nudge it, Enter applies, Esc cancels");
         };
-        Editor.MarginsChanged += (l, t, r, b) =>
+        _editor.MarginsChanged += (l, t, r, b) =>
         {
             SetReference(new EdgeMargins(l, t, r, b), "edited", moveEditor: false);
             status($"Reference: left {l}, top {t}, right {r}, bottom {b} px");
         };
-        Editor.DragStarted += edge => status("Dragging " + (edge is { } e ? "the " + e.ToString().ToLowerInvariant() + " edge" : "a corner"));
-        Editor.DragEnded += () => status("Drag ended");
-        Editor.HoverChanged += (edge, m) => { if (edge is { } e) status($"{e}: {m} px"); };
-        Editor.ApplyRequested += () => { Editor.IsEditing = false; status("Reference applied"); };
-        Editor.CancelRequested += () =>
+        _editor.DragStarted += edge => status("Dragging " + (edge is { } e ? "the " + e.ToString().ToLowerInvariant() + " edge" : "a corner"));
+        _editor.DragEnded += () => status("Drag ended");
+        _editor.HoverChanged += (edge, m) => { if (edge is { } e) status($"{e}: {m} px"); };
+        _editor.ApplyRequested += () => { _editor.IsEditing = false; status("Reference applied"); };
+        _editor.CancelRequested += () =>
         {
-            Editor.IsEditing = false;
+            _editor.IsEditing = false;
             SetReference(_beforeEdit.Margins, _beforeEdit.Text);
             status("Edit cancelled: the reference is back");
         };
-        Editor.KeyDown += (_, e) => { if (Editor.HandleKey(e)) e.Handled = true; };
+        _editor.KeyDown += (_, e) => { if (_editor.HandleKey(e)) e.Handled = true; };
         AidBar.ShowChanged += (_, _) =>
         {
             Judge();
@@ -127,8 +127,8 @@ public sealed class QcPage : UserControl
             }
             _picture.Source = ToBitmap(f);
             _loupe.SetFrame(f);
-            Overlay.SetSessionGeometry(f.Width, f.Height, 1);
-            Editor.SetSessionGeometry(f.Width, f.Height, 1);
+            _overlay.SetSessionGeometry(f.Width, f.Height, 1);
+            _editor.SetSessionGeometry(f.Width, f.Height, 1);
             _measured = report.BlankingProgram;
             var auto = BlankingAutoReference.FromFrame(f);
             _fromFrame = auto.Margins;
@@ -145,7 +145,7 @@ public sealed class QcPage : UserControl
     private void SetReference(EdgeMargins m, string arText, bool moveEditor = true)
     {
         _reference = m;
-        if (moveEditor) Editor.SetMargins(m.Left, m.Top, m.Right, m.Bottom);
+        if (moveEditor) _editor.SetMargins(m.Left, m.Top, m.Right, m.Bottom);
         AidBar.ArText = arText;
         Judge();
     }
@@ -153,21 +153,21 @@ public sealed class QcPage : UserControl
     /// <summary>Core's blanking verdict of the QC run's measured edges against the reference, on the overlay and the aid bar.</summary>
     private void Judge()
     {
-        if (AidBar.ShowReference) Overlay.SetReferenceMargins(_reference.Left, _reference.Top, _reference.Right, _reference.Bottom);
-        else Overlay.ClearReferenceMargins();
+        if (AidBar.ShowReference) _overlay.SetReferenceMargins(_reference.Left, _reference.Top, _reference.Right, _reference.Bottom);
+        else _overlay.ClearReferenceMargins();
         var v = BlankingVerdictBuilder.Build(_measured!, _reference, _options.BlankingTolerancePx, _options.BlankingErrorTolerancePx, true);
         AidBar.MeasuredAvailable = v.Measured is not null;
         AidBar.Readout = string.Join("  ", v.Edges.Select(e => $"{e.Edge} {e.Measured}/{e.Expected}"));
         AidBar.FindingState = v.State is BlankingVerdictState.Warn or BlankingVerdictState.Fail ? "Blanking: " + v.State : "";
         AidBar.FindingFails = v.State == BlankingVerdictState.Fail;
         ToolTip.SetTip(AidBar, v.Sentence);
-        if (v.Measured is null || !AidBar.ShowMeasured) { Overlay.ClearDetectedMargins(); return; }
+        if (v.Measured is null || !AidBar.ShowMeasured) { _overlay.ClearDetectedMargins(); return; }
         EdgeMark Mark(string edge)
         {
             var e = v.Edges.First(x => x.Edge == edge);
             return new EdgeMark(e.Measured, e.State switch { BlankingVerdictState.Fail => AidState.Fail, BlankingVerdictState.Warn => AidState.Warn, _ => AidState.Pass });
         }
-        Overlay.SetMeasured(Mark("Left"), Mark("Top"), Mark("Right"), Mark("Bottom"));
+        _overlay.SetMeasured(Mark("Left"), Mark("Top"), Mark("Right"), Mark("Bottom"));
     }
 
     /// <summary>The Framing menu: the reference read from the frame, the file's own shape, or a ratio's bars on this frame.</summary>

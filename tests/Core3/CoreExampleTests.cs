@@ -6,7 +6,7 @@ namespace SelreRa.Tests.Core3;
 /// <summary>examples/SelreRa.Core.Example, run as a user runs it, on the inputs a user gets wrong.</summary>
 public class CoreExampleTests
 {
-    private static (int Code, string Out, string Err) Example(string home, params string[] args)
+    internal static (int Code, string Out, string Err) Example(string home, params string[] args)
     {
         var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
         psi.Environment["HOME"] = home;

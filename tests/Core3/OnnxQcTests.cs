@@ -24,18 +24,6 @@ public class OnnxQcTests
         json.dump({"file": os.path.basename(sys.argv[1]), "sha256": sha, "status": "released"}, open(sys.argv[2], "w"))
         """;
 
-    private static (int Code, string Out, string Err) Run(string home, string program, params string[] args)
-    {
-        var psi = new ProcessStartInfo(program) { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
-        psi.Environment["HOME"] = home;
-        foreach (var a in args) psi.ArgumentList.Add(a);
-        using var p = Process.Start(psi)!;
-        var err = p.StandardError.ReadToEndAsync();
-        var output = p.StandardOutput.ReadToEnd();
-        p.WaitForExit();
-        return (p.ExitCode, output, err.Result);
-    }
-
     [Fact]
     public void QcFindsTheRedSectionAsTheModelsClassAndRefusesAModelItsNoteDoesNotMatch()
     {
@@ -46,15 +34,19 @@ public class OnnxQcTests
             DecutConformTests.Ffmpeg("-f", "lavfi", "-i", "color=black:size=160x120:rate=24:duration=3",
                 "-vf", "drawbox=c=red:t=fill:enable='gte(t,1)*lt(t,2)'", "-c:v", "libx264", "-pix_fmt", "yuv420p", clip);
             var (model, note) = (Path.Combine(dir, "mean.onnx"), Path.Combine(dir, "mean.model.json"));
-            Assert.Equal(0, Run(dir, "/usr/bin/python3", "-c", MakeModel, model, note).Code);
-            string[] qc = [Path.Combine(AppContext.BaseDirectory, "SelreRa.Core.Example.dll"), "qc", clip, Path.Combine(dir, "r.html"), note];
+            using (var python = Process.Start("/usr/bin/python3", ["-c", MakeModel, model, note]))
+            {
+                python.WaitForExit();
+                Assert.Equal(0, python.ExitCode);
+            }
+            string[] qc = ["qc", clip, Path.Combine(dir, "r.html"), note];
 
-            var found = Run(dir, "dotnet", qc);
+            var found = CoreExampleTests.Example(dir, qc);
             Assert.Equal(0, found.Code);
             Assert.Contains("classification.test_signal: frames 24-48", found.Out);
 
             File.AppendAllText(model, "x");
-            var refused = Run(dir, "dotnet", qc);
+            var refused = CoreExampleTests.Example(dir, qc);
             Assert.Equal((1, model + ": the file is not the model that was chosen: its SHA-256 changed (it was replaced or edited)"),
                 (refused.Code, refused.Err.Trim()));
         }
