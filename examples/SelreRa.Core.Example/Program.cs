@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Microsoft.ML.OnnxRuntime;
 using SelreRa.Avalonia.Common.Licensing;
 using SelreRa.Core.Common;
 using SelreRa.Core.Decode;
@@ -25,7 +26,7 @@ try
         case ["conform", var render, .. var sources] when sources.Length > 0:
             await Conform(render, sources);
             return 0;
-        case ["library", var folder]:
+        case ["library", var folder] when folder != "":
             return Library(Path.GetFullPath(folder).TrimEnd('/'));
         case ["prep", var clip, var outDir]:
             return await Prep(clip, outDir);
@@ -39,8 +40,8 @@ try
             return 2;
     }
 }
-// A clip that ffprobe can't read, or a report that can't be written, is Core's message, not a stack trace.
-catch (Exception e) when (e is InvalidOperationException or IOException or UnauthorizedAccessException or LicenseRequiredException)
+// A clip that ffprobe can't read, a model that can't load, or a report that can't be written, is Core's message, not a stack trace.
+catch (Exception e) when (e is InvalidOperationException or IOException or UnauthorizedAccessException or LicenseRequiredException or OnnxRuntimeException)
 {
     Console.Error.WriteLine(e.Message);
     return 1;

@@ -58,6 +58,23 @@ public class CoreExampleTests
     }
 
     [Fact]
+    public void AnEmptyFolderAndAModelThatCannotLoadAreReportedWithoutAStackTrace()
+    {
+        var dir = Directory.CreateTempSubdirectory("core3-model-").FullName;
+        try
+        {
+            Assert.Equal(2, Example(dir, "library", "").Code);
+            var (model, note) = (Path.Combine(dir, "text.onnx"), Path.Combine(dir, "text.model.json"));
+            File.WriteAllText(model, "not a model");
+            File.WriteAllText(note, $$"""{"file": "text.onnx", "sha256": "{{SelreRa.Core.Inference.ReleasedModels.Sha256Of(model)}}"}""");
+            var qc = Example(dir, "qc", Path.Combine(dir, "clip.mp4"), Path.Combine(dir, "r.html"), note);
+            Assert.Equal(1, qc.Code);
+            Assert.Contains(model, qc.Err);
+        }
+        finally { Directory.Delete(dir, recursive: true); }
+    }
+
+    [Fact]
     public void LibraryPrintsAFileChangedInPlaceAndKeepsTheSavedWalkWhenMostKnownFilesAreGone()
     {
         var dir = Directory.CreateTempSubdirectory("core3-library-").FullName;
