@@ -148,6 +148,13 @@ public partial class MainWindow : Window, IViewerOps
             ShowLogLines();
         if (e.PropertyName == nameof(MainWindowViewModel.TimedTextTracks))
             Dispatcher.UIThread.Post(FillSidecars);
+        if (e.PropertyName == nameof(MainWindowViewModel.SelectedPlaylistItem))
+            Show.NoteSelectionChanged();
+        if (e.PropertyName == nameof(MainWindowViewModel.TransportLocked) && _vm?.TransportLocked == false)
+        {
+            Show.ResetResumePoint();
+            Show.NoteSelectionChanged(); // the next Play starts from the grid selection, not the last item on air
+        }
         OnToolsPropertyChanged(e.PropertyName);
         OnMenusPropertyChanged(e.PropertyName);
         OnStripSourceChanged(e.PropertyName);

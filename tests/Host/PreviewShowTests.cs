@@ -108,4 +108,28 @@ public sealed class PreviewShowTests() : TempFolderTest("selrera-host-")
         await Until(() => vm.PlayoutStatus == "Auditioned: Black", "the audition plays its one item");
         window.Close();
     }
+
+    [AvaloniaFact]
+    public async Task Play_starts_from_the_picked_row_and_after_the_lock_is_opened_from_the_row_picked_under_it()
+    {
+        var (window, vm) = await OpenAsync();
+        vm.AddCurrentDcpToPlaylistCommand.Execute(null);
+        vm.AddBlackToPlaylistCommand.Execute(null);
+        vm.AddBlackToPlaylistCommand.Execute(null);
+        vm.SelectTabCommand.Execute("Playlist");
+        Dispatcher.UIThread.RunJobs();
+        var play = window.FindControl<Button>("ShowPlayButton")!;
+
+        vm.SelectedPlaylistItem = vm.Playlist[2];
+        Press(play);
+        Assert.Equal(2, vm.PlayoutIndex);
+        window.StopShow();
+        vm.TransportLocked = true;
+        vm.SelectedPlaylistItem = vm.Playlist[1];
+        Assert.False(play.IsEffectivelyEnabled);
+        vm.TransportLocked = false;
+        Press(play);
+        Assert.Equal(1, vm.PlayoutIndex);
+        window.Close();
+    }
 }
