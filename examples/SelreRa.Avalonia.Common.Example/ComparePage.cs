@@ -133,7 +133,7 @@ public sealed class ComparePage : UserControl
     private async Task<bool> DecodeAsync(int side)
     {
         var clip = _hashes[side].Clip;
-        var frame = await SingleFrameProbe.DecodeFrameAtAsync(clip.Path, (_at[side] + 0.5) * 1000 / clip.Fps, _ffmpeg);
+        var frame = await SingleFrameProbe.DecodeFrameAtAsync(clip.Path, (_at[side] - 0.5) * 1000 / clip.Fps, _ffmpeg);
         if (frame is null) _status($"Compare: no frame of {clip.Filename} could be decoded at {Tc(side, _at[side])}");
         else _frames[side] = frame;
         return frame is not null;

@@ -2,6 +2,8 @@ using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
 using SelreRa.Avalonia.Common.Example;
 using SelreRa.Avalonia.Common.Shell;
+using SelreRa.Core.Common;
+using SelreRa.Core.Decode;
 using Xunit;
 
 namespace SelreRa.Tests.CommonExample;
@@ -27,5 +29,18 @@ public class ComparePageTests : ExamplePageTest
         Assert.Equal((96, 72), (ribbons.DurationA, ribbons.DurationB));
         Assert.NotEmpty(ribbons.Items);
         Assert.All(ribbons.Items, r => Assert.True(r.AEnd <= 96 && r.BEnd <= 72 && r.AStart < r.AEnd && r.BStart < r.BEnd));
+    }
+
+    [AvaloniaFact]
+    public async Task The_wipe_shows_the_frame_its_label_names()
+    {
+        ExampleInput input = null!;
+        var page = await FedAsync((i, s) => new ComparePage(input = i, s), p => p.Ready);
+
+        // A's playhead starts at frame 36, which starts at 1.5 s exactly.
+        var wipe = page.GetLogicalDescendants().OfType<WipePanel>().Single();
+        Assert.Equal("A 00:00:01:12", wipe.LabelProvider!(0));
+        var frame36 = await SingleFrameProbe.DecodeFrameAtAsync(input.ClipA, 1500, FfmpegLocator.ResolveFfmpeg());
+        Assert.Equal(frame36!.Value.Pixels, wipe.ImageProvider!(0)!.Value.Pixels);
     }
 }
