@@ -89,7 +89,7 @@ public sealed class ComparePage : UserControl
         }
         catch (Exception e) when (e is IOException or InvalidOperationException or Win32Exception)
         {
-            _status($"Compare: {_input.ClipA} and {_input.ClipB}: {e.Message}");
+            _status(_waves.BandHint = $"Compare: {_input.ClipA} and {_input.ClipB}: {e.Message}");
             return;
         }
 

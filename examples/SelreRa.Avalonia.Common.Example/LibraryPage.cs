@@ -124,8 +124,9 @@ public sealed class LibraryPage : UserControl
         catch (Exception e) when (e is InvalidOperationException or IOException or UnauthorizedAccessException or System.ComponentModel.Win32Exception)
         {
             _monitor.End(true);
-            Show();
-            _status(e.Message);
+            var said = $"{input.ClipA} and {input.ClipB}: {e.Message}";
+            _stages.Set(_monitor.Rails(), "", said, false, false);
+            _status(said);
         }
     }
 

@@ -137,7 +137,7 @@ public sealed class QcPage : UserControl
         }
         catch (Exception e) when (e is InvalidOperationException or IOException or Win32Exception)
         {
-            _status($"QC, {input.ClipA}: {e.Message}");
+            _status(Timeline.Status = $"QC, {input.ClipA}: {e.Message}");
         }
     }
 

@@ -157,7 +157,7 @@ public sealed class RestPage : UserControl
         }
         catch (Exception e) when (e is IOException or InvalidOperationException or Win32Exception)
         {
-            _status(e.Message);
+            _status(_clips.Summary = $"{_input.ClipA} and {_input.ClipB}: {e.Message}");
         }
     }
 
