@@ -90,8 +90,9 @@ public sealed class LibraryPage : UserControl
                 catch (InvalidOperationException) { probes.Add((null, "failed")); }
                 Report("details", probes.Count, files.Count, f.RelPath);
             }
+            // The conform's percent is of the two files it reads, the render and clip A; the rail counts the files.
             var result = await DecutConformRun.RunAsync(input.ClipB, [input.ClipA], null, null, Path.Combine(input.WorkDir, "conform-cache"),
-                new Progress<(string Stage, int Percent)>(p => Report("pairs", p.Percent, 100, p.Stage)));
+                new Progress<(string Stage, int Percent)>(p => Report("pairs", p.Percent * 2 / 100, 2, p.Stage)));
 
             // A file is a relative when it holds the conform's render or the source it placed shots in.
             var placed = result.Plan.Shots.Count > 0 ? new[] { Hash(input.ClipB), Hash(input.ClipA) } : [];

@@ -36,6 +36,7 @@ public sealed class RestPage : UserControl
     private readonly SourceAudioFeed _feed;
     private readonly BrandHeader _brand = new();
     private readonly UpdateStatusChip _chip = new();
+    private readonly TextBlock _update = new() { Opacity = 0.7, TextWrapping = TextWrapping.Wrap };
     private readonly Disclosure _clips = new() { Header = "The clips", Tip = "What ffprobe reads from the two clips." };
     private readonly ProgressButton _scan = new() { Label = "Scan clip A", Glyph = "◔" };
     private readonly TrendChart _luma = new() { Height = 64, Max = 1, GridValues = [0.25, 0.5, 0.75] };
@@ -84,7 +85,7 @@ public sealed class RestPage : UserControl
         var left = new StackPanel
         {
             Spacing = 10,
-            Children = { header, _clips, _scan, Label("Clip A's average luma (marks: black)"), _luma, Findings, frame,
+            Children = { header, _update, _clips, _scan, Label("Clip A's average luma (marks: black)"), _luma, Findings, frame,
                 Label("The tree's sizes"), _sizes, _recipe },
         };
         var right = new StackPanel
@@ -152,8 +153,8 @@ public sealed class RestPage : UserControl
             }
             catch (InvalidOperationException e) { _feed.Clear($"No sound file was made from {nameA}: {e.Message}"); }
             await ScanAsync();
-            await CheckForUpdateAsync();
             _status($"The rest: {nameA} and {nameB} probed, scanned and walked ({walk.Files.Count} files, {total:N0} bytes).");
+            await CheckForUpdateAsync();
         }
         catch (Exception e) when (e is IOException or InvalidOperationException or Win32Exception)
         {
@@ -240,9 +241,9 @@ public sealed class RestPage : UserControl
         mixer.ReportLevels(a.ChannelPeakDbfsHop.Select(c => Linear(c[i])).ToArray(), a.ChannelRmsDbfs.Select(c => Linear(c[i])).ToArray());
     }
 
-    /// <summary>The update chip shows what Core's check makes of the feed file named by SELRERA_DEV_UPDATE_FEED
-    /// (signed with the release key, or the one in SELRERA_DEV_UPDATE_KEY); with none the example asks no server. As in
-    /// UpdateController, a packaged build ignores both.</summary>
+    /// <summary>The update chip and the line under the header show what Core's check makes of the feed file named by
+    /// SELRERA_DEV_UPDATE_FEED (signed with the release key, or the one in SELRERA_DEV_UPDATE_KEY); with none the example
+    /// asks no server. As in UpdateController, a packaged build ignores both.</summary>
     private async Task CheckForUpdateAsync()
     {
         var dev = !BuildVariant.IsPackaged;
@@ -259,7 +260,7 @@ public sealed class RestPage : UserControl
         var running = typeof(RestPage).Assembly.GetName().Version?.ToString(3) ?? "0";
         var verdict = UpdateCheck.Evaluate(running, result.Feed);
         _chip.SetState(verdict == UpdateVerdict.UpdateAvailable ? UpdateChipState.Found : UpdateChipState.Hidden, result.Feed?.Version);
-        _status($"Update check: running {running}, feed {result.Feed?.Version ?? "refused"} -> {verdict} {result.Detail}");
+        _status(_update.Text = $"Update check: running {running}, feed {result.Feed?.Version ?? "refused"} -> {verdict} {result.Detail}");
     }
 
     private async Task DeleteSoundAsync()
