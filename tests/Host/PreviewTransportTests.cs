@@ -99,6 +99,14 @@ public sealed class PreviewTransportTests() : TempFolderTest("selrera-transport-
         Dispatcher.UIThread.RunJobs();
         Assert.True(loud.Height > before, $"{loud.Height} > {before}");
         Assert.Equal(12, viewer.ViewerState().Frame);
+
+        // Kept: a new start has it and shows Reset lanes, which gives the standard heights back.
+        var (again, _) = ProgramUi.Start();
+        var reset = again.GetVisualDescendants().OfType<Button>().Single(b => "Reset lanes".Equals(b.Content));
+        Assert.True(reset.IsVisible);
+        Assert.Equal(loud.Height, again.Transport.FindControl<CurveLane>("LoudnessLane")!.Height);
+        Press(reset);
+        again.Close();
         window.Close();
     }
 }

@@ -301,6 +301,7 @@ public partial class TransportBar : UserControl
         var d = new LaneDivider { VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(8, 0, 8, 0), IsVisible = false };
         Grid.SetRow(d, row); Grid.SetColumn(d, 2);
         d.ResetRequested += ResetLanes;
+        d.PointerReleased += (_, _) => SaveLanes();
         ScrubRow.Children.Add(d);
         return d;
     }
