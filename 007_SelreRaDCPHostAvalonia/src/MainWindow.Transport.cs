@@ -26,7 +26,7 @@ public partial class MainWindow
 {
     /// <summary>A run that plays one range once (play.inout, play.around), and the frame to go back to after (-1: stay).</summary>
     private (long From, long To, long Back)? _once;
-    private bool _shuttle, _reverse, _kHeld, _stripWasPlaying;
+    private bool _shuttle, _reverse, _kHeld, _stripWasPlaying, _spaceOwned;
     /// <summary>When the engine was last told to run: a stopped engine is only taken as the end of the run after a second.</summary>
     private long _engineAt;
     private int _proxyRevShown;
@@ -60,10 +60,10 @@ public partial class MainWindow
         _frameSave = new FrameSaveButton { OnTransport = true, AppName = ProductName, Source = new ShownFrame(this) };
         _frameSave.Saved += (_, text) => { if (_vm != null) _vm.Status = text; };
         Transport.EndSlot = _frameSave;
-        KeyUp += (_, e) => OnTransportKeyUp(e);
+        AddHandler(KeyUpEvent, (_, e) => OnTransportKeyUp(e), global::Avalonia.Interactivity.RoutingStrategies.Tunnel);
         // On the Viewer the transport's keys come before a focused control's: Space would press a focused button (and
         // Return, while a timecode is typed), an arrow move the focus.
-        AddHandler(KeyDownEvent, (_, e) => { if (_vm?.IsPreviewTab == true) OnKeyDown(this, e); },
+        AddHandler(KeyDownEvent, (_, e) => { if (_vm?.IsPreviewTab == true) OnKeyDown(this, e); _spaceOwned |= e.Handled && e.Key == Key.Space; },
             global::Avalonia.Interactivity.RoutingStrategies.Tunnel);
         PreviewSurround.DoubleTapped += (_, _) => ToggleFullScreen();
         // A click on the picture ends typing in a text field, so the viewer's keys work; a button on it (the start card's)
@@ -211,10 +211,12 @@ public partial class MainWindow
         return viewer && e.Key == Key.Escape && e.KeyModifiers == KeyModifiers.None && LeaveMonitor(vm);
     }
 
-    /// <summary>K held with J or L steps a frame (play.kstep); its release ends that.</summary>
+    /// <summary>K held with J or L steps a frame (play.kstep); its release ends that. The release of a Space a shortcut
+    /// used is swallowed, so a focused button does not act on it as well.</summary>
     private void OnTransportKeyUp(KeyEventArgs e)
     {
         if (SuiteKeys.IsKeyOf(e, "play.stop")) _kHeld = false;
+        if (e.Key == Key.Space && _spaceOwned) { _spaceOwned = false; e.Handled = true; }
     }
 
     // ---------------------------------------------------------------

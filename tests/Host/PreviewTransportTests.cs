@@ -109,4 +109,21 @@ public sealed class PreviewTransportTests() : TempFolderTest("selrera-transport-
         again.Close();
         window.Close();
     }
+
+    [AvaloniaFact]
+    public async Task Space_on_the_focused_play_button_plays_and_its_release_does_not_press_the_button()
+    {
+        var (window, vm) = ProgramUi.Start();
+        vm.SourcePath = await MiniDcp.WriteAsync(Path.Combine(_dir, "dcp"));
+        await Until(() => vm.HasEssence && vm.PictureMxfPaths.Count > 0, "the package opens");
+        vm.SelectTabCommand.Execute("Preview");
+        IViewerOps viewer = window;
+        await Until(() => viewer.TryGrabViewer(out _, out _), "the first frame is on screen");
+        window.Transport.FindControl<Button>("PlayPauseBtn")!.Focus();
+        window.KeyPress(Key.Space, RawInputModifiers.None, PhysicalKey.Space, " ");
+        window.KeyRelease(Key.Space, RawInputModifiers.None, PhysicalKey.Space, " ");
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(viewer.ViewerState().Playing);
+        window.Close();
+    }
 }
