@@ -99,6 +99,31 @@ public sealed class PreviewTransportTests() : TempFolderTest("selrera-transport-
         Dispatcher.UIThread.RunJobs();
         Assert.True(loud.Height > before, $"{loud.Height} > {before}");
         Assert.Equal(12, viewer.ViewerState().Frame);
+
+        // Kept: a new start has it and shows Reset lanes, which gives the standard heights back.
+        var (again, _) = ProgramUi.Start();
+        var reset = again.GetVisualDescendants().OfType<Button>().Single(b => "Reset lanes".Equals(b.Content));
+        Assert.True(reset.IsVisible);
+        Assert.Equal(loud.Height, again.Transport.FindControl<CurveLane>("LoudnessLane")!.Height);
+        Press(reset);
+        again.Close();
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Space_on_the_focused_play_button_plays_and_its_release_does_not_press_the_button()
+    {
+        var (window, vm) = ProgramUi.Start();
+        vm.SourcePath = await MiniDcp.WriteAsync(Path.Combine(_dir, "dcp"));
+        await Until(() => vm.HasEssence && vm.PictureMxfPaths.Count > 0, "the package opens");
+        vm.SelectTabCommand.Execute("Preview");
+        IViewerOps viewer = window;
+        await Until(() => viewer.TryGrabViewer(out _, out _), "the first frame is on screen");
+        window.Transport.FindControl<Button>("PlayPauseBtn")!.Focus();
+        window.KeyPress(Key.Space, RawInputModifiers.None, PhysicalKey.Space, " ");
+        window.KeyRelease(Key.Space, RawInputModifiers.None, PhysicalKey.Space, " ");
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(viewer.ViewerState().Playing);
         window.Close();
     }
 }
