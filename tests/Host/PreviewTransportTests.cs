@@ -19,20 +19,26 @@ namespace SelreRa.Tests.Host;
 /// <summary>The preview's keys, marks, strips and Save Frame, pressed in the window the program's App builds.</summary>
 public sealed class PreviewTransportTests() : TempFolderTest("selrera-transport-")
 {
-    [AvaloniaFact]
-    public async Task Keys_go_to_cues_edits_jumps_and_typed_timecodes_marks_show_strips_toggle_and_the_frame_saves()
+    /// <summary>The program with a package open on the Preview tab, its first frame on screen.</summary>
+    private async Task<(MainWindow, MainWindowViewModel, IViewerOps)> OnPreview()
     {
         var (window, vm) = ProgramUi.Start();
         vm.SourcePath = await MiniDcp.WriteAsync(Path.Combine(_dir, "dcp"));
         await Until(() => vm.HasEssence && vm.PictureMxfPaths.Count > 0, "the package opens");
         vm.SelectTabCommand.Execute("Preview");
+        await Until(() => ((IViewerOps)window).TryGrabViewer(out _, out _), "the first frame is on screen");
+        return (window, vm, window);
+    }
+
+    [AvaloniaFact]
+    public async Task Keys_go_to_cues_edits_jumps_and_typed_timecodes_marks_show_strips_toggle_and_the_frame_saves()
+    {
+        var (window, vm, viewer) = await OnPreview();
         var srt = Path.Combine(_dir, "dcp.srt");
         File.WriteAllText(srt, "1\n00:00:00,500 --> 00:00:00,900\nHello\n");
         Assert.NotNull(await vm.LoadSidecarsAsync(new[] { srt }));
         var bar = window.FindControl<TransportBar>("Transport")!;
-        IViewerOps viewer = window;
         long Frame() => viewer.ViewerState().Frame;
-        await Until(() => viewer.TryGrabViewer(out _, out _), "the first frame is on screen");
         void Press(Key key, KeyModifiers mods = KeyModifiers.None)
         {
             window.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = key, KeyModifiers = mods, Source = window });
@@ -70,12 +76,7 @@ public sealed class PreviewTransportTests() : TempFolderTest("selrera-transport-
     [AvaloniaFact]
     public async Task A_press_on_the_waveform_under_the_lane_line_seeks_and_a_drag_on_the_line_resizes_the_lane_above()
     {
-        var (window, vm) = ProgramUi.Start();
-        vm.SourcePath = await MiniDcp.WriteAsync(Path.Combine(_dir, "dcp"));
-        await Until(() => vm.HasEssence && vm.PictureMxfPaths.Count > 0, "the package opens");
-        vm.SelectTabCommand.Execute("Preview");
-        IViewerOps viewer = window;
-        await Until(() => viewer.TryGrabViewer(out _, out _), "the first frame is on screen");
+        var (window, _, viewer) = await OnPreview();
         var bar = window.FindControl<TransportBar>("Transport")!;
         var wave = bar.FindControl<WaveformLane>("WaveformLane")!;
         var loud = bar.FindControl<CurveLane>("LoudnessLane")!;
@@ -113,12 +114,7 @@ public sealed class PreviewTransportTests() : TempFolderTest("selrera-transport-
     [AvaloniaFact]
     public async Task Space_on_the_focused_play_button_plays_and_its_release_does_not_press_the_button()
     {
-        var (window, vm) = ProgramUi.Start();
-        vm.SourcePath = await MiniDcp.WriteAsync(Path.Combine(_dir, "dcp"));
-        await Until(() => vm.HasEssence && vm.PictureMxfPaths.Count > 0, "the package opens");
-        vm.SelectTabCommand.Execute("Preview");
-        IViewerOps viewer = window;
-        await Until(() => viewer.TryGrabViewer(out _, out _), "the first frame is on screen");
+        var (window, _, viewer) = await OnPreview();
         window.Transport.FindControl<Button>("PlayPauseBtn")!.Focus();
         window.KeyPress(Key.Space, RawInputModifiers.None, PhysicalKey.Space, " ");
         window.KeyRelease(Key.Space, RawInputModifiers.None, PhysicalKey.Space, " ");
