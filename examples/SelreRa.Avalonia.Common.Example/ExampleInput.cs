@@ -12,7 +12,7 @@ public sealed record ExampleInput(string ClipA, string ClipB, string Tree, strin
     /// exist, or ffmpeg failing, is an IOException or InvalidOperationException with its message.</summary>
     public static async Task<ExampleInput> FromArgsAsync(string[] args)
     {
-        if (args is not ([] or [_, _])) throw new InvalidOperationException("usage: SelreRa.Avalonia.Common.Example [CLIP_A CLIP_B]");
+        if (args is not ([] or [not "", not ""])) throw new InvalidOperationException("usage: SelreRa.Avalonia.Common.Example [CLIP_A CLIP_B]");
         foreach (var clip in args)
             if (!File.Exists(clip)) throw new FileNotFoundException($"No such clip: {Path.GetFullPath(clip)}");
         var work = Directory.CreateTempSubdirectory("selrera-common-example-").FullName;

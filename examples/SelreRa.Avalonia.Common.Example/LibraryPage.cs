@@ -125,7 +125,7 @@ public sealed class LibraryPage : UserControl
         catch (Exception e) when (e is InvalidOperationException or IOException or UnauthorizedAccessException or System.ComponentModel.Win32Exception)
         {
             _monitor.End(true);
-            var said = $"{input.ClipA} and {input.ClipB}: {e.Message}";
+            var said = $"{e.Message}: {input.ClipA} and {input.ClipB}";
             _stages.Set(_monitor.Rails(), "", said, false, false);
             _status(said);
         }
@@ -183,8 +183,10 @@ public sealed class LibraryPage : UserControl
         _plot.Marks = marks;
         _reorder.Points = PairInspect.Stretches(regions);
         (_reorder.DurationA, _reorder.DurationB) = PairInspect.Axes((long)(sources.FirstOrDefault()?.DurationSeconds * 1e6 ?? 0), renderUs);
-        _status($"Conform: {plan.Shots.Count} shot(s) of {Path.GetFileName(result.RenderPath)} placed, {plan.Gaps.Count} gap(s)"
-            + string.Concat(result.Skipped.Select(s => $"; skipped {s.Path}: {s.Reason}")));
+        var skips = string.Concat(result.Skipped.Select(s => $"; skipped {s.Path}: {s.Reason}"));
+        // A skipped file is said under the rails, after the read's last posted Show.
+        if (skips != "") Dispatcher.UIThread.Post(() => _stages.Set(_monitor.Rails(), "", skips[2..], false, false));
+        _status($"Conform: {plan.Shots.Count} shot(s) of {Path.GetFileName(result.RenderPath)} placed, {plan.Gaps.Count} gap(s)" + skips);
     }
 
     private static PoolBandStyle Style(PoolFormat f) => f switch

@@ -158,7 +158,7 @@ public sealed class RestPage : UserControl
         }
         catch (Exception e) when (e is IOException or InvalidOperationException or Win32Exception)
         {
-            _status(_clips.Summary = $"{_input.ClipA} and {_input.ClipB}: {e.Message}");
+            _status(_clips.Summary = $"{e.Message}: {_input.ClipA} and {_input.ClipB}");
         }
     }
 
