@@ -112,6 +112,28 @@ public sealed class PreviewTransportTests() : TempFolderTest("selrera-transport-
     }
 
     [AvaloniaFact]
+    public async Task A_drag_up_on_a_lane_line_makes_the_lane_above_shorter_and_it_is_kept()
+    {
+        var (window, _, _) = await OnPreview();
+        var loud = window.Transport.FindControl<CurveLane>("LoudnessLane")!;
+        var line = window.Transport.GetVisualDescendants().OfType<LaneDivider>().First(d => d.IsVisible);
+        var grip = line.TranslatePoint(new Point(line.Bounds.Width / 2, 1), window)!.Value;
+        double before = loud.Height;
+        window.MouseDown(grip, MouseButton.Left);
+        window.MouseMove(grip - new Point(0, 6));
+        window.MouseUp(grip - new Point(0, 6), MouseButton.Left);
+        window.UpdateLayout();
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(before - 6, loud.Height);
+
+        var (again, _) = ProgramUi.Start();
+        Assert.Equal(before - 6, again.Transport.FindControl<CurveLane>("LoudnessLane")!.Height);
+        Press(again.GetVisualDescendants().OfType<Button>().Single(b => "Reset lanes".Equals(b.Content)));
+        again.Close();
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public async Task Space_on_the_focused_play_button_plays_and_its_release_does_not_press_the_button()
     {
         var (window, _, viewer) = await OnPreview();

@@ -301,7 +301,6 @@ public partial class TransportBar : UserControl
         var d = new LaneDivider { VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(8, 0, 8, 0), IsVisible = false };
         Grid.SetRow(d, row); Grid.SetColumn(d, 2);
         d.ResetRequested += ResetLanes;
-        d.PointerReleased += (_, _) => SaveLanes();
         ScrubRow.Children.Add(d);
         return d;
     }
@@ -345,7 +344,7 @@ public partial class TransportBar : UserControl
             d.Set(upper.Get(),
                   (from a in order where a.Lane != upper.Lane select a.Lane.IsVisible)
                       .Skip(d == _divPicture ? 1 : 0).FirstOrDefault() ? d == _divPicture ? _waveLane.MinLaneHeight : 18 : 0,
-                  upper.Set, Math.Max(upper.Min, 1));
+                  v => { upper.Set(v); SaveLanes(upper.Lane); }, Math.Max(upper.Min, 1));   // wanted as it moves, so the fitter keeps it
         }
     }
 
