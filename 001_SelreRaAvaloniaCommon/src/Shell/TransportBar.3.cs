@@ -271,9 +271,8 @@ public partial class TransportBar : UserControl
         h.Heights = () => (LanesTotal, UpperIsMonitor ? Viewer0.Bounds.Height : WidenHost().Bounds.Height);
         h.Apply = (lanes, viewer) =>
         {
-            if (UpperIsMonitor) Viewer0.Height = viewer;
-            else WidenHost().Height = viewer;
-            // The viewer height is set first and then the lanes take the rest. The flag makes the
+            if (UpperIsMonitor) Viewer0.Height = viewer;   // a control above the bar is given no height: its row gives it the rest
+            // The monitor's height is set first and then the lanes take the rest. The flag makes the
             // Bounds change that follows skip FitLanes.
             _fitting = true;                                       // the drag accounts for the resize itself,
             try { ResizeLanesToTotal(lanes); } finally { _fitting = false; }   // so the fitter must not re-apply it
