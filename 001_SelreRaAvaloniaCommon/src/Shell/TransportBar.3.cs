@@ -271,9 +271,8 @@ public partial class TransportBar : UserControl
         h.Heights = () => (LanesTotal, UpperIsMonitor ? Viewer0.Bounds.Height : WidenHost().Bounds.Height);
         h.Apply = (lanes, viewer) =>
         {
-            if (UpperIsMonitor) Viewer0.Height = viewer;
-            else WidenHost().Height = viewer;
-            // The viewer height is set first and then the lanes take the rest. The flag makes the
+            if (UpperIsMonitor) Viewer0.Height = viewer;   // a control above the bar is given no height: its row gives it the rest
+            // The monitor's height is set first and then the lanes take the rest. The flag makes the
             // Bounds change that follows skip FitLanes.
             _fitting = true;                                       // the drag accounts for the resize itself,
             try { ResizeLanesToTotal(lanes); } finally { _fitting = false; }   // so the fitter must not re-apply it
@@ -301,7 +300,6 @@ public partial class TransportBar : UserControl
         var d = new LaneDivider { VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(8, 0, 8, 0), IsVisible = false };
         Grid.SetRow(d, row); Grid.SetColumn(d, 2);
         d.ResetRequested += ResetLanes;
-        d.PointerReleased += (_, _) => SaveLanes();
         ScrubRow.Children.Add(d);
         return d;
     }
@@ -345,7 +343,7 @@ public partial class TransportBar : UserControl
             d.Set(upper.Get(),
                   (from a in order where a.Lane != upper.Lane select a.Lane.IsVisible)
                       .Skip(d == _divPicture ? 1 : 0).FirstOrDefault() ? d == _divPicture ? _waveLane.MinLaneHeight : 18 : 0,
-                  upper.Set, Math.Max(upper.Min, 1));
+                  v => { upper.Set(v); SaveLanes(upper.Lane); }, Math.Max(upper.Min, 1));   // wanted as it moves, so the fitter keeps it
         }
     }
 
