@@ -10,6 +10,9 @@ using Xunit;
 [assembly: AvaloniaTestApplication(typeof(SelreRa.Tests.Host.HostTestApp))]
 // Tests read the console and share process-wide state (key store, app data folder): one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+// One headless application for the run: a background post left by one test's window (a delayed check, a frame in
+// flight) must not land between two tests, where it would make the UI thread's dispatcher without the platform.
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 
 namespace SelreRa.Tests.Host;
 
