@@ -40,7 +40,8 @@ public sealed record ExampleInput(string ClipA, string ClipB, string Tree, strin
         return new ExampleInput(a, b, tree, work);
     }
 
-    private static async Task Ffmpeg(params string[] args)
+    /// <summary>Runs ffmpeg from PATH; its failure is an InvalidOperationException with its exit code and errors.</summary>
+    internal static async Task Ffmpeg(params string[] args)
     {
         var psi = new ProcessStartInfo("ffmpeg") { RedirectStandardError = true, UseShellExecute = false };
         foreach (var arg in new[] { "-hide_banner", "-loglevel", "error", "-y" }.Concat(args)) psi.ArgumentList.Add(arg);

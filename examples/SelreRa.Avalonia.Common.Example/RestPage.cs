@@ -147,7 +147,7 @@ public sealed class RestPage : UserControl
 
             try
             {
-                await Ffmpeg("-i", _input.ClipA, "-vn", "-map", "0:a:0", "-c:a", "pcm_s24le", _wav);
+                await ExampleInput.Ffmpeg("-i", _input.ClipA, "-vn", "-map", "0:a:0", "-c:a", "pcm_s24le", _wav);
                 _feed.Open(_wav);
                 _delete.IsEnabled = true;
             }
@@ -280,16 +280,6 @@ public sealed class RestPage : UserControl
     }
 
     private static TextBlock Label(string text) => new() { Text = text, Opacity = 0.7, VerticalAlignment = VerticalAlignment.Center };
-
-    private async Task Ffmpeg(params string[] args)
-    {
-        var psi = new ProcessStartInfo(_ffmpeg) { RedirectStandardError = true, UseShellExecute = false };
-        foreach (var arg in new[] { "-hide_banner", "-loglevel", "error", "-y" }.Concat(args)) psi.ArgumentList.Add(arg);
-        using var p = Process.Start(psi)!;
-        var err = await p.StandardError.ReadToEndAsync();
-        await p.WaitForExitAsync();
-        if (p.ExitCode != 0) throw new InvalidOperationException($"ffmpeg failed (exit {p.ExitCode}): {err.Trim()}");
-    }
 
     /// <summary>The host's sound source for the feed: ffprobe's facts of a file's audio streams, and its first stream
     /// decoded by ffmpeg as 24-bit PCM.</summary>

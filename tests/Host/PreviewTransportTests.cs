@@ -90,15 +90,22 @@ public sealed class PreviewTransportTests() : TempFolderTest("selrera-transport-
         Dispatcher.UIThread.RunJobs();
         Assert.Equal(12, viewer.ViewerState().Frame);
 
-        // On the line: a drag gives the loudness strip height, which it keeps, and seeks nowhere.
+        // On the line: a drag down gives the loudness strip height and a drag up takes it back, which it keeps, and
+        // seeks nowhere.
+        void Drag(double dy)
+        {
+            var grip = line.TranslatePoint(new Point(line.Bounds.Width / 2, 1), window)!.Value;
+            window.MouseDown(grip, MouseButton.Left);
+            window.MouseMove(grip + new Point(0, dy));
+            window.MouseUp(grip + new Point(0, dy), MouseButton.Left);
+            window.UpdateLayout();
+            Dispatcher.UIThread.RunJobs();
+        }
         double before = loud.Height;
-        var grip = line.TranslatePoint(new Point(line.Bounds.Width / 2, 1), window)!.Value;
-        window.MouseDown(grip, MouseButton.Left);
-        window.MouseMove(grip + new Point(0, 10));
-        window.MouseUp(grip + new Point(0, 10), MouseButton.Left);
-        window.UpdateLayout();
-        Dispatcher.UIThread.RunJobs();
+        Drag(10);
         Assert.True(loud.Height > before, $"{loud.Height} > {before}");
+        Drag(-6);
+        Assert.Equal(before + 4, loud.Height);
         Assert.Equal(12, viewer.ViewerState().Frame);
 
         // Kept: a new start has it and shows Reset lanes, which gives the standard heights back.
@@ -107,28 +114,6 @@ public sealed class PreviewTransportTests() : TempFolderTest("selrera-transport-
         Assert.True(reset.IsVisible);
         Assert.Equal(loud.Height, again.Transport.FindControl<CurveLane>("LoudnessLane")!.Height);
         Press(reset);
-        again.Close();
-        window.Close();
-    }
-
-    [AvaloniaFact]
-    public async Task A_drag_up_on_a_lane_line_makes_the_lane_above_shorter_and_it_is_kept()
-    {
-        var (window, _, _) = await OnPreview();
-        var loud = window.Transport.FindControl<CurveLane>("LoudnessLane")!;
-        var line = window.Transport.GetVisualDescendants().OfType<LaneDivider>().First(d => d.IsVisible);
-        var grip = line.TranslatePoint(new Point(line.Bounds.Width / 2, 1), window)!.Value;
-        double before = loud.Height;
-        window.MouseDown(grip, MouseButton.Left);
-        window.MouseMove(grip - new Point(0, 6));
-        window.MouseUp(grip - new Point(0, 6), MouseButton.Left);
-        window.UpdateLayout();
-        Dispatcher.UIThread.RunJobs();
-        Assert.Equal(before - 6, loud.Height);
-
-        var (again, _) = ProgramUi.Start();
-        Assert.Equal(before - 6, again.Transport.FindControl<CurveLane>("LoudnessLane")!.Height);
-        Press(again.GetVisualDescendants().OfType<Button>().Single(b => "Reset lanes".Equals(b.Content)));
         again.Close();
         window.Close();
     }
