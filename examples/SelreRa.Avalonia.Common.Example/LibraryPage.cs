@@ -183,7 +183,7 @@ public sealed class LibraryPage : UserControl
         _plot.Marks = marks;
         _reorder.Points = PairInspect.Stretches(regions);
         (_reorder.DurationA, _reorder.DurationB) = PairInspect.Axes((long)(sources.FirstOrDefault()?.DurationSeconds * 1e6 ?? 0), renderUs);
-        var skips = string.Concat(result.Skipped.Select(s => $"; skipped {s.Path}: {s.Reason}"));
+        var skips = string.Concat(result.Skipped.Select(s => $"; {s.Reason}: skipped {s.Path}"));
         // A skipped file is said under the rails, after the read's last posted Show.
         if (skips != "") Dispatcher.UIThread.Post(() => _stages.Set(_monitor.Rails(), "", skips[2..], false, false));
         _status($"Conform: {plan.Shots.Count} shot(s) of {Path.GetFileName(result.RenderPath)} placed, {plan.Gaps.Count} gap(s)" + skips);
