@@ -156,6 +156,13 @@ public sealed class ShowReviewSidecarTests : IDisposable
         Border? Finding() => window.GetVisualDescendants().OfType<Border>()
             .FirstOrDefault(b => b.Classes.Contains("finding") && b.DataContext is DcpFindingRow { CheckName: "check_assets_pkl_hash" });
         await Until(() => Finding() != null, "the finding shows");
+        var row = (DcpFindingRow)Finding()!.DataContext!;
+        bool Shown(string text) => text.Length > 0 && Finding()!.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == text && t.IsVisible);
+        vm.ShowGuidance = false;
+        Assert.False(Shown(row.Meaning) || Shown(row.Action));
+        Assert.True(Shown(row.Description));
+        vm.ShowGuidance = true;
+        Assert.True(Shown(row.Meaning) && Shown(row.Action));
         Finding()!.Focus();
 
         window.KeyPress(Key.C, RawInputModifiers.None, PhysicalKey.C, "c");
