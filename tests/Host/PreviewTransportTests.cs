@@ -92,9 +92,10 @@ public sealed class PreviewTransportTests() : TempFolderTest("selrera-transport-
 
         // On the line: a drag down gives the loudness strip height and a drag up takes it back, which it keeps, and
         // seeks nowhere.
-        void Drag(double dy)
+        void Drag(double dy, Control? on = null)
         {
-            var grip = line.TranslatePoint(new Point(line.Bounds.Width / 2, 1), window)!.Value;
+            on ??= line;
+            var grip = on.TranslatePoint(new Point(on.Bounds.Width / 2, 1), window)!.Value;
             window.MouseDown(grip, MouseButton.Left);
             window.MouseMove(grip + new Point(0, dy));
             window.MouseUp(grip + new Point(0, dy), MouseButton.Left);
@@ -107,6 +108,19 @@ public sealed class PreviewTransportTests() : TempFolderTest("selrera-transport-
         Drag(-6);
         Assert.Equal(before + 4, loud.Height);
         Assert.Equal(12, viewer.ViewerState().Frame);
+
+        // In a window so small that the strips are squeezed the handle has no room and saves nothing, and after a drag
+        // on the picture line there and the window tall again, the loudness line drags from the height on screen.
+        double tall = window.Height;
+        void Resize(double height) { window.Height = height; window.UpdateLayout(); Dispatcher.UIThread.RunJobs(); }
+        Resize(650);
+        Assert.Equal(18, loud.Height);
+        Drag(5, bar.FindControl<LaneBlockHandle>("LaneBlockHandle"));
+        Drag(-2, bar.GetVisualDescendants().OfType<LaneDivider>().Last(d => d.IsVisible));
+        Resize(tall);
+        Assert.Equal(before + 4, loud.Height);
+        Drag(10);
+        Assert.Equal(before + 14, loud.Height);
 
         // Kept: a new start has it and shows Reset lanes, which gives the standard heights back.
         var (again, _) = ProgramUi.Start();

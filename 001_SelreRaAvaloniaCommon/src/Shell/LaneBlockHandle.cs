@@ -46,7 +46,8 @@ public sealed class LaneBlockHandle : Border
         base.OnPointerMoved(e);
         if (_startY is not double y0 || Apply is null) return;
         double total = _start.Lanes + _start.Upper;
-        double upper = Math.Clamp(_start.Upper + e.GetPosition(null).Y - y0, UpperMin, Math.Max(UpperMin, total - LowerMin));
+        double least = Math.Min(UpperMin, _start.Upper);   // a picture already under its least is not pushed up to it
+        double upper = Math.Clamp(_start.Upper + e.GetPosition(null).Y - y0, least, Math.Max(least, total - LowerMin));
         Apply(total - upper, upper);
     }
 

@@ -420,6 +420,7 @@ public partial class TransportBar : UserControl
                     double room = Math.Min(owed, a.Want - a.Get());   // never past what it wants
                     if (room > 0.5) { a.Set(a.Get() + room); owed -= room; }
                 }
+                UpdateDividers();        // the lines grip the heights given back, not those of the last save
             }
         }
         finally { _fitting = false; }
