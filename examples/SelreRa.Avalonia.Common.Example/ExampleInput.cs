@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using SelreRa.Core.Common;
 
 namespace SelreRa.Avalonia.Common.Example;
 
@@ -40,10 +41,11 @@ public sealed record ExampleInput(string ClipA, string ClipB, string Tree, strin
         return new ExampleInput(a, b, tree, work);
     }
 
-    /// <summary>Runs ffmpeg from PATH; its failure is an InvalidOperationException with its exit code and errors.</summary>
+    /// <summary>Runs the ffmpeg that Core locates (with none beside the program, the one on PATH); its failure is an
+    /// InvalidOperationException with its exit code and errors.</summary>
     internal static async Task Ffmpeg(params string[] args)
     {
-        var psi = new ProcessStartInfo("ffmpeg") { RedirectStandardError = true, UseShellExecute = false };
+        var psi = new ProcessStartInfo(FfmpegLocator.ResolveFfmpeg()) { RedirectStandardError = true, UseShellExecute = false };
         foreach (var arg in new[] { "-hide_banner", "-loglevel", "error", "-y" }.Concat(args)) psi.ArgumentList.Add(arg);
         using var p = Process.Start(psi)!;
         var err = await p.StandardError.ReadToEndAsync();
