@@ -86,9 +86,8 @@ public static class TooltipSwitch
             // Only the active window re-arms, once the pointer has left the press point.
             if (!w.IsActive || !Held.TryGetValue(w, out var at)) return;
             var p = e.GetPosition(w);
-            // Manhattan distance. With the NaN point set on activation, the comparison is false,
-            // so the first move does not re-arm and the window stays held until the next press.
-            if (Math.Abs(p.X - at.X) + Math.Abs(p.Y - at.Y) >= MoveToRearm) Release(w);
+            // Manhattan distance. With the NaN point set on activation, the first move re-arms.
+            if (double.IsNaN(at.X) || Math.Abs(p.X - at.X) + Math.Abs(p.Y - at.Y) >= MoveToRearm) Release(w);
         }, RoutingStrategies.Tunnel, handledEventsToo: true);
 
         // Tooltips placed above or below a control are edge-aligned toward the
