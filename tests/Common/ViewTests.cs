@@ -1,6 +1,8 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Documents;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
+using SelreRa.Avalonia.Common.Manual;
 using SelreRa.Avalonia.Common.Shell;
 using SelreRa.Core.Audio;
 using Xunit;
@@ -48,6 +50,14 @@ public class ViewTests
         // The dBFS scale, then a spacer and a strip for each channel, then the gain scale.
         Assert.Equal(1 + 2 * 2 + 1, strips.Children.Count);
         window.Close();
+    }
+
+    [AvaloniaFact]
+    public void MiniMarkdown_reports_a_search_match_in_a_table_cell()
+    {
+        MiniMarkdown.Render("| Key | Action |\n|---|---|\n| Space | Play |", "play", out var first);
+
+        Assert.Equal("Play", Assert.IsType<Run>(Assert.IsType<TextBlock>(first).Inlines![0]).Text);
     }
 
     [AvaloniaFact]

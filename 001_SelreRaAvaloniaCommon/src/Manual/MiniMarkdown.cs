@@ -311,6 +311,7 @@ public static class MiniMarkdown
                     FontWeight = head ? FontWeight.SemiBold : FontWeight.Normal,
                     Foreground = Muted,
                 };
+                _current = tb;
                 AddInlines(tb.Inlines, c < cells.Length ? cells[c] : "");
                 var cell = new Border
                 {
