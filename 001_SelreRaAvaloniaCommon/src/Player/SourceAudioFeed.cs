@@ -130,7 +130,7 @@ public sealed class SourceAudioFeed
                         "  labels: " + string.Join(" | ", reader.ChannelLabels));
             // Whichever of this and the probe feeds first wins; _fedPath stops the second from
             // feeding a path that is already fed.
-            if (_fedPath != path) Feed(path, pcm);     // realtime can win the race with the probe
+            if (_fedPath != path && _path == path) Feed(path, pcm);     // realtime can win the race with the probe
             // The reader is returned undisposed, so from here the player owns it.
             return reader;
         }
