@@ -1,6 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Controls.Documents;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Threading;
 using SelreRa.Avalonia.Common.Manual;
 using SelreRa.Avalonia.Common.Shell;
@@ -49,6 +50,18 @@ public class ViewTests
         Assert.True(panel.Bounds.Width > 0 && strips.Bounds.Height > 0);
         // The dBFS scale, then a spacer and a strip for each channel, then the gain scale.
         Assert.Equal(1 + 2 * 2 + 1, strips.Children.Count);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void Goniometer_pinch_held_at_one_spread_zooms_once()
+    {
+        var scope = new Goniometer();
+        var window = Show(scope);
+
+        for (int i = 0; i < 5; i++) scope.RaiseEvent(new PinchEventArgs(2, default));
+
+        Assert.Equal(Math.Pow(2, 0.15), scope.ZoomFactor, 6);
         window.Close();
     }
 

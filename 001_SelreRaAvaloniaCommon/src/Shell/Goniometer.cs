@@ -87,6 +87,8 @@ public sealed class Goniometer : Control
     private Point _pan;
     private Point? _dragFrom;
     private Point _dragPan;
+    // Gesture scale seen at the previous pinch event; 1 between gestures.
+    private double _pinchLast = 1;
     // Last few snapshots of the channel pairs: the newest is live, the rest fade out, because
     // the signal has no time axis and the previous points are what makes the picture trace.
     private readonly Queue<float[]> _trail = new();
@@ -150,11 +152,14 @@ public sealed class Goniometer : Control
         Gestures.AddPinchHandler(this, (_, e) =>
         {
             // The 0.15 exponent damps the pinch scale, so a gesture scale of 2 zooms by about 1.11
-            // per event. The 0.1 floor keeps a zero or negative scale out of Math.Pow.
-            _z = Math.Clamp(_z * Math.Pow(Math.Max(0.1, e.Scale), 0.15), 1, MaxZoom);
+            // overall. The 0.1 floor keeps a zero or negative scale out of Math.Pow.
+            double sc = Math.Max(0.1, e.Scale), step = sc / _pinchLast;
+            _pinchLast = sc;
+            _z = Math.Clamp(_z * Math.Pow(step, 0.15), 1, MaxZoom);
             ClampPan(); InvalidateVisual(); ViewChanged?.Invoke();
             e.Handled = true;
         });
+        Gestures.AddPinchEndedHandler(this, (_, _) => _pinchLast = 1);
     }
 
     private void ClampPan()

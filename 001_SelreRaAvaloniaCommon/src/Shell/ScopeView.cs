@@ -47,6 +47,8 @@ public sealed class ScopeView : Control
     // Per-mode view windows; Full when absent.
     private readonly System.Collections.Generic.Dictionary<ScopeMode, ScopeWindow> _wins = new();
     private Point? _dragFrom;
+    // Gesture scale seen at the previous pinch event; 1 between gestures.
+    private double _pinchLast = 1;
     /// <summary>The hue under the press of a hue-range drag.</summary>
     private double? _hueFrom;
 
@@ -89,11 +91,14 @@ public sealed class ScopeView : Control
         Gestures.AddPinchHandler(this, (_, e) =>
         {
             // A pinch event's scale is raised to the 0.15 power to damp it, so a scale of 2 zooms
-            // by about 1.11 per event. Scales below 0.1 are floored at 0.1, and a non-positive
+            // by about 1.11 overall. Scales below 0.1 are floored at 0.1, and a non-positive
             // scale leaves the zoom unchanged.
-            ZoomAtPointer(e.ScaleOrigin, e.Scale > 0 ? Math.Pow(Math.Max(0.1, e.Scale), 0.15) : 1.0, true, true);
+            double sc = e.Scale > 0 ? Math.Max(0.1, e.Scale) : _pinchLast, step = sc / _pinchLast;
+            _pinchLast = sc;
+            ZoomAtPointer(e.ScaleOrigin, Math.Pow(step, 0.15), true, true);
             e.Handled = true;
         });
+        Gestures.AddPinchEndedHandler(this, (_, _) => _pinchLast = 1);
     }
 
     public ScopeFrame? Frame { get => _a; set { _a = value; _dirty = true; InvalidateVisual(); } }
