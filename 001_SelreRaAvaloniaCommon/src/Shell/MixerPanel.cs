@@ -137,7 +137,7 @@ public partial class MixerPanel : UserControl
             barPanel.Children.Add(mask);
             // -20 dBFS reference line.
             barPanel.Children.Add(new Border { Height = 1, VerticalAlignment = VerticalAlignment.Top,
-                Margin = new Thickness(0, ChipWidth * MeterPxPerDb, 0, 0), Background = new SolidColorBrush(MeterGreen, 0.5) });
+                Margin = new Thickness(0, 20 * MeterPxPerDb, 0, 0), Background = new SolidColorBrush(MeterGreen, 0.5) });
             // Stored per channel and hidden at build time; other code sets its position and
             // visibility.
             var edgeTick = new Border { Height = 3, VerticalAlignment = VerticalAlignment.Top, IsVisible = false };
