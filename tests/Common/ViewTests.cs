@@ -6,6 +6,7 @@ using Avalonia.Threading;
 using SelreRa.Avalonia.Common.Manual;
 using SelreRa.Avalonia.Common.Shell;
 using SelreRa.Core.Audio;
+using SelreRa.Core.DCP;
 using Xunit;
 
 namespace SelreRa.Tests.Common;
@@ -62,6 +63,20 @@ public class ViewTests
         for (int i = 0; i < 5; i++) scope.RaiseEvent(new PinchEventArgs(2, default));
 
         Assert.Equal(Math.Pow(2, 0.15), scope.ZoomFactor, 6);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void RecipeControls_keep_to_the_reachable_encoders()
+    {
+        var recipe = new RecipeControls();
+        var window = Show(recipe);
+        recipe.SetReachableEncoders(["h264_videotoolbox"]);
+
+        recipe.LoadFrom(new EncodeRecipe("Critical", "prores_videotoolbox", 55, "mov"), 0);
+        Assert.Equal("h264_videotoolbox", recipe.CurrentRecipe.Encoder);
+        recipe.PresetCombo.SelectedItem = "Reference";
+        Assert.Equal("h264_videotoolbox", recipe.CurrentRecipe.Encoder);
         window.Close();
     }
 

@@ -155,6 +155,10 @@ public partial class RecipeControls : UserControl
         if (recipe != null)
         {
             this._encoder = recipe.Encoder;
+            if (this.IndexOfEncoder(this._encoder) < 0)
+            {
+                this._encoder = this._roster[0].Id;
+            }
             this._quality = recipe.Quality;
             // A profile outside 0..5 is ignored and the previous one is kept, since it would index
             // past the six ProfileCombo items; the profile is also taken only for a ProRes recipe.
@@ -259,6 +263,11 @@ public partial class RecipeControls : UserControl
                 this._proresProfile = 4; // 4444: full color resolution at 12 bits; full-resolution review, for judging pictures
                 this._lowres = 0;
                 break;
+        }
+        if (this.IndexOfEncoder(this._encoder) < 0)
+        {
+            this._encoder = this._roster[0].Id;
+            this.PresetCombo.SelectedItem = this.MatchPresetName();
         }
         // Lowres is written first so that when the preset match runs later, Reference already sees
         // step 0; Navigate, Review and Critical leave the current step as it was.
