@@ -536,7 +536,7 @@ public sealed class RunMonitor : UserControl
             {
                 var sr = new RoundedRect(
                     new Rect(a * Math.Clamp(s.From, 0, 1), 0,
-                             Math.Max(b, a * Math.Clamp(s.To, 0, 1)), b), b / 2);
+                             Math.Max(b, a * (Math.Clamp(s.To, 0, 1) - Math.Clamp(s.From, 0, 1))), b), b / 2);
                 ctx.DrawRectangle(new SolidColorBrush(WithAlpha(TokColor("Raldenix.Accent"), 46)), null, sr);
             }
 
