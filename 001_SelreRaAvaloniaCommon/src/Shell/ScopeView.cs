@@ -106,7 +106,7 @@ public sealed class ScopeView : Control
     /// <summary>
     /// The hand cursor reflects whether the newly selected mode has its own zoomed window.
     /// </summary>
-    public ScopeMode Mode { get => _mode; set { _mode = value; _dirty = true; Cursor = IsZoomed ? new Cursor(StandardCursorType.Hand) : null; InvalidateVisual(); ViewChanged?.Invoke(); } }
+    public ScopeMode Mode { get => _mode; set { _mode = value; _prev = null; _dirty = true; Cursor = IsZoomed ? new Cursor(StandardCursorType.Hand) : null; InvalidateVisual(); ViewChanged?.Invoke(); } }
     public ScopeRenderOptions Options { get => _options; set { _options = value; _dirty = true; InvalidateVisual(); } }
 
     /// <summary>Adopt a fresh source pixel buffer so a picture look
@@ -507,7 +507,7 @@ public sealed class ScopeView : Control
                 double lo = legal ? 64.0 : 0, span = legal ? 876.0 : 1023;
                 double step = 10;
                 foreach (double c in new[] { 10.0, 5, 2, 1, 0.5 })
-                    if (spanDu / span * 100 / c >= 5) step = c;
+                { step = c; if (spanDu / span * 100 / c >= 5) break; }
                 double p0 = (win.Y0 * 1023 - lo) / span * 100, p1 = (win.Y1 * 1023 - lo) / span * 100;
                 for (double p = Math.Ceiling(p0 / step) * step; p <= p1 + 1e-6; p += step)
                 {
