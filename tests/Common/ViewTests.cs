@@ -2,6 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Documents;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using SelreRa.Avalonia.Common.Manual;
 using SelreRa.Avalonia.Common.Shell;
@@ -51,6 +52,19 @@ public class ViewTests
         Assert.True(panel.Bounds.Width > 0 && strips.Bounds.Height > 0);
         // The dBFS scale, then a spacer and a strip for each channel, then the gain scale.
         Assert.Equal(1 + 2 * 2 + 1, strips.Children.Count);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task ScopesPanel_enables_reset_view_once_a_scope_is_zoomed()
+    {
+        var panel = new ScopesPanel();
+        var window = Show(panel);
+        var reset = panel.GetLogicalDescendants().OfType<Button>().Single(b => "Reset view".Equals(b.Content));
+        Assert.False(reset.IsEnabled);
+
+        panel.DevSet("Waveform:0:zoom=4@0.5,0.5");
+        await ProgramUi.Until(() => reset.IsEnabled, "Reset view is enabled", 5, asAssertion: true);
         window.Close();
     }
 

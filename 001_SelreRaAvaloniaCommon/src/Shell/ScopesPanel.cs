@@ -331,6 +331,7 @@ public sealed class ScopesPanel : UserControl
         // A per-source reading takes precedence over the panel-wide Interpretation, which applies
         // only when no provider is set or it returns null.
         var interp = InterpretationProvider?.Invoke(idx) ?? Interpretation;
+        var interp2 = _source == 2 ? InterpretationProvider?.Invoke(1) ?? Interpretation : interp;
         var note = NoteProvider?.Invoke(idx);
         _note.Text = note ?? "";
         _note.IsVisible = !string.IsNullOrEmpty(note);
@@ -367,7 +368,7 @@ public sealed class ScopesPanel : UserControl
             // 4096-wide frame touches about half its columns.
             int stride = img.Width > 2000 ? 2 : 1;
             var frame = ScopeAnalyzer.Analyze(img, interp, ch, stride);
-            var frame2 = img2 is { IsEmpty: false } i2 ? ScopeAnalyzer.Analyze(i2, interp, ch, stride) : null;
+            var frame2 = img2 is { IsEmpty: false } i2 ? ScopeAnalyzer.Analyze(i2, interp2, ch, stride) : null;
             // Only the hue mask, false colour and clip map paint a picture. The other modes draw
             // from the frame alone, and null leaves the canvas picture as it was.
             byte[] pic = stacked ? null : mode == ScopeMode.HueMask
@@ -515,7 +516,7 @@ public sealed class ScopesPanel : UserControl
         menu.Open(_readingsBtn);
     }
     private void SetHue(HueRange r) { _hue = r; SyncHue(); }
-    private void OnTimerTick(object sender, EventArgs e) => Tick();
+    private void OnTimerTick(object sender, EventArgs e) { RefreshResetView(); Tick(); }
     private void OnAttached(object sender, VisualTreeAttachmentEventArgs e) { _timer.Start(); Apply(); }
     private void OnDetached(object sender, VisualTreeAttachmentEventArgs e) => _timer.Stop();
 }
