@@ -56,12 +56,13 @@ public sealed class BlankingLoupe : Control
     {
         // A null or empty frame clears the picture. The card, hair and tag still draw, and the
         // hair falls at offset 0.
-        if (frame is not { IsEmpty: false } f) { _frame = null; return; }
+        if (frame is not { IsEmpty: false } f) { _frame?.Dispose(); _frame = null; return; }
         var bmp = new WriteableBitmap(new PixelSize(f.Width, f.Height), new Vector(96, 96),
             PixelFormat.Bgra8888, AlphaFormat.Opaque);
         using (var locked = bmp.Lock())
             for (int y = 0; y < f.Height; y++)
                 Marshal.Copy(f.Pixels, y * f.Stride, locked.Address + y * locked.RowBytes, f.Width * 4);
+        _frame?.Dispose();
         _frame = bmp;
         _fw = f.Width;
         _fh = f.Height;
@@ -172,13 +173,13 @@ public sealed class BlankingLoupe : Control
             if (_frame is { } frame)
             {
                 int lw, lh, srcX, srcY;
-                if (h)          // a 100 px-wide × 27 px-tall slice riding the boundary
+                if (h)          // a 100 px-wide × 21 px-tall slice riding the boundary
                 {
-                    // Ceiling is used so the sampled slice always covers the card. 300/3 gives 100
-                    // columns, and 80/3 = 26.67 rounds up to 27 rows, so the last row is slightly
+                    // Ceiling is used so the sampled slice always covers the picture area. 300/3 gives 100
+                    // columns, and (80 - 18)/3 = 20.67 rounds up to 21 rows, so the last row is slightly
                     // squeezed rather than leaving a gap.
                     lw = (int)Math.Ceiling((double)LoupeW / Zoom);
-                    lh = (int)Math.Ceiling((double)LoupeH / Zoom);
+                    lh = (int)Math.Ceiling((LoupeH - StripH) / Zoom);
                     // Bottom margins count up from the frame's foot, so the boundary row is height
                     // minus value. For example, a 1080-row frame with value 248 puts the cut at
                     // row 832, which matches the tag's example.
