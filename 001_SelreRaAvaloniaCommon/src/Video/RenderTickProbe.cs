@@ -16,6 +16,7 @@ public sealed class RenderTickProbe
     private readonly Action<string> _log;
     private bool _running;
     private bool _warned;
+    private bool _pending;
     private TimeSpan? _last;
     private double _sum, _sumSq, _min, _max;
     private int _n;
@@ -36,7 +37,9 @@ public sealed class RenderTickProbe
         _running = true;
         _windowStartMs = Environment.TickCount64;
         Reset();
-        Arm();
+        // A tick still pending from before a quick Stop carries on sampling itself.
+        if (!_pending)
+            Arm();
     }
 
     /// <summary>Stop sampling; the pending tick is simply not re-armed.</summary>
@@ -48,10 +51,12 @@ public sealed class RenderTickProbe
             return;
         try
         {
+            _pending = true;
             _top.RequestAnimationFrame(OnTick);
         }
         catch (Exception e)
         {
+            _pending = false;
             // Disable rather than fail on every frame.
             _running = false;
             if (!_warned)
@@ -64,6 +69,7 @@ public sealed class RenderTickProbe
 
     private void OnTick(TimeSpan t)
     {
+        _pending = false;
         if (!_running)
             return;
         // The first tick only sets the baseline; intervals begin with the second tick.

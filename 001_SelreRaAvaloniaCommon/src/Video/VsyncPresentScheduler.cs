@@ -34,6 +34,8 @@ public sealed class VsyncPresentScheduler
     private readonly Action<string> _log;
     private bool _running;
     private bool _warned;
+    /// <summary>True while an animation-frame callback has been requested and has not yet run.</summary>
+    private bool _pending;
     private long _heldTicks;
     /// <summary>
     /// -1 means nothing presented yet, so frame index 0 is already "past the last presented" and
@@ -80,7 +82,9 @@ public sealed class VsyncPresentScheduler
         // its index is lower than before.
         _lastPresented = -1;
         Interlocked.Exchange(ref _heldTicks, 0);
-        Arm();
+        // A callback still pending from before a quick Stop carries on the chain itself.
+        if (!_pending)
+            Arm();
     }
 
     /// <summary>
@@ -104,10 +108,12 @@ public sealed class VsyncPresentScheduler
 
         try
         {
+            _pending = true;
             _top.RequestAnimationFrame(OnTick);
         }
         catch (Exception e)
         {
+            _pending = false;
             // No presentation root / no vsync source: stop arming and report it once.
             _running = false;
             // The warning flag is shared with tick errors, so at most one line is ever logged for
@@ -122,6 +128,7 @@ public sealed class VsyncPresentScheduler
 
     private void OnTick(TimeSpan _)
     {
+        _pending = false;
         if (!_running)
             return;
 
