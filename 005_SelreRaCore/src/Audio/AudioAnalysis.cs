@@ -48,10 +48,10 @@ public sealed class AudioAnalysis
     public double LeqM10Max { get; init; } = double.NaN;
 
     /// <summary>
-    /// A non-finite or NaN value means nothing was measured; HasLoudness checks for this because
-    /// the default here is 0, not NaN.
+    /// A non-finite or NaN value means nothing was measured; HasLoudness checks for this, and
+    /// the default here is NaN, not 0.
     /// </summary>
-    public double IntegratedLufs { get; init; }
+    public double IntegratedLufs { get; init; } = double.NaN;
     public double LoudnessRangeLu { get; init; }
 
     /// <summary>
