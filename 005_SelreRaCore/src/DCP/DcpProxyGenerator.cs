@@ -698,7 +698,7 @@ public sealed class DcpProxyGenerator
                                     // Each arrival wakes one wait. The loop checks the dictionary
                                     // again because the signal may belong to a different frame
                                     // number.
-                                    await arrived.WaitAsync(stop.Token);
+                                    await arrived.WaitAsync(ct);
                                 }
                                 tWait += Stopwatch.GetTimestamp() - tWait0;
                                 await WriteFrameAsync(n, rgb);
