@@ -84,15 +84,15 @@ public static class ExportPreview
         var rgb = XyzColorConverter.ConvertToRgb48(xyz, XyzColorConverter.Encoding.Bt1886);
         // With no burns and no subtitles the compositor is skipped, so rgb keeps the picture's own
         // height and no band is added.
-        if (burns.Count > 0 || (subtitles != null && !subtitles.IsEmpty))
+        bool composed = burns.Count > 0 || (subtitles != null && !subtitles.IsEmpty);
+        if (composed)
             rgb = new BurnInCompositor(burns, ctx) { Subtitles = subtitles }.ComposeFrame(rgb, frameIndex, xyz.Width, xyz.Height);
-        // Rows include the band on each side; negative band sizes count as zero. Example: 858
-        // picture rows with a 40-row top band and 0 bottom give 898.
-        int rows = RenderedHeight(xyz, ctx);
-        // Four bytes per pixel (B, G, R, A) over the full rendered height, picture plus bands.
+        // After compositing, rows include the band on each side; negative band sizes count as zero.
+        // Example: 858 picture rows with a 40-row top band and 0 bottom give 898.
+        int rows = composed ? RenderedHeight(xyz, ctx) : xyz.Height;
+        // Four bytes per pixel (B, G, R, A) over the rows rgb actually holds.
         var bgra = new byte[xyz.Width * rows * 4];
-        // This assumes rgb already has the band rows; when the compositor was skipped it holds
-        // only the picture rows while rows counts the bands too.
+        // rows matches rgb: band rows only when the compositor ran, picture rows alone otherwise.
         XyzColorConverter.Rgb48Bt1886ToBgra(rgb, xyz.Width, rows, bgra, null);
         return bgra;
     }
