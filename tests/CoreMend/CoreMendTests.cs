@@ -52,4 +52,10 @@ public class CoreMendTests
             Level = "half", Look = "as-shot", Pipeline = "ipp2", Space = "p3", Gamma = "pq", ToneMap = "low", RollOff = "soft",
         }, s.WithoutClipValues());
     }
+
+    [Fact]
+    public void ADriveRootKeepsItsSeparatorAsAnOvLocation()
+    {
+        Assert.Equal(new[] { @"D:\", @"D:\Films" }, OvLocations.Parse("D:\\\n D:\\Films\\ "));
+    }
 }

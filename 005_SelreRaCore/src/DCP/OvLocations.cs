@@ -39,9 +39,9 @@ public static class OvLocations
     public static string Normalise(string? path)
     {
         var p = (path ?? "").Trim();
-        // A lone "/" or "\" is kept so a root separator does not normalise to blank; "C:\" becomes
-        // "C:".
-        while (p.Length > 1 && (p.EndsWith('/') || p.EndsWith('\\')))
+        // A lone "/" or "\" is kept so a root separator does not normalise to blank; "C:\" keeps
+        // its separator so it still names the drive root.
+        while (p.Length > 1 && (p.EndsWith('/') || p.EndsWith('\\')) && p[^2] != ':')
             p = p[..^1];
         return p;
     }
