@@ -514,13 +514,17 @@ public sealed class PlayoutStateMachine
         }
 
         int target = Current - 1;
+        while (target >= 0 && _deck.IsLeftOut(target))
+        {
+            target--;
+        }
         if (target < 0)
         {
             return false;
         }
 
-        // Start skips left-out items forward, so stepping back onto a left-out item lands on the
-        // next one that is on.
+        // Left-out items are stepped over backwards, so the target is the nearest earlier item
+        // that is on.
         Start(target, PlayoutMode.Show);
         return true;
     }
@@ -771,8 +775,8 @@ public sealed class PlayoutStateMachine
             return;
         }
 
-        int next = Current + 1;
-        if (next < _deck.ItemCount)
+        int next = NextPlayableFrom(Current + 1);
+        if (next >= 0)
         {
             // Holding always wins over auto-advance, so the next item waits on black for Play.
             if (_deck.HoldAfterItem)
