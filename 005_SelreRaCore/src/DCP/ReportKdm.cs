@@ -99,7 +99,7 @@ public sealed record ReportKdm(
                 // document. If there is none, null certificates go to the evaluation.
                 var cplDoc = signatures.Documents.FirstOrDefault(d =>
                     d.Kind == "CPL"
-                    && string.Equals(Norm(d.Id), cpl, StringComparison.OrdinalIgnoreCase))
+                    && string.Equals(Norm(d.Id ?? ""), cpl, StringComparison.OrdinalIgnoreCase))
                     ?? signatures.Documents.FirstOrDefault(d => d.Kind == "CPL");
                 link = KdmSignerLinks.Evaluate(k.ContentAuthenticator, cplDoc?.Certificates,
                                                string.Equals(meta.PackageType, "Interop", StringComparison.OrdinalIgnoreCase));
