@@ -73,13 +73,13 @@ public sealed class StitchedPcmFrameReader : IPcmFrameReader
                         $"Reel audio bit-depth mismatch: reel 0 = {_bitsPerSample} bit, " +
                         $"reel {i} = {r.BitsPerSample} bit.");
             }
-            // A reel reporting long.MaxValue, as the stream reader does, overflows this running
+            // A reel reporting long.MaxValue, as the stream reader does, saturates this running
             // total.
             long ts = r.TotalSamples;
             if (ts <= 0)
                 throw new InvalidOperationException(
                     $"Reel {i} audio reports non-positive TotalSamples ({ts}); cannot stitch.");
-            running += ts;
+            running = ts > long.MaxValue - running ? long.MaxValue : running + ts;
             _cumSamples[i] = running;
         }
         _totalSamples = running;
