@@ -95,8 +95,8 @@ public static class CropDetectProbe
             };
         }
 
-        // An empty list also covers the case where every window failed or had no content, so a
-        // probe whose windows all failed still reports full frame with Success true.
+        // An empty list also covers the case where some windows failed and the rest had no
+        // content; DetectAsync reports a probe whose windows all failed as a failure instead.
         // WindowsWithContent 0 is the only way to tell.
         if (crops.Count == 0)
         {
@@ -216,6 +216,7 @@ public static class CropDetectProbe
         }
 
         List<(int W, int H, int X, int Y)> crops = new();
+        int failedWindows = 0;
         foreach (double pos in positions)
         {
             ct.ThrowIfCancellationRequested();
@@ -238,8 +239,19 @@ public static class CropDetectProbe
             catch (Exception ex)
             {
                 Console.WriteLine($"[CropDetectProbe] window @{pos:0.0}s ffmpeg error: {ex.GetType().Name}: {ex.Message}");
+                failedWindows++;
                 // Window failed — EXCLUDE it (don't count as content, don't count as no-bars). Keep going.
             }
+        }
+
+        if (failedWindows == positions.Count)
+        {
+            return new CropDetectResult
+            {
+                Success = false,
+                Error = "ffmpeg cropdetect failed for every window.",
+                WindowsSampled = positions.Count,
+            };
         }
 
         // WindowsSampled counts every position tried, including windows that failed, so
@@ -297,6 +309,8 @@ public static class CropDetectProbe
 
         // Cancelling the wait throws, but the process is not killed here.
         await proc.WaitForExitAsync(ct).ConfigureAwait(false);
+        // A file ffmpeg can't open or read ends with a nonzero exit: the window failed.
+        if (proc.ExitCode != 0) throw new InvalidOperationException($"ffmpeg exit {proc.ExitCode}");
 
         return sb.ToString();
     }
