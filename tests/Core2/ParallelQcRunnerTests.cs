@@ -43,6 +43,23 @@ public sealed class ParallelQcRunnerTests : IDisposable
         Assert.True(black.EndFrame >= 19, $"the run ends at frame {black.EndFrame}");
     }
 
+    [Fact]
+    public void AProbeThatStallsWithItsOutputOpenEndsAtTheTimeout()
+    {
+        var path = Path.Combine(_dir, "clip.mov");
+        File.WriteAllText(path, "");
+        // Stands in for an ffprobe stuck on a slow share: it neither writes nor exits.
+        var ffprobe = Path.Combine(_dir, "ffprobe");
+        File.WriteAllText(ffprobe, "#!/bin/sh\nsleep 20\n");
+        File.SetUnixFileMode(ffprobe, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+
+        var clock = Stopwatch.StartNew();
+        var probe = MediaProbe.Probe(path, ffprobe, TimeSpan.FromSeconds(1));
+
+        Assert.StartsWith("ffprobe timed out", probe.Error);
+        Assert.True(clock.Elapsed < TimeSpan.FromSeconds(10), $"took {clock.Elapsed}");
+    }
+
     /// <summary>Frames of a file as the program's single-frame decoder gives them.</summary>
     private sealed class DecodedFrames(string path, SessionInfo info, string ffmpeg) : IFrameSource
     {

@@ -43,13 +43,11 @@ public static class MediaProbe
             if (p is null)
                 return new MediaProbeResult { FilePath = filePath, Error = "Failed to start " + bin + "." };
 
-            // Both pipes are drained before WaitForExit, so the timeout only starts counting once
-            // ffprobe has closed its output. A probe that hangs with its pipes open blocks here,
-            // not in the timed wait.
-            var stdout = p.StandardOutput.ReadToEnd();
-            // Reading stdout to the end before stderr means a process that fills the stderr pipe
-            // buffer while stdout is still open can stall both sides.
-            var stderr = p.StandardError.ReadToEnd();
+            // Both pipes are drained in the background while the timed wait runs, so a probe that
+            // hangs with its pipes open is still caught by the timeout.
+            var stdoutTask = p.StandardOutput.ReadToEndAsync();
+            // Reading both pipes at once keeps a full stderr pipe buffer from stalling stdout.
+            var stderrTask = p.StandardError.ReadToEndAsync();
 
             var deadline = timeout ?? DefaultTimeout;
             // The TimeSpan is cast to int milliseconds, so a timeout above roughly 24.8 days
@@ -65,6 +63,9 @@ public static class MediaProbe
                     Error = $"ffprobe timed out after {deadline.TotalSeconds:F1}s.",
                 };
             }
+
+            var stdout = stdoutTask.GetAwaiter().GetResult();
+            var stderr = stderrTask.GetAwaiter().GetResult();
 
             if (p.ExitCode != 0)
                 return new MediaProbeResult
@@ -122,14 +123,15 @@ public static class MediaProbe
 
             using var p = Process.Start(psi);
             if (p is null) return baseResult;
-            var stdout = p.StandardOutput.ReadToEnd();
+            var stdoutTask = p.StandardOutput.ReadToEndAsync();
             // Stderr is drained and discarded here to keep the pipe from blocking ffprobe.
-            p.StandardError.ReadToEnd();
+            _ = p.StandardError.ReadToEndAsync();
             if (!p.WaitForExit((int)timeout.TotalMilliseconds))
             {
                 try { p.Kill(entireProcessTree: true); } catch { }
                 return baseResult;
             }
+            var stdout = stdoutTask.GetAwaiter().GetResult();
             if (p.ExitCode != 0) return baseResult;
 
             return ParseHdrSideData(stdout, baseResult);
@@ -392,7 +394,7 @@ public static class MediaProbe
     private static string InferChroma(string pixFmt)
     {
         if (string.IsNullOrEmpty(pixFmt)) return "unknown";
-        var f = pixFmt.ToLowerInvariant();
+        var f = pixFmt.ToLowerInvariant().Replace("yuvj", "yuv");
         if (f.StartsWith("yuv420"))                 return "4:2:0";
         // "v210" is matched exactly. It carries no "yuv422" prefix but holds 4:2:2 samples.
         if (f.StartsWith("yuv422") || f.StartsWith("yuyv422") || f == "v210") return "4:2:2";
