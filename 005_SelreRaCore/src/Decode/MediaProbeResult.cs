@@ -54,8 +54,7 @@ public sealed record MediaProbeResult
     /// </summary>
     public bool IsHdr =>
         ColorTransfer.Equals("smpte2084", StringComparison.OrdinalIgnoreCase)
-        || ColorTransfer.Equals("arib-std-b67", StringComparison.OrdinalIgnoreCase)
-        || ColorTransfer.Equals("smpte428", StringComparison.OrdinalIgnoreCase);
+        || ColorTransfer.Equals("arib-std-b67", StringComparison.OrdinalIgnoreCase);
 
     // Format identification
     public bool HasVideo => !string.IsNullOrEmpty(VideoCodec) || Width > 0 || Height > 0;
@@ -69,8 +68,8 @@ public sealed record MediaProbeResult
     {
         get
         {
-            // PQ and HLG are tested separately here, while IsHdr also counts "smpte428" as HDR;
-            // such a file falls through to "SDR" in this property.
+            // PQ and HLG are tested separately here; "smpte428" (gamma 2.6) is not HDR and
+            // falls through to "SDR" in this property, as in IsHdr.
             var isPq = ColorTransfer.Equals("smpte2084", StringComparison.OrdinalIgnoreCase);
             var isHlg = ColorTransfer.Equals("arib-std-b67", StringComparison.OrdinalIgnoreCase);
 
