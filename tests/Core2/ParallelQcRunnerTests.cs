@@ -44,6 +44,23 @@ public sealed class ParallelQcRunnerTests : IDisposable
     }
 
     [Fact]
+    public async Task GopTimecodeOnKeyframesOnlyRunsOnWithoutBreaks()
+    {
+        var path = Path.Combine(_dir, "gop.m2v");
+        var make = Process.Start(new ProcessStartInfo(FfmpegLocator.ResolveFfmpeg(null),
+            $"-v error -nostdin -f lavfi -i testsrc=s=160x90:r=25:d=2 -c:v mpeg2video -g 12 -timecode 01:00:00:00 -y \"{path}\"")
+        { RedirectStandardError = true, UseShellExecute = false })!;
+        await make.WaitForExitAsync();
+        Assert.Equal(0, make.ExitCode);
+
+        var tc = TimecodeProbe.Read(MediaProbe.Probe(path), 25);
+
+        Assert.Equal("GOP timecode", tc.SampleKind);
+        Assert.True(tc.Samples.Count > 1, $"{tc.Samples.Count} sample(s)");
+        Assert.DoesNotContain(TimecodeAnalyzer.Analyze(tc, 25, 2000), e => e.CheckId == TimecodeAnalyzer.BreakCheckId);
+    }
+
+    [Fact]
     public void AProbeThatStallsWithItsOutputOpenEndsAtTheTimeout()
     {
         var path = Path.Combine(_dir, "clip.mov");

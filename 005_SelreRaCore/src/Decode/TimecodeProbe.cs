@@ -78,11 +78,13 @@ public static class TimecodeProbe
                 if (probed != null)
                 {
                     kind = probed;
-                    // The full scan reads every frame line; the sample index is the count of
-                    // frames that yielded a timecode, not the decoded frame number.
+                    // The full scan reads every frame line; the sample index is the frame's
+                    // position among all frame lines, whether or not it carries a timecode.
+                    long frameNo = 0;
                     RunLines(ffprobe, ct, line =>
                     {
-                        var one = ParseFrameLine(line, samples.Count);
+                        if (!line.StartsWith("frame|", StringComparison.Ordinal)) return;
+                        var one = ParseFrameLine(line, frameNo++);
                         if (one != null) samples.Add(one);
                     },
                         "-v", "error", "-select_streams", "v:0", "-show_frames",
@@ -296,15 +298,17 @@ public static class TimecodeProbe
         using var proc = Process.Start(psi);
         if (proc == null) return null;
         using var reg = ct.Register(() => { try { proc.Kill(entireProcessTree: true); } catch { } });
-        // Both pipes are read to the end before waiting, so a full pipe can't block the child. As
-        // a result, the timeout only starts once output has closed.
-        var stdout = proc.StandardOutput.ReadToEnd();
-        proc.StandardError.ReadToEnd();
+        // Both pipes are drained concurrently while waiting, so a full pipe can't block the child
+        // and the timeout covers the whole run.
+        var stdoutTask = proc.StandardOutput.ReadToEndAsync();
+        var stderrTask = proc.StandardError.ReadToEndAsync();
         if (!proc.WaitForExit((int)timeout.TotalMilliseconds))
         {
             try { proc.Kill(entireProcessTree: true); } catch { }
             return null;
         }
+        var stdout = stdoutTask.GetAwaiter().GetResult();
+        stderrTask.GetAwaiter().GetResult();
         // When a kill was caused by cancellation, this throws instead of returning the partial
         // output; a nonzero exit gives null.
         ct.ThrowIfCancellationRequested();
