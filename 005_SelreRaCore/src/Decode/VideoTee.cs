@@ -46,29 +46,30 @@ public sealed class VideoTee : IVideoOutput
         {
             foreach (var existing in _sinks)
                 if (ReferenceEquals(existing, sink)) return;
+            // Session geometry is copied under the lock so a late sink starts with the same size
+            // and rate as the running session.
+            open = _open; w = _width; h = _height; r = _rate;
+            // BeginSession runs under the lock, before the sink is published, so frame fan-out
+            // never sees an unstarted sink; a sink added after EndSession stays attached but
+            // unstarted until the next session.
+            if (open)
+            {
+                try
+                {
+                    sink.BeginSession(w, h, r);
+                }
+                catch (Exception ex)
+                {
+                    _log?.Invoke($"[tee] Add/BeginSession threw, quarantining: {ex.Message}");
+                    return;
+                }
+            }
             // Copy-on-write swap: in-flight PresentFrame fan-outs keep iterating the
             // snapshot they read, unlocked.
             var next = new IVideoOutput[_sinks.Length + 1];
             Array.Copy(_sinks, next, _sinks.Length);
             next[_sinks.Length] = sink;
             _sinks = next;
-            // Session geometry is copied under the lock so a late sink starts with the same size
-            // and rate as the running session.
-            open = _open; w = _width; h = _height; r = _rate;
-        }
-        // BeginSession runs outside the lock; a sink added after EndSession stays attached but
-        // unstarted until the next session.
-        if (open)
-        {
-            try
-            {
-                sink.BeginSession(w, h, r);
-            }
-            catch (Exception ex)
-            {
-                _log?.Invoke($"[tee] Add/BeginSession threw, quarantining: {ex.Message}");
-                Detach(sink);
-            }
         }
     }
 
