@@ -41,4 +41,15 @@ public class DecutConformTests
         }
         finally { Directory.Delete(dir, recursive: true); }
     }
+
+    [Fact]
+    public void AlignerEndsAnUnmatchedTailAtEachSidesLength()
+    {
+        var a = new ulong[3];
+        var b = Enumerable.Repeat(ulong.MaxValue, 100).ToArray();
+
+        var steps = DecutAligner.AlignSequences(a, b);
+
+        Assert.Equal(new[] { new EditStep(EditOp.Delete, 0, 0, 3), new EditStep(EditOp.Insert, 3, 0, 100) }, steps);
+    }
 }

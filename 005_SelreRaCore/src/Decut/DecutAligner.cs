@@ -75,6 +75,7 @@ public static class DecutAligner
                 // Diagonal move: both A and B frames.
                 if (i + k < n && j + k < m && dist(i + k, j + k) <= threshold) { foundI = k; foundJ = k; found = true; break; }
             }
+            if (!found) { foundI = Math.Min(foundI, n - i); foundJ = Math.Min(foundJ, m - j); }
             // The insert is recorded at i plus the deleted count, where A will stand after the
             // delete.
             if (foundI > 0 && foundJ > 0) { steps.Add(new EditStep(EditOp.Delete, i, j, foundI)); steps.Add(new EditStep(EditOp.Insert, i + foundI, j, foundJ)); }
