@@ -171,7 +171,7 @@ public static class DecutConformConfirm
                 // so 25 samples need 15 votes.
                 int need = Math.Max(3, (int)Math.Ceiling(0.6 * samples.Count));
                 var best = new List<(string S, int RS, int RE, int Off, int FineBits)>();
-                foreach (var (id, sVF) in coarseOf!)
+                foreach (var (id, sVF) in coarseOf ?? new Dictionary<string, ulong[]>())
                 {
                     var source = fineOf(id);
                     if (source == null) continue;
