@@ -309,13 +309,13 @@ public static class DecutConformFormats
                 var ecli = CliEl(aid, Path.GetFileName(c.SourcePath));
                 ecli.Add(FileEl(c));
                 ecli.Add(new XElement("sourcetrack", new XElement("mediatype", "audio"), new XElement("trackindex", I(ch + 1))));
-                // Each audio item links back to its video item, and the video item below links to
-                // each audio item. Both must use the same counter so the clip indices agree.
+                // Each audio item links back to its video item by its index on the video track, and
+                // the video item below links to each audio item by its index on that audio track.
                 ecli.Add(new XElement("link", new XElement("linkclipref", cli.Attribute("id")!.Value),
                     new XElement("mediatype", "video"), new XElement("trackindex", "1"), new XElement("clipindex", I(counter))));
                 audioTracks[ch].Add(ecli);
                 cli.Add(new XElement("link", new XElement("linkclipref", aid), new XElement("mediatype", "audio"),
-                    new XElement("trackindex", I(ch + 1)), new XElement("clipindex", I(counter))));
+                    new XElement("trackindex", I(ch + 1)), new XElement("clipindex", I(audioTracks[ch].Elements().Count()))));
             }
             video.Add(cli);
         }
@@ -519,10 +519,13 @@ public static class DecutConformFormats
                 long fileDur = f is { DurationSeconds: > 0 } ? (long)Math.Round(f.DurationSeconds * ffps) : c.SourceOut;
                 string url = "file://" + Url(c.SourcePath)[16..];
                 long atl = TimecodeFrames(f?.Timecode, ffps).Frames;
+                bool retimed = Math.Abs(c.SpeedPercent - 100) > DecutConformFormats.SpeedTolerancePercent;
+                long srcDur = retimed ? (long)Math.Round(len * ffps / t.Fps) : c.SourceOut - c.SourceIn;
+                string warp = retimed ? ",\"effects\":[{\"OTIO_SCHEMA\":\"LinearTimeWarp.1\",\"name\":\"\",\"effect_name\":\"LinearTimeWarp\",\"time_scalar\":" + D(c.SpeedPercent / 100.0) + "}]" : "";
                 // OTIO source ranges start at the file's timecode frame, so the in point is offset
                 // by atl, the same as available_range.
                 items.Add("{\"OTIO_SCHEMA\":\"Clip.2\",\"name\":" + Js(Path.GetFileName(c.SourcePath) + " (shot " + c.ShotNumber + ")")
-                    + ",\"source_range\":" + TR(atl + c.SourceIn, c.SourceOut - c.SourceIn, ffps)
+                    + ",\"source_range\":" + TR(atl + c.SourceIn, srcDur, ffps) + warp
                     + ",\"media_reference\":{\"OTIO_SCHEMA\":\"ExternalReference.1\",\"target_url\":" + Js(url)
                     + ",\"available_range\":" + TR(atl, fileDur, ffps) + "}}");
             }
