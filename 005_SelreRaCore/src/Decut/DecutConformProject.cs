@@ -57,6 +57,7 @@ public static class DecutConformProject
             ".prproj" => PremiereProjectReader.Read(projectPath).Media.Where(m => m.Path != null).Select(m => m.Path!),
             ".fcpxml" => ReadFcpXml(projectPath),
             ".otio" => ReadOtio(projectPath),
+            ".aaf" => ReadAaf(projectPath, new List<string>()),
             ".xml" or ".xmeml" => ReadXmeml(projectPath),
             _ => [],
         };
