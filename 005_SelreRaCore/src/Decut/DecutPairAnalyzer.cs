@@ -242,10 +242,11 @@ public static class DecutPairAnalyzer
         tracker?.Video(true, 100);
         tracker?.Comparing();
 
-        // Each grab uses its own clip's rate and pixel format. With convertRates set, the second
-        // clip may be resampled later while this still seeks with b's original rate.
+        // Each grab uses its own clip's pixel format. With convertRates set and differing rates,
+        // the second clip is resampled onto the first clip's rate, so its frames are seeked at that rate.
+        double bSeekFps = convertRates && Math.Abs(a.Clip.Fps - b.Clip.Fps) > 0.5 ? a.Clip.Fps : b.Clip.Fps;
         BoundaryFrameSource src = (isB, frame, token) => isB
-            ? DecutBoundaryFrames.GrabAsync(pathB, frame, b.Clip.Fps, b.PixFmt, ffmpegPath, token)
+            ? DecutBoundaryFrames.GrabAsync(pathB, frame, bSeekFps, b.PixFmt, ffmpegPath, token)
             : DecutBoundaryFrames.GrabAsync(pathA, frame, a.Clip.Fps, a.PixFmt, ffmpegPath, token);
 
         return await AnalyzeAsync(a, b, opts, DecutFileIdentity.Compare(ia.Result, ib.Result),
