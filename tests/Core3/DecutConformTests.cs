@@ -52,4 +52,21 @@ public class DecutConformTests
 
         Assert.Equal(new[] { new EditStep(EditOp.Delete, 0, 0, 3), new EditStep(EditOp.Insert, 3, 0, 100) }, steps);
     }
+
+    [Fact]
+    public void FindMomentAt2997Over23976KeepsTheLastStartsSpanInsideTheClip()
+    {
+        // A moving gradient. Nine reference frames at 29.97 over 23.976 reach 8 × 1.25 = 10 source frames past the first,
+        // a product that lands just below 10 in floating point.
+        float[] Thumb(int f) => Enumerable.Range(0, PictureFeatures.ThumbW * PictureFeatures.ThumbH)
+            .Select(i => (float)((i % PictureFeatures.ThumbW * 3 + i / PictureFeatures.ThumbW + f * 7) % 256)).ToArray();
+        var clip = PictureFeatures.Build(30, Thumb);
+        var render = PictureFeatures.Build(9, f => Thumb((int)Math.Floor(f * 1.25 + 1e-9) + 5));
+        double speed = (30000.0 / 1001) / (24000.0 / 1001);
+
+        var m = DecutPicture.FindMoment(render, 0, 9, clip, speed, 1);
+
+        Assert.NotNull(m);
+        Assert.InRange(m.Start + (int)Math.Floor(8 * speed + 1e-9), 0, clip.Count - 1);
+    }
 }

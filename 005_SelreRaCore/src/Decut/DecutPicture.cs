@@ -303,7 +303,7 @@ public static class DecutPicture
         Array.Fill(scores, double.NaN);
         // The span counts source frames covered: 10 render frames at speed 1.5 reach
         // floor(9·1.5)+1 = 14 source frames.
-        int span = (int)Math.Floor((count - 1) * speed) + 1;
+        int span = (int)Math.Floor((count - 1) * speed + 1e-9) + 1;
         int m = count - 1, c = PictureFeatures.Cells;
         // This check comes after the array fill, so even the early return gives a NaN score for
         // every start.
@@ -340,7 +340,7 @@ public static class DecutPicture
         PictureFeatures clip, double speed, int apartFrames, double minMotion = 0.35, double margin = 0.15,
         IReadOnlyList<int>? only = null)
     {
-        int span = (int)Math.Floor((count - 1) * speed) + 1;
+        int span = (int)Math.Floor((count - 1) * speed + 1e-9) + 1;
         // last is the final start whose whole span fits in the clip. A negative value means the
         // clip is shorter than the span.
         int last = clip.Count - span;

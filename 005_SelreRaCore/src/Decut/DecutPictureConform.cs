@@ -176,7 +176,7 @@ public static class DecutPictureConform
                     apart, o.MinMotion, o.MotionMargin, only);
                 // The source frame for the last reference frame must lie inside the clip; e.g. 48
                 // frames at speed 1.25 need Start + 58 < clip.Count, or the candidate is dropped.
-                if (m == null || m.Start + (int)Math.Floor((length - 1) * sp) >= clip.Count )
+                if (m == null || m.Start + (int)Math.Floor((length - 1) * sp + 1e-9) >= clip.Count )
                     continue;
                 var bits = new List<int>();
                 for (int k = 0; k < length && start + k < renF.Count; k++)
