@@ -5,8 +5,8 @@ namespace SelreRa.Core.Decut;
 // The picture searcher: every gap stretch between picture cuts, and every
 // shot whose fine fit was not close, is searched by picture. Source files
 // are shortlisted by how well their vectors cover the stretch, the framing
-// is fitted at the middle frame, and the per-frame fit finds the moment and
-// its speed. Finds fill the gaps or join the shot's options.
+// is fitted at the strongest-matching frame, and the per-frame fit finds the
+// moment and its speed. Finds fill the gaps or join the shot's options.
 public static class DecutPictureConform
 {
     public sealed record Options(
@@ -225,10 +225,10 @@ public static class DecutPictureConform
                     .MinBy(i => Math.Abs(renFrames[i] - (start + end) / 2)));
 
             // Source shortlist by coverage.
-            var scored = new List<(string Path, double Coverage, double At)>();
+            var scored = new List<(string Path, double Coverage, double At, int Ref)>();
             foreach (var (by, cb) in emb)
             {
-                double cov = 0, peak = double.MinValue, at = 0;
+                double cov = 0, peak = double.MinValue, at = 0; int rf = (start + end) / 2;
                 foreach (int ri in votes)
                 {
                     float top = float.MinValue; int bi = 0;
@@ -238,29 +238,28 @@ public static class DecutPictureConform
                         if (d > top) { top = d; bi = ci; }
                     }
                     cov += top;
-                    if (top > peak) { peak = top; at = cb.Seconds[bi]; }
+                    if (top > peak) { peak = top; at = cb.Seconds[bi]; rf = renFrames[ri]; }
                 }
                 // Coverage is the mean best-match score over the voting frames, and At is the
-                // source second of the single strongest match, used to pick the frame that decides
-                // the framing.
-                if (votes.Count > 0) scored.Add((by, cov / votes.Count, at));
+                // source second of the single strongest match and Ref its reference frame, the
+                // pair of frames that decides the framing.
+                if (votes.Count > 0) scored.Add((by, cov / votes.Count, at, rf));
             }
 
             var cands = new List<Candidate>();
-            int mid = (start + end) / 2;
-            foreach (var (path, _, at) in scored
+            foreach (var (path, _, at, rf) in scored
                 .OrderByDescending(x => x.Coverage).ThenBy(x => x.Path, StringComparer.Ordinal)
                 .Take(o.Clips))
             {
                 var src = byPath[path];
-                // Fit at the middle moment — rough, decides the box and
+                // Fit at the strongest-matching moment — rough, decides the box and
                 // whether this source shows the moment at all.
                 int probeFrame = (int)Math.Round(at * src.Probe.Fps);
                 byte[] px; int srcW, srcH;
                 try { (px, srcW, srcH) = await DecutPictureIndex.GreyFrameAsync(
                     path, src.Probe, probeFrame, ffmpeg, ct); }
                 catch (InvalidOperationException) { continue; }
-                var renF0 = await RenderFit(mid);
+                var renF0 = await RenderFit(rf);
                 var (box, mid_) = DecutPicture.FitFraming(px, srcW, srcH, renF0,
                     renderProbe.Width, renderProbe.Height);
                 // A plainer framing is preferred when it fits almost as well,
