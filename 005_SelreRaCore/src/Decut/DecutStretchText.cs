@@ -157,10 +157,9 @@ public static class DecutStretchText
     /// </summary>
     public static string ShareLine(DecutClipAccounting c)
     {
-        // Kinds are listed in enum declaration order, and PercentByKind is indexed for every kind,
-        // so the accounting must hold an entry for each, zero included.
+        // Kinds are listed in enum declaration order; a kind with no entry counts as zero.
         var parts = Enum.GetValues<DecutStretchKind>()
-            .Where(k => c.PercentByKind[k] > 0)
+            .Where(k => c.PercentByKind.GetValueOrDefault(k) > 0)
             .Select(k => c.PercentByKind[k].ToString("0.0", CultureInfo.InvariantCulture) + "% " + Label(k))
             .ToList();
         return parts.Count == 0 ? "nothing to compare" : string.Join(", ", parts);
@@ -174,7 +173,7 @@ public static class DecutStretchText
     public static string ShareLine(DecutClipAccounting c, IReadOnlyList<DecutStretch> stretches, bool isA)
     {
         var (splitPct, shiftedPct, _, _) = MatchSplit(c, stretches, isA);
-        double matchPct = c.PercentByKind[DecutStretchKind.Match];
+        double matchPct = c.PercentByKind.GetValueOrDefault(DecutStretchKind.Match);
 
         var parts = new List<string>();
         // With no shifted frames, the whole Match share shows under "Match" instead of "In place",
@@ -191,7 +190,7 @@ public static class DecutStretchText
         foreach (var k in Enum.GetValues<DecutStretchKind>())
         {
             if (k == DecutStretchKind.Match) continue;
-            Add(c.PercentByKind[k], Label(k));
+            Add(c.PercentByKind.GetValueOrDefault(k), Label(k));
         }
         return parts.Count == 0 ? "nothing to compare" : string.Join(", ", parts);
 
@@ -218,7 +217,7 @@ public static class DecutStretchText
             framesA += r.Length;
             if (IsShifted(s)) framesShifted += r.Length;
         }
-        double pct = c.PercentByKind[DecutStretchKind.Match];
+        double pct = c.PercentByKind.GetValueOrDefault(DecutStretchKind.Match);
         // The shifted share is rounded first and the in-place share taken as the rest, so both
         // parts add back to the Match percentage: 83.0% with 38 of 100 frames shifted gives 31.5%
         // and 51.5%. No Match frames means no shifted share and no division by zero.
