@@ -68,19 +68,19 @@ public static class DecutReferenceJoin
             }
         }
 
-        var named = catalog.ByName(Path.GetFileName(recorded));
+        var named = catalog.ByName(Path.GetFileName(recorded.Replace('\\', '/')));
         if (named.Count == 0)
         {
             return (DecutMatchLevel.Missing, 0, []);
         }
 
         // keep every candidate sharing the longest path suffix; ties stay ambiguous
-        var recordedParts = recorded.Split('/', StringSplitOptions.RemoveEmptyEntries);
+        var recordedParts = recorded.Split(new[] { '/', '\\' }, StringSplitOptions.RemoveEmptyEntries);
         var best = 0;
         var ties = new List<DecutCatalogFile>();
         foreach (var candidate in named)
         {
-            var score = CommonSuffix(recordedParts, candidate.Path.Split('/', StringSplitOptions.RemoveEmptyEntries));
+            var score = CommonSuffix(recordedParts, candidate.Path.Split(new[] { '/', '\\' }, StringSplitOptions.RemoveEmptyEntries));
             if (score > best)
             {
                 best = score;
