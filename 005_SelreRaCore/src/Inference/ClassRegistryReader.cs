@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using System.Text.Json.Serialization.Metadata;
 using SelreRa.Core.QC;
 using Microsoft.ML.OnnxRuntime;
 
@@ -31,8 +32,23 @@ public static class ClassRegistryReader
     private static readonly JsonSerializerOptions JsonOptions = new()
     {
         PropertyNameCaseInsensitive = true,
-        Converters = { new JsonStringEnumConverter(JsonNamingPolicy.SnakeCaseLower, allowIntegerValues: true) }
+        Converters = { new JsonStringEnumConverter(JsonNamingPolicy.SnakeCaseLower, allowIntegerValues: true) },
+        TypeInfoResolver = new DefaultJsonTypeInfoResolver
+        {
+            Modifiers = { UseSnakeCaseClassState }
+        }
     };
+
+    private static void UseSnakeCaseClassState(JsonTypeInfo typeInfo)
+    {
+        foreach (var property in typeInfo.Properties)
+        {
+            if (property.PropertyType == typeof(ClassState))
+            {
+                property.CustomConverter = new JsonStringEnumConverter<ClassState>(JsonNamingPolicy.SnakeCaseLower, allowIntegerValues: true);
+            }
+        }
+    }
 
     /// <summary>
     /// Canonical fallback registry -- the five active classes matching ClassNames.All,
