@@ -760,9 +760,11 @@ public sealed class TrainingService
             psi.ArgumentList.Add("--json");
             using var p = Process.Start(psi);
             if (p is null) return new PrepRegistryResult(false, null, "python failed to start.");
-            var stdout = await p.StandardOutput.ReadToEndAsync();
-            var stderr = await p.StandardError.ReadToEndAsync();
+            var stdoutTask = p.StandardOutput.ReadToEndAsync();
+            var stderrTask = p.StandardError.ReadToEndAsync();
             await p.WaitForExitAsync();
+            var stdout = await stdoutTask;
+            var stderr = await stderrTask;
             if (p.ExitCode != 0)
                 return new PrepRegistryResult(false, null,
                     $"model_registry.py exited {p.ExitCode}: " +
