@@ -267,8 +267,14 @@ public sealed class ProofRunner
             // We then encode the recipe itself and append a SECOND input
             // segment. Both go into segments[].
             long gapStart = videoEndMs;
-            // A recipe that starts before the previous one ends gives a zero or negative gap, so
-            // no gap segment is cut and the recipe segments overlap in source time.
+            if (rec.StartMs < gapStart)
+            {
+                log($"[Proof] SKIP {rec.RecipeId}: window starts before the previous recipe window ends");
+                skipped++;
+                continue;
+            }
+            // A recipe that starts exactly where the previous one ends gives a zero gap, so no
+            // gap segment is cut.
             long gapDur   = rec.StartMs - gapStart;
 
             if (gapDur > 0)
@@ -343,7 +349,7 @@ public sealed class ProofRunner
         // an escape character inside quoted entries.
         File.WriteAllLines(listPath, segments.Select(p => "file '" + p.Replace('\\', '/') + "'"));
 
-        Directory.CreateDirectory(Path.GetDirectoryName(job.OutputPath)!);
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(job.OutputPath))!);
         string concatArgs =
             $"-v error -f concat -safe 0 -i {Quote(listPath)} " +
             $"-c copy -y {Quote(job.OutputPath)}";
