@@ -161,9 +161,9 @@ public static class CaptionAccuracyAnalyzer
             // sparse ASR output.
             if (overSpeech && window_.Count >= t.MinSegmentTokens)
             {
-                // Recall is measured against the pooled speech, so a long speech stretch under a
-                // short caption scores low.
-                double cov = TokenRecall(window_, cTok);
+                // Recall is measured over the caption's tokens, so a short caption under a long
+                // speech stretch is judged on its own words.
+                double cov = TokenRecall(cTok, window_);
                 if (cov < t.MinTokenOverlap)
                 {
                     events.Add(Make("caption.accuracy_low", "caption_accuracy_low",
@@ -197,7 +197,7 @@ public static class CaptionAccuracyAnalyzer
         return lower.Length == 0 ? new List<string>() : lower.Split(' ').ToList();
     }
 
-    /// <summary>Fraction of the reference speech tokens found (in order-free bag) in the candidate caption.</summary>
+    /// <summary>Fraction of the reference tokens found (in order-free bag) in the candidate.</summary>
     private static double TokenRecall(IReadOnlyCollection<string> reference, IReadOnlyCollection<string> candidate)
     {
         // An empty reference scores 0, not 1, so an empty segment can never be a best match.
