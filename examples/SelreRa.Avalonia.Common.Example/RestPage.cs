@@ -69,7 +69,11 @@ public sealed class RestPage : UserControl
         {
             if (e.Property == Disclosure.IsExpandedProperty) status(_clips.IsExpanded ? "The clips: shown" : "The clips: folded");
         };
-        _scan.Command = new Run(ScanAsync);
+        _scan.Command = new Run(async () =>
+        {
+            try { await ScanAsync(); }
+            catch (IOException e) { status($"Clip A not scanned: {e.Message}"); }
+        });
         _at.ValueChanged += (_, e) => ShowSwatch(e.NewValue);
         _raw.SettingsChanged += (i, s) => status($"Camera raw, {_raw.SourceNames[i]}: {s.Describe("auto", 0, 0)}");
         _recipe.Log = status;

@@ -254,6 +254,8 @@ public static class ClipScanner
             // on the next line.
             await proc.WaitForExitAsync(CancellationToken.None).ConfigureAwait(false);
             ct.ThrowIfCancellationRequested();
+            if (proc.ExitCode != 0)
+                throw new IOException("ffmpeg could not read the picture (exit " + proc.ExitCode + ").");
             videoDone = 1;
             Report();
             return (readings, averages, maxima, black, thumbs);
