@@ -70,8 +70,13 @@ public sealed class PsePatternDetector
         bool periodStable = dominantOrient == _lastOrient
             && !(Math.Abs(dominantPeriod - _lastPeriod) > Math.Max(1, _lastPeriod / 10));
 
-        // The phase is queued even when the period is unstable, so the history spans orientation
-        // or period changes until the gate is lost.
+        // An orientation or period change starts a new history, so phases of the old pattern
+        // are not judged together with the new one.
+        if (!periodStable)
+        {
+            _phaseHist.Clear();
+        }
+
         _phaseHist.Enqueue(phaseShift);
         while (_phaseHist.Count > _historyLen)
         {
