@@ -1450,6 +1450,7 @@ public sealed partial class QcRunner
                     {
                         ReportProgress(progress, AnalysisPhase.Assembling, 0, 0, "", stopwatch.Elapsed, options, $"Hashing the file for its integrity check: {(int)(hashFraction[0] * 100d)}%...", 0f, "", 0d, 0, 0, groupTracker);
                         await Task.WhenAny(hashTask, Task.Delay(250, ct));
+                        ct.ThrowIfCancellationRequested();
                     }
                     // Awaiting the task that has already finished brings out any hashing exception
                     // here, where it is recorded as a failed check.
