@@ -1,5 +1,7 @@
 using SelreRa.Core.CameraRaw;
 using SelreRa.Core.DCP;
+using SelreRa.Core.QC;
+using SelreRa.Core.Reports;
 using SelreRa.Core.Review;
 using Xunit;
 
@@ -57,5 +59,15 @@ public class CoreMendTests
     public void ADriveRootKeepsItsSeparatorAsAnOvLocation()
     {
         Assert.Equal(new[] { @"D:\", @"D:\Films" }, OvLocations.Parse("D:\\\n D:\\Films\\ "));
+    }
+
+    [Fact]
+    public void ACriticalFindingMarkedAFalsePositiveNoLongerFailsTheClip()
+    {
+        var finding = new QcEvent { CheckId = "black", ClassName = "black_frames", StartMs = 1000, EndMs = 2000, Severity = QcSeverity.Critical };
+        var set = new QcDispositionSet();
+        set.Disposition(finding, FindingDisposition.FalsePositive, "a fade", "Ann");
+
+        Assert.Equal(QcVerdict.Pass, set.ComputeVerdict(new[] { finding }));
     }
 }

@@ -137,7 +137,7 @@ namespace SelreRa.Core.Reports
         public static bool IsResolved(FindingDisposition s)
             => s == FindingDisposition.Accepted
             || s == FindingDisposition.Approved
-            || s == FindingDisposition.Skipped;
+            || s == FindingDisposition.FalsePositive;
 
         /// <summary>
         /// Whether a single finding currently drives a <see cref="QcVerdict.Fail"/> — a <b>Fail</b> or
