@@ -1126,7 +1126,7 @@ footer { color: #3b3f4a; font-size: 11px; text-align: center; margin-top: 32px; 
         }
 
         // ---- Severity summary ----
-        var sevOrder = new[] { QcSeverity.Critical, QcSeverity.Error, QcSeverity.Warning, QcSeverity.Info };
+        var sevOrder = new[] { QcSeverity.Critical, QcSeverity.Error, QcSeverity.Warning, QcSeverity.Info, QcSeverity.Ok };
         var counts = sevOrder.ToDictionary(s => s, s => report.Events.Count(e => e.Severity == s));
         var summaryLine = string.Join("   ", sevOrder.Where(s => counts[s] > 0).Select(s => $"{s}: {counts[s]}"));
 
@@ -1159,8 +1159,8 @@ footer { color: #3b3f4a; font-size: 11px; text-align: center; margin-top: 32px; 
             foreach (var note in loudness.Notes)
                 section.AddParagraph(note).Style = "Normal";
         }
-        // summaryLine is empty only when no event has Critical to Info severity. The no-events
-        // sentence then stands in for it, even if Ok events exist.
+        // summaryLine is empty only when no event has Critical to Ok severity. The no-events
+        // sentence then stands in for it.
         section.AddParagraph(string.IsNullOrEmpty(summaryLine) ? NoEventsText(report) : summaryLine).Style = "Normal";
 
         // ---- Review outcome banner (only when there are dispositions, BDD-006 §8.6) ----
