@@ -183,7 +183,8 @@ public sealed class ReviewerRoster
         if (!string.IsNullOrEmpty(rememberedId))
         {
             Reviewer? byId = Find(rememberedId);
-            if (byId is not null && string.Equals(byId.Name, name, StringComparison.OrdinalIgnoreCase))
+            // A name no one on the roster carries is taken as this person's name before a correction.
+            if (byId is not null && (string.Equals(byId.Name, name, StringComparison.OrdinalIgnoreCase) || FindByName(name) is null))
             {
                 return byId.Id;
             }
@@ -415,6 +416,18 @@ public sealed class ReviewerRoster
                 Initials = o.Initials,
                 CanApprove = o.CanApprove,
             };
+            if (have is null)
+            {
+                string ini = (o.Initials ?? "").Trim().ToUpperInvariant();
+                if (ini.Length == 0)
+                {
+                    ini = Reviewer.InitialsOf(o.Name);
+                }
+                if (Reviewers.Any(x => !x.Archived && string.Equals(x.Initials, ini, StringComparison.OrdinalIgnoreCase)))
+                {
+                    fresh.Initials = FreeInitials(o.Name, "");
+                }
+            }
             // Because Upsert returns null only for an empty name, which was filtered out above,
             // every entry counts as added or updated.
             Upsert(fresh);
