@@ -95,7 +95,7 @@ public static class ScopeAnalyzer
                 if (x1 <= x0) x1 = x0 + 1;
                 for (int x = x0; x < x1; x++)
                 {
-                    if (colStep > 1 && x % colStep != 0) continue;
+                    if (colStep > 1 && (x - x0) % colStep != 0) continue;
                     int col = c * 256;
                     for (int y = 0; y < h; y += rowStep)
                     {
