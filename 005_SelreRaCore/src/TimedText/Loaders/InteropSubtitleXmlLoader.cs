@@ -243,9 +243,9 @@ public sealed class InteropSubtitleXmlLoader : ITimedTextLoader {
     {
         if (fontEl is null) return parent; // no Font at this level -> inherit
 
-        // Font id resolution: the parent's id wins; the Font's own Id is used only when the
-        // parent has none.
-        var fontId = parent.FontId ?? fontEl.Attribute("Id")?.Value ?? fontEl.Attribute("ID")?.Value;
+        // Font id resolution: the Font's own Id wins; the parent's id is used only when the
+        // Font has none.
+        var fontId = fontEl.Attribute("Id")?.Value ?? fontEl.Attribute("ID")?.Value ?? parent.FontId;
 
         // The warning is raised only for ids that were declared by a LoadFont. An id with no
         // LoadFont entry falls back silently.
