@@ -2,6 +2,7 @@ using SelreRa.Core.CameraRaw;
 using SelreRa.Core.DCP;
 using SelreRa.Core.QC;
 using SelreRa.Core.Reports;
+using SelreRa.Core.TimedText;
 using SelreRa.Core.Review;
 using Xunit;
 
@@ -69,5 +70,16 @@ public class CoreMendTests
         set.Disposition(finding, FindingDisposition.FalsePositive, "a fade", "Ann");
 
         Assert.Equal(QcVerdict.Pass, set.ComputeVerdict(new[] { finding }));
+    }
+
+    [Fact]
+    public void TtmlCuesTimedInTicksLoad()
+    {
+        var track = TtmlSubtitleLoader.ParseTtml(
+            "<tt xmlns=\"http://www.w3.org/ns/ttml\" xmlns:ttp=\"http://www.w3.org/ns/ttml#parameter\" ttp:tickRate=\"10000000\">" +
+            "<body><div><p begin=\"10000000t\" end=\"25000000t\">Hello there</p></div></body></tt>");
+
+        var cue = Assert.Single(track.Events);
+        Assert.Equal((TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(2.5)), (cue.TimeIn, cue.TimeOut));
     }
 }

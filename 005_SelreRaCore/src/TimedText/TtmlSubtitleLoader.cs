@@ -75,6 +75,13 @@ public sealed class TtmlSubtitleLoader : ITimedTextLoader
         if (vAttr != null && double.TryParse(vAttr.Value, NumberStyles.Any,
             CultureInfo.InvariantCulture, out double v) && v > 0) docFps = v;
 
+        // Document-level tick rate, used to resolve tick-count ("t") offsets. Without a positive
+        // rate, tick offsets stay unparseable.
+        double docTick = 0.0;
+        XAttribute? tAttr = doc.Root.Attributes().FirstOrDefault(a => a.Name.LocalName == "tickRate");
+        if (tAttr != null && double.TryParse(tAttr.Value, NumberStyles.Any,
+            CultureInfo.InvariantCulture, out double tr) && tr > 0) docTick = tr;
+
         // The document language is used only when the caller passes no locator; a sidecar's
         // filename language always takes precedence.
         string? docLang = doc.Root.Attributes().FirstOrDefault(a => a.Name.LocalName == "lang")?.Value;
@@ -91,7 +98,7 @@ public sealed class TtmlSubtitleLoader : ITimedTextLoader
             // begin.
             if (beginAttr == null) continue;
 
-            if (!TryParseTime(beginAttr, docFps, out TimeSpan wallBegin))
+            if (!TryParseTime(beginAttr, docFps, docTick, out TimeSpan wallBegin))
             {
                 warnings.Add($"Unparseable TTML begin '{beginAttr}' — cue skipped.");
                 continue;
@@ -100,9 +107,9 @@ public sealed class TtmlSubtitleLoader : ITimedTextLoader
             TimeSpan wallEnd;
             // An end that fails to parse falls back to dur when present, so end wins over dur only
             // when it is valid. Times are not offset by any parent begin.
-            if (endAttr != null && TryParseTime(endAttr, docFps, out TimeSpan ep))
+            if (endAttr != null && TryParseTime(endAttr, docFps, docTick, out TimeSpan ep))
                 wallEnd = ep;
-            else if (durAttr != null && TryParseTime(durAttr, docFps, out TimeSpan dur))
+            else if (durAttr != null && TryParseTime(durAttr, docFps, docTick, out TimeSpan dur))
                 wallEnd = wallBegin + dur;
             else
             {
@@ -148,6 +155,20 @@ public sealed class TtmlSubtitleLoader : ITimedTextLoader
     private static string? AttrLocal(XElement e, string local) =>
         e.Attributes().FirstOrDefault(a => a.Name.LocalName == local)?.Value;
 
+    // Tick-count time expression, e.g. "10000000t".
+    private static readonly Regex Ticks = new(@"^(?<v>\d+(\.\d+)?)t$", RegexOptions.Compiled);
+
+    private static bool TryParseTime(string s, double fps, double tickRate, out TimeSpan ts)
+    {
+        Match m = Ticks.Match(s.Trim());
+        if (m.Success && tickRate > 0)
+        {
+            ts = TimeSpan.FromSeconds(double.Parse(m.Groups["v"].Value, CultureInfo.InvariantCulture) / tickRate);
+            return true;
+        }
+        return TryParseTime(s, fps, out ts);
+    }
+
     private static string FlattenText(XElement p)
     {
         var sb = new StringBuilder();
@@ -161,9 +182,9 @@ public sealed class TtmlSubtitleLoader : ITimedTextLoader
         {
             switch (node)
             {
-                // Text is appended raw; whitespace is collapsed later per line, so indentation
-                // from the XML layout does not reach the output.
-                case XText t: sb.Append(t.Value); break;
+                // Text is appended with source newlines turned into spaces; whitespace is collapsed
+                // later per line, so indentation from the XML layout does not reach the output.
+                case XText t: sb.Append(t.Value.Replace('\n', ' ')); break;
                 // A <br> of any namespace starts a new line; other elements are descended into, so
                 // spans keep their text.
                 case XElement e when e.Name.LocalName == "br": sb.Append('\n'); break;
