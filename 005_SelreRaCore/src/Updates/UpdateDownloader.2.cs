@@ -281,7 +281,7 @@ public sealed class UpdateDownloader
             return new UpdateDownloadResult(UpdateDownloadOutcome.CannotSave,
                 File.Exists(partial) ? partial : null, received, total, se.InnerException!.Message);
         }
-        catch (Exception e) when (e is HttpRequestException or IOException)
+        catch (Exception e) when (e is HttpRequestException or IOException or OperationCanceledException)
         {
             return new UpdateDownloadResult(UpdateDownloadOutcome.ConnectionLost,
                 File.Exists(partial) ? partial : null, received, total, e.Message);
