@@ -54,7 +54,7 @@ public static class TimedTextService
                 var track = await LoadOneAsync(locator, ct).ConfigureAwait(false);
                 if (track is not null) tracks.Add(track);
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
             {
                 // A broken subtitle must never break the rest of the DCP load
                 // -- skip it and note why.
