@@ -1,8 +1,13 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Documents;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.LogicalTree;
 using Avalonia.Threading;
+using SelreRa.Avalonia.Common.Manual;
 using SelreRa.Avalonia.Common.Shell;
 using SelreRa.Core.Audio;
+using SelreRa.Core.DCP;
 using Xunit;
 
 namespace SelreRa.Tests.Common;
@@ -48,6 +53,53 @@ public class ViewTests
         // The dBFS scale, then a spacer and a strip for each channel, then the gain scale.
         Assert.Equal(1 + 2 * 2 + 1, strips.Children.Count);
         window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task ScopesPanel_enables_reset_view_once_a_scope_is_zoomed()
+    {
+        var panel = new ScopesPanel();
+        var window = Show(panel);
+        var reset = panel.GetLogicalDescendants().OfType<Button>().Single(b => "Reset view".Equals(b.Content));
+        Assert.False(reset.IsEnabled);
+
+        panel.DevSet("Waveform:0:zoom=4@0.5,0.5");
+        await ProgramUi.Until(() => reset.IsEnabled, "Reset view is enabled", 5, asAssertion: true);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void Goniometer_pinch_held_at_one_spread_zooms_once()
+    {
+        var scope = new Goniometer();
+        var window = Show(scope);
+
+        for (int i = 0; i < 5; i++) scope.RaiseEvent(new PinchEventArgs(2, default));
+
+        Assert.Equal(Math.Pow(2, 0.15), scope.ZoomFactor, 6);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void RecipeControls_keep_to_the_reachable_encoders()
+    {
+        var recipe = new RecipeControls();
+        var window = Show(recipe);
+        recipe.SetReachableEncoders(["h264_videotoolbox"]);
+
+        recipe.LoadFrom(new EncodeRecipe("Critical", "prores_videotoolbox", 55, "mov"), 0);
+        Assert.Equal("h264_videotoolbox", recipe.CurrentRecipe.Encoder);
+        recipe.PresetCombo.SelectedItem = "Reference";
+        Assert.Equal("h264_videotoolbox", recipe.CurrentRecipe.Encoder);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void MiniMarkdown_reports_a_search_match_in_a_table_cell()
+    {
+        MiniMarkdown.Render("| Key | Action |\n|---|---|\n| Space | Play |", "play", out var first);
+
+        Assert.Equal("Play", Assert.IsType<Run>(Assert.IsType<TextBlock>(first).Inlines![0]).Text);
     }
 
     [AvaloniaFact]

@@ -43,6 +43,40 @@ public sealed class ParallelQcRunnerTests : IDisposable
         Assert.True(black.EndFrame >= 19, $"the run ends at frame {black.EndFrame}");
     }
 
+    [Fact]
+    public async Task GopTimecodeOnKeyframesOnlyRunsOnWithoutBreaks()
+    {
+        var path = Path.Combine(_dir, "gop.m2v");
+        var make = Process.Start(new ProcessStartInfo(FfmpegLocator.ResolveFfmpeg(null),
+            $"-v error -nostdin -f lavfi -i testsrc=s=160x90:r=25:d=2 -c:v mpeg2video -g 12 -timecode 01:00:00:00 -y \"{path}\"")
+        { RedirectStandardError = true, UseShellExecute = false })!;
+        await make.WaitForExitAsync();
+        Assert.Equal(0, make.ExitCode);
+
+        var tc = TimecodeProbe.Read(MediaProbe.Probe(path), 25);
+
+        Assert.Equal("GOP timecode", tc.SampleKind);
+        Assert.True(tc.Samples.Count > 1, $"{tc.Samples.Count} sample(s)");
+        Assert.DoesNotContain(TimecodeAnalyzer.Analyze(tc, 25, 2000), e => e.CheckId == TimecodeAnalyzer.BreakCheckId);
+    }
+
+    [Fact]
+    public void AProbeThatStallsWithItsOutputOpenEndsAtTheTimeout()
+    {
+        var path = Path.Combine(_dir, "clip.mov");
+        File.WriteAllText(path, "");
+        // Stands in for an ffprobe stuck on a slow share: it neither writes nor exits.
+        var ffprobe = Path.Combine(_dir, "ffprobe");
+        File.WriteAllText(ffprobe, "#!/bin/sh\nsleep 20\n");
+        File.SetUnixFileMode(ffprobe, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+
+        var clock = Stopwatch.StartNew();
+        var probe = MediaProbe.Probe(path, ffprobe, TimeSpan.FromSeconds(1));
+
+        Assert.StartsWith("ffprobe timed out", probe.Error);
+        Assert.True(clock.Elapsed < TimeSpan.FromSeconds(10), $"took {clock.Elapsed}");
+    }
+
     /// <summary>Frames of a file as the program's single-frame decoder gives them.</summary>
     private sealed class DecodedFrames(string path, SessionInfo info, string ffmpeg) : IFrameSource
     {

@@ -1,5 +1,8 @@
 using SelreRa.Core.CameraRaw;
 using SelreRa.Core.DCP;
+using SelreRa.Core.QC;
+using SelreRa.Core.Reports;
+using SelreRa.Core.TimedText;
 using SelreRa.Core.Review;
 using Xunit;
 
@@ -51,5 +54,32 @@ public class CoreMendTests
         {
             Level = "half", Look = "as-shot", Pipeline = "ipp2", Space = "p3", Gamma = "pq", ToneMap = "low", RollOff = "soft",
         }, s.WithoutClipValues());
+    }
+
+    [Fact]
+    public void ADriveRootKeepsItsSeparatorAsAnOvLocation()
+    {
+        Assert.Equal(new[] { @"D:\", @"D:\Films" }, OvLocations.Parse("D:\\\n D:\\Films\\ "));
+    }
+
+    [Fact]
+    public void ACriticalFindingMarkedAFalsePositiveNoLongerFailsTheClip()
+    {
+        var finding = new QcEvent { CheckId = "black", ClassName = "black_frames", StartMs = 1000, EndMs = 2000, Severity = QcSeverity.Critical };
+        var set = new QcDispositionSet();
+        set.Disposition(finding, FindingDisposition.FalsePositive, "a fade", "Ann");
+
+        Assert.Equal(QcVerdict.Pass, set.ComputeVerdict(new[] { finding }));
+    }
+
+    [Fact]
+    public void TtmlCuesTimedInTicksLoad()
+    {
+        var track = TtmlSubtitleLoader.ParseTtml(
+            "<tt xmlns=\"http://www.w3.org/ns/ttml\" xmlns:ttp=\"http://www.w3.org/ns/ttml#parameter\" ttp:tickRate=\"10000000\">" +
+            "<body><div><p begin=\"10000000t\" end=\"25000000t\">Hello there</p></div></body></tt>");
+
+        var cue = Assert.Single(track.Events);
+        Assert.Equal((TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(2.5)), (cue.TimeIn, cue.TimeOut));
     }
 }

@@ -47,6 +47,8 @@ public sealed class ScopeView : Control
     // Per-mode view windows; Full when absent.
     private readonly System.Collections.Generic.Dictionary<ScopeMode, ScopeWindow> _wins = new();
     private Point? _dragFrom;
+    // Gesture scale seen at the previous pinch event; 1 between gestures.
+    private double _pinchLast = 1;
     /// <summary>The hue under the press of a hue-range drag.</summary>
     private double? _hueFrom;
 
@@ -89,11 +91,14 @@ public sealed class ScopeView : Control
         Gestures.AddPinchHandler(this, (_, e) =>
         {
             // A pinch event's scale is raised to the 0.15 power to damp it, so a scale of 2 zooms
-            // by about 1.11 per event. Scales below 0.1 are floored at 0.1, and a non-positive
+            // by about 1.11 overall. Scales below 0.1 are floored at 0.1, and a non-positive
             // scale leaves the zoom unchanged.
-            ZoomAtPointer(e.ScaleOrigin, e.Scale > 0 ? Math.Pow(Math.Max(0.1, e.Scale), 0.15) : 1.0, true, true);
+            double sc = e.Scale > 0 ? Math.Max(0.1, e.Scale) : _pinchLast, step = sc / _pinchLast;
+            _pinchLast = sc;
+            ZoomAtPointer(e.ScaleOrigin, Math.Pow(step, 0.15), true, true);
             e.Handled = true;
         });
+        Gestures.AddPinchEndedHandler(this, (_, _) => _pinchLast = 1);
     }
 
     public ScopeFrame? Frame { get => _a; set { _a = value; _dirty = true; InvalidateVisual(); } }
@@ -101,7 +106,7 @@ public sealed class ScopeView : Control
     /// <summary>
     /// The hand cursor reflects whether the newly selected mode has its own zoomed window.
     /// </summary>
-    public ScopeMode Mode { get => _mode; set { _mode = value; _dirty = true; Cursor = IsZoomed ? new Cursor(StandardCursorType.Hand) : null; InvalidateVisual(); ViewChanged?.Invoke(); } }
+    public ScopeMode Mode { get => _mode; set { _mode = value; _prev = null; _dirty = true; Cursor = IsZoomed ? new Cursor(StandardCursorType.Hand) : null; InvalidateVisual(); ViewChanged?.Invoke(); } }
     public ScopeRenderOptions Options { get => _options; set { _options = value; _dirty = true; InvalidateVisual(); } }
 
     /// <summary>Adopt a fresh source pixel buffer so a picture look
@@ -502,7 +507,7 @@ public sealed class ScopeView : Control
                 double lo = legal ? 64.0 : 0, span = legal ? 876.0 : 1023;
                 double step = 10;
                 foreach (double c in new[] { 10.0, 5, 2, 1, 0.5 })
-                    if (spanDu / span * 100 / c >= 5) step = c;
+                { step = c; if (spanDu / span * 100 / c >= 5) break; }
                 double p0 = (win.Y0 * 1023 - lo) / span * 100, p1 = (win.Y1 * 1023 - lo) / span * 100;
                 for (double p = Math.Ceiling(p0 / step) * step; p <= p1 + 1e-6; p += step)
                 {
