@@ -23,7 +23,7 @@ namespace SelreRa.Avalonia.Common.Shell;
 /// </summary>
 public partial class TransportBar : UserControl
 {
-    private T F<T>(string name) where T : Control =>
+    private T Part<T>(string name) where T : Control =>
         this.FindControl<T>(name) ?? throw new InvalidOperationException($"TransportBar: missing element {name}");
 
     /// <summary>Attach the control to whichever player this tab is showing.</summary>
@@ -821,8 +821,8 @@ public partial class TransportBar : UserControl
     public Control[] ChromeTargets() => new Control?[] {
         _markPairs,
         _centerTransport,
-        this.F<StackPanel>("LoopGroup"),
-        this.F<StackPanel>("AudioGroup"),
+        this.Part<StackPanel>("LoopGroup"),
+        this.Part<StackPanel>("AudioGroup"),
         _statsBtn
     }.Where(c => c is not null).Select(c => c!).ToArray();
 

@@ -49,22 +49,22 @@ public partial class TransportBar : UserControl
     private void InitializeComponent()
     {
         AvaloniaXamlLoader.Load(this);
-        ScrubRow = F<Grid>(nameof(ScrubRow));
-        ZoomLabelRow = F<StackPanel>(nameof(ZoomLabelRow));
-        WaveformLabelRow = F<StackPanel>(nameof(WaveformLabelRow));
-        ZoomOutBtn = F<Button>(nameof(ZoomOutBtn));
-        ZoomInBtn = F<Button>(nameof(ZoomInBtn));
-        ZoomSpanText = F<TextBlock>(nameof(ZoomSpanText));
-        WaveformLabel = F<TextBlock>(nameof(WaveformLabel));
-        LoudnessLabel = F<TextBlock>(nameof(LoudnessLabel));
-        PictureLabel = F<TextBlock>(nameof(PictureLabel));
-        TcLabel = F<TextBlock>(nameof(TcLabel));
-        DurLabel = F<TextBlock>(nameof(DurLabel));
-        ZoomFollowBtn = F<FollowModeButton>(nameof(ZoomFollowBtn));
-        WaveformSplitBtn = F<ToggleButton>(nameof(WaveformSplitBtn));
-        ViewCanvas = F<Canvas>(nameof(ViewCanvas));
-        ViewBracket = F<Border>(nameof(ViewBracket));
-        LaneBlockHandle = F<LaneBlockHandle>(nameof(LaneBlockHandle));
+        ScrubRow = Part<Grid>(nameof(ScrubRow));
+        ZoomLabelRow = Part<StackPanel>(nameof(ZoomLabelRow));
+        WaveformLabelRow = Part<StackPanel>(nameof(WaveformLabelRow));
+        ZoomOutBtn = Part<Button>(nameof(ZoomOutBtn));
+        ZoomInBtn = Part<Button>(nameof(ZoomInBtn));
+        ZoomSpanText = Part<TextBlock>(nameof(ZoomSpanText));
+        WaveformLabel = Part<TextBlock>(nameof(WaveformLabel));
+        LoudnessLabel = Part<TextBlock>(nameof(LoudnessLabel));
+        PictureLabel = Part<TextBlock>(nameof(PictureLabel));
+        TcLabel = Part<TextBlock>(nameof(TcLabel));
+        DurLabel = Part<TextBlock>(nameof(DurLabel));
+        ZoomFollowBtn = Part<FollowModeButton>(nameof(ZoomFollowBtn));
+        WaveformSplitBtn = Part<ToggleButton>(nameof(WaveformSplitBtn));
+        ViewCanvas = Part<Canvas>(nameof(ViewCanvas));
+        ViewBracket = Part<Border>(nameof(ViewBracket));
+        LaneBlockHandle = Part<LaneBlockHandle>(nameof(LaneBlockHandle));
     }
 
     private ProxyPlayer? _player;

@@ -69,48 +69,48 @@ public partial class TransportBar : UserControl
         InitializeComponent();
 
         // Fetch named parts once; the rest of the class uses the fields.
-        _toStart = this.F<Button>("ToStartBtn");
-        _stepBack = this.F<Button>("StepBackBtn");
-        _playPause = this.F<Button>("PlayPauseBtn");
-        _stepFwd = this.F<Button>("StepFwdBtn");
-        _toEnd = this.F<Button>("ToEndBtn");
-        _markInBtn = this.F<Button>("MarkInBtn");
-        _markOutBtn = this.F<Button>("MarkOutBtn");
-        _clearMarks = this.F<Button>("ClearMarksBtn");
-        _loop = this.F<Button>("LoopBtn");
-        _mute = this.F<Button>("MuteBtn");
+        _toStart = this.Part<Button>("ToStartBtn");
+        _stepBack = this.Part<Button>("StepBackBtn");
+        _playPause = this.Part<Button>("PlayPauseBtn");
+        _stepFwd = this.Part<Button>("StepFwdBtn");
+        _toEnd = this.Part<Button>("ToEndBtn");
+        _markInBtn = this.Part<Button>("MarkInBtn");
+        _markOutBtn = this.Part<Button>("MarkOutBtn");
+        _clearMarks = this.Part<Button>("ClearMarksBtn");
+        _loop = this.Part<Button>("LoopBtn");
+        _mute = this.Part<Button>("MuteBtn");
         NeutralZone.Apply(this);
-        _scrub = this.F<Slider>("ScrubSlider");
-        _volume = this.F<Slider>("VolumeSlider");
+        _scrub = this.Part<Slider>("ScrubSlider");
+        _volume = this.Part<Slider>("VolumeSlider");
         // The unity tick's look follows the fader's value.
         Fader.OnSignal(_volume, UpdateUnityTickLook);
-        _tc = this.F<TextBlock>("TcLabel");
-        _fps = this.F<TextBlock>("FpsLabel");
-        _dur = this.F<TextBlock>("DurLabel");
-        _playPauseIcon = this.F<PathIcon>("PlayPauseIcon");
-        _loopIcon = this.F<PathIcon>("LoopIcon");
-        _muteIcon = this.F<PathIcon>("MuteIcon");
-        _playRing = this.F<global::Avalonia.Controls.Shapes.Path>("PlayRing");
-        _markCanvas = this.F<Canvas>("MarkCanvas");
-        _markInTick = this.F<Border>("MarkInTick");
-        _markOutTick = this.F<Border>("MarkOutTick");
-        _markRange = this.F<Border>("MarkRange");
-        _volTickGrid = this.F<Grid>("VolTickGrid");
-        _volUnityTick = this.F<global::Avalonia.Controls.Shapes.Rectangle>("VolUnityTick");
-        _markLabel = this.F<TextBlock>("MarkLabel");
+        _tc = this.Part<TextBlock>("TcLabel");
+        _fps = this.Part<TextBlock>("FpsLabel");
+        _dur = this.Part<TextBlock>("DurLabel");
+        _playPauseIcon = this.Part<PathIcon>("PlayPauseIcon");
+        _loopIcon = this.Part<PathIcon>("LoopIcon");
+        _muteIcon = this.Part<PathIcon>("MuteIcon");
+        _playRing = this.Part<global::Avalonia.Controls.Shapes.Path>("PlayRing");
+        _markCanvas = this.Part<Canvas>("MarkCanvas");
+        _markInTick = this.Part<Border>("MarkInTick");
+        _markOutTick = this.Part<Border>("MarkOutTick");
+        _markRange = this.Part<Border>("MarkRange");
+        _volTickGrid = this.Part<Grid>("VolTickGrid");
+        _volUnityTick = this.Part<global::Avalonia.Controls.Shapes.Rectangle>("VolUnityTick");
+        _markLabel = this.Part<TextBlock>("MarkLabel");
         // The mark buttons take the "marked" class from their tick's visibility, so whatever shows
         // or hides a tick also updates the button.
         _markInTick.PropertyChanged += (_, e) => { if (e.Property == Visual.IsVisibleProperty) _markInBtn.Classes.Set("marked", _markInTick.IsVisible); };
         _markOutTick.PropertyChanged += (_, e) => { if (e.Property == Visual.IsVisibleProperty) _markOutBtn.Classes.Set("marked", _markOutTick.IsVisible); };
-        _scrubTip = this.F<Popup>("ScrubTip");
-        _scrubTipText = this.F<TextBlock>("ScrubTipText");
-        _deckTelemetry = this.F<TelemetryCluster>("DeckTelemetry");
-        _statsBtn = this.F<ToggleButton>("StatsBtn");
-        _scrubRow = this.F<Grid>("ScrubRow");
-        _telemetryHost = this.F<Border>("TelemetryHost");
-        _audioSlotHost = this.F<ContentControl>("AudioSlotHost");
-        _endSlotHost = this.F<ContentControl>("EndSlotHost");
-        _outputSlotHost = this.F<ContentControl>("OutputSlotHost");
+        _scrubTip = this.Part<Popup>("ScrubTip");
+        _scrubTipText = this.Part<TextBlock>("ScrubTipText");
+        _deckTelemetry = this.Part<TelemetryCluster>("DeckTelemetry");
+        _statsBtn = this.Part<ToggleButton>("StatsBtn");
+        _scrubRow = this.Part<Grid>("ScrubRow");
+        _telemetryHost = this.Part<Border>("TelemetryHost");
+        _audioSlotHost = this.Part<ContentControl>("AudioSlotHost");
+        _endSlotHost = this.Part<ContentControl>("EndSlotHost");
+        _outputSlotHost = this.Part<ContentControl>("OutputSlotHost");
 
         {
             // The computer telemetry unit — one section of the cluster (#159).
@@ -168,8 +168,8 @@ public partial class TransportBar : UserControl
         _volTickGrid.LayoutUpdated += (_, _) => PositionUnityTick();
 
         // Keep the telemetry fitted as the deck, the centre transport or the hosted content change size.
-        _deckGrid = this.F<Grid>("DeckGrid");
-        _centerTransport = this.F<StackPanel>("CenterTransport");
+        _deckGrid = this.Part<Grid>("DeckGrid");
+        _centerTransport = this.Part<StackPanel>("CenterTransport");
         _deckGrid.SizeChanged += (_, _) => FitTelemetry();
         _centerTransport.SizeChanged += (_, _) => FitTelemetry();
         _telemetryHost.PropertyChanged += (_, e) =>
@@ -192,11 +192,11 @@ public partial class TransportBar : UserControl
         _scrub.Resources["SliderPostContentMargin"] = new GridLength(1, GridUnitType.Star);
         _scrub.Height = sh;
 
-        _reelCanvas = this.F<Canvas>("ReelCanvas");
-        _ghost = this.F<Border>("GhostLine");
-        _loudLane = this.F<CurveLane>("LoudnessLane");
+        _reelCanvas = this.Part<Canvas>("ReelCanvas");
+        _ghost = this.Part<Border>("GhostLine");
+        _loudLane = this.Part<CurveLane>("LoudnessLane");
         _loudLane.TrackTokenKey = "Raldenix.BgTertiaryBrush"; _loudLane.TrackRadius = 3; _loudLane.PlayheadCap = false; _loudLane.PlayheadTokenKey = "Raldenix.AccentBrush"; _loudLane.FillOpacity = 0.09;
-        _pictureLane = this.F<CurveLane>("PictureLane");
+        _pictureLane = this.Part<CurveLane>("PictureLane");
         {
             _pictureLane.TrackTokenKey = "Raldenix.BgTertiaryBrush"; _pictureLane.TrackRadius = 3; _pictureLane.PlayheadCap = false; _pictureLane.PlayheadTokenKey = "Raldenix.AccentBrush"; _pictureLane.FillOpacity = 0.09; _pictureLane.Min = 0; _pictureLane.Max = 1; _pictureLane.LineTokenKey = "Raldenix.TextMutedBrush";
             _pictureLane.ScrubBegan += () => StripScrubBegan?.Invoke();
@@ -207,7 +207,7 @@ public partial class TransportBar : UserControl
         }
 
         // Zoom lane (ds-006): locked while it is being scrubbed.
-        _zoomLane = this.F<ZoomLane>("ZoomLane");
+        _zoomLane = this.Part<ZoomLane>("ZoomLane");
         {
             _zoomLane.ScrubBegan += () => { _zw.Locked = true; StripScrubBegan?.Invoke(); };
             _zoomLane.SeekRequested += (double f) => StripScrubMoved?.Invoke((long)Math.Round(f));
@@ -227,7 +227,7 @@ public partial class TransportBar : UserControl
         }
 
         // Waveform lane (ds-006).
-        _waveLane = this.F<WaveformLane>("WaveformLane");
+        _waveLane = this.Part<WaveformLane>("WaveformLane");
         {
             _waveLane.TrackTokenKey = "Raldenix.BgTertiaryBrush"; _waveLane.TrackRadius = 3; _waveLane.PlayheadCap = false; _waveLane.PlayheadTokenKey = "Raldenix.AccentBrush";
             WaveformSplitBtn.LayoutUpdated += (_, _) => SyncWaveLabelInset();
@@ -261,12 +261,12 @@ public partial class TransportBar : UserControl
         WireLaneDividers();
 
         // Annotation lane (ds-009).
-        _noteCanvas = this.F<Canvas>("NoteCanvas");
-        _inValueBtn = this.F<Button>("InValueBtn");
-        _outValueBtn = this.F<Button>("OutValueBtn");
-        _inValueText = this.F<TextBlock>("InValueText");
-        _outValueText = this.F<TextBlock>("OutValueText");
-        _markPairs = this.F<StackPanel>("MarkPairs");
+        _noteCanvas = this.Part<Canvas>("NoteCanvas");
+        _inValueBtn = this.Part<Button>("InValueBtn");
+        _outValueBtn = this.Part<Button>("OutValueBtn");
+        _inValueText = this.Part<TextBlock>("InValueText");
+        _outValueText = this.Part<TextBlock>("OutValueText");
+        _markPairs = this.Part<StackPanel>("MarkPairs");
 
         // The modifiers held when a mark button is pressed decide what its click does.
         var markButtons = new[] { _markInBtn, _markOutBtn, _inValueBtn, _outValueBtn };
