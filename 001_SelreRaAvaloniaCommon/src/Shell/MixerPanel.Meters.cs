@@ -337,19 +337,19 @@ public partial class MixerPanel : UserControl
                         break;
                     // Confirm uses p[2] without a length check. A missing part throws and is
                     // logged by the catch block.
-                    case "confirm" when _busLayout?.Buses.FirstOrDefault(b => b.Name == p[1]) is { } ui:
+                    case "confirm" when _busLayout?.Buses.FirstOrDefault(b => b.Name == p[1]) is { } bus:
                         Edit(_busLayout with
                         {
                             Buses = _busLayout.Buses
-                                .Select(b => b == ui
+                                .Select(b => b == bus
                                     ? b with { Monitor = p[2] is "mono" or "stereo" or "other",
                                                ConfirmedMono = p[2] is "mono",
                                                ConfirmedStereo = p[2] is "stereo" }
                                     : b).ToList()
                         }, "dev confirm");
                         break;
-                    case "delete" when _busLayout?.Buses.FirstOrDefault(b => b.Name == p[1]) is { } dgb:
-                        DeleteBus(dgb);
+                    case "delete" when _busLayout?.Buses.FirstOrDefault(b => b.Name == p[1]) is { } bus:
+                        DeleteBus(bus);
                         break;
                     case "menu":
                         // The three-dot's own flyout, found through the chip
