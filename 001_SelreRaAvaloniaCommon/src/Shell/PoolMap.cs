@@ -374,10 +374,10 @@ public sealed class PoolMap : Control
         double fx = from.X + from.W / 2, fy = from.Y + from.H / 2;
         PoolCell? best = null;
         double bestD = double.MaxValue;
-        foreach (var cnd in _cells)
+        foreach (var candidate in _cells)
         {
-            if (cnd == from) continue;
-            double dx = (cnd.X + cnd.W / 2) - fx, dy = (cnd.Y + cnd.H / 2) - fy;
+            if (candidate == from) continue;
+            double dx = (candidate.X + candidate.W / 2) - fx, dy = (candidate.Y + candidate.H / 2) - fy;
             // A candidate only counts if its centre is more than half a pixel off in the pressed
             // direction. This keeps cells on the same row or column from counting as moves along
             // that axis.
@@ -388,7 +388,7 @@ public sealed class PoolMap : Control
             // ahead at 100 beats one at 60 along and 30 across, which scores 60 + 60 = 120.
             double d = ((dir == Key.Left || dir == Key.Right)
                 ? Math.Abs(dx) + 2 * Math.Abs(dy) : Math.Abs(dy) + 2 * Math.Abs(dx));
-            if (d < bestD) { bestD = d; best = cnd; }
+            if (d < bestD) { bestD = d; best = candidate; }
         }
         return best;
     }
