@@ -33,7 +33,7 @@ public sealed class ScopeView : Control
     /// nothing otherwise).</summary>
     private double Gut => _mode is ScopeMode.LumaWaveform or ScopeMode.Parade ||
                        _mode is ScopeMode.Overlay or ScopeMode.YCbCrParade ? Gutter : 0;
-    private ScopeFrame? _a, _b;
+    private ScopeFrame? _frame, _secondFrame;
     private ScopeMode _mode;
     private ScopeRenderOptions _options = new(default, 1.0, 0.1, false);
     private ScopeScale _scale;
@@ -101,8 +101,8 @@ public sealed class ScopeView : Control
         Gestures.AddPinchEndedHandler(this, (_, _) => _pinchLast = 1);
     }
 
-    public ScopeFrame? Frame { get => _a; set { _a = value; _dirty = true; InvalidateVisual(); } }
-    public ScopeFrame? SecondFrame { get => _b; set { _b = value; _dirty = true; InvalidateVisual(); } }
+    public ScopeFrame? Frame { get => _frame; set { _frame = value; _dirty = true; InvalidateVisual(); } }
+    public ScopeFrame? SecondFrame { get => _secondFrame; set { _secondFrame = value; _dirty = true; InvalidateVisual(); } }
     /// <summary>
     /// The hand cursor reflects whether the newly selected mode has its own zoomed window.
     /// </summary>
@@ -356,7 +356,7 @@ public sealed class ScopeView : Control
         var ground = Ground();
         var win = Win;
         // Without a frame, only the ground is resolved, and the graticule draws the empty text.
-        if (_a is null) return ScopeResolver.Waveform(new ScopeFrame(0, 0, 0, ScopeInterpretation.Default),
+        if (_frame is null) return ScopeResolver.Waveform(new ScopeFrame(0, 0, 0, ScopeInterpretation.Default),
             w, h, [], ground, _options);
         var red = Rgb("Raldenix.Scope.Red");
         var grn = Rgb("Raldenix.Scope.Green");
@@ -374,31 +374,31 @@ public sealed class ScopeView : Control
                     ScopeResolver.Waveform(new ScopeFrame(0, 0, 0, ScopeInterpretation.Default),
                         w, h, [], ground, _options);
             case ScopeMode.Cie:
-                return ScopeResolver.Chromaticity(_a, w, h, ground, _options, PaneWindow(w, h));
+                return ScopeResolver.Chromaticity(_frame, w, h, ground, _options, PaneWindow(w, h));
             case ScopeMode.Parade:
-                return ScopeResolver.Parade(_a, w, h, [(ScopeChannels.Red, red), (ScopeChannels.Green, grn),
+                return ScopeResolver.Parade(_frame, w, h, [(ScopeChannels.Red, red), (ScopeChannels.Green, grn),
                     (ScopeChannels.Blue, blu)], ground, _options, 2, win);
             case ScopeMode.YCbCrParade:
-                return ScopeResolver.Parade(_a, w, h, [(ScopeChannels.Luma, lum),
+                return ScopeResolver.Parade(_frame, w, h, [(ScopeChannels.Luma, lum),
                     (ScopeChannels.Cb, blu), (ScopeChannels.Cr, red)], ground, _options, 2, win);
             case ScopeMode.Overlay:
-                return ScopeResolver.Waveform(_a, w, h, Traces(), ground, _options, win);
+                return ScopeResolver.Waveform(_frame, w, h, Traces(), ground, _options, win);
             case ScopeMode.Histogram:
-                return ScopeResolver.Histogram(_a, w, h, [(ScopeChannels.Red, red),
+                return ScopeResolver.Histogram(_frame, w, h, [(ScopeChannels.Red, red),
                     (ScopeChannels.Green, grn), (ScopeChannels.Blue, blu)], ground, _logHistogram, win);
             case ScopeMode.Vectorscope:
                 var vp = PaneWindow(w, h);
                 // With a second frame, each frame resolves on black in its own clip colour, and
                 // the two are combined over the ground.
-                if (_b is null) return ScopeResolver.Vectorscope(_a, w, h, ground, _options, null, vp);
+                if (_secondFrame is null) return ScopeResolver.Vectorscope(_frame, w, h, ground, _options, null, vp);
                 return ScopeResolver.Combine(
-                    ScopeResolver.Vectorscope(_a, w, h, black, _options, clipA, vp),
-                    ScopeResolver.Vectorscope(_b, w, h, black, _options, clipB, vp), ground);
+                    ScopeResolver.Vectorscope(_frame, w, h, black, _options, clipA, vp),
+                    ScopeResolver.Vectorscope(_secondFrame, w, h, black, _options, clipB, vp), ground);
             default:
-                if (_b is null) return ScopeResolver.Waveform(_a, w, h, Traces(), ground, _options, win);
+                if (_secondFrame is null) return ScopeResolver.Waveform(_frame, w, h, Traces(), ground, _options, win);
                 return ScopeResolver.Combine(
-                    ScopeResolver.Waveform(_a, w, h, [(ScopeChannels.Luma, clipA)], black, _options, win),
-                    ScopeResolver.Waveform(_b, w, h, [(ScopeChannels.Luma, clipB)], black, _options, win),
+                    ScopeResolver.Waveform(_frame, w, h, [(ScopeChannels.Luma, clipA)], black, _options, win),
+                    ScopeResolver.Waveform(_secondFrame, w, h, [(ScopeChannels.Luma, clipB)], black, _options, win),
                     ground);
         }
     }
@@ -459,11 +459,11 @@ public sealed class ScopeView : Control
         var label = Line("Raldenix.TextDimBrush");
         var pen = new Pen(axis);
         var faint = new Pen(grid);
-        var interp = _a?.Interpretation ?? ScopeInterpretation.Default;
+        var interp = _frame?.Interpretation ?? ScopeInterpretation.Default;
         double W = Bounds.Width, H = Bounds.Height;
         var win = Win;
 
-        if (_a is null)
+        if (_frame is null)
         {
             var empty = new FormattedText(EmptyText, System.Globalization.CultureInfo.InvariantCulture,
                 FlowDirection.LeftToRight, Face, Tok.Size("Raldenix.FontSizeSmall"), label)
