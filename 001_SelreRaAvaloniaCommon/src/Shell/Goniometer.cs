@@ -24,12 +24,12 @@ public sealed class Goniometer : Control
     /// The 1.0001 and 0.5 px margins absorb rounding from repeated wheel and pinch factors, so a
     /// view that is back home does not count as zoomed.
     /// </summary>
-    public bool IsZoomed => _z > 1.0001 || Math.Abs(_pan.X) + Math.Abs(_pan.Y) > 0.5;
-    public double ZoomFactor => _z;
+    public bool IsZoomed => _zoom > 1.0001 || Math.Abs(_pan.X) + Math.Abs(_pan.Y) > 0.5;
+    public double ZoomFactor => _zoom;
 
     /// <summary>Back to the whole scope.</summary>
     public void ResetView()
-    { _z = 1; _pan = default; Cursor = null; InvalidateVisual(); ViewChanged?.Invoke(); }
+    { _zoom = 1; _pan = default; Cursor = null; InvalidateVisual(); ViewChanged?.Invoke(); }
 
     /// <summary>Fit to signal: zoom so that 98% of the dots sit within 0.8 of the outer ring,
     /// straight from the sample pairs in the trail.</summary>
@@ -61,7 +61,7 @@ public sealed class Goniometer : Control
     /// <summary>Sets the zoom (1 = whole scope, up to MaxZoom) and re-centres the view.</summary>
     public void SetZoom(double z)
     {
-        _z = Math.Clamp(z, 1, MaxZoom);
+        _zoom = Math.Clamp(z, 1, MaxZoom);
         // Pan is in screen pixels under the old zoom, so it no longer matches after an explicit
         // zoom and is cleared.
         _pan = default; // re-centre under the new zoom
@@ -73,17 +73,17 @@ public sealed class Goniometer : Control
     public void StepZoom()
     {
         if (!IsZoomed)  { SetZoom(2); return; }
-        if (_z < 3.5)   { SetZoom(4); return; }
+        if (_zoom < 3.5)   { SetZoom(4); return; }
         // The fit step is offered only when it would zoom in further than the current 4×.
         // Otherwise the cycle goes straight back home.
-        if (_z < 4.5 && SignalFitFactor() is { } f && f > 4.5) { SetZoom(f); return; }
+        if (_zoom < 4.5 && SignalFitFactor() is { } f && f > 4.5) { SetZoom(f); return; }
         ResetView();
     }
 
     // Raised whenever zoom or pan changes.
     public event Action? ViewChanged;
 
-    private double _z = 1;
+    private double _zoom = 1;
     private Point _pan;
     private Point? _dragFrom;
     private Point _dragPan;
@@ -110,14 +110,14 @@ public sealed class Goniometer : Control
             double side = Math.Min(w, Bounds.Height - BarsHeight); // the square the vectors occupy
             double cx = w / 2, cy = side / 2;
             var p = e.GetPosition(this);
-            double z = Math.Clamp(_z * Math.Pow(1.25, dy), 1, MaxZoom);
-            double k = z / _z;
-            // Keeps the scope point under the cursor fixed: that point sits at (p - c - pan) / _z
+            double z = Math.Clamp(_zoom * Math.Pow(1.25, dy), 1, MaxZoom);
+            double k = z / _zoom;
+            // Keeps the scope point under the cursor fixed: that point sits at (p - c - pan) / _zoom
             // from the centre before the zoom, and the new pan puts it back under p at the new
             // factor k. Example: cursor 100 px right of centre, no pan, zoom 1 → 1.25 gives pan.X
             // = 100 - 125 = -25.
             _pan = new(p.X - cx - (p.X - cx - _pan.X) * k, p.Y - cy - (p.Y - cy - _pan.Y) * k);
-            _z = z; ClampPan(); Cursor = IsZoomed ? new Cursor(StandardCursorType.Hand) : null;
+            _zoom = z; ClampPan(); Cursor = IsZoomed ? new Cursor(StandardCursorType.Hand) : null;
             InvalidateVisual(); ViewChanged?.Invoke(); e.Handled = true;
         };
 
@@ -155,7 +155,7 @@ public sealed class Goniometer : Control
             // overall. The 0.1 floor keeps a zero or negative scale out of Math.Pow.
             double sc = Math.Max(0.1, e.Scale), step = sc / _pinchLast;
             _pinchLast = sc;
-            _z = Math.Clamp(_z * Math.Pow(step, 0.15), 1, MaxZoom);
+            _zoom = Math.Clamp(_zoom * Math.Pow(step, 0.15), 1, MaxZoom);
             ClampPan(); InvalidateVisual(); ViewChanged?.Invoke();
             e.Handled = true;
         });
@@ -167,11 +167,11 @@ public sealed class Goniometer : Control
         double side = Math.Min(Bounds.Width, Bounds.Height - BarsHeight);
         // The pan limit grows with zoom: half the side per extra zoom step plus a quarter side of
         // slack. Example: side 200 at 3× gives 100 * 2 + 50 = 250 px each way.
-        double m = side / 2 * (_z - 1) + side * 0.25;
+        double m = side / 2 * (_zoom - 1) + side * 0.25;
         _pan = new(Math.Clamp(_pan.X, -m, m), Math.Clamp(_pan.Y, -m, m));
         // At whole-scope zoom any leftover pan is dropped, so IsZoomed turns false again after a
         // pinch or wheel back to 1.
-        if (_z <= 1.0001) _pan = default;
+        if (_zoom <= 1.0001) _pan = default;
     }
 
     /// <summary>Vertical space below the square for the meters.</summary>
@@ -245,7 +245,7 @@ public sealed class Goniometer : Control
         var clip = ctx.PushClip(new RoundedRect(box, cr));
         Pen grid = new Pen(B("Raldenix.Overlay.White10Brush"), .75), strong = new Pen(B("Raldenix.Overlay.White24Brush"), .75);
         (double k, string s)[] rings = [(1, "0"), (.5, "-6"), (.25, "-12"), (.125, "-18")];
-        foreach (var (k, _) in rings) ctx.DrawEllipse(null, k == 1 ? strong : grid, A(cx, cy), R * k * _z, R * k * _z);
+        foreach (var (k, _) in rings) ctx.DrawEllipse(null, k == 1 ? strong : grid, A(cx, cy), R * k * _zoom, R * k * _zoom);
         ctx.DrawLine(grid, A(cx - R, cy), A(cx + R, cy));                 // M/S axes
         ctx.DrawLine(grid, A(cx, cy - R), A(cx, cy + R));
         double d = R / Math.Sqrt(2);
@@ -260,7 +260,7 @@ public sealed class Goniometer : Control
         {
             // The rings run from largest to smallest, so once one is too small to label, every
             // later one is too.
-            if (R * k * _z < 24) break;                                    // ring too small to label
+            if (R * k * _zoom < 24) break;                                    // ring too small to label
             // The offset places the label at 30° from vertical on the ring (cos 60° = .5, sin 60°
             // ≈ .866).
             var pa = A(cx + R * k * .5 + 3, cy - R * k * .866 - 1);        // clear of the M/S labels on the axes
@@ -378,7 +378,7 @@ public sealed class Goniometer : Control
 
         // Digital zoom about the centre, then the pan.
         Point A(double x, double y) =>
-            new(cx + _pan.X + (x - cx) * _z, cy + _pan.Y + (y - cy) * _z);
+            new(cx + _pan.X + (x - cx) * _zoom, cy + _pan.Y + (y - cy) * _zoom);
     }
 
     private static readonly Typeface Face = new("Inter, Helvetica Neue, Arial");
