@@ -264,15 +264,15 @@ public sealed class Goniometer : Control
             // The offset places the label at 30° from vertical on the ring (cos 60° = .5, sin 60°
             // ≈ .866).
             var pa = A(cx + R * k * .5 + 3, cy - R * k * .866 - 1);        // clear of the M/S labels on the axes
-            D(tag, pa.X, pa.Y, fs, left: true, knock: true);
+            DrawLabel(tag, pa.X, pa.Y, fs, left: true, knock: true);
         }
-        P("L", cx - d - 11, cy - d - 11, fb, B("Raldenix.TextPrimaryBrush")); P("R", cx + d + 11, cy - d - 11, fb, B("Raldenix.TextPrimaryBrush"));
+        DrawZoomedLabel("L", cx - d - 11, cy - d - 11, fb, B("Raldenix.TextPrimaryBrush")); DrawZoomedLabel("R", cx + d + 11, cy - d - 11, fb, B("Raldenix.TextPrimaryBrush"));
 
         // Positive mono at the top, negative at the bottom.
-        P("+M", cx, cy - R - 13, fs); P("-M", cx, cy + R + 13, fs);
-        P("-S", cx - R - 13, cy, fs); P("+S", cx + R + 13, cy, fs);
+        DrawZoomedLabel("+M", cx, cy - R - 13, fs); DrawZoomedLabel("-M", cx, cy + R + 13, fs);
+        DrawZoomedLabel("-S", cx - R - 13, cy, fs); DrawZoomedLabel("+S", cx + R + 13, cy, fs);
         // The labels say what they mean: vertical is mono, horizontal out of phase.
-        if (R > 80) { P("MONO", cx + 8, cy - R * .66, fs, left: true, knock: true); P("OUT OF PHASE", cx + R * .3, cy + 9, fs, left: true, knock: true); }
+        if (R > 80) { DrawZoomedLabel("MONO", cx + 8, cy - R * .66, fs, left: true, knock: true); DrawZoomedLabel("OUT OF PHASE", cx + R * .3, cy + 9, fs, left: true, knock: true); }
         ctx.DrawRectangle(paneGlow, null, box, cr, cr);
         if (IsZoomed)
             ctx.DrawRectangle(null, new Pen(B("Raldenix.AccentBrush"), 1.5), box.Deflate(.75), cr, cr);
@@ -329,27 +329,27 @@ public sealed class Goniometer : Control
 
         // Each bar gets a position marker and a numeric readout once there is a reading.
         double s = cx - side / 2, barW = side, top0 = side + 10, bh = 10;
-        D("PHASE CORRELATION", s, top0 - 3, fs, left: true);
+        DrawLabel("PHASE CORRELATION", s, top0 - 3, fs, left: true);
         double barTop = top0 + 8;
         ctx.DrawRectangle(redGreen, null, new Rect(s, barTop, barW, bh), 2, 2);
         foreach (double t in new[] { -1d, -.5, 0d, .5, 1 })
         {
             double x = s + (t + 1) / 2 * barW;
             ctx.DrawLine(strong, new Point(x, barTop + bh), new Point(x, barTop + bh + 4));
-            D(t == 0 ? "0" : t.ToString("+0.#;-0.#", System.Globalization.CultureInfo.InvariantCulture), x, barTop + bh + 10, fs, ink, left: t == -1, right: t == 1);
+            DrawLabel(t == 0 ? "0" : t.ToString("+0.#;-0.#", System.Globalization.CultureInfo.InvariantCulture), x, barTop + bh + 10, fs, ink, left: t == -1, right: t == 1);
         }
         if (!double.IsNaN(_snap.Correlation))
         {
             // Correlation -1…+1 maps linearly onto the bar width, so 0 lands in the middle.
             double mx = s + (_snap.Correlation + 1) / 2 * barW;
             ctx.DrawRectangle(B("Raldenix.TextPrimaryBrush"), null, new Rect(mx - 2, barTop - 3, 4, bh + 6), 1, 1);
-            D(_snap.Correlation.ToString("+0.00;-0.00;0.00", System.Globalization.CultureInfo.InvariantCulture), s + barW, top0 - 3, fb, B("Raldenix.TextPrimaryBrush"), right: true);
+            DrawLabel(_snap.Correlation.ToString("+0.00;-0.00;0.00", System.Globalization.CultureInfo.InvariantCulture), s + barW, top0 - 3, fb, B("Raldenix.TextPrimaryBrush"), right: true);
         }
 
         double top1 = barTop + bh + 26;
-        D("BALANCE  L <-> R", s, top1 - 3, fs, left: true);
+        DrawLabel("BALANCE  L <-> R", s, top1 - 3, fs, left: true);
         if (!double.IsNaN(_snap.BalanceDb))
-            D(_snap.BalanceDb.ToString("+0.0;-0.0;0.0", System.Globalization.CultureInfo.InvariantCulture) + " dB", s + barW, top1 - 3, fb, B("Raldenix.TextPrimaryBrush"), right: true);
+            DrawLabel(_snap.BalanceDb.ToString("+0.0;-0.0;0.0", System.Globalization.CultureInfo.InvariantCulture) + " dB", s + barW, top1 - 3, fb, B("Raldenix.TextPrimaryBrush"), right: true);
         double barTop1 = top1 + 6, bh1 = 6;
         ctx.DrawRectangle(B("Raldenix.Overlay.White10Brush"), null, new Rect(s, barTop1, barW, bh1), 2, 2);
         ctx.DrawLine(strong, new Point(s + barW / 2, top1 + 3), new Point(s + barW / 2, top1 + 15));
@@ -362,7 +362,7 @@ public sealed class Goniometer : Control
             ctx.DrawRectangle(B("Raldenix.TextPrimaryBrush"), null, new Rect(mx - 2, top1 + 3, 4, 12), 1, 1);
         }
 
-        void D(string s, double x, double y, double size, IBrush? brush = null, bool left = false, bool right = false, bool knock = false)
+        void DrawLabel(string s, double x, double y, double size, IBrush? brush = null, bool left = false, bool right = false, bool knock = false)
         {
             var t = new FormattedText(s, System.Globalization.CultureInfo.InvariantCulture, FlowDirection.LeftToRight, Face, size, brush ?? ink);
             // The anchor is the left edge, the right edge, or the centre of the text. The y value
@@ -373,8 +373,8 @@ public sealed class Goniometer : Control
             if (knock) ctx.DrawRectangle(ground, null, new Rect(X - 2, y - t.Height / 2, t.Width + 4, t.Height), 2, 2);
             ctx.DrawText(t, new Point(X, y - t.Height / 2));
         }
-        void P(string t, double x, double y, double size, IBrush? br = null, bool left = false, bool knock = false)
-        { var p = A(x, y); D(t, p.X, p.Y, size, br, left, knock: knock); }
+        void DrawZoomedLabel(string t, double x, double y, double size, IBrush? br = null, bool left = false, bool knock = false)
+        { var p = A(x, y); DrawLabel(t, p.X, p.Y, size, br, left, knock: knock); }
 
         // Digital zoom about the centre, then the pan.
         Point A(double x, double y) =>
