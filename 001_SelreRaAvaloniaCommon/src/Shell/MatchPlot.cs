@@ -23,7 +23,7 @@ public sealed class MatchPlot : Control
     private double _total = 1;
     private long _selected = -1;
     private long _hover = -1;
-    private long _kb = -1;
+    private long _keyboardPair = -1;
 
     private PlotView? _view;
     private Point? _dragFrom;
@@ -269,7 +269,7 @@ public sealed class MatchPlot : Control
                     if (!forExport && m.PairId == _selected)
                         ctx.DrawEllipse(null, new Pen(ink, 2), a, 8.5, 8.5);
                     // Keyboard position.
-                    if (!forExport && m.PairId == _kb && IsKeyboardFocusWithin)
+                    if (!forExport && m.PairId == _keyboardPair && IsKeyboardFocusWithin)
                         ctx.DrawEllipse(null, new Pen(ink, 2, dashStyle: new DashStyle([2, 2], 0)), a, 12, 12);
                     if (!forExport && m.PairId == _hover && m.PairId != _selected)
                         ctx.DrawEllipse(null, new Pen(accent, 1.5), a, 8, 8);
@@ -428,7 +428,7 @@ public sealed class MatchPlot : Control
     // --- keyboard --------------------------------------------------------
 
     /// <summary>The pair the keyboard is sitting on, or -1.</summary>
-    public long KeyboardPair => _kb;
+    public long KeyboardPair => _keyboardPair;
 
     /// <summary>
     /// Visible pairs in a stable order the keyboard can walk. Source-start then
@@ -444,8 +444,8 @@ public sealed class MatchPlot : Control
     {
         // A negative id or the current pair is ignored, so a pair is never reported as focused
         // twice.
-        if (id < 0 || id == _kb) return;
-        _kb = id;
+        if (id < 0 || id == _keyboardPair) return;
+        _keyboardPair = id;
         BringIntoView(id);
         InvalidateVisual();
         // The shell uses this to show the table's own focus rectangle on the same row.
@@ -481,7 +481,7 @@ public sealed class MatchPlot : Control
         var order = PairsInOrder();
         // A remembered position the current view no longer contains is dropped in favour of the
         // selection, then the first pair.
-        if (_kb < 0 || !order.Contains(_kb))
+        if (_keyboardPair < 0 || !order.Contains(_keyboardPair))
             MoveKb(_selected >= 0 && order.Contains(_selected) ? _selected
                 : order.Count > 0 ? order[0] : -1);
         else
@@ -489,7 +489,7 @@ public sealed class MatchPlot : Control
             // Focus returning to a pair still visible keeps it and repaints the dashed ring that
             // only shows while focus is within.
             InvalidateVisual();
-            MarkFocused?.Invoke(_kb);
+            MarkFocused?.Invoke(_keyboardPair);
         }
     }
 
@@ -508,7 +508,7 @@ public sealed class MatchPlot : Control
         var order = PairsInOrder();
         // PairsInOrder already returns a fresh list, so the copy only serves IndexOf; idx is -1
         // when the keyboard sits on no visible pair.
-        var idx = order.ToList().IndexOf(_kb);
+        var idx = order.ToList().IndexOf(_keyboardPair);
         switch (e.Key)
         {
             case Key.Escape:
@@ -546,13 +546,13 @@ public sealed class MatchPlot : Control
                 e.Handled = true;
                 break;
             case Key.Space or Key.Enter:
-                if (_kb >= 0)
+                if (_keyboardPair >= 0)
                 {
-                    _selected = _kb;
+                    _selected = _keyboardPair;
                     InvalidateVisual();
                     if (e.Key == Key.Enter && e.KeyModifiers.HasFlag(KeyModifiers.Shift))
-                        MarkDoubleClicked?.Invoke(_kb);
-                    else MarkClicked?.Invoke(_kb);
+                        MarkDoubleClicked?.Invoke(_keyboardPair);
+                    else MarkClicked?.Invoke(_keyboardPair);
                 }
                 e.Handled = true;
                 break;
@@ -571,7 +571,7 @@ public sealed class MatchPlot : Control
     /// <summary>Narrow the view around the focused mark, keeping it centred.</summary>
     private void ZoomToKeyboard()
     {
-        var m = Visible().FirstOrDefault(x => x.PairId == _kb);
+        var m = Visible().FirstOrDefault(x => x.PairId == _keyboardPair);
         if (m is null) return;
         var v = CurrentView;
         // Each zoom takes a third of the span but never below _total / 64, e.g. 640 seconds in
