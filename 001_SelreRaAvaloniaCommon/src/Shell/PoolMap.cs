@@ -39,7 +39,7 @@ public sealed class PoolMap : Control
     private DispatcherTimer? _timer;
     private bool _reduce;
     private IReadOnlySet<string> _active = new HashSet<string>();
-    private string? _kb; // keyboard focus: the cell traversal is sitting on (§15)
+    private string? _keyboardKey; // keyboard focus: the cell traversal is sitting on (§15)
 
     public event Action<string>? CellClicked;    // Hotspot.Drill target (§6)
     public event Action<string>? CellDoubleClicked;
@@ -287,7 +287,7 @@ public sealed class PoolMap : Control
             bool isSel = !forExport && cell.Key == _selected, isHover = !forExport && cell.Key == _hover;
             if (isSel || isHover)
                 ctx.DrawRectangle(null, new Pen(isSel ? ink : accent, isSel ? 2.5 : 2), card.Deflate(1), 3, 3);
-            if (!forExport && cell.Key == _kb && IsKeyboardFocusWithin)
+            if (!forExport && cell.Key == _keyboardKey && IsKeyboardFocusWithin)
                 ctx.DrawRectangle(null, new Pen(ink, 2) { DashStyle = new DashStyle([3, 2], 0) }, card.Deflate(3.5), 2, 2);
             // Remainder: its member count + "small folders" — directly legible (§9.11).
             string label = cell.IsRemainder
@@ -318,12 +318,12 @@ public sealed class PoolMap : Control
         ctx.DrawText(new FormattedText(s, System.Globalization.CultureInfo.InvariantCulture, FlowDirection.LeftToRight,
             new Typeface("Inter"), size, b), new Point(x, y));
 
-    public string? KeyboardKey => _kb;
+    public string? KeyboardKey => _keyboardKey;
 
     private void MoveKb(string? key)
     {
-        if (key == _kb) return;
-        _kb = key; InvalidateVisual(); CellFocused?.Invoke(key);
+        if (key == _keyboardKey) return;
+        _keyboardKey = key; InvalidateVisual(); CellFocused?.Invoke(key);
     }
 
     protected override void OnGotFocus(GotFocusEventArgs e)
@@ -332,9 +332,9 @@ public sealed class PoolMap : Control
         Lay();
         // When the focus key is missing or no longer matches a cell, for example after Items
         // changed, focus falls back to the first cell. An empty map gives a null focus.
-        if (_kb is null || !_cells.Any(c => c.Key == _kb))
+        if (_keyboardKey is null || !_cells.Any(c => c.Key == _keyboardKey))
             MoveKb(_cells.FirstOrDefault()?.Key);
-        else { InvalidateVisual(); CellFocused?.Invoke(_kb); }
+        else { InvalidateVisual(); CellFocused?.Invoke(_keyboardKey); }
     }
 
     protected override void OnLostFocus(RoutedEventArgs e)
@@ -351,7 +351,7 @@ public sealed class PoolMap : Control
         Lay();
         if (_cells.Count == 0) return;
         // Without a live focus key, the walk starts from the first cell.
-        var cur = _cells.FirstOrDefault(c => c.Key == _kb) ?? _cells[0];
+        var cur = _cells.FirstOrDefault(c => c.Key == _keyboardKey) ?? _cells[0];
         switch (e.Key)
         {
             case Key.Left: case Key.Right: case Key.Up: case Key.Down:
