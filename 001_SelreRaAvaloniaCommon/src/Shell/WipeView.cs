@@ -20,8 +20,8 @@ public sealed class WipeView : Control
 	public event Action<WipeParams>? Dragged;
 	public event Action<global::Avalonia.Point>? ContextRequested2;
 
-	private WipeParams _p = WipeParams.Default;
-	public WipeParams Params { get => _p; set { _p = value; InvalidateVisual(); } }
+	private WipeParams _params = WipeParams.Default;
+	public WipeParams Params { get => _params; set { _params = value; InvalidateVisual(); } }
 	public bool Guides { get; set; } = true;
 	public string LabelFirst { get; set; } = "";
 	public string LabelSecond { get; set; } = "";
@@ -51,7 +51,7 @@ public sealed class WipeView : Control
 		PointerReleased += (_, e) => { if (ReferenceEquals(e.Pointer.Captured, this)) e.Pointer.Capture(null); };
 		// A double tap reports the reset parameters but does not apply them here; the host has to
 		// assign Params for the view to change.
-		DoubleTapped += (_, _) => Dragged?.Invoke(_p.Reset());
+		DoubleTapped += (_, _) => Dragged?.Invoke(_params.Reset());
 		Cursor = new Cursor(StandardCursorType.SizeAll);
 	}
 
@@ -81,21 +81,21 @@ public sealed class WipeView : Control
 		var y = Math.Clamp(at.Y / Math.Max(1, Bounds.Height), 0.0, 1.0);
 		// Horizontal x maps to the parameter each mode uses, e.g. Checkerboard at x=0.5 gives
 		// round(2+15)=17 bands and Difference gives gain round(0.5+7.75,1)=8.3.
-		var next = _p.Mode switch
+		var next = _params.Mode switch
 		{
-			WipeMode.Horizontal => _p with { X = x },
-			WipeMode.Vertical => _p with { Y = y },
-			WipeMode.Diagonal => _p with { X = x, Y = y },
-			WipeMode.Box => _p with { X = x, Y = y },
-			WipeMode.Mix => _p with { X = x },
-			WipeMode.VenetianBlind => _p with { Ratio = x },
-			WipeMode.Checkerboard => _p with { Bands = Math.Clamp((int)Math.Round(2 + x * 30), 2, 32) },
-			WipeMode.Difference => _p with { Gain = Math.Round(0.5 + x * 15.5, 1) },
-			_ => _p,
+			WipeMode.Horizontal => _params with { X = x },
+			WipeMode.Vertical => _params with { Y = y },
+			WipeMode.Diagonal => _params with { X = x, Y = y },
+			WipeMode.Box => _params with { X = x, Y = y },
+			WipeMode.Mix => _params with { X = x },
+			WipeMode.VenetianBlind => _params with { Ratio = x },
+			WipeMode.Checkerboard => _params with { Bands = Math.Clamp((int)Math.Round(2 + x * 30), 2, 32) },
+			WipeMode.Difference => _params with { Gain = Math.Round(0.5 + x * 15.5, 1) },
+			_ => _params,
 		};
 		// Dragged fires only when a value actually changed, so hovering at a clamped edge sends no
 		// repeat events.
-		if (next != _p) { _p = next; Dragged?.Invoke(next); InvalidateVisual(); }
+		if (next != _params) { _params = next; Dragged?.Invoke(next); InvalidateVisual(); }
 	}
 
 	public override void Render(DrawingContext ctx)
@@ -154,9 +154,9 @@ public sealed class WipeView : Control
 			ctx.DrawLine(new Pen(white, 1, new DashStyle(new[] { 4d, 3d }, 0)), a, b);
 		}
 
-		var x = _p.X * W;
-		var y = _p.Y * H;
-		switch (_p.Mode)
+		var x = _params.X * W;
+		var y = _params.Y * H;
+		switch (_params.Mode)
 		{
 			case WipeMode.Horizontal:
 				Line(new(x, 0), new(x, H));
@@ -170,7 +170,7 @@ public sealed class WipeView : Control
 				Line(new(x + y, 0), new(x + y - H, H));
 				break;
 			case WipeMode.Box:
-				var bw = _p.BoxSize * W; var bh = _p.BoxSize * H;
+				var bw = _params.BoxSize * W; var bh = _params.BoxSize * H;
 				var r = new Rect(x - bw / 2, y - bh / 2, bw, bh);
 				ctx.DrawRectangle(null, new Pen(black, 3), r);
 				ctx.DrawRectangle(null, new Pen(white, 1, new DashStyle(new[] { 4d, 3d }, 0)), r);
