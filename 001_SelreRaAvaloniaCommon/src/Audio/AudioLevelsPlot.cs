@@ -175,13 +175,13 @@ public sealed class AudioLevelsPlot : UserControl
         // White, so it reads as the one measured value.
         private static readonly IBrush LoudFg = new SolidColorBrush(Color.FromRgb(0xEC, 0xEC, 0xF0));
         private static readonly Typeface Face = new("Inter, -apple-system, Helvetica, Arial, sans-serif");
-        private AudioAnalysis? _a;
+        private AudioAnalysis? _analysis;
         private bool[]? _vis;
         /// <summary>Short-term loudness line visibility; on by default, toggled by its checkbox.</summary>
         public bool ShowShortTerm { get; set; } = true;
         private const double YMax = 3, YMin = -60;
 
-        public void Set(AudioAnalysis? a, bool[]? vis) { _a = a; _vis = vis; InvalidateVisual(); }
+        public void Set(AudioAnalysis? a, bool[]? vis) { _analysis = a; _vis = vis; InvalidateVisual(); }
 
         protected override Size MeasureOverride(Size availableSize)
         {
@@ -195,7 +195,7 @@ public sealed class AudioLevelsPlot : UserControl
         {
             var b = Bounds;
             ctx.FillRectangle(Bg, new Rect(0, 0, b.Width, b.Height));
-            var a = _a;
+            var a = _analysis;
             double left = 46, right = 12, top = 24, btm = 26;
             // Margins leave room for the dB labels on the left and time labels below; the plot
             // keeps at least 10 px each way.
