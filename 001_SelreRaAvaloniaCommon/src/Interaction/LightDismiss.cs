@@ -24,13 +24,13 @@ public static class LightDismiss
 
     private sealed class Release(Window w) : IDisposable
     {
-        private Window? _w = w;
+        private Window? _window = w;
 
         public void Dispose()
         {
-            if (_w is null) return;
-            _w.SetValue(HoldsProperty, Math.Max(0, _w.GetValue(HoldsProperty) - 1));
-            _w = null;
+            if (_window is null) return;
+            _window.SetValue(HoldsProperty, Math.Max(0, _window.GetValue(HoldsProperty) - 1));
+            _window = null;
         }
     }
 }
