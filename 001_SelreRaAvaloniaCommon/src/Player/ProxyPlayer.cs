@@ -51,7 +51,7 @@ public sealed class ProxyPlayer
     private long _rangeIn = -1;
     private long _rangeOut = -1;
 
-    private int _w, _h;
+    private int _videoWidth, _videoHeight;
     private double _fps;
     private int _audioCh;
     private double _durationSec;
@@ -432,7 +432,7 @@ public sealed class ProxyPlayer
     }
 
 	    /// <summary>Bytes in one frame as ffmpeg emits it for the active scheme.</summary>
-	    private int RawFrameBytes => _w * _h * (_accurate ? 6 : 4);
+	    private int RawFrameBytes => _videoWidth * _videoHeight * (_accurate ? 6 : 4);
 
 	    /// <summary>Buffers of presented read-ahead frames are returned here and reused.</summary>
 	    private readonly ConcurrentBag<byte[]> _pool = [];
@@ -466,11 +466,11 @@ public sealed class ProxyPlayer
 	                // A short final read ends the read-ahead. CompleteAdding in the finally block
 	                // then makes the consumer's TryTake return false, and the decode loop ends.
 	                if (got != frameBytes) break;                    // clean EOF or a broken stream only
-	                var n = _w * _h * 4;
+	                var n = _videoWidth * _videoHeight * 4;
 		                var bgra = Rent(n);
 	                var vmFrame = EncodeForVideoMonitor ? Rent(n) : null;
-	                XyzColorConverter.Rgb48Bt1886ToBgra(raw, _w, _h, bgra, vmFrame);
-	                q.Add(new RaldenixImage(_w, _h, _w * 4, bgra).WithVideoMonitor(vmFrame).WithSource(_source), ct);
+	                XyzColorConverter.Rgb48Bt1886ToBgra(raw, _videoWidth, _videoHeight, bgra, vmFrame);
+	                q.Add(new RaldenixImage(_videoWidth, _videoHeight, _videoWidth * 4, bgra).WithVideoMonitor(vmFrame).WithSource(_source), ct);
 	            }
         }
         catch (OperationCanceledException) { }
@@ -486,11 +486,11 @@ public sealed class ProxyPlayer
 	    private RaldenixImage ToImage(byte[] raw)
 	    {
 	        // The 8-bit path shows ffmpeg's bgra bytes as they are, without conversion.
-	        if (!_accurate) return new RaldenixImage(_w, _h, _w * 4, raw).WithSource(_source);
-	        var bgra = new byte[_w * _h * 4];
-	        var monitor = EncodeForVideoMonitor ? new byte[_w * _h * 4] : null;
-	        XyzColorConverter.Rgb48Bt1886ToBgra(raw, _w, _h, bgra, monitor);
-	        return new RaldenixImage(_w, _h, _w * 4, bgra).WithVideoMonitor(monitor).WithSource(_source);
+	        if (!_accurate) return new RaldenixImage(_videoWidth, _videoHeight, _videoWidth * 4, raw).WithSource(_source);
+	        var bgra = new byte[_videoWidth * _videoHeight * 4];
+	        var monitor = EncodeForVideoMonitor ? new byte[_videoWidth * _videoHeight * 4] : null;
+	        XyzColorConverter.Rgb48Bt1886ToBgra(raw, _videoWidth, _videoHeight, bgra, monitor);
+	        return new RaldenixImage(_videoWidth, _videoHeight, _videoWidth * 4, bgra).WithVideoMonitor(monitor).WithSource(_source);
 	    }
 
     public void Play(string mp4) => Play(mp4, 0, startPaused: false);
@@ -500,7 +500,7 @@ public sealed class ProxyPlayer
         StopDecodes();
         if (string.IsNullOrEmpty(mp4) || !File.Exists(mp4)) { L($"[play] proxy file not found: {mp4}"); return; }
         // Re-arming another part of the same clip is a seek, not a new stream: no new probe.
-        var restart = !string.Equals(_mp4, mp4, StringComparison.Ordinal) || _w <= 0 || _reprobe;
+        var restart = !string.Equals(_mp4, mp4, StringComparison.Ordinal) || _videoWidth <= 0 || _reprobe;
         // Only a reprobe of the same clip is told apart from a real clip change. That keeps the
         // live mixer measurement from being reset when Camera Raw settings change.
         var reprobe = _reprobe && string.Equals(_mp4, mp4, StringComparison.Ordinal);
@@ -522,7 +522,7 @@ public sealed class ProxyPlayer
         if (_durationSec > 0 && startSec > _durationSec) startSec = _durationSec;
         _startSec = startSec;
         _shownFrames = 0;
-        if (startSec <= 0.0001) L($"[play] {_w}x{_h} @ {Fps:0.###} fps -- decoding");
+        if (startSec <= 0.0001) L($"[play] {_videoWidth}x{_videoHeight} @ {Fps:0.###} fps -- decoding");
 
         EnsureSession();
         _paused = false;
@@ -557,7 +557,7 @@ public sealed class ProxyPlayer
     public double DurationSeconds { get => _durationSec; }
     public double Fps { get => _fps > 0 ? _fps : 24.0; }
     public bool RateKnown { get => _fps > 0; }
-    public bool HasMedia { get => _durationSec > 0 || _w > 0; }
+    public bool HasMedia { get => _durationSec > 0 || _videoWidth > 0; }
     public bool IsPlaying => _proc is { HasExited: false } && !_paused;
     public int ShuttleSpeed => _speed;
     public bool IsReverse => _revActive && !_paused;
@@ -588,8 +588,8 @@ public sealed class ProxyPlayer
 
     /// <summary>Current integer frame — for the clock.</summary>
     public long PositionFrame => (long)Math.Round(PositionSeconds * Fps);
-    public int VideoWidth => _w;
-    public int VideoHeight => _h;
+    public int VideoWidth => _videoWidth;
+    public int VideoHeight => _videoHeight;
     public int AudioChannelCount => _audioCh;
 
     /// <summary>Seek to a FRAME NUMBER, keeping the current paused state.</summary>
@@ -679,7 +679,7 @@ public sealed class ProxyPlayer
 	    private void StartReverse(long fromFrame)
     {
         var mp4 = _mp4; if (mp4 == null) return;
-        if (_w <= 0 && !Probe(mp4)) return;
+        if (_videoWidth <= 0 && !Probe(mp4)) return;
         StopDecodes();
         EnsureSession();
         // Each reverse run gets a generation number so that an older, cancelled loop cannot clear
@@ -693,7 +693,7 @@ public sealed class ProxyPlayer
 
     private void ReverseLoop(string mp4, long fromFrame, CancellationToken ct, int gen)
     {
-        var stride = _w * 4;
+        var stride = _videoWidth * 4;
         var frameBytes = RawFrameBytes;
         var fps = Fps;
         var per = 1000.0 / fps;
@@ -813,7 +813,7 @@ public sealed class ProxyPlayer
 	    public void BeginScrubPreview(bool audio = true)
     {
         var mp4 = _mp4; if (mp4 == null) return;
-        if (_w <= 0 && !Probe(mp4)) return;
+        if (_videoWidth <= 0 && !Probe(mp4)) return;
         _paused = true;
         try { _audio?.Stop(); } catch { }
         EnsureSession();
@@ -822,7 +822,7 @@ public sealed class ProxyPlayer
     /// <summary>Decode one frame and show it DIRECTLY — no seek restart.</summary>
     public void PreviewFrameAt(double sec)
     {
-        var mp4 = _mp4; if (mp4 == null || _w <= 0) return;
+        var mp4 = _mp4; if (mp4 == null || _videoWidth <= 0) return;
         // Ticks that arrive while a preview is decoding are dropped rather than queued, so
         // previews never pile up behind a fast slider.
         if (_previewBusy) return;   // one decode at a time; a dropped tick loses nothing
@@ -893,10 +893,10 @@ public sealed class ProxyPlayer
 	    private void EnsureSession()
     {
         // One output session per picture size — re-arming another part of the clip keeps it.
-        if (!_sessionActive || _sessionW != _w || _sessionH != _h)
+        if (!_sessionActive || _sessionW != _videoWidth || _sessionH != _videoHeight)
         {
-            _sink.BeginSession(_w, _h, Fps);
-            _sessionActive = true; _sessionW = _w; _sessionH = _h;
+            _sink.BeginSession(_videoWidth, _videoHeight, Fps);
+            _sessionActive = true; _sessionW = _videoWidth; _sessionH = _videoHeight;
         }
     }
 
@@ -913,7 +913,7 @@ public sealed class ProxyPlayer
     {
         // Everything is cleared first so that a failed probe never leaves values from the previous
         // clip.
-        _fps = 0; _w = 0; _h = 0; _durationSec = 0; _audioCh = 0;
+        _fps = 0; _videoWidth = 0; _videoHeight = 0; _durationSec = 0; _audioCh = 0;
         _rawClip = false; _rawInfo = null;
         if (R3dReader.Handles(mp4))
         {
@@ -922,7 +922,7 @@ public sealed class ProxyPlayer
                     var info = R3dReader.Probe(mp4, _raw);
                     _rawInfo = info;
                     _rawClip = true;
-                    _w = info.DecodeWidth; _h = info.DecodeHeight;
+                    _videoWidth = info.DecodeWidth; _videoHeight = info.DecodeHeight;
                     _fps = info.Fps; _durationSec = info.Duration;
 	                    // Audio that is not at 48 kHz is treated as absent, because every renderer
 	                    // here runs at 48 kHz.
@@ -930,11 +930,11 @@ public sealed class ProxyPlayer
                 if (info.AudioChannels > 0 && info.AudioRate != AudioRate)
                     L($"[play] R3D audio at {info.AudioRate} Hz is not played (the player runs at 48 kHz)");
                 var size = $"{info.Width}x{info.Height}";
-                L($"[play] R3D {size} {info.Camera}: {_raw.Describe(info.DecodeLevel, _w, _h)}");
+                L($"[play] R3D {size} {info.Camera}: {_raw.Describe(info.DecodeLevel, _videoWidth, _videoHeight)}");
                 try { RawInfoChanged?.Invoke(); } catch { }
                 // A probe that finds no picture size counts as a failure, even with Camera Raw
                 // information present.
-                return _w > 0 && _h > 0;
+                return _videoWidth > 0 && _videoHeight > 0;
             }
             catch (Exception e) { L("[play] R3D probe error: " + e.Message); return false; }
         }
@@ -954,7 +954,7 @@ public sealed class ProxyPlayer
             // and the probe fails.
             var v = outp.Trim().Split(',');              // width,height,r_frame_rate
             if (v.Length < 2) return false;
-            if (!int.TryParse(v[0], out _w) || !int.TryParse(v[1], out _h)) return false;
+            if (!int.TryParse(v[0], out _videoWidth) || !int.TryParse(v[1], out _videoHeight)) return false;
             if (v.Length >= 3 && v[2].Contains('/'))
             {
                 // 24000/1001 gives about 23.976 fps. A zero or unreadable denominator leaves _fps
@@ -966,7 +966,7 @@ public sealed class ProxyPlayer
             }
             _durationSec = ProbeDuration(probe, mp4);  // format=duration — for seek / position clamping
             _audioCh = ProbeAudioChannels(probe, mp4);  // audio channel count (0 disables audio)
-            return _w > 0 && _h > 0;
+            return _videoWidth > 0 && _videoHeight > 0;
         }
         catch (Exception e) { L("[play] probe error: " + e.Message); return false; }
     }
