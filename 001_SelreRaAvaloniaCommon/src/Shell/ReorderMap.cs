@@ -1,8 +1,8 @@
 using Av = Avalonia;
 using Avalonia.Controls;
 using Avalonia.Media;
-using INS = SelreRa.Core.Library.Viz.InspectDot;
-using REM = SelreRa.Core.Decut.ReorderPoint;
+using InspectDot = SelreRa.Core.Library.Viz.InspectDot;
+using ReorderPoint = SelreRa.Core.Decut.ReorderPoint;
 
 namespace SelreRa.Avalonia.Common.Shell;
 
@@ -12,17 +12,17 @@ namespace SelreRa.Avalonia.Common.Shell;
 /// the stretches.</summary>
 public sealed class ReorderMap : Control
 {
-    private IReadOnlyList<REM> _points = [];
+    private IReadOnlyList<ReorderPoint> _points = [];
     private double _durA = 1, _durB = 1;
-    private IReadOnlyList<INS> _dots = [];
+    private IReadOnlyList<InspectDot> _dots = [];
     private int _selected;
-    public IReadOnlyList<REM> Points { get => _points; set { _points = value; InvalidateVisual(); } }
+    public IReadOnlyList<ReorderPoint> Points { get => _points; set { _points = value; InvalidateVisual(); } }
     /// <summary>
     /// Zero or negative durations fall back to 1, so the mapping never divides by zero.
     /// </summary>
     public double DurationA { get => _durA; set { _durA = value > 0 ? value : 1; InvalidateVisual(); } }
     public double DurationB { get => _durB; set { _durB = value > 0 ? value : 1; InvalidateVisual(); } }
-    public IReadOnlyList<INS> Dots { get => _dots; set { _dots = value; InvalidateVisual(); } }
+    public IReadOnlyList<InspectDot> Dots { get => _dots; set { _dots = value; InvalidateVisual(); } }
     public int Selected { get => _selected; set { _selected = value; InvalidateVisual(); } }
     /// <summary>
     /// Fixed 140px square. The clip keeps thick strokes and rings near the edge inside the control.
@@ -77,7 +77,7 @@ public static class ReorderMapPainter
     /// <summary>Stretches: matched ones first (2px), moved ones over them
     /// (3px); the selected stretch is ringed.</summary>
     public static void DrawStretches(DrawingContext ctx, double W, double H,
-        IReadOnlyList<REM> points, double durA, double durB, int selected,
+        IReadOnlyList<ReorderPoint> points, double durA, double durB, int selected,
         IBrush match, IBrush moved, IBrush ring)
     {
         // These locals use the same formulas as Map, split per axis.
@@ -110,7 +110,7 @@ public static class ReorderMapPainter
 
     /// <summary>Inspector dots: tight = filled dot, loose = open circle.</summary>
     public static void DrawDots(DrawingContext ctx, double W, double H,
-        IReadOnlyList<INS> dots, double durA, double durB, IBrush ink)
+        IReadOnlyList<InspectDot> dots, double durA, double durB, IBrush ink)
     {
         foreach (var d in dots)
         {
