@@ -34,7 +34,7 @@ public sealed class ExtendedMetrics : IDisposable
     /// Guards the snapshot and the peak; the CPU baseline and the poll counter are touched only
     /// from the timer callback.
     /// </summary>
-    private readonly object _g = new();
+    private readonly object _gate = new();
     private Timer? _timer;
     private Snapshot _snap;
     private double _peak;
@@ -59,12 +59,12 @@ public sealed class ExtendedMetrics : IDisposable
     {
         // The next sample sets the peak to the current working set, so the peak never reads 0 for
         // longer than one poll.
-        lock (_g) _peak = 0;
+        lock (_gate) _peak = 0;
     }
 
     public Snapshot Get()
     {
-        lock (_g)
+        lock (_gate)
             return _snap;
     }
 
@@ -98,7 +98,7 @@ public sealed class ExtendedMetrics : IDisposable
             _lastTick = now;
 
             Snapshot prev;
-            lock (_g) prev = _snap;
+            lock (_gate) prev = _snap;
 
             bool gpuOk = false;
             double gpu = 0;
@@ -126,7 +126,7 @@ public sealed class ExtendedMetrics : IDisposable
                     (thermOk, limit) = ReadThermal();
             }
 
-            lock (_g)
+            lock (_gate)
             {
                 // The peak only rises here; ResetPeak is the only thing that lowers it.
                 if (mem > _peak)

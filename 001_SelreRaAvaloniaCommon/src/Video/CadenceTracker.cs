@@ -16,7 +16,7 @@ public sealed class CadenceTracker
     private readonly long[] _ts = new long[1024];
     private int _head;
     private int _cnt;
-    private readonly object _g = new();
+    private readonly object _gate = new();
 
     public readonly struct Snap
     {
@@ -36,7 +36,7 @@ public sealed class CadenceTracker
     /// </summary>
     public void Mark(long nowMs)
     {
-        lock (_g)
+        lock (_gate)
         {
             _ts[_head] = nowMs;
             _head = (_head + 1) % _ts.Length;
@@ -63,7 +63,7 @@ public sealed class CadenceTracker
 
     public void Reset()
     {
-        lock (_g) { _head = 0; _cnt = 0; }
+        lock (_gate) { _head = 0; _cnt = 0; }
     }
 
     /// <summary>
@@ -74,7 +74,7 @@ public sealed class CadenceTracker
     {
         long[] arr;
         int cnt;
-        lock (_g)
+        lock (_gate)
         {
             cnt = _cnt;
             if (cnt == 0) return default;
