@@ -119,7 +119,7 @@ public static class WindowSnap
             // The owner's frame. An owner that has not been measured yet returns null and is simply not a candidate.
             if (FrameOf(owner) is { } f) yield return f;
             foreach (var sib in owner.OwnedWindows.OfType<PaneWindow>())
-                if (!ReferenceEquals(sib, w) && ((Visual)sib).IsVisible && FrameOf(sib) is { } sf) yield return sf;
+                if (!ReferenceEquals(sib, w) && sib.IsVisible && FrameOf(sib) is { } sf) yield return sf;
         }
 
         void Step(bool user)
