@@ -113,7 +113,7 @@ public partial class TransportBar : UserControl
         _outputSlotHost = this.Part<ContentControl>("OutputSlotHost");
 
         {
-            // The computer telemetry unit — one section of the cluster (#159).
+            // The computer telemetry unit — one section of the cluster.
             _deckTelemetry.TargetFps = () => _player is { HasMedia: true, RateKnown: true } p ? p.Fps : 0;
             // A host that hasn't prepared has no player to ask.
             _deckTelemetry.IsPlaying = () => _player?.IsPlaying ?? false;
@@ -143,7 +143,7 @@ public partial class TransportBar : UserControl
         _loop.Click += (_, _) => { if (!HostDriven) CycleLoopMode(); };
         _mute.Click += (_, _) => { if (!HostDriven) ToggleMute(); };
 
-        // Toolbar toggle for the computer-telemetry unit (#159).
+        // Toolbar toggle for the computer-telemetry unit.
         _statsBtn.IsChecked = true;
         _statsBtn.IsCheckedChanged += OnStatsToggle;
 
@@ -392,7 +392,7 @@ public partial class TransportBar : UserControl
         SnapEnabled = UserPrefs.Get("scrub.snap", true);
         _snapToNotes = UserPrefs.Get("scrub.snapnotes", true);
 
-        // The duration reading cycles three units (#105): total → remaining → out to out+1.
+        // The duration reading cycles three units: total → remaining → out to out+1.
         _dur.PointerPressed += (_, _) =>
         {
             // Out to out+1 is reachable only while a valid in/out pair is shown. Without one, a
