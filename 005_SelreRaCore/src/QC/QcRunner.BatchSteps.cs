@@ -47,14 +47,14 @@ public sealed partial class QcRunner
             IReadOnlyList<ClassificationResult>? batchResults = precomputed;
             // If no pre-computed results but classifier is available and no tiling,
             // call batch inline.
-            if (batchResults == null && eligible is { Count: > 0 } && jnh._classifier is not null && options.Tiling is null)
+            if (batchResults == null && eligible is { Count: > 0 } && runner._classifier is not null && options.Tiling is null)
             {
                 // Batch time and the eligible count are added even when ClassifyBatch throws, so
                 // per-eligible-frame lap metrics still divide by every frame that was attempted.
                 var clSw = Stopwatch.StartNew();
                 try
                 {
-                    batchResults = jnh._classifier.ClassifyBatch(eligible);
+                    batchResults = runner._classifier.ClassifyBatch(eligible);
                 }
                 catch (Exception ex)
                 {
@@ -80,7 +80,7 @@ public sealed partial class QcRunner
                 TileBox? peakTileBox = null;
                 ClassificationResult? res = null;
 
-                if (f.ClassifyImage is not null && jnh._classifier is not null)
+                if (f.ClassifyImage is not null && runner._classifier is not null)
                 {
                     if (options.Tiling is not null)
                     {
@@ -88,7 +88,7 @@ public sealed partial class QcRunner
                         try
                         {
                             var image = f.ClassifyImage.Value;
-                            (res, peakTileBox) = jnh.ClassifyFrame(in image, options);
+                            (res, peakTileBox) = runner.ClassifyFrame(in image, options);
                         }
                         catch (Exception qf)
                         {
@@ -200,7 +200,7 @@ public sealed partial class QcRunner
             pendingFrames.Clear();
 
             List<RaldenixImage>? asyncImgs = null;
-            if (jnh._classifier is not null && options.Tiling is null)
+            if (runner._classifier is not null && options.Tiling is null)
             {
                 for (int k = 0; k < toFlush.Count; k++)
                     if (toFlush[k].ClassifyImage is { } img)
@@ -211,7 +211,7 @@ public sealed partial class QcRunner
             // Draining then still runs run tracking and progress for those frames.
             inflightBatch = toFlush;
             inflightTask = asyncImgs is not null && asyncImgs.Count > 0
-                ? Task.Run(() => jnh._classifier.ClassifyBatch(asyncImgs))
+                ? Task.Run(() => runner._classifier.ClassifyBatch(asyncImgs))
                 : null;
         }
         internal void WaitForInflightBatch()

@@ -31,7 +31,7 @@ public sealed partial class QcRunner
     /// <summary>The state one run carries between its frame loop and its per-batch steps.</summary>
     private sealed partial class RunContext
     {
-        internal QcRunner jnh;
+        internal QcRunner runner;
         internal AnalysisOptions options;
         internal IProgress<CheckProgress>? progress;
         internal CancellationToken ct;

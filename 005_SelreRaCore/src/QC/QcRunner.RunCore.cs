@@ -39,7 +39,7 @@ public sealed partial class QcRunner
         IFrameSource? pseWarmupSource = null)
     {
         options ??= AnalysisOptions.Default;
-        var state = new RunContext { jnh = this, options = options, progress = progress, ct = ct };
+        var state = new RunContext { runner = this, options = options, progress = progress, ct = ct };
 
         if (options.Tiling is not null)
         {
