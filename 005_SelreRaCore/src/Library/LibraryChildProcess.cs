@@ -121,29 +121,29 @@ public sealed class LibraryChildProcess
 /// a 9x8 grid. ffmpeg runs through the bounded child helper.</summary>
 public sealed class FfmpegFrameGrabber : IFrameGrabber
 {
-    private readonly LibraryChildLimits _l;
+    private readonly LibraryChildLimits _limits;
     /// <summary>
     /// Paths whose grab only succeeded on the RGB retry; later grabs of the same path go straight
     /// to rgb24.
     /// </summary>
     private readonly ConcurrentDictionary<string, bool> _needsTag = new();
-    public FfmpegFrameGrabber(LibraryChildLimits? limits = null) => _l = limits ?? new();
+    public FfmpegFrameGrabber(LibraryChildLimits? limits = null) => _limits = limits ?? new();
 
     public async Task<byte[]?> Grab9x8Async(string path, double seconds, string pixFmt, CancellationToken ct)
     {
-        var ff = FfmpegLocator.ResolveFfmpeg(_l.FfmpegPath);
+        var ff = FfmpegLocator.ResolveFfmpeg(_limits.FfmpegPath);
         // Files that needed the tag retry are grabbed in RGB directly.
         if (_needsTag.ContainsKey(path)) pixFmt = "rgb24";
         var (stdout, exit, err) = await LibraryChildProcess.RunAsync(
             ff, DecutFrameExtractor.BuildFrameAtArgs(path, seconds, 9, 8, pixFmt),
-            _l.FrameTimeout, ct).ConfigureAwait(false);
+            _limits.FrameTimeout, ct).ConfigureAwait(false);
         // 72 bytes is one 9x8 frame at one byte per pixel; extra bytes beyond that are dropped.
         if (stdout.Length >= 72) return stdout.AsSpan(0, 72).ToArray();
         if (DecutFrameExtractor.ShouldRetryWithTag(0, exit, DecutFrameExtractor.IsRgbPixelFormat(pixFmt)))
         {
             (stdout, exit, err) = await LibraryChildProcess.RunAsync(
                 ff, DecutFrameExtractor.BuildFrameAtArgs(path, seconds, 9, 8, "rgb24"),
-                _l.FrameTimeout, ct).ConfigureAwait(false);
+                _limits.FrameTimeout, ct).ConfigureAwait(false);
             if (stdout.Length >= 72)
             {
                 // Remember the path only after the RGB retry actually produced a frame.
@@ -162,8 +162,8 @@ public sealed class FfmpegFrameGrabber : IFrameGrabber
 /// depth, and colorspace.</summary>
 public sealed class FfprobeMediaProbe : IMediaProbe
 {
-    private readonly LibraryChildLimits _l;
-    public FfprobeMediaProbe(LibraryChildLimits? limits = null) => _l = limits ?? new();
+    private readonly LibraryChildLimits _limits;
+    public FfprobeMediaProbe(LibraryChildLimits? limits = null) => _limits = limits ?? new();
 
     public async Task<SignatureProbe> ProbeAsync(string path, CancellationToken ct)
     {
@@ -171,7 +171,7 @@ public sealed class FfprobeMediaProbe : IMediaProbe
         args.AddRange(FfmpegInputPolicy.Args("file"));
         args.Add(path);
         var (stdout, exit, err) = await LibraryChildProcess.RunAsync(
-            FfmpegLocator.ResolveFfprobe(_l.FfprobePath), args, _l.ProbeTimeout, ct).ConfigureAwait(false);
+            FfmpegLocator.ResolveFfprobe(_limits.FfprobePath), args, _limits.ProbeTimeout, ct).ConfigureAwait(false);
         if (exit != 0) throw new InvalidOperationException($"ffprobe exit {exit}: {err.Trim()}");
         var json = global::System.Text.Encoding.UTF8.GetString(stdout);
         var probe = DecutFrameExtractor.ParseProbe(json);
