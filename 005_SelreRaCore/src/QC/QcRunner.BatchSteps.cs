@@ -295,10 +295,6 @@ public sealed partial class QcRunner
         {
             return SmpteTimecode.FromSeconds(ms / 1000.0, fps);
         }
-        internal string ToTimecodeAlt(long ms)
-        {
-            return SmpteTimecode.FromSeconds(ms / 1000.0, fps);
-        }
     }
     private sealed class FileHashJob
     {

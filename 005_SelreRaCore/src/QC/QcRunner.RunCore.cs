@@ -1481,7 +1481,7 @@ public sealed partial class QcRunner
                 ReportProgress(progress, AnalysisPhase.Assembling, 0, 0, "", stopwatch.Elapsed, options, "Checking every frame for decode errors...", 0f, "", 0d, 0, 0, groupTracker);
                 var corruptFrames = source.ReadCorruptFramePtsMs(info.FilePath, noiseProgress.ReportNoiseProgress);
                 Console.WriteLine($"[QcRunner] Decode-error pass: {corruptFrames.Count} corrupt frame(s) in {noiseWatch.ElapsedMilliseconds}ms");
-                var noiseEvents = PacketNoiseAnalyzer.AnalyzeCorruptSeries(corruptFrames, fps, options.PacketNoiseMinFrames, state.ToTimecodeAlt);
+                var noiseEvents = PacketNoiseAnalyzer.AnalyzeCorruptSeries(corruptFrames, fps, options.PacketNoiseMinFrames, state.ToTimecode);
                 if (noiseEvents.Count > 0)
                 {
                     events = events.Concat(noiseEvents).OrderBy(ev => ev.StartMs).ToList();
