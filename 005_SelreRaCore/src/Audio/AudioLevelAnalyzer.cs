@@ -293,23 +293,23 @@ public sealed class AudioLevelAnalyzer
             return sum;
         }
         // 4 hops × 100 ms = 400 ms and 30 hops = 3 s. These counts only hold while HopSec is 0.1.
-        int ms = Math.Max(1, (int)Math.Round(4.0));    // 400 ms momentary window
-        int ss = Math.Max(1, (int)Math.Round(30.0));   // 3 s short-term window
+        int momentaryHops = Math.Max(1, (int)Math.Round(4.0));    // 400 ms momentary window
+        int shortTermHops = Math.Max(1, (int)Math.Round(30.0));   // 3 s short-term window
 
-        double shortRaw = Window(ss);
+        double shortRaw = Window(shortTermHops);
         _liveShort = shortRaw > 1e-12 ? -0.691 + 10.0 * Math.Log10(shortRaw) : double.NegativeInfinity;
         _liveShortTerm.Add(shortRaw > 1e-12 ? (float)(-0.691 + 10.0 * Math.Log10(shortRaw)) : -120f);
         // The maxima count only full-length windows, so the ramp-up readings from partial windows
         // never set a maximum.
-        if (H >= ss && (double.IsNaN(_liveMaxShort) || _liveShort > _liveMaxShort)) _liveMaxShort = _liveShort;
+        if (H >= shortTermHops && (double.IsNaN(_liveMaxShort) || _liveShort > _liveMaxShort)) _liveMaxShort = _liveShort;
 
         // Momentary per 100 ms hop.
-        double momRaw = Window(ms);
+        double momRaw = Window(momentaryHops);
         _liveMomentary = momRaw > 1e-12 ? -0.691 + 10.0 * Math.Log10(momRaw) : double.NegativeInfinity;
-        if (H >= ms && (double.IsNaN(_liveMaxMom) || _liveMomentary > _liveMaxMom)) _liveMaxMom = _liveMomentary;
+        if (H >= momentaryHops && (double.IsNaN(_liveMaxMom) || _liveMomentary > _liveMaxMom)) _liveMaxMom = _liveMomentary;
 
         // 400 ms-window Integrated block — one per completed window.
-        if (H >= ms)
+        if (H >= momentaryHops)
         {
             // One gating block is added per hop, giving 400 ms blocks with 75% overlap, matching
             // the blocks Finish builds.
@@ -372,13 +372,13 @@ public sealed class AudioLevelAnalyzer
             chRms[c] = new float[h];
             for (int i = 0; i < h; i++) chRms[c][i] = _chRmsDb[i][c];
         }
-        int ss = Math.Max(1, (int)Math.Round(30.0));
+        int shortTermHops = Math.Max(1, (int)Math.Round(30.0));
         var st = new float[h];
         for (int j = 0; j < h; j++)
         {
             // Windows at the start cover fewer than 30 hops, so the first short-term values
             // average over the hops available.
-            int lo = Math.Max(0, j - ss + 1), cnt = j - lo + 1; double sum = 0;
+            int lo = Math.Max(0, j - shortTermHops + 1), cnt = j - lo + 1; double sum = 0;
             for (int c = 0; c < _ch; c++)
             {
                 if (_weight[c] <= 0) continue;
@@ -387,19 +387,19 @@ public sealed class AudioLevelAnalyzer
             }
             st[j] = (float)(sum > 1e-12 ? -0.691 + 10.0 * Math.Log10(sum) : -120.0);
         }
-        int mss = Math.Max(1, (int)Math.Round(4.0));
+        int momentaryHops = Math.Max(1, (int)Math.Round(4.0));
         var zBlocks = new List<double>();
         var lBlocks = new List<double>();
         // This starts at the fourth hop, so with fewer than 4 hops there are no blocks and
         // integrated loudness is -inf.
-        for (int j = mss - 1; j < h; j++)
+        for (int j = momentaryHops - 1; j < h; j++)
         {
             double sum = 0;
             for (int c = 0; c < _ch; c++)
             {
                 if (_weight[c] <= 0) continue;
-                double s = 0; for (int i = j - mss + 1; i <= j; i++) s += _kMeanSqHop[i][c];
-                sum += _weight[c] * (s / mss);
+                double s = 0; for (int i = j - momentaryHops + 1; i <= j; i++) s += _kMeanSqHop[i][c];
+                sum += _weight[c] * (s / momentaryHops);
             }
             zBlocks.Add(sum);
             lBlocks.Add(sum > 1e-12 ? -0.691 + 10.0 * Math.Log10(sum) : -200.0);
@@ -411,7 +411,7 @@ public sealed class AudioLevelAnalyzer
         double maxSt = double.NaN;
         // The maximum short-term skips partial windows unless the run is shorter than 3 s; then
         // only the last value, a partial window, counts.
-        for (int j = Math.Min(ss - 1, Math.Max(0, h - 1)); j < h; j++)
+        for (int j = Math.Min(shortTermHops - 1, Math.Max(0, h - 1)); j < h; j++)
             if (double.IsNaN(maxSt) || st[j] > maxSt) maxSt = st[j];
         if (maxSt <= -119.0) maxSt = double.NegativeInfinity;     // matches momentary's floor semantics
 
@@ -446,11 +446,11 @@ public sealed class AudioLevelAnalyzer
             leqM = ms > 0 ? LeqMOffsetDb + 10.0 * Math.Log10(ms) : double.NegativeInfinity;
             // Ten 100 ms hops make one value per second. The last bucket may be shorter and is
             // averaged over its own length.
-            int vol = Math.Max(1, (int)Math.Round(10.0));
-            perVol = new float[(h + vol - 1) / vol];
+            int hopsPerValue = Math.Max(1, (int)Math.Round(10.0));
+            perVol = new float[(h + hopsPerValue - 1) / hopsPerValue];
             for (int v = 0; v < perVol.Length; v++)
             {
-                int lo = v * vol; int hi = Math.Min(h, lo + vol); double sum = 0;
+                int lo = v * hopsPerValue; int hi = Math.Min(h, lo + hopsPerValue); double sum = 0;
                 for (int c = 0; c < _ch; c++)
                 {
                     if (_mGain[c] <= 0) continue;
