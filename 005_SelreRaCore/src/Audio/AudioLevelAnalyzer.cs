@@ -293,8 +293,8 @@ public sealed class AudioLevelAnalyzer
             return sum;
         }
         // 4 hops × 100 ms = 400 ms and 30 hops = 3 s. These counts only hold while HopSec is 0.1.
-        int momentaryHops = Math.Max(1, (int)Math.Round(4.0));    // 400 ms momentary window
-        int shortTermHops = Math.Max(1, (int)Math.Round(30.0));   // 3 s short-term window
+        int momentaryHops = 4;    // 400 ms momentary window
+        int shortTermHops = 30;   // 3 s short-term window
 
         double shortRaw = Window(shortTermHops);
         _liveShort = shortRaw > 1e-12 ? -0.691 + 10.0 * Math.Log10(shortRaw) : double.NegativeInfinity;
@@ -372,7 +372,7 @@ public sealed class AudioLevelAnalyzer
             chRms[c] = new float[h];
             for (int i = 0; i < h; i++) chRms[c][i] = _chRmsDb[i][c];
         }
-        int shortTermHops = Math.Max(1, (int)Math.Round(30.0));
+        int shortTermHops = 30;
         var st = new float[h];
         for (int j = 0; j < h; j++)
         {
@@ -387,7 +387,7 @@ public sealed class AudioLevelAnalyzer
             }
             st[j] = (float)(sum > 1e-12 ? -0.691 + 10.0 * Math.Log10(sum) : -120.0);
         }
-        int momentaryHops = Math.Max(1, (int)Math.Round(4.0));
+        int momentaryHops = 4;
         var zBlocks = new List<double>();
         var lBlocks = new List<double>();
         // This starts at the fourth hop, so with fewer than 4 hops there are no blocks and
@@ -446,7 +446,7 @@ public sealed class AudioLevelAnalyzer
             leqM = ms > 0 ? LeqMOffsetDb + 10.0 * Math.Log10(ms) : double.NegativeInfinity;
             // Ten 100 ms hops make one value per second. The last bucket may be shorter and is
             // averaged over its own length.
-            int hopsPerValue = Math.Max(1, (int)Math.Round(10.0));
+            int hopsPerValue = 10;
             perVol = new float[(h + hopsPerValue - 1) / hopsPerValue];
             for (int v = 0; v < perVol.Length; v++)
             {
