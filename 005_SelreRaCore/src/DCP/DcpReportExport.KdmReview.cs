@@ -93,16 +93,16 @@ public static partial class DcpReportExport
 
     private static void AppendReviewedVerdict(StringBuilder sb, ReportReview rv)
     {
-        var rvv = rv.Verdict;
+        var verdict = rv.Verdict;
         // The fail words are tested first so they win over every other rule. A PASS word still
         // shows as "warn" if any finding was waived or judged a false positive. For example,
         // Waived 0 with FalsePositives 1 gives "warn".
-        var vs = rvv.Word is "FAIL" or "NEEDS REWORK" ? "fail"
-            : !rvv.Available ? "warn"
-            : rvv.Word.EndsWith("PASS", StringComparison.Ordinal)
-                ? (rvv.Waived + rvv.FalsePositives > 0 ? "warn" : "pass")
-                : rvv.Word == "FAIL" ? "fail" : "warn";
-        sb.AppendLine($"<div class='notice {vs}'><b>{Esc(rvv.Headline)}.</b> {Esc(rvv.Line)} " +
+        var vs = verdict.Word is "FAIL" or "NEEDS REWORK" ? "fail"
+            : !verdict.Available ? "warn"
+            : verdict.Word.EndsWith("PASS", StringComparison.Ordinal)
+                ? (verdict.Waived + verdict.FalsePositives > 0 ? "warn" : "pass")
+                : verdict.Word == "FAIL" ? "fail" : "warn";
+        sb.AppendLine($"<div class='notice {vs}'><b>{Esc(verdict.Headline)}.</b> {Esc(verdict.Line)} " +
                       "The automated verdict above is the engine's and is not changed by a review; " +
                       "reviewed findings are listed under Review.</div>");
     }
