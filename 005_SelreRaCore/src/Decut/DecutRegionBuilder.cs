@@ -186,8 +186,8 @@ public static class DecutRegionBuilder
         foreach (var r in regions)
         {
             // Uses A's frame span when present, otherwise B's. A region with neither counts as 0.
-            long durMs = r.AFrameIn is { } a && r.AFrameOut is { } b ? b - a :
-                         r.BFrameIn is { } bb && r.BFrameOut is { } bbb ? bbb - bb : 0;
+            long durMs = r.AFrameIn is { } aIn && r.AFrameOut is { } aOut ? aOut - aIn :
+                         r.BFrameIn is { } bIn && r.BFrameOut is { } bOut ? bOut - bIn : 0;
 
             switch (r.Operation)
             {
