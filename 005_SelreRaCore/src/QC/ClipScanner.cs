@@ -269,11 +269,11 @@ public static class ClipScanner
             catch (IOException) { return null; }
         }, ct);
         var (minFrames, avgFrames, maxFrames, blackFrames, thumbList) = await video.ConfigureAwait(false);
-        AudioAnalysis? anl = await audio.ConfigureAwait(false);
+        AudioAnalysis? analysis = await audio.ConfigureAwait(false);
         // When no duration is given, it is derived from the sample count: 240 samples are 60 s.
         double dur = duration > 0 ? duration : minFrames.Count / SampleRate;
         return new ClipScan(dur, SampleRate, [.. minFrames], [.. avgFrames], [.. maxFrames],
-            BlackSpans(blackFrames, SampleRate, dur), thumbList, anl);
+            BlackSpans(blackFrames, SampleRate, dur), thumbList, analysis);
     }
 
     private sealed class InlineProgress(Action<double> report) : IProgress<double>
