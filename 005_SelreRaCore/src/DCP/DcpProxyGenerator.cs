@@ -926,22 +926,22 @@ public sealed class DcpProxyGenerator
         string outFile, out int outChannels, out int outBitsForFfmpeg, out int outSampleRate,
         CancellationToken ct, double leadSilenceSeconds = 0)
     {
-        List<IPcmFrameReader>? prs = new List<IPcmFrameReader>(soundMxfPaths.Count);
+        List<IPcmFrameReader>? pcmReaders = new List<IPcmFrameReader>(soundMxfPaths.Count);
         IPcmFrameReader stitched;
         try
         {
             foreach (var p in soundMxfPaths)
-                prs.Add(factory(p));
+                pcmReaders.Add(factory(p));
 
-            stitched = new StitchedPcmFrameReader(prs);
+            stitched = new StitchedPcmFrameReader(pcmReaders);
             // The stitched reader now owns the per-reel readers. Clearing the list stops the catch
             // from disposing them twice.
-            prs = null;            // ownership moved to the stitched reader
+            pcmReaders = null;            // ownership moved to the stitched reader
         }
         catch
         {
-            if (prs != null)
-                foreach (var r in prs)
+            if (pcmReaders != null)
+                foreach (var r in pcmReaders)
                     try { r.Dispose(); } catch { }
             throw;
         }
