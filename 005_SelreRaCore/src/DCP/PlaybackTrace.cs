@@ -55,7 +55,7 @@ public sealed class PlaybackTrace
     /// One lock guards both rings, their counters and the last present time, so a reader never sees
     /// a ring half written.
     /// </summary>
-    private readonly object _g = new();
+    private readonly object _lock = new();
 
     /// <summary>The time the next sample will be taken, on the trace's clock.</summary>
     public double NowMs => _clock();
@@ -67,7 +67,7 @@ public sealed class PlaybackTrace
     {
         // A negative last time means "no previous present", so the next Present records a gap of 0
         // rather than the time spent between runs.
-        lock (_g) _lastAt = -1;
+        lock (_lock) _lastAt = -1;
     }
 
     /// <summary>
@@ -79,7 +79,7 @@ public sealed class PlaybackTrace
         {
             // The newest sample sits just behind the write position; adding the length before the
             // modulo keeps the index from going negative when the write position is 0.
-            lock (_g) return _shownCount == 0 ? -1 : _shown[((_shownNext - 1) + _shown.Length) % _shown.Length].AtMs;
+            lock (_lock) return _shownCount == 0 ? -1 : _shown[((_shownNext - 1) + _shown.Length) % _shown.Length].AtMs;
         }
     }
 
@@ -92,7 +92,7 @@ public sealed class PlaybackTrace
         // The clock is read outside the lock, so the time a sample records is not delayed by a
         // wait on another thread.
         double at = _clock();
-        lock (_g)
+        lock (_lock)
         {
             // The first present of a run has no gap: without this it would measure from the
             // previous run, or from -1.
@@ -113,7 +113,7 @@ public sealed class PlaybackTrace
     public void Decode(long frame, double readMs, double decodeMs)
     {
         double at = _clock();
-        lock (_g)
+        lock (_lock)
         {
             _decoded[_decNext] = new DecodeSample(frame, at, readMs, decodeMs);
             _decNext = (_decNext + 1) % _decoded.Length;
@@ -132,7 +132,7 @@ public sealed class PlaybackTrace
     private List<T> Take<T>(T[] ring, int next, int count, Func<T, double> at, double windowMs)
     {
         var list = new List<T>();
-        lock (_g)
+        lock (_lock)
         {
             // The cutoff is taken inside the lock, so it matches the samples read in the same
             // pass.
