@@ -15,7 +15,7 @@ public sealed record UntrustedText(string Text, bool Truncated = false)
     public bool Untrusted => true;
 
     /// <summary>Builds from raw package-sourced text; null stays null.</summary>
-    public static UntrustedText? Of(string? text, int max = 2000)
+    public static UntrustedText? Of(string? text, int max = DefaultMax)
     {
         if (text == null) return null;
         // TAB and LF are kept so multi-line descriptions survive. Format characters such as bidi
