@@ -257,7 +257,7 @@ public static class FullFrames
 		U16(ie, 0); U16(ie + 2, 1); U32(ie + 4, f.Width); U32(ie + 8, f.Height);
 		U32(ie + 12, 0); U32(ie + 16, 0); U32(ie + 24, 1023);
 		o[ie + 32] = 50; o[ie + 33] = 0; o[ie + 34] = 0; o[ie + 35] = 10; // descriptor, transfer, colorimetric, bitDepth
-		U16(ie + 36, 1); U16(ie + 38, 0); U32(ie + 40, 2048); U32(ie + 44, 0); U32(ie + 48, 0);
+		U16(ie + 36, 1); U16(ie + 38, 0); U32(ie + 40, headerSize); U32(ie + 44, 0); U32(ie + 48, 0);
 		Text(ie + 52, 32, "");
 		for (int i = 0; i < pixels; i++)
 		{
@@ -265,7 +265,7 @@ public static class FullFrames
 			uint r = To10(f.Rgb48[p] | f.Rgb48[p + 1] << 8), g = To10(f.Rgb48[p + 2] | f.Rgb48[p + 3] << 8), b = To10(f.Rgb48[p + 4] | f.Rgb48[p + 5] << 8);
 			// Method A puts R in bits 31..22, G in 21..12 and B in 11..2, leaving the low two bits
 			// zero.
-			U32(2048 + i * 4, (r << 22) | (g << 12) | (b << 2)); // A packing, MSB first
+			U32(headerSize + i * 4, (r << 22) | (g << 12) | (b << 2)); // A packing, MSB first
 		}
 		return o;
 	}
