@@ -290,7 +290,7 @@ public static class BlankingSnap
         // With the default black level, a full-range luma of 19 or more is
         // counted directly without the chroma conversion; other black levels
         // always take the full test.
-        int anyChanMin = blackLuma == 16 ? 19 : int.MaxValue;
+        int anyChanMin = blackLuma == DefaultBlackLuma ? 19 : int.MaxValue;
 
         fixed (byte* yp0 = yp, cbp0 = cbp, crp0 = crp)
         fixed (int* rc = rowCounts, cc = colCounts)
@@ -374,7 +374,7 @@ public static class BlankingSnap
         int crR, int cbG, int crG, int cbB,
         int[] rowCounts, int[] colCounts)
     {
-        int anyChanMin = blackLuma == 16 ? 19 : int.MaxValue;
+        int anyChanMin = blackLuma == DefaultBlackLuma ? 19 : int.MaxValue;
 
         fixed (byte* yp0 = yp, cbp0 = cbp, crp0 = crp)
         fixed (int* rc = rowCounts, cc = colCounts)
