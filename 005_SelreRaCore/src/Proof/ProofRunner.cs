@@ -1377,8 +1377,7 @@ public sealed class ProofRunner
             var (exit, stdout, _) = Exec(FfmpegPath, "-version", log);
             if (exit != 0) return "unknown";
             // First line typically "ffmpeg version N-xxxx-gXXXXXXX Copyright ...".
-            var first = stdout.Split('\n', 2)[0].Trim();
-            return first;
+            return stdout.Split('\n', 2)[0].Trim();
         }
         catch
         {
