@@ -9,7 +9,7 @@ namespace SelreRa.Core.DCP;
 ///
 /// Four sources tell that story, and they drift: the four toggle Content lines, the per-severity
 /// counts, the group badge, and the list itself. Keeping them consistent by hand is how
-/// "All findings are hidden" ends up fifteen lines above a group that says 14 (it happened: fix #17).
+/// "All findings are hidden" ends up fifteen lines above a group that says 14 (it happened).
 /// So the filter exists as one immutable value, built in one function from one set of toggles, and
 /// every one of those four sources reads from it - the numbers are computed FROM the visible list,
 /// they are not maintained alongside it.</summary>

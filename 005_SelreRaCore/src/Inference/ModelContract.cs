@@ -56,14 +56,14 @@ public sealed record ModelContract
     /// <summary>
     /// preprocessing_version.md `resize_margin_px` -- the +32 px
     /// resize margin YOLO-cls trainers apply before square-crop and
-    /// inference (Issue 3 of the 2026-04-26 audit). Always 0 for non-YOLO
+    /// inference. Always 0 for non-YOLO
     /// architectures.
     ///
     /// When metadata lacks the resize_margin field but the architecture is
     /// YOLO-cls, the runtime falls back to 32 px so the +32 px margin
     /// remains in effect even before the trainer is rebuilt against this
-    /// I-31 contract. The fallback is documented in the audit:
-    /// preprocessing_version.md "Contract drift audit (2026-04-26)".
+    /// contract. The fallback is documented in
+    /// preprocessing_version.md.
     /// </summary>
     public int ResizeMargin { get; init; } = 0;
 
@@ -189,7 +189,7 @@ public sealed record ModelContract
             if (logitsRaw.Equals("false", StringComparison.OrdinalIgnoreCase)) isLogits = false;
         }
 
-        // Architecture and resize margin (audit 2026-04-26, Issue 3).
+        // Architecture and resize margin.
         meta.TryGetValue("preprocessing.architecture", out var architecture);
         architecture ??= "unknown";
         var resizeMargin = DefaultResizeMargin(architecture);
