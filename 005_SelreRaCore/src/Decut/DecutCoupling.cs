@@ -5,7 +5,7 @@ using System.Linq;
 namespace SelreRa.Core.Decut;
 
 /// <summary>
-/// The A↔B rosetta driven by the region strip (plan §3.5). Regions are the authority; gaps hold
+/// The A↔B rosetta driven by the region strip. Regions are the authority; gaps hold
 /// the last position with <see cref="FollowResult.Coasting"/> set. <see cref="MapAToB"/> returns null
 /// for regions without a mapping — callers must treat null as "coast", not as a new position.
 /// </summary>
@@ -38,7 +38,7 @@ public sealed class DecutCoupling
     /// <summary>Move and Replace are both-sided, everything else single-sided — the only case Map handles.</summary>
     private static bool Maps(DecutRegion r) => r.Operation is DecutOperation.Move or DecutOperation.Replace;
 
-    /// <summary>Region owning A frame <c>a</c> by the §3.1 assignment rule (A-in inclusive, A-out exclusive).</summary>
+    /// <summary>Region owning A frame <c>a</c> by the assignment rule (A-in inclusive, A-out exclusive).</summary>
     public DecutRegion? RegionAtA(long a) => _regions.FirstOrDefault(r =>
         r.AFrameIn is { } i && r.AFrameOut is { } o && a >= i && a < o);
 
@@ -46,7 +46,7 @@ public sealed class DecutCoupling
         r.BFrameIn is { } i && r.BFrameOut is { } o && b >= i && b < o);
 
     /// <summary>
-    /// A→B rosetta (plan §3.5): remaps a Move/Replace region's A occupancy onto its B occupancy
+    /// A→B rosetta: remaps a Move/Replace region's A occupancy onto its B occupancy
     /// proportionally. Null when the region is not Move/Replace or has no mapping.
     /// </summary>
     public long? MapAToB(long aFrame)
@@ -79,14 +79,14 @@ public sealed class DecutCoupling
             ? d
             : (long)Math.Floor((double)d * t / f + 1e-9);
 
-    /// <summary>Header "Link frame offset" fill (plan §3.2): frames by which <c>bFrame</c> sits behind <c>aFrame</c>.</summary>
+    /// <summary>Header "Link frame offset" fill: frames by which <c>bFrame</c> sits behind <c>aFrame</c>.</summary>
     public static long LinkOffset(long aFrame, long bFrame) => bFrame - aFrame;
 
-    /// <summary>Drop the coast latch (new playback episode / single-pane switch) — plan §3.5.</summary>
+    /// <summary>Drop the coast latch (new playback episode / single-pane switch).</summary>
     public void ResetCoast() => _lastDriver = _lastFollower = -1;
 
     /// <summary>
-    /// Resolves where the follower pane goes while the driver plays (plan §3.5). Returns null in
+    /// Resolves where the follower pane goes while the driver plays. Returns null in
     /// Free mode (nothing follows). Inside regions and the transport modes the result is exact;
     /// in pure gaps coasting holds the last report frame with <see cref="FollowResult.Coasting"/> set.
     /// </summary>
@@ -151,7 +151,7 @@ public sealed class DecutCoupling
          : new FollowResult(f, false, coasting);
 
     /// <summary>
-    /// §3.5: where a region's panes should aim — each side's in-frame, or the nearest mapped frame
+    /// Where a region's panes should aim — each side's in-frame, or the nearest mapped frame
     /// when that side is missing, clamped to the clip.
     /// </summary>
     public (long AFrame, long BFrame) RegionTarget(DecutRegion r)
@@ -173,7 +173,7 @@ public sealed class DecutCoupling
                 .Select(r => r.AFrameOut!.Value).DefaultIfEmpty(0).Max();
 
     /// <summary>
-    /// Identify mode read-back (plan §3.6): the (A,B) frame pair a region pins while Identify is on.
+    /// Identify mode read-back: the (A,B) frame pair a region pins while Identify is on.
     /// A mapped region with all four frames pins both sides at the cursor's distance into it,
     /// clamped to the shorter span; any other region falls back to <see cref="RegionTarget"/> and
     /// <c>FromCursor</c> is false.

@@ -6,7 +6,7 @@ using System.Linq;
 namespace SelreRa.Core.Decut;
 
 /// <summary>
-/// CMX 3600 EDL export for the Decut report (plan §3.7). Times are written as SMPTE timecode at
+/// CMX 3600 EDL export for the Decut report. Times are written as SMPTE timecode at
 /// clip B's frame rate; each event carries <c>* DECUT:</c> comment lines with the operation, the
 /// confidence at 3 decimals, the A/B ranges and the move source.
 /// </summary>

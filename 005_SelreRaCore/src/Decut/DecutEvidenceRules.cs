@@ -4,8 +4,7 @@ namespace SelreRa.Core.Decut;
 
 /// <summary>
 /// The decision rules of the new Decut matcher
-/// (diff-to-other-camera-footage-plan-2026-05-27-733.md, implementation plan
-/// tasks 3 and 4).
+/// (diff-to-other-camera-footage-plan-2026-05-27-733.md).
 ///
 /// Every threshold on this screen is named and in one place. Changing a value
 /// must be one edit, and it must need saying whether the thing is wanted:
@@ -22,7 +21,7 @@ namespace SelreRa.Core.Decut;
 /// </summary>
 public static class DecutEvidenceRules
 {
-    // ---- the frame-distinctness guard (plan task 1) ----
+    // ---- the frame-distinctness guard ----
 
     /// <summary>
     /// The guard is satisfied when at least this share of the shorter clip's
@@ -59,11 +58,11 @@ public static class DecutEvidenceRules
     /// <summary>
     /// Audio that is silent for at least this share of the compared frames in
     /// both clips is <see cref="AudioState.Silent"/>: the frames agree only
-    /// because there is nothing there (diff-to-other-camera-footage-plan §3).
+    /// because there is nothing there.
     /// </summary>
     public const double AudioSilentMin = 0.9;
 
-    // ---- the three coverage ratios (plan task 2, review 745) ----
+    // ---- the three coverage ratios ----
 
     /// <summary>
     /// A region this big relative to the shorter clip is "the whole picture is
@@ -86,7 +85,7 @@ public static class DecutEvidenceRules
     /// </summary>
     public const double LengthAlike = 0.98;
 
-    // ---- guard evidence (plan task 1) ----
+    // ---- guard evidence ----
 
     /// <summary>
     /// Measure frame distinctness and cross-clip sharing from the two clips'
@@ -129,11 +128,11 @@ public static class DecutEvidenceRules
             Passes: distinctShare >= GuardMinDistinct && sharedShare >= GuardMinShared);
     }
 
-    // ---- coverage (plan task 2) ----
+    // ---- coverage ----
 
     /// <summary>
     /// The three coverage ratios, over a region list. Only copy and insert
-    /// regions carry frames the two clips share (plan task 2: a scene change
+    /// regions carry frames the two clips share (a scene change
     /// and a gap are the two clips' difference, so neither belongs in the
     /// shared length).
     /// </summary>
@@ -187,7 +186,7 @@ public static class DecutEvidenceRules
             LengthRatio: longer > 0 ? (double)shorter / longer : 0);
     }
 
-    // ---- audio comparison (plan task 3, rule 3) ----
+    // ---- audio comparison (rule 3) ----
 
     /// <summary>
     /// Compare the audio hash per matched frame across every copied region.
@@ -310,7 +309,7 @@ public static class DecutEvidenceRules
                     : "the frames are distinct enough to trust the match";
     }
 
-    // ---- the verdict (plan task 4) ----
+    // ---- the verdict ----
 
     /// <summary>
     /// The verdict and why. The input the six categories are allowed to be,

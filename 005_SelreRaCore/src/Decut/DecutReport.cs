@@ -1,6 +1,6 @@
 namespace SelreRa.Core.Decut;
 
-/// <summary>Audio comparison evidence for a clip pair (plan §3.2 audio capability).</summary>
+/// <summary>Audio comparison evidence for a clip pair.</summary>
 public sealed record DecutAudioEvidence(
     AudioState State,
     int ComparedFrames,
