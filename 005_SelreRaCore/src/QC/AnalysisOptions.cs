@@ -315,7 +315,7 @@ public record AnalysisOptions
     // Timecode) ───────────────────────────────────────────────────────
     public bool RunWholeFileProbes { get; init; } = true;
 
-    // ── Phase D3: audio level detection ──
+    // ── audio level detection ──
     public bool AudioLevelEnabled { get; init; } = false;
     /// <summary>RMS window size in ms. Default 20 ms.</summary>
     public int AudioWindowMs { get; init; } = 20;
@@ -328,7 +328,7 @@ public record AnalysisOptions
     /// <summary>Minimum run length in ms to count as a clip event.</summary>
     public long AudioMinClipMs { get; init; } = 1;
 
-    // ── Phase D6: audio DSP pipeline (dual-mono / silent-channel / polarity / click) ──
+    // ── audio DSP pipeline (dual-mono / silent-channel / polarity / click) ──
 
     public bool DualMonoEnabled { get; init; } = true;
     /// <summary>Min share (0..1) of gated blocks where L≈R must hold to count as dual-mono.</summary>
@@ -352,7 +352,7 @@ public record AnalysisOptions
     public double AudioClickMinProminence { get; init; } = 3;
     public QcSeverity AudioClickSeverity { get; init; } = QcSeverity.Warning;
 
-    // ── Phase D6 v1.5k: dead-pixel detector ──
+    // ── dead-pixel detector ──
     public bool DeadPixelEnabled { get; init; } = false;
     public QcSeverity DeadPixelSeverity { get; init; } = QcSeverity.Warning;
     /// <summary>
@@ -360,7 +360,7 @@ public record AnalysisOptions
     /// </summary>
     public bool DeadPixelPerShotEnabled { get; init; } = true;
 
-    // ── Phase D6 v1.5k: AS-11 DPP audio-channel check ──
+    // ── AS-11 DPP audio-channel check ──
     /// <summary>AS-11 DPP §6.5 audio-channel check.</summary>
     public bool As11CheckEnabled { get; init; } = false;
 
@@ -374,7 +374,7 @@ public record AnalysisOptions
     /// </summary>
     public bool LineUpWanted => As11CheckEnabled || LineUpPreset != LineUpPreset.None;
 
-    // ── Phase D6 v1.5l: audio-language detection ──
+    // ── audio-language detection ──
     /// <summary>
     /// AudioLanguage classification (dominant-language detection over audio).
     /// </summary>
@@ -422,7 +422,7 @@ public record AnalysisOptions
     /// </summary>
     public int PacketNoiseMinFrames { get; init; } = 1;
 
-    // ── Phase 22F: black-frame detector ─────────────────────────────────
+    // ── black-frame detector ─────────────────────────────────
     /// <summary>
     /// v1.5j: BLACK_FRAME_SEGMENT detector — mean-luma + fixed luma threshold.
     /// </summary>

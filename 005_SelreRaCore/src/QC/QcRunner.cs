@@ -40,7 +40,7 @@ namespace SelreRa.Core.QC
         }
 
         /// <summary>
-        /// Phase 7.7: Captions-only QC entry. Runs only the caption pipeline
+        /// Captions-only QC entry. Runs only the caption pipeline
         /// (Layer-0 PTS-gap analyzer, sidecar and embedded caption extraction
         /// via CaptionSourceDiscovery and the caption track extractor,
         /// CaptionQcAnalyzer structural checks, Whisper-driven
@@ -79,7 +79,7 @@ namespace SelreRa.Core.QC
             // ---- Layer-0 PTS-gap analyzer (container-level caption) ----
             events.AddRange(CaptionProbeAnalyzer.Run(options, probe, durationMs, fps, tc0, tcEnd));
 
-            // ---- Phase 7.28: CaptionSourceDiscovery — sidecars + embedded ----
+            // ---- CaptionSourceDiscovery — sidecars + embedded ----
             var capTracks = new List<TimedText.TimedTextTrack>(
                 await TimedText.CaptionSourceDiscovery.LoadSidecarsAsync(
                     info.FilePath, ct).ConfigureAwait(false));
@@ -105,7 +105,7 @@ namespace SelreRa.Core.QC
                 events.AddRange(CaptionQcAnalyzer.Analyze(track, fps, CaptionQcThresholds.Default));
             }
 
-            // Phase 7.31: Whisper-driven caption accuracy on the captions-only
+            // Whisper-driven caption accuracy on the captions-only
             // path — opt-in via CaptionWhisperEnabled, so a standalone-file
             // QC actually names a dropped/greedy cue span.
             if (options.CaptionWhisperEnabled
@@ -135,7 +135,7 @@ namespace SelreRa.Core.QC
                 }
             }
 
-            // ---- Phase 7.9 audit: "captions absent" event (mirrors RunAsync)
+            // ---- "captions absent" event (mirrors RunAsync)
             if ((probe?.SubtitleStreams?.Count ?? 0) == 0 && capTracks.Count == 0)
             {
                 events.Add(CaptionProbeAnalyzer.AbsentEvent(durationMs, fps, tc0, tcEnd));
@@ -179,7 +179,7 @@ namespace SelreRa.Core.QC
         }
 
         /// <summary>
-        /// Phase 9.8: Native BGRA → Luma extraction (BT.601 weighted sum).
+        /// Native BGRA → Luma extraction (BT.601 weighted sum).
         ///   Y = 0.299*R + 0.587*G + 0.114*B
         ///   (R, G, B extracted from BGRA byte layout: [B, G, R, A])
         /// Buffer is reusable across calls — pass the same buffer for
@@ -224,7 +224,7 @@ namespace SelreRa.Core.QC
         }
 
         /// <summary>
-        /// Phase 7.x — BT.601 YCbCr extraction from FFmpeg's BGRA32
+        /// BT.601 YCbCr extraction from FFmpeg's BGRA32
         /// frame layout. Required for motion-gate JUMP-T / JUMP-B detection:
         /// blanking motion vectors track chrominance transitions (pillar-bar
         /// colour change), not luma transitions (luma of pillarbox
@@ -382,7 +382,7 @@ namespace SelreRa.Core.QC
         }
 
         /// <summary>
-        /// Phase 7.3 — Mean Absolute Difference between two luma frames.
+        /// Mean Absolute Difference between two luma frames.
         /// MAD = Σ|a[i] - b[i]| / N. Both buffers must be the same shape;
         /// when sizes differ we walk the smaller length and ignore the
         /// tail (uniform padding by the caller). Empty returns zero.
@@ -423,7 +423,7 @@ namespace SelreRa.Core.QC
             return total / n;
         }
 
-        /// <summary>Phase 7.x: per-field MAD — mean |a-b| over only the even
+        /// <summary>Per-field MAD — mean |a-b| over only the even
         /// rows (top/A field) or only the odd rows (bottom/B field). For an
         /// interlaced frame, a true scene cut displaces BOTH fields; an
         /// over/under fade or a title animation displaces only the field that
@@ -457,7 +457,7 @@ namespace SelreRa.Core.QC
         }
 
         // ============================================================
-        //  Phase 8 — flash-cluster preflatten + scene-cut-vs-flash classify
+        //  Flash-cluster preflatten + scene-cut-vs-flash classify
         // ============================================================
 
         /// <summary>
@@ -554,7 +554,7 @@ namespace SelreRa.Core.QC
         }
 
         /// <summary>
-        /// Phase 7.25 — GAP-MERGE: after per-class run finalization (D6),
+        /// GAP-MERGE: after per-class run finalization,
         /// coalesce consecutive events of the same class when the
         /// inter-event frame gap is at most the frame equivalent of
         /// <c>gapToleranceMs</c> AND no scene cut falls in the
