@@ -125,7 +125,7 @@ public static class ReportExporter
                 eventNum++,
                 CsvQuote(evt.ClassName),
                 CsvQuote(evt.Severity.ToString()),
-                // BlockDrop (2026-07-14): impact class (Fails spec / Needs editorial
+                // Impact class (Fails spec / Needs editorial
                 // review / Usually acceptable) per the client's §4.1 request.
                 CsvQuote(QcImpactInfo.Label(QcImpactMap.ForClass(evt.ClassName))),
                 CsvQuote(evt.StartTimecode),
@@ -141,7 +141,7 @@ public static class ReportExporter
         }
 
         // Summary row
-        var summary = report.RunSummary;   // BDD-007 RunSummary plan, Task 10
+        var summary = report.RunSummary;
         if (summary is not null)
         {
             // Summary rows use a two-column "label,value" shape after the 13-column event table.
@@ -527,7 +527,6 @@ footer { color: #3b3f4a; font-size: 11px; text-align: center; margin-top: 32px; 
             sb.AppendLine("<p class=\"meta\"><span><strong>File details:</strong> " + HtmlEncode(FileDetailsLine(fi)) + "</span></p>");
         }
 
-        // BDD-007 RunSummary plan, Task 10.
         if (report.RunSummary is { } blankingSummary)
         {
             var headline = (blankingSummary.Badge.Length > 0 ? blankingSummary.Badge + ". " : "") + blankingSummary.Sentence;
@@ -612,7 +611,7 @@ footer { color: #3b3f4a; font-size: 11px; text-align: center; margin-top: 32px; 
         // nowrap rule keeps the impact labels on one line.
         sb.AppendLine("<table>");
         sb.AppendLine("<thead><tr>");
-        // BlockDrop Phase 2 (2026-07-14): new Impact column between Severity and
+        // Impact column between Severity and
         // Start TC — impact class (Fails spec / Needs editorial review / Usually
         // acceptable) for the export paths, per the client's §4.1 request.
         sb.AppendLine("  <th>#</th><th>Thumbnail</th><th>Class</th><th>Severity</th><th>Impact</th>");
@@ -1131,7 +1130,7 @@ footer { color: #3b3f4a; font-size: 11px; text-align: center; margin-top: 32px; 
         var summaryLine = string.Join("   ", sevOrder.Where(s => counts[s] > 0).Select(s => $"{s}: {counts[s]}"));
 
         section.AddParagraph("Summary").Style = "RaldenixH2";
-        // BDD-007 RunSummary plan, Task 10: emitted before the zero-event
+        // Emitted before the zero-event
         // blanking sentence per §PASS-2.4's combined-event contract (".pdf gets promoted events only").
         if (report.RunSummary is { } runSummary)
         {
@@ -1198,7 +1197,7 @@ footer { color: #3b3f4a; font-size: 11px; text-align: center; margin-top: 32px; 
         section.AddParagraph("Events by Severity").Style = "RaldenixH2";
 
         // ---- Event table ----
-        // BlockDrop Phase 2 (2026-07-14): Impact column (client §4.1 ask) sits last,
+        // Impact column (client §4.1 ask) sits last,
         // after Disposition; Description narrowed to 5.3cm to make room.
         var normalTable = section.AddTable();
         normalTable.Borders.Width = Unit.FromPoint(0.2);
@@ -1300,7 +1299,7 @@ footer { color: #3b3f4a; font-size: 11px; text-align: center; margin-top: 32px; 
                 row.Cells[8].AddParagraph(evt.AvgConfidence.ToString("F3", System.Globalization.CultureInfo.InvariantCulture));
                 row.Cells[9].AddParagraph(evt.Description);
                 row.Cells[10].AddParagraph(DispCell(dispositions, evt));
-                // BlockDrop Phase 2 (2026-07-14): Impact cell — impact label, as in the CSV.
+                // Impact cell — impact label, as in the CSV.
                 row.Cells[11].AddParagraph(QcImpactInfo.Label(QcImpactMap.ForClass(evt.ClassName)));
             }
         }
