@@ -38,7 +38,7 @@ public static class ReportExporter
     public static string ProductName { get; set; } = "SelreRa Deliver";
 
     /// <summary>
-    /// CC-FE-004 (2026-06-25): static ctor registers the portable font
+    /// The static ctor registers the portable font
     /// resolver with PDFsharp on non-Windows OSes. Runs once before any
     /// PDF render attempt. On Windows the GDI+ resolver is already wired
     /// by the existing UseWindowsFontsUnderWindows flag.
@@ -105,7 +105,7 @@ public static class ReportExporter
         sb.Append('\uFEFF');  // BOM is U+FEFF
 
         // ---- Event table (SCHEMA-01) ----
-        // CC-FE-002 follow-up (2026-06-25): taste-drift count row was removed.
+        // The taste-drift count row was removed.
         sb.AppendLine("Event #,Class,Severity,Impact,Start TC,End TC,Duration (s),Peak Conf,Avg Conf,Scene Cut Before,Description,Disposition,Operator Note");
 
         int eventNum = 1;
@@ -604,7 +604,7 @@ footer { color: #3b3f4a; font-size: 11px; text-align: center; margin-top: 32px; 
 
         // Event table grouped by severity
         sb.AppendLine("<h2>Events by Severity</h2>");
-        // CC-FE-002 (2026-06-25): taste-drift count + button removed.
+        // The taste-drift count and button were removed.
 
         // Event table — no <colgroup>: browser auto-layout gives the Description
         // column the width left after the narrow columns, and the .impact-pill
@@ -1347,7 +1347,7 @@ footer { color: #3b3f4a; font-size: 11px; text-align: center; margin-top: 32px; 
     };
 
     // -----------------------------------------------------------------------
-    // File-details line (downloaded-file report — UAT-READY-001)
+    // File-details line (downloaded-file report)
     // -----------------------------------------------------------------------
 
     /// <summary>Plain-text one-liner for a downloaded file's details: its size, each of
