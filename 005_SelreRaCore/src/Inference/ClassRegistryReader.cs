@@ -9,7 +9,7 @@ using Microsoft.ML.OnnxRuntime;
 namespace SelreRa.Core.Inference;
 
 /// <summary>
-/// D-I32 (I-32): Reads the authoritative class registry from an ONNX model file's
+/// Reads the authoritative class registry from an ONNX model file's
 /// custom metadata. The registry is stored under the key <see cref="OnnxRegistryKey"/>
 /// ("raldenix_class_registry") as a JSON string produced by Python's ClassRegistry.to_json().
 /// </summary>
@@ -119,7 +119,7 @@ public static class ClassRegistryReader
                 Color    = "#06b6d4",
                 Severity = QcSeverity.Info,      // default for PendingTrain classes
                 State    = ClassState.PendingTrain,
-                Index    = null,                 // no index until trained (I-33 §Lifecycle)
+                Index    = null,                 // no index until trained
                 BuiltIn  = true,
             },
         },

@@ -12,7 +12,7 @@ namespace SelreRa.Core.Inference;
 /// Decouples the live radar path from trainer defaults by binding every
 /// session-load constant (input size, normalization, class-index mapping,
 /// logits-vs-probabilities hint) to actual ONNX metadata emitted by the
-/// trainer. See I-31.
+/// trainer.
 ///
 /// When a model lacks the new metadata, the contract falls back to the
 /// v6 grace defaults so existing .onnx files continue to work without
@@ -41,7 +41,7 @@ public sealed record ModelContract
     /// <summary>
     /// True when the trainer's output activation was Identity (logits).
     /// False when it was Softmax (already a probability vector). null when
-    /// the model predates I-31's metadata writer; the runtime must
+    /// the model predates the trainer's metadata writer; the runtime must
     /// auto-detect in that case.
     /// </summary>
     public bool? OutputIsLogits { get; init; }
@@ -86,7 +86,7 @@ public sealed record ModelContract
 
     /// <summary>
     /// Default contract matching the trainer defaults that produced every
-    /// .onnx in the field before I-31. ClassNames ordering is the canonical
+    /// .onnx in the field before this contract. ClassNames ordering is the canonical
     /// alphabetical order ["artifact","countdown_slate","normal","offline_slug","test_signal"]
     /// that the v6 trainer emitted (use_class_weights = False but the dataset
     /// directory walk preserved that order downstream of ImageFolder).
@@ -114,7 +114,7 @@ public sealed record ModelContract
     {
         if (!meta.TryGetValue("preprocessing.schema", out var schemaRaw))
         {
-            // Pre-I-31 model: silent default would be the v6 footgun the
+            // Pre-contract model: silent default would be the v6 footgun the
             // contract was designed to eliminate. Surface it once at load.
             warn?.Invoke(
                 "[OnnxClassifier] No preprocessing.schema in ONNX metadata. " +
