@@ -12,7 +12,7 @@ namespace SelreRa.Core.Inference;
 /// Decouples the live radar path from trainer defaults by binding every
 /// session-load constant (input size, normalization, class-index mapping,
 /// logits-vs-probabilities hint) to actual ONNX metadata emitted by the
-/// trainer. See I-31.
+/// trainer.
 ///
 /// When a model lacks the new metadata, the contract falls back to the
 /// v6 grace defaults so existing .onnx files continue to work without
@@ -41,7 +41,7 @@ public sealed record ModelContract
     /// <summary>
     /// True when the trainer's output activation was Identity (logits).
     /// False when it was Softmax (already a probability vector). null when
-    /// the model predates I-31's metadata writer; the runtime must
+    /// the model predates the trainer's metadata writer; the runtime must
     /// auto-detect in that case.
     /// </summary>
     public bool? OutputIsLogits { get; init; }
@@ -56,14 +56,14 @@ public sealed record ModelContract
     /// <summary>
     /// preprocessing_version.md `resize_margin_px` -- the +32 px
     /// resize margin YOLO-cls trainers apply before square-crop and
-    /// inference (Issue 3 of the 2026-04-26 audit). Always 0 for non-YOLO
+    /// inference. Always 0 for non-YOLO
     /// architectures.
     ///
     /// When metadata lacks the resize_margin field but the architecture is
     /// YOLO-cls, the runtime falls back to 32 px so the +32 px margin
     /// remains in effect even before the trainer is rebuilt against this
-    /// I-31 contract. The fallback is documented in the audit:
-    /// preprocessing_version.md "Contract drift audit (2026-04-26)".
+    /// contract. The fallback is documented in
+    /// preprocessing_version.md.
     /// </summary>
     public int ResizeMargin { get; init; } = 0;
 
@@ -86,7 +86,7 @@ public sealed record ModelContract
 
     /// <summary>
     /// Default contract matching the trainer defaults that produced every
-    /// .onnx in the field before I-31. ClassNames ordering is the canonical
+    /// .onnx in the field before this contract. ClassNames ordering is the canonical
     /// alphabetical order ["artifact","countdown_slate","normal","offline_slug","test_signal"]
     /// that the v6 trainer emitted (use_class_weights = False but the dataset
     /// directory walk preserved that order downstream of ImageFolder).
@@ -114,7 +114,7 @@ public sealed record ModelContract
     {
         if (!meta.TryGetValue("preprocessing.schema", out var schemaRaw))
         {
-            // Pre-I-31 model: silent default would be the v6 footgun the
+            // Pre-contract model: silent default would be the v6 footgun the
             // contract was designed to eliminate. Surface it once at load.
             warn?.Invoke(
                 "[OnnxClassifier] No preprocessing.schema in ONNX metadata. " +
@@ -189,7 +189,7 @@ public sealed record ModelContract
             if (logitsRaw.Equals("false", StringComparison.OrdinalIgnoreCase)) isLogits = false;
         }
 
-        // Architecture and resize margin (audit 2026-04-26, Issue 3).
+        // Architecture and resize margin.
         meta.TryGetValue("preprocessing.architecture", out var architecture);
         architecture ??= "unknown";
         var resizeMargin = DefaultResizeMargin(architecture);
