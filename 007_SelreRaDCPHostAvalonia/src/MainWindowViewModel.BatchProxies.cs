@@ -77,7 +77,7 @@ public partial class MainWindowViewModel : ObservableObject
         Log($"[batch] create proxies: {toDo} to encode, {skippedCurrent} already current, {skippedNonDcp} non-DCP skipped");
         int done = 0, errors = 0;
         if (toDo > 0) ProxyRunBegin(work.ToEncode.Select(i => new ProxyRunItem(candidates[i].Title, ExpectedFrames(candidates[i].DurationMs, candidates[i].Fps), candidates[i].Fps)).ToList(), ProxyRunRecipeLabel(true), batch: true);
-        if (toDo > 0 && _prm != null) _prm.SkippedCurrent = skippedCurrent;
+        if (toDo > 0 && _proxyRunModel != null) _proxyRunModel.SkippedCurrent = skippedCurrent;
         try
         {
             for (var runIdx = 0; runIdx < toDo; runIdx++)

@@ -150,24 +150,24 @@ public partial class MainWindowViewModel : ObservableObject
         if (home.Length > 0 && folder.StartsWith(home, StringComparison.Ordinal))
             folder = "~" + folder.Substring(home.Length);
 
-        _erm = new ProxyRunModel(items, PrmNow()) { Recipe = recipeLabel, Folder = folder, IsExport = true };
+        _exportRunModel = new ProxyRunModel(items, PrmNow()) { Recipe = recipeLabel, Folder = folder, IsExport = true };
         _ermDone = 0;
         ShowExportRun = true;
         // Any timer from an earlier run is stopped before it is replaced, so two timers never
         // publish at once.
-        _ermTick?.Stop();
-        _ermTick = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
-        _ermTick.Tick += (_, _) => ExportRunPublish();
-        _ermTick.Start();
+        _exportRunTick?.Stop();
+        _exportRunTick = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
+        _exportRunTick.Tick += (_, _) => ExportRunPublish();
+        _exportRunTick.Start();
         // The first item is marked started straight away, so the first snapshot shows item 0
         // running rather than everything waiting.
-        _erm.ItemStarted(0, PrmNow());
+        _exportRunModel.ItemStarted(0, PrmNow());
         ExportRunPublish();
     }
 
     private void ExportRunItemStarted(int index)
     {
-        _erm?.ItemStarted(index, PrmNow());
+        _exportRunModel?.ItemStarted(index, PrmNow());
         ExportRunPublish();
     }
 
@@ -187,14 +187,14 @@ public partial class MainWindowViewModel : ObservableObject
         }
         Dispatcher.UIThread.Post(() =>
         {
-            _erm?.Frames(p.FramesDone, p.FramesTotal, bytes, p.Thumb, PrmNow());
+            _exportRunModel?.Frames(p.FramesDone, p.FramesTotal, bytes, p.Thumb, PrmNow());
             ExportRunPublish();
         });
     });
 
     private void ExportRunItemFinished(int index, ProxyItemState state, string? path = null, string? error = null)
     {
-        ProxyRunModel? run = _erm;
+        ProxyRunModel? run = _exportRunModel;
         if (run is null || index < 0 || index >= run.Count) return;
 
         long bytes = 0;
@@ -217,7 +217,7 @@ public partial class MainWindowViewModel : ObservableObject
 
     private void ExportRunEnd(bool canceled, string? why)
     {
-        ProxyRunModel? run = _erm;
+        ProxyRunModel? run = _exportRunModel;
         if (run is not null)
         {
             // Items that never reported an end are closed here, as canceled or failed. This keeps
@@ -232,14 +232,14 @@ public partial class MainWindowViewModel : ObservableObject
             if (!canceled && why == null && run.EncodeFps > 0)
                 _exportFpsByRecipe[ExportSpeedKey()] = run.EncodeFps;
         }
-        _ermTick?.Stop();
-        _ermTick = null;
+        _exportRunTick?.Stop();
+        _exportRunTick = null;
         ExportRunPublish();
     }
 
     private void ExportRunPublish()
     {
-        ProxyRunModel? run = _erm;
+        ProxyRunModel? run = _exportRunModel;
         if (run is not null)
             ExportRun = run.Snapshot(PrmNow());
     }

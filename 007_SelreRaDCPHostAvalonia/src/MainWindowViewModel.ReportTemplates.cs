@@ -119,23 +119,23 @@ public partial class MainWindowViewModel : ObservableObject
         // A folder under the user's home is shown with a tilde, e.g. "/home/u/proxies" becomes
         // "~/proxies". The comparison is ordinal, so it is case-sensitive.
         if (home.Length > 0 && folder.StartsWith(home, StringComparison.Ordinal)) folder = "~" + folder.Substring(home.Length);
-        _prm = new ProxyRunModel(items, PrmNow()) { Recipe = recipe, Folder = folder };
+        _proxyRunModel = new ProxyRunModel(items, PrmNow()) { Recipe = recipe, Folder = folder };
         ShowProxyRun = true;
         ProxyRunActive = true;
         ShowToolsProxyRun = !batch;
         ShowPlaylistProxyRun = batch;
         PlaylistProxyRunActive = batch;
         // Stopping any earlier timer keeps a second run from leaving two timers publishing.
-        _prmTick?.Stop();
+        _proxyRunTick?.Stop();
         // Every 500 ms the panel republishes even without progress events, so elapsed times keep
         // moving.
-        _prmTick = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
-        _prmTick.Tick += (_, _) => ProxyRunPublish();
-        _prmTick.Start();
+        _proxyRunTick = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
+        _proxyRunTick.Tick += (_, _) => ProxyRunPublish();
+        _proxyRunTick.Start();
         ProxyRunPublish();
     }
 
-    private void ProxyRunItemStarted(int index) { _prm?.ItemStarted(index, PrmNow()); ProxyRunPublish(); }
+    private void ProxyRunItemStarted(int index) { _proxyRunModel?.ItemStarted(index, PrmNow()); ProxyRunPublish(); }
 
     /// <summary>The progress sink: who/when on the UI thread (the panel reads the model from
     /// there), with the file size read here — the model does no I/O, [io.400].</summary>
@@ -146,23 +146,23 @@ public partial class MainWindowViewModel : ObservableObject
         // reports 0 bytes rather than failing the progress callback.
         try { var fi = new FileInfo(p.OutputPath); if (fi.Exists) bytes = fi.Length; } catch { }
         // The model is updated and published on the UI thread, because the panel reads it there.
-        Dispatcher.UIThread.Post(() => { _prm?.Frames(p.FramesDone, p.FramesTotal, bytes, p.Thumb, PrmNow()); ProxyRunPublish(); });
+        Dispatcher.UIThread.Post(() => { _proxyRunModel?.Frames(p.FramesDone, p.FramesTotal, bytes, p.Thumb, PrmNow()); ProxyRunPublish(); });
     });
 
     private void ProxyRunItemFinished(int index, ProxyItemState state, string? path, string? why)
     {
         long bytes = 0;
         if (path != null) try { var fi = new FileInfo(path); if (fi.Exists) bytes = fi.Length; } catch { }
-        _prm?.ItemFinished(index, state, bytes, why, PrmNow());
+        _proxyRunModel?.ItemFinished(index, state, bytes, why, PrmNow());
         ProxyRunPublish();
     }
 
     private void ProxyRunEnd(bool canceled)
     {
-        _prm?.Finish(canceled, PrmNow());
+        _proxyRunModel?.Finish(canceled, PrmNow());
         // The timer is stopped and released before the final publish, so no tick follows the
         // finished snapshot.
-        _prmTick?.Stop(); _prmTick = null;
+        _proxyRunTick?.Stop(); _proxyRunTick = null;
         ProxyRunActive = false; PlaylistProxyRunActive = false;
         ProxyRunPublish();
     }
@@ -170,7 +170,7 @@ public partial class MainWindowViewModel : ObservableObject
     private void ProxyRunPublish()
     {
         // The snapshot is taken with the current time. With no run model, nothing is published.
-        var m = _prm; if (m != null) ProxyRun = m.Snapshot(PrmNow());
+        var m = _proxyRunModel; if (m != null) ProxyRun = m.Snapshot(PrmNow());
     }
 
     [RelayCommand]

@@ -910,11 +910,11 @@ public partial class MainWindowViewModel : ObservableObject {
 
     // ---------------- unified run display model (#82) ----------------
 
-    ProxyRunModel? _erm;     // export
+    ProxyRunModel? _exportRunModel;     // export
     /// <summary>
     /// Ticker for the export model; stops once the model reports finished.
     /// </summary>
-    AvaTime? _ermTick;
+    AvaTime? _exportRunTick;
 
 
     // Hide now returns to the UNRESOLVED tab-state colours, not a flat default (#294).
@@ -1000,11 +1000,11 @@ public partial class MainWindowViewModel : ObservableObject {
     /// </summary>
     IReadOnlyList<DcpPackageResult>? _packages;
 
-    ProxyRunModel? _prm;     // Tools → Create proxy, and every proxy refresh
+    ProxyRunModel? _proxyRunModel;     // Tools → Create proxy, and every proxy refresh
     /// <summary>
     /// Ticker for the proxy model; it belongs to the Tools and refresh surface only.
     /// </summary>
-    AvaTime? _prmTick;
+    AvaTime? _proxyRunTick;
 
     // ============================================================
     // Proxy run panels: one model per surface (Tools vs playlist batch).
