@@ -150,7 +150,7 @@ public partial class MainWindowViewModel : ObservableObject
         if (home.Length > 0 && folder.StartsWith(home, StringComparison.Ordinal))
             folder = "~" + folder.Substring(home.Length);
 
-        _exportRunModel = new ProxyRunModel(items, PrmNow()) { Recipe = recipeLabel, Folder = folder, IsExport = true };
+        _exportRunModel = new ProxyRunModel(items, RunClockNow()) { Recipe = recipeLabel, Folder = folder, IsExport = true };
         _ermDone = 0;
         ShowExportRun = true;
         // Any timer from an earlier run is stopped before it is replaced, so two timers never
@@ -161,13 +161,13 @@ public partial class MainWindowViewModel : ObservableObject
         _exportRunTick.Start();
         // The first item is marked started straight away, so the first snapshot shows item 0
         // running rather than everything waiting.
-        _exportRunModel.ItemStarted(0, PrmNow());
+        _exportRunModel.ItemStarted(0, RunClockNow());
         ExportRunPublish();
     }
 
     private void ExportRunItemStarted(int index)
     {
-        _exportRunModel?.ItemStarted(index, PrmNow());
+        _exportRunModel?.ItemStarted(index, RunClockNow());
         ExportRunPublish();
     }
 
@@ -187,7 +187,7 @@ public partial class MainWindowViewModel : ObservableObject
         }
         Dispatcher.UIThread.Post(() =>
         {
-            _exportRunModel?.Frames(p.FramesDone, p.FramesTotal, bytes, p.Thumb, PrmNow());
+            _exportRunModel?.Frames(p.FramesDone, p.FramesTotal, bytes, p.Thumb, RunClockNow());
             ExportRunPublish();
         });
     });
@@ -209,7 +209,7 @@ public partial class MainWindowViewModel : ObservableObject
             {
             }
         }
-        run.ItemFinished(index, state, bytes, error, PrmNow());
+        run.ItemFinished(index, state, bytes, error, RunClockNow());
         // Math.Max keeps the count from going back if items finish out of order.
         _ermDone = Math.Max(_ermDone, index + 1);
         ExportRunPublish();
@@ -224,8 +224,8 @@ public partial class MainWindowViewModel : ObservableObject
             // the snapshot from leaving rows in progress. _ermDone only grows, so items already
             // finished are not closed twice.
             for (int i = _ermDone; i < run.Count; i++)
-                run.ItemFinished(i, canceled ? ProxyItemState.Canceled : ProxyItemState.Failed, 0, why, PrmNow());
-            run.Finish(canceled, PrmNow());
+                run.ItemFinished(i, canceled ? ProxyItemState.Canceled : ProxyItemState.Failed, 0, why, RunClockNow());
+            run.Finish(canceled, RunClockNow());
             // The encode rate is only remembered for runs that finished without cancel or error.
             // This stops a partial run from skewing later time estimates. The key must match the
             // one ExportSummary looks up.
@@ -241,7 +241,7 @@ public partial class MainWindowViewModel : ObservableObject
     {
         ProxyRunModel? run = _exportRunModel;
         if (run is not null)
-            ExportRun = run.Snapshot(PrmNow());
+            ExportRun = run.Snapshot(RunClockNow());
     }
 
     /* -------- burned-in subtitles -------- */

@@ -85,7 +85,7 @@ public partial class MainWindowViewModel : ObservableObject
         Status = "Saved playlist to " + path;
     }
 
-    private static double PrmNow() => Environment.TickCount64 / 1000.0;
+    private static double RunClockNow() => Environment.TickCount64 / 1000.0;
 
     /// <summary>The exact frame count an item must show, from its probed duration and rate.</summary>
     internal static long ExpectedFrames(double durationMs, double fps)
@@ -119,7 +119,7 @@ public partial class MainWindowViewModel : ObservableObject
         // A folder under the user's home is shown with a tilde, e.g. "/home/u/proxies" becomes
         // "~/proxies". The comparison is ordinal, so it is case-sensitive.
         if (home.Length > 0 && folder.StartsWith(home, StringComparison.Ordinal)) folder = "~" + folder.Substring(home.Length);
-        _proxyRunModel = new ProxyRunModel(items, PrmNow()) { Recipe = recipe, Folder = folder };
+        _proxyRunModel = new ProxyRunModel(items, RunClockNow()) { Recipe = recipe, Folder = folder };
         ShowProxyRun = true;
         ProxyRunActive = true;
         ShowToolsProxyRun = !batch;
@@ -135,7 +135,7 @@ public partial class MainWindowViewModel : ObservableObject
         ProxyRunPublish();
     }
 
-    private void ProxyRunItemStarted(int index) { _proxyRunModel?.ItemStarted(index, PrmNow()); ProxyRunPublish(); }
+    private void ProxyRunItemStarted(int index) { _proxyRunModel?.ItemStarted(index, RunClockNow()); ProxyRunPublish(); }
 
     /// <summary>The progress sink: who/when on the UI thread (the panel reads the model from
     /// there), with the file size read here — the model does no I/O, [io.400].</summary>
@@ -146,20 +146,20 @@ public partial class MainWindowViewModel : ObservableObject
         // reports 0 bytes rather than failing the progress callback.
         try { var fi = new FileInfo(p.OutputPath); if (fi.Exists) bytes = fi.Length; } catch { }
         // The model is updated and published on the UI thread, because the panel reads it there.
-        Dispatcher.UIThread.Post(() => { _proxyRunModel?.Frames(p.FramesDone, p.FramesTotal, bytes, p.Thumb, PrmNow()); ProxyRunPublish(); });
+        Dispatcher.UIThread.Post(() => { _proxyRunModel?.Frames(p.FramesDone, p.FramesTotal, bytes, p.Thumb, RunClockNow()); ProxyRunPublish(); });
     });
 
     private void ProxyRunItemFinished(int index, ProxyItemState state, string? path, string? why)
     {
         long bytes = 0;
         if (path != null) try { var fi = new FileInfo(path); if (fi.Exists) bytes = fi.Length; } catch { }
-        _proxyRunModel?.ItemFinished(index, state, bytes, why, PrmNow());
+        _proxyRunModel?.ItemFinished(index, state, bytes, why, RunClockNow());
         ProxyRunPublish();
     }
 
     private void ProxyRunEnd(bool canceled)
     {
-        _proxyRunModel?.Finish(canceled, PrmNow());
+        _proxyRunModel?.Finish(canceled, RunClockNow());
         // The timer is stopped and released before the final publish, so no tick follows the
         // finished snapshot.
         _proxyRunTick?.Stop(); _proxyRunTick = null;
@@ -170,7 +170,7 @@ public partial class MainWindowViewModel : ObservableObject
     private void ProxyRunPublish()
     {
         // The snapshot is taken with the current time. With no run model, nothing is published.
-        var m = _proxyRunModel; if (m != null) ProxyRun = m.Snapshot(PrmNow());
+        var m = _proxyRunModel; if (m != null) ProxyRun = m.Snapshot(RunClockNow());
     }
 
     [RelayCommand]
