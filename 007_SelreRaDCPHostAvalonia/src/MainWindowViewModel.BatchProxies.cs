@@ -97,10 +97,10 @@ public partial class MainWindowViewModel : ObservableObject
                     encodeResult.Path, encodeResult.Error);
                 // Re-classify after each encode so the item shows its real state rather than
                 // Working, whether it succeeded or failed.
-                var bq = ProxyQueryFor(chosen);
-                var bact = _lastProxyPath;
-                var bState = await Task.Run(() => PlaylistProxyScan.StatusesFor(proxyDir, new[] { bq }, bact)[0]);
-                chosen.ProxyStatus = bState;
+                var query = ProxyQueryFor(chosen);
+                var activeProxy = _lastProxyPath;
+                var status = await Task.Run(() => PlaylistProxyScan.StatusesFor(proxyDir, new[] { query }, activeProxy)[0]);
+                chosen.ProxyStatus = status;
                 // Math.Max guards the division; for example item 2 of 3 gives (int)66.67 = 66.
                 BatchProgress = (int)(100.0 * current / Math.Max(1, toDo));
             }
