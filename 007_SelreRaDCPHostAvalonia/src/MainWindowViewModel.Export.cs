@@ -173,32 +173,32 @@ namespace SelreRa.DCP.Host.Avalonia
 
                 // The burn-in band over every copy's overlay list: every copy's compositor
                 // gets the same band.
-                int bfw, bfh;
+                int frameWidth, frameHeight;
                 if (bars.HasValue)
                 {
-                    bfw = bars.Value.Width;
-                    bfh = bars.Value.Height;
+                    frameWidth = bars.Value.Width;
+                    frameHeight = bars.Value.Height;
                 }
                 else
                 {
                     var parsed = ProxySpaceCheck.ParseFrameSize(meta?.PictureFormat);
                     // Each lowres step halves both sides, rounding up: 2048x858 at lowres 2 gives
                     // 512x215.
-                    bfw = (int)Math.Ceiling(parsed.Item1 / Math.Pow(2, lowres));
-                    bfh = (int)Math.Ceiling(parsed.Item2 / Math.Pow(2, lowres));
+                    frameWidth = (int)Math.Ceiling(parsed.Item1 / Math.Pow(2, lowres));
+                    frameHeight = (int)Math.Ceiling(parsed.Item2 / Math.Pow(2, lowres));
                 }
                 var band = (above: 0, below: 0);
                 // The band is the largest above and below over all recipients, so copies whose
                 // overlay text differs in length still share one frame geometry.
-                if (bfw > 0 && bfh > 0)
+                if (frameWidth > 0 && frameHeight > 0)
                     foreach (var fo in forOutputs)
                     {
-                        var rb = MeasureExportBand(OverlaysFor(fo.recipient), bfw, bfh);
+                        var rb = MeasureExportBand(OverlaysFor(fo.recipient), frameWidth, frameHeight);
                         band = (Math.Max(band.above, rb.Item1), Math.Max(band.below, rb.Item2));
                     }
                 if (band.above + band.below > 0)
                     Log("[export] overlay band: " + band.above + " rows above, " + band.below
-                        + " below the " + bfw + "x" + bfh + " picture");
+                        + " below the " + frameWidth + "x" + frameHeight + " picture");
 
                 var ctx = MakeExportContext(bars, recipe, band);
 
