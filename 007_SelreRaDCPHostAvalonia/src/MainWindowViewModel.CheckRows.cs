@@ -113,7 +113,7 @@ public partial class MainWindowViewModel : ObservableObject
             if (!byCat.TryGetValue(key, out var list)) byCat[key] = list = new List<string>();
             list.Add(n);
         }
-        var flt = CheckFilter?.Trim() ?? "";
+        var filter = CheckFilter?.Trim() ?? "";
         // Groups follow the order of Categories, not discovery order. A category key missing from
         // Categories is never shown.
         foreach (var cat in Categories)
@@ -122,12 +122,12 @@ public partial class MainWindowViewModel : ObservableObject
             // The list is sorted in place into run order before filtering, so the filtered rows
             // keep the same relative order.
             raw.Sort(CheckRunOrder.Comparer);
-            if (flt.Length > 0)
+            if (filter.Length > 0)
             {
                 // A check matches when the search text appears, ignoring case, in either its name
                 // or its known description. A category left with no matches is dropped entirely.
-                raw = raw.Where(n => n.Contains(flt, StringComparison.OrdinalIgnoreCase)
-                    || CheckCategoryService.GetKnownCheckInfo(n).Item1.Contains(flt, StringComparison.OrdinalIgnoreCase)).ToList();
+                raw = raw.Where(n => n.Contains(filter, StringComparison.OrdinalIgnoreCase)
+                    || CheckCategoryService.GetKnownCheckInfo(n).Item1.Contains(filter, StringComparison.OrdinalIgnoreCase)).ToList();
                 if (raw.Count == 0) continue;
             }
             var slow = CheckCategoryService.GetSlowWarning(cat.Key) ?? "";
@@ -180,15 +180,15 @@ public partial class MainWindowViewModel : ObservableObject
             if (!byCat.TryGetValue(f.CategoryKey, out var list)) byCat[f.CategoryKey] = list = new List<string>();
             list.Add(f.Name);
         }
-        var flt = CheckFilter?.Trim() ?? "";
+        var filter = CheckFilter?.Trim() ?? "";
         foreach (var cat in Categories)
         {
             if (!byCat.TryGetValue(cat.Key, out var raw) || raw.Count == 0) continue;
             raw.Sort(CheckRunOrder.Comparer);
-            if (flt.Length > 0)
+            if (filter.Length > 0)
             {
-                raw = raw.Where(n => n.Contains(flt, StringComparison.OrdinalIgnoreCase)
-                    || CheckCategoryService.GetKnownCheckInfo(n).Item1.Contains(flt, StringComparison.OrdinalIgnoreCase)).ToList();
+                raw = raw.Where(n => n.Contains(filter, StringComparison.OrdinalIgnoreCase)
+                    || CheckCategoryService.GetKnownCheckInfo(n).Item1.Contains(filter, StringComparison.OrdinalIgnoreCase)).ToList();
                 if (raw.Count == 0) continue;
             }
             // With no progress entry, p is null. The total then falls back to the number of listed
