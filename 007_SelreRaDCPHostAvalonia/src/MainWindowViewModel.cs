@@ -14,7 +14,7 @@ using SelreRa.Avalonia.Common;
 using SelreRa.Core.Audio;
 using SelreRa.Core.DCP;
 using SelreRa.Core.Review;
-using AvaTime = Avalonia.Threading.DispatcherTimer;
+using Avalonia.Threading;
 
 namespace SelreRa.DCP.Host.Avalonia;
 
@@ -658,7 +658,7 @@ public partial class MainWindowViewModel : ObservableObject {
     CancellationTokenSource? _audioCts;
 
     // Spinner for proxy generation
-    AvaTime? _proxySpinTimer;
+    DispatcherTimer? _proxySpinTimer;
     /// <summary>
     /// Frame index into the spinner glyphs; wraps within their count.
     /// </summary>
@@ -890,7 +890,7 @@ public partial class MainWindowViewModel : ObservableObject {
     /// <summary>
     /// Drives the elapsed and active-check display; stopped outside a run.
     /// </summary>
-    AvaTime? _ticker;
+    DispatcherTimer? _ticker;
     /// <summary>
     /// Measures the whole run, from its start to its finish.
     /// </summary>
@@ -914,7 +914,7 @@ public partial class MainWindowViewModel : ObservableObject {
     /// <summary>
     /// Ticker for the export model; stops once the model reports finished.
     /// </summary>
-    AvaTime? _exportRunTick;
+    DispatcherTimer? _exportRunTick;
 
 
     // Hide now returns to the UNRESOLVED tab-state colours, not a flat default (#294).
@@ -1004,7 +1004,7 @@ public partial class MainWindowViewModel : ObservableObject {
     /// <summary>
     /// Ticker for the proxy model; it belongs to the Tools and refresh surface only.
     /// </summary>
-    AvaTime? _proxyRunTick;
+    DispatcherTimer? _proxyRunTick;
 
     // ============================================================
     // Proxy run panels: one model per surface (Tools vs playlist batch).
