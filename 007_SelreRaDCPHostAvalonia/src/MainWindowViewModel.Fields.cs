@@ -192,7 +192,7 @@ public partial class MainWindowViewModel : ObservableObject
     public bool CanChangePackage => !IsPlayingOut;
     /// <summary>True when a run may start: no batch in flight, no proxy
     /// generation in flight, and the deck is free of playout (playout owns
-    /// the dcplib decoder, ffmpeg, or a WAV preparation).</summary>
+    /// the OpenJPEG decoder, ffmpeg, or a WAV preparation).</summary>
     public bool CanStartBatch => !IsBatchRunning && !IsGeneratingProxy && !IsPlayingOut;
 
     [ObservableProperty]
