@@ -20,14 +20,14 @@ public partial class SettingsWindow : Window
     public SettingsWindow(MainWindow main) {
         InitializeComponent();
         _main = main; DataContext = main.DataContext;
-        main.DataContextChanged += (_, _) => DataContext = ((StyledElement)main).DataContext;
+        main.DataContextChanged += (_, _) => DataContext = main.DataContext;
         // Any key recording in progress is stopped before the close is cancelled, so a hidden
         // window never keeps capturing keys.
         Closing += (_, e) => {
             (PageKeyboard.Content as KeyMapEditor)?.StopRecording();
             // Cancelling the close keeps the instance alive for reuse; only AllowClose lets it
             // really close.
-            if (!AllowClose) { ((System.ComponentModel.CancelEventArgs)e).Cancel = true; Hide(); }
+            if (!AllowClose) { e.Cancel = true; Hide(); }
         };
 
         KeyDown += (_, e) => {
