@@ -178,7 +178,7 @@ public partial class MainWindowViewModel : ObservableObject
         SourcePath = "";
     }
 
-    // ---- deck state at the app level (task 13) ----
+    // ---- deck state at the app level ----
 
     /// <summary>What the app is doing, for package closure's confirmation.
     /// Folded from the three busy flags already tracked here.</summary>
@@ -206,14 +206,14 @@ public partial class MainWindowViewModel : ObservableObject
     /// <summary>The findings list as the grouped view renders it: a
     /// CheckCategoryGroup header before each group's rows.</summary>
     public ObservableCollection<object> VisibleFindings { get; } = new();
-    /// <summary>Skipped checks, rendered as a standing list (task 9).</summary>
+    /// <summary>Skipped checks, rendered as a standing list.</summary>
     public ObservableCollection<SkippedRow> SkippedRows { get; } = new();
 
     [ObservableProperty]
     private string _skippedBannerTip =
         "Some enabled, applicable checks did not run; their results are not covered by this report.";
 
-    // The banner's two looks (task 9): warning tint normally, the calmer
+    // The banner's two looks: warning tint normally, the calmer
     // neutral one when the last run was clean. Resolved once at construction.
     private readonly IBrush _skipWarnBg = ResBrush("Raldenix.WarnTintBrush");
     /// <summary>
@@ -225,7 +225,7 @@ public partial class MainWindowViewModel : ObservableObject
     private readonly IBrush _skipCalmEdge = ResBrush("Raldenix.BorderFaintBrush");
     private readonly IBrush _skipCalmText = ResBrush("Raldenix.TextDimBrush");
 
-    // ====== Results grouping + filtering (task 10) ======
+    // ====== Results grouping + filtering ======
 
     /// <summary>Free text matched against finding messages and check names.
     /// Instant, no re-run - filtering never disturbs SelectedIndex.</summary>
@@ -244,7 +244,7 @@ public partial class MainWindowViewModel : ObservableObject
     /// </summary>
     private RunVerdict _verdict = RunVerdict.NotRun;
 
-    // ====== Guidance + update checker (US 7.4) ======
+    // ====== Guidance + update checker ======
     [ObservableProperty]
     private bool _showGuidance = true;
     [ObservableProperty]
@@ -252,11 +252,11 @@ public partial class MainWindowViewModel : ObservableObject
     [ObservableProperty]
     private bool _showTooltips = true;
 
-    // ====== Check selection (task 8) ======
+    // ====== Check selection ======
 
     public ObservableCollection<CategoryToggle> Categories { get; } = new();
 
-    // Sectioned Checks view (US 11).
+    // Sectioned Checks view.
     public ObservableCollection<CheckCategoryGroup> CheckGroups { get; } = new();
     /// <summary>
     /// Ordinal comparison: category keys are matched exactly, including case.
@@ -271,7 +271,7 @@ public partial class MainWindowViewModel : ObservableObject
 
     public LogBuffer LogBuffer { get; } = new();
 
-    // ====== Proxy library (task 15) ======
+    // ====== Proxy library ======
     // Two flat tables filled by RepopulateProxyTables: the current DCP's
     // proxies (have media-info; can be opened in playout or deleted) and other
     // DCPs' proxies (debris from moved/deleted originals: view metadata only).
@@ -280,7 +280,7 @@ public partial class MainWindowViewModel : ObservableObject
     public string ProxyLibrarySummary { get; private set; } = "";
     private readonly List<string> _proxyDebris = new();
 
-    // ====== Device certificate + KDM package unlock (task 16) ======
+    // ====== Device certificate + KDM package unlock ======
     [ObservableProperty]
     private string _deviceCertSubject = "(not yet generated)";
     [ObservableProperty]
@@ -293,7 +293,7 @@ public partial class MainWindowViewModel : ObservableObject
     [ObservableProperty]
     private string _kdmStatus = "No KDM loaded.";
 
-    // ====== KDM inspection (US 14) ======
+    // ====== KDM inspection ======
     // Parsed from the loaded KDM through SelreRa.Core.DCP.KdmReader: the one
     // parser the app has. The lights come from DcpMetadata (already read in
     // Refresh), so the two panels can never disagree about what is in a package.
@@ -311,7 +311,7 @@ public partial class MainWindowViewModel : ObservableObject
     private readonly List<LoadedKdm> _loadedKdms = new();
     public ObservableCollection<KdmMissingRow> MissingKeyRows { get; } = new();
 
-    // ====== Timeline transport (US 15.2): wall clock on the timeline ======
+    // ====== Timeline transport: wall clock on the timeline ======
     [ObservableProperty]
     private string _playoutItemClock = "";
     [ObservableProperty]
@@ -325,28 +325,28 @@ public partial class MainWindowViewModel : ObservableObject
     /// </summary>
     private int _playoutCompHint = -1;
 
-    // ====== Playout UI state (US 15.2 slices 2+) ======
+    // ====== Playout UI state ======
     /// <summary>When false, no layer reports engine health as warnings: no
     /// source/container banner, no headroom blink, no fullscreen warning
-    /// column (B.93). Genuine failures (stopped engine, half-open show) still
-    /// show. Persisted per-machine (ADR-38), checked by default.</summary>
+    /// column. Genuine failures (stopped engine, half-open show) still
+    /// show. Persisted per-machine, checked by default.</summary>
     [ObservableProperty]
     private bool _showPlaybackWarnings =
         UserPrefs.Get<bool>("playback.warnings", true);
 
     /// <summary>Ruler drags glide to the nearest marker (silence boundaries,
     /// CPL reels, live region handles) when within a couple of pixels. Drops
-    /// snap to the same set regardless. Per-machine (ADR-38), on by default.</summary>
+    /// snap to the same set regardless. Per-machine, on by default.</summary>
     [ObservableProperty]
     private bool _scrubSnap =
         UserPrefs.Get<bool>("scrub.snap", true);
 
-    /// <summary>Per-machine (ADR-38), on by default.</summary>
+    /// <summary>Per-machine, on by default.</summary>
     [ObservableProperty]
     private bool _scrubSnapNotes =
         UserPrefs.Get<bool>("scrub.snapnotes", true);
 
-    /// <summary>Halve the chrome toolbar's opacity while a show runs (B.93).</summary>
+    /// <summary>Halve the chrome toolbar's opacity while a show runs.</summary>
     [ObservableProperty]
     private bool _dimWhilePlaying =
         UserPrefs.Get<bool>("playback.dimchrome", false);
@@ -362,26 +362,26 @@ public partial class MainWindowViewModel : ObservableObject
         (decimal)SilenceRegions.ClampMinSeconds(UserPrefs.Get<double>("silence.minseconds", 2));
 
     /// <summary>Current multi-stem solo behaviour: 0 = Only, 1 = Also. Two
-    /// modes, not a flag set: solo is the monitor's selection (ADR-39).</summary>
+    /// modes, not a flag set: solo is the monitor's selection.</summary>
     [ObservableProperty]
     private int _soloBehaviourIndex =
         SoloRules.Parse(UserPrefs.Get<string>("mixer.solo", "only")) == SoloMode.Also ? 1 : 0;
 
     public ObservableCollection<string> CplChoices { get; } = new();
 
-    // ====== Editorial shell (US 15.2 slice 2): skeleton peer ======
+    // ====== Editorial shell: skeleton peer ======
     [ObservableProperty]
     private string _activeTab = "Preview";
 
-    // ====== Tools nav (ADR-37: the former immersive Edit peer) ======
+    // ====== Tools nav (the former immersive Edit peer) ======
     [ObservableProperty]
     private string _toolsSection = "Proxies";
 
-    // ====== Playlist (US 15.2) ======
+    // ====== Playlist ======
     public ObservableCollection<PlaylistItem> Playlist { get; } = new();
     public string PlaylistFormatWarning { get; private set; } = "";
 
-    // ====== Playout (US 15.2 slice 2): see PlayoutTransport.cs ======
+    // ====== Playout: see PlayoutTransport.cs ======
     [ObservableProperty]
     private int _playoutIndex = -1;
     [ObservableProperty]
@@ -425,22 +425,22 @@ public partial class MainWindowViewModel : ObservableObject
     /// </summary>
     private double _compositionFps = 24.0;
 
-    // ====== Export proxy (task 14) ======
+    // ====== Export proxy ======
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(GenerateProxyLabel))]
     private string _proxySpinnerGlyph = "⠋";
 
-    // ====== Validation - check selection (task 8) ======
+    // ====== Validation - check selection ======
     private CheckSelectionModel _selection = new(Array.Empty<string>(), Array.Empty<string>(), CheckCategoryService.FindCategoryKey);
 
     // Proxy + export settings (the DCP host tab set).
     [ObservableProperty]
     private int _proxyAudioLayoutIndex = Math.Clamp(UserPrefs.Get("proxy.audioLayout", 1), 0, 2);
-    // ====== Reference audio (US 13.3) ======
+    // ====== Reference audio ======
     // Auto-analyze a channel's loudnorm the moment a clip lands in it: decode
-    // up to 30 s in the background, cache forever (ADR-40 manifest shape, in
+    // up to 30 s in the background, cache forever (the manifest shape in
     // LoudnormCacheStore) so later selections never wait. Persisted per
-    // machine (ADR-38); a dev-only env var turns it on without touching
+    // machine; a dev-only env var turns it on without touching
     // UserPrefs (shell-smoke probes).
     [ObservableProperty]
     private bool _autoAnalyzeAudio =
@@ -458,12 +458,12 @@ public partial class MainWindowViewModel : ObservableObject
     private int _loudnessStandardIndex =
         LoudnessIndexOf(UserPrefs.Get<string>("audio.loudnessStandard", "auto"));
 
-    // ====== Monitor layout (US 13.2) ======
+    // ====== Monitor layout ======
     // Discrete = all six physical channels in a row; Arranged = the assigned
     // layout (Programme45AudioArranger.Programme45Monitor). Live-switchable
     // during playback (the mono+6 path is persistent); per-machine via
     // UserPrefs, never in the session save. Active only while packed program
-    // PCM is decoded: the B.58 listen override retired (ADR-39); the
+    // PCM is decoded: the listen override retired; the
     // compositions-verb question survives as a seam (also in the PROGRAMME
     // context) rather than a dropdown.
     [ObservableProperty]
@@ -483,7 +483,7 @@ public partial class MainWindowViewModel : ObservableObject
     public string ProxyVideoEncoderArgs { get; set; }
         = "-c:v h264_videotoolbox -q:v 55 -allow_sw 1";
 
-    // ====== Export step (US 9.5, one tab: export-proxy) ======
+    // ====== Export step (one tab: export-proxy) ======
     [ObservableProperty]
     private string _exportOutputPath = "";
     [ObservableProperty]
@@ -509,7 +509,7 @@ public partial class MainWindowViewModel : ObservableObject
     /// </summary>
     private readonly DelayedVisibility _loadVis = new(300, 650);
 
-    // ====== Filter control (task 10 + the final filter slice) ======
+    // ====== Filter control ======
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(ResultsBadge))]
     private FindingFilterState _filterState = FindingFilterState.None;
@@ -555,7 +555,7 @@ public partial class MainWindowViewModel : ObservableObject
     public ObservableCollection<DcpFindingRow> PackageFindings { get; } = new();
     public ObservableCollection<SkippedRow> PackageSkipped { get; } = new();
 
-    // ====== Review notes (ADR-32) ======
+    // ====== Review notes ======
     public ObservableCollection<ReviewNoteRow> ReviewNoteRows { get; } = new();
 
     [ObservableProperty]
@@ -595,7 +595,7 @@ public partial class MainWindowViewModel : ObservableObject
         ResetPillTips();
 
         // The check panel. Done at startup: the catalog is embedded, so this
-        // costs nothing and the orphan sweep (ADR-12) is not paid here.
+        // costs nothing and the orphan sweep is not paid here.
         try
         {
             var asm = typeof(MainWindowViewModel).Assembly;
@@ -630,14 +630,14 @@ public partial class MainWindowViewModel : ObservableObject
             WatchPlaylistItemEdits();
             BuildCatalogRows();
 
-            // Task 16/17 preferences persisted on the shared Maintenance flush
+            // These preferences persisted on the shared Maintenance flush
             // tick (same as tooltips). Default ON: an unanswered choice means
-            // yes - the bundled guidance is the product's front door (US 7.4).
+            // yes - the bundled guidance is the product's front door.
             ShowGuidance =
                 UserPrefs.Get<bool>("guidance.on", true);
             CheckUpdatesOnStartup =
                 UserPrefs.Get<bool>("updates.checkOnStartup", true);
-            // Tooltips mode lives in the shared host library (ADR-35).
+            // Tooltips mode lives in the shared host library.
             ShowTooltips = SelreRa.Avalonia.Common.Interaction.TooltipSwitch.Enabled;
             Log("[log] session log: " + SessionLog.Path);
         }
