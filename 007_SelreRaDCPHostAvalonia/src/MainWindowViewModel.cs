@@ -20,7 +20,7 @@ namespace SelreRa.DCP.Host.Avalonia;
 
 /// <summary>View-model and load/analyze/run commands for the DCP host.</summary>
 public partial class MainWindowViewModel : ObservableObject {
-    // Finding-row generation (#109): a per-run serial, so a row's interaction
+    // Finding-row generation: a per-run serial, so a row's interaction
     // gate can tell it belongs to the CURRENT pass-card — a hold from a
     // re-run's discarded rows is dead, and its pointer-up must not commit.
     long _runSerial;
@@ -53,7 +53,7 @@ public partial class MainWindowViewModel : ObservableObject {
     [ObservableProperty] bool _showLog;
 
     // The banner above the results. It says plainly that some checks were not
-    // run, and which ones (#27), so it is never a bare "Show details" toggle.
+    // run, and which ones, so it is never a bare "Show details" toggle.
     [ObservableProperty] string? _skippedBanner;
     /// <summary>
     /// Whether the list of skipped checks is expanded under the banner; the banner text itself
@@ -71,7 +71,7 @@ public partial class MainWindowViewModel : ObservableObject {
 
     // Delivered as computed by the BACKEND (the readiness dot, findings, and
     // check count agree on the same report). The UI styles them, renders the
-    // breakdown, and never re-decides (#234, #235). Populated only once the
+    // breakdown, and never re-decides. Populated only once the
     // checks have run; text is shown as-is, colour is chosen over it.
     [ObservableProperty] bool _hasDelivery;
     /// <summary>
@@ -82,7 +82,7 @@ public partial class MainWindowViewModel : ObservableObject {
     [ObservableProperty] string? _conformanceTip;
 
     // The sticky score lines under the tabs — $FindNote / $FindErr / $FindWarn /
-    // $FindInfo from the brief, and the $FindSum / $FindNoSum trio (23b92c0).
+    // $FindInfo from the brief, and the $FindSum / $FindNoSum trio.
     // These five properties MUST have exactly these names: the bindings in
     // MainWindow.axaml are part of the contract.
     [ObservableProperty] int _findNote;
@@ -93,8 +93,8 @@ public partial class MainWindowViewModel : ObservableObject {
 
     // The results verdict: a strip above the findings telling the user whether
     // this DCP is clean or carrying errors, which checks actually ran, whether
-    // the result is still trustworthy — and, when it is not, WHY (23b92c0,
-    // 28f23a7). Mutually exclusive except Gate=Clean + StatusUnknown: a result
+    // the result is still trustworthy — and, when it is not, WHY.
+    // Mutually exclusive except Gate=Clean + StatusUnknown: a result
     // can be "incomplete" and still clean. Exactly one headline is non-empty;
     // formatting (pluralisation) lives in the core, never in XAML/Android.
     [ObservableProperty] bool _gateClean;
@@ -122,7 +122,7 @@ public partial class MainWindowViewModel : ObservableObject {
     [ObservableProperty, NotifyPropertyChangedFor(nameof(HasPartialNote))] string? _gatePartialNote;
 
     // The sticky summary's second line: what the severity filter is hiding
-    // (27e7cfd) — findings the toggles currently keep off the list.
+    // — findings the toggles currently keep off the list.
     [ObservableProperty] bool _hasSuppressed;
     /// <summary>
     /// Null or empty while nothing is hidden by the severity toggles; shown only alongside the
@@ -130,7 +130,7 @@ public partial class MainWindowViewModel : ObservableObject {
     /// </summary>
     [ObservableProperty] string? _suppressedSummary;
 
-    // The severity pills' click targets over the SUMMARY counts (#270): the pill
+    // The severity pills' click targets over the SUMMARY counts: the pill
     // carries the count, the message the wording the column alone couldn't. Note
     // is omitted while its toggle is off, so the tip matches the pill.
     [ObservableProperty] SummaryTip? _errPillTip;
@@ -151,7 +151,7 @@ public partial class MainWindowViewModel : ObservableObject {
     const string PillHint = "Click to show or hide them. Filters this panel only.";
 
     // The sticky readiness line, "Passed checks (N)", else exactly one
-    // Backend::ResultsPassedLine() sentence. $ResPassedLine (#229).
+    // Backend::ResultsPassedLine() sentence. $ResPassedLine.
     [ObservableProperty] string? _resultsPassedLine;
 
     /// <summary>
@@ -161,7 +161,7 @@ public partial class MainWindowViewModel : ObservableObject {
     bool _scrollToProblemPending;
 
     // Bytes taken by `.dcpview` and `.<package>.dcp-proxy/` folders that were
-    // moved aside (#86). Driven by the move itself; cleared on a DCP switch.
+    // moved aside. Driven by the move itself; cleared on a DCP switch.
     long _proxyDebrisBytes;
 
     // ---------------------------------------------------------------- audio slots
@@ -194,7 +194,7 @@ public partial class MainWindowViewModel : ObservableObject {
     bool _kdmSessionRestored;
 
     // True while the user is told this file can't play on a real server card —
-    // measured on Fuji C1000, not inferred from Rec.709 presence (#164). Gates
+    // measured on Fuji C1000, not inferred from Rec.709 presence. Gates
     // the legacy Start without blocking Preview.
 
     [ObservableProperty, NotifyPropertyChangedFor(nameof(HasPlaybackBlocked))]
@@ -240,7 +240,7 @@ public partial class MainWindowViewModel : ObservableObject {
     [ObservableProperty] bool _playlistDirty;
 
     // Proxy-availability badges are debounced: selecting a different item must
-    // not stall on a synchronous file probe (Critical finding; Failure #40).
+    // not stall on a synchronous file probe.
     // The bad probe ran per selection, and a changed validation mode ordered
     // one full re-check of every item — synchronously, on item SELECTION.
     // That is the freeze: with 28 material checks at 1.95 s each, 54.7 s of
@@ -263,7 +263,7 @@ public partial class MainWindowViewModel : ObservableObject {
     /// Text for the batch's current step; kept separate from the main status line.
     /// </summary>
     [ObservableProperty] string? _batchStatus;
-    // The batch's own CTS (#54); Cancel proxy cancels this, all else untouched.
+    // The batch's own CTS; Cancel proxy cancels this, all else untouched.
     CancellationTokenSource? _batchCts;
     public const string ReadingNote = "Reading…";   // shown where a subtitle track fails to read
 
@@ -283,7 +283,7 @@ public partial class MainWindowViewModel : ObservableObject {
     const string PrefPatternKind = "playlist.patternKind";
 
     // ---------------------------- playout ----------------------------
-    // UX-only here; the player core is #153. Surface 2 wires the status and
+    // UX-only here, not the player core. Surface 2 wires the status and
     // the lock so the headline never appears where the projectionist is not
     // looking, and simulates the run.
 
@@ -306,7 +306,7 @@ public partial class MainWindowViewModel : ObservableObject {
 
     // A one-shot STOPPED — the transport went to stop at an item boundary,
     // because hold-after-item was on. Playout STOPPED itself is never this
-    // (#197): standby makes that unreachable, so the two cards can never
+    // as standby makes that unreachable, so the two cards can never
     // both show. Cleared by play, open another, and the next START.
     [ObservableProperty] bool _playoutHeld;
 
@@ -350,7 +350,7 @@ public partial class MainWindowViewModel : ObservableObject {
     [ObservableProperty] double _playoutShowProgress;
 
     // The screen drops into the KERNEL's placeholder within two frames of a
-    // re-render fault (#202), and a fault that lands BEFORE the image does
+    // re-render fault, and a fault that lands BEFORE the image does
     // finishes the run outright — the player abandons it, no switch follows.
     // So the repeat cannot come with the next image: the band drops at once
     // and its blank countdown restarts there, and a following switch carries
@@ -389,14 +389,14 @@ public partial class MainWindowViewModel : ObservableObject {
     // SAME stop: the image first (upstream's Replay = initial RenderLast,
     // image AND shape — the only path that emits the console-guarded re-meta)
     // and then the timed-text re-meta, whose order and close varied with the
-    // renderer thread (DEVLOG f22ccb2). Showing the old source across the gap
+    // renderer thread. Showing the old source across the gap
     // is the tolerable state; the un-held version — new source's timing under
     // the old's picture — was the one that did single items, and a mute.
     HashSet<string>? _swapPending;
 
     // The pair is complete on the player's image edge but the screen may not
     // be done — a settle holds its first frame until the rendered run catches
-    // up with the frame it committed (#202), and the swap held here must not
+    // up with the frame it committed, and the swap held here must not
     // reveal under that frame. True once the image has been held back.
     bool _swapWaitsForTt;
     /// <summary>
@@ -484,7 +484,7 @@ public partial class MainWindowViewModel : ObservableObject {
     [ObservableProperty] string? _vfOvTooltip;
 
     // --------------------------------------------------------------
-    // Agent wiring — Tier-1 silent display, main-thread marshalling (#106)
+    // Agent wiring — Tier-1 silent display, main-thread marshalling
     // --------------------------------------------------------------
 
     // Timed-text warning stream: the reader can emit many; log the first N then count.
@@ -631,11 +631,11 @@ public partial class MainWindowViewModel : ObservableObject {
     /// </summary>
     [ObservableProperty] string? _layoutText;
 
-    // ── Part 5 ── channel-count gate for the .5.4 extension row (#17, #20).
+    // Channel-count gate for the .5.4 extension row.
     [ObservableProperty] bool _hasLoudnessExtension;
 
     // The exact sentence printed under the LEQ(M) heading when the rule needs
-    // 5.1 or wider (20i1170, dcp-checks design §7.1).
+    // 5.1 or wider (dcp-checks design §7.1).
     [ObservableProperty] string? _loudnessExtensionNote;
 
     // Development-machine override: keep the Audio Check tile visible even if
@@ -759,7 +759,7 @@ public partial class MainWindowViewModel : ObservableObject {
     [ObservableProperty]
     string? _depMissingMessage;
 
-    // -------------------- package identity (#276) --------------------
+    // -------------------- package identity --------------------
 
     [ObservableProperty] string? _packageTitle;
 
@@ -795,7 +795,7 @@ public partial class MainWindowViewModel : ObservableObject {
     [ObservableProperty] bool _isEncrypted; // drives the 4px amber left accent
 
     // ------------------------------------------------------------------
-    // Package/playlist loading cue (2nd layer, #384). Shown while a load is
+    // Package/playlist loading cue (2nd layer). Shown while a load is
     // actually slow — the open or playlist-load is awaited off-thread, so the
     // existing "Opening…" line alone read as nothing for a 300 GB DCP. This
     // names WHAT is being loaded. Never uses the status line (which reads busy
@@ -837,7 +837,7 @@ public partial class MainWindowViewModel : ObservableObject {
     bool _loadingVisible;
 
     // ------------------------------------------------------------------
-    // Dependency preparing banner delay (#385). Never uses the status line.
+    // Dependency preparing banner delay. Never uses the status line.
     // ------------------------------------------------------------------
     const int DepBannerDelayMs = 2000; // no flash fixing a bad / fast result
     /// <summary>
@@ -873,7 +873,7 @@ public partial class MainWindowViewModel : ObservableObject {
     [ObservableProperty]
     string? _chattyStatus;
 
-    // The check the run is on right now, with the devil's cue folded in (#186).
+    // The check the run is on right now, with the devil's cue folded in.
     [ObservableProperty]
     string? _activeCheckName;
     /// <summary>
@@ -883,7 +883,7 @@ public partial class MainWindowViewModel : ObservableObject {
     string? _advisoryText;
 
     // Elapsed time, always presented at a time timer's calm cadence — never the
-    // heart-rate seconds line (#186). Empty outside a run.
+    // heart-rate seconds line. Empty outside a run.
     [ObservableProperty]
     string? _chattyElapsed;
 
@@ -908,7 +908,7 @@ public partial class MainWindowViewModel : ObservableObject {
     /// </summary>
     int _spinIndex;
 
-    // ---------------- unified run display model (#82) ----------------
+    // ---------------- unified run display model ----------------
 
     ProxyRunModel? _exportRunModel;     // export
     /// <summary>
@@ -917,7 +917,7 @@ public partial class MainWindowViewModel : ObservableObject {
     DispatcherTimer? _exportRunTick;
 
 
-    // Hide now returns to the UNRESOLVED tab-state colours, not a flat default (#294).
+    // Hide now returns to the UNRESOLVED tab-state colours, not a flat default.
     [ObservableProperty]
     ProxyRunSnapshot? _exportRun;
 
@@ -947,7 +947,7 @@ public partial class MainWindowViewModel : ObservableObject {
     [ObservableProperty]
     int _exportSubtitleIndex;
 
-    // ---------------- Export preset (Maintainer 2026-05-08, follow-up bug #2) -
+    // ---------------- Export preset ----------------
     // Selecting a preset fills the resolution / CPL type / aspect pickers
     // with the preset's values, via OnExportPresetIndexChanged.  The bool
     // guard exists because OnXXXIndexChanged also fires when *we* update
@@ -1036,7 +1036,7 @@ public partial class MainWindowViewModel : ObservableObject {
     /// Playlist surface: the per-row Create proxy only.
     /// </summary>
     [ObservableProperty]
-    bool _showPlaylistProxyRun; // per-row Create proxy only (#-1 / #195)
+    bool _showPlaylistProxyRun; // per-row Create proxy only
 
     /// <summary>
     /// Active state of the playlist surface, kept apart so the Tools panel is not lit by a row job.
@@ -1050,7 +1050,7 @@ public partial class MainWindowViewModel : ObservableObject {
     ReportTemplateSet _tpls;
 
     // ==============================================================
-    // Notes filter panel (#167)
+    // Notes filter panel
     // ==============================================================
     [ObservableProperty, NotifyPropertyChangedFor(nameof(ShowNoteFilterPanel))]
     bool _hasReviewNotes;
@@ -1075,7 +1075,7 @@ public partial class MainWindowViewModel : ObservableObject {
     /// </summary>
     const string AgentAuthors = "Agents";
 
-    // THE UNCERTAINTY FILTER, shipped to the switch's "no" position (#353): a
+    // THE UNCERTAINTY FILTER, shipped to the switch's "no" position: a
     // freshly opened package shows every note, because a note whose overlap is
     // only uncertain — the clock is wrong on either side — is a NOTE (2.210),
     // and hiding it on open was a quiet day over a disagreement nobody has
@@ -1119,7 +1119,7 @@ public partial class MainWindowViewModel : ObservableObject {
     // resolved KDM certificate, else optional external config, else "Unknown".
     SelreRa.Avalonia.Common.ReviewingPerson _person;
 
-    // The prepared-by credit as it will be written (round 6) — wherever the
+    // The prepared-by credit as it will be written — wherever the
     // value came from. Null once a save has failed, so that decline is not
     // merely "declined again".
     [ObservableProperty] string? _signOffText;
@@ -1143,9 +1143,9 @@ public partial class MainWindowViewModel : ObservableObject {
     /// </summary>
     ReviewStore? _reviewStore;
 
-    // THIS disc's own words on itself (#353): set while the open holds
+    // THIS disc's own words on itself: set while the open holds
     // notes nobody has reviewed — the worksheet's reading — and announced
-    // once, because it sells a designed judgement (#338): every note loads
+    // once, because it sells a designed judgement: every note loads
     // reviewed-as-matching, so the ordinary package announces the same way.
     [ObservableProperty] string? _reviewedVerdictText;
     /// <summary>
@@ -1157,7 +1157,7 @@ public partial class MainWindowViewModel : ObservableObject {
     /// </summary>
     [ObservableProperty] string? _reviewedVerdictTip;
 
-    // The orphan concession's running tally (#380): set at open to goodbye
+    // The orphan concession's running tally: set at open to goodbye
     // to every note that no longer has a home, read off what was dropped;
     // a save that drops more folds them in.
     [ObservableProperty] string? _reviewOrphansText;
@@ -1188,17 +1188,17 @@ public partial class MainWindowViewModel : ObservableObject {
     int _busyTicket;
 
     // ------------------------------------------------------------------------
-    // The running-states strip (4c4c834, UI-SPEC §4.5.5): the one place every
+    // The running-states strip (UI-SPEC §4.5.5): the one place every
     // run's live face is drawn. Its VISIBILITY uses the model's 120ms hysteresis
     // THROUGH the status surface (BusyStripPolicy, 2.3) — a short run reaches
     // the Rows tab at the same instant as ever, a long one reaches InLine so a
     // click crossing the boundary reads the ticker's timebase. Active while
-    // shown, terminal while not — the lesson §4.5.3/eb8c176 is enforced by this
+    // shown, terminal while not — the lesson §4.5.3 is enforced by this
     // one property, not by per-site care (and E recomputes it as a function).
     // ------------------------------------------------------------------------
     [ObservableProperty]
     bool _busyStripVisible;
 
-    // When a run last FINISHED — drives "Last run: …" on the CHECKS button (18f0802).
+    // When a run last FINISHED — drives "Last run: …" on the CHECKS button.
     TimeSpan? _lastRunTook;
 }
