@@ -39,7 +39,7 @@ public partial class MainWindowViewModel : ObservableObject
     /// <summary>Start a badge rescan now, with no debounce.</summary>
     public Task RefreshProxyBadgesAsync() => RefreshPlaylistProxyStatusAsync(0);
 
-    /// <summary>D-419: debounce the rescan — badges are advisory, so scanning every changed playlist row per keystroke only wastes IO.</summary>
+    /// <summary>Debounce the rescan — badges are advisory, so scanning every changed playlist row per keystroke only wastes IO.</summary>
     private void RefreshPlaylistProxyStatus() => _ = RefreshPlaylistProxyStatusAsync(ProxyBadgeDebounceMs);
 
     private async Task RefreshPlaylistProxyStatusAsync(int debounceMs)
@@ -409,7 +409,7 @@ public partial class MainWindowViewModel : ObservableObject
                 }
                 else if (outcome == CompositionPicker.Outcome.Missing)
                 {
-                    // D-135: its CPL is no longer in the package — say so rather than playing a different composition's settings.
+                    // Its CPL is no longer in the package — say so rather than playing a different composition's settings.
                     replacement = CloneItemWithPreflight(placeholder, false, "Its composition (CPL) is no longer in the package");
                 }
                 else
@@ -704,7 +704,7 @@ public partial class MainWindowViewModel : ObservableObject
         try
         {
             string json = SerializePlaylist();
-            // D-139: write to a staging file first, then move it over the target.
+            // Write to a staging file first, then move it over the target.
             string tmp = path + ".saving";
             // The target file is only replaced once the full JSON has been written, so a failed
             // write leaves the previous playlist intact.
