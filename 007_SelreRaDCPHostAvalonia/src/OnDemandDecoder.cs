@@ -18,7 +18,7 @@ namespace SelreRa.DCP.Host.Avalonia;
 /// Plays a DCP straight off the MXF picture essence: one J2K frame at natural 2K
 /// (lowres 0) on the CPU, decoded asynchronously and handed to the GPU via the IVideoOutput contract,
 /// with the sound desk's 48 kHz float stream (when on disk) running on its own thread (transference §4.7).
-/// Frame-step / scrub / transport; no proxy, no whole-frame RAM decode. (D-57 direct-playback path.)
+/// Frame-step / scrub / transport; no proxy, no whole-frame RAM decode. (The direct-playback path.)
 /// </summary>
 public sealed class OnDemandDecoder : IDisposable
 {
@@ -100,7 +100,7 @@ public sealed class OnDemandDecoder : IDisposable
     /// <summary>
     /// VSync scheduling: the main thread presents from the GPU timer callback
     /// at the display cadence, and the shuttle clock is set by whole refresh cycles (deterministic,
-    /// no error feedback). Off = the original sleep-based frame pacing. D-219.
+    /// no error feedback). Off = the original sleep-based frame pacing.
     /// </summary>
     public bool VsyncPacing { get; set; }
 
@@ -115,11 +115,11 @@ public sealed class OnDemandDecoder : IDisposable
 
     /// <summary>
     /// Play prefetch: worker threads decode sequential frames ahead of the play point
-    /// so playback never decodes on the main thread. D-333.
+    /// so playback never decodes on the main thread.
     /// </summary>
     public bool PrefetchEnabled { get; set; } = true;
     /// <summary>
-    /// Prefetch decode worker count, clamped 1..16. D-391.
+    /// Prefetch decode worker count, clamped 1..16.
     /// </summary>
     public int PrefetchWorkers
     {
@@ -128,7 +128,7 @@ public sealed class OnDemandDecoder : IDisposable
     }
 
     /// <summary>
-    /// JPEG 2000 decoding threads inside each prefetch worker, clamped 1..16. D-391.
+    /// JPEG 2000 decoding threads inside each prefetch worker, clamped 1..16.
     /// </summary>
     public int PrefetchThreads
     {
@@ -139,32 +139,32 @@ public sealed class OnDemandDecoder : IDisposable
     /// <summary>
     /// Settings "Buffer length": 0 = automatic, else the frames played ahead of the play
     /// point. Read when playback starts, and again by PlanFor when the settings panel
-    /// asks what the buffer plan would do. D-391.
+    /// asks what the buffer plan would do.
     /// </summary>
     public int BufferFramesSetting { get; set; }
 
     /// <summary>
     /// Settings "Decode workers": 0 = automatic, else the worker count the host
-    /// resolved at launch -- clamped 1..16 when used. D-391.
+    /// resolved at launch -- clamped 1..16 when used.
     /// </summary>
     public int DecodeWorkersSetting { get; set; }
 
     /// <summary>
     /// Settings "Decode threads per worker" (OpenJPEG threads each worker's
-    /// decoder may spread one image over), 0 = automatic. Clamped 1..16 when used. D-391.
+    /// decoder may spread one image over), 0 = automatic. Clamped 1..16 when used.
     /// </summary>
     public int DecodeThreadsSetting { get; set; }
 
     /// <summary>
     /// The buffer plan as it was actually built for the current run -- null
-    /// until a playback starts. D-391.
+    /// until a playback starts.
     /// </summary>
     public PlaybackBufferPlan? LastPlan { get; private set; }
 
     /// <summary>
     /// What the buffer plan would build for the current clip and this machine,
     /// so the settings panel can quote it before the player ever runs. Until a
-    /// frame has been shown the picture size is taken as 2048x1080. D-391.
+    /// frame has been shown the picture size is taken as 2048x1080.
     /// </summary>
     public PlaybackBufferPlan PlanFor(int customFrames)
     {
@@ -176,7 +176,7 @@ public sealed class OnDemandDecoder : IDisposable
         return PlaybackBufferPlan.For(Environment.ProcessorCount, xyz, fps, gc, customFrames);
     }
     /// <summary>
-    /// Display pre-roll (transference §4.21.1, D-318): when stepping to a frame at rest,
+    /// Display pre-roll (transference §4.21.1): when stepping to a frame at rest,
     /// warm the prefetch cache AHEAD with workers that leave the playhead where it is,
     /// capped at the prefetch depth, so a following play presents already cached.
     /// Off unless enabled; cancelled the moment the play loop takes the workers.
@@ -217,7 +217,7 @@ public sealed class OnDemandDecoder : IDisposable
         while (v > cur && Interlocked.CompareExchange(ref slot, v, cur) != cur);
     }
 
-    /// <summary>Raised once per run after two consecutive can't-keep-up windows. D-386.</summary>
+    /// <summary>Raised once per run after two consecutive can't-keep-up windows.</summary>
     public event Action<PlaybackHealthReport>? CantKeepUp;
 
     /// <summary>A picture file opened with a tolerated header fault; the text is the host notice.</summary>
@@ -278,7 +278,7 @@ public sealed class OnDemandDecoder : IDisposable
 
     /// <summary>Warms frames ahead of the play point; never moves the playhead, never
     /// evicts (eviction happens only in DecodeAndPresent). A decode slower than the play
-    /// point is caught by the play path's own wait. D-316.</summary>
+    /// point is caught by the play path's own wait.</summary>
     private void PrewarmLoop(CancellationToken ct)
     {
         IMxfFrameReader? reader = null;
@@ -322,7 +322,7 @@ public sealed class OnDemandDecoder : IDisposable
     }
 
     /// <summary>Why the essence would not open, set when Open() returns false, so a
-    /// refusal can say something more useful than a red wash. D-377.</summary>
+    /// refusal can say something more useful than a red wash.</summary>
     public string? LastOpenError { get; private set; }
 
     public bool Open()
@@ -338,7 +338,7 @@ public sealed class OnDemandDecoder : IDisposable
             else
             {
                 // Reel by reel: one that will not open is reported on its own,
-                // not buried in a single concatenated message. D-382.
+                // not buried in a single concatenated message.
                 var readers = new List<IMxfFrameReader>(_paths.Count);
                 var failures = new List<string>();
                 for (int i = 0; i < _paths.Count; i++)
@@ -363,7 +363,7 @@ public sealed class OnDemandDecoder : IDisposable
             _decoder = new SelreRa.Core.DCP.Decode.OpenJpegDecoder { ReuseBuffers = true };   // main-thread preview decoder
             TotalFrames = _reader.FrameCount;
             Fps = _reader.EditRateFps > 0 ? _reader.EditRateFps : 24;
-            // 4K direct encode (transference D-235): auto-reduce the playback decode per the
+            // 4K direct encode: auto-reduce the playback decode per the
             // 4K policy and say so; Full Resolution opts out.
             if (Direct4kReduction >= 0 && TotalFrames > 0)
             {
@@ -416,7 +416,7 @@ public sealed class OnDemandDecoder : IDisposable
         catch (Exception e) { L("[direct] open failed: " + e.Message); LastOpenError = e.Message; Dispose(); return false; }
     }
 
-    /// <summary>Open one picture file; a tolerated header fault is opened (per D-360)
+    /// <summary>Open one picture file; a tolerated header fault is opened
     /// but reported in the log and the host notice. A file that will not open is
     /// rethrown as an IOException that explains the reel.</summary>
     private IMxfFrameReader OpenReel(int i)
@@ -447,7 +447,7 @@ public sealed class OnDemandDecoder : IDisposable
     public string? PreviewNote { get; private set; }
 
     /// <summary>Settings "4K playback": Auto follows the machine, Reduced forces, Full holds.
-    /// The measurement is read at every open. D-391.</summary>
+    /// The measurement is read at every open.</summary>
     public FourKMode FourK { get; set; }
     public double FourKMeasuredFps { get; set; }
 
@@ -533,13 +533,13 @@ public sealed class OnDemandDecoder : IDisposable
     public Func<IPcmFrameReader>? AudioFactory { get; set; }
 
     /// <summary>
-    /// Monitoring volume 0..300 (% of unity; above 100 is digital boost). D-324.
+    /// Monitoring volume 0..300 (% of unity; above 100 is digital boost).
     /// </summary>
     public void SetVolume(int pct) { _volPct = pct < 0 ? 0 : pct > 300 ? 300 : pct; ApplyGain(); }
     public void SetMute(bool mute) { _mute = mute; ApplyGain(); }
 
     /// <summary>Pushes volume+mute to the live renderer gain (applies mid-play, main-thread change;
-    /// the audio thread reads it there). No-op until/after the stream exists. D-324.</summary>
+    /// the audio thread reads it there). No-op until/after the stream exists.</summary>
     private void ApplyGain()
     {
         // Mute forces gain 0; otherwise the gain is percent over 100, so 150 gives 1.5.
@@ -553,7 +553,7 @@ public sealed class OnDemandDecoder : IDisposable
     private void L(string s) { try { global::Avalonia.Threading.Dispatcher.UIThread.Post(() => { try { _log?.Invoke(s); } catch { } }); } catch { } }
 
     /// <summary>Every ~5 s while playing, log the achieved rate and where the frame budget went (read off the
-    /// worker thread, convert run on the UI thread). Says which leg to shrink. D-240 capacity.</summary>
+    /// worker thread, convert run on the UI thread). Says which leg to shrink.</summary>
     private void MaybeReportPerf()
     {
         long now = Environment.TickCount64;
@@ -569,7 +569,7 @@ public sealed class OnDemandDecoder : IDisposable
         // counters were already reset above.
         if (tF <= 0 || secs <= 0) return;
         // 4K policy: Auto at full resolution that drops frames is demoted for the next play,
-        // on the second dropping window, so one congested second cannot flip it. D-391.
+        // on the second dropping window, so one congested second cannot flip it.
         if (Is4K && _lowres == 0 && _baseLowres == 0 && FourK == FourKMode.Auto && dropWin > 0 && ++_fourKStrikes == 2)
         {
             // The strike count is reset only at play start, not by a clean window, so any second
@@ -603,7 +603,7 @@ public sealed class OnDemandDecoder : IDisposable
             misses, inline, depth == int.MaxValue ? 0 : depth, PrefetchDepth) : "";
         lines[4] = PerfSystemTail();
         L(string.Concat(lines));
-        // D-386: the health assessment reads the real play loop the user watched.
+        // The health assessment reads the real play loop the user watched.
         CheckHealth(secs, budget);
     }
 
@@ -634,7 +634,7 @@ public sealed class OnDemandDecoder : IDisposable
     /// Assesses the live play window and logs the named condition when it
     /// changes (or every window under verbose tracing); two consecutive can't-keep-up
     /// windows raise CantKeepUp once per run. Speed/reverse/slow windows are the user's
-    /// operating mode, not a claim failure (D-283), so they stay silent. D-386.
+    /// operating mode, not a claim failure, so they stay silent.
     /// </summary>
     private void CheckHealth(double secs, double budget)
     {
@@ -665,14 +665,14 @@ public sealed class OnDemandDecoder : IDisposable
         catch { }
     }
 
-    /// <summary>J2K decodes the main thread has skipped past -- the continuous perceptual-fluidity metric (transference §2.15 Metric 1). D-240.</summary>
+    /// <summary>J2K decodes the main thread has skipped past -- the continuous perceptual-fluidity metric (transference §2.15 Metric 1).</summary>
     public long DroppedFrames => Interlocked.Read(ref _dropped);
 
     /// <summary>
     /// Background read-ahead worker: keeps up to PrefetchDepth frames decoded ahead of
     /// the play point so the UI thread's DecodeAndPresent finds them in the cache instead of
     /// blocking on the J2K decode. Owns its own reader + decoder (concurrent with the main
-    /// thread's). Stops when its CancellationToken fires or past the end. D-275.
+    /// thread's). Stops when its CancellationToken fires or past the end.
     /// </summary>
     private void PrefetchLoop(CancellationToken ct, int gen)
     {
@@ -697,7 +697,7 @@ public sealed class OnDemandDecoder : IDisposable
                 while (!ct.IsCancellationRequested && f - Interlocked.Read(ref _frame) > PrefetchDepth) Thread.Sleep(2); // buffer full: wait until the play point advances
                 if (ct.IsCancellationRequested) break;
                 // keep-ahead: never decode a frame the play point has already shown or passed
-                // (that is a full J2K decode thrown away). D-275
+                // (that is a full J2K decode thrown away).
                 if (f > Interlocked.Read(ref _frame))
                 {
                     long t0 = Stopwatch.GetTimestamp();
@@ -711,9 +711,9 @@ public sealed class OnDemandDecoder : IDisposable
                     // t0..t1 is the read and t1..t2 is decode plus convert. The decode total added
                     // below spans t0..t2 with the read included.
                     long t2 = Stopwatch.GetTimestamp();
-                    // D-348: breakdown of how heavy decode is on the worker pool
+                    // Breakdown of how heavy decode is on the worker pool
                     Interlocked.Add(ref _tPfDecode, t2 - t0);
-                    Interlocked.Add(ref _tPfRead, t1 - t0);   // per-worker read ticks (demand-read budget, D-348)
+                    Interlocked.Add(ref _tPfRead, t1 - t0);   // per-worker read ticks (demand-read budget)
                     Max(ref _pfReadMaxTicks, t1 - t0);         // worst single read -> a dry-buffer stall spike (read vs J2K)
                     Max(ref _pfDecMaxTicks, t2 - t1);
                     Interlocked.Increment(ref _tPfFrames);
@@ -723,7 +723,7 @@ public sealed class OnDemandDecoder : IDisposable
                     // test is simply not stored.
                     lock (_pfSync)
                     {
-                        // a loop/bounce restart bumps _pfGen: never let a pre-restart frame land in the NEW cache. D-304.
+                        // a loop/bounce restart bumps _pfGen: never let a pre-restart frame land in the NEW cache.
                         if (gen == Volatile.Read(ref _pfGen) && f > Interlocked.Read(ref _frame)) _pfCache[f] = (bgra, xyz.Width, xyz.Height, twin); // only if still a future frame of THIS run
                     }
                 }
@@ -732,7 +732,7 @@ public sealed class OnDemandDecoder : IDisposable
         catch (Exception e) { L("[direct] prefetch worker ended: " + e.Message); }
         finally
         {
-            // D-304: a stopped worker must not claim the flag a successor run owns; the count reset lives in the play loop.
+            // A stopped worker must not claim the flag a successor run owns; the count reset lives in the play loop.
             if (gen == Volatile.Read(ref _pfGen) && Interlocked.Decrement(ref _pfLive) == 0) _pfActive = false;
             try { reader?.Dispose(); } catch { }
             try { dec?.Dispose(); } catch { }
@@ -788,7 +788,7 @@ public sealed class OnDemandDecoder : IDisposable
                 byte[] frame = reader.ReadFrame((int)f);
                 byte[] bgra;
                 int w, h;
-                using (ThreadPrecedence.Register())   // D-321: scan is foreground-latency work
+                using (ThreadPrecedence.Register())   // scan is foreground-latency work
                 {
                     var xyz = dec.Decode(frame, Math.Clamp(lowres, 0, 5));
                     // A fresh buffer owned by this scan, kept apart from the playback pool.
@@ -823,7 +823,7 @@ public sealed class OnDemandDecoder : IDisposable
 
     /// <summary>
     /// Stable identity of the open package for overview-cache keys: sizes and
-    /// timestamps of the picture reels (no file content read). D-392.
+    /// timestamps of the picture reels (no file content read).
     /// </summary>
     public string OverviewKey()
     {
@@ -844,11 +844,11 @@ public sealed class OnDemandDecoder : IDisposable
     }
 
     /// <summary>
-    /// D-286 offline decode benchmark: the throughput CEILING for an explicit (workers x
+    /// Offline decode benchmark: the throughput CEILING for an explicit (workers x
     /// threadsPerJ2K) config with the transport stopped -- J2K decode only, no prefetch
     /// cache, no playhead logic; each worker opens its own reader and claims frames from a
     /// shared counter. Run on a quiet engine to compare (workers x threads) configs
-    /// against the D-331 gate.
+    /// against the calibration gate.
     /// </summary>
     public double BenchOne(int workers, int threads, long from, int frames, int? lowres = null)
     {
@@ -933,7 +933,7 @@ public sealed class OnDemandDecoder : IDisposable
     }
 
     /// <summary>
-    /// Calibration (D-331): a short full-resolution BenchOne probe on its own workers (no
+    /// Calibration: a short full-resolution BenchOne probe on its own workers (no
     /// transport) after the first open, once the preview has settled. A first short pass
     /// warms the decoder and the reader and is not counted.
     /// </summary>
@@ -964,7 +964,7 @@ public sealed class OnDemandDecoder : IDisposable
     /// <summary>A number arrived: remember it and re-read the policy's verdict. Never
     /// mid-play -- an in-flight playback keeps its decode. Returns true when the preview
     /// decode level changed, false for a 2K project, while playing, or when the open
-    /// is already at that decode. D-391.</summary>
+    /// is already at that decode.</summary>
     public bool ApplyFourKMeasurement(double measuredFps)
     {
         FourKMeasuredFps = measuredFps;
@@ -1015,14 +1015,14 @@ public sealed class OnDemandDecoder : IDisposable
                 }
             }
         });
-        // D-316: after this decode claims the lone reader, warm forward from here.
+        // After this decode claims the lone reader, warm forward from here.
         PrewarmFrom(run);
     }
 
     /// <summary>
     /// Consumes a read-ahead hit: the cached BGRA for the frame + its dimensions, dropping
     /// every entry at-or-before it so the cache only holds future frames. False = a cache miss
-    /// (caller decodes). Lock-held. D-275.
+    /// (caller decodes). Lock-held.
     /// </summary>
     private bool TryTakeCached(long f, out byte[] bgra, out int w, out int h, out byte[]? video)
     {
@@ -1057,7 +1057,7 @@ public sealed class OnDemandDecoder : IDisposable
         // on the spot.
         if (!cached && _pfActive && f >= _pfFrom && !_disposed)
         {
-            // D-304/P1-327: wait briefly for the worker rather than racing it for the one reader.
+            // Wait briefly for the worker rather than racing it for the one reader.
             long until = Environment.TickCount64 + PrefetchWaitMs;
             while (!cached && !_disposed && Environment.TickCount64 < until)
             {
@@ -1068,13 +1068,13 @@ public sealed class OnDemandDecoder : IDisposable
         if (cached)
         {
             if (_disposed) return false;   // disposed mid-wait: present nothing
-            Interlocked.Increment(ref _tCacheHits);   // perf instrumentation (D-240): prefetch coverage
+            Interlocked.Increment(ref _tCacheHits);   // perf instrumentation: prefetch coverage
             Interlocked.Increment(ref _tFrames);      // cache hits count toward the perf rate
         }
         else
         {
             how = PresentKind.Inline;
-            if (_pfActive) Interlocked.Increment(ref _tInline);   // a duplicate decode on the reader the workers share (D-346)
+            if (_pfActive) Interlocked.Increment(ref _tInline);   // a duplicate decode on the reader the workers share
             // The inline path uses the single main reader and decoder, so it is serialised with
             // Dispose through _sync. Prefetch workers never touch these; each opens its own.
             Monitor.Enter(_sync);
@@ -1088,7 +1088,7 @@ public sealed class OnDemandDecoder : IDisposable
                 var frame = r.ReadFrame((int)f); Interlocked.Add(ref _bytesRead, frame.Length);
                 long tDc = Stopwatch.GetTimestamp();
                 var xyz = d.Decode(frame, _lowres);
-                if (DevFrameHash) DevDumpXyz(f, xyz);   // D-406/D-407: raw XYZ, BEFORE the shared converter
+                if (DevFrameHash) DevDumpXyz(f, xyz);   // raw XYZ, BEFORE the shared converter
                 long tCv = Stopwatch.GetTimestamp();
                 bgra = _bgraPool.Rent(xyz.Width * xyz.Height * 4);
                 XyzColorConverter.ConvertToBgra32(xyz, bgra);
@@ -1100,7 +1100,7 @@ public sealed class OnDemandDecoder : IDisposable
             finally { Monitor.Exit(_sync); }
             // This frame is decoded; raise the worker CLAIM horizon to at least f+1 so a worker
             // that later starts/continues from a low claim cannot claim (and re-decode) this frame.
-            // Only ever raises. D-304.
+            // Only ever raises.
             long want = f + 1;
             // Compare-and-swap loop. It retries while another thread moved the claim and stops
             // once the claim is already at or above f+1, so the claim never moves backwards.
@@ -1122,11 +1122,11 @@ public sealed class OnDemandDecoder : IDisposable
         if (video != null) _bgraPool.Return(video);   // same size class: whichever twin rents next reuses it
         // Set after presenting. The workers' back-pressure and keep-ahead checks read this value.
         _frame = f;
-        if (_playing) NoteShown(f, pfDepth, how);     // perf instrumentation (D-240): actual realized rate while playing
+        if (_playing) NoteShown(f, pfDepth, how);     // perf instrumentation: actual realized rate while playing
         return true;
     }
 
-    /// <summary>Frame-pixel probe (D-316): with SELRERA_DEV_FRAMEHASH=1 each shown frame logs
+    /// <summary>Frame-pixel probe: with SELRERA_DEV_FRAMEHASH=1 each shown frame logs
     /// an FNV-1a hash of its presented BGRA8 plus how it was presented; when
     /// SELRERA_DEV_FRAMEDUMP names a directory the BGRA8 is also written as
     /// f{N}_{W}x{H}.bgra. Zero cost unless the env var is set.</summary>
@@ -1179,7 +1179,7 @@ public sealed class OnDemandDecoder : IDisposable
     /// Per-frame playback observation (transference §2.15):
     /// the shown frame's source, buffer depth at show time, and the gap since the previous
     /// frame -- recorded into the playback trace. Stalls breaching two budget intervals,
-    /// and frames not taken from the cache, are echoed live (at most one line per ~2 s). D-407.
+    /// and frames not taken from the cache, are echoed live (at most one line per ~2 s).
     /// </summary>
     private void NoteShown(long f, int depthNow, PresentKind how)
     {
@@ -1189,7 +1189,7 @@ public sealed class OnDemandDecoder : IDisposable
         if (!engaged) how = PresentKind.Cache;
         if (_firstOfRun) { _firstOfRun = false; how = PresentKind.Cache; } // the run's own first frame is not a question of playback feel
         double gap = Trace.Present(f, engaged ? Math.Min(depthNow, PrefetchDepth) : 0, engaged ? PrefetchDepth : 0, how);
-        if (_speed != 1 || _reverse || _slow) return;   // operating modes are not verdicts (D-283)
+        if (_speed != 1 || _reverse || _slow) return;   // operating modes are not verdicts
         double budget = 1000.0 / (Fps > 0 ? Fps : 24.0);
         // A frame counts as slow when it arrives more than two frame budgets after the previous
         // one. At 24 fps that is over 83.3 ms.
@@ -1243,9 +1243,9 @@ public sealed class OnDemandDecoder : IDisposable
         return PlaybackHealth.Describe(kind, fsType) + (where.Length > 0 ? " at " + where : "");
     }
 
-    private (StorageKind kind, string fsType, string where)? _storage;   // D-381: remembered once per open
+    private (StorageKind kind, string fsType, string where)? _storage;   // remembered once per open
 
-    /// <summary>D-381: the playback diagnosis block -- what the buffer and the
+    /// <summary>The playback diagnosis block -- what the buffer and the
     /// workers are, what was just presented, what was dropped and waited for, and
     /// what sits under the media -- ready to paste or to reproduce a frame against.</summary>
     public IReadOnlyList<string> StutterReport(double windowMs = 10000)
@@ -1263,7 +1263,7 @@ public sealed class OnDemandDecoder : IDisposable
         var report = new List<string>();
         report.Add("marked at frame " + _frame + " (" + PlaybackTrace.Media(_frame, Fps) + ")" + (IsPlaying ? " while playing" : stopped > 0 ? ", " + (stopped / 1000.0).ToString("0.0") + " s after playback stopped" : ""));
         report.Add("last " + (windowMs / 1000.0).ToString("0") + " s: " + summary.Describe());
-        // The verdict first (D-386) -- then the standing facts the same window
+        // The verdict first -- then the standing facts the same window
         // was read against, so nothing has to be added up by hand.
         var health = PlaybackHealth.Assess(summary, Conditions());
         foreach (var line in health.Lines()) report.Add("health: " + line);
@@ -1276,9 +1276,9 @@ public sealed class OnDemandDecoder : IDisposable
         return report;
     }
 
-    /// <summary>Reverse playback active (transference §2.14 Area 5, D-234).</summary>
+    /// <summary>Reverse playback active (transference §2.14 Area 5).</summary>
     public bool IsReverse => _reverse;
-    /// <summary>Slow-mo playback active (1/4 rate, both directions). D-320.</summary>
+    /// <summary>Slow-mo playback active (1/4 rate, both directions).</summary>
     public bool IsSlow => _slow;
     public int ShuttleSpeed => _speed;
 
@@ -1310,12 +1310,12 @@ public sealed class OnDemandDecoder : IDisposable
     private long _rangeIn = -1, _rangeOut = -1;
 
     /// <summary>4K probe at open: -1 = off, 0 or more = probe the essence width and apply
-    /// the 4K policy (transference D-235).</summary>
+    /// the 4K policy.</summary>
     public int Direct4kReduction { get; set; } = -1;
 
     /// <summary>Real content rate for timing/audio math (read at open).</summary>
     public double Fps { get; private set; } = 24.0;
-    private long _benchClaim = -1;      // shared frame claim across benchmark workers (independent of the user playhead); D-240
+    private long _benchClaim = -1;      // shared frame claim across benchmark workers (independent of the user playhead)
     private long _stopAt = -1;          // O-298: actual run-to-frame stop; -1 = none.
 
     public OnDemandDecoder(Func<string, IMxfFrameReader>? factory, IReadOnlyList<string> paths, IVideoOutput sink, int lowres, Action<string>? log)
@@ -1338,32 +1338,31 @@ public sealed class OnDemandDecoder : IDisposable
 
     /// <summary>
     /// Engage the shuttle at an explicit speed right now, clamped 1..5, forward or reverse.
-    /// D-385.
     /// </summary>
     public void ShuttleAt(int speed, bool reverse)
     {
         Shuttle(Math.Clamp(speed, 1, 5), reverse, false);
     }
 
-    /// <summary>Right-arrow parity: forward 1x; a repeat while already forward speeds 1x->2x->...->5x (cap). D-234.</summary>
+    /// <summary>Right-arrow parity: forward 1x; a repeat while already forward speeds 1x->2x->...->5x (cap).</summary>
     public void ShuttleForward() => Shuttle(SameShuttle(false, false) ? Math.Min(_speed + 1, 5) : 1, false, false);
-    /// <summary>Left-arrow parity: reverse at 1x; a repeat while already reversing speeds 1x->...->5x. D-234.</summary>
+    /// <summary>Left-arrow parity: reverse at 1x; a repeat while already reversing speeds 1x->...->5x.</summary>
     public void ShuttleReverse() => Shuttle(SameShuttle(true, false) ? Math.Min(_speed + 1, 5) : 1, true, false);
-    /// <summary>Slow-mo forward: 1/4 rate at unity speed. D-320.</summary>
+    /// <summary>Slow-mo forward: 1/4 rate at unity speed.</summary>
     public void SlowForward() => Shuttle(1, false, true);
-    /// <summary>Slow-mo reverse: 1/4 rate at unity speed. D-320.</summary>
+    /// <summary>Slow-mo reverse: 1/4 rate at unity speed.</summary>
     public void SlowReverse() => Shuttle(1, true, true);
     /// <summary>True when the already-running shuttle is the same direction AND the same rate mode (forward-speed vs slow-mo).</summary>
     private bool SameShuttle(bool reverse, bool slow) => (_playing || _pending) && _reverse == reverse && _slow == slow;
     /// <summary>
     /// (Re)start the play loop in the given direction and speed, preserving the current
     /// frame. If already playing (any direction/speed), hand off to a fresh StartLoop after the
-    /// current loop exits. Slow-mo: rate = fps*speed/4. D-154/D-234/D-320.
+    /// current loop exits. Slow-mo: rate = fps*speed/4.
     /// </summary>
     private void Shuttle(int speed, bool reverse, bool slow)
     {
         if (_disposed) return;
-        long cur = _frame;                       // continue from exact viewer position (D-153: scrub resume)
+        long cur = _frame;                       // continue from exact viewer position (scrub resume)
         _speed = speed; _reverse = reverse; _slow = slow;
         if (_playing)
         {
@@ -1388,7 +1387,7 @@ public sealed class OnDemandDecoder : IDisposable
     /// <summary>Begin a background playback loop at <paramref name="from"/> in the given direction,
     /// speed and slow-mode (<paramref name="speed"/> 1-5: forward multiplier; <paramref name="reverse"/>
     /// = backward; <paramref name="slow"/> = 1/4 real-time). Owns its own CancellationTokenSource
-    /// (field <see cref="_cts"/>) and sets <see cref="_playing"/>. No-op if already playing. D-320.</summary>
+    /// (field <see cref="_cts"/>) and sets <see cref="_playing"/>. No-op if already playing.</summary>
     private void StartLoop(long from, int speed, bool reverse, bool slow)
     {
         if (_playing || _disposed) return;
@@ -1417,7 +1416,7 @@ public sealed class OnDemandDecoder : IDisposable
     }
 
     /// <summary>Schedules a playback restart at <paramref name="from"/> once the current loop exits
-    /// (reuses the shuttle pending/handoff pattern). Used by loop wrap-around (D-154) and bounce.</summary>
+    /// (reuses the shuttle pending/handoff pattern). Used by loop wrap-around and bounce.</summary>
     private void RestartAt(long from, int speed, bool reverse, bool slow, CancellationTokenSource own)
     {
         // Called from inside PlayLoop on its own token. The loop returns straight after, its
@@ -1437,22 +1436,21 @@ public sealed class OnDemandDecoder : IDisposable
     /// <c>Fps × speed [× slow-mo 1/4]</c> from <paramref name="start"/>, decodes and presents via
     /// <see cref="DecodeAndPresent"/> (or, under VSync pacing, only advances the clock while the
     /// host presents from the cache). Forward or reverse by <paramref name="reverse"/>.
-    /// D-234/D-240/D-320/D-106.
     /// </summary>
     private void PlayLoop(long start, int speed, bool reverse, bool slow, CancellationTokenSource cts)
     {
         var ct = cts.Token;
-        _perfLastMs = 0; // perf instrumentation (transference D-240): reset the 5 s realized-rate window at play start
-        Trace.BeginRun(); _firstOfRun = true; _stallsQuiet = 0; _lastStallMs = 0; _cantWindows = 0; _warnedThisRun = false; _lastHealth = PlaybackHealthKind.NotEnoughData; // per-run stall/health echo state (D-283, D-386)
+        _perfLastMs = 0; // perf instrumentation: reset the 5 s realized-rate window at play start
+        Trace.BeginRun(); _firstOfRun = true; _stallsQuiet = 0; _lastStallMs = 0; _cantWindows = 0; _warnedThisRun = false; _lastHealth = PlaybackHealthKind.NotEnoughData; // per-run stall/health echo state
         AudioRenderer? ren = null; CancellationTokenSource? pfCts = null; _audioActive = false;
-        System.Runtime.GCLatencyMode? gcMode = null;   // no blocking gen-2 pause inside an uninterrupted 1x forward pass. D-375.
-        var budget = DecodeBudget.HoldForPlayback();   // yields to GPU-grid marks and scan while the video runs (D-342)
+        System.Runtime.GCLatencyMode? gcMode = null;   // no blocking gen-2 pause inside an uninterrupted 1x forward pass.
+        var budget = DecodeBudget.HoldForPlayback();   // yields to GPU-grid marks and scan while the video runs
         try
         {
             // Frames per second of the clock. For example, 24 fps at speed 3 gives 72, and slow
             // mode at speed 1 gives 6.
             double fps = Fps; double pace = fps * speed / (slow ? 4.0 : 1.0);
-            bool vsyncOn = VsyncPacing && speed == 1 && !reverse && !slow;   // D-219
+            bool vsyncOn = VsyncPacing && speed == 1 && !reverse && !slow;
             // The previous GC latency mode is kept so the finally block can restore it; only a 1x
             // forward run changes it.
             if (speed == 1 && !reverse && !slow) { gcMode = System.Runtime.GCSettings.LatencyMode; System.Runtime.GCSettings.LatencyMode = System.Runtime.GCLatencyMode.SustainedLowLatency; }
@@ -1463,7 +1461,7 @@ public sealed class OnDemandDecoder : IDisposable
             bool usePf = PrefetchEnabled || vsyncOn;   // vsync scheduler requires the cache; the bit is never persisted
             // O-306: the buffer and the decode workers are sized once per run from the
             // machine, the open project and the user's length preference.
-            // D-391: the plan has one home (PlaybackBufferPlan.For) and the settings panel
+            // The plan has one home (PlaybackBufferPlan.For) and the settings panel
             // quotes it from there.
             if ((speed == 1 && !reverse && !slow))
             {
@@ -1493,7 +1491,7 @@ public sealed class OnDemandDecoder : IDisposable
                 // The generation is bumped before the cache is cleared. A worker from the previous
                 // run that is still mid-decode then fails the gen check under the lock and cannot
                 // drop an old frame into the fresh cache.
-                int gen = Interlocked.Increment(ref _pfGen);   // invalidate any pre-restart worker (D-304) before the cache is cleared
+                int gen = Interlocked.Increment(ref _pfGen);   // invalidate any pre-restart worker before the cache is cleared
                 lock (_pfSync) { _pfCache.Clear(); }
                 // _pfFrom is the first worker frame. DecodeAndPresent waits for the workers only
                 // at or after it.
@@ -1601,7 +1599,7 @@ public sealed class OnDemandDecoder : IDisposable
                     var cb = StoppedAt; if (cb != null) cb(stop);
                     break;
                 }
-                // D-154: self-contained loop wrap (in↔out); falls back to the whole clip if
+                // Self-contained loop wrap (in↔out); falls back to the whole clip if
                 // the range is inverted. Read live so the latest in/out wins.
                 long total = TotalFrames;
                 // Loop range. The out point is used only when looping is on and it lies inside the
@@ -1637,7 +1635,7 @@ public sealed class OnDemandDecoder : IDisposable
                 // Frames skipped over to reach due. For example, forward from cur 100 with due 103
                 // drops 101 and 102, a count of 2.
                 long drop = reverse ? (cur - 1) - due : due - (cur + 1);   // frames this frame's deadline left behind = will be dropped
-                if (!vsyncOn && drop > 0) Interlocked.Add(ref _dropped, drop);   // perf instrumentation (D-240 metric 1, fluidity); vsync mode's record is the Trace rings
+                if (!vsyncOn && drop > 0) Interlocked.Add(ref _dropped, drop);   // perf instrumentation (metric 1, fluidity); vsync mode's record is the Trace rings
                 // VSync pacing: the host presents from the cache on its display tick
                 // (TryTakeReadyUpTo); this loop only advances the clock.
                 if (vsyncOn) { if (_disposed) break; }
@@ -1656,7 +1654,7 @@ public sealed class OnDemandDecoder : IDisposable
             budget.Dispose();                                                  // O-400: released on every exit path, including the play error above
             _audioActive = false; _audio = null;
             // Cleared before the cancel, so the play path stops waiting on the workers at once.
-            _pfActive = false;   // stop the workers (gen-guarded in the workers, D-304)
+            _pfActive = false;   // stop the workers (gen-guarded in the workers)
             try { pfCts?.Cancel(); pfCts?.Dispose(); } catch { }
             lock (_pfSync) { _pfCache.Clear(); }    // release decoded frames so memory falls back
             // The end time lets the next run decide whether it counts as a resume.
