@@ -1498,7 +1498,7 @@ public sealed class OnDemandDecoder : IDisposable
                 Interlocked.Exchange(ref _pfClaim, claim0); _pfFrom = claim0; _pfActive = true;
                 _pfLive = PrefetchWorkers;
                 var pt = pfCts.Token;
-                for (int n = 0; n < PrefetchWorkers; n++) _ = Task.Run(() => PrefetchLoop(pt, gen));   // P1-325: parallel prefetch workers = parallel decode
+                for (int n = 0; n < PrefetchWorkers; n++) _ = Task.Run(() => PrefetchLoop(pt, gen));   // parallel prefetch workers = parallel decode
             }
             // O-337: prime the cache before the clock starts. Time-capped at 2.5 s so a
             // seek into a long-uncached region cannot stall the start.
