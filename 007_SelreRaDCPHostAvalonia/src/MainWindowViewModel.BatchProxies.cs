@@ -77,7 +77,7 @@ public partial class MainWindowViewModel : ObservableObject
         Log($"[batch] create proxies: {toDo} to encode, {skippedCurrent} already current, {skippedNonDcp} non-DCP skipped");
         int done = 0, errors = 0;
         if (toDo > 0) ProxyRunBegin(work.ToEncode.Select(i => new ProxyRunItem(candidates[i].Title, ExpectedFrames(candidates[i].DurationMs, candidates[i].Fps), candidates[i].Fps)).ToList(), ProxyRunRecipeLabel(true), batch: true);
-        if (toDo > 0 && _prm != null) _prm.SkippedCurrent = skippedCurrent;
+        if (toDo > 0 && _proxyRunModel != null) _proxyRunModel.SkippedCurrent = skippedCurrent;
         try
         {
             for (var runIdx = 0; runIdx < toDo; runIdx++)
@@ -97,10 +97,10 @@ public partial class MainWindowViewModel : ObservableObject
                     encodeResult.Path, encodeResult.Error);
                 // Re-classify after each encode so the item shows its real state rather than
                 // Working, whether it succeeded or failed.
-                var bq = ProxyQueryFor(chosen);
-                var bact = _lastProxyPath;
-                var bState = await Task.Run(() => PlaylistProxyScan.StatusesFor(proxyDir, new[] { bq }, bact)[0]);
-                chosen.ProxyStatus = bState;
+                var query = ProxyQueryFor(chosen);
+                var activeProxy = _lastProxyPath;
+                var status = await Task.Run(() => PlaylistProxyScan.StatusesFor(proxyDir, new[] { query }, activeProxy)[0]);
+                chosen.ProxyStatus = status;
                 // Math.Max guards the division; for example item 2 of 3 gives (int)66.67 = 66.
                 BatchProgress = (int)(100.0 * current / Math.Max(1, toDo));
             }

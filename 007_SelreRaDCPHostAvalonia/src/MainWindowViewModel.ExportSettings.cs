@@ -150,24 +150,24 @@ public partial class MainWindowViewModel : ObservableObject
         if (home.Length > 0 && folder.StartsWith(home, StringComparison.Ordinal))
             folder = "~" + folder.Substring(home.Length);
 
-        _erm = new ProxyRunModel(items, PrmNow()) { Recipe = recipeLabel, Folder = folder, IsExport = true };
+        _exportRunModel = new ProxyRunModel(items, RunClockNow()) { Recipe = recipeLabel, Folder = folder, IsExport = true };
         _ermDone = 0;
         ShowExportRun = true;
         // Any timer from an earlier run is stopped before it is replaced, so two timers never
         // publish at once.
-        _ermTick?.Stop();
-        _ermTick = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
-        _ermTick.Tick += (_, _) => ExportRunPublish();
-        _ermTick.Start();
+        _exportRunTick?.Stop();
+        _exportRunTick = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
+        _exportRunTick.Tick += (_, _) => ExportRunPublish();
+        _exportRunTick.Start();
         // The first item is marked started straight away, so the first snapshot shows item 0
         // running rather than everything waiting.
-        _erm.ItemStarted(0, PrmNow());
+        _exportRunModel.ItemStarted(0, RunClockNow());
         ExportRunPublish();
     }
 
     private void ExportRunItemStarted(int index)
     {
-        _erm?.ItemStarted(index, PrmNow());
+        _exportRunModel?.ItemStarted(index, RunClockNow());
         ExportRunPublish();
     }
 
@@ -187,14 +187,14 @@ public partial class MainWindowViewModel : ObservableObject
         }
         Dispatcher.UIThread.Post(() =>
         {
-            _erm?.Frames(p.FramesDone, p.FramesTotal, bytes, p.Thumb, PrmNow());
+            _exportRunModel?.Frames(p.FramesDone, p.FramesTotal, bytes, p.Thumb, RunClockNow());
             ExportRunPublish();
         });
     });
 
     private void ExportRunItemFinished(int index, ProxyItemState state, string? path = null, string? error = null)
     {
-        ProxyRunModel? run = _erm;
+        ProxyRunModel? run = _exportRunModel;
         if (run is null || index < 0 || index >= run.Count) return;
 
         long bytes = 0;
@@ -209,7 +209,7 @@ public partial class MainWindowViewModel : ObservableObject
             {
             }
         }
-        run.ItemFinished(index, state, bytes, error, PrmNow());
+        run.ItemFinished(index, state, bytes, error, RunClockNow());
         // Math.Max keeps the count from going back if items finish out of order.
         _ermDone = Math.Max(_ermDone, index + 1);
         ExportRunPublish();
@@ -217,31 +217,31 @@ public partial class MainWindowViewModel : ObservableObject
 
     private void ExportRunEnd(bool canceled, string? why)
     {
-        ProxyRunModel? run = _erm;
+        ProxyRunModel? run = _exportRunModel;
         if (run is not null)
         {
             // Items that never reported an end are closed here, as canceled or failed. This keeps
             // the snapshot from leaving rows in progress. _ermDone only grows, so items already
             // finished are not closed twice.
             for (int i = _ermDone; i < run.Count; i++)
-                run.ItemFinished(i, canceled ? ProxyItemState.Canceled : ProxyItemState.Failed, 0, why, PrmNow());
-            run.Finish(canceled, PrmNow());
+                run.ItemFinished(i, canceled ? ProxyItemState.Canceled : ProxyItemState.Failed, 0, why, RunClockNow());
+            run.Finish(canceled, RunClockNow());
             // The encode rate is only remembered for runs that finished without cancel or error.
             // This stops a partial run from skewing later time estimates. The key must match the
             // one ExportSummary looks up.
             if (!canceled && why == null && run.EncodeFps > 0)
                 _exportFpsByRecipe[ExportSpeedKey()] = run.EncodeFps;
         }
-        _ermTick?.Stop();
-        _ermTick = null;
+        _exportRunTick?.Stop();
+        _exportRunTick = null;
         ExportRunPublish();
     }
 
     private void ExportRunPublish()
     {
-        ProxyRunModel? run = _erm;
+        ProxyRunModel? run = _exportRunModel;
         if (run is not null)
-            ExportRun = run.Snapshot(PrmNow());
+            ExportRun = run.Snapshot(RunClockNow());
     }
 
     /* -------- burned-in subtitles -------- */
