@@ -269,7 +269,7 @@ public partial class MainWindowViewModel : ObservableObject
     /// first frame.</summary>
     private void RunMonitorBegin()
     {
-        _rpm = new RunProgressModel(NowS());
+        _runProgressModel = new RunProgressModel(NowS());
         // Categories seen are per run; stale entries would colour pips from an earlier run.
         _rpmCategoriesSeen.Clear();
         ShowRunMonitor = true;
@@ -279,7 +279,7 @@ public partial class MainWindowViewModel : ObservableObject
     /// <summary>Fold one progress event into the model.</summary>
     private void RunMonitorEvent(DcpProgressEvent e)
     {
-        if (_rpm is not { } m) return;
+        if (_runProgressModel is not { } m) return;
         var now = NowS();
         switch (e.Kind)
         {
@@ -311,7 +311,7 @@ public partial class MainWindowViewModel : ObservableObject
     {
         // Ticks stop once the model is complete, so a late tick cannot overwrite the finished
         // snapshot.
-        if (_rpm is not { } m || m.IsComplete) return;
+        if (_runProgressModel is not { } m || m.IsComplete) return;
         var now = NowS();
         var fraction = m.Fraction(now);
 
@@ -382,7 +382,7 @@ public partial class MainWindowViewModel : ObservableObject
     private void RunMonitorFinish(RunOutcome outcome, string headline, string detail, string? counts = null)
     {
         // With no meter there is no run to time, so the last duration is cleared.
-        if (_rpm is not { } m) { _lastRunTook = null; return; }
+        if (_runProgressModel is not { } m) { _lastRunTook = null; return; }
         var now = NowS();
         // Only outcomes that reached an end mark the model complete. Failed and canceled runs keep
         // their partial fraction on the card.
@@ -408,7 +408,7 @@ public partial class MainWindowViewModel : ObservableObject
     /// <summary>Identity/folder change: the meter back to quiet.</summary>
     private void RunMonitorReset()
     {
-        _rpm = null;
+        _runProgressModel = null;
         RunBadge = null;
         _rpmCategoriesSeen.Clear();
         RunMonitorIdle();
@@ -420,7 +420,7 @@ public partial class MainWindowViewModel : ObservableObject
     private void RunMonitorIdle()
     {
         // While a run's meter is standing, its card is left as is.
-        if (_rpm != null) return;
+        if (_runProgressModel != null) return;
         bool show = HasPackage || HasPackageProblem;
         if (ShowRunMonitor != show) ShowRunMonitor = show;
         if (!show) { RunMonitor = null; return; }

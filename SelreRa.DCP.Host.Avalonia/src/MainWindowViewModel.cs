@@ -1169,7 +1169,7 @@ public partial class MainWindowViewModel : ObservableObject {
     // unambiguous in the source: the list appears only while a pass is ACTIVE
     // (fire today; the hold-back run when held-back checks land for real).
     // ------------------------------------------------------------------------
-    RunProgressModel? _rpm;
+    RunProgressModel? _runProgressModel;
 
     /// <summary>
     /// Shows the run monitor; it is shown only while a pass is active.
