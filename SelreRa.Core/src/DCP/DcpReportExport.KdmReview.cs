@@ -34,7 +34,7 @@ public static partial class DcpReportExport
                 }.Where(x => x.Length > 0));
                 // Every validity value not listed here, presumably an expired or not-yet-valid
                 // window, falls through to "mismatch".
-                var vss = row.AtValidation switch
+                var validityClass = row.AtValidation switch
                 {
                     KdmValidity.Valid => "verified",
                     KdmValidity.ExpiringSoon => "advisory",
@@ -52,7 +52,7 @@ public static partial class DcpReportExport
                 sb.AppendLine(
                     $"<tr><td>{Esc(title)}<span class='corr-detail mono'>{BreakableHtml(detail)}</span>{signer}</td>" +
                     $"<td class='nw'>{Esc(KdmDate(kdm.NotValidBefore))} to {Esc(KdmDate(kdm.NotValidAfter))}</td>" +
-                    $"<td><span class='st {vss}'>{Esc(row.ValidityPhrase)}</span></td>" +
+                    $"<td><span class='st {validityClass}'>{Esc(row.ValidityPhrase)}</span></td>" +
                     $"<td class='small'>{Esc(RecipientName(kdm.Recipient))}</td>" +
                     $"<td>{row.KeysForPackage} of {kdm.Keys.Count}" +
                     $"<span class='corr-detail'>{keysByKid}</span></td></tr>");
