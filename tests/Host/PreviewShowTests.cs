@@ -46,11 +46,17 @@ public sealed class PreviewShowTests() : TempFolderTest("selrera-host-")
         Press(Bar("MarkOutBtn"));
         Assert.Equal(("00:00:00:05", "00:00:00:12"), (Text("InValueText"), Text("OutValueText")));
         viewer.ViewerCommand(new ViewerCommand("seek", 2));
+        // Each frame the player shows, as it lands on the picture: a poll may run several shown frames at once.
+        var shown = new List<long>();
+        window.FindControl<Image>("PreviewImage")!.PropertyChanged += (_, e) =>
+        {
+            if (e.Property == Image.SourceProperty) shown.Add(viewer.ViewerState().Frame);
+        };
 
         Press(Bar("PlayPauseBtn"));
         await Until(() => !Record(), "play stops at the out mark");
         Assert.Equal(12, viewer.ViewerState().Frame);
-        Assert.InRange(seen.Where(f => f != 2).Min(), 5, 6);
+        Assert.InRange(shown.Where(f => f != 2).Min(), 5, 6);
 
         Press(Bar("LoopBtn"));
         Assert.Contains("on", Bar("LoopBtn").Classes);
