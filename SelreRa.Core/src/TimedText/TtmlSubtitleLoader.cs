@@ -25,9 +25,9 @@ namespace SelreRa.Core.TimedText;
 /// </remarks>
 public sealed class TtmlSubtitleLoader : ITimedTextLoader
 {
-    // Offset-count time expression, e.g. "5.5s", "5000ms", "120f".
+    // Offset-count time expression, e.g. "5.5s", "5000ms", "120f", "10000000t".
     private static readonly Regex Offset = new(
-        @"^(?<v>\d+(\.\d+)?)(?<u>h|ms|m|s|f)$",
+        @"^(?<v>\d+(\.\d+)?)(?<u>h|ms|m|s|f|t)$",
         RegexOptions.Compiled);
 
     // Clock-time expression, e.g. "00:00:05", "00:00:05.500", "00:00:05:12".
@@ -155,13 +155,11 @@ public sealed class TtmlSubtitleLoader : ITimedTextLoader
     private static string? AttrLocal(XElement e, string local) =>
         e.Attributes().FirstOrDefault(a => a.Name.LocalName == local)?.Value;
 
-    // Tick-count time expression, e.g. "10000000t".
-    private static readonly Regex Ticks = new(@"^(?<v>\d+(\.\d+)?)t$", RegexOptions.Compiled);
-
+    // A tick-count offset ("10000000t") is resolved with the document's tick rate.
     private static bool TryParseTime(string s, double fps, double tickRate, out TimeSpan ts)
     {
-        Match m = Ticks.Match(s.Trim());
-        if (m.Success && tickRate > 0)
+        Match m = Offset.Match(s.Trim());
+        if (m.Success && m.Groups["u"].Value == "t" && tickRate > 0)
         {
             ts = TimeSpan.FromSeconds(double.Parse(m.Groups["v"].Value, CultureInfo.InvariantCulture) / tickRate);
             return true;
