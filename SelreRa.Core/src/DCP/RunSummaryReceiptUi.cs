@@ -36,8 +36,7 @@ public sealed record StatusSegment(
     StatusSegmentAction Action = StatusSegmentAction.None)
 {
     /// <summary>
-    /// Only None is inert. Both Popover and PointToCheck take activation, even though PointToCheck
-    /// opens no popover.
+    /// Only None is inert; every other action takes activation.
     /// </summary>
     public bool IsClickable => Action is not StatusSegmentAction.None;
 }
