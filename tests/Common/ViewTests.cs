@@ -95,6 +95,21 @@ public class ViewTests
     }
 
     [AvaloniaFact]
+    public void PanelSplitter_rebound_to_the_next_gap_resizes_the_pane_after_it()
+    {
+        var split = new PanelSplitter { BeforeIndex = 0, AfterIndex = 2 };
+        var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto,*,Auto,*"), Children = { split } };
+        Grid.SetColumn(split, 3);
+        var window = Show(grid);
+
+        split.Rebind(2, "");
+        split.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Right });
+
+        Assert.True(grid.ColumnDefinitions[4].Width.Value < 1);
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public void MiniMarkdown_reports_a_search_match_in_a_table_cell()
     {
         MiniMarkdown.Render("| Key | Action |\n|---|---|\n| Space | Play |", "play", out var first);

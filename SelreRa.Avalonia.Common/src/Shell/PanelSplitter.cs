@@ -127,10 +127,12 @@ public sealed class PanelSplitter : Thumb
 	/// instead of every gap living for the whole program.</summary>
 	public void Rebind(int before, string key)
 	{
+		// The after index moves with the before one, so the pair keeps its spacing on the new gap.
+		AfterIndex += before - BeforeIndex;
 		BeforeIndex = before;
 		Key = key;
 		// Clearing the flag makes Capture record the new pair's starting lengths instead of
-		// keeping the previous gap's. AfterIndex is left as it was.
+		// keeping the previous gap's.
 		_captured = false;
 		Capture();
 		Restore();
