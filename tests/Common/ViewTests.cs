@@ -3,6 +3,7 @@ using Avalonia.Controls.Documents;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.LogicalTree;
+using Avalonia.Media;
 using Avalonia.Threading;
 using SelreRa.Avalonia.Common.Manual;
 using SelreRa.Avalonia.Common.Shell;
@@ -106,6 +107,29 @@ public class ViewTests
         split.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Right });
 
         Assert.True(grid.ColumnDefinitions[4].Width.Value < 1);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void RegionLane_dims_the_blocks_outside_its_highlight()
+    {
+        var lane = new RegionLane
+        {
+            Duration = 10,
+            Blocks = [new LaneBlock(1, 0, 5, null, 0xFF0000FF, "", ""), new LaneBlock(2, 5, 10, null, 0xFFFF0000, "", "")],
+            Highlight = new HashSet<int> { 1 },
+        };
+        var window = Show(lane);
+        var drawing = new DrawingGroup();
+        using (var ctx = drawing.Open()) lane.Render(ctx);
+
+        static double? OpacityOf(Drawing d, double above) => d switch
+        {
+            GeometryDrawing { Brush: ISolidColorBrush b } when b.Color == Colors.Red => above,
+            DrawingGroup g => g.Children.Select(c => OpacityOf(c, above * g.Opacity)).FirstOrDefault(o => o is not null),
+            _ => null,
+        };
+        Assert.True(OpacityOf(drawing, 1) < 1);
         window.Close();
     }
 

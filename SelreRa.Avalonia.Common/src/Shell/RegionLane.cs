@@ -18,8 +18,8 @@ public sealed class RegionLane : TimeLane
     public IReadOnlySet<int>? Highlight { get => _highlight; set { _highlight = value; InvalidateVisual(); } }
     public event Action<int, double>? BlockClicked;
     public event Action<int?>? BlockHovered;
-    /// <summary>Opacity of the non-highlighted blocks while a highlight is set.</summary>
-    public const double OtherBlockOpacity = 1.0;
+    /// <summary>Opacity of the non-highlighted blocks while a highlight is set, as TwinRibbons dims its own.</summary>
+    public const double OtherBlockOpacity = 0.35;
     private void SetHover(int? id)
     {
         // The event fires only when the hovered id changes, so moving within one block doesn't
