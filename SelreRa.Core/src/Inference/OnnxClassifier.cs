@@ -22,8 +22,7 @@ namespace SelreRa.Core.Inference;
 /// Pipeline:
 ///   1. Cover-resize the input RaldenixImage so its smaller dimension reaches
 ///      the contract's input size (+ resize margin).
-///   2. If the contract has a resize margin, centre-crop to a square of the
-///      contract's input size.
+///   2. Centre-crop to a square of the contract's input size.
 ///   3. Convert to an NCHW Float32 tensor with the contract's per-channel
 ///      mean/std normalization applied per pixel.
 ///   4. Feed through the ONNX inference session; output is one float per
@@ -333,14 +332,14 @@ public sealed class OnnxClassifier : IDisposable
 
     /// <summary>
     /// Resize so the smaller dimension reaches (targetSize + margin) preserving
-    /// aspect, then centre-crop back to targetSize. With margin == 0 this is
-    /// the plain cover-resize path.
+    /// aspect, then centre-crop back to targetSize. With margin == 0 the
+    /// crop takes only the long side's surplus.
     /// </summary>
     internal static RaldenixImage Preprocess(in RaldenixImage source, int targetSize, int margin)
     {
         if (margin <= 0)
         {
-            return CoverResize(source, targetSize);
+            return CentreCrop(CoverResize(source, targetSize), targetSize);
         }
         // Resizing to targetSize + margin and then cropping removes margin / 2 pixels from each
         // edge of the short side. For example, 224 + 32 gives 256, which is then cropped to the
