@@ -51,4 +51,21 @@ public class ReviewStoreTests
         }
         finally { Directory.Delete(dir, true); }
     }
+
+    [Fact]
+    public void AllByOnePerson_AnotherPersonsEarlierMarkOrRemovedNote_IsFalse()
+    {
+        var review = new PackageReview();
+        var at = new DateTime(2024, 3, 15, 10, 0, 0, DateTimeKind.Utc);
+        Assert.True(review.SetFinding("fp1", "Check", "", "Error", "Bad", FindingStatus.Waived, "Known", "Bob", at));
+        Assert.True(review.SetFinding("fp1", "Check", "", "Error", "Bad", FindingStatus.Confirmed, "Real", "Ann", at.AddHours(1)));
+
+        Assert.False(RosterUse.AllByOnePerson(review, "Ann", ""));
+
+        var removed = new PackageReview();
+        Assert.True(removed.AddNote(new ReviewNote { Text = "Dropout", Author = "Bob" }, at));
+        Assert.True(removed.RemoveNote(removed.Notes[0].Id, at));
+        Assert.True(removed.SetVerdict(ReviewerDisposition.Pass, VerdictReason.None, "", "Ann", at));
+        Assert.False(RosterUse.AllByOnePerson(removed, "Ann", ""));
+    }
 }

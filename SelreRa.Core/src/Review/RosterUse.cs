@@ -93,9 +93,10 @@ public static class RosterUse
                                                : string.Equals((rname ?? "").Trim(), (name ?? "").Trim(), StringComparison.OrdinalIgnoreCase);
 
         var n = 0;
-        foreach (var x in review.Notes.Where(x => !x.AuthorIsAgent)) { n++; if (!mine(x.AuthorId, x.Author)) return false; }
-        foreach (var x in review.Notes.Where(x => x.StatusBy.Length > 0 && !x.StatusByAgent)) { n++; if (!mine(x.StatusById, x.StatusBy)) return false; }
+        foreach (var x in review.Notes.Concat(review.RemovedNotes).Where(x => !x.AuthorIsAgent)) { n++; if (!mine(x.AuthorId, x.Author)) return false; }
+        foreach (var x in review.Notes.Concat(review.RemovedNotes).Where(x => x.StatusBy.Length > 0 && !x.StatusByAgent)) { n++; if (!mine(x.StatusById, x.StatusBy)) return false; }
         foreach (var x in review.Findings.Where(x => x.Status != FindingStatus.Unreviewed && !x.ByAgent)) { n++; if (!mine(x.ReviewerId, x.Reviewer)) return false; }
+        foreach (var x in review.Findings.SelectMany(f => f.History).Where(x => !x.ByAgent)) { n++; if (!mine(x.ReviewerId, x.Reviewer)) return false; }
         foreach (var x in review.Verdicts.Where(x => !x.ByAgent)) { n++; if (!mine(x.ReviewerId, x.Reviewer)) return false; }
         foreach (var x in review.Checklist.Where(x => x.Done && !x.ByAgent)) { n++; if (!mine(x.ReviewerId, x.Reviewer)) return false; }
         // A review with no human change at all is not "all by one person", so this is false.
