@@ -30,9 +30,10 @@ public class OnnxQcTests
         var dir = Directory.CreateTempSubdirectory("core3-onnx-").FullName;
         try
         {
+            // Red only in the centre of a 4:1 frame, so a model with no resize margin must see the centre.
             var clip = Path.Combine(dir, "clip.mp4");
-            DecutConformTests.Ffmpeg("-f", "lavfi", "-i", "color=black:size=160x120:rate=24:duration=3",
-                "-vf", "drawbox=c=red:t=fill:enable='gte(t,1)*lt(t,2)'", "-c:v", "libx264", "-pix_fmt", "yuv420p", clip);
+            DecutConformTests.Ffmpeg("-f", "lavfi", "-i", "color=black:size=320x80:rate=24:duration=3",
+                "-vf", "drawbox=x=120:y=0:w=80:h=80:c=red:t=fill:enable='gte(t,1)*lt(t,2)'", "-c:v", "libx264", "-pix_fmt", "yuv420p", clip);
             var (model, note) = (Path.Combine(dir, "mean.onnx"), Path.Combine(dir, "mean.model.json"));
             using (var python = Process.Start("/usr/bin/python3", ["-c", MakeModel, model, note]))
             {
@@ -49,30 +50,6 @@ public class OnnxQcTests
             var refused = CoreExampleTests.Example(dir, qc);
             Assert.Equal((1, model + ": the file is not the model that was chosen: its SHA-256 changed (it was replaced or edited)"),
                 (refused.Code, refused.Err.Trim()));
-        }
-        finally { Directory.Delete(dir, recursive: true); }
-    }
-
-    [Fact]
-    public void QcOfAWideClipClassifiesTheCentreOfEachFrameWhenTheModelHasNoResizeMargin()
-    {
-        var dir = Directory.CreateTempSubdirectory("core3-onnx-").FullName;
-        try
-        {
-            // Red only in the centre of a 4:1 frame; the left edge stays black.
-            var clip = Path.Combine(dir, "wide.mp4");
-            DecutConformTests.Ffmpeg("-f", "lavfi", "-i", "color=black:size=320x80:rate=24:duration=3",
-                "-vf", "drawbox=x=120:y=0:w=80:h=80:c=red:t=fill:enable='gte(t,1)*lt(t,2)'", "-c:v", "libx264", "-pix_fmt", "yuv420p", clip);
-            var (model, note) = (Path.Combine(dir, "mean.onnx"), Path.Combine(dir, "mean.model.json"));
-            using (var python = Process.Start("/usr/bin/python3", ["-c", MakeModel, model, note]))
-            {
-                python.WaitForExit();
-                Assert.Equal(0, python.ExitCode);
-            }
-
-            var found = CoreExampleTests.Example(dir, "qc", clip, Path.Combine(dir, "r.html"), note);
-            Assert.Equal(0, found.Code);
-            Assert.Contains("classification.test_signal: frames 24-48", found.Out);
         }
         finally { Directory.Delete(dir, recursive: true); }
     }
